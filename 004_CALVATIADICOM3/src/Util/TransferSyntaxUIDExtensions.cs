@@ -1,0 +1,37 @@
+using CALVATIA.IO;
+
+namespace CALVATIA.DICOM3.Util
+{
+	public static class TransferSyntaxUIDExtensions
+	{
+		/// <summary>
+		/// Only explicit VR big endian is big endian; any other or unknown UID, including null,
+		/// reads as little endian.
+		/// </summary>
+		public static Endian GetEndian(this string transferSyntaxUID)
+		{
+			switch (transferSyntaxUID)
+			{
+				case "1.2.840.10008.1.2.2":
+					return Endian.Big;
+				default:
+					return Endian.Little;
+			}
+		}
+
+		/// <summary>
+		/// Only implicit VR little endian is implicit; every other UID, including null or unknown
+		/// ones, is treated as explicit.
+		/// </summary>
+		public static VREncoding GetVREncoding(this string transferSyntaxUID)
+		{
+			switch (transferSyntaxUID)
+			{
+				case "1.2.840.10008.1.2":
+					return VREncoding.Implicit;
+				default:
+					return VREncoding.Explicit;
+			}
+		}
+	}
+}

@@ -1,0 +1,56 @@
+using System;
+
+namespace CALVATIA.DICOM3.Util
+{
+	public static class ValueConverter
+	{
+		private static double[] _empty = new double[0];
+
+		public static double[] ParseArrayDouble(string value)
+		{
+			// Null, empty, only-backslash input and any unparsable part all return the same shared
+			// empty array, which callers must not write to.
+			if (string.IsNullOrEmpty(value))
+			{
+				return _empty;
+			}
+			// Empty parts are dropped, so 1\\2 parses as two values, not three.
+			var values = value.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+			if (values == null || values.Length < 1)
+			{
+				return _empty;
+			}
+
+			double[] doubles = new double[values.Length];
+			for (int j = 0; j < values.Length; j++)
+			{
+				double d = 0;
+				// Parsing uses the current culture, so a decimal comma locale can reject 1.5.
+				if (double.TryParse(values[j], out d))
+				{
+					doubles[j] = d;
+				}
+				else
+				{
+					return _empty;
+				}
+			}
+			return doubles;
+		}
+
+		public static double? ParseDouble(string value)
+		{
+			if (string.IsNullOrEmpty(value))
+			{
+				return null;
+			}
+
+			double d = 0;
+			if (!double.TryParse(value, out d))
+			{
+				return null;
+			}
+			return d;
+		}
+	}
+}

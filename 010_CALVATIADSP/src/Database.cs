@@ -1,0 +1,12 @@
+namespace CALVATIA.DSP
+{
+    public enum Database
+    {
+        /// <summary>
+        /// SqlServerCompact is the default value, zero.
+        /// </summary>
+        SqlServerCompact,
+        SqlServer,
+        PostgreSQL,
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Concurrent;
+
+namespace CALVATIA.DSP.Entities
+{
+    /// <summary>
+    /// Progress record for one delete job, keyed by Id.
+    /// </summary>
+    public class DeleteStatus
+    {
+        protected DeleteStatus() { }
+
+        public DeleteStatus(string id)
+        {
+            Id = id;
+        }
+
+        public string Id { get; }
+
+        public string Description { get; set; }
+
+        public int Status { get; set; }
+
+        public string Account { get; set; }
+
+        public Progress Progress { get; set; }
+
+        public string Processing { get; set; }
+
+        public bool Running { get; set; }
+
+        public DateTime UpdatedAt { get; set; }
+    }
+}

@@ -1,0 +1,24 @@
+using CALVATIA.DSP.Entities;
+
+using System;
+
+namespace CALVATIA.DSP.Net
+{
+    public class FileSavedEventArgs : EventArgs
+    {
+        protected FileSavedEventArgs() : this(string.Empty)
+        {
+
+        }
+
+        public FileSavedEventArgs(string filePath) : base()
+        {
+            FilePath = filePath;
+            // Starts as Out_of_Resources, so a handler that never sets Status reports failure.
+            Status = DICOM3.Net.C_STORE_STATUS.Out_of_Resources;
+        }
+
+        public string FilePath { get; }
+        public DICOM3.Net.C_STORE_STATUS Status { get; set; }
+    }
+}

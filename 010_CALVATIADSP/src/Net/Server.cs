@@ -1,0 +1,1750 @@
+using CALVATIA.DICOM3;
+using CALVATIA.DICOM3.Net;
+using CALVATIA.DICOM3.Net.Entities;
+using CALVATIA.DICOM3.Util;
+using CALVATIA.DSP.Entities;
+using CALVATIA.ServiceModel;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+
+namespace CALVATIA.DSP.Net
+{
+    /// <summary>
+    /// Server
+    /// </summary>
+    public class Server : IDisposable
+    {
+        protected Server() { }
+        public Server(int providerNo, int port, IDICOMApiHandlerCreator creator)
+        {
+            Port = port;
+            ProviderNo = providerNo;
+            Creator = creator;
+            Handlers = new ConcurrentDictionary<SCP, IDICOMApiHandler>();
+        }
+
+        private TcpListener TcpListener
+        {
+            get;
+            set;
+        }
+        private ConcurrentDictionary<SCP, IDICOMApiHandler> Handlers
+        {
+            get;
+        }
+        private IDICOMApiHandler GetApi(SCP scp)
+        {
+            IDICOMApiHandler api;
+            Handlers.TryGetValue(scp, out api);
+            return api;
+        }
+
+        public int Port
+        {
+            get;
+        }
+
+        public int ProviderNo
+        {
+            get;
+        }
+
+        private string _name;
+        protected string ClassName
+        {
+            get
+            {
+                if (_name == null)
+                {
+                    _name = GetType().FullName;
+                }
+
+                return _name;
+            }
+        }
+
+        private IDICOMApiHandlerCreator Creator
+        {
+            get;
+        }
+
+        public void Start()
+        {
+            if (Active == true || TcpListener != null)
+            {
+                return;
+            }
+
+            Active = true;
+            TcpListener = new TcpListener(IPAddress.Any, Port);
+            TcpListener.Server.ReceiveBufferSize = 1024 * 32;
+            TcpListener.Server.SendBufferSize = 1024 * 16;
+            TcpListener.Server.ReceiveTimeout = 1000 * 60 * 20;
+            TcpListener.Server.SendTimeout = 1000 * 60 * 20;
+            TcpListener.Start(UInt16.MaxValue);
+
+            Begin();
+        }
+        private void Begin()
+        {
+            if (Active == false || TcpListener == null)
+            {
+                return;
+            }
+
+            TcpListener.BeginAcceptSocket(Accept, Guid.NewGuid());
+        }
+        private void Info(IDICOMApiHandler api, string message, [CallerMemberName]string memberName = "")
+        {
+            api.DICOMServerLogger.Info(api.Id, ClassName, memberName, message);
+        }
+        private void Warning(IDICOMApiHandler api, string message, [CallerMemberName]string memberName = "")
+        {
+            api.DICOMServerLogger.Warning(api.Id, ClassName, memberName, message);
+        }
+        private void Error(IDICOMApiHandler api, string message, Exception ex, [CallerMemberName]string memberName = "")
+        {
+            api.DICOMServerLogger.Error(api.Id, ClassName, memberName, message, ex);
+        }
+        private void Accept(IAsyncResult ar)
+        {
+            if (Active == false || TcpListener == null)
+            {
+                return;
+            }
+            var socket = TcpListener.EndAcceptSocket(ar);
+            Begin();
+            var api = Creator.Create();
+            var remote = socket.RemoteEndPoint as IPEndPoint;
+            Info(api, "TCP connection accepted from " + remote.Address.ToString() + ":" + remote.Port.ToString(), "Accept");
+            using (var scp = new SCP(socket, false, api.GetSCPConfig(ProviderNo)))
+            {
+                try
+                {
+                    if (Handlers.TryAdd(scp, api) == false)
+                    {
+                        return;
+                    }
+                    if (scp == null || scp.Config == null || scp.Config.Provider == null)
+                    {
+                        return;
+                    }
+
+                    scp.ReceiveAssociate += SCP_ReceiveAssociate;
+                    scp.FileSaved += SCP_FileSaved;
+                    scp.ReceiveQuery += SCP_ReceiveQuery;
+                    scp.ReceiveRetrieve += SCP_ReceiveRetrieve;
+                    scp.ReceiveStorage += SCP_ReceiveStorage;
+
+                    scp.Read();
+
+                    scp.ReceiveAssociate -= SCP_ReceiveAssociate;
+                    scp.FileSaved -= SCP_FileSaved;
+                    scp.ReceiveQuery -= SCP_ReceiveQuery;
+                    scp.ReceiveRetrieve -= SCP_ReceiveRetrieve;
+                    scp.ReceiveStorage -= SCP_ReceiveStorage;
+
+                }
+                catch (Exception ex)
+                {
+                    Error(api, "An unknown network error has occured.", ex, "Accept");
+                    scp.RaiseReceiveStorage();
+                }
+                finally
+                {
+                    Handlers.TryRemove(scp, out api);
+                }
+            }
+        }
+        private void SCP_ReceiveAssociate(object sender, ReceiveAssociateEventArgs e)
+        {
+            var scp = sender as SCP;
+            var api = GetApi(scp);
+
+            if (scp.Config.Provider.IsAnonymous == false && e.CalledAETitle != scp.Config.Provider.AETitle)
+            {
+                e.Status = A_ASSOCIATE_STATUS.Rejected;
+                e.Result = AssociateRejectResult.Permanent;
+                e.Source = AssociateRejectSource.ServiceUser;
+                e.Reason = (ushort)AssociateRejectServiceUserReason.CalledAETitleNotRecognized;
+
+                var wmessage_called_ae_title = "AssociateReject: " + AssociateRejectServiceUserReason.CalledAETitleNotRecognized.ToString() + "->" + e.CalledAETitle;
+                Warning(api, wmessage_called_ae_title, "SCP_ReceiveAssociate");
+                return;
+            }
+
+            Info(api, "Called AE title: " + e.CalledAETitle, "SCP_ReceiveAssociate");
+            Info(api, "Calling AE title: " + e.CallingAETitle, "SCP_ReceiveAssociate");
+
+            var users = api.FindUsersFromProvider(scp.Config.Provider.No);
+            User usr = null;
+            if (users != null && users.Length > 0)
+            {
+                usr = users.FirstOrDefault(u => u.AETitle == e.CallingAETitle);
+            }
+
+            if (scp.Config.Provider.AllowAnonymousUsers == false && usr == null)
+            {
+                e.Status = A_ASSOCIATE_STATUS.Rejected;
+                e.Result = AssociateRejectResult.Permanent;
+                e.Source = AssociateRejectSource.ServiceUser;
+                e.Reason = (ushort)AssociateRejectServiceUserReason.CallingAETitleNotRecognized;
+
+                var wmessage_calling_ae_title = "AssociateReject: " + AssociateRejectServiceUserReason.CallingAETitleNotRecognized.ToString() + "->" + e.CallingAETitle;
+                Warning(api, wmessage_calling_ae_title, "SCP_ReceiveAssociate");
+                return;
+            }
+
+            if (usr == null)
+            {
+                usr = new User(0, scp.Config.Provider.No);
+                usr.AETitle = e.CallingAETitle;
+                usr.IPAddress = scp.RemoteIPAddress;
+                usr.Port = 1000;
+                usr.Name = e.CallingAETitle;
+
+                var result = api.AddUser(usr);
+                if (result == -1)
+                {
+                    e.Status = A_ASSOCIATE_STATUS.Rejected;
+                    e.Result = AssociateRejectResult.Permanent;
+                    e.Source = AssociateRejectSource.ServiceProviderPresentationRelatedFunction;
+                    e.Reason = (ushort)AssociateRejectServiceProviderPresentationRelatedFunctionReason.MaxNumberOfDicomDevice;
+
+                    var wmessage_pre = "AssociateReject: " + AssociateRejectServiceProviderPresentationRelatedFunctionReason.MaxNumberOfDicomDevice.ToString() + "->MaxNumberOfDicomDevice";
+                    Warning(api, wmessage_pre, "SCP_ReceiveAssociate");
+                    return;
+                }
+                else if (result == 0)
+                {
+                    e.Status = A_ASSOCIATE_STATUS.Rejected;
+                    e.Result = AssociateRejectResult.Permanent;
+                    e.Source = AssociateRejectSource.ServiceProviderACSERelatedFunction;
+                    e.Reason = (ushort)AssociateRejectServiceProviderACSERelatedFunctionReason.NotSpecified;
+
+                    var wmessage_act = "AssociateReject: " + AssociateRejectServiceProviderACSERelatedFunctionReason.NotSpecified.ToString() + "->Could not add new user.";
+                    Warning(api, wmessage_act, "SCP_ReceiveAssociate");
+                    return;
+                }
+            }
+            e.Status = A_ASSOCIATE_STATUS.Accepted;
+        }
+        private void SCP_ReceiveStorage(object sender, ReceiveStorageEventArgs e)
+        {
+            if (String.IsNullOrEmpty(e.SavedFolder))
+            {
+                return;
+            }
+
+            if (e.Result == ReceiveStorageResult.None)
+            {
+                return;
+            }
+            if (e.Result.HasFlag(ReceiveStorageResult.Failed))
+            {
+                return;
+            }
+
+            var di = new System.IO.DirectoryInfo(e.SavedFolder);
+            if (di.Exists == false)
+            {
+                return;
+            }
+
+            var scp = sender as SCP;
+            var api = GetApi(scp);
+
+            var files = di.GetFiles();
+            if (files.Length == 1)
+            {
+                var filepath = files[0].FullName;
+                filepath = api.ToJpegLossLess(filepath, scp.CalledAETitle.ToString().Trim());
+                api.Import(filepath, DBMethod.Storage, null, scp.Config.Provider.Institution, true);
+                
+                try
+                {
+                    if (filepath != files[0].FullName)
+                    {
+                        files[0].Delete();    
+                    }
+                }
+                catch (Exception exce)
+                {
+                    Console.WriteLine(exce.ToString());
+                }
+            }
+            else
+            {
+                api.FolderImport(e.SavedFolder, DBMethod.Storage, scp.Config.Provider.Institution, true, scp.CalledAETitle + ":" + scp.CallingAETitle);
+            }
+        }
+        private void SCP_FileSaved(object sender, FileSavedEventArgs e)
+        {
+            var scp = sender as SCP;
+            var status = C_STORE_STATUS.Success;
+
+            var api = GetApi(scp);
+            var result = api.Import(e.FilePath, scp.CallingAETitle.ToString(), DBMethod.Storage, null, scp.Config.Provider.Institution);
+           
+            if (result.Status != ImportStatus.Success)
+            {
+                var message = "FailedToSaveData: " + api.GetImportStatusMessage(result.Status);
+                if (result.Exception != null)
+                {
+                    if (result.Exception is BackupErrorException)
+                    {
+                        foreach (var innerEx in (result.Exception as BackupErrorException).Exceptions)
+                        {
+                            Error(api, message, innerEx, "SCP_FileSaved");
+                        }
+                    }
+                    else
+                    {
+                        Error(api, message, result.Exception, "SCP_FileSaved");
+                    }
+                }
+                else
+                {
+                    Warning(api, message, "SCP_FileSaved");
+                }
+            }
+
+            switch (result.Status)
+            {
+                case ImportStatus.Success:
+                case ImportStatus.CouldNotSaveFileBackup:
+                    status = C_STORE_STATUS.Success;
+                    break;
+                case ImportStatus.CouldNotRead:
+                    status = C_STORE_STATUS.FailedWithCannotUnderstand;
+                    break;
+                case ImportStatus.SourceNotFound:
+                case ImportStatus.CouldNotSaveFileMain:
+                case ImportStatus.CouldNotSaveDB:
+                case ImportStatus.LimitOver:
+                    status = C_STORE_STATUS.FailedWithOutOfResources;
+                    break;
+                default:
+                    status = C_STORE_STATUS.FailedWithCannotUnderstand;
+                    break;
+            }
+
+            if (result.Status == ImportStatus.Success)
+            {
+                try
+                {
+                    System.IO.File.Delete(e.FilePath);
+                }
+                catch (Exception ex)
+                {
+                    var log = "FailedToSaveData: Failed to delete temp files.";
+                    Error(api, log, ex, "SCP_FileSaved");
+                }
+            }
+
+            e.Status = status;
+        }
+        private void SCP_ReceiveRetrieve(object sender, ReceiveRetrieveEventArgs e)
+        {
+            var scp = sender as SCP;
+            var status = C_FIND_STATUS.Success;
+
+            var api = GetApi(scp);
+
+            try
+            {
+                Info(api, "MoveAETitle:" + e.MoveAETitle, "SCP_ReceiveRetrieve");
+                string[] QuerySpecificCharacterSet;
+                var query = ToQuery(api, e.QueryLevel, e.ElementSet, api.GetDefaultSpecificCharacterSets(), scp.Config.Provider.Institution, out QuerySpecificCharacterSet);
+                var instances = api.SearchInstances(0, -1, query, null).Items;
+
+                var move = api.FindUsersFromAETitle(ProviderNo, e.MoveAETitle)[0];
+                e.MoveIPAddress = IPAddress.Parse(move.IPAddress);
+                e.MovePort = (ushort)move.Port;
+
+                e.Items = instances.Select(i =>
+                {
+                    return new RetrieveItem(System.Threading.Tasks.Task.Run(async () =>
+                    {
+                        return await api.GetFile(i);
+                    }).Result, i.SOPClassUID, i.TransferSyntaxUID);
+                });
+            }
+            catch (Exception ex)
+            {
+                var message = "FailedToMoveData: An error occurred while preparing the data.";
+                Error(api, message, ex, "SCP_ReceiveRetrieve");
+                status = C_FIND_STATUS.FailedWithOutOfResources;
+            }
+
+            e.Status = status;
+        }
+        private void SCP_ReceiveQuery(object sender, ReceiveQueryEventArgs e)
+        {
+            var scp = sender as SCP;
+            var status = C_FIND_STATUS.Success;
+
+            var api = GetApi(scp);
+            try
+            {
+                List<ElementSet> results = new List<ElementSet>();
+                var instution = api.FindInstitution(scp.Config.Provider.Institution);
+                if (instution != null)
+                {
+                    var level = e.QueryLevel;
+                    if (level == QueryRetrieveLevel.Patient)
+                    {
+                        level = QueryRetrieveLevel.Study;
+                    }
+            
+                    string[] QuerySpecificCharacterSet;
+                    var query = ToQuery(api, level, e.ElementSet, api.GetDefaultSpecificCharacterSets(), scp.Config.Provider.Institution, out QuerySpecificCharacterSet);
+                    if (query != null)
+                    {
+                        switch (e.QueryLevel.ToString())
+                        {
+                            case "PATIENT":
+                                var patients = api.SearchPatientsFromStudies(query);
+                                for (int i=0; i < patients.Length; i++)
+                                {
+                                    var instance = patients[i];
+                                    results.Add(ToElementSet(instance, e.TransferSyntaxUID));
+                                }
+                                break;
+                            case "STUDY":
+                                if (query.ToString() == "")
+                                {
+                                    var allStudies = api.AllStudies(0, -1).Items;
+                                    for (int i = 0; i < allStudies.Length; i++)
+                                    {
+                                        var instance = allStudies[i];
+                                        results.Add(ToElementSet(instance, e.TransferSyntaxUID));
+                                    }
+                                }
+                                else
+                                {
+                                    var studies = api.SearchStudies(0, -1, query).Items;
+                                    for (int i = 0; i < studies.Length; i++)
+                                    {
+                                        var instance = studies[i];
+                                        results.Add(ToElementSet(instance, e.TransferSyntaxUID));
+                                    }
+                                }
+                                break;
+                            case "SERIES":
+                                var series = api.SearchSeries(0, -1, query).Items;
+                                for (int i = 0; i < series.Length; i++)
+                                {
+                                    var instance = series[i];
+                                    results.Add(ToElementSet(instance, e.TransferSyntaxUID));
+                                }
+                                break;
+                            case "IMAGE":
+                                var instances = api.SearchInstances(0, -1, query).Items;
+                                for (int i = 0; i < instances.Length; i++)
+                                {
+                                    var instance = instances[i];
+                                    results.Add(ToElementSet(instance, e.TransferSyntaxUID));
+                                }
+                                break;
+                            case "WORKLIST":
+
+						        var mwmBase_disabled = new FieldQuery("Disabled", SqlOperator.Equal, 0, System.Data.DbType.Int32);
+						        var mwmBase_isNullSendAt = new IsNullQuery("SendAt");
+						        var mwmBase_isNullReceivedAt = new IsNullQuery("ReceivedAt");
+						        var mwmBase = new AndQuery(new IsNullQuery("DeletedAt"), mwmBase_disabled, mwmBase_isNullSendAt, mwmBase_isNullReceivedAt);
+
+                                List<ModalityWork> worklist = new List<ModalityWork>();
+
+                                if (query.ToString() == "")
+                                {
+                                    query = mwmBase;
+                                }
+                                else
+                                {
+                                    query = new AndQuery(query, mwmBase);
+                                }
+
+                                var mwm_folder = api.GetLogFolder();
+                                mwm_folder = System.IO.Path.Combine(mwm_folder, "mwm");
+                                var mwm_di = new System.IO.DirectoryInfo(mwm_folder);
+                                if (mwm_di.Exists == true)
+                                {
+                                    var msg1 = "[MWM-DB-QUERY]" + Environment.NewLine + query.ToStringWithExplicitValue();
+                                    System.Diagnostics.Debug.WriteLine(msg1);
+                                    mwm_folder = System.IO.Path.Combine(mwm_folder, "mwm-db-query-" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".log");
+                                    lock (_obj)
+                                    {
+                                        System.IO.File.AppendAllText(mwm_folder, msg1);
+                                    }
+                                }
+
+                                var originDefaultSpecificCharacterSet = api.GetDefaultSpecificCharacterSets();
+                                if (QuerySpecificCharacterSet != null && QuerySpecificCharacterSet.Length == 1)
+                                {
+                                    if (QuerySpecificCharacterSet[0] == "ISO_IR 100" || QuerySpecificCharacterSet[0] == "ISO IR 100")
+                                    {
+                                        if (originDefaultSpecificCharacterSet != null && originDefaultSpecificCharacterSet.Length == 1)
+                                        {
+                                            if (originDefaultSpecificCharacterSet[0] == "ISO 2022 IR 100")
+                                            {
+                                                originDefaultSpecificCharacterSet = new[] { "ISO_IR 100" };
+                                            }
+                                        }
+                                    }
+                                }
+                                var worklists = api.SearchModalityWorks(0, -1, query).Items;
+                                for (int i = 0; i < worklists.Length; i++)
+                                {
+                                    var instance = worklists[i];
+                                    if (String.IsNullOrEmpty(instance.AETitle) == true ||
+                                        scp.CallingAETitle.ToString() == instance.AETitle)
+                                    {
+                                        worklist.Add(instance);
+                                        results.Add(ToElementSet(instance, scp.CallingAETitle, e.TransferSyntaxUID, instution.Name, originDefaultSpecificCharacterSet));
+                                    }
+                                }
+
+                                if (api.GetMWMNotProgress() == false && worklist.Count > 0)
+                                {
+                                    var na = DateTime.UtcNow;
+                                    foreach (var item in worklist)
+                                    {
+                                        item.SendAt = na;
+                                        item.AETitle = scp.CallingAETitle.ToString();
+                                        api.UpdateModalityWork(item);
+                                    }
+                                }
+
+                                break;
+                            default:
+                                status = C_FIND_STATUS.FailedWithCannotUnderstand;
+                                break;
+                        }
+                    }
+                }
+                e.Results = results;
+            }
+            catch (Exception ex)
+            {
+                var message = "FailedToFindData: An error occurred while preparing the data.";
+                Error(api, message, ex, "SCP_ReceiveQuery");
+                status = C_FIND_STATUS.FailedWithOutOfResources;
+            }
+
+            e.Status = status;
+        }
+
+        private ElementSet ToElementSet(Instance instance, string transferSyntaxUID)
+        {
+            var result = new ElementSet();
+            var ec = new ElementCreator(Tag.SOPInstanceUID, transferSyntaxUID);
+            result.Add(ec.Create(new UID(instance.SOPInstanceUID)));
+            ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            result.Add(ec.Create(QueryRetrieveLevel.Image));
+            ec = new ElementCreator(Tag.InstanceNumber, transferSyntaxUID);
+            if (instance.InstanceNumber != null)
+            {
+                result.Add(ec.Create(new IntegerString(instance.InstanceNumber.Value)));
+            }
+            else
+            {
+                ec.VR = VR.IS;
+                result.Add(ec.Create());
+            }
+            return result;
+        }
+        private ElementSet ToElementSet(Series series, string transferSyntaxUID)
+        {
+            var result = new ElementSet();
+            var ec = new ElementCreator(Tag.SeriesInstanceUID, transferSyntaxUID);
+            result.Add(ec.Create(new UID(series.SeriesInstanceUID)));
+            ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            result.Add(ec.Create(QueryRetrieveLevel.Series));
+            ec = new ElementCreator(Tag.NumberOfSeriesRelatedInstances, transferSyntaxUID);
+            result.Add(ec.Create(new IntegerString(series.NumberOfSeriesRelatedInstances)));
+            ec = new ElementCreator(Tag.SeriesNumber, transferSyntaxUID);
+            if (series.SeriesNumber != null)
+            {
+                result.Add(ec.Create(new IntegerString(series.SeriesNumber.Value)));
+            }
+            else
+            {
+                ec.VR = VR.IS;
+                result.Add(ec.Create());
+            }
+
+            if (!string.IsNullOrEmpty(series.SpecificCharacterSet))
+            {
+                var splits = series.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                if (splits != null && splits.Length > 0)
+                {
+                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
+                }
+            }
+
+            ec = new ElementCreator(Tag.SeriesDescription, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(series.SeriesDescription))
+            {
+                result.Add(ec.Create(series.SpecificCharacterSet, StringVR.LO, series.SeriesDescription.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+    
+            ec = new ElementCreator(Tag.Modality, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(series.Modality))
+            {
+                result.Add(ec.Create(new CodeString(series.Modality)));
+            }
+            else
+            {
+                ec.VR = VR.CS;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.SeriesDate, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(series.SeriesDate) && series.SeriesDate.Length == 10)
+            {
+                result.Add(ec.Create(new Date(series.SeriesDate.Replace("/", ""))));
+            }
+            else
+            {
+                ec.VR = VR.DA;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.SeriesTime, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(series.SeriesTime) && series.SeriesTime.Length > 1)
+            {
+                result.Add(ec.Create(new Time(series.SeriesTime.Replace(":", ""))));
+            }
+            else
+            {
+                ec.VR = VR.TM;
+                result.Add(ec.Create());
+            }
+           
+            ec = new ElementCreator(Tag.BodyPartExamined, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(series.BodyPartExamined))
+            {
+                result.Add(ec.Create(new CodeString(series.BodyPartExamined.Replace('\r', ' ').Replace('\n', ' '), true)));
+            }
+            else
+            {
+                ec.VR = VR.CS;
+                result.Add(ec.Create());
+            }
+            return result;
+        }
+        private ElementSet ToElementSet2(Study study, string transferSyntaxUID)
+        {
+            var result = new ElementSet();
+            var ec = new ElementCreator(Tag.StudyInstanceUID, transferSyntaxUID);
+            result.Add(ec.Create(new UID(study.StudyInstanceUID)));
+            ec = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientID))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.PatientID));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            if (!string.IsNullOrEmpty(study.SpecificCharacterSet))
+            {
+                var splits = study.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                if (splits != null && splits.Length > 0)
+                {
+                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
+                }
+            }
+            ec = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientName))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.PN, study.PatientName));
+            }
+            else
+            {
+                ec.VR = VR.PN;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientSex))
+            {
+                result.Add(ec.Create(new CodeString(study.PatientSex)));
+            }
+            else
+            {
+                ec.VR = VR.CS;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientBirthDate) && study.PatientBirthDate.Length == 10)
+            {
+                result.Add(ec.Create(new Date(study.PatientBirthDate.Replace("/", ""))));
+            }
+            else
+            {
+                ec.VR = VR.DA;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyDescription, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.StudyDescription))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.StudyDescription.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyID, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.StudyID))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.SH, study.StudyID.Replace('\r', ' ').Replace('\n', ' ')));
+
+            }
+            else
+            {
+                ec.VR = VR.SH;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.AccessionNumber, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.AccessionNumber))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.SH, study.AccessionNumber.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.SH;
+                result.Add(ec.Create());
+            }
+            return result;
+        }
+        private ElementSet ToElementSet(Study study, string transferSyntaxUID)
+        {
+            var result = new ElementSet();
+            var ec = new ElementCreator(Tag.StudyInstanceUID, transferSyntaxUID);
+            result.Add(ec.Create(new UID(study.StudyInstanceUID)));
+            ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            result.Add(ec.Create(QueryRetrieveLevel.Study));
+            ec = new ElementCreator(Tag.NumberOfStudyRelatedSeries, transferSyntaxUID);
+            result.Add(ec.Create(new IntegerString(study.NumberOfStudyRelatedSeries)));
+            ec = new ElementCreator(Tag.NumberOfStudyRelatedInstances, transferSyntaxUID);
+            result.Add(ec.Create(new IntegerString(study.NumberOfStudyRelatedInstances)));
+            ec = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientID))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.PatientID));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            if (!string.IsNullOrEmpty(study.SpecificCharacterSet))
+            {
+                var splits = study.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                if (splits != null && splits.Length > 0)
+                {
+                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
+                }
+            }
+            ec = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientName))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.PN, study.PatientName));
+            }
+            else
+            {
+                ec.VR = VR.PN;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientSex))
+            {
+                result.Add(ec.Create(new CodeString(study.PatientSex)));
+            }
+            else
+            {
+                ec.VR = VR.CS;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientBirthDate) && study.PatientBirthDate.Length == 10)
+            {
+                result.Add(ec.Create(new Date(study.PatientBirthDate.Replace("/", ""))));
+            }
+            else
+            {
+                ec.VR = VR.DA;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.ModalitiesInStudy, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.ModalitiesInStudy))
+            {
+                var values = study.ModalitiesInStudy.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (values != null && values.Length > 0)
+                {
+                    result.Add(ec.Create(values.Select(v => new CodeString(v)).ToArray()));
+                }
+                else
+                {
+                    ec.VR = VR.CS;
+                    result.Add(ec.Create());
+                }
+            }
+            else
+            {
+                ec.VR = VR.CS;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyDate, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.StudyDate) && study.StudyDate.Length == 10)
+            {
+                result.Add(ec.Create(new Date(study.StudyDate.Replace("/", ""))));
+            }
+            else
+            {
+                ec.VR = VR.DA;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyTime, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.StudyTime) && study.StudyTime.Length > 1)
+            {
+                result.Add(ec.Create(new Time(study.StudyTime.Replace(":", ""))));
+            }
+            else
+            {
+                ec.VR = VR.TM;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyDescription, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.StudyDescription))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.StudyDescription.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyID, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.StudyID))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.SH, study.StudyID.Replace('\r', ' ').Replace('\n', ' ')));
+
+            }
+            else
+            {
+                ec.VR = VR.SH;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.AccessionNumber, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.AccessionNumber))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.SH, study.AccessionNumber.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.SH;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.InstitutionName, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.InstitutionName))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.InstitutionName.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientComments, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(study.PatientComments))
+            {
+                result.Add(ec.Create(study.SpecificCharacterSet, TextVR.LT, study.PatientComments));
+            }
+            else
+            {
+                ec.VR = VR.LT;
+                result.Add(ec.Create());
+            }
+            return result;
+        }
+        private ElementSet ToElementSet(Patient patient, string transferSyntaxUID)
+        {
+            var result = new ElementSet();
+            var ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            result.Add(ec.Create(QueryRetrieveLevel.Patient));
+            ec = new ElementCreator(Tag.NumberOfPatientRelatedStudies, transferSyntaxUID);
+            result.Add(ec.Create(new IntegerString(patient.NumberOfPatientRelatedStudies)));
+            ec = new ElementCreator(Tag.NumberOfPatientRelatedSeries, transferSyntaxUID);
+            result.Add(ec.Create(new IntegerString(patient.NumberOfPatientRelatedSeries)));
+            ec = new ElementCreator(Tag.NumberOfPatientRelatedInstances, transferSyntaxUID);
+            result.Add(ec.Create(new IntegerString(patient.NumberOfPatientRelatedInstances)));
+            ec = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(patient.PatientID))
+            {
+                result.Add(ec.Create(patient.SpecificCharacterSet, StringVR.LO, patient.PatientID));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            if (!string.IsNullOrEmpty(patient.SpecificCharacterSet))
+            {
+                var splits = patient.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                if (splits != null && splits.Length > 0)
+                {
+                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
+                }
+            }
+            ec = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(patient.PatientName))
+            {
+                result.Add(ec.Create(patient.SpecificCharacterSet, StringVR.PN, patient.PatientName));
+            }
+            else
+            {
+                ec.VR = VR.PN;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(patient.PatientBirthDate) && patient.PatientBirthDate.Length == 10)
+            {
+                result.Add(ec.Create(new Date(patient.PatientBirthDate.Replace("/", ""))));
+            }
+            else
+            {
+                ec.VR = VR.DA;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(patient.PatientSex))
+            {
+                result.Add(ec.Create(new CodeString(patient.PatientSex)));
+            }
+            else
+            {
+                ec.VR = VR.CS;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientComments, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(patient.PatientComments))
+            {
+                result.Add(ec.Create(patient.SpecificCharacterSet, TextVR.LT, patient.PatientComments));
+            }
+            else
+            {
+                ec.VR = VR.LT;
+                result.Add(ec.Create());
+            }
+            return result;
+        }
+        private ElementSet ToElementSet(ModalityWork work, ApplicationEntity ae, string transferSyntaxUID, string institution, string[] defaultSpecificCharacterSets)
+        {
+            var result = new ElementSet();
+            var ec = new ElementCreator(Tag.StudyInstanceUID, transferSyntaxUID);
+            result.Add(ec.Create(new UID(work.StudyInstanceUID)));
+            ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            result.Add(ec.Create(QueryRetrieveLevel.WorkList));
+            ec = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.PatientID))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, StringVR.LO, work.PatientID));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            if (!string.IsNullOrEmpty(work.SpecificCharacterSet))
+            {
+                var splits = work.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                if (splits != null && splits.Length > 0)
+                {
+                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
+                }
+            }
+            else if (defaultSpecificCharacterSets != null && defaultSpecificCharacterSets.Length > 0)
+            {
+                ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                result.Add(ec.Create(defaultSpecificCharacterSets.Select(s => new CodeString(s)).ToArray()));
+            }
+            else
+            {
+                ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                result.Add(ec.Create(new CodeString("ISO_IR 6")));
+            }
+            ec = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.PatientName))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, StringVR.PN, work.PatientName));
+            }
+            else
+            {
+                ec.VR = VR.PN;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.PatientSex))
+            {
+                result.Add(ec.Create(new CodeString(work.PatientSex)));
+            }
+            else
+            {
+                ec.VR = VR.CS;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.PatientBirthDate) && work.PatientBirthDate.Length == 10)
+            {
+                result.Add(ec.Create(new Date(work.PatientBirthDate.Replace("/", ""))));
+            }
+            else
+            {
+                ec.VR = VR.DA;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.Modality, transferSyntaxUID);
+            if (!string.IsNullOrEmpty(work.Modality))
+            {
+                result.Add(ec.Create(new CodeString(work.Modality)));
+            }
+            else
+            {
+                ec.VR = VR.CS;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyDate, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.StudyDate) && work.StudyDate.Length == 10)
+            {
+                result.Add(ec.Create(new Date(work.StudyDate.Replace("/", ""))));
+            }
+            else
+            {
+                ec.VR = VR.DA;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyTime, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.StudyTime) && work.StudyTime.Length > 1)
+            {
+                result.Add(ec.Create(new Time(work.StudyTime.Replace(":", ""))));
+            }
+            else
+            {
+                ec.VR = VR.TM;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyDescription, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.StudyDescription))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, StringVR.LO, work.StudyDescription.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.StudyID, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.StudyID))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, StringVR.SH, work.StudyID.Replace('\r', ' ').Replace('\n', ' ')));
+
+            }
+            else
+            {
+                ec.VR = VR.SH;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.AccessionNumber, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.AccessionNumber))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, StringVR.SH, work.AccessionNumber.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.SH;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.InstitutionName, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(institution))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, StringVR.LO, institution.Replace('\r', ' ').Replace('\n', ' ')));
+            }
+            else
+            {
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PatientComments, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.PatientComments))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, TextVR.LT, work.PatientComments));
+            }
+            else
+            {
+                ec.VR = VR.LT;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.PerformingPhysicianName, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.PerformingPhysicianName))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, StringVR.PN, work.PerformingPhysicianName));
+            }
+            else
+            {
+                ec.VR = VR.PN;
+                result.Add(ec.Create());
+            }
+            ec = new ElementCreator(Tag.ReferringPhysicianName, transferSyntaxUID);
+            if (!String.IsNullOrEmpty(work.ReferringPhysicianName))
+            {
+                result.Add(ec.Create(work.SpecificCharacterSet, StringVR.PN, work.ReferringPhysicianName));
+            }
+            else
+            {
+                ec.VR = VR.PN;
+                result.Add(ec.Create());
+            }
+
+            if (ae.ToString().Contains("CXDI"))
+            {
+                // CXDI 장비 커스터마이징
+                var list = new List<Element>();
+                // Scheduled Station AE Title (0x40,0x0001)
+                ec = new ElementCreator(Tag.ScheduledStationAETitle, transferSyntaxUID);
+                list.Add(ec.Create(ae));
+
+                // Scheduled Procedure Step Start Date (0x40,0x0002)
+                ec = new ElementCreator(Tag.ScheduledProcedureStepStartDate, transferSyntaxUID);
+                if (!String.IsNullOrEmpty(work.StudyDate) && work.StudyDate.Length == 10)
+                {
+                    list.Add(ec.Create(new Date(work.StudyDate.Replace("/", ""))));
+                }
+                else
+                {
+                    list.Add(ec.Create(new Date(DateTime.Now.ToString("yyyyMMdd"))));
+                }
+
+                // Scheduled Procedure Step Start Time (0x40,0x0003)
+                ec = new ElementCreator(Tag.ScheduledProcedureStepStartTime, transferSyntaxUID);
+                if (!String.IsNullOrEmpty(work.StudyTime) && work.StudyTime.Length > 1)
+                {
+                    list.Add(ec.Create(new Time(work.StudyTime.Replace(":", ""))));
+                }
+                else
+                {
+                    list.Add(ec.Create(new Time(0,0,0)));
+                }
+
+                // Modality (0x8,0x60)
+                ec = new ElementCreator(Tag.Modality, transferSyntaxUID);
+                if (!string.IsNullOrEmpty(work.Modality))
+                {
+                    list.Add(ec.Create(new CodeString(work.Modality)));
+                }
+                else
+                {
+                    ec.VR = VR.CS;
+                    list.Add(ec.Create());
+                }
+                // Scheduled Performing Physician’s Name (0x40,0x0006)
+                ec = new ElementCreator(Tag.ScheduledPerformingPhysicianName, transferSyntaxUID);
+                ec.VR = VR.PN;
+                list.Add(ec.Create());
+
+                // Scheduled Procedure Step Description (0x40,0x0007)
+                ec = new ElementCreator(Tag.ScheduledProcedureStepDescription, transferSyntaxUID);
+                list.Add(ec.Create("ISO_IR 6", StringVR.LO, "1"));
+
+                // Scheduled Station Name (0x40,0x0010)
+                ec = new ElementCreator(Tag.ScheduledStationName, transferSyntaxUID);
+                ec.VR = VR.SH;
+                list.Add(ec.Create());
+
+                // Scheduled Procedure Step Location (0x40,0x0011)
+                ec = new ElementCreator(Tag.ScheduledProcedureStepLocation, transferSyntaxUID);
+                ec.VR = VR.SH;
+                list.Add(ec.Create());
+
+                // Scheduled Protocol Code Sequence (0x40, 0x0008)
+                // Code Value (0x0008,0x0100)
+                // Coding Scheme Designator (0x0008,0x0102)
+                var sqElements1 = new Element[2];
+                ec = new ElementCreator(Tag.CodeValue, transferSyntaxUID);
+                sqElements1[0] = ec.Create();
+                ec = new ElementCreator(Tag.CodingSchemeDesignator, transferSyntaxUID);
+                ec.VR = VR.SH;
+                sqElements1[1] = ec.Create();
+                ec = new ElementCreator(Element.ItemTag, transferSyntaxUID);
+                var sqItem1 = ec.Create(false, sqElements1);
+                ec = new ElementCreator(Tag.ScheduledProtocolCodeSequence, transferSyntaxUID);
+                list.Add(ec.Create(false, sqItem1));
+
+                // Scheduled Procedure Step ID (0x40,0x0009)
+                ec = new ElementCreator(Tag.ScheduledProcedureStepID, transferSyntaxUID);
+                list.Add(ec.Create("ISO_IR 6", StringVR.SH, work.CreatedAt.ToString("yyMMddHHmmssfff")));
+
+                // Scheduled Procedure Step Sequence (0x40, 0x0100)
+                ec = new ElementCreator(Element.ItemTag, transferSyntaxUID);
+                var sqItem = ec.Create(false, list.ToArray());
+                ec = new ElementCreator(Tag.ScheduledProcedureStepSequence, transferSyntaxUID);
+                result.Add(ec.Create(false, sqItem));
+
+                // Requested Procedure ID (0x40,0x1001)
+                ec = new ElementCreator(Tag.RequestedProcedureID, transferSyntaxUID);
+                result.Add(ec.Create("ISO_IR 6", StringVR.SH, work.CreatedAt.ToString("yyMMddHHmmssfff")));
+
+                // Requested Procedure Description (0x32,0x1060)
+                ec = new ElementCreator(Tag.RequestedProcedureDescription, transferSyntaxUID);
+                ec.VR = VR.LO;
+                result.Add(ec.Create());
+
+                // Requested Procedure Code Sequence (0x32,0x1064)
+                // Code Value (0x0008,0x0100)
+                // Coding Scheme Designator (0x0008,0x0102)
+                var sqElements2 = new Element[2];
+                ec = new ElementCreator(Tag.CodeValue, transferSyntaxUID);
+                sqElements2[0] = ec.Create();
+                ec = new ElementCreator(Tag.CodingSchemeDesignator, transferSyntaxUID);
+                sqElements2[1] = ec.Create("ISO_IR 6", StringVR.SH, "1");
+                ec = new ElementCreator(Element.ItemTag, transferSyntaxUID);
+                var sqItem2 = ec.Create(false, sqElements2);
+                ec = new ElementCreator(Tag.RequestedProcedureCodeSequence, transferSyntaxUID);
+                result.Add(ec.Create(false, sqItem2));
+
+                // Requesting Physician (0x32, 0x1032)
+                ec = new ElementCreator(Tag.RequestingPhysician, transferSyntaxUID);
+                ec.VR = VR.PN;
+                result.Add(ec.Create());
+
+                // Patient's Weight (0x10, 0x1030)
+                ec = new ElementCreator(Tag.PatientWeight, transferSyntaxUID);
+                ec.VR = VR.DS;
+                result.Add(ec.Create());
+
+                // Pregnancy Status (0x10, 0x21C0)
+                ec = new ElementCreator(Tag.PregnancyStatus, transferSyntaxUID);
+                result.Add(ec.Create(false, new ushort[] { 0 }));
+
+                // Referenced Study Sequence (0x08, 0x1110)
+                ec = new ElementCreator(Tag.ReferencedStudySequence, transferSyntaxUID);
+                ec.VR = VR.SQ;
+                result.Add(ec.Create());
+            }
+
+            return result;
+        }
+
+        private QueryBase ToQuery(IDICOMApiHandler api, CodeString level, ElementSet elementSet, string[] defaultSpecificCharacterSets, int institution, out string[] specificCharacterSets)
+        {
+            if (elementSet == null)
+            {
+                throw new ArgumentNullException("elementSet");
+            }
+
+            List<QueryBase> queryBaseList = new List<QueryBase>();
+            specificCharacterSets = null;
+
+            var instQuery = api.CreateFilterFromInstitutionOnly(institution, level.ToString());
+            if (instQuery == null)
+            {
+                return null;
+            }
+
+            var useDefaultSpecificCharacterSets = defaultSpecificCharacterSets;
+            if (useDefaultSpecificCharacterSets == null || useDefaultSpecificCharacterSets.Length == 0)
+            {
+                useDefaultSpecificCharacterSets = new[] { "ISO 2022 IR 6" };
+            }
+
+            if (elementSet.Contains(Tag.SpecificCharacterSet))
+            {
+                var scsData = DataReader.Read(elementSet[Tag.SpecificCharacterSet]);
+                if (scsData != null)
+                {
+                    var scsArri = scsData.ToStringArray();
+                    specificCharacterSets = scsArri;
+                    if (scsArri != null && scsArri.Length > 0)
+                    {
+                        if (!(scsArri.Length == 1 && scsArri[0] == "ISO 2022 IR 6"))
+                        {
+                            useDefaultSpecificCharacterSets = scsArri;
+                        }
+                    }
+                }
+            }
+
+            bool isInStudyDate = false;
+            var builder = new StringBuilder();
+            builder.AppendLine("TagName(TagNumber):VR:Length:Value");
+            foreach (var element in elementSet)
+            {
+                var content = element.Tag.ToString() + element.TagNumber.ToString() + ":" + element.VR.ToString() + ":" + element.Length;
+                if (element.Data != null && element.Data.Length > 0)
+                {
+                    var defValue = DataReader.Read(element, useDefaultSpecificCharacterSets);
+                    if (defValue != null)
+                    {
+                        var sval = defValue.ToString();
+                        content += ":" + sval;
+
+                        string[] splits = null;
+                        if (sval.Contains("\\"))
+                        {
+                            splits = sval.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                        }
+
+                        string fieldName = null;
+                        switch (element.Tag)
+                        {
+                            case Tag.StudyInstanceUID:
+                                fieldName = "StudyInstanceUID";
+                                break;
+                            case Tag.SeriesInstanceUID:
+                                fieldName = "SeriesInstanceUID";
+                                break;
+                            case Tag.SOPInstanceUID:
+                                fieldName = "SOPInstanceUID";
+                                break;
+                            case Tag.PatientID:
+                                fieldName = "PatientID";
+                                break;
+                            case Tag.PatientName:
+                                fieldName = "PatientName";
+                                break;
+                            case Tag.PatientBirthDate:
+                                fieldName = "PatientBirthDate";
+                                break;
+                            case Tag.PatientComments:
+                                fieldName = "PatientComments";
+                                break;
+                            case Tag.PatientSex:
+                                fieldName = "PatientSex";
+                                break;
+                            case Tag.PatientAge:
+                                fieldName = "PatientAge";
+                                break;
+                            case Tag.StudyID:
+                                fieldName = "StudyID";
+                                break;
+                            case Tag.AccessionNumber:
+                                fieldName = "AccessionNumber";
+                                break;
+                            case Tag.InstitutionName:
+                                fieldName = "InstitutionName";
+                                break;
+                            case Tag.StudyDescription:
+                                fieldName = "StudyDescription";
+                                break;
+                            case Tag.ModalitiesInStudy:
+                                fieldName = "Modality";
+                                break;
+                            case Tag.Modality:
+                                fieldName = "Modality";
+                                break;
+                            case Tag.SeriesNumber:
+                                fieldName = "SeriesNumber";
+                                break;
+                            case Tag.SeriesDescription:
+                                fieldName = "SeriesDescription";
+                                break;
+                            case Tag.BodyPartExamined:
+                                fieldName = "BodyPartExamined";
+                                break;
+                            case Tag.InstanceNumber:
+                                fieldName = "InstanceNumber";
+                                break;
+                            case Tag.StudyDate:
+                                fieldName = "StudyDate";
+                                break;
+                            case Tag.StudyTime:
+                                fieldName = "StudyTime";
+                                break;
+                            case Tag.SeriesDate:
+                                fieldName = "SeriesDate";
+                                break;
+                            case Tag.SeriesTime:
+                                fieldName = "SeriesTime";
+                                break;
+                            default:
+                                break;
+                        }
+
+                        if (fieldName != null)
+                        {
+                            if (CanAddQueryField(fieldName, level.ToString()))
+                            {
+                                if (fieldName == "Modality" && level.ToString() == "STUDY") // 스터디 모달리티
+                                {
+                                    if (splits == null)
+                                    {
+                                        splits = new[] { sval };
+                                    }
+
+                                    var modalityQueries = new List<QueryBase>();
+                                    modalityQueries.AddIfNotNull(CreateModalities(api.AllModalities(true), splits));
+                                    if (modalityQueries.Count == 0)
+                                    {
+                                        continue;
+                                    }
+                                    else if (modalityQueries.Count == 1)
+                                    {
+                                        queryBaseList.Add(modalityQueries[0]);
+                                    }
+                                    else
+                                    {
+                                        queryBaseList.Add(new OrQuery(modalityQueries.ToArray()));
+                                    }
+                                }
+                                else if (splits != null)
+                                {
+                                    var querys = new List<QueryBase>();
+                                    for (int i = 0; i < splits.Length; i++)
+                                    {
+                                        querys.AddIfNotNull(GetQuery(splits[i], fieldName, i + 1));
+                                    }
+
+                                    if (querys.Count == 0)
+                                    {
+                                        continue;
+                                    }
+
+                                    if (fieldName == "StudyDate" && level.ToString() == "WORKLIST") // 날짜쿼리가 있을때만 Worklist 검색.
+                                    {
+                                        isInStudyDate = true;
+                                    }
+
+                                    if (querys.Count == 1)
+                                    {
+                                        queryBaseList.Add(querys[0]);
+                                    }
+                                    else
+                                    {
+                                        queryBaseList.Add(new OrQuery(querys.ToArray()));
+                                    }
+                                }
+                                else
+                                {
+                                    queryBaseList.AddIfNotNull(GetQuery(sval, fieldName, 0));
+                                }
+                            }
+                        }
+                    }
+                }
+
+                builder.AppendLine(content);
+            }
+
+            if (isInStudyDate == false && level.ToString() == "WORKLIST")
+            {
+                queryBaseList.Add(new FieldQuery("StudyDate", SqlOperator.Equal, DateTime.Now.ToString("yyyy/MM/dd"), DbType.String));
+            }
+
+            var debugFolder = api.GetLogFolder();
+            debugFolder = System.IO.Path.Combine(debugFolder, "receive-dicom-query");
+            var di = new System.IO.DirectoryInfo(debugFolder);
+            if (di.Exists == true)
+            {
+                var msg1 = "[RECEIVE-DICOM-QUERY]" + Environment.NewLine + "LEVEL-" + level.ToString() + Environment.NewLine + builder.ToString();
+                System.Diagnostics.Debug.WriteLine(msg1);
+                debugFolder = System.IO.Path.Combine(debugFolder, "receive-dicom-query-" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".log");
+                lock (_obj)
+                {
+                    System.IO.File.AppendAllText(debugFolder, msg1);
+                }
+            }
+
+            if (instQuery.ToString() == "")
+            {
+                return new AndQuery(queryBaseList.ToArray());
+            }
+
+            return new AndQuery(instQuery, new AndQuery(queryBaseList.ToArray()));
+        }
+        private static bool CanAddQueryField(string fieldName, string level)
+        {
+            switch (level)
+            {
+                case "PATIENT":
+                    return PatientQueryFields.Contains(fieldName);
+                case "STUDY":
+                    return StudyQueryFields.Contains(fieldName);
+                case "SERIES":
+                    return SeriesQueryFields.Contains(fieldName);
+                case "IMAGE":
+                    return ImageQueryFields.Contains(fieldName);
+                case "WORKLIST":
+                    return WorklistQueryFields.Contains(fieldName);
+                default:
+                    return false;
+            }
+        }
+        static readonly string[] PatientQueryFields =
+        {
+            "PatientID", "PatientName", "PatientBirthDate", "PatientComments", "PatientSex"
+        };
+        static readonly string[] StudyQueryFields =
+        {
+            "StudyInstanceUID", "PatientID", "PatientName", "PatientBirthDate", "PatientComments", "PatientSex", "PatientAge", "StudyID", "AccessionNumber", "InstitutionName", "StudyDescription", "Modality", "StudyDate", "StudyTime"
+        };
+        static readonly string[] SeriesQueryFields =
+        {
+            "StudyInstanceUID", "SeriesInstanceUID", "PatientID", "Modality", "SeriesNumber", "SeriesDescription", "BodyPartExamined", "SeriesDate", "SeriesTime"
+        };
+        static readonly string[] ImageQueryFields =
+        {
+            "StudyInstanceUID", "SeriesInstanceUID", "SOPInstanceUID", "PatientID", "PatientName", "PatientBirthDate", "PatientComments", "PatientSex", "PatientAge", "StudyID", "AccessionNumber", "InstitutionName", "StudyDescription", "Modality", "SeriesNumber", "SeriesDescription", "BodyPartExamined", "InstanceNumber", "StudyDate", "StudyTime", "SeriesDate", "SeriesTime"
+        };
+
+        static readonly string[] WorklistQueryFields =
+        {
+            "StudyInstanceUID", "PatientID", "PatientName", "PatientBirthDate", "PatientComments", "PatientSex", "PatientAge", "StudyID", "AccessionNumber", "InstitutionName", "StudyDescription", "Modality", "StudyDate", "ReferringPhysicianName", "PerformingPhysicianName"
+        };
+
+        private static QueryBase CreateModalities(string[] data, string[] value, int index = 0)
+        {
+            var builder = new List<QueryBase>();
+            foreach (var val in value)
+            {
+                builder.AddIfNotNull(CreateModality(data, val, ref index));
+            }
+
+            if (builder.Count == 0)
+            {
+                return null;
+            }
+
+            if (builder.Count == 1)
+            {
+                return builder[0];
+            }
+
+            return new OrQuery(builder.ToArray());
+        }
+        private static QueryBase[] CreateModality(string[] data, string value, ref int index)
+        {
+            if (!String.IsNullOrEmpty(value))
+            {
+                var array = new List<QueryBase>();
+                foreach (var d in data)
+                {
+                    if (String.IsNullOrEmpty(d))
+                    {
+                        continue;
+                    }
+                    if (d.Contains(value) || d.Contains(value.ToUpper()) || d.Contains(value.ToLower()))
+                    {
+                        index += 1;
+                        array.Add(new FieldQuery("ModalitiesInStudy", SqlOperator.Equal, d, DbType.String, index));
+                    }
+                }
+                if (array.Count == 0)
+                {
+                    index += 1;
+                    return new[] { new FieldQuery("ModalitiesInStudy", SqlOperator.Equal, value, DbType.String, index) };
+                }
+                return array.ToArray();
+            }
+            return null;
+        }
+        private QueryBase GetQuery(string value, string name, int number)
+        {
+            switch (name)
+            {
+                case "PatientBirthDate":
+                case "StudyDate":
+                case "SeriesDate":
+                    if (value.Contains("-"))
+                    {
+                        if (value.IndexOf("-") == 0)
+                        {
+                            var first = "";
+                            first = ToSlashDateString(value.Substring(1));
+                            if (String.IsNullOrEmpty(first))
+                            {
+                                return null;
+                            }
+                            return new FieldQuery(name, SqlOperator.LessThan, first, DbType.String, number);
+                        }
+                        else if (value.IndexOf("-") == value.Length - 1)
+                        {
+                            var last = "";
+                            last = ToSlashDateString(value.Substring(0, value.Length - 1));
+                            if (String.IsNullOrEmpty(last))
+                            {
+                                return null;
+                            }
+                            return new FieldQuery(name, SqlOperator.GreaterThan, last, DbType.String, number);
+                        }
+
+                        var splits = value.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (splits.Length != 2)
+                        {
+                            return null;
+                        }
+                        var start = ToSlashDateString(splits[0]);
+                        var end = ToSlashDateString(splits[1]);
+                        if (String.IsNullOrEmpty(start) || String.IsNullOrEmpty(end))
+                        {
+                            return null;
+                        }
+                        return new BetweenQuery(name, start, end);
+                    }
+                    else
+                    {
+                        var single = ToSlashDateString(value);
+                        if (String.IsNullOrEmpty(single))
+                        {
+                            return null;
+                        }
+                        return new FieldQuery(name, SqlOperator.Equal, single, DbType.String, number);
+                    }
+                case "StudyTime":
+                case "SeriesTime":
+                    if (value.Contains("-"))
+                    {
+                        if (value.IndexOf("-") == 0)
+                        {
+                            var first = "";
+                            first = ToColonTimeString(value.Substring(1));
+                            if (String.IsNullOrEmpty(first))
+                            {
+                                return null;
+                            }
+                            return new FieldQuery(name, SqlOperator.LessThan, first, DbType.String, number);
+                        }
+                        else if (value.IndexOf("-") == value.Length - 1)
+                        {
+                            var last = "";
+                            last = ToColonTimeString(value.Substring(0, value.Length - 1));
+                            if (String.IsNullOrEmpty(last))
+                            {
+                                return null;
+                            }
+                            return new FieldQuery(name, SqlOperator.GreaterThan, last, DbType.String, number);
+                        }
+
+                        var splits = value.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (splits.Length != 2)
+                        {
+                            return null;
+                        }
+
+                        var start = ToColonTimeString(splits[0]);
+                        var end = ToColonTimeString(splits[1]);
+                        if (String.IsNullOrEmpty(start) || String.IsNullOrEmpty(end))
+                        {
+                            return null;
+                        }
+                        return new BetweenQuery(name, start, end);
+                    }
+                    else
+                    {
+                        var single = ToColonTimeString(value);
+                        if (String.IsNullOrEmpty(single))
+                        {
+                            return null;
+                        }
+                        return new FieldQuery(name, SqlOperator.Equal, single, DbType.String, number);
+                    }
+                default:
+                    break;
+            }
+
+            if (value.Contains("*") || value.Contains("?"))
+            {
+                var temp = value.Replace("*", "%").Replace("?", "_");
+                return new FieldQuery(name, SqlOperator.Like, temp, DbType.String, number);
+            }
+            return new FieldQuery(name, SqlOperator.Equal, value, DbType.String, number);
+        }
+
+        private string ToSlashDateString(string date)
+        {
+            if (String.IsNullOrEmpty(date))
+            {
+                return null;
+            }
+            Date d;
+            if (Date.TryParse(date, out d))
+            {
+                return d.ToSlashDateString();
+            }
+            return null;
+        }
+
+        private string ToColonTimeString(string time)
+        {
+            if (String.IsNullOrEmpty(time))
+            {
+                return null;
+            }
+            Time t;
+            if (Time.TryParse(time, out t))
+            {
+                return t.ToColonTimeString();
+            }
+            return null;
+        }
+
+        public virtual void Stop()
+        {
+            Dispose(true);
+        }
+
+        public bool Active
+        {
+            get;
+            set;
+        }
+
+        private static readonly object _obj = new object();
+
+        private bool _disposedValue = false;
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!_disposedValue)
+            {
+                _disposedValue = true;
+                Active = false;
+
+                if (disposing)
+                {
+                    if (TcpListener != null)
+                    {
+                        var listener = TcpListener;
+                        TcpListener = null;
+                        listener.Stop();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Performs application-defined tasks associated with freeing, releasing, or resetting unmanaged resources.
+        /// </summary>
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+    }
+}

@@ -1,0 +1,456 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+
+namespace CALVATIA.DICOMApp
+{
+    /// <summary>
+    /// Schema definition for the archive database. Each table named in TableNames needs a matching
+    /// case in GetCreateTableSql, and each index named in AddIndexNames needs a matching case in
+    /// GetCreateIndexSql. A name with no case makes those methods throw ArgumentException.
+    /// </summary>
+    public class DICOMDbInitializer : DbInitializer
+    {
+        /// <summary>
+        /// Passes a null connection manager to the base class. Code using this constructor must not
+        /// depend on a manager being present.
+        /// </summary>
+        protected DICOMDbInitializer() : this(null) { }
+        public DICOMDbInitializer(DbConnectionManager manager) : base(manager) { }
+
+        /// <summary>
+        /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
+        /// </summary>
+        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs" };
+        /// <summary>
+        /// Lists every column each table should have, including the ones its CREATE TABLE already
+        /// defines. GetCreateColumnSql can only produce ALTER statements for Instances.Method,
+        /// SendSettings.CalledAETitle and Series.PatientID. Requesting any other listed column
+        /// makes it throw.
+        /// </summary>
+        protected override Dictionary<string, string[]> AddColumnNames
+        {
+            get
+            {
+                // Built anew on every read, so callers can change the returned dictionary without
+                // affecting later reads.
+                Dictionary<string, string[]> dic = new Dictionary<string, string[]>();
+                dic.Add("Accounts", new string[] { "Id", "Name", "Authority" });
+                dic.Add("Instances", new string[] { "SOPInstanceUID", "SeriesInstanceUID", "StudyInstanceUID", "SOPClassUID", "TransferSyntaxUID", "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "StudyDescription", "StudyID", "StudyDate", "StudyTime", "AccessionNumber", "InstitutionName", "SeriesNumber", "SeriesDate", "SeriesTime", "SeriesDescription", "Modality", "BodypartExamined", "InstanceNumber", "NumberOfFrames", "PixelSpacing", "PixelAspectRatio", "SliceThickness", "SpacingBetweenSlices", "SliceLocation", "PatientOrientation", "ImagePositionPatient", "ImageOrientationPatient", "Width", "Height", "RescaleIntercept", "RescaleSlope", "RescaleType", "WindowWidth", "WindowCenter", "SamplesPerPixel", "PlanarConfiguration", "BitsAllocated", "BitsStored", "HighBit", "PixelRepresentation", "PixelData", "Sender", "FileSize", "Created", "SpecificCharacterSet", "ImageType", "PhotoMatricInterpretation", "PatientAge", "LossyImageCompression", "Method" });
+                dic.Add("Passwords", new string[] { "Id", "Value" });
+                dic.Add("Providers", new string[] { "No", "Name", "AETitle", "Port", "IsAnonymous", "AllowAnonymousUsers" });
+                dic.Add("SendSettings", new string[] { "No", "Account", "CalledAETitle", "Name", "CallingAETitle", "Port", "IPAddress" });
+                dic.Add("Series", new string[] { "SeriesInstanceUID", "PatientID", "StudyInstanceUID", "SeriesNumber", "SeriesDate", "SeriesTime", "SeriesDescription", "Modality", "BodypartExamined", "NumberOfSeriesRelatedInstances", "SpecificCharacterSet", "Edited" });
+                dic.Add("Settings", new string[] { "No", "Account", "Value" });
+                dic.Add("Studies", new string[] { "StudyInstanceUID", "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "StudyDescription", "StudyID", "StudyDate", "StudyTime", "AccessionNumber", "InstitutionName", "ModalitiesInStudy", "NumberOfStudyRelatedSeries", "NumberOfStudyRelatedInstances", "SpecificCharacterSet", "PatientAge", "Edited", "ReportStatus" });
+                dic.Add("Users", new string[] { "No", "Provider", "Name", "AETitle", "Port", "IPAddress" });
+                dic.Add("Patients", new string[] { "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "NumberOfPatientRelatedStudies", "NumberOfPatientRelatedSeries", "NumberOfPatientRelatedInstances", "SpecificCharacterSet", "Edited" });
+                dic.Add("Configs", new string[] { "Name", "Value", "Edited" });
+                return dic;
+            }
+        }
+        /// <summary>
+        /// Patients has no entry here, unlike the other tables.
+        /// </summary>
+        protected override Dictionary<string, string[]> DropColumnNames
+        {
+            get
+            {
+                Dictionary<string, string[]> dic = new Dictionary<string, string[]>();
+                dic.Add("Accounts", new string[] { });
+                dic.Add("Instances", new string[] { });
+                dic.Add("Passwords", new string[] { });
+                dic.Add("Providers", new string[] { });
+                // The old AETitle column of SendSettings is dropped; CalledAETitle and
+                // CallingAETitle replace it in the current schema.
+                dic.Add("SendSettings", new string[] { "AETitle" });
+                dic.Add("Series", new string[] { });
+                dic.Add("Settings", new string[] { });
+                dic.Add("Studies", new string[] { });
+                dic.Add("Users", new string[] { });
+                dic.Add("Configs", new string[] { });
+                return dic;
+            }
+        }
+        /// <summary>
+        /// The names listed here must match the case labels in GetCreateIndexSql exactly. Accounts,
+        /// Passwords and Configs list no indexes and have no case there.
+        /// </summary>
+        protected override Dictionary<string, string[]> AddIndexNames
+        {
+            get
+            {
+                Dictionary<string, string[]> dic = new Dictionary<string, string[]>();
+                dic.Add("Accounts", new string[] { });
+                dic.Add("Instances", new string[] { "IX_Instances_Modality", "IX_Instances_SeriesInstanceUID", "IX_Instances_StudyInstanceUID", "IX_Instances_PatientID" });
+                dic.Add("Passwords", new string[] { });
+                dic.Add("Providers", new string[] { "IX_Providers_AETitle", "IX_Providers_Port" });
+                dic.Add("SendSettings", new string[] { "IX_SendSettings_Account" });
+                dic.Add("Series", new string[] { "IX_Series_StudyInstanceUID", "IX_Series_PatientID" });
+                dic.Add("Settings", new string[] { "IX_Settings_Account" });
+                dic.Add("Studies", new string[] { "IX_Studies_PatientID", "IX_Studies_AccessionNumber", "IX_Studies_StudyDate_StudyTime" });
+                dic.Add("Users", new string[] { "IX_Users_Provider_AETitle" });
+                dic.Add("Patients", new string[] { "IX_Patients_PatientName" });
+                dic.Add("Configs", new string[] { });
+                return dic;
+            }
+        }
+        /// <summary>
+        /// No index is scheduled for removal. Patients has no entry here.
+        /// </summary>
+        protected override Dictionary<string, string[]> DropIndexNames
+        {
+            get
+            {
+                Dictionary<string, string[]> dic = new Dictionary<string, string[]>();
+                dic.Add("Accounts", new string[] { });
+                dic.Add("Instances", new string[] { });
+                dic.Add("Passwords", new string[] { });
+                dic.Add("Providers", new string[] { });
+                dic.Add("SendSettings", new string[] { });
+                dic.Add("Series", new string[] { });
+                dic.Add("Settings", new string[] { });
+                dic.Add("Studies", new string[] { });
+                dic.Add("Users", new string[] { });
+                dic.Add("Configs", new string[] { });
+                return dic;
+            }
+        }
+        /// <summary>
+        /// Returns the CREATE INDEX statement for one named index. An unknown index name throws
+        /// with "name", and an unknown table throws with "table".
+        /// </summary>
+        protected override string GetCreateIndexSql(string table, string name)
+        {
+            switch (table)
+            {
+                case "Instances":
+                    switch (name)
+                    {
+                        case "IX_Instances_Modality":
+                            // The index names inside the SQL strings repeat the dictionary keys.
+                            // Both must change together.
+                            return "CREATE NONCLUSTERED INDEX [IX_Instances_Modality] \r\nON [Instances]([Modality] ASC)";
+                        case "IX_Instances_SeriesInstanceUID":
+                            return "CREATE NONCLUSTERED INDEX [IX_Instances_SeriesInstanceUID] \r\nON [Instances]([SeriesInstanceUID] ASC)";
+                        case "IX_Instances_StudyInstanceUID":
+                            return "CREATE NONCLUSTERED INDEX [IX_Instances_StudyInstanceUID] \r\nON [Instances]([StudyInstanceUID] ASC)";
+                        case "IX_Instances_PatientID":
+                            return "CREATE NONCLUSTERED INDEX [IX_Instances_PatientID] \r\nON [Instances]([PatientID] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Providers":
+                    switch (name)
+                    {
+                        case "IX_Providers_AETitle":
+                            // Unique index, so two Providers rows can never share an AETitle.
+                            // Inserting a duplicate fails.
+                            return "CREATE UNIQUE NONCLUSTERED INDEX [IX_Providers_AETitle] \r\nON [Providers]([AETitle] ASC)";
+                        case "IX_Providers_Port":
+                            // Also unique, so each provider must listen on its own port.
+                            return "CREATE UNIQUE NONCLUSTERED INDEX [IX_Providers_Port] \r\nON [Providers]([Port] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "SendSettings":
+                    switch (name)
+                    {
+                        case "IX_SendSettings_Account":
+                            return "CREATE NONCLUSTERED INDEX [IX_SendSettings_Account] \r\nON [SendSettings]([Account] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Series":
+                    switch (name)
+                    {
+                        case "IX_Series_StudyInstanceUID":
+                            return "CREATE NONCLUSTERED INDEX [IX_Series_StudyInstanceUID] \r\nON [Series]([StudyInstanceUID] ASC)";
+                        case "IX_Series_PatientID":
+                            return "CREATE NONCLUSTERED INDEX [IX_Series_PatientID] \r\nON [Series]([PatientID] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Settings":
+                    switch (name)
+                    {
+                        case "IX_Settings_Account":
+                            return "CREATE NONCLUSTERED INDEX [IX_Settings_Account] \r\nON [Settings]([Account] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Studies":
+                    switch (name)
+                    {
+                        case "IX_Studies_PatientID":
+                            return "CREATE NONCLUSTERED INDEX [IX_Studies_PatientID] \r\nON [Studies]([PatientID] ASC)";
+                        case "IX_Studies_StudyDate_StudyTime":
+                            // StudyDate and StudyTime are stored as nvarchar, so this descending
+                            // order is string order, not date order.
+                            return "CREATE NONCLUSTERED INDEX [IX_Studies_StudyDate_StudyTime] \r\nON [Studies]([StudyDate] DESC,[StudyTime] DESC)";
+                        case "IX_Studies_AccessionNumber":
+                            return "CREATE NONCLUSTERED INDEX [IX_Studies_AccessionNumber] \r\nON [Studies]([AccessionNumber] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Users":
+                    switch (name)
+                    {
+                        case "IX_Users_Provider_AETitle":
+                            // Unique on the pair: within one Provider an AETitle may appear only
+                            // once. The same AETitle can still appear under different providers.
+                            return "CREATE UNIQUE NONCLUSTERED INDEX [IX_Users_Provider_AETitle] \r\nON [Users]([Provider] ASC,[AETitle] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Patients":
+                    switch (name)
+                    {
+                        case "IX_Patients_PatientName":
+                            return "CREATE NONCLUSTERED INDEX [IX_Patients_PatientName] \r\nON [Patients]([PatientName] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+            }
+            throw new ArgumentException(nameof(table));
+        }
+        /// <summary>
+        /// Full CREATE TABLE text for a fresh table. Any column added here should also appear in
+        /// AddColumnNames. If older databases need that column, it also needs an ALTER case in
+        /// GetCreateColumnSql.
+        /// </summary>
+        protected override string GetCreateTableSql(string name)
+        {
+            switch (name)
+            {
+                case "SendSettings":
+                    return
+                        @"CREATE TABLE [SendSettings](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Account][nvarchar](50) NOT NULL,
+[CalledAETitle] [nvarchar](50) NOT NULL,
+[Name] [nvarchar](50) NOT NULL,
+[CallingAETitle] [nvarchar](50) NOT NULL,
+[Port] [int] NOT NULL,
+[IPAddress] [nvarchar](50) NOT NULL,
+CONSTRAINT [PK_SendSettings] PRIMARY KEY ([No]))";
+                case "Accounts":
+                    return
+                        @"CREATE TABLE [Accounts](
+[Id][nvarchar](50) NOT NULL,
+[Name][nvarchar](100) NULL,
+[Authority] [int] NOT NULL CONSTRAINT[DF_Accounts_Authority] DEFAULT((0)),
+CONSTRAINT [PK_Accounts] PRIMARY KEY ([Id]))";
+                case "Settings":
+                    return
+                        @"CREATE TABLE [Settings](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Account][nvarchar](50) NOT NULL,
+[Value] [nvarchar](4000) NULL,
+CONSTRAINT [PK_Settings] PRIMARY KEY ([No]))";
+                // Dates and times in this table are kept as nvarchar(16) text, not as datetime.
+                // Created is the exception and defaults to the insert time.
+                case "Instances":
+                    return @"
+CREATE TABLE [Instances](
+[SOPInstanceUID] [nvarchar](128) NOT NULL,
+[SeriesInstanceUID] [nvarchar](128) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[SOPClassUID] [nvarchar](128) NOT NULL,
+[TransferSyntaxUID] [nvarchar](128) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[StudyDescription] [nvarchar](256) NULL,
+[StudyID] [nvarchar](256) NULL,
+[StudyDate] [nvarchar](16) NULL,
+[StudyTime] [nvarchar](16) NULL,
+[AccessionNumber] [nvarchar](256) NULL,
+[InstitutionName] [nvarchar](128) NULL,
+[SeriesNumber] [int] NULL,
+[SeriesDate] [nvarchar](16) NULL,
+[SeriesTime] [nvarchar](16) NULL,
+[SeriesDescription] [nvarchar](256) NULL,
+[Modality] [nvarchar](8) NULL,
+[BodypartExamined] [nvarchar](256) NULL,
+[InstanceNumber] [int] NULL,
+[NumberOfFrames] [int] NULL,
+[PixelSpacing] [nvarchar](64) NULL,
+[PixelAspectRatio] [nvarchar](64) NULL,
+[SliceThickness] [nvarchar](64) NULL,
+[SpacingBetweenSlices] [nvarchar](64) NULL,
+[SliceLocation] [nvarchar](64) NULL,
+[PatientOrientation] [nvarchar](256) NULL,
+[ImagePositionPatient] [nvarchar](256) NULL,
+[ImageOrientationPatient] [nvarchar](256) NULL,
+[Width] [int] NULL CONSTRAINT [DF_Instances_Width]  DEFAULT ((0)),
+[Height] [int] NULL CONSTRAINT [DF_Instances_Height]  DEFAULT ((0)),
+[RescaleIntercept] [int] NULL,
+[RescaleSlope] [float] NULL,
+[RescaleType] [nvarchar](32) NULL,
+[WindowWidth] [nvarchar](128) NULL,
+[WindowCenter] [nvarchar](128) NULL,
+[SamplesPerPixel] [int] NULL,
+[PlanarConfiguration] [int] NULL,
+[BitsAllocated] [int] NULL,
+[BitsStored] [int] NULL,
+[HighBit] [int] NULL,
+[PixelRepresentation] [int] NULL,
+[PixelData] [int] NULL CONSTRAINT [DF_Instances_PixelData]  DEFAULT ((0)),
+[Sender] [nvarchar](64) NULL,
+[FileSize] [bigint] NOT NULL CONSTRAINT [DF_Instances_FileSize]  DEFAULT ((0)),
+[Created] [datetime] NOT NULL CONSTRAINT [DF_Instances_Created]  DEFAULT (getdate()),
+[SpecificCharacterSet] [nvarchar](256) NULL,
+[ImageType] [nvarchar](256) NULL,
+[PhotoMatricInterpretation] [nvarchar](32) NULL,
+[PatientAge] [nvarchar](8) NULL,
+[LossyImageCompression] [nvarchar](32) NULL,
+[Method] [int] NOT NULL CONSTRAINT [DF_Instances_Method] DEFAULT ((0)),
+CONSTRAINT [PK_Instances] PRIMARY KEY ([SOPInstanceUID]))";
+                // Passwords is keyed by Id with one Value per Id.
+                case "Passwords":
+                    return
+                        @"CREATE TABLE [Passwords](
+[Id] [nvarchar](50) NOT NULL,
+[Value] [nvarchar](256) NOT NULL,
+CONSTRAINT [PK_Passwords] PRIMARY KEY ([Id]))";
+                // The default constraint name DF_Table_1_IsAnonymous does not follow the table's
+                // own naming. Code that drops it by name must use this exact text.
+                case "Providers":
+                    return
+                        @"CREATE TABLE [Providers](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Name] [nvarchar](50) NOT NULL,
+[AETitle] [nvarchar](50) NOT NULL,
+[Port] [int] NOT NULL,
+[IsAnonymous] [bit] NOT NULL CONSTRAINT [DF_Table_1_IsAnonymous]  DEFAULT ((0)),
+[AllowAnonymousUsers] [bit] NOT NULL CONSTRAINT [DF_Providers_AllowAnonymousUsers]  DEFAULT ((0)),
+CONSTRAINT [PK_Providers] PRIMARY KEY ([No]))";
+                case "Series":
+                    return
+                        @"CREATE TABLE [Series](
+[SeriesInstanceUID] [nvarchar](128) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[SeriesNumber] [int] NULL,
+[SeriesDate] [nvarchar](16) NULL,
+[SeriesTime] [nvarchar](16) NULL,
+[SeriesDescription] [nvarchar](256) NULL,
+[Modality] [nvarchar](8) NULL,
+[BodypartExamined] [nvarchar](256) NULL,
+[NumberOfSeriesRelatedInstances] [int] NOT NULL CONSTRAINT [DF_Series_NumberOfSeriesRelatedInstances]  DEFAULT ((0)),
+[SpecificCharacterSet] [nvarchar](256) NULL,
+[Edited] [datetime] NOT NULL CONSTRAINT [DF_Series_Edited]  DEFAULT (getdate()),
+CONSTRAINT [PK_Series] PRIMARY KEY ([SeriesInstanceUID]))";
+                // The counters NumberOfStudyRelatedSeries and NumberOfStudyRelatedInstances start
+                // at 0. They are plain columns, so nothing in the schema keeps them in step with
+                // the Series and Instances tables.
+                case "Studies":
+                    return
+                        @"CREATE TABLE [Studies](
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[StudyDescription] [nvarchar](256) NULL,
+[StudyID] [nvarchar](256) NULL,
+[StudyDate] [nvarchar](16) NULL,
+[StudyTime] [nvarchar](16) NULL,
+[AccessionNumber] [nvarchar](256) NULL,
+[InstitutionName] [nvarchar](128) NULL,
+[ModalitiesInStudy] [nvarchar](256) NULL,
+[NumberOfStudyRelatedSeries] [int] NOT NULL CONSTRAINT [DF_Studies_NumberOfStudyRelatedSeries]  DEFAULT ((0)),
+[NumberOfStudyRelatedInstances] [int] NOT NULL CONSTRAINT [DF_Studies_NumberOfStudyRelatedInstances]  DEFAULT ((0)),
+[SpecificCharacterSet] [nvarchar](256) NULL,
+[PatientAge] [nvarchar](256) NULL,
+[Edited] [datetime] NOT NULL CONSTRAINT [DF_Studies_Edited]  DEFAULT (getdate()),
+[ReportStatus] [int] NOT NULL CONSTRAINT [DF_Studies_Report]  DEFAULT ((0)),
+CONSTRAINT [PK_Studies] PRIMARY KEY ([StudyInstanceUID]))";
+                case "Users":
+                    return
+                        @"CREATE TABLE [Users](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Provider] [int] NOT NULL,
+[Name] [nvarchar](50) NOT NULL,
+[AETitle] [nvarchar](50) NOT NULL,
+[Port] [int] NOT NULL,
+[IPAddress] [nvarchar](50) NOT NULL,
+CONSTRAINT [PK_Users] PRIMARY KEY ([No]))";
+                case "Patients":
+                    return
+                        @"CREATE TABLE [Patients](
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[NumberOfPatientRelatedStudies] [int] NOT NULL CONSTRAINT [DF_Patients_NumberOfPatientRelatedStudies]  DEFAULT ((0)),
+[NumberOfPatientRelatedSeries] [int] NOT NULL CONSTRAINT [DF_Patients_NumberOfPatientRelatedSeries]  DEFAULT ((0)),
+[NumberOfPatientRelatedInstances] [int] NOT NULL CONSTRAINT [DF_Patients_NumberOfPatientRelatedInstances]  DEFAULT ((0)),
+[SpecificCharacterSet] [nvarchar](256) NULL,
+[Edited] [datetime] NOT NULL CONSTRAINT [DF_Patients_Edited]  DEFAULT (getdate()),
+CONSTRAINT [PK_Patients] PRIMARY KEY ([PatientID]))";
+                // The primary key constraint is named PK_Name rather than PK_Configs.
+                case "Configs":
+                    return
+                        @"CREATE TABLE [Configs](
+[Name] [nvarchar](256) NOT NULL,
+[Value] [nvarchar](4000) NULL,
+[Edited] [datetime] NOT NULL CONSTRAINT [DF_Configs_Edited]  DEFAULT (getdate()),
+CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
+                default:
+                    throw new ArgumentException(nameof(name));
+            }
+        }
+        /// <summary>
+        /// Builds ALTER TABLE ADD statements for columns introduced after a table first existed.
+        /// The table and column names are placed inside brackets without escaping, so they must
+        /// come from the fixed lists above.
+        /// </summary>
+        protected override string GetCreateColumnSql(string table, string name)
+        {
+            var pre = $@"ALTER TABLE [{table}] ADD [{name}] ";
+
+            switch (table)
+            {
+                case "Instances":
+                    switch (name)
+                    {
+                        case "Method":
+                            // Adding a NOT NULL column to a table that already has rows needs a
+                            // DEFAULT to fill those rows. The constraint name matches the one in
+                            // CREATE TABLE Instances, so new and upgraded databases end up with
+                            // the same name.
+                            return pre + @" [int] NOT NULL CONSTRAINT [DF_Instances_Method] DEFAULT ((0))";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "SendSettings":
+                    switch (name)
+                    {
+                        case "CalledAETitle":
+                            // Existing SendSettings rows receive the literal 'Called' as their
+                            // CalledAETitle.
+                            return pre + @" [nvarchar](50) NOT NULL CONSTRAINT [DF_SendSettings_CalledAETitle] DEFAULT ('Called')";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Series":
+                    switch (name)
+                    {
+                        case "PatientID":
+                            // The DEFAULT lets Series rows that already exist satisfy the NOT NULL
+                            // rule when the column is added.
+                            return pre + @" [nvarchar](256) NOT NULL CONSTRAINT [DF_Series_PatientID] DEFAULT ('')";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+            }
+            throw new ArgumentException(nameof(table));
+        }
+    }
+}
