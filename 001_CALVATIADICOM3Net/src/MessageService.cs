@@ -48,6 +48,8 @@ namespace CALVATIA.DICOM3.Net
         private Stream DataStream { get; set; }
         private AssociateRequest AssociateRequest { get; set; }
         private AssociateResponse AssociateResponse { get; set; }
+        // True on the side that sent the A-ASSOCIATE-RQ; PDUs are cut to the peer's maximum length.
+        private bool IsRequestor { get; set; }
 
         public ApplicationEntity CalledAETitle => AssociateRequest?.CalledAETitle;
         public ApplicationEntity CallingAETitle => AssociateRequest?.CallingAETitle;
@@ -92,7 +94,7 @@ namespace CALVATIA.DICOM3.Net
         public void SendMessage(byte presentationContextID, IEnumerable<Element> commandSet, IEnumerable<Element> dataSet)
         {
             var max = AssociateRequest.MaximumLength;
-            if (AssociateResponse != null)
+            if (IsRequestor && AssociateResponse != null)
             {
                 max = (AssociateResponse as AssociateAcknowledge).MaximumLength;
             }
@@ -105,7 +107,7 @@ namespace CALVATIA.DICOM3.Net
         public void SendMessage(byte presentationContextID, MessageType type, IEnumerable<Element> elementSet)
         {
             var max = AssociateRequest.MaximumLength;
-            if (AssociateResponse != null)
+            if (IsRequestor && AssociateResponse != null)
             {
                 max = (AssociateResponse as AssociateAcknowledge).MaximumLength;
             }
@@ -139,6 +141,7 @@ namespace CALVATIA.DICOM3.Net
         {
             AssociateRequest = request;
             AssociateResponse = null;
+            IsRequestor = true;
             var pdu = PDUConverter.ToPDU(request);
             Service.Write(pdu);
             Service.Read();
@@ -255,7 +258,7 @@ namespace CALVATIA.DICOM3.Net
                     if (LastCommandReceived)
                     {
                         CommandSet = ReadElementSet(CommandStream, "1.2.840.10008.1.2");
-                        Service.NextRead = 0x0101 != (ushort)DataReader.Read(CommandSet[DICOMTag.CommandDataSetType]).ToDoubleArray().First();
+                        Service.NextRead = 0x0101 != (ushort)DataReader.Read(CommandSet[Tag.DATA_SET_TYPE]).ToDoubleArray().First();
                         if (Service.NextRead)
                         {
                             DataStream = new MemoryStream();
@@ -284,7 +287,7 @@ namespace CALVATIA.DICOM3.Net
         private ElementSet ReadElementSet(Stream stream, string transferSyntaxUID)
         {
             stream.Position = 0;
-            using (var reader = new IO.ElementReader(stream, transferSyntaxUID, true))
+            using (var reader = new CALVATIA.DICOM3.IO.ElementReader(stream, transferSyntaxUID, true))
             {
                 var length = stream.Length;
                 var elementSet = new ElementSet();
@@ -298,7 +301,7 @@ namespace CALVATIA.DICOM3.Net
         private void ReadDataTF(byte presentationContextID, ElementSet commandSet, ElementSet dataSet)
         {
             if (commandSet == null) throw new ArgumentNullException(nameof(commandSet));
-            var field = (CommandField)DataReader.Read(commandSet[DICOMTag.CommandField]).ToDoubleArray().First();
+            var field = (CommandField)DataReader.Read(commandSet[Tag.COMMAND_FIELD]).ToDoubleArray().First();
             if (field == default(CommandField)) throw new ArgumentOutOfRangeException("commandField");
             var ea = new ReceiveDataTransferEventArgs(presentationContextID, commandSet, dataSet);
             switch (field)

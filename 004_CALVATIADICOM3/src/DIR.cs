@@ -17,6 +17,7 @@ namespace CALVATIA.DICOM3
         Dictionary<string, DIRSeries> _series = new Dictionary<string, DIRSeries>();
         Dictionary<string, List<DIRImage>> _imagesFromSeries = new Dictionary<string, List<DIRImage>>();
         Dictionary<string, DIRImage> _images = new Dictionary<string, DIRImage>();
+        uint _offsetLastPatient;
 
         /// <summary>
         /// Every record kind starts with an empty array, so the getters never return null.
@@ -306,6 +307,7 @@ namespace CALVATIA.DICOM3
                     // Starting a new patient resets the lower levels so studies of the old patient
                     // are not linked to the new one.
                     patient = items[items.Count - 1];
+                    _offsetLastPatient = offset;
                     study = null;
                     series = null;
                     image = null;
@@ -365,22 +367,22 @@ namespace CALVATIA.DICOM3
         {
             var result = new ElementSet();
 
-            var ec = new Util.ElementCreator(Tag.TRANSFER_SYNTAX_UID, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
-            result.Add(ec.Create(new UID(TransferSyntax.EXPLICIT_LITTLE_ENDIAN)));
+            var ec = new Util.ElementCreator(Tag.TRANSFER_SYNTAX_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
+            result.Add(ec.Create(new UID(TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN)));
 
-            ec = new Util.ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
-            result.Add(ec.Create(new UID(SOPClass.MEDIA_STORAGE_DIRECTORY_STORAGE)));
+            ec = new Util.ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
+            result.Add(ec.Create(new UID(SOPClassUID.MEDIA_STORAGE_DIRECTORY)));
 
-            ec = new Util.ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Add(ec.Create(new UID(SOPInstanceUID)));
 
-            ec = new Util.ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Add(ec.Create(new UID(ImplementationClassUID)));
 
-            ec = new Util.ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Add(ec.Create("ISO 2022 IR 6", StringVR.SH, ImplementationVersionName));
 
-            ec = new Util.ElementCreator(Tag.FILE_META_INFORMATION_VERSION, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.FILE_META_INFORMATION_VERSION, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Add(ec.Create(false, new FileMetaInformationVersion().ToBinary()));
 
 
@@ -388,7 +390,7 @@ namespace CALVATIA.DICOM3
             // only the other group 0002 elements.
             uint offset = result.GetGroupLength(0x0002);
 
-            ec = new Util.ElementCreator(0x0002, 0x0000, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(0x0002, 0x0000, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Add(ec.Create(offset));
 
             // The 12-byte group-length element, the 4-byte marker and the 128-byte preamble
@@ -398,7 +400,7 @@ namespace CALVATIA.DICOM3
             offset += 128; // Preamble Size
 
 
-            ec = new Util.ElementCreator(Tag.FILE_SET_ID, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.FILE_SET_ID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 
             if (string.IsNullOrEmpty(FileSetID))
             {
@@ -410,33 +412,32 @@ namespace CALVATIA.DICOM3
 
             // Root offsets start as zero placeholders so the group 0004 length below includes
             // their size.
-            ec = new Util.ElementCreator(Tag.OFFSET_FIRST_ROOT_DIRECTORY, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.OFFSET_FIRST_ROOT_DIRECTORY, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Add(ec.Create(0u));
 
-            ec = new Util.ElementCreator(Tag.OFFSET_LAST_ROOT_DIRECTORY, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.OFFSET_LAST_ROOT_DIRECTORY, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Add(ec.Create(0u));
 
-            ec = new Util.ElementCreator(Tag.FILE_SET_CONSISTENCY_FLAG, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.FILE_SET_CONSISTENCY_FLAG, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Add(ec.Create(false, ushort.MinValue));
 
             offset += result.GetGroupLength(0x0004);
             // Accounts for the sequence element header before the first item.
             offset += 12; // Directory Record Sequence의 element 크기
 
-            ec = new Util.ElementCreator(Tag.OFFSET_FIRST_ROOT_DIRECTORY, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.OFFSET_FIRST_ROOT_DIRECTORY, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             // Replaced with the real position once known; the value size stays the same so the
             // length computed above still holds.
             result.Remove(Tag.OFFSET_FIRST_ROOT_DIRECTORY);
             result.Add(ec.Create(offset));
 
-            ec = new Util.ElementCreator(Tag.DIRECTORY_RECORD_SEQUENCE, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
-            // InitItems advances offset past all records, so the last-root value written next is
-            // the end position.
+            ec = new Util.ElementCreator(Tag.DIRECTORY_RECORD_SEQUENCE, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
+            // InitItems notes where the last root (PATIENT) record starts; that is the last-root value.
             result.Add(ec.Create(false, InitItems(ref offset)));
 
-            ec = new Util.ElementCreator(Tag.OFFSET_LAST_ROOT_DIRECTORY, TransferSyntax.EXPLICIT_LITTLE_ENDIAN);
+            ec = new Util.ElementCreator(Tag.OFFSET_LAST_ROOT_DIRECTORY, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
             result.Remove(Tag.OFFSET_LAST_ROOT_DIRECTORY);
-            result.Add(ec.Create(offset));
+            result.Add(ec.Create(_offsetLastPatient));
 
             return result;
         }

@@ -66,7 +66,7 @@ namespace CALVATIA.DICOM3
 
         protected string TransferSyntax
         {
-            get => CALVATIA.DICOM3.TransferSyntax.EXPLICIT_LITTLE_ENDIAN;
+            get => CALVATIA.DICOM3.TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN;
         }
 
         protected string[] SpecificCharacterSets { get; set; }

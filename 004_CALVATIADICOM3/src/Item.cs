@@ -1,4 +1,5 @@
 using System;
+using CALVATIA.IO;
 
 namespace CALVATIA.DICOM3
 {

@@ -1,3 +1,5 @@
+using CALVATIA.IO;
+
 namespace CALVATIA.DICOM3
 {
     /// <summary>

@@ -93,7 +93,7 @@ namespace CALVATIA.DICOM3
 		/// DICOM 데이터 형식을 시분초[.FFFFFF](미결정 시간) 12문자 구조로 나타냅니다.
 		/// </summary>
 		/// <param name="value">System.DateTime 구조체의 TimeOfDay 속성으로 반환될 시간</param>
-        public Time(DateTime value) : this(value.TimeOfDay)
+        public Time(System.DateTime value) : this(value.TimeOfDay)
         {
 
         }

@@ -64,7 +64,7 @@ namespace CALVATIA.Owin.FileSystems
               subpath = Path.GetDirectoryName(directory);
               if (string.IsNullOrEmpty(subpath))
                 subpath = "\\";
-              subpath = subpath.Replace('\\', '/');
+              subpath = "/" + subpath.Replace('\\', '/').TrimStart('/');
               string dirname = Path.GetFileName(directory).Replace('\\', '/');
 
               if (!(directories.Contains(directory)))

@@ -34,6 +34,9 @@ namespace CALVATIA.ServiceModel
         public EntityDbModel()
         {
         }
+        public EntityDbModel(IDbConnection connection) : base(connection)
+        {
+        }
         public EntityDbModel(IDbConnection connection, string prefix) : base(connection)
         {
             Prefix = prefix;
@@ -142,7 +145,7 @@ namespace CALVATIA.ServiceModel
         /// Overrides can supply parameters that their own GetSelectSQLColumns text refers to. Every
         /// select method adds them after the column list is built.
         /// </summary>
-        protected virtual DbDataParameterValue[] GetSelectColumnsParameter()
+        protected virtual QueryParameter[] GetSelectColumnsParameter()
         {
             return null;
         }
@@ -158,10 +161,10 @@ namespace CALVATIA.ServiceModel
                 OrderBy[] targetOrderBys = orderBys == null || orderBys.Length == 0 ? DefaultOrderBys : orderBys;
                 string order = string.Join(", ", targetOrderBys.Select(a => a.ToString()));
                 cmd.CommandText = GetSelectSQLColumns() + " ORDER BY " + order;
-                DbDataParameterValue[] parameters = GetSelectColumnsParameter();
+                QueryParameter[] parameters = GetSelectColumnsParameter();
                 if (parameters != null && parameters.Length > 0)
                 {
-                    foreach (DbDataParameterValue parameter in parameters)
+                    foreach (QueryParameter parameter in parameters)
                     {
                         cmd.AddParameter(parameter);
                     }
@@ -177,10 +180,10 @@ namespace CALVATIA.ServiceModel
                 OrderBy[] targetOrderBys = orderBys == null || orderBys.Length == 0 ? DefaultOrderBys : orderBys;
                 string order = string.Join(", ", targetOrderBys.Select(a => a.ToString()));
                 cmd.CommandText = GetSelectSQLColumns(top) + " ORDER BY " + order;
-                DbDataParameterValue[] parameters = GetSelectColumnsParameter();
+                QueryParameter[] parameters = GetSelectColumnsParameter();
                 if (parameters != null && parameters.Length > 0)
                 {
-                    foreach (DbDataParameterValue parameter in parameters)
+                    foreach (QueryParameter parameter in parameters)
                     {
                         cmd.AddParameter(parameter);
                     }
@@ -231,10 +234,10 @@ namespace CALVATIA.ServiceModel
                 OrderBy[] targetOrderBys = orderBys == null || orderBys.Length == 0 ? DefaultOrderBys : orderBys;
                 string order = string.Join(", ", targetOrderBys.Select(a => a.ToString()));
                 cmd.CommandText = GetSelectSQLColumns() + " WHERE " + condition + " ORDER BY " + order;
-                DbDataParameterValue[] parameters = GetSelectColumnsParameter();
+                QueryParameter[] parameters = GetSelectColumnsParameter();
                 if (parameters != null && parameters.Length > 0)
                 {
-                    foreach (DbDataParameterValue parameter in parameters)
+                    foreach (QueryParameter parameter in parameters)
                     {
                         cmd.AddParameter(parameter);
                     }
@@ -274,10 +277,10 @@ namespace CALVATIA.ServiceModel
                         cmd.Parameters.Add(cmd.CreateParameter(parameter.Name, parameter.DbType, parameter.Value));
                     }
                 }
-                DbDataParameterValue[] parameters = GetSelectColumnsParameter();
+                QueryParameter[] parameters = GetSelectColumnsParameter();
                 if (parameters != null && parameters.Length > 0)
                 {
-                    foreach (DbDataParameterValue parameter in parameters)
+                    foreach (QueryParameter parameter in parameters)
                     {
                         cmd.AddParameter(parameter);
                     }
@@ -313,10 +316,10 @@ namespace CALVATIA.ServiceModel
                     }
                 }
                 cmd.CommandText = sql;
-                DbDataParameterValue[] parameters = GetSelectColumnsParameter();
+                QueryParameter[] parameters = GetSelectColumnsParameter();
                 if (parameters != null && parameters.Length > 0)
                 {
-                    foreach (DbDataParameterValue parameter in parameters)
+                    foreach (QueryParameter parameter in parameters)
                     {
                         cmd.AddParameter(parameter);
                     }
@@ -374,10 +377,10 @@ namespace CALVATIA.ServiceModel
                         cmd.Parameters.Add(cmd.CreateParameter(parameter.Name, parameter.DbType, parameter.Value));
                     }
                 }
-                DbDataParameterValue[] parameters = GetSelectColumnsParameter();
+                QueryParameter[] parameters = GetSelectColumnsParameter();
                 if (parameters != null && parameters.Length > 0)
                 {
-                    foreach (DbDataParameterValue parameter in parameters)
+                    foreach (QueryParameter parameter in parameters)
                     {
                         cmd.AddParameter(parameter);
                     }
@@ -551,10 +554,10 @@ namespace CALVATIA.ServiceModel
                     return default(T1);
                 }
                 cmd.CommandText = GetSelectSQLColumns() + " WHERE " + condition;
-                DbDataParameterValue[] parameters = GetSelectColumnsParameter();
+                QueryParameter[] parameters = GetSelectColumnsParameter();
                 if (parameters != null && parameters.Length > 0)
                 {
-                    foreach (DbDataParameterValue parameter in parameters)
+                    foreach (QueryParameter parameter in parameters)
                     {
                         cmd.AddParameter(parameter);
                     }

@@ -17,6 +17,11 @@ namespace CALVATIA.ServiceModel
             DbType = dbType;
         }
 
+        /// <summary>
+        /// The DbType follows the CLR type of the value.
+        /// </summary>
+        public FieldQuery(string fieldName, SqlOperator sqlOperator, object value) : this(fieldName, sqlOperator, value, value == null ? DbType.String : value.GetType().ToDbType()) { }
+
         public FieldQuery(string fieldName, SqlOperator sqlOperator, object value, DbType dbType, int number) : base(fieldName, sqlOperator)
         {
             Value = value;
@@ -72,6 +77,7 @@ namespace CALVATIA.ServiceModel
                 case SqlOperator.LessThanOrEqual:
                     return $"{FieldName.SqlEscape()} <= {ParameterName}";
                 case SqlOperator.Like:
+                case SqlOperator.StartWith:
                     return $"{FieldName.SqlEscape()} LIKE {ParameterName}";
                 default:
                     throw new System.NotSupportedException("ComparisonOperator");
@@ -81,7 +87,8 @@ namespace CALVATIA.ServiceModel
 
         public override IEnumerable<QueryParameter> GetParameters()
         {
-            yield return new QueryParameter((FieldName) + ((Number > 0) ? $"{Number}" : ""), DbType, Value);
+            // StartWith matches the value followed by anything.
+            yield return new QueryParameter((FieldName) + ((Number > 0) ? $"{Number}" : ""), DbType, SqlOperator == SqlOperator.StartWith ? Value + "%" : Value);
         }
 
 
@@ -106,6 +113,8 @@ namespace CALVATIA.ServiceModel
                     return $"{FieldName.SqlEscape()} <= '{Value.SqlLiteral()}'";
                 case SqlOperator.Like:
                     return $"{FieldName.SqlEscape()} LIKE '{Value.SqlLiteral()}'";
+                case SqlOperator.StartWith:
+                    return $"{FieldName.SqlEscape()} LIKE '{Value.SqlLiteral()}%'";
                 default:
                     throw new System.NotSupportedException("ComparisonOperator");
             }

@@ -7,7 +7,7 @@ namespace CALVATIA.ServiceModel
 {
     public static class IDbCommandExtensions
     {
-        public static void AddParameter(this IDbCommand cmd, DbDataParameterValue value)
+        public static void AddParameter(this IDbCommand cmd, QueryParameter value)
         {
             // A null value or one without a name adds nothing, so the call never fails on them.
             if (value == null) { return; }

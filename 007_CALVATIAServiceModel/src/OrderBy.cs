@@ -11,6 +11,11 @@ namespace CALVATIA.ServiceModel
         //class constructors
         protected OrderBy() { }
 
+        /// <summary>
+        /// Ascending order by the field.
+        /// </summary>
+        public OrderBy(string fieldName) : this(fieldName, SortOrder.ASC) { }
+
         public OrderBy(string fieldName, SortOrder sortOrder)
         {
             this.FieldName = fieldName;

@@ -15,6 +15,8 @@ namespace CALVATIA.ServiceModel
             RequestedAt = DateTime.UtcNow;
         }
 
+        public SearchedItems(T[] items, long count, int offset) : this(items, count, offset, items == null ? 0 : items.Length) { }
+
         /// <summary>
         /// This constructor leaves RequestedAt at its default value instead of the current UTC
         /// time.

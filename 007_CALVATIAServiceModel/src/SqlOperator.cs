@@ -18,5 +18,6 @@ namespace CALVATIA.ServiceModel
         And = 288,
         Or = 304,
         Flags = 320,
+        StartWith = 336,
     }
 }

@@ -4,7 +4,6 @@ using CALVATIA.ServiceModel;
 using LightNode.Server;
 using System.Collections.Generic;
 using System.Linq;
-using static CALVATIA.DSP.ApiHandler;
 
 namespace CALVATIA.DSP.Web
 {

@@ -24,11 +24,11 @@ namespace CALVATIA.DSP.Web
         public Task<StatisticalData[]> Statistics(string startDate, string endDate, string unit, string sum)
         {
             return Run(() => {
-                if (!HasPermission(PermissionNames.Statistics))
+                if (!HasPermission(PermissionNames.statistics))
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 // With no unit given, results are grouped by day.
-                var u = ChronoUnit.Day;
+                var u = ChronoUnit.Days;
                 if (!string.IsNullOrEmpty(unit))
                 {
                     ChronoUnit ut;

@@ -28,5 +28,10 @@ namespace CALVATIA.DSP.Web
                 }
             }
         }
+
+        public static bool IsNullOrEmptyArray<T>(this T[] array)
+        {
+            return array == null || array.Length == 0;
+        }
     }
 }

@@ -210,7 +210,7 @@ namespace CALVATIA.DSP.Web
                 if (string.IsNullOrEmpty(comments)) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
                 // 기존 값 추가
-                assignment.Comments = assignment.Comments + Environment.NewLine + comments;
+                assignment.Comments = assignment.Comments + System.Environment.NewLine + comments;
 
                 // 실행
                 if (!ApiHandler.UpdateAssignment(assignment)) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);

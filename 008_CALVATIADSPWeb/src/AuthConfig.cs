@@ -1,9 +1,7 @@
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.TaskAgents;
 using LightNode.Server;
 using System.Net;
 using System.Threading.Tasks;
-using CALVATIA.DSP.Helper;
 
 namespace CALVATIA.DSP.Web
 {

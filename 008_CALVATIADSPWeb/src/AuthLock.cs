@@ -1,5 +1,4 @@
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.TaskAgents;
 using LightNode.Core;
 using LightNode.Server;
 using System.Threading.Tasks;

@@ -13,7 +13,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 // Either Admin or StatisticsView is enough.
-                if (!HasPermission(PermissionNames.Admin) && !HasPermission(PermissionNames.StatisticsView))
+                if (!HasPermission(PermissionNames.admin) && !HasPermission(PermissionNames.StatisticsView))
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(date) && string.IsNullOrEmpty(startDate) && string.IsNullOrEmpty(endDate))

@@ -17,7 +17,7 @@ namespace CALVATIA.DSP.Web
             return Run(() => {
                 // Any one of ViewAll, Modify or Statistics is enough. Without all three, the
                 // request gets 401.
-                if (HasPermission(PermissionNames.ViewAll) || HasPermission(PermissionNames.Modify) || HasPermission(PermissionNames.Statistics))
+                if (HasPermission(PermissionNames.ViewAll) || HasPermission(PermissionNames.Modify) || HasPermission(PermissionNames.statistics))
                     return ApiHandler.AllBodyParts((study.HasValue ? study.Value : false));
 
                 throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);

@@ -1,5 +1,3 @@
-using CALVATIA.API;
-using CALVATIA.API.Server;
 using CALVATIA.DSP;
 using CALVATIA.DSP.Entities;
 using CALVATIA.ServiceModel;
@@ -134,12 +132,12 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
 
-                if (exportType.Value != ExportType.CD && exportType.Value != ExportType.DVD && exportType.Value != ExportType.Folder)
+                if (exportType.Value != ExportType.FileOnly && exportType.Value != ExportType.Directory && exportType.Value != ExportType.DICOMDIR)
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
 
-                if (packType.Value != PackType.ZIP && packType.Value != PackType.ISO)
+                if (packType.Value != PackType.Zip && packType.Value != PackType.ISO)
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }

@@ -2,11 +2,9 @@ using CALVATIA.DSP.Entities;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using CALVATIA.DSP.StoreHandlers;
 using LightNode.Core;
 // ReSharper disable InconsistentNaming
 using LightNode.Server;
-using CALVATIA.DSP.Helpers;
 
 namespace CALVATIA.DSP.Web
 {

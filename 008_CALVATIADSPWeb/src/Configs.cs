@@ -15,7 +15,7 @@ namespace CALVATIA.DSP.Web
     /// 設定群に関するAPI処理
     /// </summary>
     [SuppressMessage("Style", "IDE1006:命名スタイル", Justification = "<保留中>")]
-    public class Configs : ApiContractBase
+    public class Configs : SignedApiContract
     {
         /// <summary>
         /// 条件に合う設定項目群を探します
@@ -63,7 +63,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (GetSignedAccount().Authority < 1)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (string.IsNullOrEmpty(name))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -82,7 +82,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (GetSignedAccount().Authority < 1)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (string.IsNullOrEmpty(name))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -109,7 +109,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (GetSignedAccount().Authority < 1)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (string.IsNullOrEmpty(name))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -131,7 +131,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (GetSignedAccount().Authority < 1)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (string.IsNullOrEmpty(name))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);

@@ -18,7 +18,7 @@ namespace CALVATIA.DSP.Web
 
                 // Defaults to Date when no unit is given; a unit that does not parse
                 // case-insensitively as a ChronoUnit gives 400.
-                var u = ChronoUnit.Date;
+                var u = ChronoUnit.Days;
                 if (!string.IsNullOrEmpty(unit))
                 {
                     ChronoUnit tmp;
@@ -93,7 +93,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 // Either Admin or ConnectorConfig is enough to list connected users.
-                if (HasPermission(PermissionNames.Admin) || HasPermission(PermissionNames.ConnectorConfig))
+                if (HasPermission(PermissionNames.admin) || HasPermission(PermissionNames.ConnectorConfig))
                     return ApiHandler.AllConnectedUsers();
                 else
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Unauthorized);

@@ -14,7 +14,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(async () =>
             {
-                if (HasPermission(PermissionNames.Admin))
+                if (HasPermission(PermissionNames.admin))
                     return (await ApiHandler.AllConnectors(QueryCreator.CreateOrderBy(orderby))).ToArray();
                 else
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Unauthorized);
@@ -26,7 +26,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(async () =>
             {
-                if (!HasPermission(PermissionNames.Admin))
+                if (!HasPermission(PermissionNames.admin))
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Unauthorized);
 
                 if (!no.HasValue || no < 1)
@@ -65,7 +65,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(async () =>
             {
-                if (!HasPermission(PermissionNames.Admin))
+                if (!HasPermission(PermissionNames.admin))
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Unauthorized);
 
                 if(string.IsNullOrEmpty(name))
@@ -121,7 +121,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(async () =>
             {
-                if (!HasPermission(PermissionNames.Admin))
+                if (!HasPermission(PermissionNames.admin))
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Unauthorized);
 
                 // Unlike Find and Delete, numbers below 1 are not rejected here; they simply fail
@@ -183,7 +183,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(async () =>
             {
-                if (!HasPermission(PermissionNames.Admin))
+                if (!HasPermission(PermissionNames.admin))
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Unauthorized);
 
                 // The existence check gives 404 before the delete is attempted; a failed delete

@@ -178,7 +178,7 @@ namespace CALVATIA.DSP.Web
                 // The year must be the full four-digit year, from the current UTC year up to 3000;
                 // a two-digit year such as 27 is rejected. The month is not compared with today,
                 // so an expired month in the current year passes.
-                if(year.Value < DateTime.UtcNow.Year || year.Value > 3000) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
+                if(year.Value < System.DateTime.UtcNow.Year || year.Value > 3000) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 if(!month.HasValue) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 // The month is 1-based, 1 to 12.
                 if(month.Value < 1 || month.Value > 12) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);

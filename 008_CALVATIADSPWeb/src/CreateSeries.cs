@@ -16,16 +16,9 @@ using System.Windows;
 
 using CALVATIA.DICOM3;
 using CALVATIA.DICOM3.Imaging;
-using CALVATIA.DICOM3.Imaging.UIDs;
-using CALVATIA.DICOM3.Network;
 
 using CALVATIA.DSP;
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.Web.Common;
-using CALVATIA.DSP.Web.Common.Assemblers;
-using CALVATIA.DSP.Web.Common.Converters;
-using CALVATIA.Util;
-using CALVATIA.Util.PDF;
 
 namespace CALVATIA.DSP.Web
 {
@@ -133,7 +126,7 @@ namespace CALVATIA.DSP.Web
 				CALVATIA.DICOM3.Time timeTemp = default(CALVATIA.DICOM3.Time);
 				if (SeriesTime == null)
 					SeriesTime = study.StudyTime;
-				else if (SeriesTime != "" && !CALVATIA.DICOM3.Time.TryParse(SeriesTime, ref timeTemp))
+				else if (SeriesTime != "" && !CALVATIA.DICOM3.Time.TryParse(SeriesTime, out timeTemp))
 					throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
 				// Only a missing modality becomes "OT"; an empty string stays empty.
@@ -146,7 +139,7 @@ namespace CALVATIA.DSP.Web
 					sn = intTmp;
 
 
-				var seriesInstanceUID = ApiHandler.CreateNewUID(CALVATIA.DICOM3.Imaging.UIDs.UIDName.SeriesInstanceUID).ToString();
+				var seriesInstanceUID = ApiHandler.CreateNewUID(UIDName.Series).ToString();
 				var series = new CALVATIA.DSP.Entities.Series();
 				series.SeriesInstanceUID = seriesInstanceUID;
 				series.StudyInstanceUID = study.StudyInstanceUID;

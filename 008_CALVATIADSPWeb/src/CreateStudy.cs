@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Net;
-using CALVATIA.DSP.DTO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.IO;
@@ -133,11 +132,11 @@ namespace CALVATIA.DSP.Web {
       }
       if(StudyTime != null && StudyTime != "") {
         Time time = default(Time);
-        if(!Time.TryParse(StudyTime, ref time)) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
+        if(!Time.TryParse(StudyTime, out time)) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
       }
       // The study UID is generated here, before series validation, so a request that fails a later
       // check has still consumed a UID.
-      var uid = ApiHandler.CreateNewUID(UIDName.StudyInstanceUID).ToString();
+      var uid = ApiHandler.CreateNewUID(UIDName.Study).ToString();
       var study = new Study();
       study.StudyInstanceUID = uid;
       study.AccessionNumber = AccessionNumber;
@@ -166,7 +165,7 @@ namespace CALVATIA.DSP.Web {
       if(SeriesTime == null) SeriesTime = study.StudyTime;
       else if(SeriesTime != "") {
         Time time = default(Time);
-        if(!Time.TryParse(SeriesTime, ref time)) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
+        if(!Time.TryParse(SeriesTime, out time)) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
       }
       // Only an absent Modality defaults to "OT"; an empty string is kept.
       if(Modality == null) Modality = "OT";
@@ -177,7 +176,7 @@ namespace CALVATIA.DSP.Web {
       if(SeriesNumber != null && SeriesNumber != "" && Int32.TryParse(SeriesNumber, out isn)) {
         sn = isn;
       }
-      var seriesUid = ApiHandler.CreateNewUID(UIDName.SeriesInstanceUID).ToString();
+      var seriesUid = ApiHandler.CreateNewUID(UIDName.Series).ToString();
       var series = new Series();
       series.SeriesInstanceUID = seriesUid;
       series.StudyInstanceUID = study.StudyInstanceUID;

@@ -1,14 +1,10 @@
 using CALVATIA.DICOM3;
 using CALVATIA.DICOM3.Imaging;
-using CALVATIA.DICOM3.Matching;
-using CALVATIA.DICOM3.Network;
-using CALVATIA.DICOM3.Service.Storage;
 using CALVATIA.DSP.Entities;
 using LightNode.Core;
 using LightNode.Server;
 using System;
 using System.Threading.Tasks;
-using static CALVATIA.DSP.ApiHandler;
 
 namespace CALVATIA.DSP.Web
 {

@@ -1,7 +1,6 @@
 using CALVATIA.DICOM3;
 using CALVATIA.DSP.Entities;
 using LightNode.Server;
-using static CALVATIA.DSP.ApiHandler;
 
 namespace CALVATIA.DSP.Web
 {
@@ -14,9 +13,10 @@ namespace CALVATIA.DSP.Web
 
             if (string.IsNullOrEmpty(id)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
 
-            if (ApiHandler.FindStorageStatus(id.ToLower()) == null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
+            var status = ApiHandler.FindPrintStatus(id.ToLower());
+            if (status == null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
 
-            return new PrintStatus("");
+            return status;
         });
 
 
@@ -124,9 +124,9 @@ namespace CALVATIA.DSP.Web
 
             if (string.IsNullOrEmpty(id)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
 
-            if (ApiHandler.FindStorageStatus(id.ToLower()) == null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
+            if (ApiHandler.FindPrintStatus(id.ToLower()) == null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
 
-            if (!ApiHandler.CancelStorage(id)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
+            if (!ApiHandler.CancelPrint(id)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
         });
     }
 }

@@ -1,6 +1,5 @@
 using CALVATIA.DICOM3;
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.TaskAgents;
 using LightNode.Server;
 using System.Collections.Generic;
 using System.Net;

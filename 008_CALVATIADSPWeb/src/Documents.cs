@@ -30,7 +30,7 @@ namespace CALVATIA.DSP.Web {
                 foreach (Document item in items) {
                     // Account is compared case-insensitively. A null Account on an unsigned
                     // document would throw here.
-                    if (item.Status == DocumentStatus.Signed || item.Account.ToLower() == SignedId.ToLower())
+                    if (item.Status == DocumentStatus.Final || item.Account.ToLower() == SignedId.ToLower())
                         result.Add(item);
                 }
                 return result.ToArray();
@@ -52,7 +52,7 @@ namespace CALVATIA.DSP.Web {
 
                 // An unsigned document of another account answers 404 rather than 403, so its
                 // existence is not revealed.
-                if (item.Status == DocumentStatus.Signed || item.Account.ToLower() == SignedId.ToLower())
+                if (item.Status == DocumentStatus.Final || item.Account.ToLower() == SignedId.ToLower())
                     return item;
                 else
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
@@ -111,7 +111,7 @@ namespace CALVATIA.DSP.Web {
                 if (status != null && status.HasValue)
                     document.Status = status.Value;
                 if (document.Status == DocumentStatus.None)
-                    document.Status = DocumentStatus.Temporary;
+                    document.Status = DocumentStatus.Draft;
 
                 List<KeyImage> items = new List<KeyImage>();
                 if (images != null && images.Length > 0) {
@@ -171,7 +171,7 @@ namespace CALVATIA.DSP.Web {
                 Account account = GetSignedAccount();
                 // A signed document can be edited by anyone with ManageDocument, while an unsigned
                 // one only by its owner. The editor then becomes the account on the saved copy.
-                if (document.Status != DocumentStatus.Signed && document.Account.ToLower() != account.Id.ToLower())
+                if (document.Status != DocumentStatus.Final && document.Account.ToLower() != account.Id.ToLower())
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 document.Account = account.Id;
                 if (title != null)
@@ -209,7 +209,7 @@ namespace CALVATIA.DSP.Web {
                 // copy has none yet.
                 KeyImage[] images = ApiHandler.FindKeyImagesFromDocument(document.Id);
                 if (document.Status == DocumentStatus.None)
-                    document.Status = DocumentStatus.Temporary;
+                    document.Status = DocumentStatus.Draft;
                 // Edit saves through AddDocument, so the result comes back under a new id (newId)
                 // rather than overwriting documentId. The existing key images are carried over to
                 // it unchanged.
@@ -246,7 +246,7 @@ namespace CALVATIA.DSP.Web {
                 // a new copy instead.
                 if (document.Account.ToLower() != account.Id.ToLower())
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
-                if (document.Status == DocumentStatus.Signed)
+                if (document.Status == DocumentStatus.Final)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
                 if (title != null)
@@ -279,7 +279,7 @@ namespace CALVATIA.DSP.Web {
                     document.Status = status.Value;
                 }
                 if (document.Status == DocumentStatus.None)
-                    document.Status = DocumentStatus.Temporary;
+                    document.Status = DocumentStatus.Draft;
 
                 List<KeyImage> items = new List<KeyImage>();
                 if (images != null && images.Length > 0) {
@@ -323,17 +323,17 @@ namespace CALVATIA.DSP.Web {
             if (report == null) return false;
 
             Document[] docs = ApiHandler.FindDocumentsFromReport(report.No);
-            ReportStatus report_status = ReportStatus.NoDocument;
+            ReportStatus report_status = ReportStatus.None;
             if (docs != null && docs.Length > 0) {
                 // The study status is taken from the first non-deleted document in the order
                 // FindDocumentsFromReport returns, not from all documents. If every document is
                 // deleted, or none exists, the status stays NoDocument.
                 Document doc = docs.FirstOrDefault(d => d.Status != DocumentStatus.Deleted);
                 if (doc != null) {
-                    if (doc.Status == DocumentStatus.Temporary)
-                        report_status = ReportStatus.Incomplete;
-                    else if (doc.Status == DocumentStatus.Signed)
-                        report_status = ReportStatus.Signed;
+                    if (doc.Status == DocumentStatus.Draft)
+                        report_status = ReportStatus.Draft;
+                    else if (doc.Status == DocumentStatus.Final)
+                        report_status = ReportStatus.Final;
                 }
             }
 
@@ -342,13 +342,13 @@ namespace CALVATIA.DSP.Web {
             // Only a signed result from a teleradiology radiologist touches the order, and only
             // through the caller's own assignment. If that assignment is missing, the whole update
             // reports failure even though the document was already saved.
-            if (report_status == ReportStatus.Signed && IsTeleradiologyRadiologist) {
+            if (report_status == ReportStatus.Final && IsTeleradiologyRadiologist) {
                 Assignment assignment = ApiHandler.FindAssignment(report.StudyInstanceUID, SignedId);
                 if (assignment == null) return false;
                 Order order = ApiHandler.FindOrder(assignment.Order);
                 // The order is finalized only while it is InProcess. An order in any other state
                 // is left alone and does not count as a failure.
-                if (order.Status == TeleradiologyStatus.InProcess && !ApiHandler.UpdateFinalTeleradiology(order, assignment)) return false;
+                if (order.Status == TeleradiologyStatus.Reading && !ApiHandler.UpdateFinalTeleradiology(order, assignment)) return false;
             }
             // Skip the write when the status is unchanged, so a repeated save still returns true
             // without touching the study.
@@ -374,7 +374,7 @@ namespace CALVATIA.DSP.Web {
                 // Temporary documents are removed outright by their owner or a ManageAllDocument
                 // holder. Signed documents are only marked Deleted and need ManageAllDocument. Any
                 // other status, including an already deleted one, gives 400.
-                if (document.Status == DocumentStatus.Temporary) {
+                if (document.Status == DocumentStatus.Draft) {
                     if (document.Account.ToLower() != SignedId.ToLower() && !HasPermission(PermissionNames.ManageAllDocument))
                         throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                     if (!ApiHandler.DeleteDocument(documentId))
@@ -382,7 +382,7 @@ namespace CALVATIA.DSP.Web {
                     if (!UpdateStudy(document.Report))
                         throw new ReturnStatusCodeException(HttpStatusCode.InternalServerError);
                 }
-                else if (document.Status == DocumentStatus.Signed) {
+                else if (document.Status == DocumentStatus.Final) {
                     if (!HasPermission(PermissionNames.ManageAllDocument))
                         throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 

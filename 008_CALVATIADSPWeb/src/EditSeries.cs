@@ -9,10 +9,6 @@ using LightNode.Server;
 
 using CALVATIA.DSP;
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.Web.Common;
-using CALVATIA.DSP.Web.Common.Assemblers;
-using CALVATIA.DSP.Web.Common.Converters;
-using CALVATIA.Util;
 
 namespace CALVATIA.DSP.Web
 {

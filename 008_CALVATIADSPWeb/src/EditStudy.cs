@@ -1,5 +1,4 @@
 using CALVATIA.DICOM3;
-using CALVATIA.DSP.DTO;
 using CALVATIA.DSP.Entities;
 using CALVATIA.ServiceModel;
 using LightNode.Server;

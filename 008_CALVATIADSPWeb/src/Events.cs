@@ -1,5 +1,4 @@
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.TaskAgents;
 using CALVATIA.ServiceModel;
 using LightNode.Server;
 using System;
@@ -49,7 +48,7 @@ namespace CALVATIA.DSP.Web
 				}
 
 				// The listing is newest first, while the JSON export below is oldest first.
-				return ApiHandler.AllChangeEvent(names.ToArray(), SortOrder.Descending);
+				return ApiHandler.AllChangeEvent(names.ToArray(), SortOrder.DESC);
 			});
 		}
 
@@ -93,11 +92,11 @@ namespace CALVATIA.DSP.Web
 						throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 					}
 
-					return ApiHandler.FindChangeEvent(startDate, endDate, names.ToArray(), SortOrder.Descending);
+					return ApiHandler.FindChangeEvent(startDate, endDate, names.ToArray(), SortOrder.DESC);
 				}
 				else if (string.IsNullOrEmpty(startDate) && string.IsNullOrEmpty(endDate))
 				{
-					return ApiHandler.AllChangeEvent(names.ToArray(), SortOrder.Descending);
+					return ApiHandler.AllChangeEvent(names.ToArray(), SortOrder.DESC);
 				}
 
 				throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -145,7 +144,7 @@ namespace CALVATIA.DSP.Web
 						throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 					}
 
-					var events = ApiHandler.FindChangeEvent(startDate, endDate, names.ToArray(), SortOrder.Ascending);
+					var events = ApiHandler.FindChangeEvent(startDate, endDate, names.ToArray(), SortOrder.ASC);
 					// Dates are serialized as ISO 8601 so the exported file is independent of the
 					// server's locale.
 					Jil.Options options = new Jil.Options(dateFormat: Jil.DateTimeFormat.ISO8601);
@@ -158,7 +157,7 @@ namespace CALVATIA.DSP.Web
 				}
 				else if (string.IsNullOrEmpty(startDate) && string.IsNullOrEmpty(endDate))
 				{
-					var events = ApiHandler.AllChangeEvent(names.ToArray(), SortOrder.Ascending);
+					var events = ApiHandler.AllChangeEvent(names.ToArray(), SortOrder.ASC);
 					Jil.Options options = new Jil.Options(dateFormat: Jil.DateTimeFormat.ISO8601);
 					string json = Jil.JSON.Serialize(events, options);
 

@@ -103,10 +103,17 @@ namespace CALVATIA.DSP.Web
         /// <summary>
         /// These convert between UTC and the named time zone, as a pair in opposite directions.
         /// </summary>
-        DateTime ToLocalDateTime(DateTime utc, string timeZone);
-        DateTime ToUTCDateTime(DateTime local, string timeZone);
+        System.DateTime ToLocalDateTime(System.DateTime utc, string timeZone);
+        System.DateTime ToUTCDateTime(System.DateTime local, string timeZone);
         string GetImageFileFormat(string file);
         bool SetStaticImageFilePath(string file, string name);
         string GetPDFCreatorTempPath();
+
+        ServiceModel.SearchedItems<Config> SearchConfigs(int offset, int limit, ServiceModel.QueryBase query, params ServiceModel.OrderBy[] orderBys);
+        System.Collections.Generic.Dictionary<string, Config> AllConfigs(params ServiceModel.OrderBy[] orderBys);
+        Config FindConfig(string name);
+        bool AddConfig(Config config);
+        bool UpdateConfig(Config config);
+        bool DeleteConfig(string name);
     }
 }

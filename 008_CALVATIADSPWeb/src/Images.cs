@@ -88,7 +88,7 @@ namespace CALVATIA.DSP.Web
 						throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 					
                     series.SeriesInstanceUID = uid;
-					series.UpdatedAt = DateTime.UtcNow;
+					series.UpdatedAt = System.DateTime.UtcNow;
                 }
 				else if (uid.StartsWith("s."))
 				{
@@ -98,7 +98,7 @@ namespace CALVATIA.DSP.Web
 						throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
 					series.SeriesInstanceUID = uid;
-					series.UpdatedAt = DateTime.UtcNow;
+					series.UpdatedAt = System.DateTime.UtcNow;
 				}
 				else
                     series = ((IDBHandler)ApiHandler).FindSeries(uid);

@@ -11,7 +11,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-using static CALVATIA.DSP.Database.LogHandler;
 
 namespace CALVATIA.DSP.Web
 {
@@ -84,10 +83,10 @@ namespace CALVATIA.DSP.Web
 
                 query.AddIfNotNull(QueryCreator.Create("No", no));
                 query.AddIfNotNull(QueryCreator.Create("Name", name));
-                query.AddIfNotNull(QueryCreator.Create("Tel", tel));
+                query.AddIfNotNull(QueryCreator.Create("Phone", tel));
                 query.AddIfNotNull(QueryCreator.Create("Fax", fax));
-                query.AddIfNotNull(QueryCreator.Create("Mail", mail));
-                query.AddIfNotNull(QueryCreator.Create("Url", url));
+                query.AddIfNotNull(QueryCreator.Create("Email", mail));
+                query.AddIfNotNull(QueryCreator.Create("Website", url));
                 query.AddIfNotNull(QueryCreator.Create("Logo", logo));
                 query.AddIfNotNull(QueryCreator.Create("Address", address));
 

@@ -302,12 +302,12 @@ namespace CALVATIA.DSP.Web
                 {
                     foreach (var doc in docs)
                     {
-                        if (docid == Guid.Empty && doc.Account.ToLower() == SignedId.ToLower() && doc.Status == DocumentStatus.Progress)
+                        if (docid == Guid.Empty && doc.Account.ToLower() == SignedId.ToLower() && doc.Status == DocumentStatus.Draft)
                         {
                             docid = doc.Id;
                         }
 
-                        if (doc.Status == DocumentStatus.Prelim)
+                        if (doc.Status == DocumentStatus.UnVerified)
                         {
                             prelim = doc;
                             break;
@@ -321,7 +321,7 @@ namespace CALVATIA.DSP.Web
                     {
                         Report = repno,
                         Account = ac.Id,
-                        Status = DocumentStatus.Progress
+                        Status = DocumentStatus.Draft
                     };
 
                     var imgList = new List<KeyImage>();
@@ -348,9 +348,9 @@ namespace CALVATIA.DSP.Web
                         throw new ReturnStatusCodeException(HttpStatusCode.InternalServerError);
                     }
 
-                    if (study.ReportStatus != ReportStatus.Progress)
+                    if (study.ReportStatus != ReportStatus.Draft)
                     {
-                        study.ReportStatus = ReportStatus.Progress;
+                        study.ReportStatus = ReportStatus.Draft;
 
                         ApiHandler.UpdateStudyStatus(study);
                     }

@@ -1,7 +1,5 @@
 using CALVATIA.DICOM3;
-using CALVATIA.DICOM3.Data;
 using CALVATIA.DICOM3.Imaging;
-using CALVATIA.DICOM3.Network;
 using CALVATIA.DSP.Entities;
 using CALVATIA.ServiceModel;
 using LightNode.Server;
@@ -129,7 +127,7 @@ namespace CALVATIA.DSP.Web
                 }
 
                 querys.AddIfNotNull(QueryCreator.Create("StudyInstanceUID", suids.ToArray()));
-                querys.AddIfNotNull(QueryCreator.Create("PatientID", pids.ToArray()));
+                querys.AddIfNotNull(QueryCreator.Create("PatientID", pids.ToArray(), word?.Length ?? 0));
                 querys.AddIfNotNull(QueryCreator.Create("PatientName", patientName));
                 querys.AddIfNotNull(QueryCreator.Create("StudyDescription", studyDescription));
                 querys.AddIfNotNull(QueryCreator.Create("StudyID", studyID));
@@ -200,7 +198,7 @@ namespace CALVATIA.DSP.Web
                     querys.Add(new IsNullQuery("DeletedAt", false));
                 }
 
-                querys.AddIfNotNull(QueryCreator.Create("Modality", modality));
+                querys.AddIfNotNull(QueryCreator.Create("Modality", modality, word?.Length ?? 0));
 
                 return ApiHandler.SearchModalityWorks(offset, limit, new AndQuery(querys.ToArray()), QueryCreator.CreateOrderBy(orderby));
             });

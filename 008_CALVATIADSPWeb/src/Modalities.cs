@@ -24,7 +24,7 @@ namespace CALVATIA.DSP.Web
             return Run(() => {
                 // Listing is allowed with ViewAll, Modify or Statistics. A missing study flag
                 // means false.
-                if (HasPermission(PermissionNames.ViewAll) || HasPermission(PermissionNames.Modify) || HasPermission(PermissionNames.Statistics))
+                if (HasPermission(PermissionNames.ViewAll) || HasPermission(PermissionNames.Modify) || HasPermission(PermissionNames.statistics))
                     return ApiHandler.AllModalities(study.HasValue ? study.Value : false);
 
                 throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
@@ -43,7 +43,7 @@ namespace CALVATIA.DSP.Web
         public Task<StatisticalData[]> Statistics(string[] modality, string startStudyDate, string endStudyDate, string unit)
         {
             return Run(() => {
-                if (!HasPermission(PermissionNames.Statistics))
+                if (!HasPermission(PermissionNames.statistics))
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 // Modality 값 설정
@@ -52,7 +52,7 @@ namespace CALVATIA.DSP.Web
                 // The modality filter is built against the study-level modality list. A null or
                 // empty modality array applies no modality filter.
                 if (modality != null && modality.Length != 0)
-                    query1 = QueryCreator.CreateModalities(ApiHandler.AllModalities(study: true), modality);
+                    query1 = QueryCreator.CreateModalities(ApiHandler.AllModalities(inStudy: true), modality);
 
                 DateTime? sDate = null;
                 DateTime? eDate = null;
@@ -91,11 +91,11 @@ namespace CALVATIA.DSP.Web
                 if (sDate.HasValue && eDate.HasValue)
                     query2 = new BetweenQuery("StudyDate", sDate.Value.ToString("yyyy/MM/dd"), eDate.Value.ToString("yyyy/MM/dd"), System.Data.DbType.String, false);
                 else if (sDate.HasValue)
-                    query2 = new FieldQuery("StudyDate", SqlOperator.GreaterOrEqual, sDate.Value.ToString("yyyy/MM/dd"), System.Data.DbType.String);
+                    query2 = new FieldQuery("StudyDate", SqlOperator.GreaterThanOrEqual, sDate.Value.ToString("yyyy/MM/dd"), System.Data.DbType.String);
                 else if (eDate.HasValue)
                 {
                     // With only an end date, studies that have no StudyDate are also included.
-                    query2 = new FieldQuery("StudyDate", SqlOperator.LessOrEqual, eDate.Value.ToString("yyyy/MM/dd"), System.Data.DbType.String);
+                    query2 = new FieldQuery("StudyDate", SqlOperator.LessThanOrEqual, eDate.Value.ToString("yyyy/MM/dd"), System.Data.DbType.String);
                     query2 = new OrQuery(query2, new IsNullQuery("StudyDate"));
                 }
 
@@ -107,7 +107,7 @@ namespace CALVATIA.DSP.Web
                 else if (query1 != null && query2 != null)
                     query = new AndQuery(query1, query2);
 
-                ChronoUnit u = ChronoUnit.Day;
+                ChronoUnit u = ChronoUnit.Days;
                 if (!string.IsNullOrEmpty(unit))
                 {
                     ChronoUnit ut;

@@ -103,7 +103,7 @@ namespace CALVATIA.DSP.Web
                 // 준비
                 Order order = new Order();
                 order.Study = study;
-                order.Status = TeleradiologyStatus.Requested;
+                order.Status = TeleradiologyStatus.Ordered;
                 order.Priority = priorityValue;
                 if (patientInformation != null) order.PatientInformation = patientInformation;
                 if (studyInformation != null) order.StudyInformation = studyInformation;
@@ -177,10 +177,10 @@ namespace CALVATIA.DSP.Web
                 if (SignedInstitution.No != orderRole.Institution) throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
                 // 판독 의뢰에 대한 상태 검증
-                if (order.Status == TeleradiologyStatus.Cancel || order.DeletedAt.HasValue) throw new ReturnStatusCodeException(HttpStatusCode.Conflict);
+                if (order.Status == TeleradiologyStatus.Deleted || order.DeletedAt.HasValue) throw new ReturnStatusCodeException(HttpStatusCode.Conflict);
                 // Already-cancelled or deleted orders give 409. Orders that have moved past
                 // Requested give 400.
-                if (order.Status != TeleradiologyStatus.Requested) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
+                if (order.Status != TeleradiologyStatus.Ordered) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
                 // 취소에 대한 실행
                 if (!ApiHandler.DeleteOrder(no.Value)) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);

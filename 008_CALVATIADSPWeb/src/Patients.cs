@@ -238,7 +238,7 @@ namespace CALVATIA.DSP.Web
 						}
 					}
 				}
-				queries.AddIfNotNull(QueryCreator.Create("PatientID", idlist.ToArray()));
+				queries.AddIfNotNull(QueryCreator.Create("PatientID", idlist.ToArray(), word?.Length ?? 0));
 				queries.AddIfNotNull(QueryCreator.Create("PatientName", patientName));
 				queries.AddIfNotNull(QueryCreator.Create("PatientComments", patientComments));
 				queries.AddIfNotNull(QueryCreator.Create("PatientBirthDate", patientBirthDate));

@@ -1,5 +1,4 @@
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.Main;
 using CALVATIA.PDF;
 using LightNode.Server;
 using System;
@@ -17,7 +16,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(async () =>
             {
-                if (!HasPermission(PermissionNames.Home | PermissionNames.Reports))
+                if (!HasPermission(PermissionNames.Home) && !HasPermission(PermissionNames.Reports))
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(file))
@@ -39,7 +38,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(async () => 
             {
-                if (!HasPermission(PermissionNames.Home | PermissionNames.Reports))
+                if (!HasPermission(PermissionNames.Home) && !HasPermission(PermissionNames.Reports))
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(file))
@@ -99,7 +98,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(async () =>
             {
-                if (!HasPermission(PermissionNames.Home | PermissionNames.Reports))
+                if (!HasPermission(PermissionNames.Home) && !HasPermission(PermissionNames.Reports))
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(html))

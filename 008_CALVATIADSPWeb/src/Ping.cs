@@ -1,4 +1,3 @@
-using CALVATIA.DICOM3.Network;
 using CALVATIA.DSP.Entities;
 using LightNode.Server;
 using System;

@@ -59,7 +59,7 @@ namespace CALVATIA.DSP.Web
 			}
 
 			var orderText = value;
-			var order = SortOrder.Ascending;
+			var order = SortOrder.ASC;
 
 			// A value with no space is used whole as the field name.
 			if (orderText.Contains(" "))
@@ -69,7 +69,7 @@ namespace CALVATIA.DSP.Web
 
 				if (array.Length > 1 && !string.IsNullOrEmpty(array[1]) && array[1].ToLower() == "desc")
 				{
-					order = SortOrder.Descending;
+					order = SortOrder.DESC;
 				}
 			}
 
@@ -78,7 +78,7 @@ namespace CALVATIA.DSP.Web
 
 		public static QueryBase Create(string name, string subQueryField, string subQueryTable, QueryBase subQuery)
 		{
-			return new InSubQuery(subQueryField, subQueryTable, subQuery, name: name);
+			return new InSubQuery(subQueryField, subQueryTable, subQuery, fieldName: name);
 		}
 
 		/// <summary>
@@ -526,17 +526,17 @@ namespace CALVATIA.DSP.Web
 
 			if (typeof(T) == typeof(int))
 			{
-				return new FieldQuery(name, SqlOperator.EqualTo, value, DbType.Int32, number);
+				return new FieldQuery(name, SqlOperator.Equal, value, DbType.Int32, number);
 			}
 
 			if (!HasOperator(value.ToString()))
 			{
 				if (name == "StudyDate")
 				{
-					return ParseStudyDate(SqlOperator.EqualTo, value.ToString(), timeZone, number);
+					return ParseStudyDate(SqlOperator.Equal, value.ToString(), timeZone, number);
 				}
 
-				return new FieldQuery(name, SqlOperator.EqualTo, value, DbType.String, number);
+				return new FieldQuery(name, SqlOperator.Equal, value, DbType.String, number);
 			}
 
 			var valueString = value.ToString();
@@ -558,7 +558,7 @@ namespace CALVATIA.DSP.Web
 			// "=~" marks a range "low~high". For example, "=~10~20" on SeriesNumber becomes
 			// BETWEEN 10 AND 20. Empty pieces are dropped, so fewer than two bounds yields no
 			// condition, and pieces after the second are ignored.
-			if (sqlOperator == SqlOperator.Like)
+			if (sqlOperator == SqlOperator.Between)
 			{
 				var array = queryValue.Split(new char[] { '~' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -624,17 +624,17 @@ namespace CALVATIA.DSP.Web
 
 			if (typeof(T) == typeof(int))
 			{
-				return new FieldQuery(name, SqlOperator.EqualTo, value, DbType.Int32, number);
+				return new FieldQuery(name, SqlOperator.Equal, value, DbType.Int32, number);
 			}
 
 			if (!HasOperator(value.ToString()))
 			{
 				if (name == "StudyDate")
 				{
-					return ParseStudyDate(SqlOperator.EqualTo, value.ToString(), "", number);
+					return ParseStudyDate(SqlOperator.Equal, value.ToString(), "", number);
 				}
 
-				return new FieldQuery(name, SqlOperator.EqualTo, value, DbType.String, number);
+				return new FieldQuery(name, SqlOperator.Equal, value, DbType.String, number);
 			}
 
 			var valueString = value.ToString();
@@ -652,7 +652,7 @@ namespace CALVATIA.DSP.Web
 				return ParseStudyDate(sqlOperator, queryValue, "", number);
 			}
 
-			if (sqlOperator == SqlOperator.Like)
+			if (sqlOperator == SqlOperator.Between)
 			{
 				var array = queryValue.Split(new char[] { '~' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -747,8 +747,8 @@ namespace CALVATIA.DSP.Web
 
 			switch (lower)
 			{
-				case "today": return new FieldQuery("StudyDate", SqlOperator.EqualTo, now.ToString("yyyy/MM/dd"), DbType.String, number);
-				case "yesterday": return new FieldQuery("StudyDate", SqlOperator.EqualTo, now.AddDays(-1).ToString("yyyy/MM/dd"), DbType.String, number);
+				case "today": return new FieldQuery("StudyDate", SqlOperator.Equal, now.ToString("yyyy/MM/dd"), DbType.String, number);
+				case "yesterday": return new FieldQuery("StudyDate", SqlOperator.Equal, now.AddDays(-1).ToString("yyyy/MM/dd"), DbType.String, number);
 				// -6 days through today covers seven calendar days. Likewise, -30 days in
 				// pastmonth covers thirty-one.
 				case "pastweek": return new BetweenQuery("StudyDate", now.AddDays(-6).ToString("yyyy/MM/dd"), now.ToString("yyyy/MM/dd"), DbType.String);
@@ -881,14 +881,14 @@ namespace CALVATIA.DSP.Web
 			switch (operationString)
 			{
 				case "=*": return SqlOperator.StartWith;
-				case "==": return SqlOperator.EqualTo;
-				case "!=": return SqlOperator.Not;
-				case "=~": return SqlOperator.Like;
-				case ">=": return SqlOperator.GreaterThanOrEqualTo;
-				case "<=": return SqlOperator.LessThanOrEqualTo;
+				case "==": return SqlOperator.Equal;
+				case "!=": return SqlOperator.NotEqual;
+				case "=~": return SqlOperator.Between;
+				case ">=": return SqlOperator.GreaterThanOrEqual;
+				case "<=": return SqlOperator.LessThanOrEqual;
 				case ">>": return SqlOperator.GreaterThan;
 				case "<<": return SqlOperator.LessThan;
-				case "**": return SqlOperator.IsNull;
+				case "**": return SqlOperator.Like;
 			}
 
 			throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);

@@ -1,6 +1,4 @@
-using CALVATIA.DSP.Database;
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.Main;
 using CALVATIA.ServiceModel;
 using LightNode.Server;
 using System.Net;
@@ -74,7 +72,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (!HasPermission(PermissionNames.Home | PermissionNames.ReportArchive))
+                if (!HasPermission(PermissionNames.Home) && !HasPermission(PermissionNames.ReportArchive))
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(uid))
@@ -105,7 +103,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (!HasPermission(PermissionNames.Home | PermissionNames.ReportArchive))
+                if (!HasPermission(PermissionNames.Home) && !HasPermission(PermissionNames.ReportArchive))
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (!no.HasValue || no.Value < 1)

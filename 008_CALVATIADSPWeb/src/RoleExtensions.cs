@@ -34,9 +34,9 @@ namespace CALVATIA.DSP.Web
 
             var permissions = role.GetPermissions();
 
-            if (permissions.ContainsKey(PermissionNames.All.ToString()))
+            if (permissions.ContainsKey(PermissionNames.all.ToString()))
             {
-                if (permissions[PermissionNames.All.ToString()])
+                if (permissions[PermissionNames.all.ToString()])
                 {
                     return true;
                 }
@@ -61,7 +61,7 @@ namespace CALVATIA.DSP.Web
             {
                 return new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase)
                 {
-                    { PermissionNames.All.ToString(), true }
+                    { PermissionNames.all.ToString(), true }
                 };
             }
             else if (role.No == 0 || string.IsNullOrEmpty(role.Permissions))
@@ -102,9 +102,9 @@ namespace CALVATIA.DSP.Web
 
             var permissions = role.GetPermissions();
 
-            if (permissions.ContainsKey(PermissionNames.All.ToString()))
+            if (permissions.ContainsKey(PermissionNames.all.ToString()))
             {
-                if (permissions[PermissionNames.All.ToString()])
+                if (permissions[PermissionNames.all.ToString()])
                 {
                     return true;
                 }

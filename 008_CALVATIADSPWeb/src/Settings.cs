@@ -27,7 +27,7 @@ namespace CALVATIA.DSP.Web
                 // A null body gives 400. The new text is stored without parsing, so it is not
                 // checked as JSON.
                 account.Settings = value ?? throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
-                if (!this.ApiHandler.UpdateAccount(account))
+                if (!this.ApiHandler.UpdateAccount(account, null))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
             });
         }
@@ -86,7 +86,7 @@ namespace CALVATIA.DSP.Web
 
                 // The account is saved only after the whole path succeeds. A failed save gives
                 // 400.
-                if (!this.ApiHandler.UpdateAccount(account))
+                if (!this.ApiHandler.UpdateAccount(account, null))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
             });
         }
@@ -114,7 +114,7 @@ namespace CALVATIA.DSP.Web
                 // before it is assigned to Settings.
                 account.Settings = ((object)data).ToString();
 
-                if (!this.ApiHandler.UpdateAccount(account))
+                if (!this.ApiHandler.UpdateAccount(account, null))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
             });
         }
@@ -133,7 +133,7 @@ namespace CALVATIA.DSP.Web
 
                 RemoveInternal(data, key);
                 account.Settings = ((object)data).ToString();
-                if (!this.ApiHandler.UpdateAccount(account))
+                if (!this.ApiHandler.UpdateAccount(account, null))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
             });
         }
@@ -153,7 +153,7 @@ namespace CALVATIA.DSP.Web
             // the looked-up account.
             if (userInfo.Id.ToLower() != id.ToLower())
             {
-                if (HasPermission(PermissionNames.Admin))
+                if (HasPermission(PermissionNames.admin))
                     userInfo = this.ApiHandler.FindAccount(id);
                 else if (id == "0" && !edit)
                     userInfo = this.ApiHandler.FindAccount(id);

@@ -25,11 +25,11 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (!HasPermission(PermissionNames.Statistics))
+                if (!HasPermission(PermissionNames.statistics))
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 // Without a unit, grouping is by day.
-                var u = ChronoUnit.Day;
+                var u = ChronoUnit.Days;
                 if (!string.IsNullOrEmpty(unit))
                 {
                     ChronoUnit ut;

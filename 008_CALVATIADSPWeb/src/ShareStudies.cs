@@ -5,10 +5,8 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using CALVATIA.DSP.StoreHandlers;
 using LightNode.Core;
 using LightNode.Server;
-using CALVATIA.DSP.Helpers;
 
 namespace CALVATIA.DSP.Web
 {

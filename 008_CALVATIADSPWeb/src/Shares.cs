@@ -3,10 +3,8 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using CALVATIA.DSP.StoreHandlers;
 using LightNode.Core;
 using LightNode.Server;
-using CALVATIA.DSP.Helpers;
 using Jil;
 
 namespace CALVATIA.DSP.Web

@@ -6,10 +6,6 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using CALVATIA.DICOM;
-using CALVATIA.DICOM.Imaging;
-using CALVATIA.DICOM.Network;
-using CALVATIA.DICOM.Network.Services;
 using CALVATIA.DSP.Entities;
 using CALVATIA.ServiceModel;
 using LightNode.Server;
@@ -201,7 +197,7 @@ namespace CALVATIA.DSP.Web
             }
 
             queries.AddIfNotNull(QueryCreator.Create("StudyInstanceUID", studyInstanceUIDs.ToArray()));
-            queries.AddIfNotNull(QueryCreator.Create("PatientID", patientIDs.ToArray()));
+            queries.AddIfNotNull(QueryCreator.Create("PatientID", patientIDs.ToArray(), word?.Length ?? 0));
             queries.AddIfNotNull(QueryCreator.Create("PatientName", patientName));
             queries.AddIfNotNull(QueryCreator.Create("StudyDescription", studyDescription));
             queries.AddIfNotNull(QueryCreator.Create("StudyID", studyID));
@@ -276,7 +272,7 @@ namespace CALVATIA.DSP.Web
             }
             else
             {
-                queries.AddIfNotNull(QueryCreator.Create("Modality", modality));
+                queries.AddIfNotNull(QueryCreator.Create("Modality", modality, word?.Length ?? 0));
             }
 
             if (queries.Count == 0) return this.ApiHandler.AllStudies(offset, limit, QueryCreator.CreateOrderBy(orderby));

@@ -305,7 +305,7 @@ namespace CALVATIA.DSP.Web
             #region 검색 쿼리 처리
 
             queries.AddIfNotNull(QueryCreator.Create<string>("StudyInstanceUID", studyInstanceUIDList.ToArray()));
-            queries.AddIfNotNull(QueryCreator.Create<string>("PatientID", patientIDList.ToArray()));
+            queries.AddIfNotNull(QueryCreator.Create<string>("PatientID", patientIDList.ToArray(), word?.Length ?? 0));
 
             queries.AddIfNotNull(QueryCreator.Create<string>("PatientName", patientName));
             queries.AddIfNotNull(QueryCreator.Create<string>("StudyDescription", studyDescription));
@@ -401,7 +401,7 @@ namespace CALVATIA.DSP.Web
             {
                 if (modality != null && modality.Length > 0) queries.AddIfNotNull(QueryCreator.CreateModalities(ApiHandler.AllModalities(true), modality));
             }
-            else queries.AddIfNotNull(QueryCreator.Create<string>("Modality", modality));
+            else queries.AddIfNotNull(QueryCreator.Create<string>("Modality", modality, word?.Length ?? 0));
 
             #endregion
 

@@ -7,7 +7,6 @@ using System.Drawing.Imaging;
 using System.Net;
 using LightNode.Server;
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.Data;
 using CALVATIA.ServiceModel;
 
 namespace CALVATIA.DSP.Web
@@ -43,8 +42,8 @@ namespace CALVATIA.DSP.Web
 
                 // The key is parsed as int here. Series and Instances parse the same kind of key
                 // as long.
-                int sopInstanceUidKey;
-                if (int.TryParse(deco[1], out sopInstanceUidKey))
+                long sopInstanceUidKey;
+                if (long.TryParse(deco[1], out sopInstanceUidKey))
                 {
                     TrashInstance result = ApiHandler.FindTrashInstance(sopInstanceUidKey);
                     if (result == null)
@@ -113,8 +112,8 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
 
-                int sopInstanceUidKey;
-                if (int.TryParse(deco[1], out sopInstanceUidKey))
+                long sopInstanceUidKey;
+                if (long.TryParse(deco[1], out sopInstanceUidKey))
                 {
                     TrashInstance sampleInstance = ApiHandler.FindTrashInstance(sopInstanceUidKey);
                     if (sampleInstance == null)
@@ -557,8 +556,8 @@ namespace CALVATIA.DSP.Web
                         throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                     }
 
-                    int sopInstanceUIDKey;
-                    if (int.TryParse(deco[1], out sopInstanceUIDKey))
+                    long sopInstanceUIDKey;
+                    if (long.TryParse(deco[1], out sopInstanceUIDKey))
                     {
                         TrashInstance instance = ApiHandler.FindTrashInstance(sopInstanceUIDKey);
                         if (instance == null)
@@ -730,8 +729,8 @@ namespace CALVATIA.DSP.Web
                             throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                         }
 
-                        int sopInstanceUIDKey;
-                        if (int.TryParse(deco[1], out sopInstanceUIDKey))
+                        long sopInstanceUIDKey;
+                        if (long.TryParse(deco[1], out sopInstanceUIDKey))
                         {
                             TrashInstance instance = ApiHandler.FindTrashInstance(sopInstanceUIDKey);
                             if (instance == null)
@@ -881,8 +880,8 @@ namespace CALVATIA.DSP.Web
                             throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                         }
 
-                        int sopInstanceUIDKey;
-                        if (int.TryParse(deco[1], out sopInstanceUIDKey))
+                        long sopInstanceUIDKey;
+                        if (long.TryParse(deco[1], out sopInstanceUIDKey))
                         {
                             TrashInstance instance = ApiHandler.FindTrashInstance(sopInstanceUIDKey);
                             if (instance == null)
@@ -966,8 +965,8 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
 
-                int sopInstanceUidKey;
-                if (int.TryParse(deco[1], out sopInstanceUidKey))
+                long sopInstanceUidKey;
+                if (long.TryParse(deco[1], out sopInstanceUidKey))
                 {
                     TrashInstance ins = ApiHandler.FindTrashInstance(sopInstanceUidKey);
                     if (ins == null)

@@ -1,5 +1,4 @@
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.TaskAgents;
 using LightNode.Server;
 using System.Net;
 using System.Threading.Tasks;

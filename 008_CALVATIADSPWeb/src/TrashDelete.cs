@@ -1,6 +1,5 @@
 using CALVATIA.DICOM3.IO;
 using CALVATIA.DSP.Entities;
-using CALVATIA.DSP.TaskAgents;
 using CALVATIA.ServiceModel;
 using LightNode.Core;
 using LightNode.Server;

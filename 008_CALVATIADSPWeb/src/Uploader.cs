@@ -10,10 +10,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
-using CALVATIA.DSP.Services;
-using ServiceFilterGroup = CALVATIA.DSP.Entities.ServiceFilterGroup;
 using System.Drawing.Imaging;
-using CALVATIA.DSP.Web.Lib;
 using System.Net.Http;
 using System.Net;
 

@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 
 namespace CALVATIA.DSP.Web
 {
-    using CALVATIA.DSP.Core;
     using CALVATIA.DSP.Entities;
-    using CALVATIA.DSP.Exceptions;
     using CALVATIA.ServiceModel;
     using LightNode.Core;
     using LightNode.Server;
@@ -176,7 +174,7 @@ namespace CALVATIA.DSP.Web
                             }
                             catch(Exception ex)
                             {
-                                Error("FailedImportDeleteTempFile2: " + filePath, ex, topic: "Import");
+                                Error("FailedImportDeleteTempFile2: " + filePath, ex);
                             }
                             filePath = newFilePath;
                         }
@@ -200,7 +198,7 @@ namespace CALVATIA.DSP.Web
                         var r = DBMethod.OtherServer;
 
                         var u = ApiHandler.Import(filePath, file.Headers.ContentDisposition.FileName, r, uploader, this.SignedInstitution?.No);
-                        if (u.Status != ImportStatus.OK)
+                        if (u.Status != ImportStatus.Success)
                         {
                             var msg = "FailedToSaveData: " + ApiHandler.GetImportStatusMessage(u.Status);
                             if (u.Exception != null)
@@ -209,17 +207,17 @@ namespace CALVATIA.DSP.Web
                                 {
                                     foreach (var ex in be.Exceptions)
                                     {
-                                        Error(msg, ex, topic: "Import");
+                                        Error(msg, ex);
                                     }
                                 }
                                 else
                                 {
-                                    Error(msg, u.Exception, topic: "Import");
+                                    Error(msg, u.Exception);
                                 }
                             }
                             else
                             {
-                                Warning(msg, topic: "Import");
+                                Warning(msg);
                             }
                         }
 
@@ -231,7 +229,7 @@ namespace CALVATIA.DSP.Web
                         }
                         catch (Exception ex)
                         {
-                            Error("FailedImportDeleteTempFile1: " + filePath, ex, topic: "Import");
+                            Error("FailedImportDeleteTempFile1: " + filePath, ex);
                         }
                     }
 

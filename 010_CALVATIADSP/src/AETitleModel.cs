@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
+using SortOrder = CALVATIA.ServiceModel.SortOrder;
 using CALVATIA.ServiceModel;
 using CALVATIA.DSP.Entities;
 
@@ -15,7 +16,7 @@ namespace CALVATIA.DSP
     {
         #region Properties
 
-        private OrderBy[] _defaultOrderBys = { new OrderBy("Title", SortOrder.Ascending) };
+        private OrderBy[] _defaultOrderBys = { new OrderBy("Title", SortOrder.ASC) };
 
         protected override OrderBy[] DefaultOrderBys
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
+using SortOrder = CALVATIA.ServiceModel.SortOrder;
 using CALVATIA.ServiceModel;
 using CALVATIA.DSP.Entities;
 
@@ -16,7 +17,7 @@ namespace CALVATIA.DSP
     {
         #region Properties
 
-        private OrderBy[] _defaultOrderBys = { new OrderBy("UpdatedAt", SortOrder.Ascending) };
+        private OrderBy[] _defaultOrderBys = { new OrderBy("UpdatedAt", SortOrder.ASC) };
 
         protected override OrderBy[] DefaultOrderBys
         {

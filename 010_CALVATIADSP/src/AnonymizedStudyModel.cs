@@ -14,7 +14,7 @@ namespace CALVATIA.DSP
         protected AnonymizedStudyModel() : base() { }
         public AnonymizedStudyModel(IDbConnection dbConnection, string prefix) : base(dbConnection, prefix) { }
 
-        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("CreatedAt", SortOrder.Descending) };
+        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("CreatedAt", SortOrder.DESC) };
         protected override OrderBy[] DefaultOrderBys => _defaultOrderBys;
 
         /// <summary>

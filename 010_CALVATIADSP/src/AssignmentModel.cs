@@ -12,7 +12,7 @@ namespace CALVATIA.DSP
     /// </summary>
     public class AssignmentModel : CALVATIA.ServiceModel.EntityDbModel<Assignment, Int32>
     {
-        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("No", SortOrder.Descending) };
+        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("No", SortOrder.DESC) };
         /// <summary>
         /// Ordinals are cached on the first row, so every query on this instance must return the
         /// same columns.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
+using SortOrder = CALVATIA.ServiceModel.SortOrder;
 using CALVATIA.ServiceModel;
 using CALVATIA.DSP.Entities;
 
@@ -16,7 +17,7 @@ namespace CALVATIA.DSP
     {
         #region Properties
 
-        private OrderBy[] _defaultOrderBys = { new OrderBy("CreatedAt", SortOrder.Descending) };
+        private OrderBy[] _defaultOrderBys = { new OrderBy("CreatedAt", SortOrder.DESC) };
 
         protected override OrderBy[] DefaultOrderBys
         {

@@ -11,7 +11,7 @@ namespace CALVATIA.DSP
 	/// </summary>
 	public class ConnectorModel : EntityDbModel<Connector, int>
 	{
-		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("No", SortOrder.Desc) };
+		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("No", SortOrder.DESC) };
 		/// <summary>
 		/// Ordinals are cached from the first record, so every record must have the same column
 		/// order.

@@ -45,7 +45,7 @@ namespace CALVATIA.DSP
 
             // Meta인코딩, 파일에 저장되는 Encoding
             var endian = IO.Endian.Little;
-            var vrEncoding = VREncoding.ExplicitVR;
+            var vrEncoding = VREncoding.Explicit;
             // Explicit VR Little Endian; the same UID is written as the Transfer Syntax in group
             // 0002, so the two must stay equal.
             var tsuid = "1.2.840.10008.1.2.1";
@@ -75,7 +75,7 @@ namespace CALVATIA.DSP
 
             var imageType = new string[] { "ORIGINAL", "PRIMARY" };
 
-            ElementCreator creator = new ElementCreator(Tags.FileMetaInformationVersion, tsuid);
+            ElementCreator creator = new ElementCreator(Tag.FILE_META_INFORMATION_VERSION, tsuid);
             Element e, e2;
 
             #region Group 0002
@@ -83,26 +83,26 @@ namespace CALVATIA.DSP
             e = creator.Create(false, new FileMetaInformationVersion().ToBinary());
             set.Add(e);
 
-            creator = new ElementCreator(Tags.MediaStorageSOPClassUID, tsuid);
+            creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, tsuid);
             set.Add(creator.Create(new UID("1.2.840.10008.5.1.4.1.1.7")));
 
-            creator = new ElementCreator(Tags.MediaStorageSOPInstanceUID, tsuid);
+            creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, tsuid);
             set.Add(creator.Create(new UID(instance.SOPInstanceUID)));
 
-            creator = new ElementCreator(Tags.TransferSyntaxUID, tsuid);
+            creator = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, tsuid);
             set.Add(creator.Create(new UID(tsuid)));
 
-            creator = new ElementCreator(Tags.ImplementationClassUID, tsuid);
+            creator = new ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, tsuid);
             set.Add(creator.Create(new UID(this.ImplemantationClassUID)));
 
-            creator = new ElementCreator(Tags.ImplementationVersionName, tsuid);
+            creator = new ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, tsuid);
             // The version name is always encoded with the default repertoire, whatever the
             // instance's character set is.
             set.Add(creator.Create("ISO 2022 IR 6", StringVR.SH, this.ImplemantationVersionName));
 
             if (!string.IsNullOrEmpty(instance.AETitle))
             {
-                creator = new ElementCreator(Tags.SourceApplicationEntityTitle, tsuid);
+                creator = new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, tsuid);
                 e = creator.Create(new ApplicationEntity(instance.AETitle));
                 set.Add(e);
             }
@@ -116,55 +116,55 @@ namespace CALVATIA.DSP
 
             #region
             // 지정한 characterset인데 값이 없는 경우는 defaultSpecificCharacterSet의 값으로 대체한다.
-            creator = new ElementCreator(Tags.SpecificCharacterSet, tsuid);
+            creator = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, tsuid);
             // This element is added to the set before the group 0008 length is computed further
             // down, so it is part of that count.
             set.Add(creator.Create(charSet.Select(x => new CodeString(x, true)).ToArray()));
 
-            creator = new ElementCreator(Tags.ImageType, tsuid);
+            creator = new ElementCreator(Tag.IMAGE_TYPE, tsuid);
             set.Add(creator.Create(imageType.Select(x => new CodeString(x, true)).ToArray()));
 
-            creator = new ElementCreator(Tags.SOPClassUID, tsuid);
+            creator = new ElementCreator(Tag.SOP_CLASS_UID, tsuid);
             set.Add(creator.Create(new UID("1.2.840.10008.5.1.4.1.1.7")));
 
-            creator = new ElementCreator(Tags.SOPInstanceUID, tsuid);
+            creator = new ElementCreator(Tag.SOP_INSTANCE_UID, tsuid);
             set.Add(creator.Create(new UID(instance.SOPInstanceUID)));
 
-            creator = new ElementCreator(Tags.StudyDate, tsuid);
+            creator = new ElementCreator(Tag.STUDY_DATE, tsuid);
             set.Add(creator.Create(new Date(instance.StudyDate)));
 
-            creator = new ElementCreator(Tags.SeriesDate, tsuid);
+            creator = new ElementCreator(Tag.SERIES_DATE, tsuid);
             set.Add(creator.Create(new Date(instance.SeriesDate)));
 
-            creator = new ElementCreator(Tags.StudyTime, tsuid);
+            creator = new ElementCreator(Tag.STUDY_TIME, tsuid);
             set.Add(creator.Create(new Time(instance.StudyTime)));
 
-            creator = new ElementCreator(Tags.SeriesTime, tsuid);
+            creator = new ElementCreator(Tag.SERIES_TIME, tsuid);
             set.Add(creator.Create(new Time(instance.SeriesTime)));
 
-            creator = new ElementCreator(Tags.AccessionNumber, tsuid);
+            creator = new ElementCreator(Tag.ACCESSION_NUMBER, tsuid);
             set.Add(creator.Create(defaultSpecificCharacterSet, StringVR.SH, instance.AccessionNumber));
 
-            creator = new ElementCreator(Tags.Modality, tsuid);
+            creator = new ElementCreator(Tag.MODALITY, tsuid);
             set.Add(creator.Create(new CodeString(instance.Modality)));
 
-            creator = new ElementCreator(Tags.ConversionType, tsuid);
+            creator = new ElementCreator(Tag.CONVERSION_TYPE, tsuid);
             set.Add(creator.Create(new CodeString("SD"))); // from image file
 
-            creator = new ElementCreator(Tags.InstitutionName, tsuid);
+            creator = new ElementCreator(Tag.INSTITUTION_NAME, tsuid);
             set.Add(creator.Create(defaultSpecificCharacterSet, StringVR.LO, instance.InstitutionName));
 
-            creator = new ElementCreator(Tags.ReferringPhysicianName, tsuid);
+            creator = new ElementCreator(Tag.REFERRING_PHYSICIAN_NAME, tsuid);
             e = creator.Create(defaultSpecificCharacterSet, StringVR.PN, instance.ReferringPhysicianName);
             set.Add(e);
 
-            creator = new ElementCreator(Tags.StudyDescription, tsuid);
+            creator = new ElementCreator(Tag.STUDY_DESCRIPTION, tsuid);
             set.Add(creator.Create(defaultSpecificCharacterSet, StringVR.LO, instance.StudyDescription));
 
-            creator = new ElementCreator(Tags.SeriesDescription, tsuid);
+            creator = new ElementCreator(Tag.SERIES_DESCRIPTION, tsuid);
             set.Add(creator.Create(defaultSpecificCharacterSet, StringVR.LO, instance.SeriesDescription));
 
-            creator = new ElementCreator(Tags.PerformingPhysicianName, tsuid);
+            creator = new ElementCreator(Tag.PERFORMING_PHYSICIAN_NAME, tsuid);
             e = creator.Create(defaultSpecificCharacterSet, StringVR.PN, instance.PerformingPhysicianName);
             set.Add(e);
 
@@ -180,16 +180,16 @@ namespace CALVATIA.DSP
 
             #region Group 0010
 
-            creator = new ElementCreator(Tags.PatientName, tsuid);
+            creator = new ElementCreator(Tag.PATIENT_NAME, tsuid);
             set.Add(creator.Create(defaultSpecificCharacterSet, StringVR.PN, instance.PatientName));
 
-            creator = new ElementCreator(Tags.PatientID, tsuid);
+            creator = new ElementCreator(Tag.PATIENT_ID, tsuid);
             set.Add(creator.Create(defaultSpecificCharacterSet, StringVR.LO, instance.PatientID));
 
-            creator = new ElementCreator(Tags.PatientBirthDate, tsuid);
+            creator = new ElementCreator(Tag.PATIENT_BIRTH_DATE, tsuid);
             set.Add(creator.Create(new Date(instance.PatientBirthDate)));
 
-            creator = new ElementCreator(Tags.PatientSex, tsuid);
+            creator = new ElementCreator(Tag.PATIENT_SEX, tsuid);
             set.Add(creator.Create(new CodeString(instance.PatientSex, true)));
 
 
@@ -197,11 +197,11 @@ namespace CALVATIA.DSP
             // rather than failing the build.
             if (!string.IsNullOrEmpty(instance.PatientAge) && CALVATIA.DICOM3.AgeString.TryParse(instance.PatientAge, out AgeString age))
             {
-                creator = new ElementCreator(Tags.PatientAge, tsuid);
+                creator = new ElementCreator(Tag.PATIENT_AGE, tsuid);
                 set.Add(creator.Create(new AgeString(instance.PatientAge)));
             }
 
-            creator = new ElementCreator(Tags.PatientComments, tsuid);
+            creator = new ElementCreator(Tag.PATIENT_COMMENTS, tsuid);
             set.Add(creator.Create(defaultSpecificCharacterSet, TextVR.LT, instance.PatientComments));
 
             creator = new ElementCreator(0x0010, 0x0000, tsuid);
@@ -211,7 +211,7 @@ namespace CALVATIA.DSP
 
             #region Group 0018
 
-            creator = new ElementCreator(Tags.BodyPartExamined, tsuid);
+            creator = new ElementCreator(Tag.BODY_PART_EXAMINED, tsuid);
             set.Add(creator.Create(new CodeString(instance.BodyPartExamined, true)));
 
             creator = new ElementCreator(0x0018, 0x0000, tsuid);
@@ -222,19 +222,19 @@ namespace CALVATIA.DSP
 
             #region Group 0020
 
-            creator = new ElementCreator(Tags.StudyInstanceUID, tsuid);
+            creator = new ElementCreator(Tag.STUDY_INSTANCE_UID, tsuid);
             set.Add(creator.Create(new UID(instance.StudyInstanceUID)));
 
-            creator = new ElementCreator(Tags.SeriesInstanceUID, tsuid);
+            creator = new ElementCreator(Tag.SERIES_INSTANCE_UID, tsuid);
             set.Add(creator.Create(new UID(instance.SeriesInstanceUID)));
 
-            creator = new ElementCreator(Tags.StudyID, tsuid);
+            creator = new ElementCreator(Tag.STUDY_ID, tsuid);
             set.Add(creator.Create(defaultSpecificCharacterSet, StringVR.SH, instance.StudyID));
 
-            creator = new ElementCreator(Tags.SeriesNumber, tsuid);
+            creator = new ElementCreator(Tag.SERIES_NUMBER, tsuid);
             set.Add(creator.Create(new IntegerString(instance.SeriesNumber.ToString())));
 
-            creator = new ElementCreator(Tags.InstanceNumber, tsuid);
+            creator = new ElementCreator(Tag.INSTANCE_NUMBER, tsuid);
             set.Add(creator.Create(new IntegerString(instance.InstanceNumber.ToString())));
 
             creator = new ElementCreator(0x0020, 0x0000, tsuid);
@@ -245,42 +245,42 @@ namespace CALVATIA.DSP
             #region Group 0028
 
 
-            creator = new ElementCreator(Tags.SamplesPerPixel, tsuid);
+            creator = new ElementCreator(Tag.SAMPLES_PER_PIXEL, tsuid);
             set.Add(creator.Create(false, (ushort)3));
 
-            creator = new ElementCreator(Tags.PhotometricInterpretation, tsuid);
+            creator = new ElementCreator(Tag.PHOTOMETRIC_INTERPRETATION, tsuid);
             // Pixels are interleaved per pixel as R,G,B (planar configuration 0), which matches
             // the three samples per pixel written above.
             set.Add(creator.Create(defaultSpecificCharacterSet, new CodeString("RGB", true)));
 
-            creator = new ElementCreator(Tags.PlanarConfiguration, tsuid);
+            creator = new ElementCreator(Tag.PLANAR_CONFIGURATION, tsuid);
             set.Add(creator.Create(false, (ushort)0));
 
             // NumberOfFrames is written only for two or more files; a single file gives a
             // single-frame object without the element.
             if (files.Length > 1)
             {
-                creator = new ElementCreator(Tags.NumberOfFrames, tsuid);
+                creator = new ElementCreator(Tag.NUMBER_OF_FRAMES, tsuid);
                 set.Add(creator.Create(new IntegerString(files.Length)));
             }
 
-            creator = new ElementCreator(Tags.Rows, tsuid);
+            creator = new ElementCreator(Tag.ROWS, tsuid);
             // The casts to ushort wrap for any image over 65535 pixels on a side.
             set.Add(creator.Create(false, (ushort)actualHeight));
 
-            creator = new ElementCreator(Tags.Columns, tsuid);
+            creator = new ElementCreator(Tag.COLUMNS, tsuid);
             set.Add(creator.Create(false, (ushort)actualWidth));
 
-            creator = new ElementCreator(Tags.BitsAllocated, tsuid);
+            creator = new ElementCreator(Tag.BITS_ALLOCATED, tsuid);
             set.Add(creator.Create(false, (ushort)8));
 
-            creator = new ElementCreator(Tags.BitsStored, tsuid);
+            creator = new ElementCreator(Tag.BITS_STORED, tsuid);
             set.Add(creator.Create(false, (ushort)8));
 
-            creator = new ElementCreator(Tags.HighBit, tsuid);
+            creator = new ElementCreator(Tag.HIGH_BIT, tsuid);
             set.Add(creator.Create(false, (ushort)7));
 
-            creator = new ElementCreator(Tags.PixelRepresentation, tsuid);
+            creator = new ElementCreator(Tag.PIXEL_REPRESENTATION, tsuid);
             set.Add(creator.Create(false, (ushort)0));
 
             creator = new ElementCreator(0x0028, 0x0000, tsuid);
@@ -341,6 +341,40 @@ namespace CALVATIA.DSP
                     writer.Flush();
                 }
                 return ms.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Reads the bitmap as packed 24-bit pixels, R,G,B per pixel and row after row with no
+        /// padding, so one frame is width × height × 3 bytes.
+        /// </summary>
+        private static byte[] GetPixels(System.Drawing.Bitmap bitmap)
+        {
+            var width = bitmap.Width;
+            var height = bitmap.Height;
+            var rect = new System.Drawing.Rectangle(0, 0, width, height);
+            var data = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            try
+            {
+                var row = new byte[Math.Abs(data.Stride)];
+                var pixels = new byte[width * height * 3];
+                for (int y = 0; y < height; y++)
+                {
+                    System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                    for (int x = 0; x < width; x++)
+                    {
+                        // GDI+ keeps 24-bit pixels in B,G,R order.
+                        var o = (y * width + x) * 3;
+                        pixels[o] = row[x * 3 + 2];
+                        pixels[o + 1] = row[x * 3 + 1];
+                        pixels[o + 2] = row[x * 3];
+                    }
+                }
+                return pixels;
+            }
+            finally
+            {
+                bitmap.UnlockBits(data);
             }
         }
     }

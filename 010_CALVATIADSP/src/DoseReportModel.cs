@@ -16,7 +16,7 @@ namespace CALVATIA.DSP
         protected DoseReportModel() : base() { }
         public DoseReportModel(IDbConnection dbConnection, string prefix) : base(dbConnection, prefix) { }
 
-        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("SeriesNumber", SortOrder.Ascending) };
+        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("SeriesNumber", SortOrder.ASC) };
         protected override OrderBy[] DefaultOrderBys => _defaultOrderBys;
 
         /// <summary>

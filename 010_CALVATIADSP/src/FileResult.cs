@@ -4,24 +4,6 @@ using System.Runtime.Serialization;
 namespace CALVATIA.DSP
 {
     /// <summary>
-    /// None is 0, while Success starts at 0xA000, so the values after it run from 0xA001 upward in
-    /// the order listed.
-    /// </summary>
-    public enum ImportStatus
-    {
-        None,
-        Success = 0xA000,
-        AccessDenied,
-        FileNotFound,
-        NameTooLong,
-        DiskFull,
-        OutOfMemory,
-        CannotCreateFolder,
-        ErrorOccurred,
-        FileNotDICOM
-    }
-    
-    /// <summary>
     /// Outcome of handling one file; each constructor sets only one of Uid or Exception.
     /// </summary>
     public class FileResult

@@ -18,7 +18,7 @@ namespace CALVATIA.DSP
 		/// must keep the same column layout.
 		/// </summary>
 		private Dictionary<string, int> _indexies = new Dictionary<string, int>(8);
-		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("FrameNumber", SortOrder.Asc) };
+		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("FrameNumber", SortOrder.ASC) };
 
 		/// <summary>
 		/// Frames sort by FrameNumber ascending unless a query supplies its own order.

@@ -1,4 +1,3 @@
-using CALVATIA.DICOM.IO;
 using CALVATIA.DSP.Entities;
 using CALVATIA.ServiceModel;
 using System;
@@ -158,6 +157,10 @@ namespace CALVATIA.DSP
         /// The could not save log database
         /// </summary>
         CouldNotSaveLogDB = 9,
+        /// <summary>
+        /// The edited file came back without a valid UID
+        /// </summary>
+        InvalidUIDError = 10,
     }
 
     /// <summary>

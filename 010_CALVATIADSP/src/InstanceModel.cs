@@ -19,7 +19,7 @@ namespace CALVATIA.DSP
 		/// different order.
 		/// </summary>
 		private Dictionary<string, int> _indexies = new Dictionary<string, int>(64);
-		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("InstanceNumber", SortOrder.Asc) };
+		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("InstanceNumber", SortOrder.ASC) };
 
 		/// <summary>
 		/// Instances sort by InstanceNumber ascending unless a query supplies its own order.

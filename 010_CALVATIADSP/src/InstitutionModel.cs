@@ -16,7 +16,7 @@ namespace CALVATIA.DSP
         protected InstitutionModel() : base() { }
         public InstitutionModel(IDbConnection dbConnection, string prefix) : base(dbConnection, prefix) { }
 
-        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("No", SortOrder.Ascending) };
+        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("No", SortOrder.ASC) };
         protected override OrderBy[] DefaultOrderBys => _defaultOrderBys;
 
         /// <summary>

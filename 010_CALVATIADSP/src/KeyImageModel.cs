@@ -16,7 +16,7 @@ namespace CALVATIA.DSP
         /// Ascending OrderNo gives the order key images are shown in when a query names no order of
         /// its own.
         /// </summary>
-        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("OrderNo", SortOrder.Ascending) };
+        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("OrderNo", SortOrder.ASC) };
         /// <summary>
         /// Ordinals are cached on the first row, so every query must return the same column layout.
         /// </summary>

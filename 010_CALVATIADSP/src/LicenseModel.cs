@@ -13,7 +13,7 @@ namespace CALVATIA.DSP
 	/// </summary>
 	public class LicenseModel : EntityDbModel<License, string>
 	{
-		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("PACS", SortOrder.Desc) };
+		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("PACS", SortOrder.DESC) };
 		/// <summary>
 		/// Caches column ordinals by name after the first record, so every record passed to
 		/// ToEntity must have the same column layout. A query with different columns or a different

@@ -12,7 +12,7 @@ namespace CALVATIA.DSP
 	/// </summary>
 	public class LoginErrorModel : EntityDbModel<LoginError, long>
 	{
-		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("CreatedAt", SortOrder.Desc) };
+		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("CreatedAt", SortOrder.DESC) };
 		/// <summary>
 		/// Ordinals are cached from the first record, so all records must share one layout.
 		/// </summary>
@@ -54,7 +54,7 @@ namespace CALVATIA.DSP
 			// A negative seconds value moves the cutoff into the future.
 			DateTime now = DateTime.UtcNow.Add(new TimeSpan(0, 0, -seconds));
 			FieldQuery qIp = new FieldQuery("IPAddress", SqlOperator.Equal, ip, DbType.String);
-			FieldQuery qDateTime = new FieldQuery("CreatedAt", SqlOperator.MoreThanOrEqual, now, DbType.DateTime);
+			FieldQuery qDateTime = new FieldQuery("CreatedAt", SqlOperator.GreaterThanOrEqual, now, DbType.DateTime);
 			// Both conditions must hold. Results follow the default order, newest CreatedAt first.
 			return FindAll(new AndQuery(qIp, qDateTime));
 		}

@@ -15,7 +15,7 @@ namespace CALVATIA.DSP
 	{
 		private OrderBy[] _defaultOrderBys = new[]
 		{
-			new OrderBy("Id", SortOrder.Ascending)
+			new OrderBy("Id", SortOrder.ASC)
 		};
 		protected override OrderBy[] DefaultOrderBys
 		{

@@ -11,7 +11,7 @@ namespace CALVATIA.DSP
     /// </summary>
     public class OrderModel : CALVATIA.ServiceModel.EntityDbModel<Order, Int32>
     {
-        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("CreatedAt", SortOrder.Descending) };
+        private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("CreatedAt", SortOrder.DESC) };
         /// <summary>
         /// Ordinals are cached on the first row and reused, so all queries must share one column
         /// layout.

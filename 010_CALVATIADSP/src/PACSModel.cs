@@ -126,7 +126,7 @@ namespace CALVATIA.DSP
             return DbExecute(cmd =>
             {
                 cmd.CommandText = "SELECT * FROM PACS WHERE Region=@Region AND (Status=@Status1 OR Status=@Status2)";
-                cmd.Parameters.Add(cmd.CreateParameter("Status1", DbType.Int32, (int)PACSStatus.Enable));
+                cmd.Parameters.Add(cmd.CreateParameter("Status1", DbType.Int32, (int)PACSStatus.Enabled));
                 cmd.Parameters.Add(cmd.CreateParameter("Status2", DbType.Int32, (int)PACSStatus.DeleteRequested));
                 // Only the region's Id is bound, so region must not be null.
                 cmd.Parameters.Add(cmd.CreateParameter("Region", DbType.String, region.Id));
@@ -143,9 +143,9 @@ namespace CALVATIA.DSP
 			return DbExecute(cmd =>
 			{
 				cmd.CommandText = "SELECT * FROM PACS WHERE Region=@Region AND (Status=@Status1 OR Status=@Status2 OR Status=@Status3 OR Status=@Status4)";
-				cmd.Parameters.Add(cmd.CreateParameter("Status1", DbType.Int32, (int)PACSStatus.Disable));
+				cmd.Parameters.Add(cmd.CreateParameter("Status1", DbType.Int32, (int)PACSStatus.Disabled));
 				cmd.Parameters.Add(cmd.CreateParameter("Status2", DbType.Int32, (int)PACSStatus.Deleted));
-				cmd.Parameters.Add(cmd.CreateParameter("Status3", DbType.Int32, (int)PACSStatus.Created));
+				cmd.Parameters.Add(cmd.CreateParameter("Status3", DbType.Int32, (int)PACSStatus.CreateRequested));
 				cmd.Parameters.Add(cmd.CreateParameter("Status4", DbType.Int32, (int)PACSStatus.EnableRequested));
 				cmd.Parameters.Add(cmd.CreateParameter("Region", DbType.String, region.Id));
 				return cmd.EnumerateRecords(ToEntity);

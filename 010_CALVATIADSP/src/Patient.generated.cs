@@ -13,7 +13,7 @@ namespace CALVATIA.DSP {
     /// </summary>
     public class PatientModel : EntityDbModel<Patient, string> {
         private OrderBy[] _defaultOrderBys = new OrderBy[] {
-            new OrderBy("UpdatedAt", SortOrder.Descending),
+            new OrderBy("UpdatedAt", SortOrder.DESC),
         };
         /// <summary>
         /// Column ordinals are cached on first use, so every later record must come from a result

@@ -12,7 +12,7 @@ namespace CALVATIA.DSP {
     /// </summary>
     public class PatientInformationModel : EntityDbModel<PatientInformation, int> {
         private OrderBy[] _defaultOrderBys = new OrderBy[] {
-            new OrderBy("UpdatedAt", SortOrder.Descending),
+            new OrderBy("UpdatedAt", SortOrder.DESC),
         };
         /// <summary>
         /// Ordinals are cached on first use, so all result sets read through this model must share

@@ -127,7 +127,7 @@ namespace CALVATIA.DSP
                     // response type skips the block and falls through to AssociationReject at the
                     // end.
                     AssociateResponse response = scu.SendAssociateRequest(association);
-                    if (response.ResponseType == AssociateResponseType.AssociateReject)
+                    if (response.ResponseType == AssociateResponseType.Reject)
                     {
                         AssociateReject reject = response as AssociateReject;
                         throw new AssociateRejectException(reject.Result, reject.Source, reject.Reason);
@@ -135,7 +135,7 @@ namespace CALVATIA.DSP
 
                     string filmSessionInstanceUID = "";
                     string filmBoxInstanceUID = "";
-                    if (response.ResponseType == AssociateResponseType.AssociateAccept)
+                    if (response.ResponseType == AssociateResponseType.Acknowledge)
                     {
                         // Reads the well-known Printer SOP Instance to check that the printer is
                         // usable before anything is created. The status is element (0000,0900) of
@@ -240,12 +240,12 @@ namespace CALVATIA.DSP
                         List<string> imageBoxUIDs = new List<string>();
                         List<string> annotationBoxUIDs = new List<string>();
 
-                        // The presence check looks at scu.DataResponse, but the sequence is read
-                        // from result. The image box UIDs are collected in the order the printer
-                        // returns them, and image index i is written to imageBoxUIDs[i].
+                        // The sequence is read from the response data set, scu.DataResponse. The
+                        // image box UIDs are collected in the order the printer returns them, and
+                        // image index i is written to imageBoxUIDs[i].
                         if (scu.DataResponse != null && scu.DataResponse.Contains(0x20100510))
                         {
-                            using (Stream ds = result[0x20100510].Data.GetStream())
+                            using (Stream ds = scu.DataResponse[0x20100510].Data.GetStream())
                             using (ElementReader er = new ElementReader(ds))
                             {
                                 while (ds.Length > ds.Position)
@@ -275,7 +275,7 @@ namespace CALVATIA.DSP
                         // skipped without any error.
                         if (scu.DataResponse != null && scu.DataResponse.Contains(0x20100520))
                         {
-                            using (Stream ds = result[0x20100520].Data.GetStream())
+                            using (Stream ds = scu.DataResponse[0x20100520].Data.GetStream())
                             using (ElementReader er = new ElementReader(ds))
                             {
                                 while (ds.Length > ds.Position)
@@ -400,10 +400,10 @@ namespace CALVATIA.DSP
                             ec = new ElementCreator(0x00280010, "1.2.840.10008.1.2");
                             // Rows and Columns come from the source image, not from the filter
                             // output. The filter must therefore keep the pixel dimensions.
-                            imSaq.Add(ec.Create(false, (float)image.Height));
+                            imSaq.Add(ec.Create(false, (ushort)image.Height));
 
                             ec = new ElementCreator(0x00280011, "1.2.840.10008.1.2");
-                            imSaq.Add(ec.Create(false, (float)image.Width));
+                            imSaq.Add(ec.Create(false, (ushort)image.Width));
 
                             ec = new ElementCreator(0x00280100, "1.2.840.10008.1.2");
                             imSaq.Add(ec.Create(false, (ushort)16));

@@ -15,7 +15,7 @@ namespace CALVATIA.DSP
 	{
 		private OrderBy[] _defaultOrderBys = new []
 		{
-			new OrderBy("No", SortOrder.Ascending)
+			new OrderBy("No", SortOrder.ASC)
 		};
 		protected override OrderBy[] DefaultOrderBys
 		{

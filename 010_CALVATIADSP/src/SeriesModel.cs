@@ -19,9 +19,9 @@ namespace CALVATIA.DSP
 		/// with date and time breaking ties.
 		/// </summary>
 		OrderBy[] _defaultOrderBys = new OrderBy[] {
-			new OrderBy("SeriesNumber", SortOrder.Ascending),
-			new OrderBy("SeriesDate", SortOrder.Ascending),
-			new OrderBy("SeriesTime", SortOrder.Ascending)
+			new OrderBy("SeriesNumber", SortOrder.ASC),
+			new OrderBy("SeriesDate", SortOrder.ASC),
+			new OrderBy("SeriesTime", SortOrder.ASC)
 		};
 
 
@@ -216,7 +216,7 @@ namespace CALVATIA.DSP
 				String columns = this.GetSelectSQLColumns();
 				String sql = $"{columns} WHERE {query}";
 				cmd.CommandText = sql;
-				foreach (var param in this.GetSelectColumnsParameter())
+				foreach (var param in this.GetSelectColumnsParameter() ?? new QueryParameter[0])
 					cmd.AddParameter(param);
 				return cmd.EnumerateRecords<Entities.Series>(this.ToEntity).FirstOrDefault();
 			}, nameof(this.Find));
@@ -264,7 +264,7 @@ namespace CALVATIA.DSP
 				String orders = String.Join(", ", ods.Select(a => ($"a.{a.ToString()}")));
 
 				cmd.CommandText = $"{this.GetSelectSQLColumns()} WHERE {query} ORDER BY {orders}";
-				foreach (var param in this.GetSelectColumnsParameter())
+				foreach (var param in this.GetSelectColumnsParameter() ?? new QueryParameter[0])
 					cmd.AddParameter(param);
 				// The sequence is returned unmaterialized, so rows are read only when the caller
 				// enumerates it.

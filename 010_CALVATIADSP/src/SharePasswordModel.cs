@@ -10,7 +10,7 @@ namespace CALVATIA.DSP
     /// <summary>
     /// Sorts by AccessKey ascending when a query gives no order of its own.
     /// </summary>
-    private OrderBy[] _defaultOrderBys = new[] { new OrderBy("AccessKey", SortOrder.Ascending), };
+    private OrderBy[] _defaultOrderBys = new[] { new OrderBy("AccessKey", SortOrder.ASC), };
     private Dictionary<string, int> _indexies = new Dictionary<string, int>();
 
     protected SharePasswordModel() { }

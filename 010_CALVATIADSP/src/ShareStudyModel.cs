@@ -12,7 +12,7 @@ namespace CALVATIA.DSP
 	{
 		OrderBy[] _defaultOrderBys = new OrderBy[]
 		{
-			 new OrderBy(nameof(Entities.ShareStudy.No), SortOrder.Ascending)
+			 new OrderBy(nameof(Entities.ShareStudy.No), SortOrder.ASC)
 		};
 
 		/// <summary>

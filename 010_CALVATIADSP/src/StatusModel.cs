@@ -12,7 +12,7 @@ namespace CALVATIA.DSP
 	/// </summary>
 	public class StatusModel : EntityDbModel<Status, string>
 	{
-		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("PACS", SortOrder.Desc) };
+		private OrderBy[] _defaultOrderBys = new OrderBy[] { new OrderBy("PACS", SortOrder.DESC) };
 		/// <summary>
 		/// Ordinals are cached from the first record read, so all records must share one column
 		/// layout.

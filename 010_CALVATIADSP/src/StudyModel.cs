@@ -21,8 +21,8 @@ namespace CALVATIA.DSP
         /// </summary>
         private OrderBy[] _defaultOrderBys = new OrderBy[2]
         {
-            new OrderBy("StudyDate", SortOrder.Descending),
-            new OrderBy("StudyTime", SortOrder.Descending)
+            new OrderBy("StudyDate", SortOrder.DESC),
+            new OrderBy("StudyTime", SortOrder.DESC)
         };
 
         /// <summary>
@@ -326,10 +326,10 @@ namespace CALVATIA.DSP
                 // A study counts as shared if either condition holds. The first is an unexpired
                 // study-level share. The second is an unexpired patient-level share for the same
                 // PatientID whose Modalities is NULL, which matches every modality, or contains
-                // the series modality as a substring. For example, Modalities 'CT,MR' matches a
+                // the modality of one of the study's series as a substring. For example, Modalities 'CT,MR' matches a
                 // series with Modality 'CT'. The expiry test compares against @ExpiresAt9999, so
                 // every query built from these columns must bind that parameter.
-                sb.Append("(CASE WHEN EXISTS (SELECT StudyInstanceUID FROM " + shareStudyTable + " s where a.StudyInstanceUID = s.studyinstanceuid AND ExpiresAt >= @ExpiresAt9999) THEN 1 ELSE CASE WHEN EXISTS (SELECT StudyInstanceUID FROM " + sereisTable + " b1 WHERE EXISTS (SELECT PatientID, Modalities FROM " + sharePatientTable + " b2 WHERE a.PatientID = b2.PatientID AND ExpiresAt >= @ExpiresAt9999 AND (b2.Modalities IS NULL or (b2.Modalities LIKE '%' + b1.Modality + '%')))) THEN 1 ELSE 0 END END) AS IsShared FROM " + this.GetPluralizedName() + " a");
+                sb.Append("(CASE WHEN EXISTS (SELECT StudyInstanceUID FROM " + shareStudyTable + " s where a.StudyInstanceUID = s.studyinstanceuid AND ExpiresAt >= @ExpiresAt9999) THEN 1 ELSE CASE WHEN EXISTS (SELECT StudyInstanceUID FROM " + sereisTable + " b1 WHERE a.StudyInstanceUID = b1.StudyInstanceUID AND EXISTS (SELECT PatientID, Modalities FROM " + sharePatientTable + " b2 WHERE a.PatientID = b2.PatientID AND ExpiresAt >= @ExpiresAt9999 AND (b2.Modalities IS NULL or (b2.Modalities LIKE '%' + b1.Modality + '%')))) THEN 1 ELSE 0 END END) AS IsShared FROM " + this.GetPluralizedName() + " a");
             }
 
             if (IsTeleradiologyInstitution || IsTeleradiologyCompany || IsTeleradiologyRadiologist)
@@ -379,14 +379,14 @@ namespace CALVATIA.DSP
             return sb.ToString();
         }
 
-        protected override DbDataParameterValue[] GetSelectColumnsParameter()
+        protected override QueryParameter[] GetSelectColumnsParameter()
         {
             // The names and values match the ones bound inline by the search methods, so both
             // paths satisfy the subqueries in the column list.
-            return new DbDataParameterValue[]
+            return new QueryParameter[]
             {
-                new DbDataParameterValue("Account9999", DbType.String, FavoriteAccount),
-                new DbDataParameterValue("ExpiresAt9999", DbType.DateTime, DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss")),
+                new QueryParameter("Account9999", DbType.String, FavoriteAccount),
+                new QueryParameter("ExpiresAt9999", DbType.DateTime, DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss")),
             };
         }
 

@@ -13,7 +13,7 @@ namespace CALVATIA.DSP
         #region Fields
         private OrderBy[] _defaultOrderBys = new OrderBy[]
         {
-            new OrderBy("OrderNo", SortOrder.Ascending),
+            new OrderBy("OrderNo", SortOrder.ASC),
         };
 
         /// <summary>

@@ -6,7 +6,6 @@ using System.Linq;
 using Dicom;
 using Dicom.Imaging;
 using Dicom.Imaging.Codec;
-using Dicom.IO.Buffer;
 
 using Newtonsoft.Json.Linq;
 

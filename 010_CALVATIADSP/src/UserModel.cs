@@ -17,7 +17,7 @@ namespace CALVATIA.DSP
         #region Fields
         private OrderBy[] _defaultOrderBys = new OrderBy[]
         {
-            new OrderBy("No", SortOrder.Ascending),
+            new OrderBy("No", SortOrder.ASC),
         };
 
         /// <summary>

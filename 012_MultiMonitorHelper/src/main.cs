@@ -29,7 +29,7 @@ namespace MultiMonitorHelper
             string _baseDir = System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
 
             _model = new Model();
-            _model.LogPath = _baseDir + "\\Logs";
+            _model.LogPath = System.IO.Path.Combine(_baseDir, "Logs");
             if (System.IO.Directory.Exists(_model.LogPath) == false)
             {
                 System.IO.Directory.CreateDirectory(_model.LogPath);
@@ -291,7 +291,7 @@ namespace MultiMonitorHelper
             using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false))
             {
                 // A non-null value of any content counts as enabled.
-                return key.GetValue("MultiMonitorHelper") != null;
+                return key?.GetValue("MultiMonitorHelper") != null;
             }
         }
 
@@ -303,7 +303,7 @@ namespace MultiMonitorHelper
         {
             if (enabled)
             {
-                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 {
                     // The path is quoted so that Windows runs it correctly when it contains
                     // spaces.
@@ -312,7 +312,7 @@ namespace MultiMonitorHelper
             }
             else
             {
-                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 {
                     // Passing false means a missing value is not an error when auto-run is already
                     // off.
@@ -332,7 +332,7 @@ namespace MultiMonitorHelper
             if (rb_7days.Checked)
                 _days = 6;
 
-            var strPath = System.Windows.Forms.Application.StartupPath + "\\Logs\\";
+            var strPath = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "Logs") + System.IO.Path.DirectorySeparatorChar;
             string strFileName = "";
             rtxt_log.Text = "";
 
@@ -649,7 +649,7 @@ namespace MultiMonitorHelper
             {
                 // The certificate is copied next to the executable as "ce", the same path
                 // getCertSettings assigns to ce.path.
-                ConnectorNetwork.Info.Cert.saveFL(txt_pfxPath.Text, _baseDir + "\\ce");
+                ConnectorNetwork.Info.Cert.saveFL(txt_pfxPath.Text, System.IO.Path.Combine(_baseDir, "ce"));
             }
 
             // The settings are re-read from the saved file rather than the text boxes, so _url

@@ -514,8 +514,8 @@ namespace CALVATIA.DICOMApp
                 }
                 else
                 {
-                    FieldQuery accountQuery = new FieldQuery("Account", SqlOperator.Equals, account, System.Data.DbType.String);
-                    FieldQuery parentQuery = new FieldQuery("Parent", SqlOperator.Equals, no, System.Data.DbType.Int32);
+                    FieldQuery accountQuery = new FieldQuery("Account", SqlOperator.Equal, account, System.Data.DbType.String);
+                    FieldQuery parentQuery = new FieldQuery("Parent", SqlOperator.Equal, no, System.Data.DbType.Int32);
                     AndQuery andQuery = new AndQuery(accountQuery, parentQuery);
                     return model.FindAll(andQuery, orderBys).ToArray();
                 }
@@ -604,8 +604,8 @@ namespace CALVATIA.DICOMApp
                 }
                 else
                 {
-                    FieldQuery accountQuery = new FieldQuery("Account", SqlOperator.Equals, account, System.Data.DbType.String);
-                    FieldQuery parentQuery = new FieldQuery("Parent", SqlOperator.Equals, no, System.Data.DbType.Int32);
+                    FieldQuery accountQuery = new FieldQuery("Account", SqlOperator.Equal, account, System.Data.DbType.String);
+                    FieldQuery parentQuery = new FieldQuery("Parent", SqlOperator.Equal, no, System.Data.DbType.Int32);
                     AndQuery andQuery = new AndQuery(accountQuery, parentQuery);
                     return model.FindAll(andQuery, orderBys).ToArray();
                 }

@@ -4,11 +4,11 @@ namespace CALVATIA.DICOM3.Net.Util
 {
 	public static class PDUConverter
 	{
-		public static A_ASSOCIATE_RQ_PDU ToPDU(Entities.AssociateRequest request)
+		public static A_ASSOCIATE_RQ_PDU ToPDU(this Entities.AssociateRequest request)
 		{
-			var appCtx = AssociateItemCreator.CreateApplicationContextNameItem(request.ApplicationContextName);
+			var appCtx = AssociateItemCreator.CreateApplicationContextNameItem((string)request.ApplicationContextName);
 			var length = AssociateItemCreator.CreateMaximumLengthSubItem(request.MaximumLength);
-			var uid = AssociateItemCreator.CreateImplementationClassUIDSubItem(request.ImplementationClassUID);
+			var uid = AssociateItemCreator.CreateImplementationClassUIDSubItem((string)request.ImplementationClassUID);
 			var version = AssociateItemCreator.CreateImplementationVersionNameSubItem(request.ImplementationVersionName);
 			var window = AssociateItemCreator.CreateAsynchronousOperationsWindowSubItem(request.MaximumNumberOperationsInvoked, request.MaximumNumberOperationsPerformed);
 			var info = AssociateItemCreator.CreateUserInformationItem(length, uid, window, default, version);
@@ -16,11 +16,11 @@ namespace CALVATIA.DICOM3.Net.Util
 
 			return PDUCreator.CreateA_ASSOCIATE_RQ_PDU(request.ProtocolVersion, request.CalledAETitle, request.CallingAETitle, appCtx, presentationContexts, info);
 		}
-		public static A_ASSOCIATE_AC_PDU ToPDU(Entities.AssociateAcknowledge acknowledge, Entities.AssociateRequest request)
+		public static A_ASSOCIATE_AC_PDU ToPDU(this Entities.AssociateAcknowledge acknowledge, Entities.AssociateRequest request)
 		{
-			var appCtx = AssociateItemCreator.CreateApplicationContextNameItem(acknowledge.ApplicationContextName);
+			var appCtx = AssociateItemCreator.CreateApplicationContextNameItem((string)acknowledge.ApplicationContextName);
 			var length = AssociateItemCreator.CreateMaximumLengthSubItem(acknowledge.MaximumLength);
-			var uid = AssociateItemCreator.CreateImplementationClassUIDSubItem(acknowledge.ImplementationClassUID);
+			var uid = AssociateItemCreator.CreateImplementationClassUIDSubItem((string)acknowledge.ImplementationClassUID);
 			var version = AssociateItemCreator.CreateImplementationVersionNameSubItem(acknowledge.ImplementationVersionName);
 			var info = AssociateItemCreator.CreateUserInformationItem(length, uid, default, acknowledge.SCPSCURoleSelectionSubItems, version);
 			var presentationContexts = acknowledge.AssociateACPresentationContexts.Select(_ => AssociateItemConverter.ToItem(_)).ToList();
@@ -28,11 +28,11 @@ namespace CALVATIA.DICOM3.Net.Util
 			return PDUCreator.CreateA_ASSOCIATE_AC_PDU(acknowledge.ProtocolVersion, request.CalledAETitle, request.CallingAETitle, appCtx, presentationContexts, info);
 		}
 
-		public static A_ASSOCIATE_RJ_PDU ToPDU(Entities.AssociateReject reject) => PDUCreator.CreateA_ASSOCIATE_RJ_PDU((byte)reject.Result, (byte)reject.Source, reject.Reason);
+		public static A_ASSOCIATE_RJ_PDU ToPDU(this Entities.AssociateReject reject) => PDUCreator.CreateA_ASSOCIATE_RJ_PDU((byte)reject.Result, (byte)reject.Source, reject.Reason);
 
-		public static A_ABORT_PDU ToPDU(Entities.Abort abort) => PDUCreator.CreateA_ABORT_PDU((byte)abort.Source, (byte)abort.Reason);
+		public static A_ABORT_PDU ToPDU(this Entities.Abort abort) => PDUCreator.CreateA_ABORT_PDU((byte)abort.Source, (byte)abort.Reason);
 
-		public static Entities.AssociateRequest ToEntity(A_ASSOCIATE_RQ_PDU pdu)
+		public static Entities.AssociateRequest ToEntity(this A_ASSOCIATE_RQ_PDU pdu)
 		{
 			var request = new Entities.AssociateRequest();
 
@@ -85,7 +85,7 @@ namespace CALVATIA.DICOM3.Net.Util
 			return request;
 		}
 
-		public static Entities.AssociateAcknowledge ToEntity(A_ASSOCIATE_AC_PDU pdu)
+		public static Entities.AssociateAcknowledge ToEntity(this A_ASSOCIATE_AC_PDU pdu)
 		{
 			var acknowledge = new Entities.AssociateAcknowledge();
 
@@ -126,7 +126,7 @@ namespace CALVATIA.DICOM3.Net.Util
 			return acknowledge;
 		}
 
-		public static Entities.AssociateReject ToEntity(A_ASSOCIATE_RJ_PDU pdu)
+		public static Entities.AssociateReject ToEntity(this A_ASSOCIATE_RJ_PDU pdu)
 			=> new Entities.AssociateReject()
 			{
 				Result = (Entities.AssociateRejectResult)pdu.Result,
@@ -134,7 +134,7 @@ namespace CALVATIA.DICOM3.Net.Util
 				Reason = pdu.Reason
 			};
 
-		public static Entities.Abort ToEntity(A_ABORT_PDU pdu)
+		public static Entities.Abort ToEntity(this A_ABORT_PDU pdu)
 		{
 			var abort = new Entities.Abort();
 

@@ -9,6 +9,7 @@ namespace CALVATIA.DICOM3.Net.Util
 	{
 		public static IEnumerable<PresentationDataValueItem> Create(byte presentationContextID, IEnumerable<Element> commandElementSet, IEnumerable<Element> dataElementSet, uint maximumLength)
 		{
+			if (maximumLength == 0) maximumLength = int.MaxValue; // 0: no limit (PS3.8)
 			if (commandElementSet != null)
 			{
 				using (var memory = new MemoryStream())
@@ -71,6 +72,7 @@ namespace CALVATIA.DICOM3.Net.Util
 
 		public static IEnumerable<PresentationDataValueItem> Combine(byte presentationContextID, IEnumerable<Element> commandElementSet, IEnumerable<Element> dataElementSet, uint maximumLength)
 		{
+			if (maximumLength == 0) maximumLength = int.MaxValue; // 0: no limit (PS3.8)
 			if (dataElementSet != null)
 			{
 				if (commandElementSet != null)

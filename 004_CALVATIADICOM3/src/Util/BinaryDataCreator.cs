@@ -118,7 +118,7 @@ namespace CALVATIA.DICOM3.Util {
 			if (numbers == null || numbers.Length == 0)
 				return null;
 			var valueSyntax = ValueSyntaxCreator.Create(tagNumber, vr);
-			if (!valueSyntax.ValueType.IsArray && !ValidateValueMultiplicity(valueSyntax.ValueMultiplicity, numbers.Length))
+			if (!valueSyntax.ValueType.IsArray && !ValidateValueMultiplicity(valueSyntax.ValueMultiplicity, vr == VR.AT ? numbers.Length / 2 : numbers.Length))
 				throw new ArgumentOutOfRangeException("numbers.Length");
 			// The buffer is sized exactly as element size times count and is returned whole after
 			// the writer fills it.

@@ -1,5 +1,4 @@
 using CALVATIA.DICOM3.Syntax;
-using CALVATIA.DICOM3.Util.Models;
 using CALVATIA.IO;
 using System;
 using System.Collections.Generic;
@@ -174,41 +173,42 @@ namespace CALVATIA.DICOM3.Util
                 // The result is null when the text does not match the pattern for its VR. A VR
                 // that is not listed below is returned unchecked.
                 string result = data.ToString();
+                string[] values = data.ToStringArray();
 
                 switch (element.VR)
                 {
                     case VR.UI:
-                        if (!ValuePattern.IsUID.IsMatch(result))
+                        if (!values.All(ValuePattern.IsUID.IsMatch))
                             result = null;
 
                         break;
 
                     case VR.DA:
-                        if (!ValuePattern.IsDate.IsMatch(result))
+                        if (!values.All(ValuePattern.IsDate.IsMatch))
                             result = null;
 
                         break;
 
                     case VR.TM:
-                        if (!ValuePattern.IsTime.IsMatch(result))
+                        if (!values.All(ValuePattern.IsTime.IsMatch))
                             result = null;
 
                         break;
 
                     case VR.DT:
-                        if (!ValuePattern.IsDateTime.IsMatch(result))
+                        if (!values.All(ValuePattern.IsDateTime.IsMatch))
                             result = null;
 
                         break;
 
                     case VR.IS:
-                        if (!ValuePattern.IsInteger.IsMatch(result))
+                        if (!values.All(ValuePattern.IsInteger.IsMatch))
                             result = null;
 
                         break;
 
                     case VR.DS:
-                        if (!ValuePattern.IsDecimal.IsMatch(result))
+                        if (!values.All(ValuePattern.IsDecimal.IsMatch))
                             result = null;
 
                         break;

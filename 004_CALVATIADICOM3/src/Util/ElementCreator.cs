@@ -24,6 +24,7 @@ namespace CALVATIA.DICOM3.Util
 			Tag = tag;
 			TransferSyntaxUID = transferSyntaxUID;
 		}
+		public ElementCreator(int tag, string transferSyntaxUID) : this((Tag)(uint)tag, transferSyntaxUID) { }
 		public ElementCreator(string transferSyntaxUID)
 		{
 			TransferSyntaxUID = transferSyntaxUID;

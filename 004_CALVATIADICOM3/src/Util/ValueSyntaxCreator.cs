@@ -61,6 +61,8 @@ namespace CALVATIA.DICOM3.Util
                     return new OBSyntax();
                 case VR.OF:
                     return new OFSyntax();
+                case VR.OD:
+                    return new ODSyntax();
                 case VR.OW:
                     return new OWSyntax();
                 case VR.PN:

@@ -18,7 +18,7 @@ namespace CALVATIA.DSP.Entities
 			this.GroupNumber = element.TagNumber.GroupNumber;
 			this.ElementNumber = element.TagNumber.ElementNumber;
 			// An unknown VR becomes an empty string, not its enum name.
-			this.VR = element.VR == CALVATIA.DICOM3.VR.Unknown ? "" : element.VR.ToString();
+			this.VR = element.VR == CALVATIA.DICOM3.VR.UK ? "" : element.VR.ToString();
 			this.Length = element.Length;
 			// Underscores in the tag name become spaces.
 			this.TagName = element.Tag.ToString().Replace('_', ' ');
@@ -33,7 +33,7 @@ namespace CALVATIA.DSP.Entities
 			else
 			{
 				// Pixel data is skipped so its contents are not read into the tree.
-				if (element.Tag == CALVATIA.DICOM3.Tag.PixelData)
+				if (element.Tag == CALVATIA.DICOM3.Tag.PIXEL_DATA)
 					return;
 
 				var elements = new List<ElementItem>();

@@ -15,6 +15,7 @@ namespace CALVATIA.DSP.Entities
         Deleted = 3,
         DisableRequested = 4,
         DeleteRequested = 5,
+        EnableRequested = 6,
         Waiting = 10
     }
 }

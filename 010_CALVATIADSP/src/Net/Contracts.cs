@@ -1,4 +1,3 @@
-using CALVATIA.DICOM;
 using System;
 
 namespace CALVATIA.DSP.Net

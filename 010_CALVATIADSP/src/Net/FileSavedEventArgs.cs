@@ -15,7 +15,7 @@ namespace CALVATIA.DSP.Net
         {
             FilePath = filePath;
             // Starts as Out_of_Resources, so a handler that never sets Status reports failure.
-            Status = DICOM3.Net.C_STORE_STATUS.Out_of_Resources;
+            Status = DICOM3.Net.C_STORE_STATUS.OutOfResources;
         }
 
         public string FilePath { get; }

@@ -22,7 +22,7 @@ namespace CALVATIA.DSP.Net
             ElementSet = elementSet;
             // Defaults to a failure status, so a handler must set Status explicitly for a query to
             // succeed.
-            Status = DICOM3.Net.C_FIND_STATUS.Out_of_Resources_Unable_to_Process;
+            Status = DICOM3.Net.C_FIND_STATUS.OutOfResources;
             TransferSyntaxUID = transferSyntaxUID;
         }
 

@@ -23,7 +23,7 @@ namespace CALVATIA.DSP.Net
             ElementSet = elementSet;
             // Defaults to a failure status until a handler sets it; the C_FIND status type is used
             // here as well.
-            Status = DICOM3.Net.C_FIND_STATUS.Out_of_Resources_Unable_to_Process;
+            Status = DICOM3.Net.C_FIND_STATUS.OutOfResources;
             TransferSyntaxUID = transferSyntaxUID;
             MoveAETitle = moveAETitle;
         }

@@ -70,7 +70,7 @@ namespace CALVATIA.DSP.Net
 
 			ReceiveAssociateEventArgs e2 = new ReceiveAssociateEventArgs(CalledAETitle.ToString(), CallingAETitle.ToString());
 			this.OnReceiveAssociate(e2);
-			if (e2.Status == A_ASSOCIATE_STATUS.REJECT_PERMANENT)
+			if (e2.Status == A_ASSOCIATE_STATUS.Reject)
 			{
 				AssociateReject res = new AssociateReject();
 				res.Result = e2.Result;
@@ -104,7 +104,7 @@ namespace CALVATIA.DSP.Net
 				// VR syntax is still filled in, since every AC context carries one.
 				if (item.AbstractSyntaxUID.ToString().Length < 16 || item.AbstractSyntaxUID.ToString().Substring(0, 14) != "1.2.840.10008.")
 				{
-					res3.Result = PresentationContextResult.Proposed_langauge_not_supported;
+					res3.Result = PresentationContextResult.ProviderRejectionAbstractSyntaxNotSupported;
 					res3.TransferSyntaxUID = new UID("1.2.840.10008.1.2");
 					this.Info("Presentation: Reject");
 				}
@@ -190,30 +190,30 @@ namespace CALVATIA.DSP.Net
 			ushort messageID = 0;
 			foreach (Element wk in e.MessageCommandSet)
 			{
-				if (wk.Tag == Tag.AffectedSOPClassUID)
+				if (wk.Tag == Tag.AFFECTED_SOP_CLASS_UID)
 					sopClassUID = DataReader.Read(wk).ToString();
-				if (wk.Tag == Tag.MessageID)
+				if (wk.Tag == Tag.MESSAGE_ID)
 					messageID = (ushort)DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.CommandDataSetType)
+				if (wk.Tag == Tag.DATA_SET_TYPE)
 					_ = DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.Priority)
+				if (wk.Tag == Tag.PRIORITY)
 					_ = (ushort)DataReader.Read(wk).ToDoubleArray()[0];
 			}
 
 			ElementSet res = new ElementSet();
 			// Command sets are always encoded implicit VR little endian ("1.2.840.10008.1.2"),
 			// whatever the negotiated data syntax.
-			ElementCreator ec = new ElementCreator(Tag.AffectedSOPClassUID, "1.2.840.10008.1.2");
+			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new UID(sopClassUID)));
-			ec = new ElementCreator(Tag.CommandField, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
 			// 0x8030 is the C-ECHO-RSP command field. 0x0101 in CommandDataSetType means no
 			// dataset follows, and status 0 is success.
 			res.Add(ec.Create(false, new ushort[] { 0x8030 }));
-			ec = new ElementCreator(Tag.MessageIDBeingRespondedTo, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { messageID }));
-			ec = new ElementCreator(Tag.CommandDataSetType, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { 0x0101 }));
-			ec = new ElementCreator(Tag.Status, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { 0 }));
 			// The group-length element (0000,0000) is added last so that GetGroupLength covers
 			// every other command element already in the set.
@@ -221,7 +221,7 @@ namespace CALVATIA.DSP.Net
 			res.Add(ec.Create(new uint[] { res.GetGroupLength(0) }));
 
 			this.Info("Send echo response.");
-			base.SendMessage(e.PresentationContextID, MessageType.COMMAND_SET, res);
+			base.SendMessage(e.PresentationContextID, MessageType.CommandSet, res);
 		}
 
 		public SCPConfig Config { get; }
@@ -268,33 +268,33 @@ namespace CALVATIA.DSP.Net
 			this.ReceiveStorageResult |= CALVATIA.DSP.Net.ReceiveStorageResult.Received;
 			this.ReceiveStorageCount++;
 
-			C_STORE_STATUS result = C_STORE_STATUS.SUCCESS;
+			C_STORE_STATUS result = C_STORE_STATUS.Success;
 			UID sopClassUID = null;
 			UID sopInstanceUID = null;
 			ushort messageID = 0;
 			foreach (Element wk in e.MessageCommandSet)
 			{
-				if (wk.Tag == Tag.AffectedSOPClassUID)
+				if (wk.Tag == Tag.AFFECTED_SOP_CLASS_UID)
 					sopClassUID = new UID(DataReader.Read(wk).ToString());
-				if (wk.Tag == Tag.AffectedSOPInstanceUID)
+				if (wk.Tag == Tag.AFFECTED_SOP_INSTANCE_UID)
 					sopInstanceUID = new UID(DataReader.Read(wk).ToString());
-				if (wk.Tag == Tag.MessageID)
+				if (wk.Tag == Tag.MESSAGE_ID)
 					messageID = (ushort)DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.CommandDataSetType)
+				if (wk.Tag == Tag.DATA_SET_TYPE)
 					_ = DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.Priority)
+				if (wk.Tag == Tag.PRIORITY)
 					_ = (ushort)DataReader.Read(wk).ToDoubleArray()[0];
 			}
 			UID transferSyntaxUID = this.SelectedTransferSyntaxUID(e.PresentationContextID);
 			// A missing or empty class, instance or negotiated syntax UID makes the status
 			// CANNOT_UNDERSTAND. In that case nothing is written to disk.
 			if (sopClassUID == null || sopInstanceUID == null || transferSyntaxUID == null)
-				result = C_STORE_STATUS.CANNOT_UNDERSTAND;
+				result = C_STORE_STATUS.CannotUnderstand;
 			else if (string.IsNullOrEmpty(sopClassUID.ToString()) || string.IsNullOrEmpty(sopInstanceUID.ToString()) || string.IsNullOrEmpty(transferSyntaxUID.ToString()))
-				result = C_STORE_STATUS.CANNOT_UNDERSTAND;
+				result = C_STORE_STATUS.CannotUnderstand;
 
 			ElementCreator ec;
-			if (result == C_STORE_STATUS.SUCCESS)
+			if (result == C_STORE_STATUS.Success)
 			{
 				UID ciUid = this.GetCallingImplementationClassUID();
 				if (ciUid == null)
@@ -310,19 +310,19 @@ namespace CALVATIA.DSP.Net
 				// negotiated transfer syntax is recorded so a reader knows how the body is
 				// encoded.
 				ElementSet ds2 = e.MessageDataSet;
-				ec = new ElementCreator(Tag.TransferSyntaxUID, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, "1.2.840.10008.1.2.1");
 				ds2.Add(ec.Create(transferSyntaxUID));
-				ec = new ElementCreator(Tag.MediaStorageSOPClassUID, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, "1.2.840.10008.1.2.1");
 				ds2.Add(ec.Create(sopClassUID));
-				ec = new ElementCreator(Tag.MediaStorageSOPInstanceUID, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, "1.2.840.10008.1.2.1");
 				ds2.Add(ec.Create(sopInstanceUID));
-				ec = new ElementCreator(Tag.ImplementationClassUID, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, "1.2.840.10008.1.2.1");
 				ds2.Add(ec.Create(ciUid));
-				ec = new ElementCreator(Tag.ImplementationVersionName, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, "1.2.840.10008.1.2.1");
 				ds2.Add(ec.Create("", StringVR.SH, ciName));
-				ec = new ElementCreator(Tag.FileMetaInformationVersion, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.FILE_META_INFORMATION_VERSION, "1.2.840.10008.1.2.1");
 				ds2.Add(ec.Create(false, new FileMetaInformationVersion().ToBinary()));
-				ec = new ElementCreator(Tag.SourceApplicationEntityTitle, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, "1.2.840.10008.1.2.1");
 				ds2.Add(ec.Create(aeTitle));
 				// The 0002 group length must be computed after all other meta elements are added,
 				// or it would undercount.
@@ -347,7 +347,7 @@ namespace CALVATIA.DSP.Net
 						ew.Flush();
 					}
 					if (!File.Exists(path))
-						result = C_STORE_STATUS.OUT_OF_RESOURCES;
+						result = C_STORE_STATUS.OutOfResources;
 				}
 				else
 				{
@@ -362,33 +362,41 @@ namespace CALVATIA.DSP.Net
 						ew.Flush();
 					}
 					if (!File.Exists(path))
-						result = C_STORE_STATUS.OUT_OF_RESOURCES;
+						result = C_STORE_STATUS.OutOfResources;
+					else
+					{
+						// The saved file is handed to the FileSaved handlers, whose status
+						// becomes the C-STORE-RSP status.
+						FileSavedEventArgs e3 = new FileSavedEventArgs(path);
+						this.OnFileSaved(e3);
+						result = e3.Status;
+					}
 				}
 			}
 
-			if (result != C_STORE_STATUS.SUCCESS)
+			if (result != C_STORE_STATUS.Success)
 				this.ReceiveStorageResult |= CALVATIA.DSP.Net.ReceiveStorageResult.Failed;
 
 			ElementSet res = new ElementSet();
 			// AffectedSOPClassUID and AffectedSOPInstanceUID are copied straight from the request.
 			// First throws if the request lacks either, even though the missing-UID case above was
 			// already mapped to a status.
-			res.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AffectedSOPClassUID));
-			ec = new ElementCreator(Tag.CommandField, "1.2.840.10008.1.2");
+			res.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_CLASS_UID));
+			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
 			// 0x8001 is the C-STORE-RSP command field.
 			res.Add(ec.Create(false, new ushort[] { 0x8001 }));
-			ec = new ElementCreator(Tag.MessageIDBeingRespondedTo, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { messageID }));
-			ec = new ElementCreator(Tag.CommandDataSetType, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { 0x0101 }));
-			ec = new ElementCreator(Tag.Status, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { (ushort)result }));
-			res.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AffectedSOPInstanceUID));
+			res.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_INSTANCE_UID));
 			ec = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new uint[] { res.GetGroupLength(0) }));
 
 			this.Info("Send storage response.");
-			base.SendMessage(e.PresentationContextID, MessageType.COMMAND_SET, res);
+			base.SendMessage(e.PresentationContextID, MessageType.CommandSet, res);
 		}
 
 		public event EventHandler<ReceiveQueryEventArgs> ReceiveQuery;
@@ -407,13 +415,13 @@ namespace CALVATIA.DSP.Net
 			ushort messageID = 0;
 			foreach (Element wk in e.MessageCommandSet)
 			{
-				if (wk.Tag == Tag.AffectedSOPClassUID)
+				if (wk.Tag == Tag.AFFECTED_SOP_CLASS_UID)
 					sopClassUID = DataReader.Read(wk).ToString();
-				if (wk.Tag == Tag.MessageID)
+				if (wk.Tag == Tag.MESSAGE_ID)
 					messageID = (ushort)DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.CommandDataSetType)
+				if (wk.Tag == Tag.DATA_SET_TYPE)
 					_ = DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.Priority)
+				if (wk.Tag == Tag.PRIORITY)
 					_ = (ushort)DataReader.Read(wk).ToDoubleArray()[0];
 			}
 
@@ -422,42 +430,42 @@ namespace CALVATIA.DSP.Net
 			// and fails if it is absent.
 			CodeString level = new CodeString("WORKLIST");
 			if (sopClassUID != "1.2.840.10008.5.1.4.31")
-				level = new CodeString(DataReader.Read(e.MessageDataSet[Tag.QueryRetrieveLevel]).ToString());
+				level = new CodeString(DataReader.Read(e.MessageDataSet[Tag.QUERY_RETRIEVE_LEVEL]).ToString());
 
 			ReceiveQueryEventArgs e2 = new ReceiveQueryEventArgs(level, e.MessageDataSet, transferSyntaxUID);
 			this.OnReceiveQuery(e2);
 
-			if (e2.Status == C_FIND_STATUS.SUCCESS)
+			if (e2.Status == C_FIND_STATUS.Success)
 			{
 				foreach (ElementSet item in e2.Results)
 				{
 					// Each match goes out as a pending response (0xFF00) with a dataset attached.
 					// One final response with no dataset then carries the handler's status, so an
 					// empty result set yields just the final message.
-					ElementSet res2 = this.CreateFindCommandSet(sopClassUID, messageID, CommandDataSetType.DataSet, 0xff00);
+					ElementSet res2 = this.CreateFindCommandSet(sopClassUID, messageID, CommandDataSetType.Exists, 0xff00);
 					this.Info("Send find data response.");
 					base.SendMessage(e.PresentationContextID, res2, item);
 				}
 			}
 
-			ElementSet res = this.CreateFindCommandSet(sopClassUID, messageID, CommandDataSetType.None, (ushort)e2.Status);
+			ElementSet res = this.CreateFindCommandSet(sopClassUID, messageID, CommandDataSetType.Null, (ushort)e2.Status);
 			this.Info("Send find response.");
-			base.SendMessage(e.PresentationContextID, MessageType.COMMAND_SET, res);
+			base.SendMessage(e.PresentationContextID, MessageType.CommandSet, res);
 		}
 
 		private ElementSet CreateFindCommandSet(string sopClassUID, ushort messageID, CommandDataSetType commandDataSetType, ushort status)
 		{
 			ElementSet res = new ElementSet();
-			ElementCreator ec = new ElementCreator(Tag.AffectedSOPClassUID, "1.2.840.10008.1.2");
+			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new UID(sopClassUID)));
-			ec = new ElementCreator(Tag.CommandField, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
 			// 0x8020 is the C-FIND-RSP command field.
 			res.Add(ec.Create(false, new ushort[] { 0x8020 }));
-			ec = new ElementCreator(Tag.MessageIDBeingRespondedTo, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { messageID }));
-			ec = new ElementCreator(Tag.CommandDataSetType, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { (ushort)commandDataSetType }));
-			ec = new ElementCreator(Tag.Status, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { status }));
 			ec = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new uint[] { res.GetGroupLength(0) }));
@@ -501,20 +509,29 @@ namespace CALVATIA.DSP.Net
 			string moveDestination = "";
 			foreach (Element wk in e.MessageCommandSet)
 			{
-				if (wk.Tag == Tag.AffectedSOPClassUID)
+				if (wk.Tag == Tag.AFFECTED_SOP_CLASS_UID)
 					sopClassUID = DataReader.Read(wk).ToString();
-				if (wk.Tag == Tag.MessageID)
+				if (wk.Tag == Tag.MESSAGE_ID)
 					messageID = (ushort)DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.CommandDataSetType)
+				if (wk.Tag == Tag.DATA_SET_TYPE)
 					_ = DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.Priority)
+				if (wk.Tag == Tag.PRIORITY)
 					_ = (ushort)DataReader.Read(wk).ToDoubleArray()[0];
-				if (wk.Tag == Tag.MoveDestination)
+				if (wk.Tag == Tag.MOVE_DESTINATION)
 					moveDestination = DataReader.Read(wk).ToString();
 			}
 
-			ReceiveRetrieveEventArgs e2 = new ReceiveRetrieveEventArgs(new CodeString(DataReader.Read(e.MessageDataSet[Tag.QueryRetrieveLevel]).ToString()), e.MessageDataSet, transferSyntaxUID, new ApplicationEntity(moveDestination));
+			ReceiveRetrieveEventArgs e2 = new ReceiveRetrieveEventArgs(new CodeString(DataReader.Read(e.MessageDataSet[Tag.QUERY_RETRIEVE_LEVEL]).ToString()), e.MessageDataSet, transferSyntaxUID, new ApplicationEntity(moveDestination));
 			this.OnReceiveRetrieve(e2);
+			// A failed handler or no matching file ends the move at once with a final response:
+			// the handler's failure status, or success with no sub-operations.
+			if (e2.Status != C_FIND_STATUS.Success || e2.Items == null || !e2.Items.Any())
+			{
+				ElementSet res0 = this.CreateMoveCommandSet(sopClassUID, messageID, CommandDataSetType.Null, (ushort)e2.Status, 0, 0, 0, 0);
+				this.Info("Send move response.");
+				base.SendMessage(e.PresentationContextID, MessageType.CommandSet, res0);
+				return;
+			}
 
 			// The retrieve handler must set the destination address and port. The move target is
 			// found from those values, not from the AE title alone.
@@ -608,9 +625,14 @@ namespace CALVATIA.DSP.Net
 							{
 								failed++;
 								count--;
-								ElementSet res3 = this.CreateMoveCommandSet(sopClassUID, messageID, CommandDataSetType.None, prefix, (ushort)count, (ushort)completed, (ushort)failed, (ushort)warning);
+								if (count == 0)
+								{
+									prefix = 0x0000;
+									s.SendReleaseRequest();
+								}
+								ElementSet res3 = this.CreateMoveCommandSet(sopClassUID, messageID, CommandDataSetType.Null, prefix, (ushort)count, (ushort)completed, (ushort)failed, (ushort)warning);
 								this.Info("Faild ChangeTransferSyntax -> Send move response.");
-								base.SendMessage(e.PresentationContextID, MessageType.COMMAND_SET, res3);
+								base.SendMessage(e.PresentationContextID, MessageType.CommandSet, res3);
 								continue;
 							}
 							else
@@ -633,7 +655,7 @@ namespace CALVATIA.DSP.Net
 							scuMessageId++;
 							if (scuMessageId > 255)
 								scuMessageId = 1;
-							string res3 = DataReader.Read(s.SendStorageRequest(scuMessageId, ds)[Tag.Status]).ToString();
+							string res3 = DataReader.Read(s.SendStorageRequest(scuMessageId, ds)[Tag.STATUS]).ToString();
 							this.Info("SCU receive storage response: " + res3.ToString());
 							// Only status "0" counts as completed. Warning statuses are counted as
 							// failures, and warning stays zero.
@@ -644,9 +666,8 @@ namespace CALVATIA.DSP.Net
 							count--;
 							// When the last item finishes, the status switches from pending
 							// (0xFF00) to success. The outgoing association is released before the
-							// final response goes out. If the last item failed conversion, count
-							// reaches zero on that path instead, and neither the release nor the
-							// status switch happens.
+							// final response goes out; a last item that failed conversion does the
+							// same on its own path.
 							if (count == 0)
 							{
 								prefix = 0x0000;
@@ -655,9 +676,9 @@ namespace CALVATIA.DSP.Net
 						}
 						// One progress response is sent per item, carrying the remaining,
 						// completed and failed counts.
-						ElementSet res2 = this.CreateMoveCommandSet(sopClassUID, messageID, CommandDataSetType.None, prefix, (ushort)count, (ushort)completed, (ushort)failed, (ushort)warning);
+						ElementSet res2 = this.CreateMoveCommandSet(sopClassUID, messageID, CommandDataSetType.Null, prefix, (ushort)count, (ushort)completed, (ushort)failed, (ushort)warning);
 						this.Info("Send move response.");
-						base.SendMessage(e.PresentationContextID, MessageType.COMMAND_SET, res2);
+						base.SendMessage(e.PresentationContextID, MessageType.CommandSet, res2);
 					}
 
 					// The transcoded copies are removed after the loop. A failure to delete is
@@ -677,25 +698,25 @@ namespace CALVATIA.DSP.Net
 		private ElementSet CreateMoveCommandSet(string sopClassUID, ushort messageID, CommandDataSetType commandDataSetType, ushort status, ushort remaining, ushort completed, ushort failed, ushort warning)
 		{
 			ElementSet res = new ElementSet();
-			ElementCreator ec = new ElementCreator(Tag.AffectedSOPClassUID, "1.2.840.10008.1.2");
+			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new UID(sopClassUID)));
-			ec = new ElementCreator(Tag.CommandField, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
 			// 0x8021 is the C-MOVE-RSP command field. The status argument carries either pending
 			// (0xFF00) or success (0x0000).
 			res.Add(ec.Create(false, new ushort[] { 0x8021 }));
-			ec = new ElementCreator(Tag.MessageIDBeingRespondedTo, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { messageID }));
-			ec = new ElementCreator(Tag.CommandDataSetType, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { (ushort)commandDataSetType }));
-			ec = new ElementCreator(Tag.Status, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { status }));
-			ec = new ElementCreator(Tag.NumberOfRemainingSuboperations, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.NUMBER_OF_REMAINING_SUBOPERATIONS, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { remaining }));
-			ec = new ElementCreator(Tag.NumberOfCompletedSuboperations, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.NUMBER_OF_COMPLETED_SUBOPERATIONS, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { completed }));
-			ec = new ElementCreator(Tag.NumberOfFailedSuboperations, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.NUMBER_OF_FAILED_SUBOPERATIONS, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { failed }));
-			ec = new ElementCreator(Tag.NumberOfWarningSuboperations, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.NUMBER_OF_WARNING_SUBOPERATIONS, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { warning }));
 			ec = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new uint[] { res.GetGroupLength(0) }));

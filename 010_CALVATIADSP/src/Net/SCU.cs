@@ -90,26 +90,26 @@ namespace CALVATIA.DSP.Net
 
             ElementSet eset = new ElementSet();
 
-            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new UID("1.2.840.10008.1.1")));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // 0x0030 is the C-ECHO-RQ command field.
             eset.Add(creator.Create(false, new ushort[] { 0x0030 }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // 0x0101 tells the peer that no data set follows the command.
             eset.Add(creator.Create(false, new ushort[] { 0x0101 }));
 
             // The group length is added last so it counts every other command element but not
             // itself; an element added after this would be left out of the length.
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
 
-            SendMessage(pcID, MessageType.COMMAND, eset);
+            SendMessage(pcID, MessageType.CommandSet, eset);
 
             // Blocks until a response arrives; the overridden handler stores it in
             // MessageResponse.
@@ -161,7 +161,7 @@ namespace CALVATIA.DSP.Net
 
             // Data sets without a transfer syntax element are taken to be Implicit VR Little
             // Endian.
-            var transferSyntax = new UID(TransferSyntaxUID.ImplicitVRLittleEndian);
+            var transferSyntax = new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             if (elementSet.Contains(Tag.TRANSFER_SYNTAX_UID))
                 transferSyntax = new UID(DataReader.Read(elementSet[Tag.TRANSFER_SYNTAX_UID]).ToString());
 
@@ -180,28 +180,28 @@ namespace CALVATIA.DSP.Net
 
             ElementSet eset = new ElementSet();
 
-            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopClass));
 
-            creator = new ElementCreator(Tag.AFFECTED_SOP_INSTNACE_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.AFFECTED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopInstanceUID));
             
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // 0x0001 is the C-STORE-RQ command field.
             eset.Add(creator.Create(false, new ushort[] { 0x0001 }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // Any value other than 0x0101 means a data set follows the command.
             eset.Add(creator.Create(false, new ushort[] { 0x0202 }));
 
-            creator = new ElementCreator(Tag.PRIORITY, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.PRIORITY, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // Priority 0x0000 is medium.
             eset.Add(creator.Create(false, new ushort[] { 0x0000 }));
 
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
                          
             // Only elements from group 0x0008 up are sent, which drops group 0000 command and
@@ -238,9 +238,9 @@ namespace CALVATIA.DSP.Net
         /// </summary>
         private UID CreateFindSOPClassUID(QueryRoot queryRoot)
         {
-            // QueryRoot.PATIENT selects the first UID; every other root falls through to the
-            // second.
-            if (queryRoot == QueryRoot.PATIENT)
+            // The Study Root UID goes to StudyRootQuery; every other root falls through to the
+            // Patient Root UID.
+            if (queryRoot == QueryRoot.StudyRootQuery)
                 return new UID("1.2.840.10008.5.1.4.1.2.2.1");
             return new UID("1.2.840.10008.5.1.4.1.2.1.1");
         }
@@ -268,22 +268,22 @@ namespace CALVATIA.DSP.Net
 
             ElementCreator creator;
 
-            creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopClassUID));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.C_FIND_RQ }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { 0x0202 }));
 
-            creator = new ElementCreator(Tag.PRIORITY, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.PRIORITY, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { 0x0000 }));
 
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
 
             // Group 0000 and 0002 elements are left out of the identifier; only the query keys are
@@ -291,9 +291,9 @@ namespace CALVATIA.DSP.Net
             var query = elementSet.Where(e => e.TagNumber.GroupNumber >= 0x0008);
 
             // The command must go before its data set, as the peer reads them in that order.
-            SendMessage(pcID, MessageType.COMMAND, eset);
+            SendMessage(pcID, MessageType.CommandSet, eset);
 
-            SendMessage(pcID, MessageType.DATA, query);
+            SendMessage(pcID, MessageType.DataSet, query);
 
             // Status 0xFF00 means pending, a match with more to follow, so reading goes on until a
             // final status comes. Each pending response overwrites the last, so on return
@@ -329,9 +329,9 @@ namespace CALVATIA.DSP.Net
         /// </summary>
         private UID CreateMoveSOPClassUID(QueryRoot queryRoot)
         {
-            // Same mapping as for C-FIND: PATIENT takes the first UID and every other root the
-            // second.
-            if (queryRoot == QueryRoot.PATIENT)
+            // Same mapping as for C-FIND: StudyRootQuery takes the Study Root UID and every other
+            // root the Patient Root UID.
+            if (queryRoot == QueryRoot.StudyRootQuery)
                 return new UID("1.2.840.10008.5.1.4.1.2.2.2");
             return new UID("1.2.840.10008.5.1.4.1.2.1.2");
         }
@@ -356,34 +356,34 @@ namespace CALVATIA.DSP.Net
 
             ElementCreator creator;
 
-            creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopClassUID));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.C_MOVE_RQ }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { 0x0202 }));
 
-            creator = new ElementCreator(Tag.PRIORITY, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.PRIORITY, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { 0x0000 }));
 
-            creator = new ElementCreator(Tag.MOVE_DESTINATION, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MOVE_DESTINATION, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // The AE title that the server sends the matched instances to; the move sub-operations
             // come over that peer's own association, not this one.
             eset.Add(creator.Create(new ApplicationEntity[] { new ApplicationEntity(moveAE) }));
 
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
 
             var query = elementSet.Where(e => e.TagNumber.GroupNumber >= 0x0008);
 
-            SendMessage(pcID, MessageType.COMMAND, eset);
+            SendMessage(pcID, MessageType.CommandSet, eset);
 
-            SendMessage(pcID, MessageType.DATA, query);
+            SendMessage(pcID, MessageType.DataSet, query);
 
             // Pending statuses (0xFF00) report sub-operation progress; reading stops at the first
             // non-pending status.
@@ -428,26 +428,26 @@ namespace CALVATIA.DSP.Net
 
             ElementCreator creator;
 
-            creator = new ElementCreator(Tag.REQUESTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.REQUESTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopClassUID));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.N_GET_RQ }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // N-GET sends no data set, only the command.
             eset.Add(creator.Create(false, new ushort[] { 0x0101 }));
 
-            creator = new ElementCreator(Tag.REQUESTED_SOP_INST_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.REQUESTED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopInstanceUID));
 
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
 
-            SendMessage(pcID, MessageType.COMMAND, eset);
+            SendMessage(pcID, MessageType.CommandSet, eset);
 
             base.Read();
 
@@ -483,30 +483,30 @@ namespace CALVATIA.DSP.Net
 
             ElementCreator creator;
 
-            creator = new ElementCreator(Tag.REQUESTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.REQUESTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopClassUID));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.N_SET_RQ }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { 0x0202 }));
 
-            creator = new ElementCreator(Tag.REQUESTED_SOP_INST_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.REQUESTED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopInstanceUID));
 
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
 
             // Group 0000 and 0002 elements are removed so the modification list holds only
             // attribute elements.
             var query = elementSet.Where(e => e.TagNumber.GroupNumber >= 0x0008);
 
-            SendMessage(pcID, MessageType.COMMAND, eset);
-            SendMessage(pcID, MessageType.DATA, query);
+            SendMessage(pcID, MessageType.CommandSet, eset);
+            SendMessage(pcID, MessageType.DataSet, query);
 
             base.Read();
 
@@ -539,31 +539,31 @@ namespace CALVATIA.DSP.Net
 
             ElementCreator creator;
 
-            creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopClassUID));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.N_CREATE_RQ }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { 0x0202 }));
 
-            creator = new ElementCreator(Tag.AFFECTED_SOP_INSTNACE_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.AFFECTED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // N-CREATE names the new instance with Affected SOP Instance UID rather than the
             // Requested tag used by N-GET, N-SET, N-ACTION and N-DELETE.
             eset.Add(creator.Create(sopInstanceUID));
 
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
 
             var query = elementSet.Where(e => e.TagNumber.GroupNumber >= 0x0008);
 
-            SendMessage(pcID, MessageType.COMMAND, eset);
+            SendMessage(pcID, MessageType.CommandSet, eset);
 
-            SendMessage(pcID, MessageType.DATA, query);
+            SendMessage(pcID, MessageType.DataSet, query);
 
             base.Read();
 
@@ -604,33 +604,33 @@ namespace CALVATIA.DSP.Net
 
             ElementCreator creator;
 
-            creator = new ElementCreator(Tag.REQUESTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.REQUESTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopClassUID));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.N_ACTION_RQ }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { 0x0202 }));
 
-            creator = new ElementCreator(Tag.REQUESTED_SOP_INST_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.REQUESTED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopInstanceUID));
 
             // The meaning of actionID is set by the SOP class, not by this method.
-            creator = new ElementCreator(Tag.ACTION_TYPE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.ACTION_TYPE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { actionID }));
 
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
 
             var query = elementSet.Where(e => e.TagNumber.GroupNumber >= 0x0008);
 
-            SendMessage(pcID, MessageType.COMMAND, eset);
+            SendMessage(pcID, MessageType.CommandSet, eset);
 
-            SendMessage(pcID, MessageType.DATA, query);
+            SendMessage(pcID, MessageType.DataSet, query);
 
             base.Read();
 
@@ -665,26 +665,26 @@ namespace CALVATIA.DSP.Net
 
             ElementCreator creator;
 
-            creator = new ElementCreator(Tag.REQUESTED_SOP_CLASS_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.REQUESTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopClassUID));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.N_DELETE_RQ }));
 
-            creator = new ElementCreator(Tag.MESSEAGE_ID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.COMMAND_DATA_SET_TYPE, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // 0x0101: N-DELETE carries no data set.
             eset.Add(creator.Create(false, new ushort[] { 0x0101 }));
 
-            creator = new ElementCreator(Tag.REQUESTED_SOP_INST_UID, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.REQUESTED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(sopInstanceUID));
 
-            creator = new ElementCreator(Tag.COMMAND_GROUP_LENGTH, TransferSyntaxUID.ImplicitVRLittleEndian);
+            creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
 
-            SendMessage(pcID, MessageType.COMMAND, eset);
+            SendMessage(pcID, MessageType.CommandSet, eset);
 
             base.Read();
 

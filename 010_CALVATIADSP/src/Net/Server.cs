@@ -5,6 +5,7 @@ using CALVATIA.DICOM3.Util;
 using CALVATIA.DSP.Entities;
 using CALVATIA.ServiceModel;
 using System;
+using DateTime = System.DateTime;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
@@ -170,8 +171,8 @@ namespace CALVATIA.DSP.Net
 
             if (scp.Config.Provider.IsAnonymous == false && e.CalledAETitle != scp.Config.Provider.AETitle)
             {
-                e.Status = A_ASSOCIATE_STATUS.Rejected;
-                e.Result = AssociateRejectResult.Permanent;
+                e.Status = A_ASSOCIATE_STATUS.Reject;
+                e.Result = AssociateRejectResult.RejectedPermanent;
                 e.Source = AssociateRejectSource.ServiceUser;
                 e.Reason = (ushort)AssociateRejectServiceUserReason.CalledAETitleNotRecognized;
 
@@ -192,8 +193,8 @@ namespace CALVATIA.DSP.Net
 
             if (scp.Config.Provider.AllowAnonymousUsers == false && usr == null)
             {
-                e.Status = A_ASSOCIATE_STATUS.Rejected;
-                e.Result = AssociateRejectResult.Permanent;
+                e.Status = A_ASSOCIATE_STATUS.Reject;
+                e.Result = AssociateRejectResult.RejectedPermanent;
                 e.Source = AssociateRejectSource.ServiceUser;
                 e.Reason = (ushort)AssociateRejectServiceUserReason.CallingAETitleNotRecognized;
 
@@ -213,28 +214,28 @@ namespace CALVATIA.DSP.Net
                 var result = api.AddUser(usr);
                 if (result == -1)
                 {
-                    e.Status = A_ASSOCIATE_STATUS.Rejected;
-                    e.Result = AssociateRejectResult.Permanent;
+                    e.Status = A_ASSOCIATE_STATUS.Reject;
+                    e.Result = AssociateRejectResult.RejectedPermanent;
                     e.Source = AssociateRejectSource.ServiceProviderPresentationRelatedFunction;
-                    e.Reason = (ushort)AssociateRejectServiceProviderPresentationRelatedFunctionReason.MaxNumberOfDicomDevice;
+                    e.Reason = (ushort)AssociateRejectServiceProviderPresentationRelatedFunctionReason.LocalLimitExceeded;
 
-                    var wmessage_pre = "AssociateReject: " + AssociateRejectServiceProviderPresentationRelatedFunctionReason.MaxNumberOfDicomDevice.ToString() + "->MaxNumberOfDicomDevice";
+                    var wmessage_pre = "AssociateReject: " + AssociateRejectServiceProviderPresentationRelatedFunctionReason.LocalLimitExceeded.ToString() + "->MaxNumberOfDicomDevice";
                     Warning(api, wmessage_pre, "SCP_ReceiveAssociate");
                     return;
                 }
                 else if (result == 0)
                 {
-                    e.Status = A_ASSOCIATE_STATUS.Rejected;
-                    e.Result = AssociateRejectResult.Permanent;
+                    e.Status = A_ASSOCIATE_STATUS.Reject;
+                    e.Result = AssociateRejectResult.RejectedPermanent;
                     e.Source = AssociateRejectSource.ServiceProviderACSERelatedFunction;
-                    e.Reason = (ushort)AssociateRejectServiceProviderACSERelatedFunctionReason.NotSpecified;
+                    e.Reason = (ushort)AssociateRejectServiceProviderACSERelatedFunctionReason.NoReasonGiven;
 
-                    var wmessage_act = "AssociateReject: " + AssociateRejectServiceProviderACSERelatedFunctionReason.NotSpecified.ToString() + "->Could not add new user.";
+                    var wmessage_act = "AssociateReject: " + AssociateRejectServiceProviderACSERelatedFunctionReason.NoReasonGiven.ToString() + "->Could not add new user.";
                     Warning(api, wmessage_act, "SCP_ReceiveAssociate");
                     return;
                 }
             }
-            e.Status = A_ASSOCIATE_STATUS.Accepted;
+            e.Status = A_ASSOCIATE_STATUS.Acknowledge;
         }
         private void SCP_ReceiveStorage(object sender, ReceiveStorageEventArgs e)
         {
@@ -323,16 +324,16 @@ namespace CALVATIA.DSP.Net
                     status = C_STORE_STATUS.Success;
                     break;
                 case ImportStatus.CouldNotRead:
-                    status = C_STORE_STATUS.FailedWithCannotUnderstand;
+                    status = C_STORE_STATUS.CannotUnderstand;
                     break;
                 case ImportStatus.SourceNotFound:
                 case ImportStatus.CouldNotSaveFileMain:
                 case ImportStatus.CouldNotSaveDB:
                 case ImportStatus.LimitOver:
-                    status = C_STORE_STATUS.FailedWithOutOfResources;
+                    status = C_STORE_STATUS.OutOfResources;
                     break;
                 default:
-                    status = C_STORE_STATUS.FailedWithCannotUnderstand;
+                    status = C_STORE_STATUS.CannotUnderstand;
                     break;
             }
 
@@ -381,7 +382,7 @@ namespace CALVATIA.DSP.Net
             {
                 var message = "FailedToMoveData: An error occurred while preparing the data.";
                 Error(api, message, ex, "SCP_ReceiveRetrieve");
-                status = C_FIND_STATUS.FailedWithOutOfResources;
+                status = C_FIND_STATUS.OutOfResources;
             }
 
             e.Status = status;
@@ -525,7 +526,7 @@ namespace CALVATIA.DSP.Net
 
                                 break;
                             default:
-                                status = C_FIND_STATUS.FailedWithCannotUnderstand;
+                                status = C_FIND_STATUS.CannotUnderstand;
                                 break;
                         }
                     }
@@ -536,7 +537,7 @@ namespace CALVATIA.DSP.Net
             {
                 var message = "FailedToFindData: An error occurred while preparing the data.";
                 Error(api, message, ex, "SCP_ReceiveQuery");
-                status = C_FIND_STATUS.FailedWithOutOfResources;
+                status = C_FIND_STATUS.OutOfResources;
             }
 
             e.Status = status;
@@ -545,11 +546,11 @@ namespace CALVATIA.DSP.Net
         private ElementSet ToElementSet(Instance instance, string transferSyntaxUID)
         {
             var result = new ElementSet();
-            var ec = new ElementCreator(Tag.SOPInstanceUID, transferSyntaxUID);
+            var ec = new ElementCreator(Tag.SOP_INSTANCE_UID, transferSyntaxUID);
             result.Add(ec.Create(new UID(instance.SOPInstanceUID)));
-            ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            ec = new ElementCreator(Tag.QUERY_RETRIEVE_LEVEL, transferSyntaxUID);
             result.Add(ec.Create(QueryRetrieveLevel.Image));
-            ec = new ElementCreator(Tag.InstanceNumber, transferSyntaxUID);
+            ec = new ElementCreator(Tag.INSTANCE_NUMBER, transferSyntaxUID);
             if (instance.InstanceNumber != null)
             {
                 result.Add(ec.Create(new IntegerString(instance.InstanceNumber.Value)));
@@ -564,13 +565,13 @@ namespace CALVATIA.DSP.Net
         private ElementSet ToElementSet(Series series, string transferSyntaxUID)
         {
             var result = new ElementSet();
-            var ec = new ElementCreator(Tag.SeriesInstanceUID, transferSyntaxUID);
+            var ec = new ElementCreator(Tag.SERIES_INSTANCE_UID, transferSyntaxUID);
             result.Add(ec.Create(new UID(series.SeriesInstanceUID)));
-            ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            ec = new ElementCreator(Tag.QUERY_RETRIEVE_LEVEL, transferSyntaxUID);
             result.Add(ec.Create(QueryRetrieveLevel.Series));
-            ec = new ElementCreator(Tag.NumberOfSeriesRelatedInstances, transferSyntaxUID);
+            ec = new ElementCreator(Tag.NUMBER_OF_SERIES_RELATED_INSTANCES, transferSyntaxUID);
             result.Add(ec.Create(new IntegerString(series.NumberOfSeriesRelatedInstances)));
-            ec = new ElementCreator(Tag.SeriesNumber, transferSyntaxUID);
+            ec = new ElementCreator(Tag.SERIES_NUMBER, transferSyntaxUID);
             if (series.SeriesNumber != null)
             {
                 result.Add(ec.Create(new IntegerString(series.SeriesNumber.Value)));
@@ -586,12 +587,12 @@ namespace CALVATIA.DSP.Net
                 var splits = series.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 if (splits != null && splits.Length > 0)
                 {
-                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    ec = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, transferSyntaxUID);
                     result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
                 }
             }
 
-            ec = new ElementCreator(Tag.SeriesDescription, transferSyntaxUID);
+            ec = new ElementCreator(Tag.SERIES_DESCRIPTION, transferSyntaxUID);
             if (!String.IsNullOrEmpty(series.SeriesDescription))
             {
                 result.Add(ec.Create(series.SpecificCharacterSet, StringVR.LO, series.SeriesDescription.Replace('\r', ' ').Replace('\n', ' ')));
@@ -602,7 +603,7 @@ namespace CALVATIA.DSP.Net
                 result.Add(ec.Create());
             }
     
-            ec = new ElementCreator(Tag.Modality, transferSyntaxUID);
+            ec = new ElementCreator(Tag.MODALITY, transferSyntaxUID);
             if (!String.IsNullOrEmpty(series.Modality))
             {
                 result.Add(ec.Create(new CodeString(series.Modality)));
@@ -612,7 +613,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.CS;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.SeriesDate, transferSyntaxUID);
+            ec = new ElementCreator(Tag.SERIES_DATE, transferSyntaxUID);
             if (!String.IsNullOrEmpty(series.SeriesDate) && series.SeriesDate.Length == 10)
             {
                 result.Add(ec.Create(new Date(series.SeriesDate.Replace("/", ""))));
@@ -622,7 +623,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.DA;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.SeriesTime, transferSyntaxUID);
+            ec = new ElementCreator(Tag.SERIES_TIME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(series.SeriesTime) && series.SeriesTime.Length > 1)
             {
                 result.Add(ec.Create(new Time(series.SeriesTime.Replace(":", ""))));
@@ -633,7 +634,7 @@ namespace CALVATIA.DSP.Net
                 result.Add(ec.Create());
             }
            
-            ec = new ElementCreator(Tag.BodyPartExamined, transferSyntaxUID);
+            ec = new ElementCreator(Tag.BODY_PART_EXAMINED, transferSyntaxUID);
             if (!String.IsNullOrEmpty(series.BodyPartExamined))
             {
                 result.Add(ec.Create(new CodeString(series.BodyPartExamined.Replace('\r', ' ').Replace('\n', ' '), true)));
@@ -648,9 +649,9 @@ namespace CALVATIA.DSP.Net
         private ElementSet ToElementSet2(Study study, string transferSyntaxUID)
         {
             var result = new ElementSet();
-            var ec = new ElementCreator(Tag.StudyInstanceUID, transferSyntaxUID);
+            var ec = new ElementCreator(Tag.STUDY_INSTANCE_UID, transferSyntaxUID);
             result.Add(ec.Create(new UID(study.StudyInstanceUID)));
-            ec = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_ID, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientID))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.PatientID));
@@ -665,11 +666,11 @@ namespace CALVATIA.DSP.Net
                 var splits = study.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 if (splits != null && splits.Length > 0)
                 {
-                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    ec = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, transferSyntaxUID);
                     result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
                 }
             }
-            ec = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_NAME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientName))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.PN, study.PatientName));
@@ -679,7 +680,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.PN;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_SEX, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientSex))
             {
                 result.Add(ec.Create(new CodeString(study.PatientSex)));
@@ -689,7 +690,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.CS;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_BIRTH_DATE, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientBirthDate) && study.PatientBirthDate.Length == 10)
             {
                 result.Add(ec.Create(new Date(study.PatientBirthDate.Replace("/", ""))));
@@ -699,7 +700,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.DA;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyDescription, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_DESCRIPTION, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.StudyDescription))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.StudyDescription.Replace('\r', ' ').Replace('\n', ' ')));
@@ -709,7 +710,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.LO;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyID, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_ID, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.StudyID))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.SH, study.StudyID.Replace('\r', ' ').Replace('\n', ' ')));
@@ -720,7 +721,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.SH;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.AccessionNumber, transferSyntaxUID);
+            ec = new ElementCreator(Tag.ACCESSION_NUMBER, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.AccessionNumber))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.SH, study.AccessionNumber.Replace('\r', ' ').Replace('\n', ' ')));
@@ -735,15 +736,15 @@ namespace CALVATIA.DSP.Net
         private ElementSet ToElementSet(Study study, string transferSyntaxUID)
         {
             var result = new ElementSet();
-            var ec = new ElementCreator(Tag.StudyInstanceUID, transferSyntaxUID);
+            var ec = new ElementCreator(Tag.STUDY_INSTANCE_UID, transferSyntaxUID);
             result.Add(ec.Create(new UID(study.StudyInstanceUID)));
-            ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            ec = new ElementCreator(Tag.QUERY_RETRIEVE_LEVEL, transferSyntaxUID);
             result.Add(ec.Create(QueryRetrieveLevel.Study));
-            ec = new ElementCreator(Tag.NumberOfStudyRelatedSeries, transferSyntaxUID);
+            ec = new ElementCreator(Tag.NUMBER_OF_STUDY_RELATED_SERIES, transferSyntaxUID);
             result.Add(ec.Create(new IntegerString(study.NumberOfStudyRelatedSeries)));
-            ec = new ElementCreator(Tag.NumberOfStudyRelatedInstances, transferSyntaxUID);
+            ec = new ElementCreator(Tag.NUMBER_OF_STUDY_RELATED_INSTANCES, transferSyntaxUID);
             result.Add(ec.Create(new IntegerString(study.NumberOfStudyRelatedInstances)));
-            ec = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_ID, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientID))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.PatientID));
@@ -758,11 +759,11 @@ namespace CALVATIA.DSP.Net
                 var splits = study.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 if (splits != null && splits.Length > 0)
                 {
-                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    ec = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, transferSyntaxUID);
                     result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
                 }
             }
-            ec = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_NAME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientName))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.PN, study.PatientName));
@@ -772,7 +773,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.PN;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_SEX, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientSex))
             {
                 result.Add(ec.Create(new CodeString(study.PatientSex)));
@@ -782,7 +783,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.CS;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_BIRTH_DATE, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientBirthDate) && study.PatientBirthDate.Length == 10)
             {
                 result.Add(ec.Create(new Date(study.PatientBirthDate.Replace("/", ""))));
@@ -792,7 +793,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.DA;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.ModalitiesInStudy, transferSyntaxUID);
+            ec = new ElementCreator(Tag.MODALITIES_IN_STUDY, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.ModalitiesInStudy))
             {
                 var values = study.ModalitiesInStudy.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -811,7 +812,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.CS;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyDate, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_DATE, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.StudyDate) && study.StudyDate.Length == 10)
             {
                 result.Add(ec.Create(new Date(study.StudyDate.Replace("/", ""))));
@@ -821,7 +822,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.DA;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyTime, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_TIME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.StudyTime) && study.StudyTime.Length > 1)
             {
                 result.Add(ec.Create(new Time(study.StudyTime.Replace(":", ""))));
@@ -831,7 +832,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.TM;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyDescription, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_DESCRIPTION, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.StudyDescription))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.StudyDescription.Replace('\r', ' ').Replace('\n', ' ')));
@@ -841,7 +842,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.LO;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyID, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_ID, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.StudyID))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.SH, study.StudyID.Replace('\r', ' ').Replace('\n', ' ')));
@@ -852,7 +853,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.SH;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.AccessionNumber, transferSyntaxUID);
+            ec = new ElementCreator(Tag.ACCESSION_NUMBER, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.AccessionNumber))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.SH, study.AccessionNumber.Replace('\r', ' ').Replace('\n', ' ')));
@@ -862,7 +863,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.SH;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.InstitutionName, transferSyntaxUID);
+            ec = new ElementCreator(Tag.INSTITUTION_NAME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.InstitutionName))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, StringVR.LO, study.InstitutionName.Replace('\r', ' ').Replace('\n', ' ')));
@@ -872,7 +873,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.LO;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientComments, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_COMMENTS, transferSyntaxUID);
             if (!String.IsNullOrEmpty(study.PatientComments))
             {
                 result.Add(ec.Create(study.SpecificCharacterSet, TextVR.LT, study.PatientComments));
@@ -887,15 +888,15 @@ namespace CALVATIA.DSP.Net
         private ElementSet ToElementSet(Patient patient, string transferSyntaxUID)
         {
             var result = new ElementSet();
-            var ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            var ec = new ElementCreator(Tag.QUERY_RETRIEVE_LEVEL, transferSyntaxUID);
             result.Add(ec.Create(QueryRetrieveLevel.Patient));
-            ec = new ElementCreator(Tag.NumberOfPatientRelatedStudies, transferSyntaxUID);
+            ec = new ElementCreator(Tag.NUMBER_OF_PATIENT_RELATED_STUDIES, transferSyntaxUID);
             result.Add(ec.Create(new IntegerString(patient.NumberOfPatientRelatedStudies)));
-            ec = new ElementCreator(Tag.NumberOfPatientRelatedSeries, transferSyntaxUID);
+            ec = new ElementCreator(Tag.NUMBER_OF_PATIENT_RELATED_SERIES, transferSyntaxUID);
             result.Add(ec.Create(new IntegerString(patient.NumberOfPatientRelatedSeries)));
-            ec = new ElementCreator(Tag.NumberOfPatientRelatedInstances, transferSyntaxUID);
+            ec = new ElementCreator(Tag.NUMBER_OF_PATIENT_RELATED_INSTANCES, transferSyntaxUID);
             result.Add(ec.Create(new IntegerString(patient.NumberOfPatientRelatedInstances)));
-            ec = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_ID, transferSyntaxUID);
             if (!String.IsNullOrEmpty(patient.PatientID))
             {
                 result.Add(ec.Create(patient.SpecificCharacterSet, StringVR.LO, patient.PatientID));
@@ -910,11 +911,11 @@ namespace CALVATIA.DSP.Net
                 var splits = patient.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 if (splits != null && splits.Length > 0)
                 {
-                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    ec = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, transferSyntaxUID);
                     result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
                 }
             }
-            ec = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_NAME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(patient.PatientName))
             {
                 result.Add(ec.Create(patient.SpecificCharacterSet, StringVR.PN, patient.PatientName));
@@ -924,7 +925,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.PN;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_BIRTH_DATE, transferSyntaxUID);
             if (!String.IsNullOrEmpty(patient.PatientBirthDate) && patient.PatientBirthDate.Length == 10)
             {
                 result.Add(ec.Create(new Date(patient.PatientBirthDate.Replace("/", ""))));
@@ -934,7 +935,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.DA;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_SEX, transferSyntaxUID);
             if (!String.IsNullOrEmpty(patient.PatientSex))
             {
                 result.Add(ec.Create(new CodeString(patient.PatientSex)));
@@ -944,7 +945,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.CS;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientComments, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_COMMENTS, transferSyntaxUID);
             if (!String.IsNullOrEmpty(patient.PatientComments))
             {
                 result.Add(ec.Create(patient.SpecificCharacterSet, TextVR.LT, patient.PatientComments));
@@ -959,11 +960,11 @@ namespace CALVATIA.DSP.Net
         private ElementSet ToElementSet(ModalityWork work, ApplicationEntity ae, string transferSyntaxUID, string institution, string[] defaultSpecificCharacterSets)
         {
             var result = new ElementSet();
-            var ec = new ElementCreator(Tag.StudyInstanceUID, transferSyntaxUID);
+            var ec = new ElementCreator(Tag.STUDY_INSTANCE_UID, transferSyntaxUID);
             result.Add(ec.Create(new UID(work.StudyInstanceUID)));
-            ec = new ElementCreator(Tag.QueryRetrieveLevel, transferSyntaxUID);
+            ec = new ElementCreator(Tag.QUERY_RETRIEVE_LEVEL, transferSyntaxUID);
             result.Add(ec.Create(QueryRetrieveLevel.WorkList));
-            ec = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_ID, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.PatientID))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, StringVR.LO, work.PatientID));
@@ -978,21 +979,21 @@ namespace CALVATIA.DSP.Net
                 var splits = work.SpecificCharacterSet.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 if (splits != null && splits.Length > 0)
                 {
-                    ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                    ec = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, transferSyntaxUID);
                     result.Add(ec.Create(splits.Select(s => new CodeString(s)).ToArray()));
                 }
             }
             else if (defaultSpecificCharacterSets != null && defaultSpecificCharacterSets.Length > 0)
             {
-                ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, transferSyntaxUID);
                 result.Add(ec.Create(defaultSpecificCharacterSets.Select(s => new CodeString(s)).ToArray()));
             }
             else
             {
-                ec = new ElementCreator(Tag.SpecificCharacterSet, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, transferSyntaxUID);
                 result.Add(ec.Create(new CodeString("ISO_IR 6")));
             }
-            ec = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_NAME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.PatientName))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, StringVR.PN, work.PatientName));
@@ -1002,7 +1003,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.PN;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_SEX, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.PatientSex))
             {
                 result.Add(ec.Create(new CodeString(work.PatientSex)));
@@ -1012,7 +1013,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.CS;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_BIRTH_DATE, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.PatientBirthDate) && work.PatientBirthDate.Length == 10)
             {
                 result.Add(ec.Create(new Date(work.PatientBirthDate.Replace("/", ""))));
@@ -1022,7 +1023,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.DA;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.Modality, transferSyntaxUID);
+            ec = new ElementCreator(Tag.MODALITY, transferSyntaxUID);
             if (!string.IsNullOrEmpty(work.Modality))
             {
                 result.Add(ec.Create(new CodeString(work.Modality)));
@@ -1032,7 +1033,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.CS;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyDate, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_DATE, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.StudyDate) && work.StudyDate.Length == 10)
             {
                 result.Add(ec.Create(new Date(work.StudyDate.Replace("/", ""))));
@@ -1042,7 +1043,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.DA;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyTime, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_TIME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.StudyTime) && work.StudyTime.Length > 1)
             {
                 result.Add(ec.Create(new Time(work.StudyTime.Replace(":", ""))));
@@ -1052,7 +1053,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.TM;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyDescription, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_DESCRIPTION, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.StudyDescription))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, StringVR.LO, work.StudyDescription.Replace('\r', ' ').Replace('\n', ' ')));
@@ -1062,7 +1063,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.LO;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.StudyID, transferSyntaxUID);
+            ec = new ElementCreator(Tag.STUDY_ID, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.StudyID))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, StringVR.SH, work.StudyID.Replace('\r', ' ').Replace('\n', ' ')));
@@ -1073,7 +1074,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.SH;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.AccessionNumber, transferSyntaxUID);
+            ec = new ElementCreator(Tag.ACCESSION_NUMBER, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.AccessionNumber))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, StringVR.SH, work.AccessionNumber.Replace('\r', ' ').Replace('\n', ' ')));
@@ -1083,7 +1084,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.SH;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.InstitutionName, transferSyntaxUID);
+            ec = new ElementCreator(Tag.INSTITUTION_NAME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(institution))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, StringVR.LO, institution.Replace('\r', ' ').Replace('\n', ' ')));
@@ -1093,7 +1094,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.LO;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PatientComments, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PATIENT_COMMENTS, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.PatientComments))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, TextVR.LT, work.PatientComments));
@@ -1103,7 +1104,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.LT;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.PerformingPhysicianName, transferSyntaxUID);
+            ec = new ElementCreator(Tag.PERFORMING_PHYSICIAN_NAME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.PerformingPhysicianName))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, StringVR.PN, work.PerformingPhysicianName));
@@ -1113,7 +1114,7 @@ namespace CALVATIA.DSP.Net
                 ec.VR = VR.PN;
                 result.Add(ec.Create());
             }
-            ec = new ElementCreator(Tag.ReferringPhysicianName, transferSyntaxUID);
+            ec = new ElementCreator(Tag.REFERRING_PHYSICIAN_NAME, transferSyntaxUID);
             if (!String.IsNullOrEmpty(work.ReferringPhysicianName))
             {
                 result.Add(ec.Create(work.SpecificCharacterSet, StringVR.PN, work.ReferringPhysicianName));
@@ -1129,11 +1130,11 @@ namespace CALVATIA.DSP.Net
                 // CXDI 장비 커스터마이징
                 var list = new List<Element>();
                 // Scheduled Station AE Title (0x40,0x0001)
-                ec = new ElementCreator(Tag.ScheduledStationAETitle, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_STATION_AE_TITLE, transferSyntaxUID);
                 list.Add(ec.Create(ae));
 
                 // Scheduled Procedure Step Start Date (0x40,0x0002)
-                ec = new ElementCreator(Tag.ScheduledProcedureStepStartDate, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_PROCEDURE_STEP_START_DATE, transferSyntaxUID);
                 if (!String.IsNullOrEmpty(work.StudyDate) && work.StudyDate.Length == 10)
                 {
                     list.Add(ec.Create(new Date(work.StudyDate.Replace("/", ""))));
@@ -1144,7 +1145,7 @@ namespace CALVATIA.DSP.Net
                 }
 
                 // Scheduled Procedure Step Start Time (0x40,0x0003)
-                ec = new ElementCreator(Tag.ScheduledProcedureStepStartTime, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_PROCEDURE_STEP_START_TIME, transferSyntaxUID);
                 if (!String.IsNullOrEmpty(work.StudyTime) && work.StudyTime.Length > 1)
                 {
                     list.Add(ec.Create(new Time(work.StudyTime.Replace(":", ""))));
@@ -1155,7 +1156,7 @@ namespace CALVATIA.DSP.Net
                 }
 
                 // Modality (0x8,0x60)
-                ec = new ElementCreator(Tag.Modality, transferSyntaxUID);
+                ec = new ElementCreator(Tag.MODALITY, transferSyntaxUID);
                 if (!string.IsNullOrEmpty(work.Modality))
                 {
                     list.Add(ec.Create(new CodeString(work.Modality)));
@@ -1166,21 +1167,21 @@ namespace CALVATIA.DSP.Net
                     list.Add(ec.Create());
                 }
                 // Scheduled Performing Physician’s Name (0x40,0x0006)
-                ec = new ElementCreator(Tag.ScheduledPerformingPhysicianName, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_PERFORMING_PHYSICIAN_NAME, transferSyntaxUID);
                 ec.VR = VR.PN;
                 list.Add(ec.Create());
 
                 // Scheduled Procedure Step Description (0x40,0x0007)
-                ec = new ElementCreator(Tag.ScheduledProcedureStepDescription, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_PROCEDURE_STEP_DESCRIPTION, transferSyntaxUID);
                 list.Add(ec.Create("ISO_IR 6", StringVR.LO, "1"));
 
                 // Scheduled Station Name (0x40,0x0010)
-                ec = new ElementCreator(Tag.ScheduledStationName, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_STATION_NAME, transferSyntaxUID);
                 ec.VR = VR.SH;
                 list.Add(ec.Create());
 
                 // Scheduled Procedure Step Location (0x40,0x0011)
-                ec = new ElementCreator(Tag.ScheduledProcedureStepLocation, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_PROCEDURE_STEP_LOCATION, transferSyntaxUID);
                 ec.VR = VR.SH;
                 list.Add(ec.Create());
 
@@ -1188,32 +1189,32 @@ namespace CALVATIA.DSP.Net
                 // Code Value (0x0008,0x0100)
                 // Coding Scheme Designator (0x0008,0x0102)
                 var sqElements1 = new Element[2];
-                ec = new ElementCreator(Tag.CodeValue, transferSyntaxUID);
+                ec = new ElementCreator(Tag.CODE_VALUE, transferSyntaxUID);
                 sqElements1[0] = ec.Create();
-                ec = new ElementCreator(Tag.CodingSchemeDesignator, transferSyntaxUID);
+                ec = new ElementCreator(Tag.CODING_SCHEME_DESIGNATOR, transferSyntaxUID);
                 ec.VR = VR.SH;
                 sqElements1[1] = ec.Create();
-                ec = new ElementCreator(Element.ItemTag, transferSyntaxUID);
+                ec = new ElementCreator(Tag.ITEM, transferSyntaxUID);
                 var sqItem1 = ec.Create(false, sqElements1);
-                ec = new ElementCreator(Tag.ScheduledProtocolCodeSequence, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_ACTION_ITEM_CODE_SEQUENCE, transferSyntaxUID);
                 list.Add(ec.Create(false, sqItem1));
 
                 // Scheduled Procedure Step ID (0x40,0x0009)
-                ec = new ElementCreator(Tag.ScheduledProcedureStepID, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_PROCEDURE_STEP_ID, transferSyntaxUID);
                 list.Add(ec.Create("ISO_IR 6", StringVR.SH, work.CreatedAt.ToString("yyMMddHHmmssfff")));
 
                 // Scheduled Procedure Step Sequence (0x40, 0x0100)
-                ec = new ElementCreator(Element.ItemTag, transferSyntaxUID);
+                ec = new ElementCreator(Tag.ITEM, transferSyntaxUID);
                 var sqItem = ec.Create(false, list.ToArray());
-                ec = new ElementCreator(Tag.ScheduledProcedureStepSequence, transferSyntaxUID);
+                ec = new ElementCreator(Tag.SCHEDULED_PROCEDURE_STEP_SEQUENCE, transferSyntaxUID);
                 result.Add(ec.Create(false, sqItem));
 
                 // Requested Procedure ID (0x40,0x1001)
-                ec = new ElementCreator(Tag.RequestedProcedureID, transferSyntaxUID);
+                ec = new ElementCreator(Tag.REQUESTED_PROCEDURE_ID, transferSyntaxUID);
                 result.Add(ec.Create("ISO_IR 6", StringVR.SH, work.CreatedAt.ToString("yyMMddHHmmssfff")));
 
                 // Requested Procedure Description (0x32,0x1060)
-                ec = new ElementCreator(Tag.RequestedProcedureDescription, transferSyntaxUID);
+                ec = new ElementCreator(Tag.REQUESTED_PROCEDURE_DESCRIPTION, transferSyntaxUID);
                 ec.VR = VR.LO;
                 result.Add(ec.Create());
 
@@ -1221,31 +1222,31 @@ namespace CALVATIA.DSP.Net
                 // Code Value (0x0008,0x0100)
                 // Coding Scheme Designator (0x0008,0x0102)
                 var sqElements2 = new Element[2];
-                ec = new ElementCreator(Tag.CodeValue, transferSyntaxUID);
+                ec = new ElementCreator(Tag.CODE_VALUE, transferSyntaxUID);
                 sqElements2[0] = ec.Create();
-                ec = new ElementCreator(Tag.CodingSchemeDesignator, transferSyntaxUID);
+                ec = new ElementCreator(Tag.CODING_SCHEME_DESIGNATOR, transferSyntaxUID);
                 sqElements2[1] = ec.Create("ISO_IR 6", StringVR.SH, "1");
-                ec = new ElementCreator(Element.ItemTag, transferSyntaxUID);
+                ec = new ElementCreator(Tag.ITEM, transferSyntaxUID);
                 var sqItem2 = ec.Create(false, sqElements2);
-                ec = new ElementCreator(Tag.RequestedProcedureCodeSequence, transferSyntaxUID);
+                ec = new ElementCreator(Tag.REQUESTED_PROCEDURE_CODE_SEQUENCE, transferSyntaxUID);
                 result.Add(ec.Create(false, sqItem2));
 
                 // Requesting Physician (0x32, 0x1032)
-                ec = new ElementCreator(Tag.RequestingPhysician, transferSyntaxUID);
+                ec = new ElementCreator(Tag.REQUESTING_PHYSICIAN, transferSyntaxUID);
                 ec.VR = VR.PN;
                 result.Add(ec.Create());
 
                 // Patient's Weight (0x10, 0x1030)
-                ec = new ElementCreator(Tag.PatientWeight, transferSyntaxUID);
+                ec = new ElementCreator(Tag.PATIENT_WEIGHT, transferSyntaxUID);
                 ec.VR = VR.DS;
                 result.Add(ec.Create());
 
                 // Pregnancy Status (0x10, 0x21C0)
-                ec = new ElementCreator(Tag.PregnancyStatus, transferSyntaxUID);
+                ec = new ElementCreator(Tag.PREGNANCY_STATUS, transferSyntaxUID);
                 result.Add(ec.Create(false, new ushort[] { 0 }));
 
                 // Referenced Study Sequence (0x08, 0x1110)
-                ec = new ElementCreator(Tag.ReferencedStudySequence, transferSyntaxUID);
+                ec = new ElementCreator(Tag.REFERENCED_STUDY_SEQUENCE, transferSyntaxUID);
                 ec.VR = VR.SQ;
                 result.Add(ec.Create());
             }
@@ -1275,9 +1276,9 @@ namespace CALVATIA.DSP.Net
                 useDefaultSpecificCharacterSets = new[] { "ISO 2022 IR 6" };
             }
 
-            if (elementSet.Contains(Tag.SpecificCharacterSet))
+            if (elementSet.Contains(Tag.SPECIFIC_CHARACTER_SET))
             {
-                var scsData = DataReader.Read(elementSet[Tag.SpecificCharacterSet]);
+                var scsData = DataReader.Read(elementSet[Tag.SPECIFIC_CHARACTER_SET]);
                 if (scsData != null)
                 {
                     var scsArri = scsData.ToStringArray();
@@ -1315,73 +1316,73 @@ namespace CALVATIA.DSP.Net
                         string fieldName = null;
                         switch (element.Tag)
                         {
-                            case Tag.StudyInstanceUID:
+                            case Tag.STUDY_INSTANCE_UID:
                                 fieldName = "StudyInstanceUID";
                                 break;
-                            case Tag.SeriesInstanceUID:
+                            case Tag.SERIES_INSTANCE_UID:
                                 fieldName = "SeriesInstanceUID";
                                 break;
-                            case Tag.SOPInstanceUID:
+                            case Tag.SOP_INSTANCE_UID:
                                 fieldName = "SOPInstanceUID";
                                 break;
-                            case Tag.PatientID:
+                            case Tag.PATIENT_ID:
                                 fieldName = "PatientID";
                                 break;
-                            case Tag.PatientName:
+                            case Tag.PATIENT_NAME:
                                 fieldName = "PatientName";
                                 break;
-                            case Tag.PatientBirthDate:
+                            case Tag.PATIENT_BIRTH_DATE:
                                 fieldName = "PatientBirthDate";
                                 break;
-                            case Tag.PatientComments:
+                            case Tag.PATIENT_COMMENTS:
                                 fieldName = "PatientComments";
                                 break;
-                            case Tag.PatientSex:
+                            case Tag.PATIENT_SEX:
                                 fieldName = "PatientSex";
                                 break;
-                            case Tag.PatientAge:
+                            case Tag.PATIENT_AGE:
                                 fieldName = "PatientAge";
                                 break;
-                            case Tag.StudyID:
+                            case Tag.STUDY_ID:
                                 fieldName = "StudyID";
                                 break;
-                            case Tag.AccessionNumber:
+                            case Tag.ACCESSION_NUMBER:
                                 fieldName = "AccessionNumber";
                                 break;
-                            case Tag.InstitutionName:
+                            case Tag.INSTITUTION_NAME:
                                 fieldName = "InstitutionName";
                                 break;
-                            case Tag.StudyDescription:
+                            case Tag.STUDY_DESCRIPTION:
                                 fieldName = "StudyDescription";
                                 break;
-                            case Tag.ModalitiesInStudy:
+                            case Tag.MODALITIES_IN_STUDY:
                                 fieldName = "Modality";
                                 break;
-                            case Tag.Modality:
+                            case Tag.MODALITY:
                                 fieldName = "Modality";
                                 break;
-                            case Tag.SeriesNumber:
+                            case Tag.SERIES_NUMBER:
                                 fieldName = "SeriesNumber";
                                 break;
-                            case Tag.SeriesDescription:
+                            case Tag.SERIES_DESCRIPTION:
                                 fieldName = "SeriesDescription";
                                 break;
-                            case Tag.BodyPartExamined:
+                            case Tag.BODY_PART_EXAMINED:
                                 fieldName = "BodyPartExamined";
                                 break;
-                            case Tag.InstanceNumber:
+                            case Tag.INSTANCE_NUMBER:
                                 fieldName = "InstanceNumber";
                                 break;
-                            case Tag.StudyDate:
+                            case Tag.STUDY_DATE:
                                 fieldName = "StudyDate";
                                 break;
-                            case Tag.StudyTime:
+                            case Tag.STUDY_TIME:
                                 fieldName = "StudyTime";
                                 break;
-                            case Tag.SeriesDate:
+                            case Tag.SERIES_DATE:
                                 fieldName = "SeriesDate";
                                 break;
-                            case Tag.SeriesTime:
+                            case Tag.SERIES_TIME:
                                 fieldName = "SeriesTime";
                                 break;
                             default:

@@ -1,0 +1,50 @@
+// Stand-in for Katana's content type provider (Microsoft.Owin.StaticFiles.ContentTypes): maps a file
+// extension to the Content-Type the file server sends.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Microsoft.Owin.StaticFiles.ContentTypes
+{
+    public interface IContentTypeProvider
+    {
+        bool TryGetContentType(string subpath, out string contentType);
+    }
+
+    public class FileExtensionContentTypeProvider : IContentTypeProvider
+    {
+        public IDictionary<string, string> Mappings { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { ".htm", "text/html" },
+            { ".html", "text/html" },
+            { ".css", "text/css" },
+            { ".js", "application/javascript" },
+            { ".json", "application/json" },
+            { ".map", "application/json" },
+            { ".txt", "text/plain" },
+            { ".xml", "text/xml" },
+            { ".png", "image/png" },
+            { ".jpg", "image/jpeg" },
+            { ".jpeg", "image/jpeg" },
+            { ".gif", "image/gif" },
+            { ".bmp", "image/bmp" },
+            { ".svg", "image/svg+xml" },
+            { ".ico", "image/x-icon" },
+            { ".woff", "font/woff" },
+            { ".woff2", "font/woff2" },
+            { ".ttf", "font/ttf" },
+            { ".otf", "font/otf" },
+            { ".eot", "application/vnd.ms-fontobject" },
+            { ".wasm", "application/wasm" },
+            { ".pdf", "application/pdf" },
+            { ".zip", "application/zip" },
+            { ".mp4", "video/mp4" },
+        };
+
+        public bool TryGetContentType(string subpath, out string contentType)
+        {
+            var extension = Path.GetExtension(subpath ?? "");
+            return Mappings.TryGetValue(extension ?? "", out contentType);
+        }
+    }
+}
