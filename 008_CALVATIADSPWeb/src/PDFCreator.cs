@@ -8,8 +8,9 @@ namespace CALVATIA.PDF
 {
 	/// <summary>
 	/// Turns report HTML into PDF bytes by handing it on to the wkhtmltopdf program (Debian package
-	/// wkhtmltopdf). Header and footer are HTML repeated on every page; their sizes are the top and
-	/// bottom page margins in millimetres (0 keeps the program's default).
+	/// wkhtmltopdf). Debian's build cannot repeat HTML headers on each page, so header and footer
+	/// are placed once, before and after the page content; their sizes are their least heights in
+	/// millimetres.
 	/// </summary>
 	public class PDFCreator
 	{
@@ -19,7 +20,7 @@ namespace CALVATIA.PDF
 		/// </summary>
 		public Action<string, string, string, Exception> ErrorHandler { get; set; }
 
-		public string ToolPath { get; set; } = "wkhtmltopdf";
+		const string Tool = "wkhtmltopdf";
 
 		public Task<byte[]> Create(string html, bool rtl, string header, string footer, int headerSize, int footerSize, string tempPath, string name)
 		{
@@ -29,19 +30,12 @@ namespace CALVATIA.PDF
 				try
 				{
 					Directory.CreateDirectory(folder);
-					var args = new StringBuilder("--quiet --encoding utf-8");
-					if (headerSize > 0)
-						args.Append(" --margin-top ").Append(headerSize).Append("mm");
-					if (footerSize > 0)
-						args.Append(" --margin-bottom ").Append(footerSize).Append("mm");
-					if (!string.IsNullOrEmpty(header))
-						args.Append(" --header-html \"").Append(WritePage(folder, "header.html", header, rtl)).Append('"');
-					if (!string.IsNullOrEmpty(footer))
-						args.Append(" --footer-html \"").Append(WritePage(folder, "footer.html", footer, rtl)).Append('"');
+					var page = Path.Combine(folder, "page.html");
+					File.WriteAllText(page, Compose(html, rtl, Block(header, headerSize), Block(footer, footerSize)), new UTF8Encoding(false));
 					var output = Path.Combine(folder, "out.pdf");
-					args.Append(" \"").Append(WritePage(folder, "page.html", html, rtl)).Append("\" \"").Append(output).Append('"');
+					var args = "--quiet --encoding utf-8 \"" + page + "\" \"" + output + "\"";
 
-					var info = new ProcessStartInfo(ToolPath, args.ToString())
+					var info = new ProcessStartInfo(Tool, args)
 					{
 						UseShellExecute = false,
 						CreateNoWindow = true,
@@ -61,7 +55,7 @@ namespace CALVATIA.PDF
 					// The program may exit non-zero over a resource it could not load and still
 					// write the document, so the file decides.
 					if (!File.Exists(output) || new FileInfo(output).Length == 0)
-						throw new InvalidOperationException(ToolPath + " wrote no PDF: " + error);
+						throw new InvalidOperationException(Tool + " wrote no PDF: " + error);
 					return File.ReadAllBytes(output);
 				}
 				catch (Exception ex)
@@ -76,21 +70,27 @@ namespace CALVATIA.PDF
 			});
 		}
 
+		static string Block(string html, int size)
+		{
+			if (string.IsNullOrEmpty(html)) return "";
+			return "<div style=\"min-height:" + size + "mm\">" + html + "</div>";
+		}
+
 		/// <summary>
-		/// A fragment is wrapped in a UTF-8 document, which the program needs for header and
-		/// footer; rtl sets the direction on the html element.
+		/// header goes first in the body and footer last; a fragment is wrapped in a UTF-8 document.
+		/// rtl sets the direction on the html element.
 		/// </summary>
-		static string WritePage(string folder, string file, string html, bool rtl)
+		static string Compose(string html, bool rtl, string header, string footer)
 		{
 			var dir = rtl ? " dir=\"rtl\"" : "";
-			var index = html.IndexOf("<html", StringComparison.OrdinalIgnoreCase);
-			if (index < 0)
-				html = "<!DOCTYPE html><html" + dir + "><head><meta charset=\"utf-8\"></head><body>" + html + "</body></html>";
-			else if (rtl)
-				html = html.Insert(index + 5, dir);
-			var path = Path.Combine(folder, file);
-			File.WriteAllText(path, html, new UTF8Encoding(false));
-			return path;
+			var body = html.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
+			if (body < 0)
+				return "<!DOCTYPE html><html" + dir + "><head><meta charset=\"utf-8\"></head><body>" + header + html + footer + "</body></html>";
+			html = html.Insert(html.IndexOf('>', body) + 1, header);
+			var end = html.LastIndexOf("</body", StringComparison.OrdinalIgnoreCase);
+			html = end < 0 ? html + footer : html.Insert(end, footer);
+			var root = html.IndexOf("<html", StringComparison.OrdinalIgnoreCase);
+			return rtl && root >= 0 ? html.Insert(root + 5, dir) : html;
 		}
 	}
 }

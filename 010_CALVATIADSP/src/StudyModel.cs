@@ -236,7 +236,7 @@ namespace CALVATIA.DSP
             // change together.
             if (IsTeleradiologyInstitution || IsTeleradiologyCompany || IsTeleradiologyRadiologist)
             {
-                var ordersTable = this.GetPluralizedName(nameof(Order));
+                var ordersTable = GetPluralizedName(nameof(Order));
 
                 foreach (var pi in typeof(Order).GetProperties())
                 {
@@ -258,7 +258,7 @@ namespace CALVATIA.DSP
 
                 if (IsTeleradiologyCompany || IsTeleradiologyRadiologist)
                 {
-                    var assignmentsTable = this.GetPluralizedName(nameof(Assignment));
+                    var assignmentsTable = GetPluralizedName(nameof(Assignment));
 
                     foreach (var pi in typeof(Assignment).GetProperties())
                     {
@@ -297,7 +297,7 @@ namespace CALVATIA.DSP
             }
             else
             {
-                var favoriteTable = this.GetPluralizedName(nameof(Favorite));
+                var favoriteTable = GetPluralizedName(nameof(Favorite));
                 // The favourite flag is computed per row from the Favorites table for the account
                 // bound to @Account9999. Any command using these columns must add that parameter,
                 // or the statement fails.
@@ -320,9 +320,9 @@ namespace CALVATIA.DSP
             }
             else
             {
-                var shareStudyTable = this.GetPluralizedName(nameof(ShareStudy));
-                var sereisTable = this.GetPluralizedName(nameof(Series));
-                var sharePatientTable = this.GetPluralizedName(nameof(SharePatient));
+                var shareStudyTable = GetPluralizedName(nameof(ShareStudy));
+                var sereisTable = GetPluralizedName(nameof(Series));
+                var sharePatientTable = GetPluralizedName(nameof(SharePatient));
                 // A study counts as shared if either condition holds. The first is an unexpired
                 // study-level share. The second is an unexpired patient-level share for the same
                 // PatientID whose Modalities is NULL, which matches every modality, or contains
@@ -334,7 +334,7 @@ namespace CALVATIA.DSP
 
             if (IsTeleradiologyInstitution || IsTeleradiologyCompany || IsTeleradiologyRadiologist)
             {
-                var ordersTable = this.GetPluralizedName(nameof(Order));
+                var ordersTable = GetPluralizedName(nameof(Order));
 
                 // This is a LEFT JOIN so that studies without an order still appear. Deleted
                 // orders are filtered in the ON clause, not in WHERE, so a study whose only order
@@ -343,7 +343,7 @@ namespace CALVATIA.DSP
 
                 if (IsTeleradiologyCompany || IsTeleradiologyRadiologist)
                 {
-                    var assignmentsTable = this.GetPluralizedName(nameof(Assignment));
+                    var assignmentsTable = GetPluralizedName(nameof(Assignment));
                     // Only current assignments are joined. A study with one live order and no
                     // active assignment yields NULL assignment columns instead of disappearing.
                     sb.Append(" LEFT JOIN " + assignmentsTable + " ON " + ordersTable + ".No = " + assignmentsTable + "." + "Order".SqlEscape() + " AND " + assignmentsTable + ".UnassignedAt IS NULL");
@@ -365,13 +365,13 @@ namespace CALVATIA.DSP
 
             if (IsTeleradiologyInstitution || IsTeleradiologyCompany || IsTeleradiologyRadiologist)
             {
-                var ordersTable = this.GetPluralizedName(nameof(Order));
+                var ordersTable = GetPluralizedName(nameof(Order));
 
                 sb.Append(" LEFT JOIN " + ordersTable + " ON a.StudyInstanceUID = " + ordersTable + ".Study AND " + ordersTable + ".DeletedAt IS NULL");
 
                 if (IsTeleradiologyCompany || IsTeleradiologyRadiologist)
                 {
-                    var assignmentsTable = this.GetPluralizedName(nameof(Assignment));
+                    var assignmentsTable = GetPluralizedName(nameof(Assignment));
                     sb.Append(" LEFT JOIN " + assignmentsTable + " ON " + ordersTable + ".No = " + assignmentsTable + "." + "Order".SqlEscape() + " AND " + assignmentsTable + ".UnassignedAt IS NULL");
                 }
             }
@@ -908,7 +908,7 @@ namespace CALVATIA.DSP
         {
             return DbExecute<SearchedItems<TeleradiologyStudy>>(cmd =>
             {
-                string instanceTable = this.GetPluralizedName(nameof(Instance));
+                string instanceTable = GetPluralizedName(nameof(Instance));
 
                 string w = query.ToString();
                 if (string.IsNullOrEmpty(w))
@@ -1268,7 +1268,7 @@ namespace CALVATIA.DSP
         {
             return DbExecute<SearchedItems<TeleradiologyOrder>>(cmd =>
             {
-                string instanceTable = this.GetPluralizedName(nameof(Instance));
+                string instanceTable = GetPluralizedName(nameof(Instance));
 
                 string w = query.ToString();
                 if (string.IsNullOrEmpty(w))
@@ -1662,7 +1662,7 @@ namespace CALVATIA.DSP
         {
             return DbExecute<SearchedItems<TeleradiologyJob>>(cmd =>
             {
-                string instanceTable = this.GetPluralizedName(nameof(Instance));
+                string instanceTable = GetPluralizedName(nameof(Instance));
 
                 string w = query.ToString();
                 if (string.IsNullOrEmpty(w))

@@ -73,8 +73,8 @@ namespace MultiMonitorHelper
             // a launch with existing settings starts minimised.
             if (!(this.Visible))
             {
-                this.Visible = true;
                 this.WindowState = System.Windows.Forms.FormWindowState.Normal;
+                this.Visible = true;
             }
 
             _model.WriteLog("Application is started.", false, true);

@@ -2447,7 +2447,7 @@ namespace CALVATIA.DICOMApp
                 }
                 File.Move(path, newPath);
             });
-            if (image.PhotoMatricInterpretation == "MONOCHROME1" || image.PhotoMatricInterpretation == "MONOCHROME2")
+            if (image.PhotometricInterpretation == "MONOCHROME1" || image.PhotometricInterpretation == "MONOCHROME2")
             {
                 int max = image.MaxValues[0];
                 int min = image.MinValues[0];
@@ -2515,7 +2515,7 @@ namespace CALVATIA.DICOMApp
                 min = image.MinValues[0];
             }
             WindowLevel window = new WindowLevel(255, 127);
-            if (image.PhotoMatricInterpretation == "MONOCHROME1" || image.PhotoMatricInterpretation == "MONOCHROME2")
+            if (image.PhotometricInterpretation == "MONOCHROME1" || image.PhotometricInterpretation == "MONOCHROME2")
             {
                 if (image.WindowLevels != null && image.WindowLevels.Length > 0)
                 {
@@ -2570,7 +2570,7 @@ namespace CALVATIA.DICOMApp
             image.LossyImageCompression = instance.LossyImageCompression == "01";
             image.NumberOfFrames = Math.Max(1, instance.NumberOfFrames ?? 1);
             image.PatientOrientation = instance.PatientOrientation;
-            image.PhotoMatricInterpretation = instance.PhotoMatricInterpretation.TrimEnd('\0');
+            image.PhotometricInterpretation = instance.PhotoMatricInterpretation.TrimEnd('\0');
             image.PixelAspectRatio = instance.PixelAspectRatio.ToPixelAspectRatio();
             image.PixelData = instance.PixelData ?? -1;
             image.PixelRepresentation = instance.PixelRepresentation ?? 0;

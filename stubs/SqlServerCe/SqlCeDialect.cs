@@ -31,6 +31,8 @@ namespace System.Data.SqlServerCe
         public List<string> ParameterNames = new List<string>();
         /// <summary>Values for parameters the translation itself introduced.</summary>
         public Dictionary<string, object> OwnParameters = new Dictionary<string, object>();
+        /// <summary>True for INSERT, UPDATE and DELETE, whose changed rows are counted.</summary>
+        public bool Counts;
         /// <summary>Per result column: the table and column an aggregate reads, or null.</summary>
         public List<KeyValuePair<string, string>> AggregateSources = new List<KeyValuePair<string, string>>();
     }
@@ -258,6 +260,7 @@ namespace System.Data.SqlServerCe
             tokens = Paging(tokens);
 
             var statement = new TranslatedStatement { Sql = Render(tokens) };
+            statement.Counts = words.Count > 0 && (words[0].IsWord("INSERT") || words[0].IsWord("UPDATE") || words[0].IsWord("DELETE"));
             foreach (var t in tokens)
             {
                 if (t.Kind == TokenKind.Word && t.Text.StartsWith("@", StringComparison.Ordinal) && !t.Text.StartsWith("@@", StringComparison.Ordinal)

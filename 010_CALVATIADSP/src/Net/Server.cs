@@ -174,7 +174,7 @@ namespace CALVATIA.DSP.Net
                 e.Status = A_ASSOCIATE_STATUS.Reject;
                 e.Result = AssociateRejectResult.RejectedPermanent;
                 e.Source = AssociateRejectSource.ServiceUser;
-                e.Reason = (ushort)AssociateRejectServiceUserReason.CalledAETitleNotRecognized;
+                e.Reason = (byte)AssociateRejectServiceUserReason.CalledAETitleNotRecognized;
 
                 var wmessage_called_ae_title = "AssociateReject: " + AssociateRejectServiceUserReason.CalledAETitleNotRecognized.ToString() + "->" + e.CalledAETitle;
                 Warning(api, wmessage_called_ae_title, "SCP_ReceiveAssociate");
@@ -196,7 +196,7 @@ namespace CALVATIA.DSP.Net
                 e.Status = A_ASSOCIATE_STATUS.Reject;
                 e.Result = AssociateRejectResult.RejectedPermanent;
                 e.Source = AssociateRejectSource.ServiceUser;
-                e.Reason = (ushort)AssociateRejectServiceUserReason.CallingAETitleNotRecognized;
+                e.Reason = (byte)AssociateRejectServiceUserReason.CallingAETitleNotRecognized;
 
                 var wmessage_calling_ae_title = "AssociateReject: " + AssociateRejectServiceUserReason.CallingAETitleNotRecognized.ToString() + "->" + e.CallingAETitle;
                 Warning(api, wmessage_calling_ae_title, "SCP_ReceiveAssociate");
@@ -217,7 +217,7 @@ namespace CALVATIA.DSP.Net
                     e.Status = A_ASSOCIATE_STATUS.Reject;
                     e.Result = AssociateRejectResult.RejectedPermanent;
                     e.Source = AssociateRejectSource.ServiceProviderPresentationRelatedFunction;
-                    e.Reason = (ushort)AssociateRejectServiceProviderPresentationRelatedFunctionReason.LocalLimitExceeded;
+                    e.Reason = (byte)AssociateRejectServiceProviderPresentationRelatedFunctionReason.LocalLimitExceeded;
 
                     var wmessage_pre = "AssociateReject: " + AssociateRejectServiceProviderPresentationRelatedFunctionReason.LocalLimitExceeded.ToString() + "->MaxNumberOfDicomDevice";
                     Warning(api, wmessage_pre, "SCP_ReceiveAssociate");
@@ -228,7 +228,7 @@ namespace CALVATIA.DSP.Net
                     e.Status = A_ASSOCIATE_STATUS.Reject;
                     e.Result = AssociateRejectResult.RejectedPermanent;
                     e.Source = AssociateRejectSource.ServiceProviderACSERelatedFunction;
-                    e.Reason = (ushort)AssociateRejectServiceProviderACSERelatedFunctionReason.NoReasonGiven;
+                    e.Reason = (byte)AssociateRejectServiceProviderACSERelatedFunctionReason.NoReasonGiven;
 
                     var wmessage_act = "AssociateReject: " + AssociateRejectServiceProviderACSERelatedFunctionReason.NoReasonGiven.ToString() + "->Could not add new user.";
                     Warning(api, wmessage_act, "SCP_ReceiveAssociate");
