@@ -45,7 +45,7 @@ namespace CALVATIA.DICOMApp
 			{
 				// An embedded SQL Server Compact file does not depend on DatabaseHost, so only a
 				// networked server also has to match the host.
-				if(Settings.Database == Database.SqlServerCe || Settings.DatabaseHost == _connectionManagers[name].Host)
+				if(Settings.Database == Database.SqlServerCompact || Settings.DatabaseHost == _connectionManagers[name].Host)
 				{
 					return _connectionManagers[name];
 				}
@@ -53,7 +53,7 @@ namespace CALVATIA.DICOMApp
 
 			switch (Settings.Database)
 			{
-				case Database.SqlServerCe:
+				case Database.SqlServerCompact:
 					_connectionManagers[name] = new SqlServerCeDbConnectionManager(name, SettingsManager.Instance.StartupPath);
 					break;
 				case Database.SqlServer:

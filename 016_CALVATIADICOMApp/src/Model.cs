@@ -270,7 +270,7 @@ namespace CALVATIA.DICOMApp
         public bool AdminPasswordIsDefault()
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (PasswordModel model = new PasswordModel(connection))
+            using (PasswordModel model = new PasswordModel(connection, null))
             {
                 Password password = model.Find("Admin");
                 if (password != null)
@@ -332,16 +332,16 @@ namespace CALVATIA.DICOMApp
         {
             DatabaseStatus status = new DatabaseStatus(settings.Database);
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection))
+            using (StudyModel model = new StudyModel(connection, null))
             {
                 status.NumberOfStudies = model.Count();
-                using (AccountModel am = new AccountModel(connection))
+                using (AccountModel am = new AccountModel(connection, null))
                 {
                     status.NumberOfAccounts = am.Count();
                 }
                 if (status.NumberOfStudies > 0)
                 {
-                    using (PatientModel pm = new PatientModel(connection))
+                    using (PatientModel pm = new PatientModel(connection, null))
                     {
                         status.NeedMaintenance = (pm.Count() == 0);
                     }
@@ -397,11 +397,11 @@ namespace CALVATIA.DICOMApp
         private void SeedProvider()
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (ProviderModel model = new ProviderModel(connection))
+            using (ProviderModel model = new ProviderModel(connection, null))
             {
                 if (model.Count() == 0)
                 {
-                    using (UserModel userModel = new UserModel(connection))
+                    using (UserModel userModel = new UserModel(connection, null))
                     {
                         bool result = model.DbTransactionExecute(() =>
                         {
@@ -429,12 +429,12 @@ namespace CALVATIA.DICOMApp
         private void SeedAccount()
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (AccountModel model = new AccountModel(connection))
+            using (AccountModel model = new AccountModel(connection, null))
             {
                 if (model.Count() == 0)
                 {
-                    using (SettingModel settingModel = new SettingModel(connection))
-                    using (PasswordModel passwordModel = new PasswordModel(connection))
+                    using (SettingModel settingModel = new SettingModel(connection, null))
+                    using (PasswordModel passwordModel = new PasswordModel(connection, null))
                     {
                         bool result = model.DbTransactionExecute(() =>
                         {
@@ -488,7 +488,7 @@ namespace CALVATIA.DICOMApp
         public TemplateItem FindTemplateItem(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateItemModel model = new TemplateItemModel(connection))
+            using (TemplateItemModel model = new TemplateItemModel(connection, null))
             {
                 return model.Find(no);
             }
@@ -497,7 +497,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<TemplateItem> SearchTemplateItems(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateItemModel model = new TemplateItemModel(connection))
+            using (TemplateItemModel model = new TemplateItemModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -506,7 +506,7 @@ namespace CALVATIA.DICOMApp
         public TemplateItem[] FindTemplateItemsFromParent(string account, int no, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateItemModel model = new TemplateItemModel(connection))
+            using (TemplateItemModel model = new TemplateItemModel(connection, null))
             {
                 if (no > 0)
                 {
@@ -525,8 +525,8 @@ namespace CALVATIA.DICOMApp
         public int AddTemplateItem(TemplateItem templateItem)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateItemModel model = new TemplateItemModel(connection))
-            using (TemplateFolderModel folderModel = new TemplateFolderModel(connection))
+            using (TemplateItemModel model = new TemplateItemModel(connection, null))
+            using (TemplateFolderModel folderModel = new TemplateFolderModel(connection, null))
             {
                 int newKey = 0;
                 bool result = model.DbTransactionExecute(() =>
@@ -556,7 +556,7 @@ namespace CALVATIA.DICOMApp
         public bool UpdateTemplateItem(TemplateItem templateItem)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateItemModel model = new TemplateItemModel(connection))
+            using (TemplateItemModel model = new TemplateItemModel(connection, null))
             {
                 return model.Update(templateItem);
             }
@@ -565,7 +565,7 @@ namespace CALVATIA.DICOMApp
         public bool DeleteTemplateItem(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateItemModel model = new TemplateItemModel(connection))
+            using (TemplateItemModel model = new TemplateItemModel(connection, null))
             {
                 return model.Delete(no);
             }
@@ -578,7 +578,7 @@ namespace CALVATIA.DICOMApp
         public TemplateFolder FindTemplateFolder(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateFolderModel model = new TemplateFolderModel(connection))
+            using (TemplateFolderModel model = new TemplateFolderModel(connection, null))
             {
                 return model.Find(no);
             }
@@ -587,7 +587,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<TemplateFolder> SearchTemplateFolders(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateFolderModel model = new TemplateFolderModel(connection))
+            using (TemplateFolderModel model = new TemplateFolderModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -596,7 +596,7 @@ namespace CALVATIA.DICOMApp
         public TemplateFolder[] FindTemplateFoldersFromParent(string account, int no, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateFolderModel model = new TemplateFolderModel(connection))
+            using (TemplateFolderModel model = new TemplateFolderModel(connection, null))
             {
                 if (no > 0)
                 {
@@ -615,7 +615,7 @@ namespace CALVATIA.DICOMApp
         public int AddTemplateFolder(TemplateFolder templateFolder)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateFolderModel model = new TemplateFolderModel(connection))
+            using (TemplateFolderModel model = new TemplateFolderModel(connection, null))
             {
                 int newKey = 0;
                 bool result = model.DbTransactionExecute(() =>
@@ -644,7 +644,7 @@ namespace CALVATIA.DICOMApp
         public bool UpdateTemplateFolder(TemplateFolder templateFolder)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateFolderModel model = new TemplateFolderModel(connection))
+            using (TemplateFolderModel model = new TemplateFolderModel(connection, null))
             {
                 return model.Update(templateFolder);
             }
@@ -653,7 +653,7 @@ namespace CALVATIA.DICOMApp
         public bool DeleteTemplateFolder(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (TemplateFolderModel model = new TemplateFolderModel(connection))
+            using (TemplateFolderModel model = new TemplateFolderModel(connection, null))
             {
                 return model.Delete(no);
             }
@@ -666,7 +666,7 @@ namespace CALVATIA.DICOMApp
         public Document FindDocument(Guid id)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (DocumentModel model = new DocumentModel(connection))
+            using (DocumentModel model = new DocumentModel(connection, null))
             {
                 return model.Find(id);
             }
@@ -675,7 +675,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Document> SearchDocuments(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (DocumentModel model = new DocumentModel(connection))
+            using (DocumentModel model = new DocumentModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -684,7 +684,7 @@ namespace CALVATIA.DICOMApp
         public Document[] FindDocumentsFromReport(int no, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (DocumentModel model = new DocumentModel(connection))
+            using (DocumentModel model = new DocumentModel(connection, null))
             {
                 return model.FindAll("Report", no, orderBys).ToArray();
             }
@@ -693,8 +693,8 @@ namespace CALVATIA.DICOMApp
         public Guid AddDocument(Document document)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (DocumentModel model = new DocumentModel(connection))
-            using (ReportModel reportModel = new ReportModel(connection))
+            using (DocumentModel model = new DocumentModel(connection, null))
+            using (ReportModel reportModel = new ReportModel(connection, null))
             {
                 document.Id = Guid.NewGuid();
                 bool result = model.DbTransactionExecute(() =>
@@ -719,7 +719,7 @@ namespace CALVATIA.DICOMApp
         public bool UpdateDocument(Document document)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (DocumentModel model = new DocumentModel(connection))
+            using (DocumentModel model = new DocumentModel(connection, null))
             {
                 document.Edited = DateTime.Now;
                 return model.Update(document);
@@ -729,8 +729,8 @@ namespace CALVATIA.DICOMApp
         public bool DeleteDocument(Guid id)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (DocumentModel documentModel = new DocumentModel(connection))
-            using (ReportModel reportModel = new ReportModel(connection))
+            using (DocumentModel documentModel = new DocumentModel(connection, null))
+            using (ReportModel reportModel = new ReportModel(connection, null))
             {
                 return documentModel.DbTransactionExecute(() =>
                 {
@@ -762,7 +762,7 @@ namespace CALVATIA.DICOMApp
         public Report[] FindReportsFromStudy(string uid, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (ReportModel model = new ReportModel(connection))
+            using (ReportModel model = new ReportModel(connection, null))
             {
                 return model.FindAll("StudyInstanceUID", uid, orderBys).ToArray();
             }
@@ -771,7 +771,7 @@ namespace CALVATIA.DICOMApp
         public Report FindReport(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (ReportModel model = new ReportModel(connection))
+            using (ReportModel model = new ReportModel(connection, null))
             {
                 return model.Find(no);
             }
@@ -780,7 +780,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Report> AllReports(int offset, int limit, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (ReportModel model = new ReportModel(connection))
+            using (ReportModel model = new ReportModel(connection, null))
             {
                 return model.All(offset, limit, orderBys);
             }
@@ -789,7 +789,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Report> SearchReports(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (ReportModel model = new ReportModel(connection))
+            using (ReportModel model = new ReportModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -798,7 +798,7 @@ namespace CALVATIA.DICOMApp
         public int AddReport(Report report)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (ReportModel model = new ReportModel(connection))
+            using (ReportModel model = new ReportModel(connection, null))
             {
                 return model.AddAutoKeyEntity(report);
             }
@@ -807,7 +807,7 @@ namespace CALVATIA.DICOMApp
         public bool UpdateReport(Report report)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (ReportModel model = new ReportModel(connection))
+            using (ReportModel model = new ReportModel(connection, null))
             {
                 return model.Update(report);
             }
@@ -816,7 +816,7 @@ namespace CALVATIA.DICOMApp
         public bool DeleteReport(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
-            using (ReportModel model = new ReportModel(connection))
+            using (ReportModel model = new ReportModel(connection, null))
             {
                 return model.Delete(no);
             }
@@ -884,7 +884,7 @@ namespace CALVATIA.DICOMApp
         public Study FindStudy(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection))
+            using (StudyModel model = new StudyModel(connection, null))
             {
                 return model.Find(uid);
             }
@@ -893,7 +893,7 @@ namespace CALVATIA.DICOMApp
         public Study[] FindStudiesFromPatientID(string id, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection))
+            using (StudyModel model = new StudyModel(connection, null))
             {
                 return model.FindAll("PatientID", id, orderBys).ToArray();
             }
@@ -902,7 +902,7 @@ namespace CALVATIA.DICOMApp
         public Study[] FindStudiesFromAccessionNumber(string number, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection))
+            using (StudyModel model = new StudyModel(connection, null))
             {
                 return model.FindAll("AccessionNumber", number, orderBys).ToArray();
             }
@@ -911,7 +911,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Study> AllStudies(int offset, int limit, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection))
+            using (StudyModel model = new StudyModel(connection, null))
             {
                 return model.All(offset, limit, orderBys);
             }
@@ -920,7 +920,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Study> SearchStudies(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection))
+            using (StudyModel model = new StudyModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -929,7 +929,7 @@ namespace CALVATIA.DICOMApp
         public bool UpdateStudyStatus(Study study)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection))
+            using (StudyModel model = new StudyModel(connection, null))
             {
                 return model.Update(study);
             }
@@ -988,7 +988,7 @@ namespace CALVATIA.DICOMApp
                     {
                         WebServerLogger.Warning(this.Id, this.ClassName, "UpdateStudy", message);
                     }
-                    if (result.Status != ImportStatus.BackupFailed)
+                    if (result.Status != ImportStatus.CouldNotSaveFileBackup)
                     {
                         return null;
                     }
@@ -1015,7 +1015,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Patient> AllPatients(int offset, int limit, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (PatientModel model = new PatientModel(connection))
+            using (PatientModel model = new PatientModel(connection, null))
             {
                 return model.All(offset, limit, orderBys);
             }
@@ -1024,7 +1024,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Patient> SearchPatients(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (PatientModel model = new PatientModel(connection))
+            using (PatientModel model = new PatientModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -1033,7 +1033,7 @@ namespace CALVATIA.DICOMApp
         public Patient FindPatient(string id)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (PatientModel model = new PatientModel(connection))
+            using (PatientModel model = new PatientModel(connection, null))
             {
                 return model.Find(id);
             }
@@ -1042,10 +1042,10 @@ namespace CALVATIA.DICOMApp
         public Patient UpdatePatient(string account, Patient patient)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel studyModel = new StudyModel(connection))
-            using (SeriesModel seriesModel = new SeriesModel(connection))
-            using (InstanceModel instanceModel = new InstanceModel(connection))
-            using (PatientModel model = new PatientModel(connection))
+            using (StudyModel studyModel = new StudyModel(connection, null))
+            using (SeriesModel seriesModel = new SeriesModel(connection, null))
+            using (InstanceModel instanceModel = new InstanceModel(connection, null))
+            using (PatientModel model = new PatientModel(connection, null))
             {
                 patient.Edited = instanceModel.Max<string, DateTime>("PatientID", patient.PatientID, "Created");
                 patient.NumberOfPatientRelatedStudies = studyModel.Count("PatientID", patient.PatientID);
@@ -1075,7 +1075,7 @@ namespace CALVATIA.DICOMApp
         public Series FindSeries(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SeriesModel model = new SeriesModel(connection))
+            using (SeriesModel model = new SeriesModel(connection, null))
             {
                 return model.Find(uid);
             }
@@ -1084,7 +1084,7 @@ namespace CALVATIA.DICOMApp
         public Series FindCoronalSeries(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SeriesModel model = new SeriesModel(connection))
+            using (SeriesModel model = new SeriesModel(connection, null))
             {
                 Series series = model.Find(uid);
                 if (series == null)
@@ -1111,7 +1111,7 @@ namespace CALVATIA.DICOMApp
         public Series FindSagittalSeries(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SeriesModel model = new SeriesModel(connection))
+            using (SeriesModel model = new SeriesModel(connection, null))
             {
                 Series series = model.Find(uid);
                 if (series == null)
@@ -1138,7 +1138,7 @@ namespace CALVATIA.DICOMApp
         public Series[] FindSeriesFromStudy(string uid, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SeriesModel model = new SeriesModel(connection))
+            using (SeriesModel model = new SeriesModel(connection, null))
             {
                 return model.FindAll("StudyInstanceUID", uid, orderBys).ToArray();
             }
@@ -1147,7 +1147,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Series> SearchSeries(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SeriesModel model = new SeriesModel(connection))
+            using (SeriesModel model = new SeriesModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -1201,7 +1201,7 @@ namespace CALVATIA.DICOMApp
                     {
                         WebServerLogger.Warning(this.Id, this.ClassName, "UpdateSeries", message);
                     }
-                    if (result.Status != ImportStatus.BackupFailed)
+                    if (result.Status != ImportStatus.CouldNotSaveFileBackup)
                     {
                         return null;
                     }
@@ -1228,7 +1228,7 @@ namespace CALVATIA.DICOMApp
         public Instance FindInstance(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel model = new InstanceModel(connection))
+            using (InstanceModel model = new InstanceModel(connection, null))
             {
                 return model.Find(uid);
             }
@@ -1237,7 +1237,7 @@ namespace CALVATIA.DICOMApp
         public Instance[] FindInstancesFromPatient(string id, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel model = new InstanceModel(connection))
+            using (InstanceModel model = new InstanceModel(connection, null))
             {
                 return model.FindAll("PatientID", id, orderBys).ToArray();
             }
@@ -1246,7 +1246,7 @@ namespace CALVATIA.DICOMApp
         public Instance[] FindInstancesFromStudy(string uid, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel model = new InstanceModel(connection))
+            using (InstanceModel model = new InstanceModel(connection, null))
             {
                 return model.FindAll("StudyInstanceUID", uid, orderBys).ToArray();
             }
@@ -1255,7 +1255,7 @@ namespace CALVATIA.DICOMApp
         public Instance[] FindInstancesFromSeries(string uid, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel model = new InstanceModel(connection))
+            using (InstanceModel model = new InstanceModel(connection, null))
             {
                 return model.FindAll("SeriesInstanceUID", uid, orderBys).ToArray();
             }
@@ -1264,7 +1264,7 @@ namespace CALVATIA.DICOMApp
         public Instance[] FindCoronalInstancesFromSeries(string uid, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel model = new InstanceModel(connection))
+            using (InstanceModel model = new InstanceModel(connection, null))
             {
                 Instance[] instances = model.FindAll("SeriesInstanceUID", uid, orderBys).ToArray();
                 int count = instances[0].Height ?? 0;
@@ -1372,7 +1372,7 @@ namespace CALVATIA.DICOMApp
         public Instance[] FindSagittalInstancesFromSeries(string uid, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel model = new InstanceModel(connection))
+            using (InstanceModel model = new InstanceModel(connection, null))
             {
                 Instance[] instances = model.FindAll("SeriesInstanceUID", uid, orderBys).ToArray();
                 int count = instances[0].Width ?? 0;
@@ -1451,7 +1451,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Instance> SearchInstances(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel model = new InstanceModel(connection))
+            using (InstanceModel model = new InstanceModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -1460,10 +1460,10 @@ namespace CALVATIA.DICOMApp
         public bool AddInstance(Instance instance, params string[] ignoreProperties)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel instanceModel = new InstanceModel(connection))
-            using (SeriesModel seriesModel = new SeriesModel(connection))
-            using (StudyModel studyModel = new StudyModel(connection))
-            using (PatientModel patientModel = new PatientModel(connection))
+            using (InstanceModel instanceModel = new InstanceModel(connection, null))
+            using (SeriesModel seriesModel = new SeriesModel(connection, null))
+            using (StudyModel studyModel = new StudyModel(connection, null))
+            using (PatientModel patientModel = new PatientModel(connection, null))
             {
                 return studyModel.DbTransactionExecute(() =>
                 {
@@ -1583,7 +1583,7 @@ namespace CALVATIA.DICOMApp
                     {
                         WebServerLogger.Warning(this.Id, this.ClassName, "UpdateInstance", message);
                     }
-                    if (result.Status != ImportStatus.BackupFailed)
+                    if (result.Status != ImportStatus.CouldNotSaveFileBackup)
                     {
                         return null;
                     }
@@ -1784,10 +1784,10 @@ namespace CALVATIA.DICOMApp
         public bool DeleteInstance(string account, string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (InstanceModel model = new InstanceModel(connection))
-            using (SeriesModel seriesModel = new SeriesModel(connection))
-            using (StudyModel studyModel = new StudyModel(connection))
-            using (PatientModel patientModel = new PatientModel(connection))
+            using (InstanceModel model = new InstanceModel(connection, null))
+            using (SeriesModel seriesModel = new SeriesModel(connection, null))
+            using (StudyModel studyModel = new StudyModel(connection, null))
+            using (PatientModel patientModel = new PatientModel(connection, null))
             {
                 Instance instance = model.Find(uid);
                 if (instance == null)
@@ -1963,7 +1963,7 @@ namespace CALVATIA.DICOMApp
         {
             SeedProvider();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (ProviderModel model = new ProviderModel(connection))
+            using (ProviderModel model = new ProviderModel(connection, null))
             {
                 return model.Find(no);
             }
@@ -1972,7 +1972,7 @@ namespace CALVATIA.DICOMApp
         public Provider[] FindProviderFromPort(int port, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (ProviderModel model = new ProviderModel(connection))
+            using (ProviderModel model = new ProviderModel(connection, null))
             {
                 return model.FindAll("Port", port, orderBys).ToArray();
             }
@@ -1982,7 +1982,7 @@ namespace CALVATIA.DICOMApp
         {
             SeedProvider();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (ProviderModel model = new ProviderModel(connection))
+            using (ProviderModel model = new ProviderModel(connection, null))
             {
                 return model.All(orderBys).ToArray();
             }
@@ -1992,7 +1992,7 @@ namespace CALVATIA.DICOMApp
         {
             SeedProvider();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (ProviderModel model = new ProviderModel(connection))
+            using (ProviderModel model = new ProviderModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -2002,7 +2002,7 @@ namespace CALVATIA.DICOMApp
         {
             SeedProvider();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (ProviderModel model = new ProviderModel(connection))
+            using (ProviderModel model = new ProviderModel(connection, null))
             {
                 int no = model.AddAutoKeyEntity(provider);
                 if (no < 1)
@@ -2017,7 +2017,7 @@ namespace CALVATIA.DICOMApp
         public bool UpdateProvider(Provider provider)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (ProviderModel model = new ProviderModel(connection))
+            using (ProviderModel model = new ProviderModel(connection, null))
             {
                 Provider original = FindProvider(provider.No);
                 bool result = model.Update(provider);
@@ -2036,8 +2036,8 @@ namespace CALVATIA.DICOMApp
         public bool DeleteProvider(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (ProviderModel model = new ProviderModel(connection))
-            using (UserModel userModel = new UserModel(connection))
+            using (ProviderModel model = new ProviderModel(connection, null))
+            using (UserModel userModel = new UserModel(connection, null))
             {
                 return model.DbTransactionExecute(() =>
                 {
@@ -2067,7 +2067,7 @@ namespace CALVATIA.DICOMApp
         public User FindUser(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (UserModel model = new UserModel(connection))
+            using (UserModel model = new UserModel(connection, null))
             {
                 return model.Find(no);
             }
@@ -2076,7 +2076,7 @@ namespace CALVATIA.DICOMApp
         public User[] AllUsers(params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (UserModel model = new UserModel(connection))
+            using (UserModel model = new UserModel(connection, null))
             {
                 return model.All(orderBys).ToArray();
             }
@@ -2085,7 +2085,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<User> SearchUsers(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (UserModel model = new UserModel(connection))
+            using (UserModel model = new UserModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -2094,7 +2094,7 @@ namespace CALVATIA.DICOMApp
         public User[] FindUsersFromProvider(int provider, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (UserModel model = new UserModel(connection))
+            using (UserModel model = new UserModel(connection, null))
             {
                 return model.FindAll("Provider", provider, orderBys).ToArray();
             }
@@ -2103,7 +2103,7 @@ namespace CALVATIA.DICOMApp
         public User[] FindUsersFromAETitle(int provider, ApplicationEntity aeTitle)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (UserModel model = new UserModel(connection))
+            using (UserModel model = new UserModel(connection, null))
             {
                 return model.FindFromAETitle(provider, aeTitle).ToArray();
             }
@@ -2112,7 +2112,7 @@ namespace CALVATIA.DICOMApp
         public int AddUser(User user)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (UserModel model = new UserModel(connection))
+            using (UserModel model = new UserModel(connection, null))
             {
                 return model.AddAutoKeyEntity(user);
             }
@@ -2121,7 +2121,7 @@ namespace CALVATIA.DICOMApp
         public bool UpdateUser(User user)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (UserModel model = new UserModel(connection))
+            using (UserModel model = new UserModel(connection, null))
             {
                 return model.Update(user);
             }
@@ -2130,7 +2130,7 @@ namespace CALVATIA.DICOMApp
         public bool DeleteUser(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (UserModel model = new UserModel(connection))
+            using (UserModel model = new UserModel(connection, null))
             {
                 return model.Delete(no);
             }
@@ -2143,7 +2143,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<SendSetting> SearchSendSettings(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SendSettingModel model = new SendSettingModel(connection))
+            using (SendSettingModel model = new SendSettingModel(connection, null))
             {
                 return model.Search(offset, limit, query, orderBys);
             }
@@ -2152,7 +2152,7 @@ namespace CALVATIA.DICOMApp
         public SendSetting[] AllSendSettings(params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SendSettingModel model = new SendSettingModel(connection))
+            using (SendSettingModel model = new SendSettingModel(connection, null))
             {
                 return model.All(orderBys).ToArray();
             }
@@ -2161,7 +2161,7 @@ namespace CALVATIA.DICOMApp
         public SendSetting FindSendSetting(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SendSettingModel model = new SendSettingModel(connection))
+            using (SendSettingModel model = new SendSettingModel(connection, null))
             {
                 return model.Find(no);
             }
@@ -2170,7 +2170,7 @@ namespace CALVATIA.DICOMApp
         public SendSetting[] FindSendSettingsFromAccount(string account, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SendSettingModel model = new SendSettingModel(connection))
+            using (SendSettingModel model = new SendSettingModel(connection, null))
             {
                 return model.FindAll("Account", account, orderBys).ToArray();
             }
@@ -2179,7 +2179,7 @@ namespace CALVATIA.DICOMApp
         public int AddSendSetting(SendSetting setting)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SendSettingModel model = new SendSettingModel(connection))
+            using (SendSettingModel model = new SendSettingModel(connection, null))
             {
                 return model.AddAutoKeyEntity(setting);
             }
@@ -2188,7 +2188,7 @@ namespace CALVATIA.DICOMApp
         public bool UpdateSendSetting(SendSetting setting)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SendSettingModel model = new SendSettingModel(connection))
+            using (SendSettingModel model = new SendSettingModel(connection, null))
             {
                 return model.Update(setting);
             }
@@ -2197,7 +2197,7 @@ namespace CALVATIA.DICOMApp
         public bool DeleteSendSetting(int no)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SendSettingModel model = new SendSettingModel(connection))
+            using (SendSettingModel model = new SendSettingModel(connection, null))
             {
                 return model.Delete(no);
             }
@@ -2211,7 +2211,7 @@ namespace CALVATIA.DICOMApp
         {
             SeedAccount();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (AccountModel model = new AccountModel(connection))
+            using (AccountModel model = new AccountModel(connection, null))
             {
                 Account item = model.Find(id);
                 if (item == null)
@@ -2227,7 +2227,7 @@ namespace CALVATIA.DICOMApp
         {
             SeedAccount();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (AccountModel model = new AccountModel(connection))
+            using (AccountModel model = new AccountModel(connection, null))
             {
                 var items =  model.All(orderBys).ToArray();
                 foreach (var item in items)
@@ -2241,7 +2241,7 @@ namespace CALVATIA.DICOMApp
         private string FindSettings(string id)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (SettingModel model = new SettingModel(connection))
+            using (SettingModel model = new SettingModel(connection, null))
             {
                 Setting[] settings = model.FindAll("Account", id).ToArray();
                 if (settings != null && settings.Length > 0)
@@ -2256,7 +2256,7 @@ namespace CALVATIA.DICOMApp
         {
             SeedAccount();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (AccountModel model = new AccountModel(connection))
+            using (AccountModel model = new AccountModel(connection, null))
             {
                 SearchedItems<Account> items = model.Search(offset, limit, query, orderBys);
                 foreach (var item in items.Items)
@@ -2270,9 +2270,9 @@ namespace CALVATIA.DICOMApp
         public bool AddAccount(Account account, string password)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (AccountModel model = new AccountModel(connection))
-            using (PasswordModel passwordModel = new PasswordModel(connection))
-            using (SettingModel settingModel = new SettingModel(connection))
+            using (AccountModel model = new AccountModel(connection, null))
+            using (PasswordModel passwordModel = new PasswordModel(connection, null))
+            using (SettingModel settingModel = new SettingModel(connection, null))
             {
                 return model.DbTransactionExecute(() =>
                 {
@@ -2312,9 +2312,9 @@ namespace CALVATIA.DICOMApp
         public bool UpdateAccount(Account account, string password)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (AccountModel model = new AccountModel(connection))
-            using (PasswordModel passwordModel = new PasswordModel(connection))
-            using (SettingModel settingModel = new SettingModel(connection))
+            using (AccountModel model = new AccountModel(connection, null))
+            using (PasswordModel passwordModel = new PasswordModel(connection, null))
+            using (SettingModel settingModel = new SettingModel(connection, null))
             {
                 return model.DbTransactionExecute(() =>
                 {
@@ -2358,9 +2358,9 @@ namespace CALVATIA.DICOMApp
         public bool DeleteAccount(string id)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (AccountModel model = new AccountModel(connection))
-            using (PasswordModel passwordModel = new PasswordModel(connection))
-            using (SettingModel settingModel = new SettingModel(connection))
+            using (AccountModel model = new AccountModel(connection, null))
+            using (PasswordModel passwordModel = new PasswordModel(connection, null))
+            using (SettingModel settingModel = new SettingModel(connection, null))
             {
                 return model.DbTransactionExecute(() =>
                 {
@@ -2391,7 +2391,7 @@ namespace CALVATIA.DICOMApp
         {
             SeedAccount();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (PasswordModel model = new PasswordModel(connection))
+            using (PasswordModel model = new PasswordModel(connection, null))
             {
                 return model.Find(id);
             }
@@ -2639,17 +2639,17 @@ namespace CALVATIA.DICOMApp
         {
             switch (status)
             {
-                case ImportStatus.FileNotFound:
+                case ImportStatus.SourceNotFound:
                     return "File not found.";
-                case ImportStatus.BackupFailed:
+                case ImportStatus.CouldNotSaveFileBackup:
                     return "Failed to backup.";
                 case ImportStatus.LimitOver:
                     return "The maximum number of studies that can be saved has been reached. (maximum " + License.Instance.GetLicenseStatus().LimitNumberOfStudies + " studies)";
-                case ImportStatus.Storage:
+                case ImportStatus.CouldNotSaveFileMain:
                     return "Failed to copy file.";
-                case ImportStatus.WriteDatabase:
+                case ImportStatus.CouldNotSaveDB:
                     return "Failed to write to the database.";
-                case ImportStatus.ReadFailed:
+                case ImportStatus.CouldNotRead:
                     return "Failed to read file.";
                 default:
                     return "";
@@ -2660,7 +2660,7 @@ namespace CALVATIA.DICOMApp
         {
             if (!System.IO.File.Exists(file))
             {
-                return new ImportResult(ImportStatus.FileNotFound, name);
+                return new ImportResult(ImportStatus.SourceNotFound, name);
             }
             Instance instance = null;
             try
@@ -2677,7 +2677,7 @@ namespace CALVATIA.DICOMApp
                     if (limit > 0)
                     {
                         using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-                        using (StudyModel model = new StudyModel(connection))
+                        using (StudyModel model = new StudyModel(connection, null))
                         {
                             if (limit <= model.Count())
                             {
@@ -2692,43 +2692,43 @@ namespace CALVATIA.DICOMApp
             }
             catch (Exception ex)
             {
-                return new ImportResult(ImportStatus.ReadFailed, name, ex);
+                return new ImportResult(ImportStatus.CouldNotRead, name, ex);
             }
 
             try
             {
                 if (false == this.CopyMainFolder(file, instance))
                 {
-                    return new ImportResult(ImportStatus.Storage, name);
+                    return new ImportResult(ImportStatus.CouldNotSaveFileMain, name);
                 }
             }
             catch (Exception ex)
             {
-                return new ImportResult(ImportStatus.Storage, name, ex);
+                return new ImportResult(ImportStatus.CouldNotSaveFileMain, name, ex);
             }
 
             try
             {
                 if (false == this.AddInstance(instance))
                 {
-                    return new ImportResult(ImportStatus.WriteDatabase, name);
+                    return new ImportResult(ImportStatus.CouldNotSaveDB, name);
                 }
             }
             catch (Exception ex)
             {
-                return new ImportResult(ImportStatus.WriteDatabase, name, ex);
+                return new ImportResult(ImportStatus.CouldNotSaveDB, name, ex);
             }
 
             try
             {
                 if (false == this.CopyBackupFolders(file, instance))
                 {
-                    return new ImportResult(ImportStatus.BackupFailed, name);
+                    return new ImportResult(ImportStatus.CouldNotSaveFileBackup, name);
                 }
             }
             catch (Exception ex)
             {
-                return new ImportResult(ImportStatus.BackupFailed, name, ex);
+                return new ImportResult(ImportStatus.CouldNotSaveFileBackup, name, ex);
             }
             return new ImportResult(ImportStatus.Success, name, instance);
         }
@@ -2782,7 +2782,7 @@ namespace CALVATIA.DICOMApp
             ret.Progress.Minimum = 0;
             ret.Progress.Value = 0;
             ret.Processing = "Search";
-            ret.Timestamp = DateTime.Now;
+            ret.UpdatedAt = DateTime.Now;
             ret.Running = true;
             ret.Account = request.Account;
             Resources.ExportStatuses.TryAdd(ret.Id, ret);
@@ -2816,7 +2816,7 @@ namespace CALVATIA.DICOMApp
                     status.Processing = "Stopped";
                     status.Status = (int)ExportStatusCode.Cancelled;
                     status.Description = ExportStatusCode.Cancelled.ToString();
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.Running = false;
                     return;
                 }
@@ -2826,7 +2826,7 @@ namespace CALVATIA.DICOMApp
                     status.Status = (int)ExportStatusCode.FailedToSearch;
                     status.Description = ExportStatusCode.FailedToSearch.ToString();
                     status.Processing = "Stopped";
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.Running = false;
                     WebServerLogger.Warning(this.Id, this.ClassName, "Export", ExportStatusCode.FailedToSearch.ToString() + "->" + fileInfo.FullName);
                     return;
@@ -2846,7 +2846,7 @@ namespace CALVATIA.DICOMApp
             status.Progress.Value = 0;
             status.Processing = "Copy";
             status.Status = (int)ExportStatusCode.Copy;
-            status.Timestamp = DateTime.Now;
+            status.UpdatedAt = DateTime.Now;
             status.Description = ExportStatusCode.Copy.ToString();
 
             switch (request.ExportType)
@@ -2875,7 +2875,7 @@ namespace CALVATIA.DICOMApp
                             status.Status = (int)ExportStatusCode.FailedToSearch;
                             status.Description = ExportStatusCode.FailedToSearch.ToString();
                             status.Processing = "Stopped";
-                            status.Timestamp = DateTime.Now;
+                            status.UpdatedAt = DateTime.Now;
                             status.Running = false;
                             WebServerLogger.Warning(this.Id, this.ClassName, "Export", ExportStatusCode.FailedToSearch.ToString() + "->Media Folder");
                             return;
@@ -2895,7 +2895,7 @@ namespace CALVATIA.DICOMApp
                 status.Processing = "Stopped";
                 status.Status = (int)ExportStatusCode.Cancelled;
                 status.Description = ExportStatusCode.Cancelled.ToString();
-                status.Timestamp = DateTime.Now;
+                status.UpdatedAt = DateTime.Now;
                 status.Running = false;
                 Directory.Delete(temp, true);
                 return;
@@ -2908,7 +2908,7 @@ namespace CALVATIA.DICOMApp
             status.Progress.Maximum = 1;
             status.Processing = "Pack";
             status.Status = (int)ExportStatusCode.Pack;
-            status.Timestamp = DateTime.Now;
+            status.UpdatedAt = DateTime.Now;
             status.Description = ExportStatusCode.Pack.ToString();
             string name = "";
 
@@ -2933,7 +2933,7 @@ namespace CALVATIA.DICOMApp
                 status.Processing = "Stopped";
                 status.Status = (int)ExportStatusCode.Cancelled;
                 status.Description = ExportStatusCode.Cancelled.ToString();
-                status.Timestamp = DateTime.Now;
+                status.UpdatedAt = DateTime.Now;
                 status.Running = false;
                 Directory.Delete(temp, true);
                 return;
@@ -2946,7 +2946,7 @@ namespace CALVATIA.DICOMApp
             status.Status = (int)ExportStatusCode.Success;
             status.Description = ExportStatusCode.Success.ToString();
             status.Processing = "Stopped";
-            status.Timestamp = DateTime.Now;
+            status.UpdatedAt = DateTime.Now;
             status.Running = false;
             var dirs = Directory.GetDirectories(temp);
             foreach (var item in dirs)
@@ -2972,7 +2972,7 @@ namespace CALVATIA.DICOMApp
                 string message = "FailedToExport: An error occurred when creating the zip file.";
                 WebServerLogger.Error(this.Id, this.ClassName, "ZipPack", message, ex);
                 status.Processing = "Stopped";
-                status.Timestamp = DateTime.Now;
+                status.UpdatedAt = DateTime.Now;
                 status.Running = false;
                 Directory.Delete(temp, true);
                 return "";
@@ -2994,7 +2994,7 @@ namespace CALVATIA.DICOMApp
                 string message = "FailedToExport: An error occurred when creating the ISO file.";
                 WebServerLogger.Error(this.Id, this.ClassName, "ISOPack", message, ex);
                 status.Processing = "Stopped";
-                status.Timestamp = DateTime.Now;
+                status.UpdatedAt = DateTime.Now;
                 status.Running = false;
                 Directory.Delete(temp, true);
                 return "";
@@ -3017,13 +3017,13 @@ namespace CALVATIA.DICOMApp
                     if (cancel.IsCancellationRequested)
                     {
                         status.Processing = "Stopped";
-                        status.Timestamp = DateTime.Now;
+                        status.UpdatedAt = DateTime.Now;
                         status.Status = (int)ExportStatusCode.Cancelled;
                         status.Description = ExportStatusCode.Cancelled.ToString();
                         status.Running = false;
                         return;
                     }
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.Target = file.Name;
                     file.CopyTo(Path.Combine(temp, file.Name));
                     status.Progress.Value++;
@@ -3035,7 +3035,7 @@ namespace CALVATIA.DICOMApp
                     string message = "FailedToExport: An error occurred when copying the files.";
                     WebServerLogger.Error(this.Id, this.ClassName, "FileOnlyExportFileCopy", message, ex);
                     status.Processing = "Stopped";
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.Running = false;
                     Directory.Delete(temp, true);
                     return;
@@ -3061,7 +3061,7 @@ namespace CALVATIA.DICOMApp
                         status.Processing = "Stopped";
                         status.Status = (int)ExportStatusCode.Cancelled;
                         status.Description = ExportStatusCode.Cancelled.ToString();
-                        status.Timestamp = DateTime.Now;
+                        status.UpdatedAt = DateTime.Now;
                         status.Running = false;
                         break;
                     }
@@ -3074,7 +3074,7 @@ namespace CALVATIA.DICOMApp
                         Directory.CreateDirectory(dir);
                     }
                     file.CopyTo(Path.Combine(dir, file.Name));
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.Progress.Value++;
                 }
                 catch (Exception ex)
@@ -3084,7 +3084,7 @@ namespace CALVATIA.DICOMApp
                     string message = "FailedToExport: An error occurred when copying the files.";
                     WebServerLogger.Error(this.Id, this.ClassName, "DirectoryExportFileCopy", message, ex);
                     status.Processing = "Stopped";
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.Running = false;
                     Directory.Delete(temp, true);
                     break;
@@ -3119,7 +3119,7 @@ namespace CALVATIA.DICOMApp
                         status.Processing = "Stopped";
                         status.Status = (int)ExportStatusCode.Cancelled;
                         status.Description = ExportStatusCode.Cancelled.ToString();
-                        status.Timestamp = DateTime.Now;
+                        status.UpdatedAt = DateTime.Now;
                         status.Running = false;
                         return;
                     }
@@ -3182,7 +3182,7 @@ namespace CALVATIA.DICOMApp
                             status.Target = file.Name;
 
                             file.CopyTo(Path.Combine(imageFolder, i.ToString("d8")));
-                            status.Timestamp = DateTime.Now;
+                            status.UpdatedAt = DateTime.Now;
                             status.Progress.Value++;
                         }
                         catch (Exception ex)
@@ -3192,7 +3192,7 @@ namespace CALVATIA.DICOMApp
                             string message = "FailedToExport: An error occurred when copying the files.";
                             WebServerLogger.Error(this.Id, this.ClassName, "DICOMDIRExportFileCopy", message, ex);
                             status.Processing = "Stopped";
-                            status.Timestamp = DateTime.Now;
+                            status.UpdatedAt = DateTime.Now;
                             status.Running = false;
                             Directory.Delete(temp, true);
                             return;
@@ -3224,7 +3224,7 @@ namespace CALVATIA.DICOMApp
                 string message = "FailedToExport: An error occurred when creating the DICOMDIR file.";
                 WebServerLogger.Error(this.Id, this.ClassName, "DICOMDIRExportFileCopy", message, ex);
                 status.Processing = "Stopped";
-                status.Timestamp = DateTime.Now;
+                status.UpdatedAt = DateTime.Now;
                 status.Running = false;
                 Directory.Delete(temp, true);
             }
@@ -3250,7 +3250,7 @@ namespace CALVATIA.DICOMApp
             ret.Progress.Value = 0;
             ret.SuccessCount = 0;
             ret.Processing = "Search";
-            ret.Timestamp = DateTime.Now;
+            ret.UpdatedAt = DateTime.Now;
             ret.Running = true;
             ret.Account = setting.Account;
             Resources.StorageStatuses.TryAdd(ret.Id, ret);
@@ -3283,7 +3283,7 @@ namespace CALVATIA.DICOMApp
                     status.Processing = "Stopped";
                     status.Status = (int)StorageStatusCode.Cancelled;
                     status.Description = StorageStatusCode.Cancelled.ToString();
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.Running = false;
                     return;
                 }
@@ -3295,7 +3295,7 @@ namespace CALVATIA.DICOMApp
                     status.Description = StorageStatusCode.FailedToSearch.ToString();
                     WebServerLogger.Warning(this.Id, this.ClassName, "Storage", ExportStatusCode.FailedToSearch.ToString() + "->" + fileInfo.FullName);
                     status.Processing = "Stopped";
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.Running = false;
                     return;
                 }
@@ -3307,7 +3307,7 @@ namespace CALVATIA.DICOMApp
             status.Progress.Value = 0;
             status.Processing = "Storage";
             status.Status = (int)StorageStatusCode.Storage;
-            status.Timestamp = DateTime.Now;
+            status.UpdatedAt = DateTime.Now;
             status.Description = StorageStatusCode.Storage.ToString();
 
             foreach (var file in files)
@@ -3320,13 +3320,13 @@ namespace CALVATIA.DICOMApp
                         status.Processing = "Stopped";
                         status.Status = (int)StorageStatusCode.Cancelled;
                         status.Description = StorageStatusCode.Cancelled.ToString();
-                        status.Timestamp = DateTime.Now;
+                        status.UpdatedAt = DateTime.Now;
                         status.Running = false;
                         return;
                     }
                     status.Target = file.Name;
                     this.Send(file, setting);
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     status.SuccessCount++;
                     status.Progress.Value++;
                 }
@@ -3334,7 +3334,7 @@ namespace CALVATIA.DICOMApp
                 {
                     status.FailedCount++;
                     status.Progress.Value++;
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: Not a DICOM file.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
                 }
@@ -3342,7 +3342,7 @@ namespace CALVATIA.DICOMApp
                 {
                     status.FailedCount++;
                     status.Progress.Value++;
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: Necessary DICOM attributes do not exist.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
                 }
@@ -3351,7 +3351,7 @@ namespace CALVATIA.DICOMApp
                     status.FailedCount++;
                     status.Status = (int)StorageStatusCode.FailedToCompression;
                     status.Description = StorageStatusCode.FailedToCompression.ToString();
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: Unable to communicate with destination.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
                     status.Processing = "Stopped";
@@ -3363,7 +3363,7 @@ namespace CALVATIA.DICOMApp
                     status.FailedCount++;
                     status.Status = (int)StorageStatusCode.FailedToEncryption;
                     status.Description = StorageStatusCode.FailedToEncryption.ToString();
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: Associate request was rejected by the destination.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
                     status.Processing = "Stopped";
@@ -3374,7 +3374,7 @@ namespace CALVATIA.DICOMApp
                 {
                     status.FailedCount++;
                     status.Progress.Value++;
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: An error code was received from the destination.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
                 }
@@ -3383,7 +3383,7 @@ namespace CALVATIA.DICOMApp
                     status.FailedCount++;
                     status.Status = (int)StorageStatusCode.Failed;
                     status.Description = StorageStatusCode.Failed.ToString();
-                    status.Timestamp = DateTime.Now;
+                    status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: An error occurred while processing.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
                     status.Processing = "Stopped";
@@ -3396,7 +3396,7 @@ namespace CALVATIA.DICOMApp
                 status.Processing = "Stopped";
                 status.Status = (int)ExportStatusCode.Cancelled;
                 status.Description = ExportStatusCode.Cancelled.ToString();
-                status.Timestamp = DateTime.Now;
+                status.UpdatedAt = DateTime.Now;
                 status.Running = false;
                 return;
             }
@@ -3404,7 +3404,7 @@ namespace CALVATIA.DICOMApp
             status.Status = (int)StorageStatusCode.Success;
             status.Description = StorageStatusCode.Success.ToString();
             status.Processing = "Stopped";
-            status.Timestamp = DateTime.Now;
+            status.UpdatedAt = DateTime.Now;
             status.Running = false;
         }
 

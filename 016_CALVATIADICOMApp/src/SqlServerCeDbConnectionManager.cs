@@ -15,7 +15,7 @@ namespace CALVATIA.DICOMApp
     /// </summary>
     public class SqlServerCeDbConnectionManager : DbConnectionManager
     {
-        public override CALVATIA.DSP.Database Database { get { return DSP.Database.SqlServerCe; } }
+        public override CALVATIA.DSP.Database Database { get { return DSP.Database.SqlServerCompact; } }
 
 
 

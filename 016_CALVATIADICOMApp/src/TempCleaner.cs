@@ -184,7 +184,7 @@ namespace CALVATIA.DICOMApp
                     }
 
                     // Exports live for three hours, far longer than views.
-                    if (exportStatus.Value.Timestamp.AddHours(3) < DateTime.Now)
+                    if (exportStatus.Value.UpdatedAt.AddHours(3) < DateTime.Now)
                     {
                         DeleteTempExport(exportStatus.Key, temp);
                         continue;

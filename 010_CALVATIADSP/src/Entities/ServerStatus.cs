@@ -21,6 +21,17 @@ namespace CALVATIA.DSP.Entities
         public string TimeZone { get; set; }
 
         public string Region { get; set; }
+
+        /// <summary>
+        /// The licence server id of the host program (DICOMApp's License.ServerId).
+        /// </summary>
+        public string ServerId { get; set; }
+
+        /// <summary>
+        /// The host program's licence status (DICOMApp's CALVATIA.DICOMApp.LicenseStatus); typed
+        /// object because that type lives in the host's own assembly.
+        /// </summary>
+        public object LicenseStatus { get; set; }
     }
 
     public class DefaultSpecificCharacterSets
