@@ -16,5 +16,6 @@ namespace CALVATIA.DSP
         Rebuild = 16,
         Create = 32,
         Returned = 64,
+        OtherServer = 128,
     }
 }

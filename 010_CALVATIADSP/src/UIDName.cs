@@ -8,6 +8,7 @@ namespace CALVATIA.DSP
     DIR = 1200,
     Study = 1210,
     Series = 1220,
-    Instance = 1230
+    Instance = 1230,
+    ModalityWork = 1240
   }
 }

@@ -21,12 +21,11 @@ namespace ConnectorNetwork
     /// </summary>
     public class ConnectorNetwork
     {
-        static async void Main(string[] args)
+        static async Task Main(string[] args)
         {
-            // BaseDirectory usually ends with a backslash. Trimming it keeps the path from having
-            // a doubled separator once "\\AccessKey" is appended.
-            var exePath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
-            var accKeyPath = exePath + "\\AccessKey";
+            // The access key file sits beside the exe.
+            var exePath = AppDomain.CurrentDomain.BaseDirectory;
+            var accKeyPath = Path.Combine(exePath, "AccessKey");
             string b64str = "";
 
             if (File.Exists(accKeyPath))
@@ -35,6 +34,11 @@ namespace ConnectorNetwork
                 {
                     b64str = sr.ReadToEnd();
                 }
+            }
+            else
+            {
+                Console.WriteLine("AccessKey file not found: " + accKeyPath);
+                return;
             }
 
             // The first 32 characters of the access key are skipped. The rest is Base64 text
@@ -66,6 +70,36 @@ namespace ConnectorNetwork
             }
 
             List<Info.UsersInfo> users = await connector.GetUsersInfo(url, pros, id, conInfo.UploaderKey, cert);
+
+            // One DICOM server per provider, admitting that provider's users.
+            foreach (var pro in pros)
+            {
+                var proUsers = (users ?? new List<Info.UsersInfo>()).Where(u => u.Provider == pro.No).ToArray();
+                Console.WriteLine("Provider " + pro.No + ": " + pro.Name + " AE " + pro.AETitle + " port " + pro.Port);
+                foreach (var u in proUsers)
+                    Console.WriteLine("  User " + u.No + ": " + u.Name + " AE " + u.AETitle + " " + u.IPAddress + ":" + u.Port);
+
+                Directory.CreateDirectory(Path.Combine(exePath, "Save"));
+                var server = new Server
+                {
+                    Port = pro.Port,
+                    AETitle = pro.AETitle,
+                    IsAnonymous = pro.IsAnonymous,
+                    AllowAnonymousUsers = pro.AllowAnonymousUsers,
+                    Users = proUsers.Select(u => new User { AETitle = u.AETitle, IPAddress = u.IPAddress, Port = u.Port }).ToArray(),
+                    providerNo = pro.No,
+                    id = id,
+                    key = conInfo.UploaderKey,
+                    url = url,
+                    ImplementationClassUID = new CALVATIA.DICOM3.UID("1.2.392.200224.1.2000"),
+                    ImplementationVersionName = "1.0",
+                    TempFolder = Path.Combine(exePath, "Temp"),
+                    SaveFolder = Path.Combine(exePath, "Save"),
+                    LogPath = Path.Combine(exePath, "Logs")
+                };
+                server.Start();
+            }
+            await Task.Delay(System.Threading.Timeout.Infinite);
         }
 
         /// <summary>

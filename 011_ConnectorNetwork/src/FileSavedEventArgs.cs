@@ -9,7 +9,7 @@ namespace ConnectorNetwork
         public FileSavedEventArgs(string filePath)
         {
             this.FilePath = filePath;
-            this.Status = CALVATIA.DICOM3.Net.C_STORE_STATUS.FAILURE_CANNOT_UNDERSTAND;
+            this.Status = CALVATIA.DICOM3.Net.C_STORE_STATUS.CannotUnderstand;
         }
 
         public string FilePath { get; }

@@ -8,6 +8,7 @@ using CALVATIA.DICOM3.Net;
 using CALVATIA.DICOM3.Net.Entities;
 using CALVATIA.DICOM3.Net.Util;
 using CALVATIA.DICOM3.Util;
+using DateTime = System.DateTime;
 
 namespace ConnectorNetwork
 {
@@ -32,16 +33,16 @@ namespace ConnectorNetwork
                 // required 또는 write 옵션이 true이면 실행 폴더의 Logs에 기록
                 if( required || bWrite )
                 {
-                    string appPath = System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
-                    if (Directory.Exists(appPath + @"\Logs"))
+                    string appPath = System.AppDomain.CurrentDomain.BaseDirectory;
+                    if (Directory.Exists(Path.Combine(appPath, "Logs")))
                     {
-                        File.AppendAllText(appPath + @"\Logs\" + DateTime.Now.ToString("yyyyMMdd") + ".log", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " : " + log + Environment.NewLine);
+                        File.AppendAllText(Path.Combine(appPath, "Logs", DateTime.Now.ToString("yyyyMMdd") + ".log"), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " : " + log + Environment.NewLine);
                     }
                 }
             }
             catch
             {
-                WriteLog(log, required, true);
+                Console.WriteLine(log);
             }
         }
 
@@ -66,7 +67,7 @@ namespace ConnectorNetwork
             ReceiveAssociateEventArgs args = new ReceiveAssociateEventArgs(CalledAETitle.ToString(), CallingAETitle.ToString());
             OnReceiveAssociate(args);
 
-            if (args.Status == A_ASSOCIATE_STATUS.FAILURE)
+            if (args.Status == A_ASSOCIATE_STATUS.Reject)
             {
                 AssociateReject ar = new AssociateReject();
                 ar.Result = args.Result;
@@ -109,13 +110,13 @@ namespace ConnectorNetwork
                     request.AbstractSyntaxUID.ToString().Substring(0, 14) != "1.2.840.10008." ||
                     NotSupportedUids.Contains(request.AbstractSyntaxUID.ToString()))
                 {
-                    acc.Result = PresentationContextResult.REJECTED_PROVIDER_ASACS_NOT_SUPPORTED;
+                    acc.Result = PresentationContextResult.ProviderRejectionAbstractSyntaxNotSupported;
                     acc.TransferSyntaxUID = new UID("1.2.840.10008.1.2");
                     WriteLog("Presentation: Reject", true, this.write);
                 }
                 else
                 {
-                    acc.Result = PresentationContextResult.ACCEPTANCE;
+                    acc.Result = PresentationContextResult.Acceptance;
                     acc.TransferSyntaxUID = transferSyntaxUID;
                     WriteLog("Presentation: Acceptance", false, this.write);
                 }
@@ -124,7 +125,7 @@ namespace ConnectorNetwork
                 // SCP/SCU Role Selection 처리: 요청에 포함된 SOP Class에 대해 응답
                 if (e.Entity.SCPSCURoleSelectionSubItems.Any(r => r.SOPClassUID == request.AbstractSyntaxUID.ToString()))
                 {
-                    aa.SCPSCURoleSelectionSubItems.Add(AssociateItemCreator.CreateSCPSCURoleSelectionSubItem(request.AbstractSyntaxUID, acc.Result == PresentationContextResult.ACCEPTANCE, acc.Result == PresentationContextResult.ACCEPTANCE));
+                    aa.SCPSCURoleSelectionSubItems.Add(AssociateItemCreator.CreateSCPSCURoleSelectionSubItem(request.AbstractSyntaxUID.ToString(), acc.Result == PresentationContextResult.Acceptance, acc.Result == PresentationContextResult.Acceptance));
                 }
             }
 
@@ -166,19 +167,19 @@ namespace ConnectorNetwork
             // 메시지 커맨드 처리
             foreach (Element element in e.MessageCommandSet)
             {
-                if (element.Tag == Tags.AffectedSOPClassUID)
+                if (element.Tag == Tag.AFFECTED_SOP_CLASS_UID)
                 {
                     affectedClassUID = DataReader.Read(element).ToString();
                 }
-                if (element.Tag == 0x0110)
+                if (element.Tag == Tag.MESSAGE_ID)
                 {
                     messageID = (ushort)(DataReader.Read(element).ToDoubleArray()[0]);
                 }
-                if (element.Tag == 0x0800)
+                if (element.Tag == Tag.DATA_SET_TYPE)
                 {
                     double datasettype = DataReader.Read(element).ToDoubleArray()[0];
                 }
-                if (element.Tag == 0x0700)
+                if (element.Tag == Tag.PRIORITY)
                 {
                     ushort status = (ushort)(DataReader.Read(element).ToDoubleArray()[0]);
                 }
@@ -187,21 +188,21 @@ namespace ConnectorNetwork
             // echo 응답 생성
             ElementSet set = new ElementSet();
 
-            ElementCreator creator = new ElementCreator(Tags.AffectedSOPClassUID, "1.2.840.10008.1.2");
+            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
             set.Add(creator.Create(new UID[] { new UID(affectedClassUID) }));
-            creator = new ElementCreator(Tags.CommandField, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
             set.Add(creator.Create(false, new ushort[] { 0x8030 }));
-            creator = new ElementCreator(Tags.MessageIDBeingRespondedTo, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
             set.Add(creator.Create(false, new ushort[] { messageID }));
-            creator = new ElementCreator(Tags.DataSetType, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
             set.Add(creator.Create(false, new ushort[] { 0x0101 }));
-            creator = new ElementCreator(Tags.Status, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
             set.Add(creator.Create(false, new ushort[] { 0 }));
             creator = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
             set.Add(creator.Create(new uint[] { set.GetGroupLength(0x0000) }));
 
             WriteLog("Send echo response.", true, this.write);
-            base.SendMessage(e.PresentationContextID, MessageType.DATA, set);
+            base.SendMessage(e.PresentationContextID, MessageType.CommandSet, set);
         }
 
         // ------------------------------
@@ -221,30 +222,30 @@ namespace ConnectorNetwork
         {
             WriteLog("Receive storage request.", false, this.write);
             base.OnReceiveCStoreRequest(e);
-            C_STORE_STATUS status = C_STORE_STATUS.SUCCESS;
+            C_STORE_STATUS status = C_STORE_STATUS.Success;
             UID affectedClassUID = null;
             UID requestInstanceUID = null;
             ushort messageID = 0;
 
             foreach (Element element in e.MessageCommandSet)
             {
-                if (element.Tag == Tags.AffectedSOPClassUID)
+                if (element.Tag == Tag.AFFECTED_SOP_CLASS_UID)
                 {
                     affectedClassUID = new UID(DataReader.Read(element).ToString());
                 }
-                if (element.Tag == Tags.AffectedSOPInstanceUID)
+                if (element.Tag == Tag.AFFECTED_SOP_INSTANCE_UID)
                 {
                     requestInstanceUID = new UID(DataReader.Read(element).ToString());
                 }
-                if (element.Tag == 0x0110)
+                if (element.Tag == Tag.MESSAGE_ID)
                 {
                     messageID = (ushort)(DataReader.Read(element).ToDoubleArray()[0]);
                 }
-                if (element.Tag == 0x0800)
+                if (element.Tag == Tag.DATA_SET_TYPE)
                 {
                     double datasettype = DataReader.Read(element).ToDoubleArray()[0];
                 }
-                if (element.Tag == 0x0700)
+                if (element.Tag == Tag.PRIORITY)
                 {
                     ushort st = (ushort)(DataReader.Read(element).ToDoubleArray()[0]);
                 }
@@ -256,16 +257,16 @@ namespace ConnectorNetwork
             // 에러 조건: 필요한 UID가 비어 있으면 저장 실패 처리
             if (affectedClassUID == null || requestInstanceUID == null || responseTransferSyntaxUID == null)
             {
-                status = C_STORE_STATUS.FAILURE_CANNOT_UNDERSTAND;
+                status = C_STORE_STATUS.CannotUnderstand;
             }
-            if (string.IsNullOrEmpty(affectedClassUID.ToString()) || string.IsNullOrEmpty(requestInstanceUID.ToString()) || string.IsNullOrEmpty(responseTransferSyntaxUID.ToString()))
+            else if (string.IsNullOrEmpty(affectedClassUID.ToString()) || string.IsNullOrEmpty(requestInstanceUID.ToString()) || string.IsNullOrEmpty(responseTransferSyntaxUID.ToString()))
             {
-                status = C_STORE_STATUS.FAILURE_CANNOT_UNDERSTAND;
+                status = C_STORE_STATUS.CannotUnderstand;
             }
 
             ElementCreator creator = null;
 
-            if (status == C_STORE_STATUS.SUCCESS)
+            if (status == C_STORE_STATUS.Success)
             {
                 UID implementationClassUID = base.GetCallingImplementationClassUID();
                 if (implementationClassUID == null)
@@ -284,25 +285,25 @@ namespace ConnectorNetwork
                 }
 
                 ElementSet metaInformation = e.MessageDataSet;
-                creator = new ElementCreator(Tags.TransferSyntaxUID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, "1.2.840.10008.1.2.1");
                 metaInformation.Add(creator.Create(new UID[] { responseTransferSyntaxUID }));
 
-                creator = new ElementCreator(Tags.MediaStorageSOPClassUID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, "1.2.840.10008.1.2.1");
                 metaInformation.Add(creator.Create(new UID[] { affectedClassUID }));
 
-                creator = new ElementCreator(Tags.MediaStorageSOPInstanceUID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, "1.2.840.10008.1.2.1");
                 metaInformation.Add(creator.Create(new UID[] { requestInstanceUID }));
 
-                creator = new ElementCreator(Tags.ImplementationClassUID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, "1.2.840.10008.1.2.1");
                 metaInformation.Add(creator.Create(new UID[] { implementationClassUID }));
 
-                creator = new ElementCreator(Tags.ImplementationVersionName, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, "1.2.840.10008.1.2.1");
                 metaInformation.Add(creator.Create("", StringVR.SH, new string[] { implementationVersionName }));
 
-                creator = new ElementCreator(Tags.FileMetaInformationVersion, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.FILE_META_INFORMATION_VERSION, "1.2.840.10008.1.2.1");
                 metaInformation.Add(creator.Create(false, new FileMetaInformationVersion().ToBinary()));
 
-                creator = new ElementCreator(Tags.SourceApplicationEntityTitle, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, "1.2.840.10008.1.2.1");
                 metaInformation.Add(creator.Create(new ApplicationEntity[] { sourceAE }));
 
                 creator = new ElementCreator(0x0002, 0x0000, "1.2.840.10008.1.2.1");
@@ -313,7 +314,7 @@ namespace ConnectorNetwork
                 Directory.CreateDirectory(path);
                 if (!Directory.Exists(path))
                 {
-                    status = C_STORE_STATUS.FAILURE_REFUSED_OUT_OF_RESOURCES;
+                    status = C_STORE_STATUS.OutOfResources;
                 }
                 else
                 {
@@ -323,7 +324,7 @@ namespace ConnectorNetwork
                     if (!IsInsideFolder(this.TempFolder, path))
                     {
                         WriteLog("Invalid instance UID: " + requestInstanceUID, true, this.write);
-                        status = C_STORE_STATUS.FAILURE_CANNOT_UNDERSTAND;
+                        status = C_STORE_STATUS.CannotUnderstand;
                     }
                     else
                     {
@@ -345,26 +346,26 @@ namespace ConnectorNetwork
 
             // 응답 생성: 수신된 명령들 중 필요한 Element 구성
             ElementSet set = new ElementSet();
-            set.Add(e.MessageCommandSet.First(el => el.Tag == Tags.AffectedSOPClassUID));
+            set.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_CLASS_UID));
 
-            creator = new ElementCreator(Tags.CommandField, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
             set.Add(creator.Create(false, new ushort[] { 0x8001 }));
 
-            creator = new ElementCreator(Tags.MessageIDBeingRespondedTo, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
             set.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tags.DataSetType, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
             set.Add(creator.Create(false, new ushort[] { 0x0101 }));
 
-            creator = new ElementCreator(Tags.Status, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
             set.Add(creator.Create(false, new ushort[] { (ushort)status }));
 
-            set.Add(e.MessageCommandSet.First(el => el.Tag == Tags.AffectedSOPInstanceUID));
+            set.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_INSTANCE_UID));
             creator = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
             set.Add(creator.Create(new uint[] { set.GetGroupLength(0x0000) }));
 
             WriteLog("Send storage response. (Status : " + status.ToString() + " )", false, this.write);
-            base.SendMessage(e.PresentationContextID, MessageType.DATA, set);
+            base.SendMessage(e.PresentationContextID, MessageType.CommandSet, set);
         }
 
         private static bool IsInsideFolder(string baseFolder, string path)

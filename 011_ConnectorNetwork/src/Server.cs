@@ -10,10 +10,11 @@ using CALVATIA.DICOM3.Util;
 using CALVATIA.DICOM3.Net;
 using CALVATIA.DICOM3.Net.Entities;
 using CALVATIA.DICOM3.Net.Util;
-using ConnectorNetwork.Info;
+using static ConnectorNetwork.Info;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Security.Cryptography.X509Certificates;
+using DateTime = System.DateTime;
 
 namespace ConnectorNetwork
 {
@@ -68,7 +69,7 @@ namespace ConnectorNetwork
                 {
                     if (Directory.Exists(LogPath))
                     {
-                        File.AppendAllText(LogPath + @"\" + DateTime.Now.ToString("yyyyMMdd") + ".log", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " : " + log + Environment.NewLine);
+                        File.AppendAllText(Path.Combine(LogPath, DateTime.Now.ToString("yyyyMMdd") + ".log"), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " : " + log + Environment.NewLine);
                     }
                 }
                 // 오류 로그는 write 옵션과 상관없이 항상 파일로 기록됨
@@ -76,14 +77,14 @@ namespace ConnectorNetwork
                 {
                     if (Directory.Exists(LogPath))
                     {
-                        File.AppendAllText(LogPath + @"\Error_DICOMServer_" + DateTime.Now.ToString("yyyyMMdd") + ".log", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " : " + log + Environment.NewLine);
+                        File.AppendAllText(Path.Combine(LogPath, "Error_DICOMServer_" + DateTime.Now.ToString("yyyyMMdd") + ".log"), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " : " + log + Environment.NewLine);
                     }
                 }
                 
             }
             catch
             {
-                WriteLog(log, required, true);
+                Console.WriteLine(log);
             }
         }
 
@@ -172,12 +173,12 @@ namespace ConnectorNetwork
             // 익명 사용자 제한 및 CalledAETitle 확인
             if (!IsAnonymous && e.CalledAETitle != AETitle)
             {
-                e.Status = A_ASSOCIATE_STATUS.FAILURE;
-                e.Result = AssociateRejectResult.REJECTED;
-                e.Source = AssociateRejectSource.ACSE_SERVICE_USER;
-                e.Reason = (byte)AssociateRejectServiceUserReason.CALLED_AET_NOT_BE_RECOGNIZED;
+                e.Status = A_ASSOCIATE_STATUS.Reject;
+                e.Result = AssociateRejectResult.RejectedPermanent;
+                e.Source = AssociateRejectSource.ServiceUser;
+                e.Reason = (byte)AssociateRejectServiceUserReason.CalledAETitleNotRecognized;
 
-                string log = "AssociateReject: " + AssociateRejectServiceUserReason.CALLED_AET_NOT_BE_RECOGNIZED.ToString() + "->" + e.CalledAETitle;
+                string log = "AssociateReject: " + AssociateRejectServiceUserReason.CalledAETitleNotRecognized.ToString() + "->" + e.CalledAETitle;
                 WriteLog(log, true, this.write);
                 return;
             }
@@ -195,7 +196,7 @@ namespace ConnectorNetwork
             }
             if (user != null)
             {
-                user = Users.FirstOrDefault(u => u.AETitle == e.CallingAETitle);
+                user = Users.FirstOrDefault(u => u.IPAddress == scp.RemoteIPAddress && u.AETitle == e.CallingAETitle);
             }
 
             // 익명 사용자 허용 및 등록되지 않은 경우, 신규 사용자 등록 요청 처리
@@ -240,17 +241,26 @@ namespace ConnectorNetwork
                 }
                 else
                 {
-                    e.Status = A_ASSOCIATE_STATUS.FAILURE;
-                    e.Result = AssociateRejectResult.REJECTED;
-                    e.Source = AssociateRejectSource.ACSE_SERVICE_USER;
-                    e.Reason = (byte)AssociateRejectServiceUserReason.CALLING_AET_NOT_BE_RECOGNIZED;
+                    e.Status = A_ASSOCIATE_STATUS.Reject;
+                    e.Result = AssociateRejectResult.RejectedPermanent;
+                    e.Source = AssociateRejectSource.ServiceUser;
+                    e.Reason = (byte)AssociateRejectServiceUserReason.CallingAETitleNotRecognized;
 
-                    WriteLog("AssociateReject: " + AssociateRejectServiceUserReason.CALLING_AET_NOT_BE_RECOGNIZED.ToString() + "->" + e.CallingAETitle, true, write);
+                    WriteLog("AssociateReject: " + AssociateRejectServiceUserReason.CallingAETitleNotRecognized.ToString() + "->" + e.CallingAETitle, true, write);
                     WriteLog(result, true, this.write);
                     return;
                 }
             }
-            e.Status = A_ASSOCIATE_STATUS.ACCEPTED;
+            else if (user == null)
+            {
+                e.Status = A_ASSOCIATE_STATUS.Reject;
+                e.Result = AssociateRejectResult.RejectedPermanent;
+                e.Source = AssociateRejectSource.ServiceUser;
+                e.Reason = (byte)AssociateRejectServiceUserReason.CallingAETitleNotRecognized;
+                WriteLog("AssociateReject: " + AssociateRejectServiceUserReason.CallingAETitleNotRecognized.ToString() + "->" + e.CallingAETitle, true, write);
+                return;
+            }
+            e.Status = A_ASSOCIATE_STATUS.Acknowledge;
         }
         private Cert getCertSettings()
         {
@@ -268,12 +278,12 @@ namespace ConnectorNetwork
         {
             SCP scp = (sender as SCP);
 
-            C_STORE_STATUS status = C_STORE_STATUS.SUCCESS;
+            C_STORE_STATUS status = C_STORE_STATUS.Success;
             string file = e.FilePath;
             string aeTitle = scp.CallingAETitle.ToString();
             if (FileMove(file, aeTitle) == false)
             {
-                status = C_STORE_STATUS.FAILURE_REFUSED_OUT_OF_RESOURCES;
+                status = C_STORE_STATUS.OutOfResources;
             }
             else
             {
@@ -300,11 +310,11 @@ namespace ConnectorNetwork
                 string temp = DateTime.Now.ToString("yyMMddHHmmssff");
                 filename = Path.GetFileNameWithoutExtension(file);
 
-                if (File.Exists(SaveFolder + "\\" + filename) || File.Exists(SaveFolder + "\\" + filename + ".dcm"))
+                if (File.Exists(Path.Combine(SaveFolder, filename)) || File.Exists(Path.Combine(SaveFolder, filename + ".dcm")))
                 {
                     temp = DateTime.Now.ToString("yyMMddHHmmssff");
                 }
-                File.Copy(file, SaveFolder + "\\" + filename);
+                File.Copy(file, Path.Combine(SaveFolder, filename));
             }
             catch (Exception ex)
             {
@@ -315,7 +325,7 @@ namespace ConnectorNetwork
             try
             {
                 // .dcm 확장자 추가
-                File.Move(SaveFolder + "\\" + filename, SaveFolder + "\\" + filename + ".dcm");
+                File.Move(Path.Combine(SaveFolder, filename), Path.Combine(SaveFolder, filename + ".dcm"));
 
 
                 // 로컬 폴더 저장 처리

@@ -24,9 +24,10 @@ namespace CALVATIA.DICOMApp
         protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
-        /// defines. GetCreateColumnSql can only produce ALTER statements for Instances.Method,
-        /// SendSettings.CalledAETitle and Series.PatientID. Requesting any other listed column
-        /// makes it throw.
+        /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
+        /// the tables first existed (Instances.Method, SendSettings.CalledAETitle, Series.PatientID
+        /// and the columns of the current entity models). Requesting any other listed column makes
+        /// it throw.
         /// </summary>
         protected override Dictionary<string, string[]> AddColumnNames
         {
@@ -35,16 +36,16 @@ namespace CALVATIA.DICOMApp
                 // Built anew on every read, so callers can change the returned dictionary without
                 // affecting later reads.
                 Dictionary<string, string[]> dic = new Dictionary<string, string[]>();
-                dic.Add("Accounts", new string[] { "Id", "Name", "Authority" });
-                dic.Add("Instances", new string[] { "SOPInstanceUID", "SeriesInstanceUID", "StudyInstanceUID", "SOPClassUID", "TransferSyntaxUID", "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "StudyDescription", "StudyID", "StudyDate", "StudyTime", "AccessionNumber", "InstitutionName", "SeriesNumber", "SeriesDate", "SeriesTime", "SeriesDescription", "Modality", "BodypartExamined", "InstanceNumber", "NumberOfFrames", "PixelSpacing", "PixelAspectRatio", "SliceThickness", "SpacingBetweenSlices", "SliceLocation", "PatientOrientation", "ImagePositionPatient", "ImageOrientationPatient", "Width", "Height", "RescaleIntercept", "RescaleSlope", "RescaleType", "WindowWidth", "WindowCenter", "SamplesPerPixel", "PlanarConfiguration", "BitsAllocated", "BitsStored", "HighBit", "PixelRepresentation", "PixelData", "Sender", "FileSize", "Created", "SpecificCharacterSet", "ImageType", "PhotoMatricInterpretation", "PatientAge", "LossyImageCompression", "Method" });
+                dic.Add("Accounts", new string[] { "Id", "Name", "Authority", "ReferringPhysicianName", "Title" });
+                dic.Add("Instances", new string[] { "SOPInstanceUID", "SeriesInstanceUID", "StudyInstanceUID", "SOPClassUID", "TransferSyntaxUID", "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "StudyDescription", "StudyID", "StudyDate", "StudyTime", "AccessionNumber", "InstitutionName", "SeriesNumber", "SeriesDate", "SeriesTime", "SeriesDescription", "Modality", "BodypartExamined", "InstanceNumber", "NumberOfFrames", "PixelSpacing", "PixelAspectRatio", "SliceThickness", "SpacingBetweenSlices", "SliceLocation", "PatientOrientation", "ImagePositionPatient", "ImageOrientationPatient", "Width", "Height", "RescaleIntercept", "RescaleSlope", "RescaleType", "WindowWidth", "WindowCenter", "SamplesPerPixel", "PlanarConfiguration", "BitsAllocated", "BitsStored", "HighBit", "PixelRepresentation", "PixelData", "Sender", "FileSize", "Created", "SpecificCharacterSet", "ImageType", "PhotoMatricInterpretation", "PatientAge", "LossyImageCompression", "Method", "PerformingPhysicianName", "ReferringPhysicianName", "PhotometricInterpretation", "AETitle", "UpdatedAt", "VOILUT", "Uploader", "Institution", "FPS" });
                 dic.Add("Passwords", new string[] { "Id", "Value" });
-                dic.Add("Providers", new string[] { "No", "Name", "AETitle", "Port", "IsAnonymous", "AllowAnonymousUsers" });
+                dic.Add("Providers", new string[] { "No", "Name", "AETitle", "Port", "IsAnonymous", "AllowAnonymousUsers", "Connector", "Institution" });
                 dic.Add("SendSettings", new string[] { "No", "Account", "CalledAETitle", "Name", "CallingAETitle", "Port", "IPAddress" });
-                dic.Add("Series", new string[] { "SeriesInstanceUID", "PatientID", "StudyInstanceUID", "SeriesNumber", "SeriesDate", "SeriesTime", "SeriesDescription", "Modality", "BodypartExamined", "NumberOfSeriesRelatedInstances", "SpecificCharacterSet", "Edited" });
+                dic.Add("Series", new string[] { "SeriesInstanceUID", "PatientID", "StudyInstanceUID", "SeriesNumber", "SeriesDate", "SeriesTime", "SeriesDescription", "Modality", "BodypartExamined", "NumberOfSeriesRelatedInstances", "SpecificCharacterSet", "Edited", "UpdatedAt", "FileSize" });
                 dic.Add("Settings", new string[] { "No", "Account", "Value" });
-                dic.Add("Studies", new string[] { "StudyInstanceUID", "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "StudyDescription", "StudyID", "StudyDate", "StudyTime", "AccessionNumber", "InstitutionName", "ModalitiesInStudy", "NumberOfStudyRelatedSeries", "NumberOfStudyRelatedInstances", "SpecificCharacterSet", "PatientAge", "Edited", "ReportStatus" });
+                dic.Add("Studies", new string[] { "StudyInstanceUID", "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "StudyDescription", "StudyID", "StudyDate", "StudyTime", "AccessionNumber", "InstitutionName", "ModalitiesInStudy", "NumberOfStudyRelatedSeries", "NumberOfStudyRelatedInstances", "SpecificCharacterSet", "PatientAge", "Edited", "ReportStatus", "PerformingPhysicianName", "ReferringPhysicianName", "BodyPartsInStudy", "UpdatedAt", "AETitle", "FileSize", "Uploader", "CTDIvols", "TotalDLP", "Note", "Institution" });
                 dic.Add("Users", new string[] { "No", "Provider", "Name", "AETitle", "Port", "IPAddress" });
-                dic.Add("Patients", new string[] { "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "NumberOfPatientRelatedStudies", "NumberOfPatientRelatedSeries", "NumberOfPatientRelatedInstances", "SpecificCharacterSet", "Edited" });
+                dic.Add("Patients", new string[] { "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "NumberOfPatientRelatedStudies", "NumberOfPatientRelatedSeries", "NumberOfPatientRelatedInstances", "SpecificCharacterSet", "Edited", "UpdatedAt", "FileSize" });
                 dic.Add("Configs", new string[] { "Name", "Value", "Edited" });
                 return dic;
             }
@@ -417,9 +418,78 @@ CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
 
             switch (table)
             {
+                case "Accounts":
+                    switch (name)
+                    {
+                        case "ReferringPhysicianName":
+                            return pre + @" [nvarchar](256) NULL";
+                        case "Title":
+                            return pre + @" [nvarchar](256) NULL";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Providers":
+                    switch (name)
+                    {
+                        case "Connector":
+                            return pre + @" [int] NULL";
+                        case "Institution":
+                            return pre + @" [int] NOT NULL CONSTRAINT [DF_Providers_Institution] DEFAULT ((0))";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Studies":
+                    switch (name)
+                    {
+                        case "PerformingPhysicianName":
+                        case "ReferringPhysicianName":
+                        case "BodyPartsInStudy":
+                        case "CTDIvols":
+                            return pre + @" [nvarchar](256) NULL";
+                        case "AETitle":
+                        case "Uploader":
+                            return pre + @" [nvarchar](64) NULL";
+                        case "Note":
+                            return pre + @" [nvarchar](4000) NULL";
+                        case "UpdatedAt":
+                            return pre + @" [datetime] NULL";
+                        case "FileSize":
+                            return pre + @" [bigint] NOT NULL CONSTRAINT [DF_Studies_FileSize] DEFAULT ((0))";
+                        case "TotalDLP":
+                            return pre + @" [float] NULL";
+                        case "Institution":
+                            return pre + @" [int] NULL";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Patients":
+                    switch (name)
+                    {
+                        case "UpdatedAt":
+                            return pre + @" [datetime] NULL";
+                        case "FileSize":
+                            return pre + @" [bigint] NOT NULL CONSTRAINT [DF_Patients_FileSize] DEFAULT ((0))";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
                 case "Instances":
                     switch (name)
                     {
+                        case "PerformingPhysicianName":
+                        case "ReferringPhysicianName":
+                            return pre + @" [nvarchar](256) NULL";
+                        case "PhotometricInterpretation":
+                            return pre + @" [nvarchar](32) NULL";
+                        case "AETitle":
+                        case "Uploader":
+                            return pre + @" [nvarchar](64) NULL";
+                        case "UpdatedAt":
+                            return pre + @" [datetime] NULL";
+                        case "VOILUT":
+                        case "Institution":
+                            return pre + @" [int] NULL";
+                        case "FPS":
+                            return pre + @" [float] NULL";
                         case "Method":
                             // Adding a NOT NULL column to a table that already has rows needs a
                             // DEFAULT to fill those rows. The constraint name matches the one in
@@ -446,6 +516,10 @@ CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
                             // The DEFAULT lets Series rows that already exist satisfy the NOT NULL
                             // rule when the column is added.
                             return pre + @" [nvarchar](256) NOT NULL CONSTRAINT [DF_Series_PatientID] DEFAULT ('')";
+                        case "UpdatedAt":
+                            return pre + @" [datetime] NULL";
+                        case "FileSize":
+                            return pre + @" [bigint] NOT NULL CONSTRAINT [DF_Series_FileSize] DEFAULT ((0))";
                         default:
                             throw new ArgumentException(nameof(name));
                     }

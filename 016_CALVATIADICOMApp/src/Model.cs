@@ -721,7 +721,7 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
             using (DocumentModel model = new DocumentModel(connection, null))
             {
-                document.Edited = DateTime.Now;
+                document.UpdatedAt = DateTime.Now;
                 return model.Update(document);
             }
         }
@@ -862,9 +862,9 @@ namespace CALVATIA.DICOMApp
                         {
                             throw new LimitOverException(limit);
                         }
-                        instance.Sender = "Reimport";
-                        instance.Method = (int)DBMethod.License;
-                        AddInstance(instance, "Sender");
+                        instance.Uploader = "Reimport";
+                        instance.Method = (int)DBMethod.Rebuild;
+                        AddInstance(instance, "Uploader");
                         progress(total, count, null);
                         continue;
                     }
@@ -946,7 +946,7 @@ namespace CALVATIA.DICOMApp
             {
                 if (method == DBMethod.None)
                 {
-                    method = (DBMethod)instance.Method | DBMethod.Study;
+                    method = (DBMethod)instance.Method | DBMethod.Edit;
                 }
                 if (!uidMap.ContainsKey(instance.StudyInstanceUID))
                 {
@@ -970,7 +970,7 @@ namespace CALVATIA.DICOMApp
                 instance.AccessionNumber = study.AccessionNumber;
                 instance.InstitutionName = study.InstitutionName;
                 
-                instance.Method = instance.Method | (int)DBMethod.Study;
+                instance.Method = instance.Method | (int)DBMethod.Edit;
                 string file = this.EditFile(account, uid1, uid2, instance);
                 if (string.IsNullOrEmpty(file))
                 {
@@ -1047,7 +1047,7 @@ namespace CALVATIA.DICOMApp
             using (InstanceModel instanceModel = new InstanceModel(connection, null))
             using (PatientModel model = new PatientModel(connection, null))
             {
-                patient.Edited = instanceModel.Max<string, DateTime>("PatientID", patient.PatientID, "Created");
+                patient.UpdatedAt = instanceModel.Max<string, DateTime>("PatientID", patient.PatientID, "UpdatedAt");
                 patient.NumberOfPatientRelatedStudies = studyModel.Count("PatientID", patient.PatientID);
                 patient.NumberOfPatientRelatedSeries = seriesModel.Count("PatientID", patient.PatientID);
                 patient.NumberOfPatientRelatedInstances = instanceModel.Count("PatientID", patient.PatientID);
@@ -1097,7 +1097,7 @@ namespace CALVATIA.DICOMApp
                 {
                     return null;
                 }
-                if (firstInstance.PhotoMatricInterpretation != "MONOCHROME1" && firstInstance.PhotoMatricInterpretation != "MONOCHROME2")
+                if (firstInstance.PhotometricInterpretation != "MONOCHROME1" && firstInstance.PhotometricInterpretation != "MONOCHROME2")
                 {
                     return null;
                 }
@@ -1124,7 +1124,7 @@ namespace CALVATIA.DICOMApp
                 {
                     return null;
                 }
-                if (firstInstance.PhotoMatricInterpretation != "MONOCHROME1" && firstInstance.PhotoMatricInterpretation != "MONOCHROME2")
+                if (firstInstance.PhotometricInterpretation != "MONOCHROME1" && firstInstance.PhotometricInterpretation != "MONOCHROME2")
                 {
                     return null;
                 }
@@ -1164,7 +1164,7 @@ namespace CALVATIA.DICOMApp
             {
                 if (method == DBMethod.None)
                 {
-                    method = (DBMethod)instance.Method | DBMethod.Study;
+                    method = (DBMethod)instance.Method | DBMethod.Edit;
                 }
                 if (!uidMap.ContainsKey(instance.StudyInstanceUID))
                 {
@@ -1179,7 +1179,7 @@ namespace CALVATIA.DICOMApp
                 
                 if (series.SeriesInstanceUID == instance.SeriesInstanceUID)
                 {
-                    instance.BodypartExamined = series.BodypartExamined;
+                    instance.BodyPartExamined = series.BodyPartExamined;
                     instance.SeriesNumber = series.SeriesNumber;
                     instance.Modality = series.Modality;
                     instance.SeriesDescription = series.SeriesDescription;
@@ -1276,7 +1276,7 @@ namespace CALVATIA.DICOMApp
                     newInstances[i].AccessionNumber = copy.AccessionNumber;
                     newInstances[i].BitsAllocated = copy.BitsAllocated;
                     newInstances[i].BitsStored = copy.BitsStored;
-                    newInstances[i].BodypartExamined = copy.BodypartExamined;
+                    newInstances[i].BodyPartExamined = copy.BodyPartExamined;
                     newInstances[i].HighBit = copy.HighBit;
                     newInstances[i].ImageOrientationPatient = "";
                     newInstances[i].ImagePositionPatient = "";
@@ -1298,7 +1298,7 @@ namespace CALVATIA.DICOMApp
                     newInstances[i].PatientName = copy.PatientName;
                     newInstances[i].PatientOrientation = copy.PatientOrientation;
                     newInstances[i].PatientSex = copy.PatientSex;
-                    newInstances[i].PhotoMatricInterpretation = copy.PhotoMatricInterpretation;
+                    newInstances[i].PhotometricInterpretation = copy.PhotometricInterpretation;
                     newInstances[i].PixelAspectRatio = "";
                     newInstances[i].PixelRepresentation = copy.PixelRepresentation;
                     newInstances[i].PixelSpacing = "";
@@ -1384,7 +1384,7 @@ namespace CALVATIA.DICOMApp
                     newInstances[i].AccessionNumber = copy.AccessionNumber;
                     newInstances[i].BitsAllocated = copy.BitsAllocated;
                     newInstances[i].BitsStored = copy.BitsStored;
-                    newInstances[i].BodypartExamined = copy.BodypartExamined;
+                    newInstances[i].BodyPartExamined = copy.BodyPartExamined;
                     newInstances[i].HighBit = copy.HighBit;
                     newInstances[i].ImageOrientationPatient = "";
                     newInstances[i].ImagePositionPatient = "";
@@ -1406,7 +1406,7 @@ namespace CALVATIA.DICOMApp
                     newInstances[i].PatientName = copy.PatientName;
                     newInstances[i].PatientOrientation = copy.PatientOrientation;
                     newInstances[i].PatientSex = copy.PatientSex;
-                    newInstances[i].PhotoMatricInterpretation = copy.PhotoMatricInterpretation;
+                    newInstances[i].PhotometricInterpretation = copy.PhotometricInterpretation;
                     newInstances[i].PixelAspectRatio = "";
                     newInstances[i].PixelRepresentation = copy.PixelRepresentation;
                     newInstances[i].PixelSpacing = "";
@@ -1478,7 +1478,7 @@ namespace CALVATIA.DICOMApp
                     }
                     if (instanceModel.Exsits(instance.SOPInstanceUID))
                     {
-                        instance.Created = DateTime.Now;
+                        instance.UpdatedAt = DateTime.Now;
                         result = instanceModel.Update(instance, ignoreProperties);
                     }
                     else
@@ -1492,7 +1492,7 @@ namespace CALVATIA.DICOMApp
 
                     Series series = new Series(instance);
                     series.NumberOfSeriesRelatedInstances = instanceModel.Count("SeriesInstanceUID", series.SeriesInstanceUID);
-                    series.Edited = instanceModel.Max<string, DateTime>("SeriesInstanceUID", series.SeriesInstanceUID, "Created");
+                    series.UpdatedAt = instanceModel.Max<string, DateTime>("SeriesInstanceUID", series.SeriesInstanceUID, "UpdatedAt");
                     if (seriesModel.Exsits(series.SeriesInstanceUID))
                     {
                         result = seriesModel.Update(series);
@@ -1508,7 +1508,7 @@ namespace CALVATIA.DICOMApp
 
                     Study study = new Study(instance);
                     study.NumberOfStudyRelatedSeries = seriesModel.Count("StudyInstanceUID", study.StudyInstanceUID);
-                    study.Edited = instanceModel.Max<string, DateTime>("StudyInstanceUID", study.StudyInstanceUID, "Created");
+                    study.UpdatedAt = instanceModel.Max<string, DateTime>("StudyInstanceUID", study.StudyInstanceUID, "UpdatedAt");
                     var instances = instanceModel.FindAll("StudyInstanceUID", study.StudyInstanceUID).ToArray();
                     study.NumberOfStudyRelatedInstances = instances.Length;
                     study.ModalitiesInStudy = instances.Select(m => m.Modality).Distinct().Aggregate((c, n) => c + " " + n);
@@ -1522,7 +1522,7 @@ namespace CALVATIA.DICOMApp
                     }
 
                     Patient patient = new Patient(instance);
-                    patient.Edited = instanceModel.Max<string, DateTime>("PatientID", patient.PatientID, "Created");
+                    patient.UpdatedAt = instanceModel.Max<string, DateTime>("PatientID", patient.PatientID, "UpdatedAt");
                     patient.NumberOfPatientRelatedStudies = studyModel.Count("PatientID", patient.PatientID);
                     patient.NumberOfPatientRelatedSeries = seriesModel.Count("PatientID", patient.PatientID);
                     patient.NumberOfPatientRelatedInstances = instanceModel.Count("PatientID", patient.PatientID);
@@ -1544,7 +1544,7 @@ namespace CALVATIA.DICOMApp
             Dictionary<string, UID> uidMap = new Dictionary<string, UID>();
             UID uid1 = new UID();
             UID uid2 = new UID();
-            DBMethod method = (DBMethod)instance.Method | DBMethod.Study;
+            DBMethod method = (DBMethod)instance.Method | DBMethod.Edit;
             foreach (var item in this.FindInstancesFromStudy(instance.StudyInstanceUID))
             {
                 if (!uidMap.ContainsKey(item.StudyInstanceUID))
@@ -1647,7 +1647,7 @@ namespace CALVATIA.DICOMApp
                 while (length > input.Position)
                 {
                     Element element = reader.Read();
-                    if (element.Tag == Tag.SpecificCharacterSet)
+                    if (element.Tag == Tag.SPECIFIC_CHARACTER_SET)
                     {
                         string[] strings = DataReader.ReadStringArray(element);
                         if (strings != null && strings.Length > 0)
@@ -1669,29 +1669,29 @@ namespace CALVATIA.DICOMApp
                 }
                 string transferSyntaxUID = reader.TransferSyntaxUID;
                 ElementCreator creator;
-                dataSet.Remove(Tag.MediaStorageSOPInstanceUID);
-                creator = new ElementCreator(Tag.MediaStorageSOPInstanceUID, transferSyntaxUID);
-                var e1 = creator.Create(this.CreateNewUID(UIDName.File));
+                dataSet.Remove(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID);
+                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, transferSyntaxUID);
+                var e1 = creator.Create(this.CreateNewUID(UIDName.Instance));
                 dataSet.Add(e1);
 
-                dataSet.Remove(Tag.AccessionNumber);
-                creator = new ElementCreator(Tag.AccessionNumber, transferSyntaxUID);
+                dataSet.Remove(Tag.ACCESSION_NUMBER);
+                creator = new ElementCreator(Tag.ACCESSION_NUMBER, transferSyntaxUID);
                 dataSet.Add(creator.Create(specificCharacterSet, StringVR.SH, new string[] { instance.AccessionNumber }));
 
-                dataSet.Remove(Tag.Modality);
-                creator = new ElementCreator(Tag.Modality, transferSyntaxUID);
+                dataSet.Remove(Tag.MODALITY);
+                creator = new ElementCreator(Tag.MODALITY, transferSyntaxUID);
                 dataSet.Add(creator.Create(new CodeString(instance.Modality)));
 
-                dataSet.Remove(Tag.InstitutionName);
-                creator = new ElementCreator(Tag.InstitutionName, transferSyntaxUID);
+                dataSet.Remove(Tag.INSTITUTION_NAME);
+                creator = new ElementCreator(Tag.INSTITUTION_NAME, transferSyntaxUID);
                 dataSet.Add(creator.Create(specificCharacterSet, StringVR.LO, new string[] { instance.InstitutionName }));
 
-                dataSet.Remove(Tag.StudyDescription);
-                creator = new ElementCreator(Tag.StudyDescription, transferSyntaxUID);
+                dataSet.Remove(Tag.STUDY_DESCRIPTION);
+                creator = new ElementCreator(Tag.STUDY_DESCRIPTION, transferSyntaxUID);
                 dataSet.Add(creator.Create(specificCharacterSet, StringVR.LO, new string[] { instance.StudyDescription }));
 
-                dataSet.Remove(Tag.SeriesDescription);
-                creator = new ElementCreator(Tag.SeriesDescription, transferSyntaxUID);
+                dataSet.Remove(Tag.SERIES_DESCRIPTION);
+                creator = new ElementCreator(Tag.SERIES_DESCRIPTION, transferSyntaxUID);
                 dataSet.Add(creator.Create(specificCharacterSet, StringVR.LO, new string[] { instance.SeriesDescription }));
 
                 if (dataSet.Remove(0x0008, 0))
@@ -1701,24 +1701,24 @@ namespace CALVATIA.DICOMApp
                 }
 
 
-                dataSet.Remove(Tag.PatientName);
-                creator = new ElementCreator(Tag.PatientName, transferSyntaxUID);
+                dataSet.Remove(Tag.PATIENT_NAME);
+                creator = new ElementCreator(Tag.PATIENT_NAME, transferSyntaxUID);
                 dataSet.Add(creator.Create(specificCharacterSet, StringVR.PN, new string[] { instance.PatientName }));
 
-                dataSet.Remove(Tag.PatientID);
-                creator = new ElementCreator(Tag.PatientID, transferSyntaxUID);
+                dataSet.Remove(Tag.PATIENT_ID);
+                creator = new ElementCreator(Tag.PATIENT_ID, transferSyntaxUID);
                 dataSet.Add(creator.Create(specificCharacterSet, StringVR.LO, new string[] { instance.PatientID }));
 
-                dataSet.Remove(Tag.PatientBirthDate);
-                creator = new ElementCreator(Tag.PatientBirthDate, transferSyntaxUID);
+                dataSet.Remove(Tag.PATIENT_BIRTH_DATE);
+                creator = new ElementCreator(Tag.PATIENT_BIRTH_DATE, transferSyntaxUID);
                 dataSet.Add(creator.Create(new Date(instance.PatientBirthDate)));
 
-                dataSet.Remove(Tag.PatientSex);
-                creator = new ElementCreator(Tag.PatientSex, transferSyntaxUID);
+                dataSet.Remove(Tag.PATIENT_SEX);
+                creator = new ElementCreator(Tag.PATIENT_SEX, transferSyntaxUID);
                 dataSet.Add(creator.Create(new CodeString(instance.PatientSex)));
 
-                dataSet.Remove(Tag.PatientComments);
-                creator = new ElementCreator(Tag.PatientComments, transferSyntaxUID);
+                dataSet.Remove(Tag.PATIENT_COMMENTS);
+                creator = new ElementCreator(Tag.PATIENT_COMMENTS, transferSyntaxUID);
                 dataSet.Add(creator.Create(specificCharacterSet, TextVR.LT, instance.PatientComments));
 
                 if (dataSet.Remove(0x0010, 0))
@@ -1728,9 +1728,9 @@ namespace CALVATIA.DICOMApp
                 }
 
 
-                dataSet.Remove(Tag.BodyPartExamined);
-                creator = new ElementCreator(Tag.BodyPartExamined, transferSyntaxUID);
-                dataSet.Add(creator.Create(new CodeString(instance.BodypartExamined, true)));
+                dataSet.Remove(Tag.BODY_PART_EXAMINED);
+                creator = new ElementCreator(Tag.BODY_PART_EXAMINED, transferSyntaxUID);
+                dataSet.Add(creator.Create(new CodeString(instance.BodyPartExamined, true)));
                 if (dataSet.Remove(0x0018, 0))
                 {
                     creator = new ElementCreator(0x0018, 0, transferSyntaxUID);
@@ -1738,24 +1738,24 @@ namespace CALVATIA.DICOMApp
                 }
 
 
-                dataSet.Remove(Tag.StudyInstanceUID);
-                creator = new ElementCreator(Tag.StudyInstanceUID, transferSyntaxUID);
+                dataSet.Remove(Tag.STUDY_INSTANCE_UID);
+                creator = new ElementCreator(Tag.STUDY_INSTANCE_UID, transferSyntaxUID);
                 dataSet.Add(creator.Create(newStudyInstanceUID));
 
-                dataSet.Remove(Tag.SeriesInstanceUID);
-                creator = new ElementCreator(Tag.SeriesInstanceUID, transferSyntaxUID);
+                dataSet.Remove(Tag.SERIES_INSTANCE_UID);
+                creator = new ElementCreator(Tag.SERIES_INSTANCE_UID, transferSyntaxUID);
                 dataSet.Add(creator.Create(newSeriesInstanceUID));
 
-                dataSet.Remove(Tag.StudyID);
-                creator = new ElementCreator(Tag.StudyID, transferSyntaxUID);
+                dataSet.Remove(Tag.STUDY_ID);
+                creator = new ElementCreator(Tag.STUDY_ID, transferSyntaxUID);
                 dataSet.Add(creator.Create(specificCharacterSet, StringVR.SH, new string[] { instance.StudyID }));
 
-                dataSet.Remove(Tag.SeriesNumber);
-                creator = new ElementCreator(Tag.SeriesNumber, transferSyntaxUID);
+                dataSet.Remove(Tag.SERIES_NUMBER);
+                creator = new ElementCreator(Tag.SERIES_NUMBER, transferSyntaxUID);
                 dataSet.Add(creator.Create(new IntegerString(instance.SeriesNumber.ToString())));
 
-                dataSet.Remove(Tag.InstanceNumber);
-                creator = new ElementCreator(Tag.InstanceNumber, transferSyntaxUID);
+                dataSet.Remove(Tag.INSTANCE_NUMBER);
+                creator = new ElementCreator(Tag.INSTANCE_NUMBER, transferSyntaxUID);
                 dataSet.Add(creator.Create(new IntegerString(instance.InstanceNumber.ToString())));
 
                 if (dataSet.Remove(0x0020, 0))
@@ -2570,7 +2570,7 @@ namespace CALVATIA.DICOMApp
             image.LossyImageCompression = instance.LossyImageCompression == "01";
             image.NumberOfFrames = Math.Max(1, instance.NumberOfFrames ?? 1);
             image.PatientOrientation = instance.PatientOrientation;
-            image.PhotometricInterpretation = instance.PhotoMatricInterpretation.TrimEnd('\0');
+            image.PhotometricInterpretation = instance.PhotometricInterpretation.TrimEnd('\0');
             image.PixelAspectRatio = instance.PixelAspectRatio.ToPixelAspectRatio();
             image.PixelData = instance.PixelData ?? -1;
             image.PixelRepresentation = instance.PixelRepresentation ?? 0;
@@ -2588,8 +2588,8 @@ namespace CALVATIA.DICOMApp
             {
                 image.RescaleType = "HU";
             }
-            if (instance.PhotoMatricInterpretation == "MONOCHROME2" ||
-                instance.PhotoMatricInterpretation == "MONOCHROME1")
+            if (instance.PhotometricInterpretation == "MONOCHROME2" ||
+                instance.PhotometricInterpretation == "MONOCHROME1")
             {
                 if (instance.Modality == "CT" && image.RescaleType != "OD")
                 {
@@ -2668,10 +2668,10 @@ namespace CALVATIA.DICOMApp
                 using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     instance = this.CreateInstance(fs);
-                    instance.Sender = sender;
+                    instance.Uploader = sender;
                     instance.Method = (int)method;
                 }
-                if ((method & DBMethod.Study) != DBMethod.Study)
+                if ((method & DBMethod.Edit) != DBMethod.Edit)
                 {
                     uint limit = License.Instance.GetLicenseStatus().LimitNumberOfStudies;
                     if (limit > 0)
@@ -2823,12 +2823,12 @@ namespace CALVATIA.DICOMApp
                 FileInfo fileInfo = new FileInfo(this.GetFile(instance));
                 if (false == fileInfo.Exists)
                 {
-                    status.Status = (int)ExportStatusCode.FailedToSearch;
-                    status.Description = ExportStatusCode.FailedToSearch.ToString();
+                    status.Status = (int)ExportStatusCode.TargetNotFound;
+                    status.Description = ExportStatusCode.TargetNotFound.ToString();
                     status.Processing = "Stopped";
                     status.UpdatedAt = DateTime.Now;
                     status.Running = false;
-                    WebServerLogger.Warning(this.Id, this.ClassName, "Export", ExportStatusCode.FailedToSearch.ToString() + "->" + fileInfo.FullName);
+                    WebServerLogger.Warning(this.Id, this.ClassName, "Export", ExportStatusCode.TargetNotFound.ToString() + "->" + fileInfo.FullName);
                     return;
                 }
                 files.Add(fileInfo);
@@ -2845,9 +2845,9 @@ namespace CALVATIA.DICOMApp
             status.Progress.StagePage = 2;
             status.Progress.Value = 0;
             status.Processing = "Copy";
-            status.Status = (int)ExportStatusCode.Copy;
+            status.Status = (int)ExportStatusCode.Copying;
             status.UpdatedAt = DateTime.Now;
-            status.Description = ExportStatusCode.Copy.ToString();
+            status.Description = ExportStatusCode.Copying.ToString();
 
             switch (request.ExportType)
             {
@@ -2872,12 +2872,12 @@ namespace CALVATIA.DICOMApp
                         }
                         else
                         {
-                            status.Status = (int)ExportStatusCode.FailedToSearch;
-                            status.Description = ExportStatusCode.FailedToSearch.ToString();
+                            status.Status = (int)ExportStatusCode.TargetNotFound;
+                            status.Description = ExportStatusCode.TargetNotFound.ToString();
                             status.Processing = "Stopped";
                             status.UpdatedAt = DateTime.Now;
                             status.Running = false;
-                            WebServerLogger.Warning(this.Id, this.ClassName, "Export", ExportStatusCode.FailedToSearch.ToString() + "->Media Folder");
+                            WebServerLogger.Warning(this.Id, this.ClassName, "Export", ExportStatusCode.TargetNotFound.ToString() + "->Media Folder");
                             return;
                         }
                     }
@@ -2907,9 +2907,9 @@ namespace CALVATIA.DICOMApp
             status.Progress.Value = 0;
             status.Progress.Maximum = 1;
             status.Processing = "Pack";
-            status.Status = (int)ExportStatusCode.Pack;
+            status.Status = (int)ExportStatusCode.Packing;
             status.UpdatedAt = DateTime.Now;
-            status.Description = ExportStatusCode.Pack.ToString();
+            status.Description = ExportStatusCode.Packing.ToString();
             string name = "";
 
             switch (request.PackType)
@@ -2943,8 +2943,8 @@ namespace CALVATIA.DICOMApp
             status.Target = "";
             status.Name = name;
             status.Progress.Value = status.Progress.Maximum;
-            status.Status = (int)ExportStatusCode.Success;
-            status.Description = ExportStatusCode.Success.ToString();
+            status.Status = (int)ExportStatusCode.Completed;
+            status.Description = ExportStatusCode.Completed.ToString();
             status.Processing = "Stopped";
             status.UpdatedAt = DateTime.Now;
             status.Running = false;
@@ -2967,8 +2967,8 @@ namespace CALVATIA.DICOMApp
             }
             catch (Exception ex)
             {
-                status.Status = (int)ExportStatusCode.FailedToCompression;
-                status.Description = ExportStatusCode.FailedToCompression.ToString();
+                status.Status = (int)ExportStatusCode.ZipError;
+                status.Description = ExportStatusCode.ZipError.ToString();
                 string message = "FailedToExport: An error occurred when creating the zip file.";
                 WebServerLogger.Error(this.Id, this.ClassName, "ZipPack", message, ex);
                 status.Processing = "Stopped";
@@ -2989,8 +2989,8 @@ namespace CALVATIA.DICOMApp
             }
             catch (Exception ex)
             {
-                status.Status = (int)ExportStatusCode.FailedToiso;
-                status.Description = ExportStatusCode.FailedToiso.ToString();
+                status.Status = (int)ExportStatusCode.ISOError;
+                status.Description = ExportStatusCode.ISOError.ToString();
                 string message = "FailedToExport: An error occurred when creating the ISO file.";
                 WebServerLogger.Error(this.Id, this.ClassName, "ISOPack", message, ex);
                 status.Processing = "Stopped";
@@ -3030,8 +3030,8 @@ namespace CALVATIA.DICOMApp
                 }
                 catch (Exception ex)
                 {
-                    status.Status = (int)ExportStatusCode.Failed;
-                    status.Description = ExportStatusCode.Failed.ToString();
+                    status.Status = (int)ExportStatusCode.CopyError;
+                    status.Description = ExportStatusCode.CopyError.ToString();
                     string message = "FailedToExport: An error occurred when copying the files.";
                     WebServerLogger.Error(this.Id, this.ClassName, "FileOnlyExportFileCopy", message, ex);
                     status.Processing = "Stopped";
@@ -3079,8 +3079,8 @@ namespace CALVATIA.DICOMApp
                 }
                 catch (Exception ex)
                 {
-                    status.Status = (int)ExportStatusCode.Failed;
-                    status.Description = ExportStatusCode.Failed.ToString();
+                    status.Status = (int)ExportStatusCode.CopyError;
+                    status.Description = ExportStatusCode.CopyError.ToString();
                     string message = "FailedToExport: An error occurred when copying the files.";
                     WebServerLogger.Error(this.Id, this.ClassName, "DirectoryExportFileCopy", message, ex);
                     status.Processing = "Stopped";
@@ -3163,7 +3163,7 @@ namespace CALVATIA.DICOMApp
                         seriesRecord.SeriesTime = ser.SeriesTime;
                         seriesRecord.SeriesNumber = ser.SeriesNumber == null ? "" : ser.SeriesNumber.Value.ToString();
                         seriesRecord.Modality = ser.Modality;
-                        seriesRecord.BodypartExamined = ser.BodypartExamined;
+                        seriesRecord.BodyPartExamined = ser.BodyPartExamined;
                         series.Add(seriesRecord.SeriesInstanceUID, seriesRecord);
                     }
                     if (!images.ContainsKey(instances[i].SOPInstanceUID))
@@ -3187,8 +3187,8 @@ namespace CALVATIA.DICOMApp
                         }
                         catch (Exception ex)
                         {
-                            status.Status = (int)ExportStatusCode.Failed;
-                            status.Description = ExportStatusCode.Failed.ToString();
+                            status.Status = (int)ExportStatusCode.CopyError;
+                            status.Description = ExportStatusCode.CopyError.ToString();
                             string message = "FailedToExport: An error occurred when copying the files.";
                             WebServerLogger.Error(this.Id, this.ClassName, "DICOMDIRExportFileCopy", message, ex);
                             status.Processing = "Stopped";
@@ -3208,7 +3208,7 @@ namespace CALVATIA.DICOMApp
                     FileSetID = "",
                     ImplementationClassUID = "1.2.392.200224.1.2000",
                     ImplementationVersionName = "2.0",
-                    SOPInstanceUID = (string)this.CreateNewUID(UIDName.MediaStorageDirectory),
+                    SOPInstanceUID = (string)this.CreateNewUID(UIDName.DIR),
                 }.ToElementSet();
                 using (FileStream output = new FileStream(Path.Combine(temp, "DICOMDIR"), FileMode.Create))
                 using (CALVATIA.DICOM3.IO.ElementWriter writer = new CALVATIA.DICOM3.IO.ElementWriter(output, true))
@@ -3219,8 +3219,8 @@ namespace CALVATIA.DICOMApp
             }
             catch (Exception ex)
             {
-                status.Status = (int)ExportStatusCode.FailedToDICOMDIR;
-                status.Description = ExportStatusCode.FailedToDICOMDIR.ToString();
+                status.Status = (int)ExportStatusCode.DICOMDIRError;
+                status.Description = ExportStatusCode.DICOMDIRError.ToString();
                 string message = "FailedToExport: An error occurred when creating the DICOMDIR file.";
                 WebServerLogger.Error(this.Id, this.ClassName, "DICOMDIRExportFileCopy", message, ex);
                 status.Processing = "Stopped";
@@ -3291,9 +3291,9 @@ namespace CALVATIA.DICOMApp
                 FileInfo fileInfo = new FileInfo(this.GetFile(instance));
                 if (false == fileInfo.Exists)
                 {
-                    status.Status = (int)StorageStatusCode.FailedToSearch;
-                    status.Description = StorageStatusCode.FailedToSearch.ToString();
-                    WebServerLogger.Warning(this.Id, this.ClassName, "Storage", ExportStatusCode.FailedToSearch.ToString() + "->" + fileInfo.FullName);
+                    status.Status = (int)StorageStatusCode.TargetNotFound;
+                    status.Description = StorageStatusCode.TargetNotFound.ToString();
+                    WebServerLogger.Warning(this.Id, this.ClassName, "Storage", ExportStatusCode.TargetNotFound.ToString() + "->" + fileInfo.FullName);
                     status.Processing = "Stopped";
                     status.UpdatedAt = DateTime.Now;
                     status.Running = false;
@@ -3306,9 +3306,9 @@ namespace CALVATIA.DICOMApp
             status.Progress.StagePage = 2;
             status.Progress.Value = 0;
             status.Processing = "Storage";
-            status.Status = (int)StorageStatusCode.Storage;
+            status.Status = (int)StorageStatusCode.Sending;
             status.UpdatedAt = DateTime.Now;
-            status.Description = StorageStatusCode.Storage.ToString();
+            status.Description = StorageStatusCode.Sending.ToString();
 
             foreach (var file in files)
             {
@@ -3349,8 +3349,8 @@ namespace CALVATIA.DICOMApp
                 catch (SocketException ex)
                 {
                     status.FailedCount++;
-                    status.Status = (int)StorageStatusCode.FailedToCompression;
-                    status.Description = StorageStatusCode.FailedToCompression.ToString();
+                    status.Status = (int)StorageStatusCode.ConnectionError;
+                    status.Description = StorageStatusCode.ConnectionError.ToString();
                     status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: Unable to communicate with destination.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
@@ -3361,8 +3361,8 @@ namespace CALVATIA.DICOMApp
                 catch (AssociateRejectException ex)
                 {
                     status.FailedCount++;
-                    status.Status = (int)StorageStatusCode.FailedToEncryption;
-                    status.Description = StorageStatusCode.FailedToEncryption.ToString();
+                    status.Status = (int)StorageStatusCode.AssociateReject;
+                    status.Description = StorageStatusCode.AssociateReject.ToString();
                     status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: Associate request was rejected by the destination.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
@@ -3381,8 +3381,8 @@ namespace CALVATIA.DICOMApp
                 catch (Exception ex)
                 {
                     status.FailedCount++;
-                    status.Status = (int)StorageStatusCode.Failed;
-                    status.Description = StorageStatusCode.Failed.ToString();
+                    status.Status = (int)StorageStatusCode.Exception;
+                    status.Description = StorageStatusCode.Exception.ToString();
                     status.UpdatedAt = DateTime.Now;
                     string message = "FailedToStorage: An error occurred while processing.";
                     WebServerLogger.Error(this.Id, this.ClassName, "Storage", message, ex);
@@ -3401,8 +3401,8 @@ namespace CALVATIA.DICOMApp
                 return;
             }
             status.Target = "";
-            status.Status = (int)StorageStatusCode.Success;
-            status.Description = StorageStatusCode.Success.ToString();
+            status.Status = (int)StorageStatusCode.Completed;
+            status.Description = StorageStatusCode.Completed.ToString();
             status.Processing = "Stopped";
             status.UpdatedAt = DateTime.Now;
             status.Running = false;
@@ -3417,37 +3417,37 @@ namespace CALVATIA.DICOMApp
                 long length = input.Length;
                 if (length < 132)
                 {
-                    throw new NotDICOMFileException(NotDICOMFileReason.FileSize);
+                    throw new NotDICOMFileException(NotDICOMFileReason.PreambleNotFound);
                 }
 
                 input.Position = 128;
                 if ((input.ReadByte() << 24) + (input.ReadByte() << 16) + (input.ReadByte() << 8) + input.ReadByte() != 0x4449434D)
                 {
-                    throw new NotDICOMFileException(NotDICOMFileReason.Signature);
+                    throw new NotDICOMFileException(NotDICOMFileReason.PrefixNotFound);
                 }
                 while (length > input.Position)
                 {
                     dataSet.Add(reader.Read());
                 }
-                object sopClassUID = DataReader.Read(dataSet[Tag.MediaStorageSOPClassUID]);
+                object sopClassUID = DataReader.Read(dataSet[Tag.MEDIA_STORAGE_SOP_CLASS_UID]);
                 if (sopClassUID == null)
                 {
-                    throw new ElementNotFoundException(Tag.MediaStorageSOPClassUID);
+                    throw new ElementNotFoundException(Tag.MEDIA_STORAGE_SOP_CLASS_UID);
                 }
                 string sopClass = sopClassUID.ToString();
-                object transferSyntaxUID = DataReader.Read(dataSet[Tag.TransferSyntaxUIDInFileMetaInformation]);
+                object transferSyntaxUID = DataReader.Read(dataSet[Tag.TRANSFER_SYNTAX_UID]);
                 if (transferSyntaxUID == null)
                 {
-                    throw new ElementNotFoundException(Tag.TransferSyntaxUIDInFileMetaInformation);
+                    throw new ElementNotFoundException(Tag.TRANSFER_SYNTAX_UID);
                 }
                 string transferSyntax = transferSyntaxUID.ToString();
-                if (!dataSet.Contains(Tag.PixelData))
+                if (!dataSet.Contains(Tag.PIXEL_DATA))
                 {
-                    throw new ElementNotFoundException(Tag.PixelData);
+                    throw new ElementNotFoundException(Tag.PIXEL_DATA);
                 }
-                if (DataReader.Read(dataSet[Tag.MediaStorageSOPInstanceUID]) == null)
+                if (DataReader.Read(dataSet[Tag.MEDIA_STORAGE_SOP_INSTANCE_UID]) == null)
                 {
-                    throw new ElementNotFoundException(Tag.MediaStorageSOPInstanceUID);
+                    throw new ElementNotFoundException(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID);
                 }
                 IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Parse(setting.IPAddress), setting.Port);
                 using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
@@ -3473,12 +3473,12 @@ namespace CALVATIA.DICOMApp
                         ElementSet ss = null;
                         int code = 0;
                         {
-                            if (ass.ResponseType == AssociateResponseType.Accept)
+                            if (ass.ResponseType == AssociateResponseType.Acknowledge)
                             {
                                 ss = scu.SendStorageRequest(1, dataSet);
                                 if (ss != null)
                                 {
-                                    code = (int)CALVATIA.DICOM3.Util.DataReader.Read(ss[Tag.Status]).ToDoubleArray()[0];
+                                    code = (int)CALVATIA.DICOM3.Util.DataReader.Read(ss[Tag.STATUS]).ToDoubleArray()[0];
                                     if (code != 0)
                                     {
                                         ss = null;
@@ -3576,7 +3576,7 @@ namespace CALVATIA.DICOMApp
                     List<ElementItem> metaDatas = new List<ElementItem>();
                     foreach (Element element in dataSet)
                     {
-                        if (element.Tag == Tag.SpecificCharacterSet)
+                        if (element.Tag == Tag.SPECIFIC_CHARACTER_SET)
                         {
                             string[] strings = DataReader.ReadStringArray(element);
                             if (strings != null && strings.Length > 0)
@@ -3609,12 +3609,12 @@ namespace CALVATIA.DICOMApp
                 long inputLength = input.Length;
                 if (inputLength < 132)
                 {
-                    throw new NotDICOMFileException(NotDICOMFileReason.FileSize);
+                    throw new NotDICOMFileException(NotDICOMFileReason.PreambleNotFound);
                 }
                 input.Position = 128;
                 if ((input.ReadByte() << 24) + (input.ReadByte() << 16) + (input.ReadByte() << 8) + input.ReadByte() != 0x4449434D)
                 {
-                    throw new NotDICOMFileException(NotDICOMFileReason.Signature);
+                    throw new NotDICOMFileException(NotDICOMFileReason.PrefixNotFound);
                 }
                 Instance instance = new Instance();
                 string[] sets = GetDefaultSpecificCharacterSets();
@@ -3627,22 +3627,22 @@ namespace CALVATIA.DICOMApp
                     Element element = reader.Read();
                     switch (element.Tag)
                     {
-                        case Tag.TransferSyntaxUIDInFileMetaInformation:
+                        case Tag.TRANSFER_SYNTAX_UID:
                             instance.TransferSyntaxUID = DataReader.ReadString(element);
                             break;
-                        case Tag.MediaStorageSOPClassUID:
+                        case Tag.MEDIA_STORAGE_SOP_CLASS_UID:
                             instance.SOPClassUID = DataReader.ReadString(element);
                             break;
-                        case Tag.MediaStorageSOPInstanceUID:
+                        case Tag.MEDIA_STORAGE_SOP_INSTANCE_UID:
                             instance.SOPInstanceUID = DataReader.ReadString(element);
                             break;
-                        case Tag.SeriesInstanceUID:
+                        case Tag.SERIES_INSTANCE_UID:
                             instance.SeriesInstanceUID = DataReader.ReadString(element);
                             break;
-                        case Tag.StudyInstanceUID:
+                        case Tag.STUDY_INSTANCE_UID:
                             instance.StudyInstanceUID = DataReader.ReadString(element);
                             break;
-                        case Tag.SpecificCharacterSet:
+                        case Tag.SPECIFIC_CHARACTER_SET:
                             string[] strings = DataReader.ReadStringArray(element);
                             if (strings != null)
                             {
@@ -3662,145 +3662,145 @@ namespace CALVATIA.DICOMApp
                                 }
                             }
                             break;
-                        case Tag.PatientID:
+                        case Tag.PATIENT_ID:
                             instance.PatientID = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.PatientName:
+                        case Tag.PATIENT_NAME:
                             instance.PatientName = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.PatientComments:
+                        case Tag.PATIENT_COMMENTS:
                             instance.PatientComments = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.PatientBirthDate:
+                        case Tag.PATIENT_BIRTH_DATE:
                             instance.PatientBirthDate = DataReader.ReadDateString(element);
                             break;
-                        case Tag.PatientSex:
+                        case Tag.PATIENT_SEX:
                             instance.PatientSex = DataReader.ReadString(element);
                             break;
-                        case Tag.PatientAge:
+                        case Tag.PATIENT_AGE:
                             instance.PatientAge = DataReader.ReadString(element);
                             break;
-                        case Tag.StudyDescription:
+                        case Tag.STUDY_DESCRIPTION:
                             instance.StudyDescription = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.StudyID:
+                        case Tag.STUDY_ID:
                             instance.StudyID = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.StudyDate:
+                        case Tag.STUDY_DATE:
                             instance.StudyDate = DataReader.ReadDateString(element);
                             break;
-                        case Tag.StudyTime:
+                        case Tag.STUDY_TIME:
                             instance.StudyTime = DataReader.ReadTimeString(element);
                             break;
-                        case Tag.AccessionNumber:
+                        case Tag.ACCESSION_NUMBER:
                             instance.AccessionNumber = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.InstitutionName:
+                        case Tag.INSTITUTION_NAME:
                             instance.InstitutionName = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.SeriesNumber:
+                        case Tag.SERIES_NUMBER:
                             instance.SeriesNumber = DataReader.ReadInt32(element);
                             break;
-                        case Tag.SeriesDate:
+                        case Tag.SERIES_DATE:
                             instance.SeriesDate = DataReader.ReadDateString(element);
                             break;
-                        case Tag.SeriesTime:
+                        case Tag.SERIES_TIME:
                             instance.SeriesTime = DataReader.ReadTimeString(element);
                             break;
-                        case Tag.SeriesDescription:
+                        case Tag.SERIES_DESCRIPTION:
                             instance.SeriesDescription = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.Modality:
+                        case Tag.MODALITY:
                             instance.Modality = DataReader.ReadString(element);
                             break;
-                        case Tag.BodyPartExamined:
-                            instance.BodypartExamined = DataReader.ReadString(element, sets);
+                        case Tag.BODY_PART_EXAMINED:
+                            instance.BodyPartExamined = DataReader.ReadString(element, sets);
                             break;
-                        case Tag.ModalitiesInStudy:
+                        case Tag.MODALITIES_IN_STUDY:
                             instance.Modality = DataReader.ReadString(element);
                             break;
-                        case Tag.ImageType:
+                        case Tag.IMAGE_TYPE:
                             instance.ImageType = DataReader.ReadString(element);
                             break;
-                        case Tag.InstanceNumber:
+                        case Tag.INSTANCE_NUMBER:
                             instance.InstanceNumber = DataReader.ReadInt32(element);
                             break;
-                        case Tag.NumberOfFrames:
+                        case Tag.NUMBER_OF_FRAMES:
                             instance.NumberOfFrames = DataReader.ReadInt32(element);
                             break;
-                        case Tag.PixelSpacing:
+                        case Tag.PIXEL_SPACING:
                             instance.PixelSpacing = DataReader.ReadString(element);
                             break;
-                        case Tag.ImagerPixelSpacing:
+                        case Tag.IMAGER_PIXEL_SPACING:
                             instance.PixelSpacing = DataReader.ReadString(element);
                             break;
-                        case Tag.PixelAspectRatio:
+                        case Tag.PIXEL_ASPECT_RATIO:
                             instance.PixelAspectRatio = DataReader.ReadString(element);
                             break;
-                        case Tag.SliceThickness:
+                        case Tag.SLICE_THICKNESS:
                             instance.SliceThickness = DataReader.ReadString(element);
                             break;
-                        case Tag.SpacingBetweenSlices:
+                        case Tag.SPACING_BETWEEN_SLICES:
                             instance.SpacingBetweenSlices = DataReader.ReadString(element);
                             break;
-                        case Tag.SliceLocation:
+                        case Tag.SLICE_LOCATION:
                             instance.SliceLocation = DataReader.ReadString(element);
                             break;
-                        case Tag.PatientOrientation:
+                        case Tag.PATIENT_ORIENTATION:
                             instance.PatientOrientation = DataReader.ReadString(element);
                             break;
-                        case Tag.ImagePositionPatient:
+                        case Tag.IMAGE_POSITION_PATIENT:
                             instance.ImagePositionPatient = DataReader.ReadString(element);
                             break;
-                        case Tag.ImageOrientationPatient:
+                        case Tag.IMAGE_ORIENTATION_PATIENT:
                             instance.ImageOrientationPatient = DataReader.ReadString(element);
                             break;
-                        case Tag.PhotoMatricInterpretation:
-                            instance.PhotoMatricInterpretation = DataReader.ReadString(element);
+                        case Tag.PHOTOMETRIC_INTERPRETATION:
+                            instance.PhotometricInterpretation = DataReader.ReadString(element);
                             break;
-                        case Tag.SamplesPerPixel:
+                        case Tag.SAMPLES_PER_PIXEL:
                             instance.SamplesPerPixel = DataReader.ReadInt32(element);
                             break;
-                        case Tag.PlanarConfiguration:
+                        case Tag.PLANAR_CONFIGURATION:
                             instance.PlanarConfiguration = DataReader.ReadInt32(element);
                             break;
-                        case Tag.Columns:
+                        case Tag.COLUMNS:
                             instance.Width = DataReader.ReadInt32(element);
                             break;
-                        case Tag.Rows:
+                        case Tag.ROWS:
                             instance.Height = DataReader.ReadInt32(element);
                             break;
-                        case Tag.BitsAllocated:
+                        case Tag.BITS_ALLOCATED:
                             instance.BitsAllocated = DataReader.ReadInt32(element);
                             break;
-                        case Tag.BitsStored:
+                        case Tag.BITS_STORED:
                             instance.BitsStored = DataReader.ReadInt32(element);
                             break;
-                        case Tag.HighBit:
+                        case Tag.HIGH_BIT:
                             instance.HighBit = DataReader.ReadInt32(element);
                             break;
-                        case Tag.PixelRepresentation:
+                        case Tag.PIXEL_REPRESENTATION:
                             instance.PixelRepresentation = DataReader.ReadInt32(element);
                             break;
-                        case Tag.RescaleIntercept:
+                        case Tag.RESCALE_INTERCEPT:
                             instance.RescaleIntercept = DataReader.ReadInt32(element);
                             break;
-                        case Tag.RescaleSlope:
+                        case Tag.RESCALE_SLOPE:
                             instance.RescaleSlope = DataReader.ReadDouble(element);
                             break;
-                        case Tag.RescaleType:
+                        case Tag.RESCALE_TYPE:
                             instance.RescaleType = DataReader.ReadString(element);
                             break;
-                        case Tag.WindowWidth:
+                        case Tag.WINDOW_WIDTH:
                             instance.WindowWidth = DataReader.ReadString(element);
                             break;
-                        case Tag.WindowCenter:
+                        case Tag.WINDOW_CENTER:
                             instance.WindowCenter = DataReader.ReadString(element);
                             break;
-                        case Tag.LossyImageCompression:
+                        case Tag.LOSSY_IMAGE_COMPRESSION:
                             instance.LossyImageCompression = DataReader.ReadString(element);
                             break;
-                        case Tag.PixelData:
+                        case Tag.PIXEL_DATA:
                             instance.PixelData = (int)(element.Data as StreamData).Posision;
                             break;
                         default:

@@ -34,10 +34,10 @@ namespace CALVATIA.DICOMApp
             get
             {
                 Dictionary<string, string[]> result = new Dictionary<string, string[]>();
-                // Only "Status" has a case in GetCreateColumnSql; any other name listed here that
-                // is missing from an existing Documents table makes that call throw
-                // ArgumentException("name").
-                result.Add("Documents", new string[] { "Id", "Findings", "Impression", "Comments", "Account", "Report", "Status", "Edited" });
+                // Only "Status" and the columns of the current Document entity have a case in
+                // GetCreateColumnSql; any other name listed here that is missing from an existing
+                // Documents table makes that call throw ArgumentException("name").
+                result.Add("Documents", new string[] { "Id", "Findings", "Impression", "Comments", "Account", "Report", "Status", "Edited", "Title", "Row_1", "Row_2", "Row_3", "Row_4", "Row_5", "Row_6", "Row_7", "UpdatedAt" });
                 result.Add("Reports", new string[] {  });
                 result.Add("TemplateFolders", new string[] {  });
                 result.Add("TemplateItems", new string[] {  });
@@ -171,6 +171,15 @@ namespace CALVATIA.DICOMApp
                         // The NOT NULL column carries a default of 0, which gives existing rows a
                         // value when the column is added.
                         case ("Status"): return partialTableSql + " [int] NOT NULL CONSTRAINT [DF_Documents_Status] DEFAULT ((0))";
+                        case ("Title"): return partialTableSql + " [nvarchar](256) NULL";
+                        case ("Row_1"):
+                        case ("Row_2"):
+                        case ("Row_3"):
+                        case ("Row_4"):
+                        case ("Row_5"):
+                        case ("Row_6"):
+                        case ("Row_7"): return partialTableSql + " [nvarchar](4000) NULL";
+                        case ("UpdatedAt"): return partialTableSql + " [datetime] NULL";
 
                     }
                     break;

@@ -507,7 +507,7 @@ namespace System.Data.SqlServerCe
                     last = Matching(tokens, v);
                     v = Next(tokens, v);
                 }
-                string count = tokens[v].Text;
+                var count = tokens[v];
                 int after = last + 1;
                 while (after < tokens.Count && tokens[after].Kind == TokenKind.Space) after++;
                 tokens.RemoveRange(i, after - i);
@@ -522,7 +522,7 @@ namespace System.Data.SqlServerCe
                         depth--;
                     }
                 }
-                tokens.Insert(end, new Token(TokenKind.Word, " LIMIT " + count));
+                tokens.InsertRange(end, new[] { new Token(TokenKind.Space, " "), new Token(TokenKind.Word, "LIMIT"), new Token(TokenKind.Space, " "), count });
             }
 
             for (int i = 0; i < tokens.Count; i++)
@@ -531,18 +531,18 @@ namespace System.Data.SqlServerCe
                 int x = Next(tokens, i);
                 int rows = Next(tokens, x);
                 if (x < 0 || rows < 0 || !(tokens[rows].IsWord("ROWS") || tokens[rows].IsWord("ROW"))) continue;
-                string offset = tokens[x].Text;
-                string limit = "-1";
+                var offset = tokens[x];
+                var limit = new Token(TokenKind.Number, "-1");
                 int last = rows;
                 int fetch = Next(tokens, rows);
                 if (fetch >= 0 && tokens[fetch].IsWord("FETCH"))
                 {
                     int y = Next(tokens, Next(tokens, fetch));
-                    limit = tokens[y].Text;
+                    limit = tokens[y];
                     last = Next(tokens, Next(tokens, y));
                 }
                 tokens.RemoveRange(i, last - i + 1);
-                tokens.Insert(i, new Token(TokenKind.Word, "LIMIT " + limit + " OFFSET " + offset));
+                tokens.InsertRange(i, new[] { new Token(TokenKind.Word, "LIMIT"), new Token(TokenKind.Space, " "), limit, new Token(TokenKind.Space, " "), new Token(TokenKind.Word, "OFFSET"), new Token(TokenKind.Space, " "), offset });
             }
             return tokens;
         }

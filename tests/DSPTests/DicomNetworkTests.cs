@@ -99,7 +99,8 @@ namespace DSPTests
             return file;
         }
 
-        private static ElementSet ReadFile(string file)
+        /// <summary>Reads the file's elements; their values stay in the stream, so it is kept open while they are used.</summary>
+        private static T ReadFile<T>(string file, Func<ElementSet, T> use)
         {
             var set = new ElementSet();
             using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read))
@@ -107,8 +108,13 @@ namespace DSPTests
             {
                 while (fs.Length > fs.Position)
                     set.Add(reader.Read());
+                return use(set);
             }
-            return set;
+        }
+
+        private static string SopInstanceUID(string file)
+        {
+            return ReadFile(file, set => DataReader.Read(set[Tag.SOP_INSTANCE_UID]).ToString().TrimEnd('\0', ' '));
         }
 
         private static SCU Connect(int port, string abstractSyntax, string transferSyntax, out AssociateResponse response)
@@ -134,8 +140,8 @@ namespace DSPTests
         private Mock<IDICOMApiHandler> Handler(Action<string> imported)
         {
             var api = new Mock<IDICOMApiHandler> { DefaultValue = DefaultValue.Mock };
-            var provider = new Provider { No = 1, Name = "P1", AETitle = "DSP", IsAnonymous = false, AllowAnonymousUsers = false };
-            var config = new SCPConfig { TempFolder = Path.Combine(_folder, "temp"), Provider = provider, ImplementationClassUID = new UID("1.2.826.0.1.3680043.2.1343.8"), ImplementationVersionName = "DSP" };
+            var provider = new Provider(1) { Name = "P1", AETitle = "DSP", IsAnonymous = false, AllowAnonymousUsers = false };
+            var config = new SCPConfig { TempFolder = Path.Combine(_folder, "temp"), Provider = provider, ImplementationClassUID = new UID("1.2.826.0.1.3680043.2.1343.8"), ImplementationVersionName = "DSP", Logger = Mock.Of<IDICOMServerLogger>() };
             api.Setup(a => a.GetSCPConfig(1)).Returns(config);
             api.Setup(a => a.FindUsersFromProvider(1, It.IsAny<OrderBy[]>())).Returns(new[] { new User(1, 1) { AETitle = "TESTSCU" } });
             api.Setup(a => a.Import(It.IsAny<string>(), It.IsAny<string>(), DBMethod.Storage, It.IsAny<string>(), It.IsAny<int?>()))
@@ -178,7 +184,7 @@ namespace DSPTests
             var uid = "1.2.826.0.1.3680043.2.1343.9.3";
             var file = MakeImage(uid);
             string importedUid = null;
-            var api = Handler(f => importedUid = DataReader.Read(ReadFile(f)[Tag.SOP_INSTANCE_UID]).ToString().TrimEnd('\0', ' '));
+            var api = Handler(f => importedUid = SopInstanceUID(f));
             using (var server = StartServer(api, out var port))
             {
                 var r = Run("storescu", "-v -aet TESTSCU -aec DSP 127.0.0.1 " + port + " \"" + file + "\"");
@@ -205,14 +211,14 @@ namespace DSPTests
                     using (var scu = Connect(port, CTImageStorage, ExplicitLittle, out var response))
                     {
                         Assert.Equal(AssociateResponseType.Acknowledge, response.ResponseType);
-                        var result = scu.SendStorageRequest(1, ReadFile(file));
+                        var result = ReadFile(file, set => scu.SendStorageRequest(1, set));
                         Assert.NotNull(result);
                         Assert.Equal(0, (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0]);
                         scu.SendReleaseRequest();
                     }
                     var received = Directory.GetFiles(output);
                     Assert.Single(received);
-                    Assert.Equal(uid, DataReader.Read(ReadFile(received[0])[Tag.SOP_INSTANCE_UID]).ToString().TrimEnd('\0', ' '));
+                    Assert.Equal(uid, SopInstanceUID(received[0]));
                 }
                 finally
                 {

@@ -14,7 +14,7 @@ namespace CALVATIA.DSP.Net
         public FileSavedEventArgs(string filePath) : base()
         {
             FilePath = filePath;
-            // Starts as Out_of_Resources, so a handler that never sets Status reports failure.
+            // Starts as OutOfResources, so a handler that never sets Status reports failure.
             Status = DICOM3.Net.C_STORE_STATUS.OutOfResources;
         }
 

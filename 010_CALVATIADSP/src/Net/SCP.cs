@@ -287,7 +287,7 @@ namespace CALVATIA.DSP.Net
 			}
 			UID transferSyntaxUID = this.SelectedTransferSyntaxUID(e.PresentationContextID);
 			// A missing or empty class, instance or negotiated syntax UID makes the status
-			// CANNOT_UNDERSTAND. In that case nothing is written to disk.
+			// CannotUnderstand. In that case nothing is written to disk.
 			if (sopClassUID == null || sopInstanceUID == null || transferSyntaxUID == null)
 				result = C_STORE_STATUS.CannotUnderstand;
 			else if (string.IsNullOrEmpty(sopClassUID.ToString()) || string.IsNullOrEmpty(sopInstanceUID.ToString()) || string.IsNullOrEmpty(transferSyntaxUID.ToString()))
