@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace CALVATIA.DSP
 {
-    internal static class StringExtensions
+    public static class StringExtensions
     {
         /// <summary>
         /// Cuts everything from the first dot onward, so "2020-01-02 10:11:12.345" becomes

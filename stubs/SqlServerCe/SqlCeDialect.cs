@@ -475,7 +475,7 @@ namespace System.Data.SqlServerCe
                     else if (tokens[view].IsWord("COLUMNS"))
                         text = "(SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table')";
                     else if (tokens[view].IsWord("INDEXES"))
-                        text = "(SELECT tbl_name AS TABLE_NAME, name AS INDEX_NAME FROM sqlite_master WHERE type = 'index')";
+                        text = "(SELECT tbl_name AS TABLE_NAME, name AS INDEX_NAME FROM sqlite_master WHERE type = 'index' AND name NOT LIKE 'sqlite%')";
                     if (text != null)
                     {
                         result.Add(new Token(TokenKind.Word, text));
