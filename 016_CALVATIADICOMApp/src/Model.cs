@@ -22,6 +22,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
+using DateTime = System.DateTime;
 
 namespace CALVATIA.DICOMApp
 {
@@ -357,7 +358,7 @@ namespace CALVATIA.DICOMApp
             {
                 if (model.Count() == 0)
                 {
-                    bool result = model.DbTransactionExecute(() =>
+                    bool result = model.DbTransactionExecute(null, () =>
                     {
                         Config config = new Config("DateFormat");
                         config.Value = "YYYY/MM/DD";
@@ -384,7 +385,7 @@ namespace CALVATIA.DICOMApp
                         }
                         
                         return true;
-                    }, "SeedConfig");
+                    }, memberName: "SeedConfig");
 
                     if (result == false)
                     {
@@ -403,7 +404,7 @@ namespace CALVATIA.DICOMApp
                 {
                     using (UserModel userModel = new UserModel(connection, null))
                     {
-                        bool result = model.DbTransactionExecute(() =>
+                        bool result = model.DbTransactionExecute(null, () =>
                         {
                             userModel.DbCommand = model.DbCommand;
                             userModel.DeleteAll();
@@ -415,7 +416,7 @@ namespace CALVATIA.DICOMApp
                             provider.Name = "Provider0001";
                             provider.Port = 104;
                             return model.Add(provider);
-                        }, "SeedProvider");
+                        }, memberName: "SeedProvider");
 
                         if (result == false)
                         {
@@ -436,7 +437,7 @@ namespace CALVATIA.DICOMApp
                     using (SettingModel settingModel = new SettingModel(connection, null))
                     using (PasswordModel passwordModel = new PasswordModel(connection, null))
                     {
-                        bool result = model.DbTransactionExecute(() =>
+                        bool result = model.DbTransactionExecute(null, () =>
                         {
                             Account account = new Account("Admin");
                             account.Authority = 1;
@@ -468,7 +469,7 @@ namespace CALVATIA.DICOMApp
                             }
                             return passwordModel.Add(password);
 
-                        }, "SeedAccount");
+                        }, memberName: "SeedAccount");
 
                         if (result == false)
                         {
@@ -529,7 +530,7 @@ namespace CALVATIA.DICOMApp
             using (TemplateFolderModel folderModel = new TemplateFolderModel(connection, null))
             {
                 int newKey = 0;
-                bool result = model.DbTransactionExecute(() =>
+                bool result = model.DbTransactionExecute(null, () =>
                 {
                     newKey = model.AddAutoKeyEntity(templateItem);
                     if (newKey < 1)
@@ -548,7 +549,7 @@ namespace CALVATIA.DICOMApp
                         return folderModel.Update(folder);
                     }
                     return true;
-                }, "AddTemplateItem");
+                }, memberName: "AddTemplateItem");
                 return result ? newKey : 0;
             }
         }
@@ -618,7 +619,7 @@ namespace CALVATIA.DICOMApp
             using (TemplateFolderModel model = new TemplateFolderModel(connection, null))
             {
                 int newKey = 0;
-                bool result = model.DbTransactionExecute(() =>
+                bool result = model.DbTransactionExecute(null, () =>
                 {
                     newKey = model.AddAutoKeyEntity(templateFolder);
                     if (newKey < 1)
@@ -636,7 +637,7 @@ namespace CALVATIA.DICOMApp
                         return model.Update(item);
                     }
                     return true;
-                }, "AddTemplateFolder");
+                }, memberName: "AddTemplateFolder");
                 return result ? newKey : 0;
             }
         }
@@ -697,7 +698,7 @@ namespace CALVATIA.DICOMApp
             using (ReportModel reportModel = new ReportModel(connection, null))
             {
                 document.Id = Guid.NewGuid();
-                bool result = model.DbTransactionExecute(() =>
+                bool result = model.DbTransactionExecute(null, () =>
                 {
                     if (false == model.Add(document))
                     {
@@ -711,7 +712,7 @@ namespace CALVATIA.DICOMApp
                     }
                     item.DocumentCount = model.Count("Report", document.Report);
                     return reportModel.Update(item);
-                }, "AddDocument");
+                }, memberName: "AddDocument");
                 return result ? document.Id : Guid.Empty;
             }
         }
@@ -732,7 +733,7 @@ namespace CALVATIA.DICOMApp
             using (DocumentModel documentModel = new DocumentModel(connection, null))
             using (ReportModel reportModel = new ReportModel(connection, null))
             {
-                return documentModel.DbTransactionExecute(() =>
+                return documentModel.DbTransactionExecute(null, () =>
                 {
                     var document = documentModel.Find(id);
                     if (document == null)
@@ -751,7 +752,7 @@ namespace CALVATIA.DICOMApp
                     }
                     item.DocumentCount = documentModel.Count("Report", document.Report);
                     return reportModel.Update(item);
-                }, "DeleteDocument");
+                }, memberName: "DeleteDocument");
             }
         }
 
@@ -1465,7 +1466,7 @@ namespace CALVATIA.DICOMApp
             using (StudyModel studyModel = new StudyModel(connection, null))
             using (PatientModel patientModel = new PatientModel(connection, null))
             {
-                return studyModel.DbTransactionExecute(() =>
+                return studyModel.DbTransactionExecute(null, () =>
                 {
                     instanceModel.DbCommand = studyModel.DbCommand;
                     seriesModel.DbCommand = studyModel.DbCommand;
@@ -1535,7 +1536,7 @@ namespace CALVATIA.DICOMApp
                         result = patientModel.Add(patient);
                     }
                     return result;
-                }, "AddInstance");
+                }, memberName: "AddInstance");
             }
         }
 
@@ -1794,7 +1795,7 @@ namespace CALVATIA.DICOMApp
                 {
                     return true;
                 }
-                return model.DbTransactionExecute(() =>
+                return model.DbTransactionExecute(null, () =>
                 {
                     seriesModel.DbCommand = model.DbCommand;
                     studyModel.DbCommand = model.DbCommand;
@@ -1886,7 +1887,7 @@ namespace CALVATIA.DICOMApp
                         return true;
                     }
                     return false;
-                }, "DeleteInstance");
+                }, memberName: "DeleteInstance");
             }
         }
 
@@ -2039,7 +2040,7 @@ namespace CALVATIA.DICOMApp
             using (ProviderModel model = new ProviderModel(connection, null))
             using (UserModel userModel = new UserModel(connection, null))
             {
-                return model.DbTransactionExecute(() =>
+                return model.DbTransactionExecute(null, () =>
                 {
                     if (false == model.Delete(no))
                     {
@@ -2056,7 +2057,7 @@ namespace CALVATIA.DICOMApp
                     }
                     ServerManager.Instance.Remove(no);
                     return true;
-                }, "DeleteProvider");
+                }, memberName: "DeleteProvider");
             }
         }
 
@@ -2274,7 +2275,7 @@ namespace CALVATIA.DICOMApp
             using (PasswordModel passwordModel = new PasswordModel(connection, null))
             using (SettingModel settingModel = new SettingModel(connection, null))
             {
-                return model.DbTransactionExecute(() =>
+                return model.DbTransactionExecute(null, () =>
                 {
                     if (false == model.Add(account))
                     {
@@ -2305,7 +2306,7 @@ namespace CALVATIA.DICOMApp
                         }
                     }
                     return true;
-                }, "AddAccount");
+                }, memberName: "AddAccount");
             }
         }
 
@@ -2316,7 +2317,7 @@ namespace CALVATIA.DICOMApp
             using (PasswordModel passwordModel = new PasswordModel(connection, null))
             using (SettingModel settingModel = new SettingModel(connection, null))
             {
-                return model.DbTransactionExecute(() =>
+                return model.DbTransactionExecute(null, () =>
                 {
                     if (false == model.Update(account))
                     {
@@ -2351,7 +2352,7 @@ namespace CALVATIA.DICOMApp
                         }
                     }
                     return true;
-                }, "UpdateAccount");
+                }, memberName: "UpdateAccount");
             }
         }
 
@@ -2362,7 +2363,7 @@ namespace CALVATIA.DICOMApp
             using (PasswordModel passwordModel = new PasswordModel(connection, null))
             using (SettingModel settingModel = new SettingModel(connection, null))
             {
-                return model.DbTransactionExecute(() =>
+                return model.DbTransactionExecute(null, () =>
                 {
                     if (false == model.Delete(id))
                     {
@@ -2383,7 +2384,7 @@ namespace CALVATIA.DICOMApp
                         }
                     }
                     return true;
-                }, "DeleteAccount");
+                }, memberName: "DeleteAccount");
             }
         }
 
