@@ -235,15 +235,16 @@ namespace CALVATIA.DICOMApp
             return path.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
-        public bool CopyMainFolder(string sourceFile, Instance instance)
+        public bool CopyMainFolder(string sourceFile, Instance instance, out string[] frames)
         {
+            frames = new string[0];
             FileModel model = new FileModel();
             model.MainFolder = SettingsManager.Instance.GetSettings().MainFolder;
             if (!IsInsideFolder(model.MainFolder, instance.StudyInstanceUID, instance.SeriesInstanceUID, instance.SOPInstanceUID + ".dcm"))
             {
                 return false;
             }
-            return model.CopyMainFolder(sourceFile, instance.StudyInstanceUID, instance.SeriesInstanceUID, instance.SOPInstanceUID, "CopyMainFolder");
+            return model.CopyMainFolder(sourceFile, instance.StudyInstanceUID, instance.SeriesInstanceUID, instance.SOPInstanceUID, frames, "CopyMainFolder");
         }
 
 
@@ -251,7 +252,7 @@ namespace CALVATIA.DICOMApp
 
         #region Methods - Backup
 
-        public bool CopyBackupFolders(string sourceFile, Instance instance)
+        public bool CopyBackupFolders(string sourceFile, Instance instance, string[] frames)
         {
             FileModel model = new FileModel();
             Settings settings = SettingsManager.Instance.GetSettings();
@@ -261,7 +262,7 @@ namespace CALVATIA.DICOMApp
             {
                 return false;
             }
-            return model.CopyBackupFolders(sourceFile, instance.StudyInstanceUID, instance.SeriesInstanceUID, instance.SOPInstanceUID, "CopyBackupFolders");
+            return model.CopyBackupFolders(sourceFile, instance.StudyInstanceUID, instance.SeriesInstanceUID, instance.SOPInstanceUID, frames, "CopyBackupFolders");
         }
 
         #endregion
@@ -691,7 +692,7 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        public Guid AddDocument(Document document)
+        public async Task<Guid> AddDocument(Document document, KeyImage[] keyImages)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
             using (DocumentModel model = new DocumentModel(connection, null))
@@ -717,7 +718,7 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        public bool UpdateDocument(Document document)
+        public bool UpdateDocument(Document document, KeyImage[] keyImages)
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
             using (DocumentModel model = new DocumentModel(connection, null))
@@ -865,7 +866,7 @@ namespace CALVATIA.DICOMApp
                         }
                         instance.Uploader = "Reimport";
                         instance.Method = (int)DBMethod.Rebuild;
-                        AddInstance(instance, "Uploader");
+                        AddInstance(instance, null, "Uploader");
                         progress(total, count, null);
                         continue;
                     }
@@ -927,7 +928,7 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        public bool UpdateStudyStatus(Study study)
+        public bool UpdateStudyStatus(Study study, bool? isFavorite = null)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (StudyModel model = new StudyModel(connection, null))
@@ -977,7 +978,7 @@ namespace CALVATIA.DICOMApp
                 {
                     return null;
                 }
-                ImportResult result = this.Import(file, account, method);
+                ImportResult result = this.Import(file, method, account, null);
                 if (result.Status != ImportStatus.Success)
                 {
                     string message = "FailedToEditStudy: " + GetImportStatusMessage(result.Status);
@@ -1082,7 +1083,7 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        public Series FindCoronalSeries(string uid)
+        public async Task<Series> FindCoronalSeries(string account, string id, string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (SeriesModel model = new SeriesModel(connection, null))
@@ -1109,7 +1110,7 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        public Series FindSagittalSeries(string uid)
+        public async Task<Series> FindSagittalSeries(string account, string id, string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (SeriesModel model = new SeriesModel(connection, null))
@@ -1190,7 +1191,7 @@ namespace CALVATIA.DICOMApp
                 {
                     return null;
                 }
-                ImportResult result = this.Import(file, account, method);
+                ImportResult result = this.Import(file, method, account, null);
                 if (result.Status != ImportStatus.Success)
                 {
                     string message = "FailedToEditSeries: " + GetImportStatusMessage(result.Status);
@@ -1262,7 +1263,7 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        public Instance[] FindCoronalInstancesFromSeries(string uid, params OrderBy[] orderBys)
+        public async Task<Instance[]> FindCoronalInstancesFromSeries(string account, string id, string uid, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (InstanceModel model = new InstanceModel(connection, null))
@@ -1370,7 +1371,7 @@ namespace CALVATIA.DICOMApp
             return Tuple.Create<double, double>(1, 1);
         }
 
-        public Instance[] FindSagittalInstancesFromSeries(string uid, params OrderBy[] orderBys)
+        public async Task<Instance[]> FindSagittalInstancesFromSeries(string account, string id, string uid, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (InstanceModel model = new InstanceModel(connection, null))
@@ -1458,7 +1459,7 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        public bool AddInstance(Instance instance, params string[] ignoreProperties)
+        public bool AddInstance(Instance instance, DoseReport[] dose, params string[] ignoreProperties)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (InstanceModel instanceModel = new InstanceModel(connection, null))
@@ -1572,7 +1573,7 @@ namespace CALVATIA.DICOMApp
                 {
                     return null;
                 }
-                ImportResult result = this.Import(file, account, method);
+                ImportResult result = this.Import(file, method, account, null);
                 if (result.Status != ImportStatus.Success)
                 {
                     string message = "FailedToEditInstance: " + GetImportStatusMessage(result.Status);
@@ -1595,7 +1596,7 @@ namespace CALVATIA.DICOMApp
             return this.FindStudy(uid1.ToString());
         }
 
-        private UID CreateNewUID(UIDName name)
+        public UID CreateNewUID(UIDName name)
         {
             int intValue = (int)name;
             string result = "1.2.392.200224.1." + intValue.ToString() + ".";
@@ -1621,7 +1622,7 @@ namespace CALVATIA.DICOMApp
             {
                 return null;
             }
-            string file = this.GetFile(instance);
+            string file = this.GetFile(instance).Result;
             if (!System.IO.File.Exists(file))
             {
                 return null;
@@ -2402,7 +2403,7 @@ namespace CALVATIA.DICOMApp
 
         #region Methods - Image
 
-        public Image GetImage(string account, string id, string uid)
+        public async Task<Image> GetImage(string account, string id, string uid)
         {
             ViewStatus status = null;
             Resources.ViewStatuses.TryGetValue(id.ToLower(), out status);
@@ -2604,11 +2605,11 @@ namespace CALVATIA.DICOMApp
             image.SpacingBetweenSlices = this.ToDouble(instance.SpacingBetweenSlices);
             image.Width = instance.Width ?? 0;
             image.WindowLevels = instance.WindowWidth.ToWindowLevels(instance.WindowCenter);
-            image.SourceFile = GetFile(instance);
+            image.SourceFile = GetFile(instance).Result;
             return image;
         }
 
-        public string GetFile(Instance instance)
+        public async Task<string> GetFile(Instance instance)
         {
             return Path.Combine(GetMainFolder(), instance.StudyInstanceUID, instance.SeriesInstanceUID, instance.SOPInstanceUID + ".dcm");
         }
@@ -2631,9 +2632,9 @@ namespace CALVATIA.DICOMApp
             return result;
         }
 
-        public ImportResult Import(string file, string sender, DBMethod method)
+        public ImportResult Import(string file, DBMethod method, string uploader, int? institution)
         {
-            return this.Import(file, System.IO.Path.GetFileName(file), sender, method);
+            return this.Import(file, System.IO.Path.GetFileName(file), method, uploader, institution);
         }
 
         public string GetImportStatusMessage(ImportStatus status)
@@ -2657,19 +2658,20 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        public ImportResult Import(string file, string name, string sender, DBMethod method)
+        public ImportResult Import(string file, string name, DBMethod method, string uploader, int? institution)
         {
             if (!System.IO.File.Exists(file))
             {
                 return new ImportResult(ImportStatus.SourceNotFound, name);
             }
             Instance instance = null;
+            string[] frames = null;
             try
             {
                 using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     instance = this.CreateInstance(fs);
-                    instance.Uploader = sender;
+                    instance.Uploader = uploader;
                     instance.Method = (int)method;
                 }
                 if ((method & DBMethod.Edit) != DBMethod.Edit)
@@ -2698,7 +2700,7 @@ namespace CALVATIA.DICOMApp
 
             try
             {
-                if (false == this.CopyMainFolder(file, instance))
+                if (false == this.CopyMainFolder(file, instance, out frames))
                 {
                     return new ImportResult(ImportStatus.CouldNotSaveFileMain, name);
                 }
@@ -2710,7 +2712,7 @@ namespace CALVATIA.DICOMApp
 
             try
             {
-                if (false == this.AddInstance(instance))
+                if (false == this.AddInstance(instance, null))
                 {
                     return new ImportResult(ImportStatus.CouldNotSaveDB, name);
                 }
@@ -2722,7 +2724,7 @@ namespace CALVATIA.DICOMApp
 
             try
             {
-                if (false == this.CopyBackupFolders(file, instance))
+                if (false == this.CopyBackupFolders(file, instance, frames))
                 {
                     return new ImportResult(ImportStatus.CouldNotSaveFileBackup, name);
                 }
@@ -2821,7 +2823,7 @@ namespace CALVATIA.DICOMApp
                     status.Running = false;
                     return;
                 }
-                FileInfo fileInfo = new FileInfo(this.GetFile(instance));
+                FileInfo fileInfo = new FileInfo(this.GetFile(instance).Result);
                 if (false == fileInfo.Exists)
                 {
                     status.Status = (int)ExportStatusCode.TargetNotFound;
@@ -3235,7 +3237,7 @@ namespace CALVATIA.DICOMApp
 
         #region Methods - Storage
 
-        public StorageStatus Storage(Instance[] instances, SendSetting setting)
+        public StorageStatus Storage(Instance[] instances, SendSetting setting, string[] anonymizeColumns)
         {
             string id = this.GetTempId();
             StorageStatus ret = new StorageStatus(id);
@@ -3289,7 +3291,7 @@ namespace CALVATIA.DICOMApp
                     return;
                 }
                 status.Target = instance.SOPInstanceUID;
-                FileInfo fileInfo = new FileInfo(this.GetFile(instance));
+                FileInfo fileInfo = new FileInfo(this.GetFile(instance).Result);
                 if (false == fileInfo.Exists)
                 {
                     status.Status = (int)StorageStatusCode.TargetNotFound;
@@ -3538,14 +3540,14 @@ namespace CALVATIA.DICOMApp
 
         #region Methods - MetaData
 
-        public ElementItem[] GetMetaData(string uid)
+        public async Task<ElementItem[]> GetMetaData(string uid)
         {
             Instance instance = this.FindInstance(uid);
             if (instance == null)
             {
                 return null;
             }
-            string file = this.GetFile(instance);
+            string file = await this.GetFile(instance);
             if (string.IsNullOrEmpty(file))
             {
                 return null;
