@@ -184,8 +184,8 @@ namespace CALVATIA.DSP.Stripe
             var tokenOption = new TokenCardOptions()
             {
                 Cvc = cvc,
-                ExpMonth = month,
-                ExpYear = year,
+                ExpMonth = month.ToString(),
+                ExpYear = year.ToString(),
                 Name = name,
                 Number = number
             };
@@ -805,8 +805,8 @@ namespace CALVATIA.DSP.Stripe
             {
                 return new StripeSubscription()
                 {
-                    CurrentPeriodStart = subscription.CurrentPeriodStart,
-                    CurrentPeriodEnd = subscription.CurrentPeriodEnd,
+                    CurrentPeriodStart = subscription.Items.Data[0].CurrentPeriodStart,
+                    CurrentPeriodEnd = subscription.Items.Data[0].CurrentPeriodEnd,
                     BillingCycleAnchor = subscription.BillingCycleAnchor
                 };
             }

@@ -113,6 +113,11 @@ namespace DICOMApp
             app.Use(async (context, next) =>
             {
                 context.Environment.Add("ModelHandler", new CALVATIA.DICOMApp.Model());
+                // Read by the web contracts: no connection key (every call is admitted), the
+                // caller's address and the Host header.
+                context.Environment.Add("ConnectionKey", "");
+                context.Environment.Add("IP", context.Request.RemoteIpAddress);
+                context.Environment.Add("Host", context.Request.GetHeader("Host"));
 
                 await next.Invoke();
 

@@ -26,7 +26,7 @@ using DateTime = System.DateTime;
 
 namespace CALVATIA.DICOMApp
 {
-    public class Model : IApiHandler, IDBHandler, IImporter, IDICOMApiHandler
+    public partial class Model : IApiHandler, IDBHandler, IImporter, IDICOMApiHandler
     {
         #region Fields
 
@@ -55,6 +55,11 @@ namespace CALVATIA.DICOMApp
         public IDICOMServerLogger DICOMServerLogger => DICOMAppEventSource.DICOMServerLogger;
 
         public IWebServerLogger WebServerLogger => DICOMAppEventSource.WebServerLogger;
+
+        /// <summary>
+        /// The web contract serving the current call (set by the contract before it calls in).
+        /// </summary>
+        public ISignedApiContract WebHandler { get; set; }
 
         private IServiceLogger ServiceLogger => DICOMAppEventSource.ServiceLogger;
 
@@ -2397,6 +2402,24 @@ namespace CALVATIA.DICOMApp
             {
                 return model.Find(id);
             }
+        }
+
+        /// <summary>
+        /// DICOMApp keeps no role table: an account's Authority is its role, and the only role is
+        /// 1, the administrator, who holds every permission and sees every target. Authority 0 (a
+        /// plain account) has no role; any other number names no role.
+        /// </summary>
+        public Role FindRole(int no)
+        {
+            if (no != 1)
+            {
+                return null;
+            }
+            Role role = new Role(1);
+            role.Name = "Administrator";
+            role.Permissions = "{\"all\":true}";
+            role.Targets = new Targets { All = true };
+            return role;
         }
 
         #endregion
