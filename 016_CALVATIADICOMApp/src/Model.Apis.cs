@@ -9,6 +9,9 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using DateTime = System.DateTime;
+using AuthConfig = CALVATIA.DSP.AuthConfig;
+using PasswordConfig = CALVATIA.DSP.PasswordConfig;
+using Product = CALVATIA.DSP.Entities.Product;
 
 namespace CALVATIA.DICOMApp
 {

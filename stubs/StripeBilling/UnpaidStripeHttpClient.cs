@@ -22,12 +22,6 @@ namespace StripeBilling
         private readonly Dictionary<string, List<JObject>> cards = new Dictionary<string, List<JObject>>();
         private int next;
 
-        /// <summary>A Stripe client for the given key whose requests this stand-in answers.</summary>
-        public static StripeClient CreateClient(string apiKey)
-        {
-            return new StripeClient(string.IsNullOrEmpty(apiKey) ? "sk_test_standin" : apiKey, httpClient: new UnpaidStripeHttpClient());
-        }
-
         /// <summary>For tests only: gives a stored customer a card (its first card becomes its default source).</summary>
         public string AddCard(string customerId, string brand, string last4, int expMonth, int expYear)
         {
