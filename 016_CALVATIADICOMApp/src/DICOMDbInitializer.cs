@@ -21,7 +21,7 @@ namespace CALVATIA.DICOMApp
         /// <summary>
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
-        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs" };
+        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs", "TrashInstances", "AutoDeleteResults", "TrashDeleteResults" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -403,6 +403,115 @@ CONSTRAINT [PK_Patients] PRIMARY KEY ([PatientID]))";
 [Value] [nvarchar](4000) NULL,
 [Edited] [datetime] NOT NULL CONSTRAINT [DF_Configs_Edited]  DEFAULT (getdate()),
 CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
+                // Trash box (TrashInstanceModel): an instance's columns plus when and by whom it
+                // was put in, taken out (RemovedAt) and its kept file deleted (DeletedAt); both are
+                // 1800-01-01 while it is in the trash box.
+                case "TrashInstances":
+                    return @"
+CREATE TABLE [TrashInstances](
+[No] [bigint] IDENTITY(1,1) NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[CreatedBy] [nvarchar](64) NOT NULL,
+[RemovedAt] [datetime] NULL,
+[RemovedBy] [nvarchar](64) NULL,
+[DeletedAt] [datetime] NULL,
+[SOPInstanceUID] [nvarchar](128) NOT NULL,
+[SeriesInstanceUID] [nvarchar](128) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[SOPClassUID] [nvarchar](128) NOT NULL,
+[TransferSyntaxUID] [nvarchar](128) NOT NULL,
+[SpecificCharacterSet] [nvarchar](256) NULL,
+[PatientID] [nvarchar](256) NULL,
+[PatientName] [nvarchar](256) NULL,
+[PerformingPhysicianName] [nvarchar](256) NULL,
+[ReferringPhysicianName] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[PatientAge] [nvarchar](8) NULL,
+[StudyDescription] [nvarchar](256) NULL,
+[StudyID] [nvarchar](256) NULL,
+[StudyDate] [nvarchar](16) NULL,
+[StudyTime] [nvarchar](16) NULL,
+[AccessionNumber] [nvarchar](256) NULL,
+[InstitutionName] [nvarchar](128) NULL,
+[SeriesNumber] [int] NULL,
+[SeriesDate] [nvarchar](16) NULL,
+[SeriesTime] [nvarchar](16) NULL,
+[SeriesDescription] [nvarchar](256) NULL,
+[Modality] [nvarchar](8) NULL,
+[BodypartExamined] [nvarchar](256) NULL,
+[InstanceNumber] [int] NULL,
+[ImageType] [nvarchar](256) NULL,
+[NumberOfFrames] [int] NULL,
+[PixelSpacing] [nvarchar](64) NULL,
+[PixelAspectRatio] [nvarchar](64) NULL,
+[SliceThickness] [nvarchar](64) NULL,
+[SpacingBetweenSlices] [nvarchar](64) NULL,
+[SliceLocation] [nvarchar](64) NULL,
+[PatientOrientation] [nvarchar](256) NULL,
+[ImagePositionPatient] [nvarchar](256) NULL,
+[ImageOrientationPatient] [nvarchar](256) NULL,
+[PhotometricInterpretation] [nvarchar](32) NULL,
+[Width] [int] NULL,
+[Height] [int] NULL,
+[RescaleIntercept] [int] NULL,
+[RescaleSlope] [float] NULL,
+[RescaleType] [nvarchar](32) NULL,
+[WindowWidth] [nvarchar](128) NULL,
+[WindowCenter] [nvarchar](128) NULL,
+[SamplesPerPixel] [int] NULL,
+[PlanarConfiguration] [int] NULL,
+[BitsAllocated] [int] NULL,
+[BitsStored] [int] NULL,
+[HighBit] [int] NULL,
+[PixelRepresentation] [int] NULL,
+[PixelData] [int] NULL,
+[VOILUT] [int] NULL,
+[AETitle] [nvarchar](64) NULL,
+[FileSize] [bigint] NOT NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[LossyImageCompression] [nvarchar](32) NULL,
+[Method] [int] NOT NULL,
+[Uploader] [nvarchar](64) NULL,
+[Institution] [int] NULL,
+[FPS] [float] NULL,
+CONSTRAINT [PK_TrashInstances] PRIMARY KEY ([No]))";
+                // One row per auto delete run (AutoDeleteResultModel).
+                case "AutoDeleteResults":
+                    return
+                        @"CREATE TABLE [AutoDeleteResults](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[RemovedAt] [datetime] NULL,
+[DeletedAt] [datetime] NULL,
+[OverLifetime] [int] NULL,
+[OverNumberOfStudies] [int] NULL,
+[OverCapacity] [int] NULL,
+[DeletedSize] [bigint] NULL,
+[RemovedSize] [bigint] NULL,
+[DeletedStudies] [int] NULL,
+[RemovedStudies] [int] NULL,
+[Error] [nvarchar](4000) NULL,
+[TimeZone] [nvarchar](64) NOT NULL,
+[Settings] [nvarchar](4000) NOT NULL,
+[CanceledAt] [datetime] NULL,
+CONSTRAINT [PK_AutoDeleteResults] PRIMARY KEY ([No]))";
+                // One row per run of the trash expiry (TrashDeleteResultModel).
+                case "TrashDeleteResults":
+                    return
+                        @"CREATE TABLE [TrashDeleteResults](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[DeletedAt] [datetime] NULL,
+[ExpiredTrashStudies] [int] NULL,
+[DeletedSize] [bigint] NULL,
+[DeletedStudies] [int] NULL,
+[Error] [nvarchar](4000) NULL,
+[TimeZone] [nvarchar](64) NOT NULL,
+[Settings] [nvarchar](4000) NOT NULL,
+[CanceledAt] [datetime] NULL,
+CONSTRAINT [PK_TrashDeleteResults] PRIMARY KEY ([No]))";
                 default:
                     throw new ArgumentException(nameof(name));
             }

@@ -1633,7 +1633,7 @@ namespace CALVATIA.DICOMApp
                 return null;
             }
             ElementSet dataSet = new ElementSet();
-            string specificCharacterSet = String.Join(@"\", this.GetDefaultSpecificCharacterSets());
+            string specificCharacterSet = String.Join(@"\", this.GetDefaultSpecificCharacterSets() ?? new string[0]);
             if (specificCharacterSet == null || specificCharacterSet.Length == 0)
             {
                 specificCharacterSet = "ISO 2022 IR 6";
@@ -3285,14 +3285,14 @@ namespace CALVATIA.DICOMApp
             Resources.StorageCancels.TryAdd(ret.Id, ct);
             Task.Run(() =>
             {
-                Storage(ret, instances, setting);
+                Storage(ret, instances, setting, anonymizeColumns);
             }, ct.Token);
 
             return ret;
         }
 
 
-        private void Storage(StorageStatus status, Instance[] instances, SendSetting setting)
+        private void Storage(StorageStatus status, Instance[] instances, SendSetting setting, string[] anonymizeColumns)
         {
             List<FileInfo> files = new List<FileInfo>();
             CancellationTokenSource cancel = null;
@@ -3351,7 +3351,7 @@ namespace CALVATIA.DICOMApp
                         return;
                     }
                     status.Target = file.Name;
-                    this.Send(file, setting);
+                    this.Send(file, setting, anonymizeColumns);
                     status.UpdatedAt = DateTime.Now;
                     status.SuccessCount++;
                     status.Progress.Value++;
@@ -3434,7 +3434,7 @@ namespace CALVATIA.DICOMApp
             status.Running = false;
         }
 
-        private void Send(FileInfo file, SendSetting setting)
+        private void Send(FileInfo file, SendSetting setting, string[] anonymizeColumns)
         {
             ElementSet dataSet = new ElementSet();
             using (FileStream input = file.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -3467,6 +3467,7 @@ namespace CALVATIA.DICOMApp
                     throw new ElementNotFoundException(Tag.TRANSFER_SYNTAX_UID);
                 }
                 string transferSyntax = transferSyntaxUID.ToString();
+                Anonymize(dataSet, anonymizeColumns, transferSyntax);
                 if (!dataSet.Contains(Tag.PIXEL_DATA))
                 {
                     throw new ElementNotFoundException(Tag.PIXEL_DATA);

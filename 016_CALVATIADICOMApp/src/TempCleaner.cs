@@ -86,6 +86,7 @@ namespace CALVATIA.DICOMApp
             
             DeleteTempExports();
             DeleteTempViews();
+            RunScheduledDeletes();
 
             // Restart only if StopTempClearTimer was not called while this pass ran, so a stop
             // during a pass is honoured.
@@ -99,6 +100,21 @@ namespace CALVATIA.DICOMApp
         {
             TempClearTimer.Stop();            
             TempClearTimerRunning = false;
+        }
+
+        /// <summary>
+        /// The auto delete and the trash expiry (Model.RunScheduledDeletes) ride on this timer.
+        /// </summary>
+        private void RunScheduledDeletes()
+        {
+            try
+            {
+                new Model(TimerId).RunScheduledDeletes();
+            }
+            catch (Exception ex)
+            {
+                Error("Failed to run the scheduled deletes.", ex);
+            }
         }
 
         private void DeleteTempViews()
