@@ -67,7 +67,7 @@ namespace DICOMApp
                         ApiCredential credential = new ApiCredential();
                         credential.Id = form["Id"];
                         credential.Password = form["Password"];
-                        if (!await ValidateUserCredentials(credential))
+                        if (!await ValidateUserCredentials(credential, context.Request.RemoteIpAddress))
                         {
                             context.Response.StatusCode = 401;
                         }
@@ -146,7 +146,11 @@ namespace DICOMApp
             });
         }
 
-        Task<bool> ValidateUserCredentials(ApiCredential apiCredential)
+        /// <summary>
+        /// A locked address is refused; every other failure is recorded against the address
+        /// (LoginErrors), which locks it once the auth config's threshold is reached.
+        /// </summary>
+        Task<bool> ValidateUserCredentials(ApiCredential apiCredential, string ip)
         {
             var api = new CALVATIA.DICOMApp.Model();
             return Run(() =>
@@ -155,9 +159,14 @@ namespace DICOMApp
                 {
                     return false;
                 }
+                if (api.FindAuthLock(ip) != null)
+                {
+                    return false;
+                }
                 var account = api.FindAccount(apiCredential.Id);
                 if (account == null)
                 {
+                    api.AddLoginError(ip, apiCredential.Id);
                     return false;
                 }
 
@@ -165,8 +174,13 @@ namespace DICOMApp
 
                 using (SHA512 sHA = SHA512.Create())
                 {
-                    return password.Value == BitConverter.ToString(sHA.ComputeHash(Encoding.UTF8.GetBytes(apiCredential.Password)));
+                    if (password != null && password.Value == BitConverter.ToString(sHA.ComputeHash(Encoding.UTF8.GetBytes(apiCredential.Password))))
+                    {
+                        return true;
+                    }
                 }
+                api.AddLoginError(ip, account.Id);
+                return false;
             }, api, "ValidateUserCredentials");
         }
 

@@ -21,7 +21,8 @@ namespace CALVATIA.DICOMApp
         /// <summary>
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
-        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs" };
+        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs",
+            "Roles", "LoginErrors", "Status", "Licenses" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -403,6 +404,67 @@ CONSTRAINT [PK_Patients] PRIMARY KEY ([PatientID]))";
 [Value] [nvarchar](4000) NULL,
 [Edited] [datetime] NOT NULL CONSTRAINT [DF_Configs_Edited]  DEFAULT (getdate()),
 CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
+                // Roles, login failures, site status (auth and password policy) and licence
+                // holder, read by the 010 RoleModel, LoginErrorModel, StatusModel, LicenseModel.
+                case "Roles":
+                    return
+                        @"CREATE TABLE [Roles](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Name] [nvarchar](256) NOT NULL,
+[Permissions] [nvarchar](4000) NULL,
+[Target] [nvarchar](4000) NULL,
+[Institution] [int] NOT NULL CONSTRAINT [DF_Roles_Institution] DEFAULT ((0)),
+[Teleradiology] [nvarchar](64) NULL,
+CONSTRAINT [PK_Roles] PRIMARY KEY ([No]))";
+                case "LoginErrors":
+                    return
+                        @"CREATE TABLE [LoginErrors](
+[No] [bigint] IDENTITY(1,1) NOT NULL,
+[IPAddress] [nvarchar](64) NOT NULL,
+[Account] [nvarchar](256) NULL,
+[Locked] [bit] NOT NULL CONSTRAINT [DF_LoginErrors_Locked] DEFAULT ((0)),
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_LoginErrors] PRIMARY KEY ([No]))";
+                case "Status":
+                    return
+                        @"CREATE TABLE [Status](
+[PACS] [nvarchar](64) NOT NULL,
+[UsedCapacity] [bigint] NOT NULL CONSTRAINT [DF_Status_UsedCapacity] DEFAULT ((0)),
+[SharedCount] [bigint] NOT NULL CONSTRAINT [DF_Status_SharedCount] DEFAULT ((0)),
+[AddSettings] [nvarchar](4000) NULL,
+[DefaultSpecificCharacterSets] [nvarchar](4000) NULL,
+[TimeZone] [nvarchar](256) NULL,
+[AutoDeleteSettings] [nvarchar](4000) NULL,
+[PasswordConfig] [nvarchar](4000) NULL,
+[AuthConfig] [nvarchar](4000) NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[TrashRetentionPeriod] [int] NOT NULL CONSTRAINT [DF_Status_TrashRetentionPeriod] DEFAULT ((0)),
+CONSTRAINT [PK_Status] PRIMARY KEY ([PACS]))";
+                case "Licenses":
+                    return
+                        @"CREATE TABLE [Licenses](
+[PACS] [nvarchar](64) NOT NULL,
+[ProductName] [nvarchar](256) NOT NULL CONSTRAINT [DF_Licenses_ProductName] DEFAULT (''),
+[SerialNumber] [nvarchar](256) NULL,
+[LicensedTo] [nvarchar](256) NOT NULL CONSTRAINT [DF_Licenses_LicensedTo] DEFAULT (''),
+[LicenseType] [nvarchar](64) NOT NULL CONSTRAINT [DF_Licenses_LicenseType] DEFAULT (''),
+[LicensePeriod] [nvarchar](256) NOT NULL CONSTRAINT [DF_Licenses_LicensePeriod] DEFAULT (''),
+[SupportPeriod] [nvarchar](256) NOT NULL CONSTRAINT [DF_Licenses_SupportPeriod] DEFAULT (''),
+[MaxNumberOfStudy] [bigint] NOT NULL,
+[MaxNumberOfSharedStudy] [bigint] NOT NULL,
+[MaxNumberOfWebConnection] [int] NOT NULL,
+[MaxNumberOfDicomConnection] [int] NOT NULL,
+[MaxNumberOfCXR] [int] NOT NULL,
+[MaxCapacity] [bigint] NOT NULL,
+[DistributorName] [nvarchar](256) NULL,
+[DistributorAddress] [nvarchar](256) NULL,
+[DistributorEmail] [nvarchar](256) NULL,
+[DistributorPhone] [nvarchar](64) NULL,
+[DistributorFax] [nvarchar](64) NULL,
+[DistributorWebsite] [nvarchar](256) NULL,
+[ConcatenatedLinks] [nvarchar](4000) NULL,
+[UpdatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Licenses] PRIMARY KEY ([PACS]))";
                 default:
                     throw new ArgumentException(nameof(name));
             }

@@ -93,6 +93,14 @@ namespace CALVATIA.DICOMApp
             }
         }
 
+        /// <summary>
+        /// Drops the status worked out today, so the next read evaluates the stored key again.
+        /// </summary>
+        public void Reset()
+        {
+            _license = null;
+        }
+
         public LicenseStatus GetLicenseStatus()
         {
             if (_license != null)

@@ -465,6 +465,19 @@ namespace CALVATIA.DICOMApp
                                 }
                             }
 
+                            // Account "0" holds the default settings (Service.Settings, ResetSettings).
+                            if (false == model.Add(new Account("0")))
+                            {
+                                throw new Exception("SeedAccount");
+                            }
+                            for (int i = 0; i < 20; i++)
+                            {
+                                if (settingModel.AddAutoKeyEntity(new Setting("0")) < 1)
+                                {
+                                    throw new Exception("SeedAccount");
+                                }
+                            }
+
                             passwordModel.DbCommand = model.DbCommand;
                             passwordModel.DeleteAll();
 
@@ -2402,24 +2415,6 @@ namespace CALVATIA.DICOMApp
             {
                 return model.Find(id);
             }
-        }
-
-        /// <summary>
-        /// DICOMApp keeps no role table: an account's Authority is its role, and the only role is
-        /// 1, the administrator, who holds every permission and sees every target. Authority 0 (a
-        /// plain account) has no role; any other number names no role.
-        /// </summary>
-        public Role FindRole(int no)
-        {
-            if (no != 1)
-            {
-                return null;
-            }
-            Role role = new Role(1);
-            role.Name = "Administrator";
-            role.Permissions = "{\"all\":true}";
-            role.Targets = new Targets { All = true };
-            return role;
         }
 
         #endregion

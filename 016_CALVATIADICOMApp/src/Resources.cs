@@ -43,6 +43,11 @@ namespace CALVATIA.DICOMApp
         /// </summary>
         public static ConcurrentDictionary<string, ConcurrentBag<Tuple<string, DateTime>>> OTPs = new ConcurrentDictionary<string, ConcurrentBag<Tuple<string, DateTime>>>();
 
+        /// <summary>
+        /// Web connection key, last access (UTC)
+        /// </summary>
+        public static ConcurrentDictionary<string, DateTime> HTTPConnections = new ConcurrentDictionary<string, DateTime>();
+
 
     }
 
