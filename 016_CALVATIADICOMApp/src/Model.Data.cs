@@ -935,31 +935,25 @@ namespace CALVATIA.DICOMApp
         #region Methods - Settings (Statuses)
 
         /// <summary>
-        /// The one Statuses row of this server, created on first use.
+        /// The server's Status row (FindStatus creates it on first use).
         /// </summary>
         private Status FindDataStatus()
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (StatusModel model = new StatusModel(connection, null))
             {
-                Status status = model.All().FirstOrDefault();
-                if (status == null)
-                {
-                    status = new Status { PACS = "DICOMApp", UpdatedAt = DateTime.UtcNow };
-                    model.Add(status);
-                }
-                return status;
+                return FindStatus(model);
             }
         }
 
         private bool UpdateDataStatus(Action<Status> change)
         {
-            Status status = FindDataStatus();
-            change(status);
-            status.UpdatedAt = DateTime.UtcNow;
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (StatusModel model = new StatusModel(connection, null))
             {
+                Status status = FindStatus(model);
+                change(status);
+                status.UpdatedAt = DateTime.UtcNow;
                 return model.Update(status);
             }
         }
