@@ -44,7 +44,7 @@ namespace DICOMHost
 
             return new Entities.Study
             {
-                StudyInstanceUID = study.StudyInstanceUID,
+                StudyInstanceUID = study.StudyID,
                 SpecificCharacterSet = study.SpecificCharacterSet,
                 PatientID = study.DIRPatient?.PatientID,
                 PatientName = study.DIRPatient?.PatientName,

@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using CALVATIA.DICOM3;
+using CALVATIA.DICOM3.IO;
+using DICOMHost;
+using Microsoft.Owin.Hosting;
+using Xunit;
+
+namespace DICOMHostTests
+{
+    public class DICOMHostTests
+    {
+        [Fact]
+        public async Task MediaViewerListsTheDicomdirStudiesAndRefusesChanges()
+        {
+            // A DICOMDIR with one study, written by the project's own DIR and read back as the start does.
+            var folder = Path.Combine(Path.GetTempPath(), "DICOMHostTests", Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            var patient = new DIRPatient { PatientID = "PID001", PatientName = "Doe^Jane" };
+            var study = new DIRStudy(patient) { StudyInstanceUID = "1.2.3.1", StudyID = "S1", StudyDate = "2024/01/05" };
+            var series = new DIRSeries(study.StudyInstanceUID) { SeriesInstanceUID = "1.2.3.1.1", Modality = "CT" };
+            var image = new DIRImage(series.SeriesInstanceUID) { SOPInstanceUID = "1.2.3.1.1.1", ReferencedFileID = "DICOM\\IM00001",
+                ReferencedSOPClassUIDInFile = "1.2.840.10008.5.1.4.1.1.2", ReferencedTransferSyntaxUIDInFile = TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN };
+            var set = new DIR { Patients = new[] { patient }, Studies = new[] { study }, Series = new[] { series }, Images = new[] { image },
+                FileSetID = "", ImplementationClassUID = "1.2.3.4", ImplementationVersionName = "1", SOPInstanceUID = "1.2.3.5" }.ToElementSet();
+            using (var writer = new ElementWriter(File.Create(Path.Combine(folder, "DICOMDIR")), false))
+            {
+                writer.WriteMagicNumber();
+                writer.Write(set);
+            }
+
+            Startup.Model = new Model(folder) { DIR = DIRReader.Read(Path.Combine(folder, "DICOMDIR")) };
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            listener.Stop();
+
+            using (WebApp.Start<Startup>(url))
+            using (var client = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip }))
+            {
+                var studies = await client.GetStringAsync(url + "api/studies/search?offset=0&limit=10");
+                Assert.Contains("\"StudyInstanceUID\":\"1.2.3.1\"", studies);
+                Assert.Contains("\"PatientName\":\"Doe^Jane\"", studies);
+
+                var unknown = await client.GetAsync(url + "api/studies/find?uid=9.9.9");
+                Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+
+                var change = new HttpRequestMessage(new HttpMethod("PATCH"), url + "api/accounts/update")
+                {
+                    Content = new FormUrlEncodedContent(new Dictionary<string, string> { { "id", "admin" }, { "password", "NewSecret1!" } })
+                };
+                Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(change)).StatusCode);
+            }
+        }
+    }
+}
