@@ -44,7 +44,7 @@ namespace DICOMHost
 
             return new Entities.Study
             {
-                StudyInstanceUID = study.StudyID,
+                StudyInstanceUID = study.StudyInstanceUID,
                 SpecificCharacterSet = study.SpecificCharacterSet,
                 PatientID = study.DIRPatient?.PatientID,
                 PatientName = study.DIRPatient?.PatientName,

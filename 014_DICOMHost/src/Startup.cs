@@ -45,6 +45,8 @@ namespace DICOMHost
                 context.Environment.Add("Account", "sonicdicom_media_guest");
                 context.Environment.Add("ModelHandler", Model);
                 context.Environment.Add("ConnectionKey", "");
+                context.Environment.Add("IP", context.Request.RemoteIpAddress);
+                context.Environment.Add("Host", context.Request.GetHeader("Host"));
 
                 await next();
 
