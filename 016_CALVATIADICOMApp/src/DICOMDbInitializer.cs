@@ -21,7 +21,8 @@ namespace CALVATIA.DICOMApp
         /// <summary>
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
-        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs" };
+        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs",
+            "Institutions", "ModalityWorks", "Favorites", "ShareStudies", "SharePatients", "DoseReports" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -403,6 +404,109 @@ CONSTRAINT [PK_Patients] PRIMARY KEY ([PatientID]))";
 [Value] [nvarchar](4000) NULL,
 [Edited] [datetime] NOT NULL CONSTRAINT [DF_Configs_Edited]  DEFAULT (getdate()),
 CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
+                // Tables of the 010 entity models that the DICOM network jobs read: InstitutionModel,
+                // ModalityWorkModel, and the Favorites/ShareStudies/SharePatients/DoseReports tables
+                // that the study and series selects join.
+                case "Institutions":
+                    return
+                        @"CREATE TABLE [Institutions](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Name] [nvarchar](256) NULL,
+[Logo] [uniqueidentifier] NULL,
+[Website] [nvarchar](512) NULL,
+[Phone] [nvarchar](64) NULL,
+[Fax] [nvarchar](64) NULL,
+[Email] [nvarchar](256) NULL,
+[Address] [nvarchar](512) NULL,
+[Target] [nvarchar](4000) NULL,
+CONSTRAINT [PK_Institutions] PRIMARY KEY ([No]))";
+                case "ModalityWorks":
+                    return
+                        @"CREATE TABLE [ModalityWorks](
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[SpecificCharacterSet] [nvarchar](256) NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[PatientAge] [nvarchar](256) NULL,
+[Allergies] [nvarchar](4000) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[StudyDate] [nvarchar](16) NULL,
+[StudyTime] [nvarchar](16) NULL,
+[AccessionNumber] [nvarchar](256) NULL,
+[Modality] [nvarchar](64) NULL,
+[ReferringPhysicianName] [nvarchar](256) NULL,
+[StudyID] [nvarchar](256) NULL,
+[StudyDescription] [nvarchar](256) NULL,
+[PerformingPhysicianName] [nvarchar](256) NULL,
+[ScheduledStationAETitle] [nvarchar](50) NULL,
+[ScheduledProcedureStepStartDate] [nvarchar](16) NULL,
+[ScheduledProcedureStepStartTime] [nvarchar](16) NULL,
+[ScheduledProcedureStepDescription] [nvarchar](256) NULL,
+[ScheduledProcedureStepID] [nvarchar](256) NULL,
+[ScheduledStationName] [nvarchar](256) NULL,
+[Disabled] [int] NOT NULL CONSTRAINT [DF_ModalityWorks_Disabled] DEFAULT ((0)),
+[CreatedAt] [datetime] NOT NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[ReceivedAt] [datetime] NULL,
+[SendAt] [datetime] NULL,
+[Account] [nvarchar](50) NOT NULL,
+[AETitle] [nvarchar](50) NULL,
+[DeletedAt] [datetime] NULL,
+[ReportStatus] [int] NOT NULL CONSTRAINT [DF_ModalityWorks_ReportStatus] DEFAULT ((0)),
+CONSTRAINT [PK_ModalityWorks] PRIMARY KEY ([StudyInstanceUID]))";
+                case "Favorites":
+                    return
+                        @"CREATE TABLE [Favorites](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[Account] [nvarchar](50) NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Favorites] PRIMARY KEY ([No]))";
+                case "ShareStudies":
+                    return
+                        @"CREATE TABLE [ShareStudies](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[Account] [nvarchar](50) NULL,
+[Institution] [int] NULL,
+[Role] [int] NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[Writer] [nvarchar](50) NULL,
+[ExpiresAt] [datetime] NOT NULL,
+[AccessKey] [nvarchar](256) NULL,
+[Name] [nvarchar](256) NULL,
+[Email] [nvarchar](256) NULL,
+CONSTRAINT [PK_ShareStudies] PRIMARY KEY ([No]))";
+                case "SharePatients":
+                    return
+                        @"CREATE TABLE [SharePatients](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[Account] [nvarchar](50) NULL,
+[Institution] [int] NULL,
+[Role] [int] NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[Writer] [nvarchar](50) NULL,
+[ExpiresAt] [datetime] NOT NULL,
+[Modalities] [nvarchar](256) NULL,
+[AccessKey] [nvarchar](256) NULL,
+[Name] [nvarchar](256) NULL,
+[Email] [nvarchar](256) NULL,
+CONSTRAINT [PK_SharePatients] PRIMARY KEY ([No]))";
+                case "DoseReports":
+                    return
+                        @"CREATE TABLE [DoseReports](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[SeriesInstanceUID] [nvarchar](128) NOT NULL,
+[SeriesNumber] [int] NULL,
+[DLP] [float] NOT NULL,
+[CTDIvol] [float] NOT NULL,
+CONSTRAINT [PK_DoseReports] PRIMARY KEY ([No]))";
                 default:
                     throw new ArgumentException(nameof(name));
             }

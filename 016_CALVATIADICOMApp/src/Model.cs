@@ -1514,6 +1514,7 @@ namespace CALVATIA.DICOMApp
                     }
 
                     Study study = new Study(instance);
+                    study.Institution = instance.Institution;
                     study.NumberOfStudyRelatedSeries = seriesModel.Count("StudyInstanceUID", study.StudyInstanceUID);
                     study.UpdatedAt = instanceModel.Max<string, DateTime>("StudyInstanceUID", study.StudyInstanceUID, "UpdatedAt");
                     var instances = instanceModel.FindAll("StudyInstanceUID", study.StudyInstanceUID).ToArray();
@@ -2695,6 +2696,7 @@ namespace CALVATIA.DICOMApp
                 {
                     instance = this.CreateInstance(fs);
                     instance.Uploader = uploader;
+                    instance.Institution = institution;
                     instance.Method = (int)method;
                 }
                 if ((method & DBMethod.Edit) != DBMethod.Edit)
