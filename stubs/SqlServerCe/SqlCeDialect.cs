@@ -257,6 +257,7 @@ namespace System.Data.SqlServerCe
             }
 
             tokens = Expressions(tokens);
+            tokens = OrderByColumns(tokens);
             tokens = Paging(tokens);
 
             var statement = new TranslatedStatement { Sql = Render(tokens) };
@@ -486,6 +487,63 @@ namespace System.Data.SqlServerCe
                 result.Add(t);
             }
             return result;
+        }
+
+        /// <summary>
+        /// A bare ORDER BY name that the select list holds as alias.column is written as that
+        /// column: SQL Server resolves it through the select list, SQLite calls it ambiguous when a
+        /// joined table has a column of the same name.
+        /// </summary>
+        private static List<Token> OrderByColumns(List<Token> tokens)
+        {
+            tokens = tokens.ToList();
+            var selects = new Dictionary<int, int>();
+            var froms = new Dictionary<int, int>();
+            int depth = 0;
+            for (int i = 0; i < tokens.Count; i++)
+            {
+                var t = tokens[i];
+                if (t.IsSymbol("(")) depth++;
+                else if (t.IsSymbol(")")) depth--;
+                else if (t.IsWord("SELECT")) { selects[depth] = i; froms.Remove(depth); }
+                else if (t.IsWord("FROM") && !froms.ContainsKey(depth)) froms[depth] = i;
+                else if (t.IsWord("BY") && Previous(tokens, i) >= 0 && tokens[Previous(tokens, i)].IsWord("ORDER")
+                    && selects.ContainsKey(depth) && froms.ContainsKey(depth))
+                {
+                    for (int j = Next(tokens, i); j >= 0; )
+                    {
+                        int after = Next(tokens, j);
+                        bool bare = IsName(tokens[j]) && tokens[j].Kind != TokenKind.Number
+                            && (after < 0 || tokens[after].IsSymbol(",") || tokens[after].IsWord("ASC") || tokens[after].IsWord("DESC") || tokens[after].IsWord("OFFSET") || tokens[after].IsSymbol(")"));
+                        if (bare)
+                        {
+                            for (int k = selects[depth]; k < froms[depth]; k++)
+                            {
+                                int dot = Previous(tokens, k), alias = Previous(tokens, dot), end = Next(tokens, k);
+                                if (IsName(tokens[k]) && string.Equals(tokens[k].Name, tokens[j].Name, StringComparison.OrdinalIgnoreCase)
+                                    && dot >= 0 && tokens[dot].IsSymbol(".") && alias >= 0 && IsName(tokens[alias])
+                                    && (tokens[end].IsSymbol(",") || end == froms[depth]))
+                                {
+                                    tokens.InsertRange(j, new[] { tokens[alias], tokens[dot] });
+                                    after += 2;
+                                    break;
+                                }
+                            }
+                        }
+                        // the next term starts after the next comma at this depth
+                        int d = 0;
+                        j = -1;
+                        for (int k = after; k >= 0 && k < tokens.Count; k = Next(tokens, k))
+                        {
+                            if (tokens[k].IsSymbol("(")) d++;
+                            else if (tokens[k].IsSymbol(")")) { if (d == 0) break; d--; }
+                            else if (d == 0 && (tokens[k].IsWord("OFFSET") || tokens[k].IsWord("FOR"))) break;
+                            else if (d == 0 && tokens[k].IsSymbol(",")) { j = Next(tokens, k); break; }
+                        }
+                    }
+                }
+            }
+            return tokens;
         }
 
         /// <summary>

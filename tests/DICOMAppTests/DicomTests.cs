@@ -117,6 +117,9 @@ namespace DICOMAppTests
 
             found = Run("findscu", "-P -aet TESTSCU -aec " + _provider.AETitle + " -k QueryRetrieveLevel=PATIENT -k PatientName=Beta^Bob -k PatientID 127.0.0.1 " + _provider.Port);
             Assert.Contains("Beta^Bob", found);
+
+            found = Run("findscu", "-S -aet TESTSCU -aec " + _provider.AETitle + " -k QueryRetrieveLevel=SERIES -k StudyInstanceUID=" + study1 + " -k SeriesInstanceUID 127.0.0.1 " + _provider.Port);
+            Assert.Contains(model.FindInstancesFromStudy(study1).Single().SeriesInstanceUID, found);
         }
 
         [Fact]
