@@ -22,7 +22,8 @@ namespace CALVATIA.DICOMApp
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
         protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs",
-            "Institutions", "ModalityWorks", "Favorites", "ShareStudies", "SharePatients", "DoseReports" };
+            "Institutions", "ModalityWorks", "Favorites", "ShareStudies", "SharePatients", "DoseReports",
+            "PatientInformations" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -507,6 +508,19 @@ CONSTRAINT [PK_SharePatients] PRIMARY KEY ([No]))";
 [DLP] [float] NOT NULL,
 [CTDIvol] [float] NOT NULL,
 CONSTRAINT [PK_DoseReports] PRIMARY KEY ([No]))";
+                // The patient information records of PatientInformationModel.
+                case "PatientInformations":
+                    return
+                        @"CREATE TABLE [PatientInformations](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[SpecificCharacterSet] [nvarchar](256) NULL,
+CONSTRAINT [PK_PatientInformations] PRIMARY KEY ([No]))";
                 default:
                     throw new ArgumentException(nameof(name));
             }

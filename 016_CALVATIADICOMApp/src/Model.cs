@@ -891,7 +891,7 @@ namespace CALVATIA.DICOMApp
         public Study FindStudy(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection, null))
+            using (StudyModel model = new StudyModel(connection, null, this.SignedAccountId))
             {
                 return model.Find(uid);
             }
@@ -918,7 +918,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Study> AllStudies(int offset, int limit, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection, null))
+            using (StudyModel model = new StudyModel(connection, null, this.SignedAccountId))
             {
                 return model.All(offset, limit, orderBys);
             }
@@ -938,6 +938,10 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (StudyModel model = new StudyModel(connection, null))
             {
+                if (isFavorite.HasValue)
+                {
+                    this.SetFavorite(study.StudyInstanceUID, isFavorite.Value);
+                }
                 return model.Update(study);
             }
         }
@@ -2514,6 +2518,11 @@ namespace CALVATIA.DICOMApp
             {
                 return null;
             }
+            return this.CreateThumbnail(instance, folder, thumb);
+        }
+
+        private string CreateThumbnail(Instance instance, string folder, string thumb)
+        {
             if (!instance.PixelData.HasValue)
             {
                 return null;
@@ -2529,7 +2538,11 @@ namespace CALVATIA.DICOMApp
             {
                 throw new NullReferenceException("bytes");
             }
+            return this.SaveThumbnail(image, bytes, thumb);
+        }
 
+        private string SaveThumbnail(Image image, byte[] bytes, string thumb)
+        {
             int max = 0;
             if (image.MaxValues != null && image.MaxValues.Length > 0)
             {
