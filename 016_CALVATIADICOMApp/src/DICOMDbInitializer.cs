@@ -21,7 +21,8 @@ namespace CALVATIA.DICOMApp
         /// <summary>
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
-        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs" };
+        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs",
+            "ShareStudies", "SharePatients", "SharePasswords", "Orders", "Assignments", "AnonymizedStudies", "Customers", "Subscriptions", "SurveyResponses" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -403,6 +404,134 @@ CONSTRAINT [PK_Patients] PRIMARY KEY ([PatientID]))";
 [Value] [nvarchar](4000) NULL,
 [Edited] [datetime] NOT NULL CONSTRAINT [DF_Configs_Edited]  DEFAULT (getdate()),
 CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
+                // Shares, teleradiology orders and assignments, the anonymization map and the
+                // billing records (the tables of the 010 Share*, Order, Assignment,
+                // AnonymizedStudy, Customer, Subscription and SurveyResponse models).
+                case "ShareStudies":
+                    return
+                        @"CREATE TABLE [ShareStudies](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[Account] [nvarchar](50) NULL,
+[Institution] [int] NULL,
+[Role] [int] NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[Writer] [nvarchar](50) NOT NULL,
+[ExpiresAt] [datetime] NOT NULL,
+[AccessKey] [nvarchar](64) NULL,
+[Name] [nvarchar](256) NULL,
+[Email] [nvarchar](256) NULL,
+CONSTRAINT [PK_ShareStudies] PRIMARY KEY ([No]))";
+                case "SharePatients":
+                    return
+                        @"CREATE TABLE [SharePatients](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[Account] [nvarchar](50) NULL,
+[Institution] [int] NULL,
+[Role] [int] NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[Writer] [nvarchar](50) NOT NULL,
+[ExpiresAt] [datetime] NOT NULL,
+[Modalities] [nvarchar](256) NULL,
+[AccessKey] [nvarchar](64) NULL,
+[Name] [nvarchar](256) NULL,
+[Email] [nvarchar](256) NULL,
+CONSTRAINT [PK_SharePatients] PRIMARY KEY ([No]))";
+                case "SharePasswords":
+                    return
+                        @"CREATE TABLE [SharePasswords](
+[AccessKey] [nvarchar](64) NOT NULL,
+[Value] [nvarchar](256) NOT NULL,
+CONSTRAINT [PK_SharePasswords] PRIMARY KEY ([AccessKey]))";
+                case "Orders":
+                    return
+                        @"CREATE TABLE [Orders](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Study] [nvarchar](128) NOT NULL,
+[Status] [int] NOT NULL CONSTRAINT [DF_Orders_Status] DEFAULT ((0)),
+[Priority] [int] NOT NULL CONSTRAINT [DF_Orders_Priority] DEFAULT ((0)),
+[PatientInformation] [nvarchar](4000) NULL,
+[StudyInformation] [nvarchar](4000) NULL,
+[BodyParts] [nvarchar](256) NULL,
+[Account] [nvarchar](50) NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[DeletedAt] [datetime] NULL,
+CONSTRAINT [PK_Orders] PRIMARY KEY ([No]))";
+                case "Assignments":
+                    return
+                        @"CREATE TABLE [Assignments](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Order] [int] NOT NULL,
+[Account] [nvarchar](50) NOT NULL,
+[AssignedTo] [nvarchar](50) NOT NULL,
+[Comments] [nvarchar](4000) NULL,
+[ExpiresAt] [datetime] NULL,
+[ReadAt] [datetime] NULL,
+[UnassignedAt] [datetime] NULL,
+[CreatedAt] [datetime] NOT NULL,
+[UnassignedBy] [nvarchar](50) NULL,
+CONSTRAINT [PK_Assignments] PRIMARY KEY ([No]))";
+                case "AnonymizedStudies":
+                    return
+                        @"CREATE TABLE [AnonymizedStudies](
+[Id] [nvarchar](64) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[StudyDate] [nvarchar](16) NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_AnonymizedStudies] PRIMARY KEY ([Id]))";
+                case "Customers":
+                    return
+                        @"CREATE TABLE [Customers](
+[Email] [nvarchar](256) NOT NULL,
+[Agent] [nvarchar](256) NULL,
+[PACS] [nvarchar](64) NOT NULL,
+[Id] [nvarchar](64) NULL,
+[Name] [nvarchar](256) NOT NULL,
+[FirstName] [nvarchar](256) NULL,
+[MiddleName] [nvarchar](256) NULL,
+[LastName] [nvarchar](256) NULL,
+[Occupation] [nvarchar](256) NULL,
+[Organization] [nvarchar](256) NULL,
+[Phone] [nvarchar](64) NULL,
+[Country] [nvarchar](64) NULL,
+[Area] [nvarchar](64) NULL,
+[Language] [nvarchar](64) NULL,
+[NoHubSpot] [int] NOT NULL CONSTRAINT [DF_Customers_NoHubSpot] DEFAULT ((0)),
+[UpdatedAt] [datetime] NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Customers] PRIMARY KEY ([Email]))";
+                case "Subscriptions":
+                    return
+                        @"CREATE TABLE [Subscriptions](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Id] [nvarchar](64) NULL,
+[Email] [nvarchar](256) NOT NULL,
+[PACS] [nvarchar](64) NOT NULL,
+[PlanName] [nvarchar](64) NOT NULL,
+[Interval] [nvarchar](16) NULL,
+[WebOption] [int] NOT NULL,
+[StorageOption] [int] NOT NULL,
+[ShareOption] [int] NOT NULL,
+[Price] [int] NOT NULL,
+[Currency] [nvarchar](8) NOT NULL,
+[Canceled] [int] NOT NULL CONSTRAINT [DF_Subscriptions_Canceled] DEFAULT ((0)),
+[UpdatedAt] [datetime] NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Subscriptions] PRIMARY KEY ([No]))";
+                case "SurveyResponses":
+                    return
+                        @"CREATE TABLE [SurveyResponses](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[PACS] [nvarchar](64) NOT NULL,
+[Name] [nvarchar](256) NULL,
+[Response] [nvarchar](4000) NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_SurveyResponses] PRIMARY KEY ([No]))";
                 default:
                     throw new ArgumentException(nameof(name));
             }
