@@ -77,6 +77,7 @@ namespace DICOMApp
                             d.AddClaim(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", credential.Id.ToLower()));
                             context.Authentication.SignIn(d);
                             context.Response.StatusCode = 200;
+                            AddChangeEvent("Login", credential.Id.ToLower(), context.Request.RemoteIpAddress, "");
                         }
                     }
                     else if (method == "delete")
@@ -85,6 +86,7 @@ namespace DICOMApp
                         {
                             context.Authentication.SignOut(options.AuthenticationType);
                             context.Response.StatusCode = 200;
+                            AddChangeEvent("Logout", context.Request.User.Identity.Name, context.Request.RemoteIpAddress, "");
                         }
                         else
                         {
@@ -98,7 +100,13 @@ namespace DICOMApp
                 }
                 else
                 {
-                    if (!isAuthenticated)
+                    if (!isAuthenticated && context.Request.Path.Value.ToLower().Contains("/api/uploader/"))
+                    {
+                        // Connectors call the Uploader contract without a login: it checks their
+                        // Id and UploaderKey itself.
+                        await next.Invoke();
+                    }
+                    else if (!isAuthenticated)
                     {
                         context.Response.StatusCode = 401;
                     }
@@ -118,8 +126,21 @@ namespace DICOMApp
                 context.Environment.Add("ConnectionKey", "");
                 context.Environment.Add("IP", context.Request.RemoteIpAddress);
                 context.Environment.Add("Host", context.Request.GetHeader("Host"));
+                // Every API call is an "API" event; the contracts add the request body to it.
+                var apiEvent = default(Event);
+                if (context.Request.Path.Value.ToLower().Contains("/api/"))
+                {
+                    string account = context.Environment.ContainsKey("Account") ? context.Environment["Account"].ToString() : "";
+                    apiEvent = new Event { Name = "API", Account = account, IPAddress = context.Request.RemoteIpAddress, Content = context.Request.Method + " " + context.Request.Path.Value + (context.Request.QueryString == "" ? "" : "?" + context.Request.QueryString) + System.Environment.NewLine, CreatedAt = DateTime.UtcNow };
+                    context.Environment.Add("APIEvent", apiEvent);
+                }
 
                 await next.Invoke();
+
+                if (apiEvent != null)
+                {
+                    AddChangeEvent(apiEvent);
+                }
 
                 context.Environment.Remove("ModelHandler");
                 if (context.Environment.ContainsKey("Status"))
@@ -144,6 +165,16 @@ namespace DICOMApp
                     typeof(Accounts).Assembly
                 );
             });
+        }
+
+        void AddChangeEvent(string name, string account, string ip, string content)
+        {
+            AddChangeEvent(new Event { Name = name, Account = account, IPAddress = ip, Content = content, CreatedAt = DateTime.UtcNow });
+        }
+
+        void AddChangeEvent(Event ev)
+        {
+            new CALVATIA.DICOMApp.Model().AddChangeEvent(ev);
         }
 
         Task<bool> ValidateUserCredentials(ApiCredential apiCredential)

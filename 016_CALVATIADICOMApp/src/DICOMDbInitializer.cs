@@ -21,7 +21,7 @@ namespace CALVATIA.DICOMApp
         /// <summary>
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
-        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs" };
+        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs", "AETitles", "Institutions", "Connectors", "PrintSettings", "QuerySettings", "ModalityWorks", "Events" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -47,6 +47,15 @@ namespace CALVATIA.DICOMApp
                 dic.Add("Users", new string[] { "No", "Provider", "Name", "AETitle", "Port", "IPAddress" });
                 dic.Add("Patients", new string[] { "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "NumberOfPatientRelatedStudies", "NumberOfPatientRelatedSeries", "NumberOfPatientRelatedInstances", "SpecificCharacterSet", "Edited", "UpdatedAt", "FileSize" });
                 dic.Add("Configs", new string[] { "Name", "Value", "Edited" });
+                // Tables of the admin part (AE titles, institutions, connectors, print/query peers,
+                // worklist, events): their CREATE TABLE holds every column.
+                dic.Add("AETitles", new string[] { "Title", "Name" });
+                dic.Add("Institutions", new string[] { "No", "Name", "Logo", "Website", "Phone", "Fax", "Email", "Address", "Target" });
+                dic.Add("Connectors", new string[] { "No", "Id", "PACS", "Name", "Status", "UpdatedAt", "UploaderKey", "Institution" });
+                dic.Add("PrintSettings", new string[] { "No", "Account", "CalledAETitle", "Name", "CallingAETitle", "Port", "IPAddress" });
+                dic.Add("QuerySettings", new string[] { "No", "Account", "CalledAETitle", "Name", "CallingAETitle", "Port", "IPAddress" });
+                dic.Add("ModalityWorks", new string[] { "StudyInstanceUID", "SpecificCharacterSet", "PatientName", "PatientID", "PatientBirthDate", "PatientSex", "PatientAge", "Allergies", "PatientComments", "StudyDate", "StudyTime", "AccessionNumber", "Modality", "ReferringPhysicianName", "StudyID", "StudyDescription", "PerformingPhysicianName", "ScheduledStationAETitle", "ScheduledProcedureStepStartDate", "ScheduledProcedureStepStartTime", "ScheduledProcedureStepDescription", "ScheduledProcedureStepID", "ScheduledStationName", "Disabled", "CreatedAt", "UpdatedAt", "ReceivedAt", "SendAt", "Account", "AETitle", "DeletedAt", "ReportStatus" });
+                dic.Add("Events", new string[] { "No", "Name", "Account", "Content", "IPAddress", "CreatedAt" });
                 return dic;
             }
         }
@@ -70,6 +79,7 @@ namespace CALVATIA.DICOMApp
                 dic.Add("Studies", new string[] { });
                 dic.Add("Users", new string[] { });
                 dic.Add("Configs", new string[] { });
+                dic.Add("Events", new string[] { "IX_Events_Name_CreatedAt" });
                 return dic;
             }
         }
@@ -209,6 +219,14 @@ namespace CALVATIA.DICOMApp
                     {
                         case "IX_Patients_PatientName":
                             return "CREATE NONCLUSTERED INDEX [IX_Patients_PatientName] \r\nON [Patients]([PatientName] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Events":
+                    switch (name)
+                    {
+                        case "IX_Events_Name_CreatedAt":
+                            return "CREATE NONCLUSTERED INDEX [IX_Events_Name_CreatedAt] \r\nON [Events]([Name] ASC,[CreatedAt] ASC)";
                         default:
                             throw new ArgumentException(nameof(name));
                     }
@@ -403,6 +421,97 @@ CONSTRAINT [PK_Patients] PRIMARY KEY ([PatientID]))";
 [Value] [nvarchar](4000) NULL,
 [Edited] [datetime] NOT NULL CONSTRAINT [DF_Configs_Edited]  DEFAULT (getdate()),
 CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
+                // Tables of the admin part. Connectors.Status 0 is Unregistered; ModalityWorks
+                // rows are keyed by their StudyInstanceUID; Events times are UTC.
+                case "AETitles":
+                    return
+                        @"CREATE TABLE [AETitles](
+[Title] [nvarchar](50) NOT NULL,
+[Name] [nvarchar](256) NULL,
+CONSTRAINT [PK_AETitles] PRIMARY KEY ([Title]))";
+                case "Institutions":
+                    return
+                        @"CREATE TABLE [Institutions](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Name] [nvarchar](256) NOT NULL,
+[Logo] [uniqueidentifier] NULL,
+[Website] [nvarchar](256) NULL,
+[Phone] [nvarchar](64) NULL,
+[Fax] [nvarchar](64) NULL,
+[Email] [nvarchar](256) NULL,
+[Address] [nvarchar](512) NULL,
+[Target] [nvarchar](4000) NULL,
+CONSTRAINT [PK_Institutions] PRIMARY KEY ([No]))";
+                case "Connectors":
+                    return
+                        @"CREATE TABLE [Connectors](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Id] [nvarchar](50) NOT NULL,
+[PACS] [nvarchar](256) NOT NULL CONSTRAINT [DF_Connectors_PACS] DEFAULT (''),
+[Name] [nvarchar](256) NOT NULL,
+[Status] [int] NOT NULL CONSTRAINT [DF_Connectors_Status] DEFAULT ((0)),
+[UpdatedAt] [datetime] NOT NULL CONSTRAINT [DF_Connectors_UpdatedAt] DEFAULT (getdate()),
+[UploaderKey] [nvarchar](64) NULL,
+[Institution] [int] NOT NULL CONSTRAINT [DF_Connectors_Institution] DEFAULT ((0)),
+CONSTRAINT [PK_Connectors] PRIMARY KEY ([No]))";
+                case "PrintSettings":
+                case "QuerySettings":
+                    return
+                        $@"CREATE TABLE [{name}](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Account][nvarchar](50) NOT NULL,
+[CalledAETitle] [nvarchar](50) NOT NULL,
+[Name] [nvarchar](50) NOT NULL,
+[CallingAETitle] [nvarchar](50) NOT NULL,
+[Port] [int] NOT NULL,
+[IPAddress] [nvarchar](50) NOT NULL,
+CONSTRAINT [PK_{name}] PRIMARY KEY ([No]))";
+                case "ModalityWorks":
+                    return
+                        @"CREATE TABLE [ModalityWorks](
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[SpecificCharacterSet] [nvarchar](256) NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[PatientAge] [nvarchar](8) NULL,
+[Allergies] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[StudyDate] [nvarchar](16) NULL,
+[StudyTime] [nvarchar](16) NULL,
+[AccessionNumber] [nvarchar](256) NULL,
+[Modality] [nvarchar](8) NULL,
+[ReferringPhysicianName] [nvarchar](256) NULL,
+[StudyID] [nvarchar](256) NULL,
+[StudyDescription] [nvarchar](256) NULL,
+[PerformingPhysicianName] [nvarchar](256) NULL,
+[ScheduledStationAETitle] [nvarchar](64) NULL,
+[ScheduledProcedureStepStartDate] [nvarchar](16) NULL,
+[ScheduledProcedureStepStartTime] [nvarchar](16) NULL,
+[ScheduledProcedureStepDescription] [nvarchar](256) NULL,
+[ScheduledProcedureStepID] [nvarchar](64) NULL,
+[ScheduledStationName] [nvarchar](64) NULL,
+[Disabled] [int] NOT NULL CONSTRAINT [DF_ModalityWorks_Disabled] DEFAULT ((0)),
+[CreatedAt] [datetime] NOT NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[ReceivedAt] [datetime] NULL,
+[SendAt] [datetime] NULL,
+[Account] [nvarchar](50) NOT NULL,
+[AETitle] [nvarchar](64) NULL,
+[DeletedAt] [datetime] NULL,
+[ReportStatus] [int] NOT NULL CONSTRAINT [DF_ModalityWorks_ReportStatus] DEFAULT ((0)),
+CONSTRAINT [PK_ModalityWorks] PRIMARY KEY ([StudyInstanceUID]))";
+                case "Events":
+                    return
+                        @"CREATE TABLE [Events](
+[No] [bigint] IDENTITY(1,1) NOT NULL,
+[Name] [nvarchar](50) NOT NULL,
+[Account] [nvarchar](256) NOT NULL,
+[Content] [ntext] NULL,
+[IPAddress] [nvarchar](64) NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Events] PRIMARY KEY ([No]))";
                 default:
                     throw new ArgumentException(nameof(name));
             }

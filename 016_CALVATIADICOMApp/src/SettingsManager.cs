@@ -175,6 +175,12 @@ namespace CALVATIA.DICOMApp
                     if (String.IsNullOrEmpty(settings.DatabaseHost))
                         settings.DatabaseHost = "localhost";
 
+                    // As in the constructor: a file without them gives empty arrays, not null.
+                    if (settings.BackupFolders == null)
+                        settings.BackupFolders = new String[0];
+                    if (settings.DefaultSpecificCharacterSets == null)
+                        settings.DefaultSpecificCharacterSets = new String[0];
+
                     if (Enum.IsDefined(typeof(EventLevel), settings.EventLevel) == false || settings.EventLevel == EventLevel.LogAlways)
                         settings.EventLevel = DefaultEventLevel;
 
