@@ -444,42 +444,18 @@ namespace CALVATIA.DICOMApp
         }
 
         /// <summary>
-        /// Shares (study and patient) made per day, month, year or hour between the two dates
-        /// (yyyyMMdd; either may be empty for an open end). Total sums them up from the start
-        /// date, GrandTotal from the first share. Null for a date that does not parse.
+        /// Shares (study and patient) made per period between the two dates, the way the other
+        /// statistics are counted.
         /// </summary>
         public StatisticalData[] GetStatisticalAddedShare(string startDate, string endDate, ChronoUnit unit, SumOption sum)
         {
-            DateTime start = DateTime.MinValue, end = DateTime.MaxValue;
-            if (!string.IsNullOrEmpty(startDate) && !DateTime.TryParseExact(startDate, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out start))
-            {
-                return null;
-            }
-            if (!string.IsNullOrEmpty(endDate))
-            {
-                if (!DateTime.TryParseExact(endDate, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out end))
-                {
-                    return null;
-                }
-                end = end.AddDays(1);
-            }
-            List<DateTime> created = new List<DateTime>();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (ShareStudyModel studyModel = new ShareStudyModel(connection, null))
             using (SharePatientModel patientModel = new SharePatientModel(connection, null))
             {
-                created.AddRange(studyModel.All().Select(s => s.CreatedAt).ToArray());
-                created.AddRange(patientModel.All().Select(s => s.CreatedAt).ToArray());
+                string shares = "(SELECT CreatedAt FROM " + studyModel.GetPluralizedName() + " UNION ALL SELECT CreatedAt FROM " + patientModel.GetPluralizedName() + ") s";
+                return Statistical(studyModel, shares, "CreatedAt", null, null, null, startDate, endDate, unit, sum, DateTime.UtcNow);
             }
-            string format = unit == ChronoUnit.Years ? "yyyy" : unit == ChronoUnit.Months ? "yyyyMM" : unit == ChronoUnit.Hours ? "yyyyMMddHH" : "yyyyMMdd";
-            long total = sum == SumOption.GrandTotal ? created.Count(c => c < start) : 0;
-            List<StatisticalData> results = new List<StatisticalData>();
-            foreach (var group in created.Where(c => c >= start && c < end).GroupBy(c => c.ToString(format, System.Globalization.CultureInfo.InvariantCulture)).OrderBy(g => g.Key))
-            {
-                total += group.Count();
-                results.Add(new StatisticalData() { Date = group.Key, Count = sum == SumOption.None ? group.Count() : total });
-            }
-            return results.ToArray();
         }
 
         #endregion
@@ -1122,24 +1098,14 @@ namespace CALVATIA.DICOMApp
         private const string CXRAIProgram = @"C:\konicaminolta\CXRAI\bin\CXRAI64.exe";
 
         /// <summary>
-        /// The name under which each analysis run is recorded in Events; the runs of this month
-        /// count against the licensed number of analyses.
+        /// The name under which each analysis run is recorded in Events (GetCXRAICount counts
+        /// today's runs).
         /// </summary>
         private const string CXRAIEventName = "CXRAI";
 
-        private int CountCXRAIRuns()
-        {
-            DateTime now = DateTime.UtcNow;
-            using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (EventModel model = new EventModel(connection, null))
-            {
-                return model.FindGreaterThanOrEqual(CXRAIEventName, new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc)).Count();
-            }
-        }
-
         /// <summary>
-        /// True when this month's analyses have reached the licensed number (the licence's
-        /// MaxNumberOfCXR; a negative number sets no limit).
+        /// True when today's analyses (GetCXRAICount) have reached the licensed number (the
+        /// licence's MaxNumberOfCXR; a negative number sets no limit).
         /// </summary>
         public bool LimitOverCXRAI()
         {
@@ -1150,7 +1116,7 @@ namespace CALVATIA.DICOMApp
                 CALVATIA.DSP.Entities.License license = model.Find(this.PACS);
                 limit = (license ?? new CALVATIA.DSP.Entities.License()).MaxNumberOfCXR;
             }
-            return limit >= 0 && this.CountCXRAIRuns() >= limit;
+            return limit >= 0 && this.GetCXRAICount().Count >= limit;
         }
 
         /// <summary>
