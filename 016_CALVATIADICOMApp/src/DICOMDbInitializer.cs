@@ -22,7 +22,8 @@ namespace CALVATIA.DICOMApp
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
         protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs", "AETitles", "Institutions", "Connectors", "PrintSettings", "QuerySettings", "ModalityWorks", "Events",
-            "ShareStudies", "SharePatients", "SharePasswords", "Orders", "Assignments", "AnonymizedStudies", "Customers", "Subscriptions", "SurveyResponses" };
+            "Favorites", "ShareStudies", "SharePatients", "DoseReports",
+            "SharePasswords", "Orders", "Assignments", "AnonymizedStudies", "Customers", "Subscriptions", "SurveyResponses" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -422,9 +423,17 @@ CONSTRAINT [PK_Patients] PRIMARY KEY ([PatientID]))";
 [Value] [nvarchar](4000) NULL,
 [Edited] [datetime] NOT NULL CONSTRAINT [DF_Configs_Edited]  DEFAULT (getdate()),
 CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
-                // Shares, teleradiology orders and assignments, the anonymization map and the
-                // billing records (the tables of the 010 Share*, Order, Assignment,
-                // AnonymizedStudy, Customer, Subscription and SurveyResponse models).
+                // Tables of the 010 entity models that the DICOM network jobs read: InstitutionModel,
+                // ModalityWorkModel, and the Favorites/ShareStudies/SharePatients/DoseReports tables
+                // that the study and series selects join.
+                case "Favorites":
+                    return
+                        @"CREATE TABLE [Favorites](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[Account] [nvarchar](50) NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Favorites] PRIMARY KEY ([No]))";
                 case "ShareStudies":
                     return
                         @"CREATE TABLE [ShareStudies](
@@ -435,9 +444,9 @@ CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
 [Role] [int] NULL,
 [UpdatedAt] [datetime] NOT NULL,
 [CreatedAt] [datetime] NOT NULL,
-[Writer] [nvarchar](50) NOT NULL,
+[Writer] [nvarchar](50) NULL,
 [ExpiresAt] [datetime] NOT NULL,
-[AccessKey] [nvarchar](64) NULL,
+[AccessKey] [nvarchar](256) NULL,
 [Name] [nvarchar](256) NULL,
 [Email] [nvarchar](256) NULL,
 CONSTRAINT [PK_ShareStudies] PRIMARY KEY ([No]))";
@@ -451,13 +460,26 @@ CONSTRAINT [PK_ShareStudies] PRIMARY KEY ([No]))";
 [Role] [int] NULL,
 [UpdatedAt] [datetime] NOT NULL,
 [CreatedAt] [datetime] NOT NULL,
-[Writer] [nvarchar](50) NOT NULL,
+[Writer] [nvarchar](50) NULL,
 [ExpiresAt] [datetime] NOT NULL,
 [Modalities] [nvarchar](256) NULL,
-[AccessKey] [nvarchar](64) NULL,
+[AccessKey] [nvarchar](256) NULL,
 [Name] [nvarchar](256) NULL,
 [Email] [nvarchar](256) NULL,
 CONSTRAINT [PK_SharePatients] PRIMARY KEY ([No]))";
+                case "DoseReports":
+                    return
+                        @"CREATE TABLE [DoseReports](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[SeriesInstanceUID] [nvarchar](128) NOT NULL,
+[SeriesNumber] [int] NULL,
+[DLP] [float] NOT NULL,
+[CTDIvol] [float] NOT NULL,
+CONSTRAINT [PK_DoseReports] PRIMARY KEY ([No]))";
+                // Share passwords, teleradiology orders and assignments, the anonymization map and
+                // the billing records (the tables of the 010 SharePassword, Order, Assignment,
+                // AnonymizedStudy, Customer, Subscription and SurveyResponse models).
                 case "SharePasswords":
                     return
                         @"CREATE TABLE [SharePasswords](
