@@ -115,6 +115,19 @@ namespace DICOMAppTests
         }
 
         [Fact]
+        public async Task SearchFiltersByNameModalityDateAndWord()
+        {
+            string search = "Studies/Search?offset=0&limit=50";
+            foreach (var filter in new[] { "&patientName=STUDIESTEST%5ECT", "&modality=CT", "&studyDate=1999/01/01~1999/01/31", "&word=zebra" })
+            {
+                string json = await Get(search + filter);
+                bool ct = filter != "&word=zebra";
+                Assert.Equal(ct, json.Contains(StudiesFixture.CT + "\""));
+                Assert.Equal(!ct, json.Contains(StudiesFixture.CR + "\""));
+            }
+        }
+
+        [Fact]
         public async Task ViewRendersFrameAndCoronalPlaneAsPng()
         {
             var request = await _f.Client.PostAsync(_f.Url + "api/View/Request", new StringContent(""));
@@ -135,6 +148,18 @@ namespace DICOMAppTests
             var update = await _f.Client.SendAsync(new HttpRequestMessage(new HttpMethod("PATCH"), _f.Url + "api/Studies/Update?uid=" + StudiesFixture.CR + "&isfavorite=true"));
             Assert.Equal(HttpStatusCode.OK, update.StatusCode);
             Assert.Contains("\"IsFavorite\":true", await Get("Studies/Find?uid=" + StudiesFixture.CR));
+            string favorites = await Get("Studies/Search?offset=0&limit=50&isfavorite=true");
+            Assert.Contains(StudiesFixture.CR + "\"", favorites);
+            Assert.DoesNotContain(StudiesFixture.CT + "\"", favorites);
+        }
+
+        [Fact]
+        public void PatientAgeCountsWholeYearsUpToTheStudyDate()
+        {
+            var model = new Model();
+            Assert.Equal(53, model.GetPatientAge("2024/05/09", "1970/05/10"));
+            Assert.Equal(54, model.GetPatientAge("20240510", "19700510"));
+            Assert.Equal(-1, model.GetPatientAge("2024/05/10", ""));
         }
 
         [Fact]
