@@ -2597,6 +2597,7 @@ namespace CALVATIA.DICOMApp
         private Image ToImage(Instance instance)
         {
             Image image = new Image();
+            image.SOPInstanceUID = instance.SOPInstanceUID;
             image.TransferSyntaxUID = instance.TransferSyntaxUID.TrimEnd('\0');
             image.BitsAllocated = instance.BitsAllocated ?? 8;
             image.BitsStored = instance.BitsStored ?? 8;
