@@ -21,8 +21,10 @@ namespace CALVATIA.DICOMApp
         /// <summary>
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
-        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs",
-            "Institutions", "ModalityWorks", "Favorites", "ShareStudies", "SharePatients", "DoseReports",
+        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs", "AETitles", "Institutions", "Connectors", "PrintSettings", "QuerySettings", "ModalityWorks", "Events",
+            "Favorites", "ShareStudies", "SharePatients", "DoseReports",
+            "SharePasswords", "Orders", "Assignments", "AnonymizedStudies", "Customers", "Subscriptions", "SurveyResponses",
+            "PatientInformations",
             "Roles", "LoginErrors", "Status", "Licenses" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
@@ -49,6 +51,15 @@ namespace CALVATIA.DICOMApp
                 dic.Add("Users", new string[] { "No", "Provider", "Name", "AETitle", "Port", "IPAddress" });
                 dic.Add("Patients", new string[] { "PatientID", "PatientName", "PatientComments", "PatientBirthDate", "PatientSex", "NumberOfPatientRelatedStudies", "NumberOfPatientRelatedSeries", "NumberOfPatientRelatedInstances", "SpecificCharacterSet", "Edited", "UpdatedAt", "FileSize" });
                 dic.Add("Configs", new string[] { "Name", "Value", "Edited" });
+                // Tables of the admin part (AE titles, institutions, connectors, print/query peers,
+                // worklist, events): their CREATE TABLE holds every column.
+                dic.Add("AETitles", new string[] { "Title", "Name" });
+                dic.Add("Institutions", new string[] { "No", "Name", "Logo", "Website", "Phone", "Fax", "Email", "Address", "Target" });
+                dic.Add("Connectors", new string[] { "No", "Id", "PACS", "Name", "Status", "UpdatedAt", "UploaderKey", "Institution" });
+                dic.Add("PrintSettings", new string[] { "No", "Account", "CalledAETitle", "Name", "CallingAETitle", "Port", "IPAddress" });
+                dic.Add("QuerySettings", new string[] { "No", "Account", "CalledAETitle", "Name", "CallingAETitle", "Port", "IPAddress" });
+                dic.Add("ModalityWorks", new string[] { "StudyInstanceUID", "SpecificCharacterSet", "PatientName", "PatientID", "PatientBirthDate", "PatientSex", "PatientAge", "Allergies", "PatientComments", "StudyDate", "StudyTime", "AccessionNumber", "Modality", "ReferringPhysicianName", "StudyID", "StudyDescription", "PerformingPhysicianName", "ScheduledStationAETitle", "ScheduledProcedureStepStartDate", "ScheduledProcedureStepStartTime", "ScheduledProcedureStepDescription", "ScheduledProcedureStepID", "ScheduledStationName", "Disabled", "CreatedAt", "UpdatedAt", "ReceivedAt", "SendAt", "Account", "AETitle", "DeletedAt", "ReportStatus" });
+                dic.Add("Events", new string[] { "No", "Name", "Account", "Content", "IPAddress", "CreatedAt" });
                 return dic;
             }
         }
@@ -72,6 +83,7 @@ namespace CALVATIA.DICOMApp
                 dic.Add("Studies", new string[] { });
                 dic.Add("Users", new string[] { });
                 dic.Add("Configs", new string[] { });
+                dic.Add("Events", new string[] { "IX_Events_Name_CreatedAt" });
                 return dic;
             }
         }
@@ -211,6 +223,14 @@ namespace CALVATIA.DICOMApp
                     {
                         case "IX_Patients_PatientName":
                             return "CREATE NONCLUSTERED INDEX [IX_Patients_PatientName] \r\nON [Patients]([PatientName] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "Events":
+                    switch (name)
+                    {
+                        case "IX_Events_Name_CreatedAt":
+                            return "CREATE NONCLUSTERED INDEX [IX_Events_Name_CreatedAt] \r\nON [Events]([Name] ASC,[CreatedAt] ASC)";
                         default:
                             throw new ArgumentException(nameof(name));
                     }
@@ -408,55 +428,6 @@ CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
                 // Tables of the 010 entity models that the DICOM network jobs read: InstitutionModel,
                 // ModalityWorkModel, and the Favorites/ShareStudies/SharePatients/DoseReports tables
                 // that the study and series selects join.
-                case "Institutions":
-                    return
-                        @"CREATE TABLE [Institutions](
-[No] [int] IDENTITY(1,1) NOT NULL,
-[Name] [nvarchar](256) NULL,
-[Logo] [uniqueidentifier] NULL,
-[Website] [nvarchar](512) NULL,
-[Phone] [nvarchar](64) NULL,
-[Fax] [nvarchar](64) NULL,
-[Email] [nvarchar](256) NULL,
-[Address] [nvarchar](512) NULL,
-[Target] [nvarchar](4000) NULL,
-CONSTRAINT [PK_Institutions] PRIMARY KEY ([No]))";
-                case "ModalityWorks":
-                    return
-                        @"CREATE TABLE [ModalityWorks](
-[StudyInstanceUID] [nvarchar](128) NOT NULL,
-[SpecificCharacterSet] [nvarchar](256) NULL,
-[PatientName] [nvarchar](256) NULL,
-[PatientID] [nvarchar](256) NOT NULL,
-[PatientBirthDate] [nvarchar](16) NULL,
-[PatientSex] [nvarchar](8) NULL,
-[PatientAge] [nvarchar](256) NULL,
-[Allergies] [nvarchar](4000) NULL,
-[PatientComments] [nvarchar](4000) NULL,
-[StudyDate] [nvarchar](16) NULL,
-[StudyTime] [nvarchar](16) NULL,
-[AccessionNumber] [nvarchar](256) NULL,
-[Modality] [nvarchar](64) NULL,
-[ReferringPhysicianName] [nvarchar](256) NULL,
-[StudyID] [nvarchar](256) NULL,
-[StudyDescription] [nvarchar](256) NULL,
-[PerformingPhysicianName] [nvarchar](256) NULL,
-[ScheduledStationAETitle] [nvarchar](50) NULL,
-[ScheduledProcedureStepStartDate] [nvarchar](16) NULL,
-[ScheduledProcedureStepStartTime] [nvarchar](16) NULL,
-[ScheduledProcedureStepDescription] [nvarchar](256) NULL,
-[ScheduledProcedureStepID] [nvarchar](256) NULL,
-[ScheduledStationName] [nvarchar](256) NULL,
-[Disabled] [int] NOT NULL CONSTRAINT [DF_ModalityWorks_Disabled] DEFAULT ((0)),
-[CreatedAt] [datetime] NOT NULL,
-[UpdatedAt] [datetime] NOT NULL,
-[ReceivedAt] [datetime] NULL,
-[SendAt] [datetime] NULL,
-[Account] [nvarchar](50) NOT NULL,
-[AETitle] [nvarchar](50) NULL,
-[DeletedAt] [datetime] NULL,
-[ReportStatus] [int] NOT NULL CONSTRAINT [DF_ModalityWorks_ReportStatus] DEFAULT ((0)),
-CONSTRAINT [PK_ModalityWorks] PRIMARY KEY ([StudyInstanceUID]))";
                 case "Favorites":
                     return
                         @"CREATE TABLE [Favorites](
@@ -569,6 +540,205 @@ CONSTRAINT [PK_Status] PRIMARY KEY ([PACS]))";
 [ConcatenatedLinks] [nvarchar](4000) NULL,
 [UpdatedAt] [datetime] NOT NULL,
 CONSTRAINT [PK_Licenses] PRIMARY KEY ([PACS]))";
+                // The patient information records of PatientInformationModel.
+                case "PatientInformations":
+                    return
+                        @"CREATE TABLE [PatientInformations](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[SpecificCharacterSet] [nvarchar](256) NULL,
+CONSTRAINT [PK_PatientInformations] PRIMARY KEY ([No]))";
+                // Share passwords, teleradiology orders and assignments, the anonymization map and
+                // the billing records (the tables of the 010 SharePassword, Order, Assignment,
+                // AnonymizedStudy, Customer, Subscription and SurveyResponse models).
+                case "SharePasswords":
+                    return
+                        @"CREATE TABLE [SharePasswords](
+[AccessKey] [nvarchar](64) NOT NULL,
+[Value] [nvarchar](256) NOT NULL,
+CONSTRAINT [PK_SharePasswords] PRIMARY KEY ([AccessKey]))";
+                case "Orders":
+                    return
+                        @"CREATE TABLE [Orders](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Study] [nvarchar](128) NOT NULL,
+[Status] [int] NOT NULL CONSTRAINT [DF_Orders_Status] DEFAULT ((0)),
+[Priority] [int] NOT NULL CONSTRAINT [DF_Orders_Priority] DEFAULT ((0)),
+[PatientInformation] [nvarchar](4000) NULL,
+[StudyInformation] [nvarchar](4000) NULL,
+[BodyParts] [nvarchar](256) NULL,
+[Account] [nvarchar](50) NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+[DeletedAt] [datetime] NULL,
+CONSTRAINT [PK_Orders] PRIMARY KEY ([No]))";
+                case "Assignments":
+                    return
+                        @"CREATE TABLE [Assignments](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Order] [int] NOT NULL,
+[Account] [nvarchar](50) NOT NULL,
+[AssignedTo] [nvarchar](50) NOT NULL,
+[Comments] [nvarchar](4000) NULL,
+[ExpiresAt] [datetime] NULL,
+[ReadAt] [datetime] NULL,
+[UnassignedAt] [datetime] NULL,
+[CreatedAt] [datetime] NOT NULL,
+[UnassignedBy] [nvarchar](50) NULL,
+CONSTRAINT [PK_Assignments] PRIMARY KEY ([No]))";
+                case "AnonymizedStudies":
+                    return
+                        @"CREATE TABLE [AnonymizedStudies](
+[Id] [nvarchar](64) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[StudyDate] [nvarchar](16) NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_AnonymizedStudies] PRIMARY KEY ([Id]))";
+                case "Customers":
+                    return
+                        @"CREATE TABLE [Customers](
+[Email] [nvarchar](256) NOT NULL,
+[Agent] [nvarchar](256) NULL,
+[PACS] [nvarchar](64) NOT NULL,
+[Id] [nvarchar](64) NULL,
+[Name] [nvarchar](256) NOT NULL,
+[FirstName] [nvarchar](256) NULL,
+[MiddleName] [nvarchar](256) NULL,
+[LastName] [nvarchar](256) NULL,
+[Occupation] [nvarchar](256) NULL,
+[Organization] [nvarchar](256) NULL,
+[Phone] [nvarchar](64) NULL,
+[Country] [nvarchar](64) NULL,
+[Area] [nvarchar](64) NULL,
+[Language] [nvarchar](64) NULL,
+[NoHubSpot] [int] NOT NULL CONSTRAINT [DF_Customers_NoHubSpot] DEFAULT ((0)),
+[UpdatedAt] [datetime] NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Customers] PRIMARY KEY ([Email]))";
+                case "Subscriptions":
+                    return
+                        @"CREATE TABLE [Subscriptions](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Id] [nvarchar](64) NULL,
+[Email] [nvarchar](256) NOT NULL,
+[PACS] [nvarchar](64) NOT NULL,
+[PlanName] [nvarchar](64) NOT NULL,
+[Interval] [nvarchar](16) NULL,
+[WebOption] [int] NOT NULL,
+[StorageOption] [int] NOT NULL,
+[ShareOption] [int] NOT NULL,
+[Price] [int] NOT NULL,
+[Currency] [nvarchar](8) NOT NULL,
+[Canceled] [int] NOT NULL CONSTRAINT [DF_Subscriptions_Canceled] DEFAULT ((0)),
+[UpdatedAt] [datetime] NOT NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Subscriptions] PRIMARY KEY ([No]))";
+                case "SurveyResponses":
+                    return
+                        @"CREATE TABLE [SurveyResponses](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[PACS] [nvarchar](64) NOT NULL,
+[Name] [nvarchar](256) NULL,
+[Response] [nvarchar](4000) NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_SurveyResponses] PRIMARY KEY ([No]))";
+                // Tables of the admin part. Connectors.Status 0 is Unregistered; ModalityWorks
+                // rows are keyed by their StudyInstanceUID; Events times are UTC.
+                case "AETitles":
+                    return
+                        @"CREATE TABLE [AETitles](
+[Title] [nvarchar](50) NOT NULL,
+[Name] [nvarchar](256) NULL,
+CONSTRAINT [PK_AETitles] PRIMARY KEY ([Title]))";
+                case "Institutions":
+                    return
+                        @"CREATE TABLE [Institutions](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Name] [nvarchar](256) NOT NULL,
+[Logo] [uniqueidentifier] NULL,
+[Website] [nvarchar](256) NULL,
+[Phone] [nvarchar](64) NULL,
+[Fax] [nvarchar](64) NULL,
+[Email] [nvarchar](256) NULL,
+[Address] [nvarchar](512) NULL,
+[Target] [nvarchar](4000) NULL,
+CONSTRAINT [PK_Institutions] PRIMARY KEY ([No]))";
+                case "Connectors":
+                    return
+                        @"CREATE TABLE [Connectors](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Id] [nvarchar](50) NOT NULL,
+[PACS] [nvarchar](256) NOT NULL CONSTRAINT [DF_Connectors_PACS] DEFAULT (''),
+[Name] [nvarchar](256) NOT NULL,
+[Status] [int] NOT NULL CONSTRAINT [DF_Connectors_Status] DEFAULT ((0)),
+[UpdatedAt] [datetime] NOT NULL CONSTRAINT [DF_Connectors_UpdatedAt] DEFAULT (getdate()),
+[UploaderKey] [nvarchar](64) NULL,
+[Institution] [int] NOT NULL CONSTRAINT [DF_Connectors_Institution] DEFAULT ((0)),
+CONSTRAINT [PK_Connectors] PRIMARY KEY ([No]))";
+                case "PrintSettings":
+                case "QuerySettings":
+                    return
+                        $@"CREATE TABLE [{name}](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[Account][nvarchar](50) NOT NULL,
+[CalledAETitle] [nvarchar](50) NOT NULL,
+[Name] [nvarchar](50) NOT NULL,
+[CallingAETitle] [nvarchar](50) NOT NULL,
+[Port] [int] NOT NULL,
+[IPAddress] [nvarchar](50) NOT NULL,
+CONSTRAINT [PK_{name}] PRIMARY KEY ([No]))";
+                case "ModalityWorks":
+                    return
+                        @"CREATE TABLE [ModalityWorks](
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[SpecificCharacterSet] [nvarchar](256) NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[PatientAge] [nvarchar](8) NULL,
+[Allergies] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[StudyDate] [nvarchar](16) NULL,
+[StudyTime] [nvarchar](16) NULL,
+[AccessionNumber] [nvarchar](256) NULL,
+[Modality] [nvarchar](8) NULL,
+[ReferringPhysicianName] [nvarchar](256) NULL,
+[StudyID] [nvarchar](256) NULL,
+[StudyDescription] [nvarchar](256) NULL,
+[PerformingPhysicianName] [nvarchar](256) NULL,
+[ScheduledStationAETitle] [nvarchar](64) NULL,
+[ScheduledProcedureStepStartDate] [nvarchar](16) NULL,
+[ScheduledProcedureStepStartTime] [nvarchar](16) NULL,
+[ScheduledProcedureStepDescription] [nvarchar](256) NULL,
+[ScheduledProcedureStepID] [nvarchar](64) NULL,
+[ScheduledStationName] [nvarchar](64) NULL,
+[Disabled] [int] NOT NULL CONSTRAINT [DF_ModalityWorks_Disabled] DEFAULT ((0)),
+[CreatedAt] [datetime] NOT NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[ReceivedAt] [datetime] NULL,
+[SendAt] [datetime] NULL,
+[Account] [nvarchar](50) NOT NULL,
+[AETitle] [nvarchar](64) NULL,
+[DeletedAt] [datetime] NULL,
+[ReportStatus] [int] NOT NULL CONSTRAINT [DF_ModalityWorks_ReportStatus] DEFAULT ((0)),
+CONSTRAINT [PK_ModalityWorks] PRIMARY KEY ([StudyInstanceUID]))";
+                case "Events":
+                    return
+                        @"CREATE TABLE [Events](
+[No] [bigint] IDENTITY(1,1) NOT NULL,
+[Name] [nvarchar](50) NOT NULL,
+[Account] [nvarchar](256) NOT NULL,
+[Content] [ntext] NULL,
+[IPAddress] [nvarchar](64) NULL,
+[CreatedAt] [datetime] NOT NULL,
+CONSTRAINT [PK_Events] PRIMARY KEY ([No]))";
                 default:
                     throw new ArgumentException(nameof(name));
             }

@@ -904,7 +904,7 @@ namespace CALVATIA.DICOMApp
         public Study FindStudy(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection, null))
+            using (StudyModel model = new StudyModel(connection, null, this.SignedAccountId))
             {
                 return model.Find(uid);
             }
@@ -931,7 +931,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Study> AllStudies(int offset, int limit, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection, null))
+            using (StudyModel model = new StudyModel(connection, null, this.SignedAccountId))
             {
                 return model.All(offset, limit, orderBys);
             }
@@ -951,6 +951,10 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (StudyModel model = new StudyModel(connection, null))
             {
+                if (isFavorite.HasValue)
+                {
+                    this.SetFavorite(study.StudyInstanceUID, isFavorite.Value);
+                }
                 return model.Update(study);
             }
         }
@@ -2509,6 +2513,11 @@ namespace CALVATIA.DICOMApp
             {
                 return null;
             }
+            return this.CreateThumbnail(instance, folder, thumb);
+        }
+
+        private string CreateThumbnail(Instance instance, string folder, string thumb)
+        {
             if (!instance.PixelData.HasValue)
             {
                 return null;
@@ -2524,7 +2533,11 @@ namespace CALVATIA.DICOMApp
             {
                 throw new NullReferenceException("bytes");
             }
+            return this.SaveThumbnail(image, bytes, thumb);
+        }
 
+        private string SaveThumbnail(Image image, byte[] bytes, string thumb)
+        {
             int max = 0;
             if (image.MaxValues != null && image.MaxValues.Length > 0)
             {
@@ -2579,6 +2592,7 @@ namespace CALVATIA.DICOMApp
         private Image ToImage(Instance instance)
         {
             Image image = new Image();
+            image.SOPInstanceUID = instance.SOPInstanceUID;
             image.TransferSyntaxUID = instance.TransferSyntaxUID.TrimEnd('\0');
             image.BitsAllocated = instance.BitsAllocated ?? 8;
             image.BitsStored = instance.BitsStored ?? 8;
