@@ -904,7 +904,7 @@ namespace CALVATIA.DICOMApp
         public Study FindStudy(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection, null))
+            using (StudyModel model = new StudyModel(connection, null, this.SignedAccountId))
             {
                 return model.Find(uid);
             }
@@ -931,7 +931,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Study> AllStudies(int offset, int limit, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection, null))
+            using (StudyModel model = new StudyModel(connection, null, this.SignedAccountId))
             {
                 return model.All(offset, limit, orderBys);
             }
@@ -951,6 +951,10 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (StudyModel model = new StudyModel(connection, null))
             {
+                if (isFavorite.HasValue)
+                {
+                    this.SetFavorite(study.StudyInstanceUID, isFavorite.Value);
+                }
                 return model.Update(study);
             }
         }
@@ -1527,6 +1531,7 @@ namespace CALVATIA.DICOMApp
                     }
 
                     Study study = new Study(instance);
+                    study.Institution = instance.Institution;
                     study.NumberOfStudyRelatedSeries = seriesModel.Count("StudyInstanceUID", study.StudyInstanceUID);
                     study.UpdatedAt = instanceModel.Max<string, DateTime>("StudyInstanceUID", study.StudyInstanceUID, "UpdatedAt");
                     var instances = instanceModel.FindAll("StudyInstanceUID", study.StudyInstanceUID).ToArray();
@@ -2515,6 +2520,11 @@ namespace CALVATIA.DICOMApp
             {
                 return null;
             }
+            return this.CreateThumbnail(instance, folder, thumb);
+        }
+
+        private string CreateThumbnail(Instance instance, string folder, string thumb)
+        {
             if (!instance.PixelData.HasValue)
             {
                 return null;
@@ -2530,7 +2540,11 @@ namespace CALVATIA.DICOMApp
             {
                 throw new NullReferenceException("bytes");
             }
+            return this.SaveThumbnail(image, bytes, thumb);
+        }
 
+        private string SaveThumbnail(Image image, byte[] bytes, string thumb)
+        {
             int max = 0;
             if (image.MaxValues != null && image.MaxValues.Length > 0)
             {
@@ -2585,6 +2599,7 @@ namespace CALVATIA.DICOMApp
         private Image ToImage(Instance instance)
         {
             Image image = new Image();
+            image.SOPInstanceUID = instance.SOPInstanceUID;
             image.TransferSyntaxUID = instance.TransferSyntaxUID.TrimEnd('\0');
             image.BitsAllocated = instance.BitsAllocated ?? 8;
             image.BitsStored = instance.BitsStored ?? 8;
@@ -2697,6 +2712,7 @@ namespace CALVATIA.DICOMApp
                 {
                     instance = this.CreateInstance(fs);
                     instance.Uploader = uploader;
+                    instance.Institution = institution;
                     instance.Method = (int)method;
                 }
                 if ((method & DBMethod.Edit) != DBMethod.Edit)
