@@ -960,7 +960,7 @@ namespace CALVATIA.DICOMApp
 
         private string GetDataTimeZone()
         {
-            string timeZone = FindDataStatus().TimeZone;
+            string timeZone = GetTimeZone();
             return string.IsNullOrEmpty(timeZone) ? TimeZoneInfo.Local.Id : timeZone;
         }
 
