@@ -24,7 +24,8 @@ namespace CALVATIA.DICOMApp
         protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs", "AETitles", "Institutions", "Connectors", "PrintSettings", "QuerySettings", "ModalityWorks", "Events",
             "Favorites", "ShareStudies", "SharePatients", "DoseReports",
             "SharePasswords", "Orders", "Assignments", "AnonymizedStudies", "Customers", "Subscriptions", "SurveyResponses",
-            "Roles", "LoginErrors", "Status", "Licenses" };
+            "Roles", "LoginErrors", "Status", "Licenses",
+            "PatientInformations" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -478,6 +479,19 @@ CONSTRAINT [PK_SharePatients] PRIMARY KEY ([No]))";
 [DLP] [float] NOT NULL,
 [CTDIvol] [float] NOT NULL,
 CONSTRAINT [PK_DoseReports] PRIMARY KEY ([No]))";
+                // The patient information records of PatientInformationModel.
+                case "PatientInformations":
+                    return
+                        @"CREATE TABLE [PatientInformations](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[PatientID] [nvarchar](256) NOT NULL,
+[PatientName] [nvarchar](256) NULL,
+[PatientComments] [nvarchar](4000) NULL,
+[PatientBirthDate] [nvarchar](16) NULL,
+[PatientSex] [nvarchar](8) NULL,
+[UpdatedAt] [datetime] NOT NULL,
+[SpecificCharacterSet] [nvarchar](256) NULL,
+CONSTRAINT [PK_PatientInformations] PRIMARY KEY ([No]))";
                 // Share passwords, teleradiology orders and assignments, the anonymization map and
                 // the billing records (the tables of the 010 SharePassword, Order, Assignment,
                 // AnonymizedStudy, Customer, Subscription and SurveyResponse models).
