@@ -58,7 +58,7 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (InstitutionModel model = new InstitutionModel(connection, null))
             {
-                return model.Find(no);
+                return ToTargets(model.Find(no));
             }
         }
 

@@ -300,7 +300,10 @@ namespace CALVATIA.DICOMApp
             using (SharePasswordModel passwordModel = new SharePasswordModel(connection, null))
             {
                 int no = 0;
-                sharePatient.Modalities = sharePatient.Modality == null ? null : string.Join(" ", sharePatient.Modality);
+                if (sharePatient.Modality != null)
+                {
+                    sharePatient.Modalities = sharePatient.Modality.Length > 0 ? string.Join(" ", sharePatient.Modality) : null;
+                }
                 sharePatient.AccessKey = CreateAccessKey();
                 sharePatient.CreatedAt = DateTime.UtcNow;
                 sharePatient.UpdatedAt = sharePatient.CreatedAt;
@@ -319,7 +322,10 @@ namespace CALVATIA.DICOMApp
             using (SharePatientModel model = new SharePatientModel(connection, null))
             using (SharePasswordModel passwordModel = new SharePasswordModel(connection, null))
             {
-                sharePatient.Modalities = sharePatient.Modality == null ? null : string.Join(" ", sharePatient.Modality);
+                if (sharePatient.Modality != null)
+                {
+                    sharePatient.Modalities = sharePatient.Modality.Length > 0 ? string.Join(" ", sharePatient.Modality) : null;
+                }
                 sharePatient.UpdatedAt = DateTime.UtcNow;
                 return model.DbTransactionExecute(null, () =>
                 {
