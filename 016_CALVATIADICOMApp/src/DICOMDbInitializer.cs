@@ -21,7 +21,7 @@ namespace CALVATIA.DICOMApp
         /// <summary>
         /// A new table must be added here and also given a CREATE statement in GetCreateTableSql.
         /// </summary>
-        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs" };
+        protected override string[] TableNames => new string[] { "Accounts", "Settings", "Instances", "Passwords", "Providers", "Series", "Users", "Studies", "SendSettings", "Patients", "Configs", "DoseReports" };
         /// <summary>
         /// Lists every column each table should have, including the ones its CREATE TABLE already
         /// defines. GetCreateColumnSql can only produce ALTER statements for the columns added after
@@ -93,6 +93,7 @@ namespace CALVATIA.DICOMApp
                 dic.Add("Users", new string[] { "IX_Users_Provider_AETitle" });
                 dic.Add("Patients", new string[] { "IX_Patients_PatientName" });
                 dic.Add("Configs", new string[] { });
+                dic.Add("DoseReports", new string[] { "IX_DoseReports_StudyInstanceUID", "IX_DoseReports_SeriesInstanceUID" });
                 return dic;
             }
         }
@@ -209,6 +210,16 @@ namespace CALVATIA.DICOMApp
                     {
                         case "IX_Patients_PatientName":
                             return "CREATE NONCLUSTERED INDEX [IX_Patients_PatientName] \r\nON [Patients]([PatientName] ASC)";
+                        default:
+                            throw new ArgumentException(nameof(name));
+                    }
+                case "DoseReports":
+                    switch (name)
+                    {
+                        case "IX_DoseReports_StudyInstanceUID":
+                            return "CREATE NONCLUSTERED INDEX [IX_DoseReports_StudyInstanceUID] \r\nON [DoseReports]([StudyInstanceUID] ASC)";
+                        case "IX_DoseReports_SeriesInstanceUID":
+                            return "CREATE NONCLUSTERED INDEX [IX_DoseReports_SeriesInstanceUID] \r\nON [DoseReports]([SeriesInstanceUID] ASC)";
                         default:
                             throw new ArgumentException(nameof(name));
                     }
@@ -403,6 +414,17 @@ CONSTRAINT [PK_Patients] PRIMARY KEY ([PatientID]))";
 [Value] [nvarchar](4000) NULL,
 [Edited] [datetime] NOT NULL CONSTRAINT [DF_Configs_Edited]  DEFAULT (getdate()),
 CONSTRAINT [PK_Name] PRIMARY KEY ([Name]))";
+                // Radiation dose figures per series; SeriesModel joins this table on every read.
+                case "DoseReports":
+                    return
+                        @"CREATE TABLE [DoseReports](
+[No] [int] IDENTITY(1,1) NOT NULL,
+[StudyInstanceUID] [nvarchar](128) NOT NULL,
+[SeriesInstanceUID] [nvarchar](128) NULL,
+[SeriesNumber] [int] NULL,
+[DLP] [float] NOT NULL,
+[CTDIvol] [float] NOT NULL,
+CONSTRAINT [PK_DoseReports] PRIMARY KEY ([No]))";
                 default:
                     throw new ArgumentException(nameof(name));
             }

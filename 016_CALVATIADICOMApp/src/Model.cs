@@ -702,11 +702,18 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
             using (DocumentModel model = new DocumentModel(connection, null))
             using (ReportModel reportModel = new ReportModel(connection, null))
+            using (KeyImageModel keyImageModel = new KeyImageModel(connection, null))
             {
                 document.Id = Guid.NewGuid();
+                document.UpdatedAt = DateTime.Now;
                 bool result = model.DbTransactionExecute(null, () =>
                 {
                     if (false == model.Add(document))
+                    {
+                        return false;
+                    }
+                    keyImageModel.DbCommand = model.DbCommand;
+                    if (false == CopyKeyImages(keyImageModel, document.Id, keyImages))
                     {
                         return false;
                     }
@@ -727,9 +734,26 @@ namespace CALVATIA.DICOMApp
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
             using (DocumentModel model = new DocumentModel(connection, null))
+            using (KeyImageModel keyImageModel = new KeyImageModel(connection, null))
             {
                 document.UpdatedAt = DateTime.Now;
-                return model.Update(document);
+                return model.DbTransactionExecute(null, () =>
+                {
+                    if (false == model.Update(document))
+                    {
+                        return false;
+                    }
+                    // The key images given are the ones the document keeps; its others are removed.
+                    keyImageModel.DbCommand = model.DbCommand;
+                    foreach (var keyImage in keyImageModel.FindAll("Document", document.Id).ToArray())
+                    {
+                        if (keyImages != null && !keyImages.Any(k => k.No == keyImage.No) && false == DeleteKeyImage(keyImageModel, keyImage))
+                        {
+                            return false;
+                        }
+                    }
+                    return true;
+                }, memberName: "UpdateDocument");
             }
         }
 
@@ -938,8 +962,22 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (StudyModel model = new StudyModel(connection, null))
             {
-                return model.Update(study);
+                if (!model.Update(study))
+                {
+                    return false;
+                }
             }
+            // isFavorite marks or unmarks the study as a favourite of the signed-in account.
+            if (isFavorite == null || WebHandler == null)
+            {
+                return true;
+            }
+            var favorites = FindFavoritesFromAccount(WebHandler.SignedId).Where(f => f.StudyInstanceUID == study.StudyInstanceUID).ToArray();
+            if (isFavorite.Value)
+            {
+                return favorites.Length > 0 || AddFavorite(new Favorite { StudyInstanceUID = study.StudyInstanceUID, Account = WebHandler.SignedId, CreatedAt = DateTime.Now }) > 0;
+            }
+            return favorites.All(f => DeleteFavorite(f.No));
         }
 
         public Study UpdateStudy(string account, Study study)

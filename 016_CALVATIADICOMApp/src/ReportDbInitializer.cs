@@ -4,7 +4,8 @@ using System.Collections.Generic;
 namespace CALVATIA.DICOMApp
 {
     /// <summary>
-    /// Declares the report and template schema for the base initializer: four tables, their create
+    /// Declares the report and template schema for the base initializer: the report, template and
+    /// viewer tables (key images, annotations, window settings, monitors, displays), their create
     /// scripts, and the columns and indexes to add or drop per table.
     /// </summary>
     public class ReportDbInitializer : DbInitializer
@@ -21,7 +22,7 @@ namespace CALVATIA.DICOMApp
         {
             get
             {
-                return new String[] { "Documents", "Reports", "TemplateFolders", "TemplateItems" };
+                return new String[] { "Documents", "Reports", "TemplateFolders", "TemplateItems", "KeyImages", "Annotations", "WindowSettings", "Monitors", "Displays" };
             }
         }
 
@@ -69,6 +70,8 @@ namespace CALVATIA.DICOMApp
                 result.Add("Reports", new string[] { "IX_Reports_StudyInstanceUID" });
                 result.Add("TemplateFolders", new string[] { "IX_TemplateFolders_Account_Folder" });
                 result.Add("TemplateItems", new string[] { "IX_TemplateItems_Folder" });
+                result.Add("KeyImages", new string[] { "IX_KeyImages_Document", "IX_KeyImages_StudyInstanceUID" });
+                result.Add("Annotations", new string[] { "IX_Annotations_StudyInstanceUID", "IX_Annotations_PatientID" });
                 return result;
             }
         }
@@ -87,7 +90,7 @@ namespace CALVATIA.DICOMApp
 
 
         /// <summary>
-        /// Returns the full CREATE TABLE script for one of the four table names; any other name
+        /// Returns the full CREATE TABLE script for one of the names in TableNames; any other name
         /// throws ArgumentException.
         /// </summary>
         protected override string GetCreateTableSql(string name)
@@ -101,6 +104,13 @@ namespace CALVATIA.DICOMApp
                 // No is an identity starting at 1 with step 1, so inserts must not supply it.
                 case ("Reports"): return "CREATE TABLE [Reports](\r\n[No] [int] IDENTITY(1,1) NOT NULL,\r\n[StudyInstanceUID] [nvarchar](128) NOT NULL,\r\n[Name] [nvarchar](256) NULL,\r\n[Status] [int] NOT NULL CONSTRAINT [DF_Reports_Status]  DEFAULT ((0)),\r\n[DocumentCount] [int] NOT NULL CONSTRAINT [DF_Reports_ItemCount]  DEFAULT ((0)),\r\nCONSTRAINT [PK_Reports] PRIMARY KEY ([No]))";
                 case ("TemplateFolders"): return "CREATE TABLE [TemplateFolders](\r\n[No] [int] IDENTITY(1,1) NOT NULL,\r\n[Name] [nvarchar](512) NOT NULL,\r\n[Parent] [int] NOT NULL,\r\n[ItemCount] [int] NOT NULL CONSTRAINT [DF_TemplateFolders_ItemCount]  DEFAULT ((0)),\r\n[FolderCount] [int] NOT NULL CONSTRAINT [DF_TemplateFolders_FolderCount]  DEFAULT ((0)),\r\n[Account] [nvarchar](50) NOT NULL,\r\n[OrderNo] [int] NOT NULL CONSTRAINT [DF_TemplateFolders_OderNo]  DEFAULT ((0)),\r\nCONSTRAINT [PK_TemplateFolders] PRIMARY KEY ([No]))";
+                // Key images, annotations, window presets, monitor layouts and device displays of
+                // the viewer (tables the 010 models and Model.Reports read and write).
+                case ("KeyImages"): return "CREATE TABLE [KeyImages](\r\n[No] [int] IDENTITY(1,1) NOT NULL,\r\n[Document] [uniqueidentifier] NOT NULL,\r\n[StudyInstanceUID] [nvarchar](128) NOT NULL,\r\n[SeriesInstanceUID] [nvarchar](128) NOT NULL,\r\n[SOPInstanceUID] [nvarchar](128) NOT NULL,\r\n[Query] [nvarchar](4000) NULL,\r\n[Zoom] [float] NOT NULL,\r\n[Top] [int] NOT NULL,\r\n[Left] [int] NOT NULL,\r\n[OrderNo] [int] NOT NULL,\r\n[FrameNumber] [int] NOT NULL,\r\n[UpdatedAt] [datetime] NOT NULL,\r\nCONSTRAINT [PK_KeyImages] PRIMARY KEY ([No]))";
+                case ("Annotations"): return "CREATE TABLE [Annotations](\r\n[No] [int] IDENTITY(1,1) NOT NULL,\r\n[ReferenceNo] [int] NOT NULL CONSTRAINT [DF_Annotations_ReferenceNo] DEFAULT ((0)),\r\n[SOPInstanceUID] [nvarchar](128) NOT NULL,\r\n[SeriesInstanceUID] [nvarchar](128) NOT NULL,\r\n[StudyInstanceUID] [nvarchar](128) NOT NULL,\r\n[PatientID] [nvarchar](256) NOT NULL,\r\n[Writer] [nvarchar](50) NOT NULL,\r\n[ViewID] [nvarchar](128) NOT NULL,\r\n[Data] [ntext] NULL,\r\n[UpdatedAt] [datetime] NOT NULL,\r\n[DeletedAt] [datetime] NULL,\r\nCONSTRAINT [PK_Annotations] PRIMARY KEY ([No]))";
+                case ("WindowSettings"): return "CREATE TABLE [WindowSettings](\r\n[Id] [nvarchar](256) NOT NULL,\r\n[Name] [nvarchar](256) NULL,\r\n[Value] [nvarchar](4000) NULL,\r\n[Value2] [nvarchar](4000) NULL,\r\n[Value3] [nvarchar](4000) NULL,\r\n[Value4] [nvarchar](4000) NULL,\r\n[UpdatedAt] [datetime] NOT NULL,\r\nCONSTRAINT [PK_WindowSettings] PRIMARY KEY ([Id]))";
+                case ("Monitors"): return "CREATE TABLE [Monitors](\r\n[Id] [nvarchar](256) NOT NULL,\r\n[Name] [nvarchar](256) NULL,\r\n[Value] [ntext] NULL,\r\n[UpdatedAt] [datetime] NOT NULL,\r\nCONSTRAINT [PK_Monitors] PRIMARY KEY ([Id]))";
+                case ("Displays"): return "CREATE TABLE [Displays](\r\n[IPAddress] [nvarchar](64) NOT NULL,\r\n[Items] [ntext] NULL,\r\n[Updated] [datetime] NOT NULL,\r\nCONSTRAINT [PK_Displays] PRIMARY KEY ([IPAddress]))";
                 case ("TemplateItems"): return "CREATE TABLE [TemplateItems](\r\n[No] [int] IDENTITY(1,1) NOT NULL,\r\n[Account] [nvarchar](50) NOT NULL,\r\n[Name] [nvarchar](512) NOT NULL,\r\n[Findings] [nvarchar](4000) NULL,\r\n[Impression] [nvarchar](4000) NULL,\r\n[Comments] [nvarchar](4000) NULL,\r\n[Parent] [int] NOT NULL CONSTRAINT [DF_TemplateItems_Folder]  DEFAULT ((0)),\r\n[OrderNo] [int] NOT NULL CONSTRAINT [DF_TemplateItems_OderNo]  DEFAULT ((0)),\r\nCONSTRAINT [PK_TemplateItems] PRIMARY KEY ([No]))";
 
 
@@ -147,6 +157,20 @@ namespace CALVATIA.DICOMApp
                      switch (name)
                     {
                         case ("IX_TemplateItems_Folder"): return "CREATE NONCLUSTERED INDEX [IX_TemplateItems_Folder] \r\n        ON [TemplateItems]([Parent] ASC)";
+                    }
+                    break;
+                case ("KeyImages"):
+                    switch (name)
+                    {
+                        case ("IX_KeyImages_Document"): return "CREATE NONCLUSTERED INDEX [IX_KeyImages_Document] \r\n        ON [KeyImages]([Document] ASC)";
+                        case ("IX_KeyImages_StudyInstanceUID"): return "CREATE NONCLUSTERED INDEX [IX_KeyImages_StudyInstanceUID] \r\n        ON [KeyImages]([StudyInstanceUID] ASC)";
+                    }
+                    break;
+                case ("Annotations"):
+                    switch (name)
+                    {
+                        case ("IX_Annotations_StudyInstanceUID"): return "CREATE NONCLUSTERED INDEX [IX_Annotations_StudyInstanceUID] \r\n        ON [Annotations]([StudyInstanceUID] ASC)";
+                        case ("IX_Annotations_PatientID"): return "CREATE NONCLUSTERED INDEX [IX_Annotations_PatientID] \r\n        ON [Annotations]([PatientID] ASC)";
                     }
                     break;
                 default:
