@@ -67,7 +67,7 @@ namespace DICOMApp
                         ApiCredential credential = new ApiCredential();
                         credential.Id = form["Id"];
                         credential.Password = form["Password"];
-                        if (!await ValidateUserCredentials(credential))
+                        if (!await ValidateUserCredentials(credential, context.Request.RemoteIpAddress))
                         {
                             context.Response.StatusCode = 401;
                         }
@@ -77,6 +77,7 @@ namespace DICOMApp
                             d.AddClaim(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", credential.Id.ToLower()));
                             context.Authentication.SignIn(d);
                             context.Response.StatusCode = 200;
+                            AddChangeEvent("Login", credential.Id.ToLower(), context.Request.RemoteIpAddress, "");
                         }
                     }
                     else if (method == "delete")
@@ -85,6 +86,7 @@ namespace DICOMApp
                         {
                             context.Authentication.SignOut(options.AuthenticationType);
                             context.Response.StatusCode = 200;
+                            AddChangeEvent("Logout", context.Request.User.Identity.Name, context.Request.RemoteIpAddress, "");
                         }
                         else
                         {
@@ -98,7 +100,13 @@ namespace DICOMApp
                 }
                 else
                 {
-                    if (!isAuthenticated)
+                    if (!isAuthenticated && context.Request.Path.Value.ToLower().Contains("/api/uploader/"))
+                    {
+                        // Connectors call the Uploader contract without a login: it checks their
+                        // Id and UploaderKey itself.
+                        await next.Invoke();
+                    }
+                    else if (!isAuthenticated)
                     {
                         context.Response.StatusCode = 401;
                     }
@@ -118,8 +126,21 @@ namespace DICOMApp
                 context.Environment.Add("ConnectionKey", "");
                 context.Environment.Add("IP", context.Request.RemoteIpAddress);
                 context.Environment.Add("Host", context.Request.GetHeader("Host"));
+                // Every API call is an "API" event; the contracts add the request body to it.
+                var apiEvent = default(Event);
+                if (context.Request.Path.Value.ToLower().Contains("/api/"))
+                {
+                    string account = context.Environment.ContainsKey("Account") ? context.Environment["Account"].ToString() : "";
+                    apiEvent = new Event { Name = "API", Account = account, IPAddress = context.Request.RemoteIpAddress, Content = context.Request.Method + " " + context.Request.Path.Value + (context.Request.QueryString == "" ? "" : "?" + context.Request.QueryString) + System.Environment.NewLine, CreatedAt = DateTime.UtcNow };
+                    context.Environment.Add("APIEvent", apiEvent);
+                }
 
                 await next.Invoke();
+
+                if (apiEvent != null)
+                {
+                    AddChangeEvent(apiEvent);
+                }
 
                 context.Environment.Remove("ModelHandler");
                 if (context.Environment.ContainsKey("Status"))
@@ -146,7 +167,21 @@ namespace DICOMApp
             });
         }
 
-        Task<bool> ValidateUserCredentials(ApiCredential apiCredential)
+        void AddChangeEvent(string name, string account, string ip, string content)
+        {
+            AddChangeEvent(new Event { Name = name, Account = account, IPAddress = ip, Content = content, CreatedAt = DateTime.UtcNow });
+        }
+
+        void AddChangeEvent(Event ev)
+        {
+            new CALVATIA.DICOMApp.Model().AddChangeEvent(ev);
+        }
+
+        /// <summary>
+        /// A locked address is refused; every other failure is recorded against the address
+        /// (LoginErrors), which locks it once the auth config's threshold is reached.
+        /// </summary>
+        Task<bool> ValidateUserCredentials(ApiCredential apiCredential, string ip)
         {
             var api = new CALVATIA.DICOMApp.Model();
             return Run(() =>
@@ -155,9 +190,14 @@ namespace DICOMApp
                 {
                     return false;
                 }
+                if (api.FindAuthLock(ip) != null)
+                {
+                    return false;
+                }
                 var account = api.FindAccount(apiCredential.Id);
                 if (account == null)
                 {
+                    api.AddLoginError(ip, apiCredential.Id);
                     return false;
                 }
 
@@ -165,8 +205,13 @@ namespace DICOMApp
 
                 using (SHA512 sHA = SHA512.Create())
                 {
-                    return password.Value == BitConverter.ToString(sHA.ComputeHash(Encoding.UTF8.GetBytes(apiCredential.Password)));
+                    if (password != null && password.Value == BitConverter.ToString(sHA.ComputeHash(Encoding.UTF8.GetBytes(apiCredential.Password))))
+                    {
+                        return true;
+                    }
                 }
+                api.AddLoginError(ip, account.Id);
+                return false;
             }, api, "ValidateUserCredentials");
         }
 

@@ -465,6 +465,19 @@ namespace CALVATIA.DICOMApp
                                 }
                             }
 
+                            // Account "0" holds the default settings (Service.Settings, ResetSettings).
+                            if (false == model.Add(new Account("0")))
+                            {
+                                throw new Exception("SeedAccount");
+                            }
+                            for (int i = 0; i < 20; i++)
+                            {
+                                if (settingModel.AddAutoKeyEntity(new Setting("0")) < 1)
+                                {
+                                    throw new Exception("SeedAccount");
+                                }
+                            }
+
                             passwordModel.DbCommand = model.DbCommand;
                             passwordModel.DeleteAll();
 
@@ -915,7 +928,7 @@ namespace CALVATIA.DICOMApp
         public Study FindStudy(string uid)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection, null))
+            using (StudyModel model = new StudyModel(connection, null, this.SignedAccountId))
             {
                 return model.Find(uid);
             }
@@ -942,7 +955,7 @@ namespace CALVATIA.DICOMApp
         public SearchedItems<Study> AllStudies(int offset, int limit, params OrderBy[] orderBys)
         {
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StudyModel model = new StudyModel(connection, null))
+            using (StudyModel model = new StudyModel(connection, null, this.SignedAccountId))
             {
                 return model.All(offset, limit, orderBys);
             }
@@ -962,22 +975,12 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (StudyModel model = new StudyModel(connection, null))
             {
-                if (!model.Update(study))
+                if (isFavorite.HasValue)
                 {
-                    return false;
+                    this.SetFavorite(study.StudyInstanceUID, isFavorite.Value);
                 }
+                return model.Update(study);
             }
-            // isFavorite marks or unmarks the study as a favourite of the signed-in account.
-            if (isFavorite == null || WebHandler == null)
-            {
-                return true;
-            }
-            var favorites = FindFavoritesFromAccount(WebHandler.SignedId).Where(f => f.StudyInstanceUID == study.StudyInstanceUID).ToArray();
-            if (isFavorite.Value)
-            {
-                return favorites.Length > 0 || AddFavorite(new Favorite { StudyInstanceUID = study.StudyInstanceUID, Account = WebHandler.SignedId, CreatedAt = DateTime.Now }) > 0;
-            }
-            return favorites.All(f => DeleteFavorite(f.No));
         }
 
         public Study UpdateStudy(string account, Study study)
@@ -1552,6 +1555,7 @@ namespace CALVATIA.DICOMApp
                     }
 
                     Study study = new Study(instance);
+                    study.Institution = instance.Institution;
                     study.NumberOfStudyRelatedSeries = seriesModel.Count("StudyInstanceUID", study.StudyInstanceUID);
                     study.UpdatedAt = instanceModel.Max<string, DateTime>("StudyInstanceUID", study.StudyInstanceUID, "UpdatedAt");
                     var instances = instanceModel.FindAll("StudyInstanceUID", study.StudyInstanceUID).ToArray();
@@ -2442,24 +2446,6 @@ namespace CALVATIA.DICOMApp
             }
         }
 
-        /// <summary>
-        /// DICOMApp keeps no role table: an account's Authority is its role, and the only role is
-        /// 1, the administrator, who holds every permission and sees every target. Authority 0 (a
-        /// plain account) has no role; any other number names no role.
-        /// </summary>
-        public Role FindRole(int no)
-        {
-            if (no != 1)
-            {
-                return null;
-            }
-            Role role = new Role(1);
-            role.Name = "Administrator";
-            role.Permissions = "{\"all\":true}";
-            role.Targets = new Targets { All = true };
-            return role;
-        }
-
         #endregion
 
         #region Methods - Image
@@ -2551,6 +2537,11 @@ namespace CALVATIA.DICOMApp
             {
                 return null;
             }
+            return this.CreateThumbnail(instance, folder, thumb);
+        }
+
+        private string CreateThumbnail(Instance instance, string folder, string thumb)
+        {
             if (!instance.PixelData.HasValue)
             {
                 return null;
@@ -2566,7 +2557,11 @@ namespace CALVATIA.DICOMApp
             {
                 throw new NullReferenceException("bytes");
             }
+            return this.SaveThumbnail(image, bytes, thumb);
+        }
 
+        private string SaveThumbnail(Image image, byte[] bytes, string thumb)
+        {
             int max = 0;
             if (image.MaxValues != null && image.MaxValues.Length > 0)
             {
@@ -2621,6 +2616,7 @@ namespace CALVATIA.DICOMApp
         private Image ToImage(Instance instance)
         {
             Image image = new Image();
+            image.SOPInstanceUID = instance.SOPInstanceUID;
             image.TransferSyntaxUID = instance.TransferSyntaxUID.TrimEnd('\0');
             image.BitsAllocated = instance.BitsAllocated ?? 8;
             image.BitsStored = instance.BitsStored ?? 8;
@@ -2733,6 +2729,7 @@ namespace CALVATIA.DICOMApp
                 {
                     instance = this.CreateInstance(fs);
                     instance.Uploader = uploader;
+                    instance.Institution = institution;
                     instance.Method = (int)method;
                 }
                 if ((method & DBMethod.Edit) != DBMethod.Edit)
