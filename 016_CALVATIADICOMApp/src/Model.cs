@@ -1675,7 +1675,7 @@ namespace CALVATIA.DICOMApp
                 return null;
             }
             ElementSet dataSet = new ElementSet();
-            string specificCharacterSet = String.Join(@"\", this.GetDefaultSpecificCharacterSets());
+            string specificCharacterSet = String.Join(@"\", this.GetDefaultSpecificCharacterSets() ?? new string[0]);
             if (specificCharacterSet == null || specificCharacterSet.Length == 0)
             {
                 specificCharacterSet = "ISO 2022 IR 6";
@@ -1719,9 +1719,16 @@ namespace CALVATIA.DICOMApp
                 string transferSyntaxUID = reader.TransferSyntaxUID;
                 ElementCreator creator;
                 dataSet.Remove(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID);
-                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, transferSyntaxUID);
-                var e1 = creator.Create(this.CreateNewUID(UIDName.Instance));
+                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, "1.2.840.10008.1.2.1");
+                UID newSOPInstanceUID = this.CreateNewUID(UIDName.Instance);
+                var e1 = creator.Create(newSOPInstanceUID);
                 dataSet.Add(e1);
+                if (dataSet.Remove(0x0002, 0))
+                {
+                    dataSet.Add(new ElementCreator(0x0002, 0, "1.2.840.10008.1.2.1").Create(dataSet.GetGroupLength(0x0002)));
+                }
+                dataSet.Remove(Tag.SOP_INSTANCE_UID);
+                dataSet.Add(new ElementCreator(Tag.SOP_INSTANCE_UID, transferSyntaxUID).Create(newSOPInstanceUID));
 
                 dataSet.Remove(Tag.ACCESSION_NUMBER);
                 creator = new ElementCreator(Tag.ACCESSION_NUMBER, transferSyntaxUID);
@@ -3320,14 +3327,14 @@ namespace CALVATIA.DICOMApp
             Resources.StorageCancels.TryAdd(ret.Id, ct);
             Task.Run(() =>
             {
-                Storage(ret, instances, setting);
+                Storage(ret, instances, setting, anonymizeColumns);
             }, ct.Token);
 
             return ret;
         }
 
 
-        private void Storage(StorageStatus status, Instance[] instances, SendSetting setting)
+        private void Storage(StorageStatus status, Instance[] instances, SendSetting setting, string[] anonymizeColumns)
         {
             List<FileInfo> files = new List<FileInfo>();
             CancellationTokenSource cancel = null;
@@ -3386,7 +3393,7 @@ namespace CALVATIA.DICOMApp
                         return;
                     }
                     status.Target = file.Name;
-                    this.Send(file, setting);
+                    this.Send(file, setting, anonymizeColumns);
                     status.UpdatedAt = DateTime.Now;
                     status.SuccessCount++;
                     status.Progress.Value++;
@@ -3469,7 +3476,7 @@ namespace CALVATIA.DICOMApp
             status.Running = false;
         }
 
-        private void Send(FileInfo file, SendSetting setting)
+        private void Send(FileInfo file, SendSetting setting, string[] anonymizeColumns)
         {
             ElementSet dataSet = new ElementSet();
             using (FileStream input = file.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -3502,6 +3509,7 @@ namespace CALVATIA.DICOMApp
                     throw new ElementNotFoundException(Tag.TRANSFER_SYNTAX_UID);
                 }
                 string transferSyntax = transferSyntaxUID.ToString();
+                Anonymize(dataSet, anonymizeColumns, transferSyntax);
                 if (!dataSet.Contains(Tag.PIXEL_DATA))
                 {
                     throw new ElementNotFoundException(Tag.PIXEL_DATA);
