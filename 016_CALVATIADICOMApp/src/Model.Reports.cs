@@ -419,7 +419,7 @@ namespace CALVATIA.DICOMApp
                     return false;
                 }
                 // The picture itself is written again to the backup folders from the stored copy.
-                return !reCreate || CreateReportFileModel().CopyBackupFoldersReport(GetKeyImageFile(keyImage), keyImage.StudyInstanceUID, keyImage.SeriesInstanceUID, keyImage.SOPInstanceUID, keyImage.No, keyImage.FrameNumber, "UpdateKeyImage");
+                return !reCreate || CreateReportFileModel().CopyBackupFoldersReport(GetFile(keyImage).Result, keyImage.StudyInstanceUID, keyImage.SeriesInstanceUID, keyImage.SOPInstanceUID, keyImage.No, keyImage.FrameNumber, "UpdateKeyImage");
             }
         }
 
@@ -473,15 +473,6 @@ namespace CALVATIA.DICOMApp
         }
 
         /// <summary>
-        /// Where FileModel keeps a key image's picture under the main folder:
-        /// Report/study/series/No_SOPInstanceUID_FrameNumber.jpg.
-        /// </summary>
-        private static string GetKeyImageFile(KeyImage keyImage)
-        {
-            return Path.Combine(SettingsManager.Instance.GetSettings().MainFolder, "Report", keyImage.StudyInstanceUID, keyImage.SeriesInstanceUID, keyImage.No + "_" + keyImage.SOPInstanceUID + "_" + keyImage.FrameNumber + ".jpg");
-        }
-
-        /// <summary>
         /// Adds the key image row and stores its picture (a JPEG file) under its new number, on the
         /// model's current command (inside the caller's transaction).
         /// </summary>
@@ -522,7 +513,7 @@ namespace CALVATIA.DICOMApp
                 copy.Left = keyImage.Left;
                 copy.OrderNo = keyImage.OrderNo;
                 copy.FrameNumber = keyImage.FrameNumber;
-                if (AddKeyImage(model, copy, GetKeyImageFile(keyImage)) < 1)
+                if (AddKeyImage(model, copy, GetFile(keyImage).Result) < 1)
                 {
                     return false;
                 }
