@@ -97,6 +97,7 @@ namespace DICOMAppTests
                 p.WaitForExit();
             }
             var result = new Model().Import(file, DBMethod.Storage, null, null);
+            Directory.Delete(folder, true);
             Assert.Equal(ImportStatus.Success, result.Status);
         }
 
