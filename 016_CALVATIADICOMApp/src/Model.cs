@@ -715,11 +715,18 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
             using (DocumentModel model = new DocumentModel(connection, null))
             using (ReportModel reportModel = new ReportModel(connection, null))
+            using (KeyImageModel keyImageModel = new KeyImageModel(connection, null))
             {
                 document.Id = Guid.NewGuid();
+                document.UpdatedAt = DateTime.Now;
                 bool result = model.DbTransactionExecute(null, () =>
                 {
                     if (false == model.Add(document))
+                    {
+                        return false;
+                    }
+                    keyImageModel.DbCommand = model.DbCommand;
+                    if (false == CopyKeyImages(keyImageModel, document.Id, keyImages))
                     {
                         return false;
                     }
@@ -740,9 +747,26 @@ namespace CALVATIA.DICOMApp
         {
             using (IDbConnection connection = DBManager.Instance.GetReportDbConnection())
             using (DocumentModel model = new DocumentModel(connection, null))
+            using (KeyImageModel keyImageModel = new KeyImageModel(connection, null))
             {
                 document.UpdatedAt = DateTime.Now;
-                return model.Update(document);
+                return model.DbTransactionExecute(null, () =>
+                {
+                    if (false == model.Update(document))
+                    {
+                        return false;
+                    }
+                    // The key images given are the ones the document keeps; its others are removed.
+                    keyImageModel.DbCommand = model.DbCommand;
+                    foreach (var keyImage in keyImageModel.FindAll("Document", document.Id).ToArray())
+                    {
+                        if (keyImages != null && !keyImages.Any(k => k.No == keyImage.No) && false == DeleteKeyImage(keyImageModel, keyImage))
+                        {
+                            return false;
+                        }
+                    }
+                    return true;
+                }, memberName: "UpdateDocument");
             }
         }
 
