@@ -36,7 +36,7 @@ namespace CALVATIA.DSP.Web
                 if (r == null)
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
 
-                return r;
+                return WithActivationKey(r);
             });
         }
 
@@ -58,6 +58,18 @@ namespace CALVATIA.DSP.Web
             }
 
             return id;
+        }
+
+        /// <summary>
+        /// The access key the connector reads beside its exe: 32 characters, then Base64 of the
+        /// ConnectorInfo JSON naming this server's URL (scheme, Host, path above "api/").
+        /// </summary>
+        Connector WithActivationKey(Connector connector)
+        {
+            string pathBase = Environment["owin.RequestPathBase"].ToString();
+            var info = new ConnectorInfo { URL = Environment["owin.RequestScheme"] + "://" + Host + pathBase.Substring(0, pathBase.LastIndexOf('/') + 1), UploaderKey = connector.UploaderKey, ConnectorID = connector.Id };
+            connector.ActivationKey = Guid.NewGuid().ToString("N") + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Jil.JSON.Serialize(info)));
+            return connector;
         }
 
         [Post]
@@ -112,7 +124,7 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(System.Net.HttpStatusCode.InternalServerError);
 
                 // The connector is looked up by its returned number, not by id.
-                return await ApiHandler.FindConnector(c);
+                return WithActivationKey(await ApiHandler.FindConnector(c));
             });
         }
 

@@ -31,7 +31,8 @@ namespace CALVATIA.DICOMApp
 
 
         /// <summary>
-        /// Does nothing before ServerStart or for an unknown provider. Does not check for a running
+        /// Does nothing before ServerStart, for an unknown provider or for a connector's provider (its
+        /// connector listens for it). Does not check for a running
         /// server with the same provider, so a second call can add a duplicate.
         /// </summary>
         public void Add(CALVATIA.DSP.IDBHandler db, int providerNo)
@@ -39,7 +40,7 @@ namespace CALVATIA.DICOMApp
             if (this._servers == null) return;
 
             var provider = db.FindProvider(providerNo);
-            if (provider == null) return;
+            if (provider == null || provider.Connector.HasValue) return;
 
             var server = new Server(provider.No, provider.Port, DICOMApiHandlerCreator.Creator);
             this._servers.Add(server);
@@ -80,7 +81,8 @@ namespace CALVATIA.DICOMApp
             _servers = new List<Server>();
             Model model = new Model();
 
-            var providers = model.AllProviders(new OrderBy[0]);
+            // Only the local providers: a connector's provider is served by that connector.
+            var providers = model.AllProviders(null, new OrderBy[0]);
             foreach (var provider in providers)
             {
                 var server = new Server(provider.No, provider.Port, DICOMApiHandlerCreator.Creator);
