@@ -45,11 +45,8 @@ namespace CALVATIA.IO
                     case ushort v: this.Write(v); break;
                     case int v: this.Write(v); break;
                     case uint v: this.Write(v); break;
-                    case long v: this.Write(v); break;
-                    case ulong v: this.Write(v); break;
                     case float v: this.Write(v); break;
                     case double v: this.Write(v); break;
-                    case byte v: this.Write(v); break;
                     default: throw new NotSupportedException(typeof(T).Name);
                 }
             }

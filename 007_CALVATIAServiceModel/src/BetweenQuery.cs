@@ -16,7 +16,7 @@ namespace CALVATIA.ServiceModel
         /// <summary>
         /// The DbType follows the CLR type of the first value.
         /// </summary>
-        public BetweenQuery(string fieldName, object value1, object value2) : this(fieldName, value1, value2, value1 == null ? DbType.String : value1.GetType().ToDbType()) { }
+        public BetweenQuery(string fieldName, object value1, object value2) : this(fieldName, value1, value2, value1.GetType().ToDbType()) { }
 
         public BetweenQuery(string fieldName, object value1, object value2, DbType dbType, bool isNot = false) : base(fieldName)
         {

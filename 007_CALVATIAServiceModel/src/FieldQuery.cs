@@ -20,7 +20,7 @@ namespace CALVATIA.ServiceModel
         /// <summary>
         /// The DbType follows the CLR type of the value.
         /// </summary>
-        public FieldQuery(string fieldName, SqlOperator sqlOperator, object value) : this(fieldName, sqlOperator, value, value == null ? DbType.String : value.GetType().ToDbType()) { }
+        public FieldQuery(string fieldName, SqlOperator sqlOperator, object value) : this(fieldName, sqlOperator, value, value.GetType().ToDbType()) { }
 
         public FieldQuery(string fieldName, SqlOperator sqlOperator, object value, DbType dbType, int number) : base(fieldName, sqlOperator)
         {

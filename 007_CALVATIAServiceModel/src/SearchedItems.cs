@@ -15,7 +15,7 @@ namespace CALVATIA.ServiceModel
             RequestedAt = DateTime.UtcNow;
         }
 
-        public SearchedItems(T[] items, long count, int offset) : this(items, count, offset, items == null ? 0 : items.Length) { }
+        public SearchedItems(T[] items, long count, int offset) : this(items, count, offset, items.Length) { }
 
         /// <summary>
         /// This constructor leaves RequestedAt at its default value instead of the current UTC

@@ -12,7 +12,6 @@ namespace CALVATIA.ServiceModel
         /// </summary>
         public static DbType ToDbType(this Type type)
         {
-            if (type == null) { return DbType.Object; }
             type = Nullable.GetUnderlyingType(type) ?? type;
             if (type.IsEnum) { type = Enum.GetUnderlyingType(type); }
 
@@ -38,7 +37,6 @@ namespace CALVATIA.ServiceModel
         /// </summary>
         public static Type GetIUniqueEntityGenericArgument(this Type type)
         {
-            if (type == null) { return null; }
             foreach (Type entityInterface in type.GetInterfaces())
             {
                 if (entityInterface.IsGenericType && entityInterface.GetGenericTypeDefinition() == typeof(IUniqueEntity<>))

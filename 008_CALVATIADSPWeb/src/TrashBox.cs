@@ -40,8 +40,7 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
 
-                // The key is parsed as int here. Series and Instances parse the same kind of key
-                // as long.
+                // The key is parsed as long, as Series and Instances parse the same kind of key.
                 long sopInstanceUidKey;
                 if (long.TryParse(deco[1], out sopInstanceUidKey))
                 {

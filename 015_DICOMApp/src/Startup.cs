@@ -205,7 +205,7 @@ namespace DICOMApp
 
                 using (SHA512 sHA = SHA512.Create())
                 {
-                    if (password != null && password.Value == BitConverter.ToString(sHA.ComputeHash(Encoding.UTF8.GetBytes(apiCredential.Password))))
+                    if (password.Value == BitConverter.ToString(sHA.ComputeHash(Encoding.UTF8.GetBytes(apiCredential.Password))))
                     {
                         return true;
                     }

@@ -394,46 +394,24 @@ namespace CALVATIA.DICOMApp
 
         public AuthConfig FindAuthConfig()
         {
-            using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StatusModel model = new StatusModel(connection, null))
-            {
-                string json = this.FindStatus(model).AuthConfig;
-                return string.IsNullOrEmpty(json) ? new AuthConfig() : JsonConvert.DeserializeObject<AuthConfig>(json);
-            }
+            string json = this.FindDataStatus().AuthConfig;
+            return string.IsNullOrEmpty(json) ? new AuthConfig() : JsonConvert.DeserializeObject<AuthConfig>(json);
         }
 
         public bool UpdateAuthConfig(AuthConfig config)
         {
-            using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StatusModel model = new StatusModel(connection, null))
-            {
-                Status status = this.FindStatus(model);
-                status.AuthConfig = JsonConvert.SerializeObject(config);
-                status.UpdatedAt = DateTime.UtcNow;
-                return model.Update(status);
-            }
+            return this.UpdateDataStatus(s => s.AuthConfig = JsonConvert.SerializeObject(config));
         }
 
         public PasswordConfig FindPasswordConfig()
         {
-            using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StatusModel model = new StatusModel(connection, null))
-            {
-                string json = this.FindStatus(model).PasswordConfig;
-                return string.IsNullOrEmpty(json) ? new PasswordConfig() : JsonConvert.DeserializeObject<PasswordConfig>(json);
-            }
+            string json = this.FindDataStatus().PasswordConfig;
+            return string.IsNullOrEmpty(json) ? new PasswordConfig() : JsonConvert.DeserializeObject<PasswordConfig>(json);
         }
 
         public bool UpdatePasswordConfig(PasswordConfig config)
         {
-            using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
-            using (StatusModel model = new StatusModel(connection, null))
-            {
-                Status status = this.FindStatus(model);
-                status.PasswordConfig = JsonConvert.SerializeObject(config);
-                status.UpdatedAt = DateTime.UtcNow;
-                return model.Update(status);
-            }
+            return this.UpdateDataStatus(s => s.PasswordConfig = JsonConvert.SerializeObject(config));
         }
 
         /// <summary>

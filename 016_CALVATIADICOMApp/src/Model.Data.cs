@@ -52,8 +52,6 @@ namespace CALVATIA.DICOMApp
         /// </summary>
         private static readonly DateTime TrashActive = new DateTime(1800, 1, 1);
 
-        private const string ExplicitVRLittleEndian = "1.2.840.10008.1.2.1";
-
         #endregion
 
         #region Methods - Jobs
@@ -179,7 +177,7 @@ namespace CALVATIA.DICOMApp
         /// </summary>
         private string RewriteFile(string file, string folder, Action<ElementSet, string, string> edit)
         {
-            string specificCharacterSet = String.Join(@"\", GetDefaultSpecificCharacterSets() ?? new string[0]);
+            string specificCharacterSet = String.Join(@"\", GetDefaultSpecificCharacterSets());
             if (specificCharacterSet.Length == 0)
             {
                 specificCharacterSet = "ISO 2022 IR 6";
@@ -216,7 +214,7 @@ namespace CALVATIA.DICOMApp
                 {
                     if (dataSet.Remove(group, 0))
                     {
-                        dataSet.Add(new ElementCreator(group, 0, group == 0x0002 ? ExplicitVRLittleEndian : transferSyntaxUID).Create(dataSet.GetGroupLength(group)));
+                        dataSet.Add(new ElementCreator(group, 0, group == 0x0002 ? TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN : transferSyntaxUID).Create(dataSet.GetGroupLength(group)));
                     }
                 }
                 Directory.CreateDirectory(folder);
@@ -278,7 +276,7 @@ namespace CALVATIA.DICOMApp
                 }
                 if (!string.IsNullOrEmpty(sourceAE))
                 {
-                    Put(dataSet, new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, ExplicitVRLittleEndian).Create(new ApplicationEntity(sourceAE)));
+                    Put(dataSet, new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN).Create(new ApplicationEntity(sourceAE)));
                 }
             });
         }
@@ -288,7 +286,7 @@ namespace CALVATIA.DICOMApp
         /// </summary>
         private static void PutInstance(ElementSet dataSet, string ts, string charset, Instance instance)
         {
-            Put(dataSet, new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, ExplicitVRLittleEndian).Create(new UID(instance.SOPInstanceUID)));
+            Put(dataSet, new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN).Create(new UID(instance.SOPInstanceUID)));
             Put(dataSet, new ElementCreator(Tag.SOP_INSTANCE_UID, ts).Create(new UID(instance.SOPInstanceUID)));
             Put(dataSet, new ElementCreator(Tag.STUDY_INSTANCE_UID, ts).Create(new UID(instance.StudyInstanceUID)));
             Put(dataSet, new ElementCreator(Tag.SERIES_INSTANCE_UID, ts).Create(new UID(instance.SeriesInstanceUID)));
@@ -478,7 +476,7 @@ namespace CALVATIA.DICOMApp
                 {
                     if (string.IsNullOrEmpty(instance.SpecificCharacterSet))
                     {
-                        instance.SpecificCharacterSet = String.Join(@"\", GetDefaultSpecificCharacterSets() ?? new string[0]);
+                        instance.SpecificCharacterSet = String.Join(@"\", GetDefaultSpecificCharacterSets());
                     }
                     byte[] bytes = new DICOMColorCreator("1.2.392.200224.1.2000", "2.0").Create(instance, new[] { file.LocalFileName }, (total, index, ex) => { });
                     Directory.CreateDirectory(folder);
@@ -1017,7 +1015,7 @@ namespace CALVATIA.DICOMApp
             DateTime day;
             if (!string.IsNullOrEmpty(startDate))
             {
-                if (!DateTime.TryParseExact(startDate, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day))
+                if (!TryParseDate(startDate, out day))
                 {
                     return null;
                 }
@@ -1025,7 +1023,7 @@ namespace CALVATIA.DICOMApp
             }
             if (!string.IsNullOrEmpty(endDate))
             {
-                if (!DateTime.TryParseExact(endDate, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day))
+                if (!TryParseDate(endDate, out day))
                 {
                     return null;
                 }

@@ -687,7 +687,7 @@ namespace CALVATIA.DICOMApp
         /// </summary>
         private StudyModel TeleradiologyStudyModel(IDbConnection connection)
         {
-            return new StudyModel(connection, null, this.WebHandler?.SignedId ?? "");
+            return new StudyModel(connection, null, this.SignedAccountId);
         }
 
         public TeleradiologyStudy[] AllTeleradiologyStudies(params OrderBy[] orderBys)

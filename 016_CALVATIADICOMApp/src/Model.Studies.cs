@@ -183,8 +183,8 @@ namespace CALVATIA.DICOMApp
         }
 
         /// <summary>
-        /// A zone that Culture.TimeZone names converts by its offset; any other (DICOMApp keeps
-        /// none, see GetTimeZone) by the server's own zone.
+        /// A zone that Culture.TimeZone names converts by its offset; any other (or none) by the
+        /// server's own zone.
         /// </summary>
         public System.DateTime ToLocalDateTime(System.DateTime utc, string timeZone)
         {
@@ -218,12 +218,12 @@ namespace CALVATIA.DICOMApp
         }
 
         /// <summary>
-        /// DICOMApp keeps no time zone setting: the server's own clock is the local time, which
-        /// QueryCreator uses for an empty zone.
+        /// The site's time zone from the Status row; empty when none is set, which QueryCreator
+        /// takes as the server's own clock.
         /// </summary>
         public string GetTimeZone()
         {
-            return "";
+            return this.FindDataStatus().TimeZone ?? "";
         }
 
         #region Favorites

@@ -1675,7 +1675,7 @@ namespace CALVATIA.DICOMApp
                 return null;
             }
             ElementSet dataSet = new ElementSet();
-            string specificCharacterSet = String.Join(@"\", this.GetDefaultSpecificCharacterSets() ?? new string[0]);
+            string specificCharacterSet = String.Join(@"\", this.GetDefaultSpecificCharacterSets());
             if (specificCharacterSet == null || specificCharacterSet.Length == 0)
             {
                 specificCharacterSet = "ISO 2022 IR 6";

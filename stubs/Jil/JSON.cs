@@ -1,6 +1,7 @@
 // Stand-in for Jil's static JSON class (Jil JSON library): Serialize, Deserialize and DeserializeDynamic
 // as the project calls them, handing on to Newtonsoft.Json. Enums are written by name, members marked
-// [IgnoreDataMember] are left out, and dates follow Options.DateFormat.
+// [IgnoreDataMember] are left out, and dates follow Options.DateFormat ("\/Date(milliseconds since
+// 1970-01-01)\/" without options).
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -14,7 +15,7 @@ namespace Jil
         {
             var settings = new JsonSerializerSettings
             {
-                DateFormatHandling = (options ?? Options.Default).DateFormat == DateTimeFormat.ISO8601
+                DateFormatHandling = options?.DateFormat == DateTimeFormat.ISO8601
                     ? DateFormatHandling.IsoDateFormat
                     : DateFormatHandling.MicrosoftDateFormat,
             };
@@ -37,23 +38,23 @@ namespace Jil
             output.Flush();
         }
 
-        public static T Deserialize<T>(string text, Options options = null)
+        public static T Deserialize<T>(string text)
         {
             using (var reader = new StringReader(text))
-                return Deserialize<T>(reader, options);
+                return Deserialize<T>(reader);
         }
 
-        public static T Deserialize<T>(TextReader reader, Options options = null)
+        public static T Deserialize<T>(TextReader reader)
         {
             using (var json = new JsonTextReader(reader) { CloseInput = false })
-                return CreateSerializer(options).Deserialize<T>(json);
+                return CreateSerializer(null).Deserialize<T>(json);
         }
 
         /// <summary>
         /// Parses any JSON into a dynamic object: arrays can be iterated and object members read by
         /// name. Date strings stay strings.
         /// </summary>
-        public static dynamic DeserializeDynamic(string text, Options options = null)
+        public static dynamic DeserializeDynamic(string text)
         {
             using (var json = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None })
                 return JToken.ReadFrom(json);

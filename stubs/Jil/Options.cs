@@ -5,18 +5,15 @@ namespace Jil
     /// <summary>How DateTime values are written.</summary>
     public enum DateTimeFormat
     {
-        /// <summary>"\/Date(milliseconds since 1970-01-01)\/", the default.</summary>
-        NewtonsoftStyleMillisecondsSinceUnixEpoch,
         /// <summary>ISO 8601 text, e.g. "2020-01-02T03:04:05Z".</summary>
         ISO8601
     }
 
     public class Options
     {
-        public static readonly Options Default = new Options();
         public static readonly Options ISO8601 = new Options(dateFormat: DateTimeFormat.ISO8601);
 
-        public Options(DateTimeFormat dateFormat = DateTimeFormat.NewtonsoftStyleMillisecondsSinceUnixEpoch)
+        public Options(DateTimeFormat dateFormat)
         {
             DateFormat = dateFormat;
         }

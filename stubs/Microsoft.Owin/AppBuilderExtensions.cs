@@ -24,8 +24,6 @@ namespace Owin
         /// </summary>
         public static IAppBuilder Map(this IAppBuilder app, string pathMatch, Action<IAppBuilder> configuration)
         {
-            if (string.IsNullOrEmpty(pathMatch) || pathMatch[0] != '/' || pathMatch.EndsWith("/"))
-                throw new ArgumentException("The path must start with '/' and not end with '/'.", nameof(pathMatch));
             var branchBuilder = app.New();
             configuration(branchBuilder);
             var branch = (AppFunc)branchBuilder.Build(typeof(AppFunc));

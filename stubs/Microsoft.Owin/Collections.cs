@@ -55,7 +55,7 @@ namespace Microsoft.Owin
         public IList<string> GetValues(string key)
         {
             List<string> values;
-            return key != null && _values.TryGetValue(key, out values) ? values : null;
+            return _values.TryGetValue(key, out values) ? values : null;
         }
 
         public IEnumerator<KeyValuePair<string, string[]>> GetEnumerator()
@@ -72,7 +72,7 @@ namespace Microsoft.Owin
         public static ReadableStringCollection ParseUrlEncoded(string text)
         {
             var values = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-            foreach (var pair in (text ?? "").TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int eq = pair.IndexOf('=');
                 string name = Decode(eq < 0 ? pair : pair.Substring(0, eq));

@@ -9,18 +9,12 @@ namespace Microsoft.Owin
         public const string RequestPathBase = "owin.RequestPathBase";
         public const string RequestPath = "owin.RequestPath";
         public const string RequestQueryString = "owin.RequestQueryString";
-        public const string RequestProtocol = "owin.RequestProtocol";
         public const string RequestHeaders = "owin.RequestHeaders";
         public const string RequestBody = "owin.RequestBody";
         public const string ResponseStatusCode = "owin.ResponseStatusCode";
         public const string ResponseHeaders = "owin.ResponseHeaders";
         public const string ResponseBody = "owin.ResponseBody";
-        public const string CallCancelled = "owin.CallCancelled";
-        public const string Version = "owin.Version";
         public const string RemoteIpAddress = "server.RemoteIpAddress";
-        public const string RemotePort = "server.RemotePort";
-        public const string LocalIpAddress = "server.LocalIpAddress";
-        public const string LocalPort = "server.LocalPort";
         public const string User = "server.User";
         // Kept by the stand-ins themselves.
         public const string FormCollection = "Microsoft.Owin.Form#collection";

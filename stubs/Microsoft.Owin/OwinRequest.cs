@@ -71,7 +71,7 @@ namespace Microsoft.Owin
 
             string text = "";
             var body = Body;
-            if (body != null && IsFormUrlEncoded)
+            if (IsFormUrlEncoded)
             {
                 var reader = new StreamReader(body, Encoding.UTF8, false, 4096, true);
                 text = await reader.ReadToEndAsync().ConfigureAwait(false);

@@ -9,9 +9,5 @@ namespace Microsoft.Owin
         }
 
         public string Value { get; }
-
-        public bool HasValue => !string.IsNullOrEmpty(Value);
-
-        public override string ToString() => Value ?? "";
     }
 }

@@ -12,28 +12,17 @@ namespace System.Windows.Media.Imaging
 {
     public abstract class BitmapEncoder
     {
-        private IList<BitmapFrame> _frames = new List<BitmapFrame>();
-
         internal BitmapEncoder()
         {
         }
 
-        public IList<BitmapFrame> Frames
-        {
-            get { return _frames; }
-            set { _frames = value ?? throw new ArgumentNullException(nameof(value)); }
-        }
+        public IList<BitmapFrame> Frames { get; } = new List<BitmapFrame>();
 
         /// <summary>
         /// Writes the first frame to the stream. JPEG and PNG hold one image each.
         /// </summary>
         public virtual void Save(Stream stream)
         {
-            if (stream == null)
-                throw new ArgumentNullException(nameof(stream));
-            if (Frames.Count == 0)
-                throw new InvalidOperationException("The encoder has no frames to save.");
-
             using (var bitmap = ToBitmap(Frames[0]))
             {
                 Save(bitmap, stream);
@@ -46,7 +35,7 @@ namespace System.Windows.Media.Imaging
         {
             var width = source.PixelWidth;
             var height = source.PixelHeight;
-            var gray = source.Format == PixelFormats.Gray8;
+            var gray = source.Format.IsGray;
             var bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
@@ -85,22 +74,10 @@ namespace System.Windows.Media.Imaging
 
     public sealed class JpegBitmapEncoder : BitmapEncoder
     {
-        private int _qualityLevel = 75;
-
         /// <summary>
         /// JPEG quality from 1 (smallest) to 100 (best); 75 unless set.
         /// </summary>
-        public int QualityLevel
-        {
-            get { return _qualityLevel; }
-            set
-            {
-                if (value < 1 || value > 100)
-                    throw new ArgumentOutOfRangeException(nameof(value));
-
-                _qualityLevel = value;
-            }
-        }
+        public int QualityLevel { get; set; } = 75;
 
         internal override void Save(Bitmap bitmap, Stream stream)
         {

@@ -26,40 +26,21 @@ namespace System.Windows.Media.Imaging
 
         internal int Stride { get; }
 
-        internal bool IsFrozen { get; private set; }
-
         /// <summary>
-        /// Makes a bitmap from a pixel array of the given format; rows are stride bytes apart. The
-        /// pixels are copied, as WPF does. Only byte arrays are taken.
+        /// Makes a bitmap from a byte array of pixels in the given format; rows are stride bytes
+        /// apart. The array is kept, not copied: the project makes a new one for each bitmap.
         /// </summary>
         public static BitmapSource Create(int pixelWidth, int pixelHeight, double dpiX, double dpiY, PixelFormat pixelFormat, BitmapPalette palette, Array pixels, int stride)
         {
-            if (pixels == null)
-                throw new ArgumentNullException(nameof(pixels));
-            if (pixelWidth <= 0 || pixelHeight <= 0)
-                throw new ArgumentOutOfRangeException(pixelWidth <= 0 ? nameof(pixelWidth) : nameof(pixelHeight));
-            if (pixelFormat != PixelFormats.Gray8 && pixelFormat != PixelFormats.Bgr24)
-                throw new NotSupportedException(pixelFormat.ToString());
-
-            var bytes = pixels as byte[];
-            if (bytes == null)
-                throw new NotSupportedException(pixels.GetType().Name);
-            if (stride < (pixelWidth * pixelFormat.BitsPerPixel + 7) / 8 || (long)stride * pixelHeight > bytes.Length)
-                throw new ArgumentException("stride");
-
-            var copy = new byte[stride * pixelHeight];
-            Buffer.BlockCopy(bytes, 0, copy, 0, copy.Length);
-
-            return new CreatedBitmap(pixelWidth, pixelHeight, pixelFormat, copy, stride);
+            return new CreatedBitmap(pixelWidth, pixelHeight, pixelFormat, (byte[])pixels, stride);
         }
 
         /// <summary>
         /// Marks the bitmap read-only so that other threads may use it. The stand-in never changes a
-        /// bitmap after it is made, so nothing else is needed.
+        /// bitmap after it is made, so nothing is needed.
         /// </summary>
         public void Freeze()
         {
-            IsFrozen = true;
         }
 
         private sealed class CreatedBitmap : BitmapSource
@@ -93,9 +74,6 @@ namespace System.Windows.Media.Imaging
         /// </summary>
         public static BitmapFrame Create(BitmapSource source)
         {
-            if (source == null)
-                throw new ArgumentNullException(nameof(source));
-
             return new SourceFrame(source);
         }
 

@@ -2,37 +2,23 @@
 // two formats CALVATIA.DICOM3.Imaging creates bitmaps in.
 namespace System.Windows.Media
 {
-    public struct PixelFormat : IEquatable<PixelFormat>
+    public struct PixelFormat
     {
-        internal PixelFormat(string name, int bitsPerPixel)
+        internal PixelFormat(bool gray)
         {
-            Name = name;
-            BitsPerPixel = bitsPerPixel;
+            IsGray = gray;
         }
 
-        internal string Name { get; }
-
-        public int BitsPerPixel { get; }
-
-        public bool Equals(PixelFormat other) => Name == other.Name;
-
-        public override bool Equals(object obj) => obj is PixelFormat other && Equals(other);
-
-        public override int GetHashCode() => Name == null ? 0 : Name.GetHashCode();
-
-        public static bool operator ==(PixelFormat left, PixelFormat right) => left.Equals(right);
-
-        public static bool operator !=(PixelFormat left, PixelFormat right) => !left.Equals(right);
-
-        public override string ToString() => Name;
+        /// <summary>One byte of gray per pixel; otherwise three bytes in the order blue, green, red.</summary>
+        internal bool IsGray { get; }
     }
 
     public static class PixelFormats
     {
         /// <summary>One byte of gray per pixel.</summary>
-        public static PixelFormat Gray8 => new PixelFormat("Gray8", 8);
+        public static PixelFormat Gray8 => new PixelFormat(true);
 
         /// <summary>Three bytes per pixel in the order blue, green, red.</summary>
-        public static PixelFormat Bgr24 => new PixelFormat("Bgr24", 24);
+        public static PixelFormat Bgr24 => new PixelFormat(false);
     }
 }

@@ -8,36 +8,25 @@ using Newtonsoft.Json;
 
 namespace Microsoft.Practices.EnterpriseLibrary.SemanticLogging.Formatters
 {
+    /// <summary>The project asks for indented JSON only.</summary>
     public enum EventTextFormatting
     {
-        None,
         Indented,
     }
 
-    public interface IEventTextFormatter
+    public class JsonEventTextFormatter
     {
-        /// <param name="first">True when the event starts a file, so no separator goes before it.</param>
-        void WriteEvent(EventWrittenEventArgs eventData, DateTime timestamp, TextWriter writer, bool first);
-    }
-
-    public class JsonEventTextFormatter : IEventTextFormatter
-    {
-        public JsonEventTextFormatter() : this(EventTextFormatting.None) { }
-
         public JsonEventTextFormatter(EventTextFormatting formatting)
         {
-            Formatting = formatting;
         }
 
-        public EventTextFormatting Formatting { get; }
-
+        /// <param name="first">True when the event starts a file, so no separator goes before it.</param>
         public void WriteEvent(EventWrittenEventArgs eventData, DateTime timestamp, TextWriter writer, bool first)
         {
             if (!first) writer.Write(",");
             writer.WriteLine();
-            using (var json = new JsonTextWriter(writer) { CloseOutput = false })
+            using (var json = new JsonTextWriter(writer) { CloseOutput = false, Formatting = Newtonsoft.Json.Formatting.Indented })
             {
-                json.Formatting = Formatting == EventTextFormatting.Indented ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None;
                 json.WriteStartObject();
                 json.WritePropertyName("ProviderName");
                 json.WriteValue(eventData.EventSource?.Name);

@@ -17,14 +17,6 @@ namespace System.Data.SqlServerCe
         private SqlCeConnection _connection;
         private SqlCeTransaction _transaction;
 
-        public SqlCeCommand() { }
-
-        public SqlCeCommand(string commandText, SqlCeConnection connection)
-        {
-            CommandText = commandText;
-            _connection = connection;
-        }
-
         public override string CommandText { get; set; } = "";
         public override int CommandTimeout { get; set; } = 30;
         public override CommandType CommandType { get; set; } = CommandType.Text;
@@ -103,9 +95,6 @@ namespace System.Data.SqlServerCe
 
         private List<TranslatedStatement> Statements()
         {
-            if (CommandType != CommandType.Text) throw new NotSupportedException("CommandType " + CommandType);
-            if (_connection == null) throw new InvalidOperationException("The command has no connection.");
-            if (_connection.State != ConnectionState.Open) throw new InvalidOperationException("The connection is not open.");
             return SqlCeDialect.Translate(CommandText);
         }
 
@@ -148,7 +137,7 @@ namespace System.Data.SqlServerCe
             }
         }
 
-        /// <summary>The declared type of the column each MAX/MIN/SUM result column reads.</summary>
+        /// <summary>The declared type of the column each MAX/SUM result column reads.</summary>
         private string[] AggregateTypes(TranslatedStatement statement)
         {
             var types = new string[statement.AggregateSources.Count];
@@ -173,12 +162,11 @@ namespace System.Data.SqlServerCe
         {
             object value = parameter.Value;
             if (value == null || value is DBNull) return DBNull.Value;
-            bool dateType = parameter.DbType == DbType.DateTime || parameter.DbType == DbType.DateTime2 || parameter.DbType == DbType.Date;
             if (value is DateTime)
             {
                 return ((DateTime)value).ToString(DateTimeFormat, CultureInfo.InvariantCulture);
             }
-            if (dateType && value is string)
+            if (parameter.DbType == DbType.DateTime && value is string)
             {
                 DateTime parsed;
                 if (DateTime.TryParse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed))

@@ -3,7 +3,6 @@
 // through Mono.Data.Sqlite. The other SQL Server Compact keys (Max Database Size, ...) have no
 // meaning for SQLite and are left out.
 using System.Data.Common;
-using System.IO;
 using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
@@ -12,8 +11,6 @@ namespace System.Data.SqlServerCe
     {
         private string _connectionString = "";
         private SqliteConnection _inner;
-
-        public SqlCeConnection() { }
 
         public SqlCeConnection(string connectionString)
         {
@@ -29,9 +26,7 @@ namespace System.Data.SqlServerCe
             get { return _connectionString; }
             set
             {
-                if (_inner != null && _inner.State != ConnectionState.Closed)
-                    throw new InvalidOperationException("The connection string cannot be changed while the connection is open.");
-                _connectionString = value ?? "";
+                _connectionString = value;
                 _inner?.Dispose();
                 _inner = null;
                 _dataSource = GetDataSource(_connectionString);
@@ -51,9 +46,6 @@ namespace System.Data.SqlServerCe
         /// <summary>The file must exist (made by SqlCeEngine.CreateDatabase), as with SQL Server Compact.</summary>
         public override void Open()
         {
-            if (State == ConnectionState.Open) throw new InvalidOperationException("The connection is already open.");
-            if (string.IsNullOrEmpty(DataSource) || !File.Exists(DataSource))
-                throw new SqlCeException("The database file cannot be found: " + DataSource);
             if (_inner == null)
             {
                 var builder = new SqliteConnectionStringBuilder { DataSource = DataSource, FailIfMissing = true };
@@ -79,8 +71,6 @@ namespace System.Data.SqlServerCe
         /// </summary>
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
-            if (State != ConnectionState.Open) throw new InvalidOperationException("The connection is not open.");
-            if (Transaction != null) throw new InvalidOperationException("A transaction is already running on this connection.");
             var level = isolationLevel == IsolationLevel.ReadCommitted ? IsolationLevel.ReadCommitted : IsolationLevel.Serializable;
             Transaction = new SqlCeTransaction(this, _inner.BeginTransaction(level), isolationLevel == IsolationLevel.Unspecified ? IsolationLevel.ReadCommitted : isolationLevel);
             return Transaction;

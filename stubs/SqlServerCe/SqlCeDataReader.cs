@@ -1,9 +1,9 @@
 // Stand-in for System.Data.SqlServerCe.SqlCeDataReader of SQL Server Compact: reads a SQLite
 // result and hands values back in the CLR types SQL Server Compact gives for the declared column
 // types (int -> Int32, bigint -> Int64, bit -> Boolean, datetime -> DateTime, float -> Double,
-// uniqueidentifier -> Guid, n/varchar -> String). A result column without a declared type (an
+// uniqueidentifier -> Guid, nvarchar/ntext -> String). A result column without a declared type (an
 // expression such as COUNT(*) or CASE ... THEN 1) that holds a whole number in Int32's range is
-// an Int32, as SQL Server types integer expressions; MAX/MIN/SUM of a column keep that column's
+// an Int32, as SQL Server types integer expressions; MAX/SUM of a column keep that column's
 // type.
 using System.Collections;
 using System.Data.Common;
@@ -14,11 +14,6 @@ namespace System.Data.SqlServerCe
 {
     public sealed class SqlCeDataReader : DbDataReader
     {
-        private static readonly string[] DateTimeFormats =
-        {
-            SqlCeCommand.DateTimeFormat, "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd"
-        };
-
         private readonly SqliteDataReader _inner;
         private readonly SqliteCommand _command;
         private readonly SqlCeConnection _closeConnection;
@@ -49,14 +44,11 @@ namespace System.Data.SqlServerCe
             // An IDENTITY int column is declared INTEGER PRIMARY KEY here.
             if (name == "int" || name == "integer") return typeof(int);
             if (name == "bigint") return typeof(long);
-            if (name == "smallint") return typeof(short);
-            if (name == "tinyint") return typeof(byte);
             if (name == "bit") return typeof(bool);
-            if (name == "datetime" || name == "date") return typeof(DateTime);
+            if (name == "datetime") return typeof(DateTime);
             if (name == "float") return typeof(double);
-            if (name == "real") return typeof(float);
             if (name == "uniqueidentifier") return typeof(Guid);
-            if (name == "nvarchar" || name == "nchar" || name == "varchar" || name == "char" || name == "ntext" || name == "text") return typeof(string);
+            if (name == "nvarchar" || name == "ntext") return typeof(string);
             return null;
         }
 
@@ -74,7 +66,7 @@ namespace System.Data.SqlServerCe
             if (type.IsInstanceOfType(value)) return value;
             if (type == typeof(DateTime))
             {
-                return DateTime.ParseExact(Convert.ToString(value, CultureInfo.InvariantCulture), DateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                return DateTime.ParseExact(Convert.ToString(value, CultureInfo.InvariantCulture), SqlCeCommand.DateTimeFormat, CultureInfo.InvariantCulture);
             }
             if (type == typeof(bool))
             {
@@ -138,7 +130,7 @@ namespace System.Data.SqlServerCe
             if (type.IsInstanceOfType(value)) return value;
             // A date/time from an expression without a declared type comes back as its text.
             if (type == typeof(DateTime) && value is string)
-                return DateTime.ParseExact((string)value, DateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                return DateTime.ParseExact((string)value, SqlCeCommand.DateTimeFormat, CultureInfo.InvariantCulture);
             if (type == typeof(string) || value is string || value is Guid || value is DateTime || value is byte[])
                 throw new InvalidCastException("Column " + GetName(ordinal) + " holds " + value.GetType().Name + ", not " + type.Name + ".");
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);

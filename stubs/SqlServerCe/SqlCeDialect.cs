@@ -42,7 +42,7 @@ namespace System.Data.SqlServerCe
         /// <summary>SQLite text of GETDATE(): local time as yyyy-MM-dd HH:mm:ss.fff.</summary>
         private const string Now = "strftime('%Y-%m-%d %H:%M:%f','now','localtime')";
 
-        private static readonly string[] TextTypes = { "nvarchar", "nchar", "varchar", "char", "ntext", "text" };
+        private static readonly string[] TextTypes = { "nvarchar", "ntext" };
 
         public static List<TranslatedStatement> Translate(string sql)
         {
@@ -69,11 +69,6 @@ namespace System.Data.SqlServerCe
                 {
                     while (i < sql.Length && char.IsWhiteSpace(sql[i])) i++;
                     tokens.Add(new Token(TokenKind.Space, sql.Substring(start, i - start)));
-                }
-                else if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-')
-                {
-                    while (i < sql.Length && sql[i] != '\n') i++;
-                    tokens.Add(new Token(TokenKind.Space, " "));
                 }
                 else if (c == '\'')
                 {
@@ -219,15 +214,6 @@ namespace System.Data.SqlServerCe
                 yield break;
             }
 
-            // DBCC CHECKIDENT ('t', RESEED, n): the next generated value is n + 1.
-            if (words.Count >= 8 && words[0].IsWord("DBCC") && words[1].IsWord("CHECKIDENT") && words[2].IsSymbol("(")
-                && words[4].IsSymbol(",") && words[5].IsWord("RESEED") && words[6].IsSymbol(","))
-            {
-                string table = words[3].Kind == TokenKind.Literal ? words[3].Text.Substring(1, words[3].Text.Length - 2).Replace("''", "'") : words[3].Name;
-                foreach (var s in Reseed(table, long.Parse(words[7].Text, CultureInfo.InvariantCulture))) yield return s;
-                yield break;
-            }
-
             // ALTER TABLE t ALTER COLUMN c IDENTITY (seed, step): the next generated value is seed.
             if (words.Count >= 11 && words[0].IsWord("ALTER") && words[1].IsWord("TABLE") && words[3].IsWord("ALTER")
                 && words[4].IsWord("COLUMN") && words[6].IsWord("IDENTITY") && words[7].IsSymbol("("))
@@ -236,19 +222,18 @@ namespace System.Data.SqlServerCe
                 yield break;
             }
 
-            var extra = new List<TranslatedStatement>();
             if (words.Count >= 2 && words[0].IsWord("CREATE") && words[1].IsWord("TABLE"))
             {
-                tokens = CreateTable(tokens, extra);
+                tokens = CreateTable(tokens);
             }
-            else if (words.Count >= 5 && words[0].IsWord("ALTER") && words[1].IsWord("TABLE") && words[3].IsWord("ADD") && !words[4].IsWord("COLUMN") && !words[4].IsWord("CONSTRAINT"))
+            else if (words.Count >= 5 && words[0].IsWord("ALTER") && words[1].IsWord("TABLE") && words[3].IsWord("ADD"))
             {
                 tokens = AddColumn(tokens);
             }
-            else if (words.Count >= 2 && words[0].IsWord("CREATE") && (words[1].IsWord("INDEX") || words[1].IsWord("UNIQUE") || words[1].IsWord("NONCLUSTERED") || words[1].IsWord("CLUSTERED")))
+            else if (words.Count >= 2 && words[0].IsWord("CREATE") && (words[1].IsWord("UNIQUE") || words[1].IsWord("NONCLUSTERED")))
             {
                 // SQLite has no clustered indexes.
-                tokens = tokens.Where(t => !t.IsWord("NONCLUSTERED") && !t.IsWord("CLUSTERED")).ToList();
+                tokens = tokens.Where(t => !t.IsWord("NONCLUSTERED")).ToList();
             }
             else if (words.Count == 5 && words[0].IsWord("DROP") && words[1].IsWord("INDEX") && words[3].IsSymbol("."))
             {
@@ -272,7 +257,6 @@ namespace System.Data.SqlServerCe
             }
             statement.AggregateSources = AggregateSources(Significant(tokens));
             yield return statement;
-            foreach (var s in extra) yield return s;
         }
 
         private static IEnumerable<TranslatedStatement> Reseed(string table, long last)
@@ -294,12 +278,10 @@ namespace System.Data.SqlServerCe
         /// Server Compact does, and an IDENTITY column becomes an AUTOINCREMENT primary key (the
         /// separate PRIMARY KEY constraint on it is then left out).
         /// </summary>
-        private static List<Token> CreateTable(List<Token> tokens, List<TranslatedStatement> extra)
+        private static List<Token> CreateTable(List<Token> tokens)
         {
             int open = tokens.FindIndex(t => t.IsSymbol("("));
-            if (open < 0) return tokens;
             int close = Matching(tokens, open);
-            string table = tokens[Previous(tokens, open)].Name;
 
             var items = new List<List<Token>>();
             var item = new List<Token>();
@@ -326,19 +308,15 @@ namespace System.Data.SqlServerCe
             {
                 var first = it.FirstOrDefault(t => t.Kind != TokenKind.Space);
                 if (first == null) continue;
-                if (first.IsWord("CONSTRAINT") || first.IsWord("PRIMARY") || first.IsWord("UNIQUE") || first.IsWord("FOREIGN") || first.IsWord("CHECK"))
+                if (first.IsWord("CONSTRAINT"))
                 {
-                    constraints.Add(it.Where(t => !t.IsWord("NONCLUSTERED") && !t.IsWord("CLUSTERED")).ToList());
+                    constraints.Add(it);
                     continue;
                 }
                 string name;
-                long seed;
-                columns.Add(ColumnDefinition(it, out name, out seed));
-                if (seed > 0)
-                {
-                    identity = name;
-                    if (seed != 1) extra.AddRange(Reseed(table, seed - 1));
-                }
+                bool isIdentity;
+                columns.Add(ColumnDefinition(it, out name, out isIdentity));
+                if (isIdentity) identity = name;
             }
 
             if (identity != null)
@@ -349,8 +327,7 @@ namespace System.Data.SqlServerCe
                     var s = Significant(c);
                     int pk = s.FindIndex(t => t.IsWord("PRIMARY"));
                     if (pk < 0) return false;
-                    var names = s.Skip(pk + 2).Where(t => t.Kind == TokenKind.Quoted || t.Kind == TokenKind.Word)
-                                 .Where(t => !t.IsWord("ASC") && !t.IsWord("DESC")).ToList();
+                    var names = s.Skip(pk + 2).Where(t => t.Kind == TokenKind.Quoted || t.Kind == TokenKind.Word).ToList();
                     return names.Count == 1 && string.Equals(names[0].Name, identity, StringComparison.OrdinalIgnoreCase);
                 });
             }
@@ -368,13 +345,12 @@ namespace System.Data.SqlServerCe
         }
 
         /// <summary>
-        /// Rewrites "name type[(n)] constraints". seed is the IDENTITY seed, or 0 when the column
-        /// has none.
+        /// Rewrites "name type[(n)] constraints". isIdentity tells an IDENTITY(1,1) column.
         /// </summary>
-        private static List<Token> ColumnDefinition(List<Token> tokens, out string name, out long seed)
+        private static List<Token> ColumnDefinition(List<Token> tokens, out string name, out bool isIdentity)
         {
             tokens = tokens.ToList();
-            seed = 0;
+            isIdentity = false;
             int n = Next(tokens, -1);
             name = tokens[n].Name;
             int type = Next(tokens, n);
@@ -389,14 +365,8 @@ namespace System.Data.SqlServerCe
             int id = tokens.FindIndex(t => t.IsWord("IDENTITY"));
             if (id > end)
             {
-                int o = Next(tokens, id);
-                seed = 1;
-                int stop = id;
-                if (o >= 0 && tokens[o].IsSymbol("("))
-                {
-                    seed = long.Parse(tokens[Next(tokens, o)].Text, CultureInfo.InvariantCulture);
-                    stop = Matching(tokens, o);
-                }
+                isIdentity = true;
+                int stop = Matching(tokens, Next(tokens, id));
                 tokens.RemoveRange(id, stop - id + 1);
                 tokens.RemoveRange(type, end - type + 1);
                 tokens.Insert(type, new Token(TokenKind.Word, "INTEGER PRIMARY KEY AUTOINCREMENT"));
@@ -415,8 +385,8 @@ namespace System.Data.SqlServerCe
         {
             int add = tokens.FindIndex(t => t.IsWord("ADD"));
             string name;
-            long seed;
-            var column = ColumnDefinition(tokens.Skip(add + 1).ToList(), out name, out seed);
+            bool isIdentity;
+            var column = ColumnDefinition(tokens.Skip(add + 1).ToList(), out name, out isIdentity);
             var result = tokens.Take(add + 1).ToList();
             result.Add(new Token(TokenKind.Word, " COLUMN"));
             result.AddRange(column);
@@ -474,7 +444,7 @@ namespace System.Data.SqlServerCe
                     if (tokens[view].IsWord("TABLES"))
                         text = "(SELECT name AS TABLE_NAME FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%')";
                     else if (tokens[view].IsWord("COLUMNS"))
-                        text = "(SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table')";
+                        text = "(SELECT m.name AS TABLE_NAME, p.name AS COLUMN_NAME FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table')";
                     else if (tokens[view].IsWord("INDEXES"))
                         text = "(SELECT tbl_name AS TABLE_NAME, name AS INDEX_NAME FROM sqlite_master WHERE type = 'index' AND name NOT LIKE 'sqlite%')";
                     if (text != null)
@@ -537,7 +507,7 @@ namespace System.Data.SqlServerCe
                         {
                             if (tokens[k].IsSymbol("(")) d++;
                             else if (tokens[k].IsSymbol(")")) { if (d == 0) break; d--; }
-                            else if (d == 0 && (tokens[k].IsWord("OFFSET") || tokens[k].IsWord("FOR"))) break;
+                            else if (d == 0 && tokens[k].IsWord("OFFSET")) break;
                             else if (d == 0 && tokens[k].IsSymbol(",")) { j = Next(tokens, k); break; }
                         }
                     }
@@ -557,7 +527,7 @@ namespace System.Data.SqlServerCe
             {
                 if (!tokens[i].IsWord("TOP")) continue;
                 int p = Previous(tokens, i);
-                if (p < 0 || !(tokens[p].IsWord("SELECT") || tokens[p].IsWord("DISTINCT"))) continue;
+                if (p < 0 || !tokens[p].IsWord("SELECT")) continue;
                 int v = Next(tokens, i);
                 int last = v;
                 if (tokens[v].IsSymbol("("))
@@ -588,7 +558,7 @@ namespace System.Data.SqlServerCe
                 if (!tokens[i].IsWord("OFFSET")) continue;
                 int x = Next(tokens, i);
                 int rows = Next(tokens, x);
-                if (x < 0 || rows < 0 || !(tokens[rows].IsWord("ROWS") || tokens[rows].IsWord("ROW"))) continue;
+                if (x < 0 || rows < 0 || !tokens[rows].IsWord("ROWS")) continue;
                 var offset = tokens[x];
                 var limit = new Token(TokenKind.Number, "-1");
                 int last = rows;
@@ -606,7 +576,7 @@ namespace System.Data.SqlServerCe
         }
 
         /// <summary>
-        /// For SELECT MAX/MIN/SUM(column) ... FROM table: which table and column each result
+        /// For SELECT MAX/SUM(column) ... FROM table: which table and column each result
         /// column aggregates, so that the result keeps the column's declared type as SQL Server
         /// gives it. SQLite reports no type for an expression.
         /// </summary>
@@ -629,7 +599,7 @@ namespace System.Data.SqlServerCe
             foreach (var item in items)
             {
                 string column = null;
-                if (table != null && item.Count >= 4 && (item[0].IsWord("MAX") || item[0].IsWord("MIN") || item[0].IsWord("SUM")) && item[1].IsSymbol("("))
+                if (table != null && item.Count >= 4 && (item[0].IsWord("MAX") || item[0].IsWord("SUM")) && item[1].IsSymbol("("))
                 {
                     int close = item.FindIndex(t => t.IsSymbol(")"));
                     if (close >= 3)

@@ -10,14 +10,6 @@ namespace System.Data.SqlServerCe
     {
         private DbType _dbType = DbType.String;
 
-        public SqlCeParameter() { }
-
-        public SqlCeParameter(string parameterName, object value)
-        {
-            ParameterName = parameterName;
-            Value = value;
-        }
-
         public override DbType DbType { get { return _dbType; } set { _dbType = value; } }
         public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
         public override bool IsNullable { get; set; }

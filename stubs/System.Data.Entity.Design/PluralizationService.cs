@@ -11,12 +11,9 @@ namespace System.Data.Entity.Design.PluralizationServices
     {
         public abstract string Pluralize(string word);
 
-        /// <summary>English is the only language served; any other culture is refused.</summary>
+        /// <summary>The project asks for en-US only, so English is the only language served.</summary>
         public static PluralizationService CreateService(CultureInfo culture)
         {
-            if (culture == null) throw new ArgumentNullException(nameof(culture));
-            if (culture.TwoLetterISOLanguageName != "en")
-                throw new NotSupportedException("Only English pluralization is available: " + culture.Name);
             return new EnglishService();
         }
 

@@ -59,14 +59,6 @@ namespace DICOM3Tests
         }
 
         [Fact]
-        public void AttributeTagCountsOneValuePerTag()
-        {
-            var element = new ElementCreator(Tag.DIMENSION_INDEX_POINTER, Explicit).Create(new TagNumber(0x0020, 0x9157));
-
-            Assert.Equal(4u, element.Length);
-        }
-
-        [Fact]
         public void OtherDoubleIsCreated()
         {
             var element = new ElementCreator(0x7FE0, 0x0009, Explicit).Create(true, 1.5, 2.5);

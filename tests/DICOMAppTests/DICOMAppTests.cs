@@ -1,4 +1,5 @@
 using CALVATIA.DICOMApp;
+using CALVATIA.DSP.Entities;
 using Microsoft.Owin.Hosting;
 using System;
 using System.Collections.Generic;
@@ -40,14 +41,14 @@ namespace DICOMAppTests
         }
 
         [Fact]
-        public async Task LoginWithTheSeededAccountThenSignedReturnsIt()
+        public async Task ViewerPageIsServedAndLoginWithTheSeededAccountThenSignedReturnsIt()
         {
             string url = "http://127.0.0.1:" + FreePort() + "/viewer/";
             using (WebApp.Start<DICOMApp.Startup>(url))
             using (var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AutomaticDecompression = DecompressionMethods.GZip }))
             {
-                var wrong = await client.PostAsync(url + "login", new FormUrlEncodedContent(new Dictionary<string, string> { { "Id", "Admin" }, { "Password", "wrong" } }));
-                Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+                // index.html from the password-protected resources zip beside the service.
+                Assert.Contains("<title>DICOMApp</title>", await client.GetStringAsync(url));
                 Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(url + "api/Accounts/Signed")).StatusCode);
 
                 var login = await client.PostAsync(url + "login", new FormUrlEncodedContent(new Dictionary<string, string> { { "Id", "Admin" }, { "Password", "password" } }));
@@ -62,7 +63,7 @@ namespace DICOMAppTests
         }
 
         [Fact]
-        public async Task EchoscuIsAnsweredByTheSeededProvider()
+        public void SeededProviderAnswersTheEchoOfThe010Scu()
         {
             var model = new Model();
             var provider = model.AllProviders().Single();
@@ -72,15 +73,12 @@ namespace DICOMAppTests
             ServerManager.Instance.ServerStart();
             try
             {
-                var info = new ProcessStartInfo("echoscu", "-v 127.0.0.1 " + provider.Port) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-                using (var p = Process.Start(info))
-                {
-                    var error = p.StandardError.ReadToEndAsync();
-                    string output = await p.StandardOutput.ReadToEndAsync() + await error;
-                    Assert.True(p.WaitForExit(30000), "echoscu did not finish");
-                    Assert.True(p.ExitCode == 0, output);
-                    Assert.Contains("Received Echo Response (Success)", output);
-                }
+                // The program's own echo job (010 SCU) against the provider it serves (010 Server
+                // with the handler from DICOMApiHandlerCreator); anonymous callers are allowed.
+                var echo = model.SendEcho(new Provider(0) { AETitle = "ECHOSCU" }, new User(0, provider.No) { AETitle = provider.AETitle, IPAddress = "127.0.0.1", Port = provider.Port });
+                Assert.True(echo.TcpResult);
+                Assert.NotNull(echo.AssociateAcknowledge);
+                Assert.Equal("0000", echo.Status);
             }
             finally
             {

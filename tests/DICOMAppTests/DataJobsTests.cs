@@ -213,22 +213,39 @@ namespace DICOMAppTests
                 finally
                 {
                     storescp.Kill();
+                    storescp.WaitForExit();
                     Directory.Delete(folder, true);
                 }
             }
         }
 
         [Fact]
-        public async Task EchoToAClosedPortReportsNoConnection()
+        public async Task EchoIsAnsweredByAStorescpAndAClosedPortReportsNoConnection()
         {
-            string url = "http://127.0.0.1:" + FreePort() + "/viewer/";
-            using (WebApp.Start<DICOMApp.Startup>(url))
-            using (var client = await StartAsync(url))
+            int port = FreePort();
+            using (var storescp = Process.Start(new ProcessStartInfo("storescp", port.ToString()) { UseShellExecute = false }))
             {
-                var echo = await client.PostAsync(url + "api/DICOMEcho/Request", Form("callingAETitle", "DICOMAPP", "calledAETitle", "NOBODY", "ipAddress", "127.0.0.1", "port", FreePort().ToString()));
-                string json = await echo.Content.ReadAsStringAsync();
-                Assert.Equal("false", Field(json, "TcpResult"));
-                Assert.Equal("FFFFFFFF", Field(json, "Status"));
+                try
+                {
+                    Thread.Sleep(500);
+                    string url = "http://127.0.0.1:" + FreePort() + "/viewer/";
+                    using (WebApp.Start<DICOMApp.Startup>(url))
+                    using (var client = await StartAsync(url))
+                    {
+                        string json = await (await client.PostAsync(url + "api/DICOMEcho/Request", Form("callingAETitle", "DICOMAPP", "calledAETitle", "STORESCP", "ipAddress", "127.0.0.1", "port", port.ToString()))).Content.ReadAsStringAsync();
+                        Assert.Equal("true", Field(json, "TcpResult"));
+                        Assert.Equal("0000", Field(json, "Status"));
+
+                        json = await (await client.PostAsync(url + "api/DICOMEcho/Request", Form("callingAETitle", "DICOMAPP", "calledAETitle", "NOBODY", "ipAddress", "127.0.0.1", "port", FreePort().ToString()))).Content.ReadAsStringAsync();
+                        Assert.Equal("false", Field(json, "TcpResult"));
+                        Assert.Equal("FFFFFFFF", Field(json, "Status"));
+                    }
+                }
+                finally
+                {
+                    storescp.Kill();
+                    storescp.WaitForExit();
+                }
             }
         }
 

@@ -143,6 +143,7 @@ namespace DICOMAppTests
             finally
             {
                 storescp.Kill();
+                storescp.WaitForExit();
                 model.DeleteUser(no);
             }
         }

@@ -15,7 +15,7 @@ namespace DICOMHostTests
     public class DICOMHostTests
     {
         [Fact]
-        public async Task MediaViewerListsTheDicomdirStudiesAndRefusesChanges()
+        public async Task MediaViewerServesItsPageListsTheDicomdirStudiesAndRefusesChanges()
         {
             // A DICOMDIR with one study, written by the project's own DIR and read back as the start does.
             var folder = Path.Combine(Path.GetTempPath(), "DICOMHostTests", Path.GetRandomFileName());
@@ -42,6 +42,7 @@ namespace DICOMHostTests
             using (WebApp.Start<Startup>(url))
             using (var client = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip }))
             {
+                Assert.Contains("<title>DICOMHost</title>", await client.GetStringAsync(url));
                 var studies = await client.GetStringAsync(url + "api/studies/search?offset=0&limit=10");
                 Assert.Contains("\"StudyInstanceUID\":\"1.2.3.1\"", studies);
                 Assert.Contains("\"PatientName\":\"Doe^Jane\"", studies);

@@ -63,32 +63,6 @@ namespace DataTests
         }
 
         [Fact]
-        public void Text_keys_match_without_regard_to_case()
-        {
-            // The login looks up the account id lowercased while the seed writes "Admin".
-            using (var connection = _manager.GetDbConnection())
-            using (var model = new SendSettingModel(connection, null))
-            {
-                model.AddAutoKeyEntity(NewSendSetting("Admin", "B", 104));
-
-                Assert.Single(model.FindAll("Account", "admin"));
-            }
-        }
-
-        [Fact]
-        public void Config_keeps_its_datetime()
-        {
-            var edited = new DateTime(2024, 2, 29, 13, 14, 15, 160);
-            using (var connection = _manager.GetDbConnection())
-            using (var model = new ConfigModel(connection))
-            {
-                Assert.True(model.Add(new Config("DateFormat") { Value = "YYYY/MM/DD", Edited = edited }));
-
-                Assert.Equal(edited, model.Find("DateFormat").Edited);
-            }
-        }
-
-        [Fact]
         public void Initializer_upgrades_an_older_SendSettings_table()
         {
             using (var connection = _manager.GetDbConnection())

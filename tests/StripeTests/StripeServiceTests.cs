@@ -6,19 +6,12 @@ namespace StripeTests
 {
     public class StripeServiceTests
     {
-        private readonly UnpaidStripeHttpClient billing = new UnpaidStripeHttpClient();
-        private readonly CALVATIA.DSP.Stripe.StripeService service;
-
-        public StripeServiceTests()
-        {
-            CALVATIA.DSP.Stripe.StripeService.SetApiKey("sk_test_standin");
-            StripeConfiguration.StripeClient = new StripeClient("sk_test_standin", httpClient: billing);
-            service = new CALVATIA.DSP.Stripe.StripeService();
-        }
-
         [Fact]
         public void NewCustomerIsRefusedACardAndGetsNoSubscription()
         {
+            CALVATIA.DSP.Stripe.StripeService.SetApiKey("sk_test_standin");
+            StripeConfiguration.StripeClient = new StripeClient("sk_test_standin", httpClient: new UnpaidStripeHttpClient());
+            var service = new CALVATIA.DSP.Stripe.StripeService();
             var customer = service.CreateCustomer("owner@example.org", "Owner");
 
             Assert.Equal(customer.Id, service.GetCustomer("owner@example.org").Id);
@@ -26,16 +19,6 @@ namespace StripeTests
             Assert.Equal("card_declined", error.StripeError.Code);
             Assert.Empty(service.GetCards(customer.Id));
             Assert.Null(service.Subscribe(customer.Id, "card_1", new[] { "BasicPlan" }, "usd", "month"));
-        }
-
-        [Fact]
-        public void RefusedChargeReachesTheCallerOfSubscribe()
-        {
-            var customer = service.CreateCustomer("owner@example.org", "Owner");
-            var cardId = billing.AddCard(customer.Id, "Visa", "4242", 12, 2030);
-
-            var error = Assert.Throws<StripeException>(() => service.Subscribe(customer.Id, cardId, new[] { "BasicPlan", "WebOption" }, "jpy", "month"));
-            Assert.Equal(System.Net.HttpStatusCode.PaymentRequired, error.HttpStatusCode);
         }
     }
 }

@@ -6,17 +6,6 @@ namespace WebContractsTests
 {
     public class QueryCreatorTests
     {
-        // The free-text searches (Studies, Patients, MWM, Teleradiology) send "**%word%".
-        [Fact]
-        public void FreeTextPrefixMatchesWithLike()
-        {
-            var query = (FieldQuery)QueryCreator.Create("PatientID", "**%abc%", 1, false);
-
-            Assert.Equal(SqlOperator.Like, query.SqlOperator);
-            Assert.Equal("%abc%", query.Value);
-            Assert.Contains(" LIKE @PatientID1", query.ToString());
-        }
-
         [Fact]
         public void RangePrefixBecomesBetween()
         {

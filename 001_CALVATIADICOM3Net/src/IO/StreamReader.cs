@@ -11,7 +11,7 @@ namespace CALVATIA.DICOM3.Net.IO
 		protected StreamReader() { }
 		public StreamReader(Stream input, bool leaveOpen)
 		{
-			BaseStream = input ?? throw new ArgumentNullException(nameof(input));
+			BaseStream = input;
 			LeaveOpen = leaveOpen;
 		}
 

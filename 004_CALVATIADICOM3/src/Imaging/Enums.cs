@@ -16,20 +16,5 @@ namespace CALVATIA.DICOM3.Imaging
     public enum PseudoColor
     {
         None = 0,
-        /// <summary>Black through red and yellow to white.</summary>
-        Hot = 1,
-        /// <summary>Blue through cyan, yellow and red.</summary>
-        Rainbow = 2,
-    }
-}
-
-namespace CALVATIA.DICOM3.Imaging.UIDs
-{
-    /// <summary>
-    /// The kinds of UID a caller asks a new value for.
-    /// </summary>
-    public enum UIDName
-    {
-        SeriesInstanceUID,
     }
 }

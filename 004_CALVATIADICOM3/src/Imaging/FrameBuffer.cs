@@ -36,11 +36,7 @@ namespace CALVATIA.DICOM3.Imaging
         /// </summary>
         public double GetValue(int frame, int x, int y)
         {
-            var pixels = ReadFrame(frame);
-            if (x < 0 || x >= _image.Width || y < 0 || y >= _image.Height)
-                throw new ArgumentOutOfRangeException(x < 0 || x >= _image.Width ? nameof(x) : nameof(y));
-
-            return ValueAt(pixels, x, y);
+            return ValueAt(ReadFrame(frame), x, y);
         }
 
         /// <summary>

@@ -7,19 +7,16 @@ using CALVATIA.DICOM3.Util;
 namespace CALVATIA.DICOM3.Imaging
 {
     /// <summary>
-    /// Reads the image attributes of a DICOM file or data set, up to its Pixel Data.
+    /// Reads the image attributes of a DICOM file, up to its Pixel Data.
     /// </summary>
     public static class ImageReader
     {
         /// <summary>
-        /// Returns null when the stream does not hold DICOM: no "DICM" marker after the 128-byte
-        /// preamble and no data set starting at its first byte.
+        /// Returns null when the stream does not hold a DICOM file: no "DICM" marker after the
+        /// 128-byte preamble.
         /// </summary>
         public static Image Read(Stream input)
         {
-            if (input == null)
-                throw new ArgumentNullException(nameof(input));
-
             var start = input.Position;
             var hasMarker = false;
             if (input.Length - start >= 132)
@@ -29,21 +26,8 @@ namespace CALVATIA.DICOM3.Imaging
                 hasMarker = input.Read(marker, 0, 4) == 4 && marker[0] == 'D' && marker[1] == 'I' && marker[2] == 'C' && marker[3] == 'M';
             }
 
-            input.Position = hasMarker ? start + 132 : start;
-
             if (!hasMarker)
-            {
-                // A bare data set starts with the file meta group or the identifying group.
-                var head = new byte[2];
-                if (input.Read(head, 0, 2) != 2)
-                    return null;
-
-                var group = head[0] | (head[1] << 8);
-                if (group != 0x0002 && group != 0x0008)
-                    return null;
-
-                input.Position = start;
-            }
+                return null;
 
             var image = new Image();
             image.BitsAllocated = 8;
@@ -76,11 +60,6 @@ namespace CALVATIA.DICOM3.Imaging
                                 break;
                             case 0x00180088:
                                 image.SpacingBetweenSlices = Number(element);
-                                break;
-                            case 0x00181164:
-                                // Imager Pixel Spacing stands in when Pixel Spacing is absent.
-                                if (image.PixelSpacing == null)
-                                    image.PixelSpacing = Text(element).ToPixelSpacing();
                                 break;
                             case 0x00200013:
                                 image.InstanceNumber = (int?)Number(element);
@@ -144,8 +123,6 @@ namespace CALVATIA.DICOM3.Imaging
                                 break;
                             case 0x00281053:
                                 image.RescaleSlope = Number(element) ?? 1.0;
-                                if (image.RescaleSlope == 0)
-                                    image.RescaleSlope = 1.0;
                                 break;
                             case 0x00281054:
                                 image.RescaleType = Text(element);

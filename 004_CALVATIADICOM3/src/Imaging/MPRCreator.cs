@@ -17,7 +17,7 @@ namespace CALVATIA.DICOM3.Imaging
 
         public MPRCreator(Image[] images)
         {
-            Images = Sort(images ?? new Image[0]);
+            Images = Sort(images);
             Results = new Image[0];
         }
 
@@ -99,7 +99,6 @@ namespace CALVATIA.DICOM3.Imaging
 
             var first = Images[0];
             return first.Width > 0 && first.Height > 0 && Images.All(i =>
-                i != null &&
                 i.Width == first.Width &&
                 i.Height == first.Height &&
                 i.SamplesPerPixel == 1 &&
@@ -191,10 +190,10 @@ namespace CALVATIA.DICOM3.Imaging
         {
             if (images.Length > 0 && images.All(i => Position(i).HasValue))
                 return images.OrderBy(i => Position(i).Value).ToArray();
-            if (images.All(i => i != null && i.SliceLocation.HasValue))
+            if (images.All(i => i.SliceLocation.HasValue))
                 return images.OrderBy(i => i.SliceLocation.Value).ToArray();
 
-            return images.OrderBy(i => i?.InstanceNumber ?? 0).ToArray();
+            return images.OrderBy(i => i.InstanceNumber ?? 0).ToArray();
         }
 
         /// <summary>
@@ -202,7 +201,7 @@ namespace CALVATIA.DICOM3.Imaging
         /// </summary>
         private static double? Position(Image image)
         {
-            if (image?.ImagePositionPatient == null || image.ImageOrientationPatient?.Row == null || image.ImageOrientationPatient.Column == null ||
+            if (image.ImagePositionPatient == null || image.ImageOrientationPatient?.Row == null || image.ImageOrientationPatient.Column == null ||
                 image.ImageOrientationPatient.Row.Length < 3 || image.ImageOrientationPatient.Column.Length < 3)
                 return null;
 

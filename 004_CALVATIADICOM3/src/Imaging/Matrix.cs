@@ -12,13 +12,9 @@ namespace CALVATIA.DICOM3.Imaging
             _rows = new T[rows][];
             for (int i = 0; i < rows; i++)
                 _rows[i] = new T[columns];
-
-            Columns = columns;
         }
 
         public int Rows => _rows.Length;
-
-        public int Columns { get; }
 
         public T[] this[int row] => _rows[row];
     }

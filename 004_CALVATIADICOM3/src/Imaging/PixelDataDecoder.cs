@@ -27,7 +27,7 @@ namespace CALVATIA.DICOM3.Imaging
         /// </summary>
         public PixelDataDecoder(Image image, string[] specificCharacterSets)
         {
-            Image = image ?? throw new ArgumentNullException(nameof(image));
+            Image = image;
         }
 
         private Image Image { get; }

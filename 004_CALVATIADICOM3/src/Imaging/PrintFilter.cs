@@ -9,7 +9,7 @@ namespace CALVATIA.DICOM3.Imaging
     {
         public PrintFilter(Image image)
         {
-            Image = image ?? throw new ArgumentNullException(nameof(image));
+            Image = image;
         }
 
         private Image Image { get; }
@@ -21,11 +21,6 @@ namespace CALVATIA.DICOM3.Imaging
         /// </summary>
         public ushort[] Get12BitMonocrome2(byte[] pixels, int windowWidth, int windowCenter, int max, int min, bool invert, bool flipHorizontal, bool flipVertical, out int smallest, out int largest)
         {
-            if (pixels == null)
-                throw new ArgumentNullException(nameof(pixels));
-            if (pixels.Length < Image.DecodedFrameLength)
-                throw new ArgumentException("The frame is shorter than the image size.", nameof(pixels));
-
             const int levels = 4096;
             var lut = new DisplayLut(Image, pixels, windowWidth, windowCenter, max, min, null, invert, levels);
             var width = Image.Width;

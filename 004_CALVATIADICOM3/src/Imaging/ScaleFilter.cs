@@ -10,8 +10,8 @@ namespace CALVATIA.DICOM3.Imaging
     /// Renders a frame of an Image into a bitmap of the requested size. The frame is flipped,
     /// rotated clockwise by angle degrees about its centre, scaled by zoom and placed with the top
     /// left of its (rotated) bounds at (x, y); what falls outside the image is black. Gray levels
-    /// come from the window, the tone curve and inversion, then the pseudo colour. The subclasses
-    /// choose how pixels are resampled.
+    /// come from the window, the tone curve and inversion; PseudoColor.None is the only pseudo
+    /// colour. The subclasses choose how pixels are resampled.
     /// </summary>
     public abstract class ScaleFilter
     {
@@ -24,7 +24,7 @@ namespace CALVATIA.DICOM3.Imaging
 
         protected ScaleFilter(Image image)
         {
-            Image = image ?? throw new ArgumentNullException(nameof(image));
+            Image = image;
         }
 
         protected Image Image { get; }
@@ -75,13 +75,6 @@ namespace CALVATIA.DICOM3.Imaging
         /// </summary>
         public BitmapSource GetBitmap(PseudoColor pseudoColor, int angle, byte[] pixels, double zoom, int x, int y, int width, int height, bool invert, bool flipHorizontal, bool flipVertical, int windowWidth, int windowCenter, int max, int min)
         {
-            if (pixels == null || width <= 0 || height <= 0 || Image.Width <= 0 || Image.Height <= 0)
-                return null;
-            if (pixels.Length < Image.DecodedFrameLength)
-                throw new ArgumentException("The frame is shorter than the image size.", nameof(pixels));
-            if (zoom <= 0)
-                throw new ArgumentOutOfRangeException(nameof(zoom));
-
             _zoom = zoom;
             _x = x;
             _y = y;
@@ -103,7 +96,7 @@ namespace CALVATIA.DICOM3.Imaging
                 planes[s] = plane;
             }
 
-            var color = samples == 3 || pseudoColor != PseudoColor.None;
+            var color = samples == 3;
             var channels = color ? 3 : 1;
             var stride = width * channels;
             var buffer = new byte[stride * height];
@@ -126,14 +119,6 @@ namespace CALVATIA.DICOM3.Imaging
                         buffer[offset + 0] = ToByte(values[2]);
                         buffer[offset + 1] = ToByte(values[1]);
                         buffer[offset + 2] = ToByte(values[0]);
-                    }
-                    else if (color)
-                    {
-                        byte r, g, b;
-                        ToPseudoColor(pseudoColor, ToByte(values[0]), out r, out g, out b);
-                        buffer[offset + 0] = b;
-                        buffer[offset + 1] = g;
-                        buffer[offset + 2] = r;
                     }
                     else
                     {
@@ -210,27 +195,6 @@ namespace CALVATIA.DICOM3.Imaging
         }
 
         private static byte ToByte(double value) => (byte)Math.Max(0, Math.Min(255, Math.Round(value)));
-
-        private static void ToPseudoColor(PseudoColor pseudoColor, byte level, out byte r, out byte g, out byte b)
-        {
-            var t = level / 255.0;
-            switch (pseudoColor)
-            {
-                case PseudoColor.Hot:
-                    r = ToByte(255 * Math.Min(1, 3 * t));
-                    g = ToByte(255 * Math.Max(0, Math.Min(1, 3 * t - 1)));
-                    b = ToByte(255 * Math.Max(0, Math.Min(1, 3 * t - 2)));
-                    break;
-                case PseudoColor.Rainbow:
-                    r = ToByte(255 * Math.Max(0, Math.Min(1, 1.5 - Math.Abs(4 * t - 3))));
-                    g = ToByte(255 * Math.Max(0, Math.Min(1, 1.5 - Math.Abs(4 * t - 2))));
-                    b = ToByte(255 * Math.Max(0, Math.Min(1, 1.5 - Math.Abs(4 * t - 1))));
-                    break;
-                default:
-                    r = g = b = level;
-                    break;
-            }
-        }
     }
 
     public class NearestNeighborFilter : ScaleFilter

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Threading.Tasks;
-using Amazon;
 using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
@@ -9,47 +8,16 @@ using Amazon.S3.Model;
 namespace CALVATIA.ServiceModel.S3
 {
     /// <summary>
-    /// Hands out S3 clients and per-bucket models. The credentials and the endpoint are read on
-    /// every call, so a change takes effect with the next client.
+    /// Hands out S3 clients and per-bucket models. Credentials, region and endpoint come from the
+    /// AWS SDK's own sources (environment variables, shared profile).
     /// </summary>
     public class S3Manager
     {
         public static readonly S3Manager Instance = new S3Manager();
 
-        public string AccessKey { get; set; }
-        public string SecretKey { get; set; }
-        /// <summary>
-        /// Region system name, e.g. "ap-northeast-1"; used when ServiceURL is empty.
-        /// </summary>
-        public string Region { get; set; }
-        /// <summary>
-        /// An S3-compatible endpoint (e.g. "http://127.0.0.1:9000"); path-style addressing is used
-        /// with it.
-        /// </summary>
-        public string ServiceURL { get; set; }
-
         public IAmazonS3 GetS3Client()
         {
-            var config = new AmazonS3Config();
-            if (!string.IsNullOrEmpty(ServiceURL))
-            {
-                config.ServiceURL = ServiceURL;
-                config.ForcePathStyle = true;
-                if (!string.IsNullOrEmpty(Region))
-                {
-                    config.AuthenticationRegion = Region;
-                }
-            }
-            else if (!string.IsNullOrEmpty(Region))
-            {
-                config.RegionEndpoint = RegionEndpoint.GetBySystemName(Region);
-            }
-
-            if (!string.IsNullOrEmpty(AccessKey))
-            {
-                return new AmazonS3Client(new BasicAWSCredentials(AccessKey, SecretKey), config);
-            }
-            return new AmazonS3Client(config);
+            return new AmazonS3Client();
         }
 
         public S3Model GetS3Model(string bucketName)

@@ -12,12 +12,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
-using LightNode.Core;
 using Microsoft.Owin;
 
 namespace LightNode.Server
@@ -36,44 +34,23 @@ namespace LightNode.Server
     internal sealed class LightNodeEngine
     {
         readonly LightNodeOptions _options;
-        readonly IContentFormatter[] _formatters;
         readonly Dictionary<string, Dictionary<string, OperationInfo>> _contracts =
             new Dictionary<string, Dictionary<string, OperationInfo>>(StringComparer.OrdinalIgnoreCase);
 
         public LightNodeEngine(LightNodeOptions options, Assembly[] assemblies)
         {
             _options = options;
-            _formatters = new[] { options.DefaultFormatter }.Concat(options.SpecifiedFormatters).Where(x => x != null).ToArray();
             foreach (var assembly in assemblies)
                 Register(assembly);
         }
 
         void Register(Assembly assembly)
         {
-            IEnumerable<Type> types;
-            try
-            {
-                types = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                Trace.TraceWarning("LightNode: some types of " + assembly.FullName + " could not be loaded: " + ex.LoaderExceptions.FirstOrDefault()?.Message);
-                types = ex.Types.Where(x => x != null);
-            }
-            foreach (var type in types)
+            foreach (var type in assembly.GetTypes())
             {
                 if (!type.IsVisible || type.IsAbstract || !typeof(LightNodeContract).IsAssignableFrom(type))
                     continue;
-                MethodInfo[] methods;
-                try
-                {
-                    methods = type.GetMethods(BindingFlags.Public | BindingFlags.Instance);
-                }
-                catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException)
-                {
-                    Trace.TraceWarning("LightNode: contract " + type.FullName + " skipped: " + ex.Message);
-                    continue;
-                }
+                var methods = type.GetMethods(BindingFlags.Public | BindingFlags.Instance);
                 var operations = new Dictionary<string, OperationInfo>(StringComparer.OrdinalIgnoreCase);
                 foreach (var method in methods)
                 {
@@ -117,16 +94,8 @@ namespace LightNode.Server
             if (segments.Length == 2)
             {
                 var name = segments[1];
-                int dot = name.LastIndexOf('.');
-                if (dot > 0)
-                {
-                    var byExt = _formatters.FirstOrDefault(x => string.Equals(x.Ext, name.Substring(dot + 1), StringComparison.OrdinalIgnoreCase));
-                    if (byExt != null)
-                    {
-                        formatter = byExt;
-                        name = name.Substring(0, dot);
-                    }
-                }
+                if (name.EndsWith("." + formatter.Ext, StringComparison.OrdinalIgnoreCase))
+                    name = name.Substring(0, name.Length - formatter.Ext.Length - 1);
                 Dictionary<string, OperationInfo> operations;
                 if (_contracts.TryGetValue(segments[0], out operations))
                     operations.TryGetValue(name, out op);
@@ -201,18 +170,7 @@ namespace LightNode.Server
             context.Response.SetHeader("Content-Type", formatter.MediaType + (formatter.Encoding != null ? "; charset=" + formatter.Encoding.WebName : ""));
             if (formatter.ContentEncoding != null)
                 context.Response.SetHeader("Content-Encoding", formatter.ContentEncoding);
-            if (_options.StreamWriteOption == StreamWriteOption.NotWriteAndNotDispose)
-            {
-                formatter.Serialize(new UnclosableStream(body), result);
-            }
-            else
-            {
-                var buffer = new MemoryStream();
-                formatter.Serialize(buffer, result);
-                context.Response.SetHeader("Content-Length", buffer.Length.ToString(CultureInfo.InvariantCulture));
-                buffer.Position = 0;
-                await buffer.CopyToAsync(body).ConfigureAwait(false);
-            }
+            formatter.Serialize(body, result);
         }
 
         static void AddValues(Dictionary<string, List<string>> values, ReadableStringCollection collection)

@@ -31,36 +31,36 @@ namespace LightNode.Server
         ReturnErrorStatusCode
     }
 
-    /// <summary>How a formatted result reaches the response body.</summary>
+    /// <summary>
+    /// How a formatted result reaches the response body. The host stand-in buffers every response
+    /// body, so both write the result into that buffer.
+    /// </summary>
     public enum StreamWriteOption
     {
-        /// <summary>The formatter writes straight into the response body, which is not disposed afterwards.</summary>
         NotWriteAndNotDispose,
-        /// <summary>The formatter writes into a buffer, which is then copied asynchronously to the response body with its Content-Length.</summary>
         BufferAndAsynchronousWrite
     }
 
     public class LightNodeOptions
     {
+        /// <param name="specifiedFormatters">Further formatters by extension; the project gives none.</param>
         public LightNodeOptions(AcceptVerbs defaultAcceptVerb, IContentFormatter defaultFormatter, params IContentFormatter[] specifiedFormatters)
         {
             DefaultAcceptVerb = defaultAcceptVerb;
             DefaultFormatter = defaultFormatter;
-            SpecifiedFormatters = specifiedFormatters ?? new IContentFormatter[0];
         }
 
         public AcceptVerbs DefaultAcceptVerb { get; }
         public IContentFormatter DefaultFormatter { get; }
-        public IContentFormatter[] SpecifiedFormatters { get; }
 
-        public ErrorHandlingPolicy ErrorHandlingPolicy { get; set; } = ErrorHandlingPolicy.ReturnInternalServerError;
-        public OperationMissingHandlingPolicy OperationMissingHandlingPolicy { get; set; } = OperationMissingHandlingPolicy.ReturnErrorStatusCode;
+        public ErrorHandlingPolicy ErrorHandlingPolicy { get; set; }
+        public OperationMissingHandlingPolicy OperationMissingHandlingPolicy { get; set; }
         /// <summary>A string parameter missing from the request is null rather than a 400.</summary>
         public bool ParameterStringImplicitNullAsDefault { get; set; }
         /// <summary>An enum parameter may be given by member name (any case) as well as by number.</summary>
         public bool ParameterEnumAllowsFieldNameParse { get; set; }
         /// <summary>A path that matches no operation goes on to the next middleware.</summary>
         public bool UseOtherMiddleware { get; set; }
-        public StreamWriteOption StreamWriteOption { get; set; } = StreamWriteOption.BufferAndAsynchronousWrite;
+        public StreamWriteOption StreamWriteOption { get; set; }
     }
 }

@@ -13,35 +13,19 @@ namespace Microsoft.Owin.Builder
     {
         readonly List<Func<AppFunc, AppFunc>> _middlewares = new List<Func<AppFunc, AppFunc>>();
 
-        public AppBuilder() : this(new Dictionary<string, object>())
+        public IAppBuilder Use(object middleware)
         {
-        }
-
-        AppBuilder(IDictionary<string, object> properties)
-        {
-            Properties = properties;
-        }
-
-        public IDictionary<string, object> Properties { get; }
-
-        public IAppBuilder Use(object middleware, params object[] args)
-        {
-            var m = middleware as Func<AppFunc, AppFunc>;
-            if (m == null || (args != null && args.Length > 0))
-                throw new NotSupportedException("Only Func<AppFunc, AppFunc> middleware without arguments is supported.");
-            _middlewares.Add(m);
+            _middlewares.Add((Func<AppFunc, AppFunc>)middleware);
             return this;
         }
 
         public IAppBuilder New()
         {
-            return new AppBuilder(Properties);
+            return new AppBuilder();
         }
 
         public object Build(Type returnType)
         {
-            if (returnType != typeof(AppFunc))
-                throw new NotSupportedException("Only " + typeof(AppFunc) + " can be built.");
             // Nothing answered the request: 404.
             AppFunc app = env =>
             {

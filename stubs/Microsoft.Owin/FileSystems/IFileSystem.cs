@@ -1,6 +1,5 @@
 // Stand-in for Katana's IFileSystem and IFileInfo (Microsoft.Owin.FileSystems), with the members that
 // 006 CALVATIA.Owin.FileSystems implements and the file server reads.
-using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -8,10 +7,7 @@ namespace Microsoft.Owin.FileSystems
 {
     public interface IFileInfo
     {
-        long Length { get; }
-        string PhysicalPath { get; }
         string Name { get; }
-        DateTime LastModified { get; }
         bool IsDirectory { get; }
         Stream CreateReadStream();
     }

@@ -87,18 +87,12 @@ namespace Microsoft.Owin.Host.HttpListener
                 var body = (MemoryStream)env[OwinKeys.ResponseBody];
 
                 response.StatusCode = status;
-                bool isHead = string.Equals(request.HttpMethod, "HEAD", StringComparison.OrdinalIgnoreCase);
                 foreach (var header in headers)
                 {
                     if (header.Value == null) continue;
+                    // Taken from the buffered body below.
                     if (string.Equals(header.Key, "Content-Length", StringComparison.OrdinalIgnoreCase))
-                    {
-                        // Sent as is only for HEAD; otherwise taken from the buffered body below.
-                        long length;
-                        if (isHead && header.Value.Length > 0 && long.TryParse(header.Value[0], out length))
-                            response.ContentLength64 = length;
                         continue;
-                    }
                     if (string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase))
                     {
                         response.ContentType = header.Value.Length > 0 ? header.Value[0] : null;
@@ -107,8 +101,7 @@ namespace Microsoft.Owin.Host.HttpListener
                     foreach (var value in header.Value)
                         response.Headers.Add(header.Key, value);
                 }
-                bool noBody = status == 204 || status == 304 || isHead;
-                if (!noBody)
+                if (status != 204)
                 {
                     response.ContentLength64 = body.Length;
                     if (body.Length > 0)
@@ -146,23 +139,17 @@ namespace Microsoft.Owin.Host.HttpListener
 
             var env = new Dictionary<string, object>(StringComparer.Ordinal)
             {
-                { OwinKeys.Version, "1.0" },
-                { OwinKeys.CallCancelled, _stopping.Token },
                 { OwinKeys.RequestMethod, request.HttpMethod },
                 { OwinKeys.RequestScheme, request.Url.Scheme },
                 { OwinKeys.RequestPathBase, pathBase },
                 { OwinKeys.RequestPath, path },
                 { OwinKeys.RequestQueryString, request.Url.Query.TrimStart('?') },
-                { OwinKeys.RequestProtocol, "HTTP/" + request.ProtocolVersion },
                 { OwinKeys.RequestHeaders, requestHeaders },
                 { OwinKeys.RequestBody, requestBody },
                 { OwinKeys.ResponseStatusCode, 200 },
                 { OwinKeys.ResponseHeaders, new HeaderDictionary() },
                 { OwinKeys.ResponseBody, new MemoryStream() },
                 { OwinKeys.RemoteIpAddress, request.RemoteEndPoint?.Address.ToString() },
-                { OwinKeys.RemotePort, request.RemoteEndPoint?.Port.ToString() },
-                { OwinKeys.LocalIpAddress, request.LocalEndPoint?.Address.ToString() },
-                { OwinKeys.LocalPort, request.LocalEndPoint?.Port.ToString() },
             };
             return env;
         }

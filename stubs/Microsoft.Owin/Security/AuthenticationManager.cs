@@ -9,9 +9,7 @@ namespace Microsoft.Owin.Security
     public enum AuthenticationMode
     {
         /// <summary>The middleware sets Request.User from its cookie on every request.</summary>
-        Active,
-        /// <summary>The middleware leaves Request.User alone.</summary>
-        Passive
+        Active
     }
 
     public interface IAuthenticationManager
@@ -32,14 +30,13 @@ namespace Microsoft.Owin.Security
         public void SignIn(params ClaimsIdentity[] identities)
         {
             _environment.Remove(OwinKeys.SignOut);
-            _environment[OwinKeys.SignIn] = identities ?? new ClaimsIdentity[0];
+            _environment[OwinKeys.SignIn] = identities;
         }
 
-        /// <summary>No types given signs out of every type.</summary>
         public void SignOut(params string[] authenticationTypes)
         {
             _environment.Remove(OwinKeys.SignIn);
-            _environment[OwinKeys.SignOut] = authenticationTypes ?? new string[0];
+            _environment[OwinKeys.SignOut] = authenticationTypes;
         }
     }
 }

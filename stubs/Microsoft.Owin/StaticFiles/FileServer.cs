@@ -1,11 +1,10 @@
 // Stand-in for Katana's file server (Microsoft.Owin.StaticFiles): FileServerOptions with the members
 // the project sets (FileSystem, EnableDefaultFiles, DefaultFilesOptions.DefaultFileNames,
-// StaticFileOptions.ServeUnknownFileTypes) and app.UseFileServer. GET and HEAD requests for a file of
-// the IFileSystem are answered; a folder path is answered with its first default file (a folder path
+// StaticFileOptions.ServeUnknownFileTypes) and app.UseFileServer. GET requests for a file of the
+// IFileSystem are answered; a folder path is answered with its first default file (a folder path
 // without a trailing '/' is redirected to one with it); everything else goes on down the pipeline.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.Owin;
 using Microsoft.Owin.FileSystems;
@@ -16,14 +15,12 @@ namespace Microsoft.Owin.StaticFiles
 {
     public class DefaultFilesOptions
     {
-        public IList<string> DefaultFileNames { get; set; } = new List<string> { "default.htm", "default.html", "index.htm", "index.html" };
+        public IList<string> DefaultFileNames { get; } = new List<string>();
     }
 
     public class StaticFileOptions
     {
-        public IContentTypeProvider ContentTypeProvider { get; set; } = new FileExtensionContentTypeProvider();
-        /// <summary>Sent for a file whose extension the provider does not know, when ServeUnknownFileTypes is set.</summary>
-        public string DefaultContentType { get; set; } = "application/octet-stream";
+        /// <summary>A file whose extension has no known content type is sent as application/octet-stream.</summary>
         public bool ServeUnknownFileTypes { get; set; }
     }
 
@@ -40,14 +37,14 @@ namespace Owin
 {
     public static class FileServerExtensions
     {
+        static readonly FileExtensionContentTypeProvider ContentTypes = new FileExtensionContentTypeProvider();
+
         public static IAppBuilder UseFileServer(this IAppBuilder app, FileServerOptions options)
         {
             return app.Use(async (context, next) =>
             {
-                var method = context.Request.Method;
-                bool head = string.Equals(method, "HEAD", StringComparison.OrdinalIgnoreCase);
                 var fileSystem = options.FileSystem;
-                if (fileSystem == null || !(head || string.Equals(method, "GET", StringComparison.OrdinalIgnoreCase)))
+                if (!string.Equals(context.Request.Method, "GET", StringComparison.OrdinalIgnoreCase))
                 {
                     await next().ConfigureAwait(false);
                     return;
@@ -56,7 +53,7 @@ namespace Owin
                 var path = context.Request.Path.Value;
                 IFileInfo file = null;
                 IEnumerable<IFileInfo> contents;
-                if (options.EnableDefaultFiles && fileSystem.TryGetDirectoryContents(path == "" ? "/" : path, out contents))
+                if (options.EnableDefaultFiles && fileSystem.TryGetDirectoryContents(path, out contents))
                 {
                     if (!path.EndsWith("/"))
                     {
@@ -78,8 +75,8 @@ namespace Owin
                 }
 
                 string contentType = null;
-                if (file != null && !options.StaticFileOptions.ContentTypeProvider.TryGetContentType(file.Name, out contentType))
-                    contentType = options.StaticFileOptions.ServeUnknownFileTypes ? options.StaticFileOptions.DefaultContentType : null;
+                if (file != null && !ContentTypes.TryGetContentType(file.Name, out contentType))
+                    contentType = options.StaticFileOptions.ServeUnknownFileTypes ? "application/octet-stream" : null;
                 if (file == null || contentType == null)
                 {
                     await next().ConfigureAwait(false);
@@ -88,13 +85,8 @@ namespace Owin
 
                 context.Response.StatusCode = 200;
                 context.Response.SetHeader("Content-Type", contentType);
-                context.Response.SetHeader("Content-Length", file.Length.ToString(CultureInfo.InvariantCulture));
-                context.Response.SetHeader("Last-Modified", file.LastModified.ToUniversalTime().ToString("R", CultureInfo.InvariantCulture));
-                if (!head)
-                {
-                    using (var stream = file.CreateReadStream())
-                        await stream.CopyToAsync(context.Response.Body).ConfigureAwait(false);
-                }
+                using (var stream = file.CreateReadStream())
+                    await stream.CopyToAsync(context.Response.Body).ConfigureAwait(false);
             });
         }
     }

@@ -9,15 +9,12 @@ namespace Dicom
 {
     public enum FileReadOption
     {
-        Default,
-        ReadAll,
-        ReadLargeOnDemand,
-        SkipLargeTags
+        Default
     }
 
     public class DicomFileMetaInformation
     {
-        public DicomTransferSyntax TransferSyntax { get; set; }
+        public DicomTransferSyntax TransferSyntax { get; internal set; }
     }
 
     public class DicomFile

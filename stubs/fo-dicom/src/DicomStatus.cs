@@ -1,19 +1,18 @@
-// Stand-in for fo-dicom's DicomStatus (only Success is named by 010 DICOMFile.cs).
+// Stand-in for fo-dicom's DicomStatus (only Success is named by 010 DICOMFile.cs; a status compares
+// by its code).
 namespace Dicom
 {
     public class DicomStatus
     {
-        public DicomStatus(ushort code, string description)
+        private DicomStatus(ushort code)
         {
             Code = code;
-            Description = description;
         }
 
         public ushort Code { get; }
-        public string Description { get; }
 
-        public static readonly DicomStatus Success = new DicomStatus(0x0000, "Success");
-        public static readonly DicomStatus ProcessingFailure = new DicomStatus(0x0110, "Processing Failure");
+        public static readonly DicomStatus Success = new DicomStatus(0x0000);
+        public static readonly DicomStatus ProcessingFailure = new DicomStatus(0x0110);
 
         public static bool operator ==(DicomStatus a, DicomStatus b)
         {
@@ -35,11 +34,6 @@ namespace Dicom
         public override int GetHashCode()
         {
             return Code;
-        }
-
-        public override string ToString()
-        {
-            return Description;
         }
     }
 }

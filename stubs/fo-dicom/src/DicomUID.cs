@@ -5,7 +5,6 @@ namespace Dicom
     public enum DicomUidType
     {
         TransferSyntax,
-        SOPClass,
         Unknown
     }
 
@@ -14,18 +13,9 @@ namespace Dicom
         public DicomUID(string uid, string name, DicomUidType type)
         {
             UID = uid;
-            Name = name;
-            Type = type;
         }
 
         public string UID { get; }
-        public string Name { get; }
-        public DicomUidType Type { get; }
-
-        public override string ToString()
-        {
-            return UID;
-        }
     }
 
     /// <summary>
@@ -34,6 +24,6 @@ namespace Dicom
     /// </summary>
     public static class DicomImplementation
     {
-        public static DicomUID ClassUID { get; set; } = new DicomUID("1.2.826.0.1.3680043.2.1343.1", "Implementation Class UID", DicomUidType.Unknown);
+        public static DicomUID ClassUID { get; set; }
     }
 }

@@ -19,21 +19,18 @@ namespace Microsoft.Owin.Security.Cookies
     public enum CookieSecureOption
     {
         /// <summary>Secure flag only when the request came over https.</summary>
-        SameAsRequest,
-        Always,
-        Never
+        SameAsRequest
     }
 
     public class CookieAuthenticationOptions
     {
-        public string AuthenticationType { get; set; } = "Cookies";
-        public AuthenticationMode AuthenticationMode { get; set; } = AuthenticationMode.Active;
-        public string CookieName { get; set; } = ".AspNet.Cookies";
-        public string CookiePath { get; set; } = "/";
-        public CookieSecureOption CookieSecure { get; set; } = CookieSecureOption.SameAsRequest;
-        public bool CookieHttpOnly { get; set; } = true;
-        public bool SlidingExpiration { get; set; } = true;
-        public TimeSpan ExpireTimeSpan { get; set; } = TimeSpan.FromDays(14);
+        public string AuthenticationType { get; set; }
+        public AuthenticationMode AuthenticationMode { get; set; }
+        public string CookieName { get; set; }
+        public CookieSecureOption CookieSecure { get; set; }
+        public bool CookieHttpOnly { get; set; }
+        public bool SlidingExpiration { get; set; }
+        public TimeSpan ExpireTimeSpan { get; set; }
     }
 
     internal static class CookieTicket
@@ -136,7 +133,7 @@ namespace Owin
             {
                 DateTime issued, expires;
                 var identity = ReadCookie(context, options, out issued, out expires);
-                if (identity != null && options.AuthenticationMode == AuthenticationMode.Active)
+                if (identity != null)
                     context.Request.User = new ClaimsPrincipal(identity);
 
                 await next().ConfigureAwait(false);
@@ -145,14 +142,13 @@ namespace Owin
                 var now = DateTime.UtcNow;
                 if (context.Environment.TryGetValue(OwinKeys.SignIn, out grant))
                 {
-                    var signIn = ((ClaimsIdentity[])grant).FirstOrDefault(x => x != null && x.AuthenticationType == options.AuthenticationType);
+                    var signIn = ((ClaimsIdentity[])grant).FirstOrDefault(x => x.AuthenticationType == options.AuthenticationType);
                     if (signIn != null)
                         WriteCookie(context, options, CookieTicket.Protect(signIn, now, now + options.ExpireTimeSpan), now + options.ExpireTimeSpan);
                 }
                 else if (context.Environment.TryGetValue(OwinKeys.SignOut, out grant))
                 {
-                    var types = (string[])grant;
-                    if (types.Length == 0 || types.Contains(options.AuthenticationType))
+                    if (((string[])grant).Contains(options.AuthenticationType))
                         WriteCookie(context, options, "", new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
                 }
                 else if (identity != null && options.SlidingExpiration && now - issued > TimeSpan.FromTicks((expires - issued).Ticks / 2))
@@ -183,9 +179,9 @@ namespace Owin
         {
             var cookie = new StringBuilder();
             cookie.Append(options.CookieName).Append('=').Append(value);
-            cookie.Append("; path=").Append(options.CookiePath);
+            cookie.Append("; path=/");
             cookie.Append("; expires=").Append(expiresUtc.ToString("R"));
-            if (options.CookieSecure == CookieSecureOption.Always || (options.CookieSecure == CookieSecureOption.SameAsRequest && context.Request.IsSecure))
+            if (context.Request.IsSecure)
                 cookie.Append("; secure");
             if (options.CookieHttpOnly)
                 cookie.Append("; HttpOnly");

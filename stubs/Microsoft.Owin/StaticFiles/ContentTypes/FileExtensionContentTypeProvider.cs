@@ -6,14 +6,9 @@ using System.IO;
 
 namespace Microsoft.Owin.StaticFiles.ContentTypes
 {
-    public interface IContentTypeProvider
+    public class FileExtensionContentTypeProvider
     {
-        bool TryGetContentType(string subpath, out string contentType);
-    }
-
-    public class FileExtensionContentTypeProvider : IContentTypeProvider
-    {
-        public IDictionary<string, string> Mappings { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        readonly Dictionary<string, string> Mappings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             { ".htm", "text/html" },
             { ".html", "text/html" },
@@ -43,8 +38,7 @@ namespace Microsoft.Owin.StaticFiles.ContentTypes
 
         public bool TryGetContentType(string subpath, out string contentType)
         {
-            var extension = Path.GetExtension(subpath ?? "");
-            return Mappings.TryGetValue(extension ?? "", out contentType);
+            return Mappings.TryGetValue(Path.GetExtension(subpath), out contentType);
         }
     }
 }

@@ -21,13 +21,11 @@ namespace Dicom.Network
 
     public class DicomCStoreResponse
     {
-        public DicomCStoreResponse(DicomCStoreRequest request, DicomStatus status)
+        public DicomCStoreResponse(DicomStatus status)
         {
-            Request = request;
             Status = status;
         }
 
-        public DicomCStoreRequest Request { get; }
         public DicomStatus Status { get; }
     }
 }

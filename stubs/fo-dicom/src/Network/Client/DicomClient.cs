@@ -14,40 +14,32 @@ namespace Dicom.Network.Client
     public class DicomClient
     {
         private readonly List<DicomCStoreRequest> _requests = new List<DicomCStoreRequest>();
+        private readonly string _host;
+        private readonly int _port;
+        private readonly string _callingAe;
+        private readonly string _calledAe;
+        private readonly int _associationRequestTimeoutInMs;
 
+        /// <summary>
+        /// The project asks for no TLS; storescu has its own release and linger handling.
+        /// </summary>
         public DicomClient(string host, int port, bool useTls, string callingAe, string calledAe,
             int associationRequestTimeoutInMs, int associationReleaseTimeoutInMs, int associationLingerTimeoutInMs,
             int? maximumNumberOfRequestsPerAssociation)
         {
-            Host = host;
-            Port = port;
-            UseTls = useTls;
-            CallingAe = callingAe;
-            CalledAe = calledAe;
-            AssociationRequestTimeoutInMs = associationRequestTimeoutInMs;
-            AssociationReleaseTimeoutInMs = associationReleaseTimeoutInMs;
-            AssociationLingerTimeoutInMs = associationLingerTimeoutInMs;
+            _host = host;
+            _port = port;
+            _callingAe = callingAe;
+            _calledAe = calledAe;
+            _associationRequestTimeoutInMs = associationRequestTimeoutInMs;
         }
 
-        public string Host { get; }
-        public int Port { get; }
-        public bool UseTls { get; }
-        public string CallingAe { get; }
-        public string CalledAe { get; }
-        public int AssociationRequestTimeoutInMs { get; }
-        public int AssociationReleaseTimeoutInMs { get; }
-        public int AssociationLingerTimeoutInMs { get; }
-        public int AsyncInvoked { get; private set; } = 1;
-        public int AsyncPerformed { get; private set; } = 1;
-
         /// <summary>
-        /// Kept for the caller's sake: storescu proposes no asynchronous operations window, so
-        /// requests go one at a time.
+        /// Accepted: storescu proposes no asynchronous operations window, so requests go one at a
+        /// time.
         /// </summary>
         public void NegotiateAsyncOps(int invoked, int performed)
         {
-            AsyncInvoked = invoked;
-            AsyncPerformed = performed;
         }
 
         public Task AddRequestAsync(DicomCStoreRequest request)
@@ -65,7 +57,6 @@ namespace Dicom.Network.Client
                 _requests.Clear();
             }
             if (requests.Length == 0) return Task.FromResult(0);
-            if (UseTls) throw new NotSupportedException("TLS is not supported by this stand-in.");
 
             return Task.Run(() => Send(requests, cancellationToken), cancellationToken);
         }
@@ -123,8 +114,8 @@ namespace Dicom.Network.Client
 
         private void Send(DicomCStoreRequest[] all, string propose, int[] indexes, CancellationToken token)
         {
-            var timeout = Math.Max(1, (AssociationRequestTimeoutInMs + 999) / 1000).ToString(CultureInfo.InvariantCulture);
-            var args = new List<string> { "-v", "-nh", propose, "-aet", CallingAe, "-aec", CalledAe, "-to", timeout, "-ta", timeout, Host, Port.ToString(CultureInfo.InvariantCulture) };
+            var timeout = Math.Max(1, (_associationRequestTimeoutInMs + 999) / 1000).ToString(CultureInfo.InvariantCulture);
+            var args = new List<string> { "-v", "-nh", propose, "-aet", _callingAe, "-aec", _calledAe, "-to", timeout, "-ta", timeout, _host, _port.ToString(CultureInfo.InvariantCulture) };
             var requests = new DicomCStoreRequest[indexes.Length];
             var files = new string[indexes.Length];
             for (int i = 0; i < indexes.Length; i++)
@@ -155,8 +146,8 @@ namespace Dicom.Network.Client
                 var received = line.IndexOf("Received Store Response (", StringComparison.Ordinal);
                 if (received >= 0 && current >= 0)
                 {
-                    var text = line.Substring(received + "Received Store Response (".Length).TrimEnd(')');
-                    answers[current] = text.StartsWith("Success", StringComparison.Ordinal) ? DicomStatus.Success : new DicomStatus(DicomStatus.ProcessingFailure.Code, text);
+                    var text = line.Substring(received + "Received Store Response (".Length);
+                    answers[current] = text.StartsWith("Success", StringComparison.Ordinal) ? DicomStatus.Success : DicomStatus.ProcessingFailure;
                     current = -1;
                 }
             }
@@ -167,7 +158,7 @@ namespace Dicom.Network.Client
             for (int i = 0; i < requests.Length; i++)
             {
                 var status = answers.TryGetValue(i, out var s) ? s : DicomStatus.ProcessingFailure;
-                requests[i].OnResponseReceived?.Invoke(requests[i], new DicomCStoreResponse(requests[i], status));
+                requests[i].OnResponseReceived?.Invoke(requests[i], new DicomCStoreResponse(status));
             }
         }
     }
