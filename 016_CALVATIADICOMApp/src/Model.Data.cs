@@ -905,27 +905,10 @@ namespace CALVATIA.DICOMApp
             {
                 return false;
             }
-            int max = image.MaxValues != null && image.MaxValues.Length > 0 ? image.MaxValues[0] : 0;
-            int min = image.MinValues != null && image.MinValues.Length > 0 ? image.MinValues[0] : 0;
-            WindowLevel window = new WindowLevel(255, 127);
-            if (image.PhotometricInterpretation == "MONOCHROME1" || image.PhotometricInterpretation == "MONOCHROME2")
-            {
-                double right0 = max * image.RescaleSlope + image.RescaleIntercept;
-                double right1 = min * image.RescaleSlope + image.RescaleIntercept;
-                window = image.WindowLevels != null && image.WindowLevels.Length > 0 && image.WindowLevels[0].Width > 0
-                    ? image.WindowLevels[0]
-                    : new WindowLevel((int)(right0 - right1), (int)(right0 - (right0 - right1) / 2));
-            }
-            System.Windows.Size size = new System.Windows.Size(300, 300);
-            double zoom = Calculator.ZoomMapping(size, new System.Windows.Size(image.Width, image.Height));
-            System.Windows.Point left = Calculator.LocationCenterMapping(size, new System.Windows.Size(zoom * image.Width, zoom * image.Height));
-            BilinearFilter filter = new BilinearFilter(image);
-            var bitmap = filter.GetBitmap(PseudoColor.None, 0, bytes, zoom, (int)left.X, (int)left.Y, (int)size.Width, (int)size.Height, false, false, false, window.Width, window.Center, max, min);
-            JpegBitmapEncoder encoder = new JpegBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(bitmap));
-            encoder.QualityLevel = 70;
-            encoder.Save(output);
-            return true;
+            // The thumbnail is drawn as for an archived instance, under the account's temp folder.
+            string folder = Path.Combine(GetAccountTempFolder(account), "Trash", instance.No.ToString());
+            Directory.CreateDirectory(folder);
+            return CopyThumbnail(SaveThumbnail(image, bytes, Path.Combine(folder, "Thumbnail.jpg")), output);
         }
 
         #endregion
