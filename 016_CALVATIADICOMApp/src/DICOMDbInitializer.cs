@@ -584,7 +584,7 @@ CONSTRAINT [PK_SharePatients] PRIMARY KEY ([No]))";
                         @"CREATE TABLE [DoseReports](
 [No] [int] IDENTITY(1,1) NOT NULL,
 [StudyInstanceUID] [nvarchar](128) NOT NULL,
-[SeriesInstanceUID] [nvarchar](128) NOT NULL,
+[SeriesInstanceUID] [nvarchar](128) NULL,
 [SeriesNumber] [int] NULL,
 [DLP] [float] NOT NULL,
 [CTDIvol] [float] NOT NULL,
