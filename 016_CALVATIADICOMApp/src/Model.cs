@@ -2325,6 +2325,11 @@ namespace CALVATIA.DICOMApp
 
         public bool AddAccount(Account account, string password)
         {
+            var accountCount = GetAccountCount();
+            if (accountCount.Item1 > 0 && accountCount.Item1 <= accountCount.Item2)
+            {
+                return false;
+            }
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (AccountModel model = new AccountModel(connection, null))
             using (PasswordModel passwordModel = new PasswordModel(connection, null))

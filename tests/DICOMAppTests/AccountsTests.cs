@@ -17,8 +17,10 @@ namespace DICOMAppTests
     /// <summary>
     /// Roles, password policy and login lockout of DICOMApp, through its web contracts.
     /// </summary>
-    public class AccountsTests
+    public class AccountsTests : IDisposable
     {
+        public void Dispose() => DICOMAppTests.DeleteAddedAccounts();
+
         static AccountsTests()
         {
             // The databases are reset once, by DICOMAppTests, before any test uses them.
@@ -74,6 +76,19 @@ namespace DICOMAppTests
                 stream.Write(request, 0, request.Length);
                 return int.Parse(new StreamReader(stream).ReadLine().Split(' ')[1]);
             }
+        }
+
+        [Fact]
+        public void AccountsBeyondTheLicenceLimitAreRefused()
+        {
+            var model = new Model();
+            int limit = model.GetAccountCount().Item1;
+            for (int i = model.GetAccountCount().Item2; i < limit; i++)
+            {
+                Assert.True(model.AddAccount(new Account("limited" + i), "password"));
+            }
+            Assert.False(model.AddAccount(new Account("beyond"), "password"));
+            Assert.DoesNotContain(model.AllAccounts(), a => a.Id == "beyond");
         }
 
         [Fact]

@@ -31,6 +31,16 @@ namespace DICOMAppTests
             File.WriteAllText(Path.Combine(startup, "settings.json"), "{ \"Database\": \"SqlServerCompact\" }");
         }
 
+        /// <summary>The trial licence allows few accounts: a test removes the ones it added.</summary>
+        internal static void DeleteAddedAccounts()
+        {
+            var model = new Model();
+            foreach (var account in model.AllAccounts().Where(a => a.Id != "Admin" && a.Id != "0"))
+            {
+                Assert.True(model.DeleteAccount(account.Id));
+            }
+        }
+
         static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

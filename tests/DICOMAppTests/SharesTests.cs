@@ -20,8 +20,10 @@ namespace DICOMAppTests
     /// <summary>
     /// Shares, teleradiology and billing through the web contracts served by DICOMApp.
     /// </summary>
-    public class SharesTests
+    public class SharesTests : IDisposable
     {
+        public void Dispose() => DICOMAppTests.DeleteAddedAccounts();
+
         static SharesTests()
         {
             // DICOMAppTests' static constructor makes a fresh database: it has to run first.
