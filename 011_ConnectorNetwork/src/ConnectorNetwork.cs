@@ -68,6 +68,7 @@ namespace ConnectorNetwork
                 Console.WriteLine("Unable to get ConnectorID.");
                 return;
             }
+            Console.WriteLine("Heartbeat: " + await connector.GetHeartbeat(url, id, conInfo.UploaderKey, cert));
 
             List<Info.UsersInfo> users = await connector.GetUsersInfo(url, pros, id, conInfo.UploaderKey, cert);
 

@@ -3,10 +3,12 @@ using Microsoft.Owin.Hosting;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
@@ -77,6 +79,30 @@ namespace DICOMAppTests
                     ServerManager.Instance.ServerStop();
                     if (provider > 0) model.DeleteProvider(provider);
                 }
+            }
+        }
+
+        [Fact]
+        public async Task ConnectorNetworkStartedWithTheAccessKeySendsItsHeartbeat()
+        {
+            string url = "http://127.0.0.1:" + FreePort() + "/viewer/";
+            using (WebApp.Start<DICOMApp.Startup>(url))
+            using (var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AutomaticDecompression = DecompressionMethods.GZip }))
+            {
+                await client.PostAsync(url + "login", new FormUrlEncodedContent(new Dictionary<string, string> { { "Id", "Admin" }, { "Password", "password" } }));
+                var created = JObject.Parse(await (await client.PostAsync(url + "api/Connectors/Create", new FormUrlEncodedContent(new Dictionary<string, string> { { "name", "Edge" } }))).Content.ReadAsStringAsync());
+                Assert.Equal("Unregistered", created["Status"].ToString());
+
+                // ConnectorNetwork reads AccessKey beside itself; with no provider it keeps running after its start.
+                File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AccessKey"), created["ActivationKey"].ToString());
+                typeof(global::ConnectorNetwork.ConnectorNetwork).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+                string status = null;
+                for (int i = 0; i < 100 && status != "Enabled"; i++)
+                {
+                    await Task.Delay(100);
+                    status = JObject.Parse(await client.GetStringAsync(url + "api/Connectors/Find?no=" + created["No"]))["Status"].ToString();
+                }
+                Assert.Equal("Enabled", status);
             }
         }
     }
