@@ -19,7 +19,7 @@ using PasswordConfig = CALVATIA.DSP.PasswordConfig;
 namespace DICOMHost
 {
     /// <summary>
-    /// The interface members the first commit's Model did not have yet, for one guest on read-only
+    /// The interface members of Model for one guest on read-only
     /// media: lookups and searches are answered from the DICOMDIR, changes are refused (false, 0 or
     /// null, as UpdateAccount does) and what the media does not hold (accounts besides the guest,
     /// settings, shares, reports, jobs, trash ...) is empty.

@@ -7,7 +7,7 @@ using Microsoft.Owin.Hosting;
 namespace DICOMHost
 {
     /// <summary>
-    /// The start of the read-only media viewer (the first commit had none): reads the DICOMDIR of
+    /// The start of the read-only media viewer: reads the DICOMDIR of
     /// the media folder, gives it to Model and serves the viewer and its API until Ctrl+C.
     /// Usage: DICOMHost.exe [media folder (default: the program's own folder, as on a disc)] [port (default 80)]
     /// </summary>

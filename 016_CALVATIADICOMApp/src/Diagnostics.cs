@@ -1,5 +1,4 @@
-// CALVATIA.Diagnostics: the logger marker and the two string helpers that DICOMAppEventSource uses
-// (missing from the first commit; written from their callers).
+// CALVATIA.Diagnostics: the logger marker and the two string helpers that DICOMAppEventSource uses.
 using System;
 using System.ComponentModel;
 using System.Linq;

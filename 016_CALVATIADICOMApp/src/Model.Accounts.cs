@@ -21,7 +21,7 @@ using Product = CALVATIA.DSP.Entities.Product;
 namespace CALVATIA.DICOMApp
 {
     /// <summary>
-    /// Interface members for accounts, roles, settings, auth policy, service/product (issue model-accounts).
+    /// Interface members for accounts, roles, settings, auth policy, service/product.
     /// </summary>
     public partial class Model
     {

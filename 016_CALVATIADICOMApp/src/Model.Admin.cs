@@ -21,7 +21,7 @@ using Product = CALVATIA.DSP.Entities.Product;
 namespace CALVATIA.DICOMApp
 {
     /// <summary>
-    /// Interface members for DICOM nodes, settings lists, worklist, institutions, connectors, statistics, events (issue model-admin).
+    /// Interface members for DICOM nodes, settings lists, worklist, institutions, connectors, statistics, events.
     /// </summary>
     public partial class Model
     {

@@ -29,7 +29,7 @@ using Product = CALVATIA.DSP.Entities.Product;
 namespace CALVATIA.DICOMApp
 {
     /// <summary>
-    /// Interface members for import, edit, delete, trash, export, send, print (issue model-data).
+    /// Interface members for import, edit, delete, trash, export, send, print.
     /// </summary>
     public partial class Model
     {

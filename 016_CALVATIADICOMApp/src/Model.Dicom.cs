@@ -19,7 +19,7 @@ using Product = CALVATIA.DSP.Entities.Product;
 namespace CALVATIA.DICOMApp
 {
     /// <summary>
-    /// Interface members for DICOM network jobs (issue model-dicom).
+    /// Interface members for DICOM network jobs.
     /// </summary>
     public partial class Model
     {

@@ -19,7 +19,7 @@ using Product = CALVATIA.DSP.Entities.Product;
 namespace CALVATIA.DICOMApp
 {
     /// <summary>
-    /// Interface members for reports, documents, key images, annotations, displays, dose reports (issue model-reports).
+    /// Interface members for reports, documents, key images, annotations, displays, dose reports.
     /// </summary>
     public partial class Model
     {

@@ -23,7 +23,7 @@ using Product = CALVATIA.DSP.Entities.Product;
 namespace CALVATIA.DICOMApp
 {
     /// <summary>
-    /// Interface members for shares, teleradiology, billing, AI (issue model-shares).
+    /// Interface members for shares, teleradiology, billing, AI.
     /// </summary>
     public partial class Model
     {
@@ -818,9 +818,8 @@ namespace CALVATIA.DICOMApp
                 {
                     if (global::Stripe.StripeConfiguration.ApiKey == null)
                     {
-                        string key = null;
-                        StripeService.SetApiKey(key);
-                        global::Stripe.StripeConfiguration.StripeClient = new global::Stripe.StripeClient(key ?? "sk_test_standin", httpClient: new StripeBilling.UnpaidStripeHttpClient());
+                        StripeService.SetApiKey(null);
+                        global::Stripe.StripeConfiguration.StripeClient = new global::Stripe.StripeClient("sk_test_standin", httpClient: new StripeBilling.UnpaidStripeHttpClient());
                     }
                     _stripeReady = true;
                 }

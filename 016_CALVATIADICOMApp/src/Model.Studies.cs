@@ -19,7 +19,7 @@ using Product = CALVATIA.DSP.Entities.Product;
 namespace CALVATIA.DICOMApp
 {
     /// <summary>
-    /// Interface members for browse, search and view studies (issue model-studies).
+    /// Interface members for browse, search and view studies.
     /// </summary>
     public partial class Model
     {
