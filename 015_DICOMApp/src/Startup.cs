@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Claims;
@@ -29,6 +30,13 @@ namespace DICOMApp
             }
         }
         public static string Id = System.Guid.NewGuid().ToString();
+
+        /// <summary>
+        /// "/api/{contract}/" of each contract that derives from ApiContractBase but not from SignedApiContract.
+        /// </summary>
+        static readonly string[] UnsignedContracts = typeof(Accounts).Assembly.GetTypes()
+            .Where(t => typeof(ApiContractBase).IsAssignableFrom(t) && !typeof(SignedApiContract).IsAssignableFrom(t))
+            .Select(t => "/api/" + t.Name.ToLower() + "/").ToArray();
 
         public void Configuration(IAppBuilder app)
         {
@@ -100,10 +108,11 @@ namespace DICOMApp
                 }
                 else
                 {
-                    if (!isAuthenticated && context.Request.Path.Value.ToLower().Contains("/api/uploader/"))
+                    if (!isAuthenticated && UnsignedContracts.Any(c => context.Request.Path.Value.ToLower().Contains(c)))
                     {
-                        // Connectors call the Uploader contract without a login: it checks their
-                        // Id and UploaderKey itself.
+                        // The contracts that are not signed (e.g. Uploader, which connectors call
+                        // with their Id and UploaderKey) are called without a login and do their
+                        // own checks.
                         await next.Invoke();
                     }
                     else if (!isAuthenticated)
@@ -192,6 +201,22 @@ namespace DICOMApp
                 }
                 if (api.FindAuthLock(ip) != null)
                 {
+                    return false;
+                }
+                // "%" + access key: a guest of an unexpired share, with the share's password.
+                if (apiCredential.Id.Length > 1 && apiCredential.Id[0] == '%')
+                {
+                    string accessKey = apiCredential.Id.Substring(1);
+                    DateTime? expiresAt = api.FindShareStudyFromAccessKey(accessKey)?.ExpiresAt ?? api.FindSharePatientFromAccessKey(accessKey)?.ExpiresAt;
+                    var sharePassword = api.FindSharePassword(accessKey);
+                    using (SHA512 sHA = SHA512.Create())
+                    {
+                        if (expiresAt >= DateTime.UtcNow && sharePassword != null && sharePassword.Value == BitConverter.ToString(sHA.ComputeHash(Encoding.UTF8.GetBytes(apiCredential.Password))))
+                        {
+                            return true;
+                        }
+                    }
+                    api.AddLoginError(ip, apiCredential.Id);
                     return false;
                 }
                 var account = api.FindAccount(apiCredential.Id);

@@ -2265,6 +2265,12 @@ namespace CALVATIA.DICOMApp
 
         public Account FindAccount(string id)
         {
+            // A share guest ("%" + access key) is the share guest account: no authority, so it
+            // sees only what the shares of its access key open.
+            if (id?.Length > 1 && id[0] == '%')
+            {
+                return new Account("sonicdicom_share_guest") { Name = "Guest" };
+            }
             SeedAccount();
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (AccountModel model = new AccountModel(connection, null))

@@ -146,6 +146,35 @@ namespace DICOMAppTests
         }
 
         [Fact]
+        public async Task UnsignedContractsPassTheGateAndAShareGuestSignsInToItsStudyOnly()
+        {
+            string shared = AddStudy("PID-GUEST");
+            string hidden = AddStudy("PID-HIDDEN");
+            IDisposable app;
+            string api = StartUrl(out app);
+            using (app)
+            using (var anonymous = new HttpClient())
+            using (var admin = await Login(api, "Admin", "password"))
+            {
+                Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync(api + "AuthLock/Find")).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync(api + "Service/Info")).StatusCode);
+                Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync(api + "Studies/Search?offset=0&limit=10")).StatusCode);
+
+                string key = Value(await (await admin.PostAsync(api + "ShareStudies/Create", Form("studyInstanceUID", shared, "password", "guest-pass"))).Content.ReadAsStringAsync(), "AccessKey");
+                string expired = Value(await (await admin.PostAsync(api + "ShareStudies/Create", Form("studyInstanceUID", hidden, "password", "guest-pass", "expiresat", "2000-01-01 00:00:00"))).Content.ReadAsStringAsync(), "AccessKey");
+                Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync(api.Replace("api/", "login"), Form("Id", "%" + key, "Password", "wrong-pass"))).StatusCode);
+                Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync(api.Replace("api/", "login"), Form("Id", "%" + expired, "Password", "guest-pass"))).StatusCode);
+
+                using (var guest = await Login(api, "%" + key, "guest-pass"))
+                {
+                    string found = await (await guest.GetAsync(api + "Studies/Search?offset=0&limit=10")).Content.ReadAsStringAsync();
+                    Assert.Contains(shared, found);
+                    Assert.DoesNotContain(hidden, found);
+                }
+            }
+        }
+
+        [Fact]
         public async Task ASubscriptionAttemptIsAnsweredUnpaid()
         {
             var billing = new StripeBilling.UnpaidStripeHttpClient();
