@@ -569,7 +569,7 @@ namespace CALVATIA.DSP.Web
 
 				// These fields are compared as integers, and a bound that does not parse is
 				// answered with 400 Bad Request.
-				if (name == "SeriesNumber" || name == "Institution" || name == "AssignmentNo" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Account" || name == "Status" || name == "Method" || name == "IsShared")
+				if (name == "SeriesNumber" || name == "Institution" || name == "AssignmentNo" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Status" || name == "Method" || name == "IsShared")
 				{
 					int value1;
 
@@ -594,7 +594,7 @@ namespace CALVATIA.DSP.Web
 			}
 
 			// Must list the same integer fields as the range branch above.
-			if (name == "SeriesNumber" || name == "Institution" || name == "AssignmentNo" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Account" || name == "Status" || name == "Method" || name == "IsShared")
+			if (name == "SeriesNumber" || name == "Institution" || name == "AssignmentNo" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Status" || name == "Method" || name == "IsShared")
 			{
 				int intValue;
 
@@ -661,7 +661,7 @@ namespace CALVATIA.DSP.Web
 					return null;
 				}
 
-				if (name == "SeriesNumber" || name == "Institution" || name == "AssignmentNo" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Account" || name == "Status" || name == "Method" || name == "IsShared")
+				if (name == "SeriesNumber" || name == "Institution" || name == "AssignmentNo" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Status" || name == "Method" || name == "IsShared")
 				{
 					int value1;
 
@@ -685,7 +685,7 @@ namespace CALVATIA.DSP.Web
 				}
 			}
 
-			if (name == "SeriesNumber" || name == "Institution" || name == "AssignmentNo" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Account" || name == "Status" || name == "Method" || name == "IsShared")
+			if (name == "SeriesNumber" || name == "Institution" || name == "AssignmentNo" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Status" || name == "Method" || name == "IsShared")
 			{
 				int intValue;
 

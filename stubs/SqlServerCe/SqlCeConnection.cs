@@ -43,12 +43,16 @@ namespace System.Data.SqlServerCe
 
         public override ConnectionState State => _inner == null ? ConnectionState.Closed : _inner.State;
 
-        /// <summary>The file must exist (made by SqlCeEngine.CreateDatabase), as with SQL Server Compact.</summary>
+        /// <summary>
+        /// The file must exist (made by SqlCeEngine.CreateDatabase), as with SQL Server Compact. GUIDs
+        /// are kept as text, so that a GUID column equals the text form of its value, as with SQL
+        /// Server Compact.
+        /// </summary>
         public override void Open()
         {
             if (_inner == null)
             {
-                var builder = new SqliteConnectionStringBuilder { DataSource = DataSource, FailIfMissing = true };
+                var builder = new SqliteConnectionStringBuilder { DataSource = DataSource, FailIfMissing = true, BinaryGUID = false };
                 _inner = new SqliteConnection(builder.ConnectionString);
             }
             _inner.Open();

@@ -42,7 +42,7 @@ namespace System.Data.SqlServerCe
         /// <summary>SQLite text of GETDATE(): local time as yyyy-MM-dd HH:mm:ss.fff.</summary>
         private const string Now = "strftime('%Y-%m-%d %H:%M:%f','now','localtime')";
 
-        private static readonly string[] TextTypes = { "nvarchar", "ntext" };
+        private static readonly string[] TextTypes = { "nvarchar", "ntext", "uniqueidentifier" };
 
         public static List<TranslatedStatement> Translate(string sql)
         {
@@ -274,8 +274,8 @@ namespace System.Data.SqlServerCe
         }
 
         /// <summary>
-        /// Column types lose their brackets, text columns compare without regard to case as SQL
-        /// Server Compact does, and an IDENTITY column becomes an AUTOINCREMENT primary key (the
+        /// Column types lose their brackets, text and GUID columns compare without regard to case as
+        /// SQL Server Compact does, and an IDENTITY column becomes an AUTOINCREMENT primary key (the
         /// separate PRIMARY KEY constraint on it is then left out).
         /// </summary>
         private static List<Token> CreateTable(List<Token> tokens)

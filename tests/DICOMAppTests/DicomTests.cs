@@ -149,19 +149,20 @@ namespace DICOMAppTests
         }
 
         [Fact]
-        public void FindscuWorklistReturnsAReadyWorkAndMarksItSent()
+        public void FindscuWorklistReturnsAReadyWorkInADateRangeAndMarksItSent()
         {
             string uid = NewUID();
             var work = new ModalityWork(uid)
             {
                 PatientID = "MWL1", PatientName = "Work^List", Modality = "CR", Account = "admin",
-                StudyDate = DateTime.Now.ToString("yyyy/MM/dd"), CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow
+                StudyDate = DateTime.Now.AddDays(2).ToString("yyyy/MM/dd"), CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow
             };
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (var mwm = new ModalityWorkModel(connection, null))
             {
                 Assert.True(mwm.Add(work));
-                string found = Run("findscu", "-W -aet MWLSCU -aec " + _provider.AETitle + " -k PatientName -k PatientID=MWL1 -k StudyInstanceUID 127.0.0.1 " + _provider.Port);
+                string range = DateTime.Now.ToString("yyyyMMdd") + "-" + DateTime.Now.AddDays(3).ToString("yyyyMMdd");
+                string found = Run("findscu", "-W -aet MWLSCU -aec " + _provider.AETitle + " -k PatientName -k PatientID=MWL1 -k StudyInstanceUID -k StudyDate=" + range + " 127.0.0.1 " + _provider.Port);
                 Assert.Contains("Work^List", found);
                 work = mwm.Find(uid);
                 Assert.NotNull(work.SendAt);

@@ -123,6 +123,8 @@ namespace DICOMAppTests
                 var copies = await s.Send(HttpMethod.Get, "KeyImages/FromDocument?id=" + document["Id"]);
                 Assert.Single(copies);
                 Assert.NotEqual((int)keyImage["No"], (int)copies[0]["No"]);
+                var searched = await s.Send(HttpMethod.Get, "KeyImages/Search?offset=0&limit=10&document=" + document["Id"]);
+                Assert.Equal((int)copies[0]["No"], (int)searched["Items"].Single()["No"]);
 
                 // Edit saves a new, final copy that carries the key image; the study follows.
                 var final = await s.Send(HttpMethod.Put, "Documents/Edit", Form("id", (string)document["Id"], "status", "Final", "findings", "Small nodule."));
@@ -134,7 +136,7 @@ namespace DICOMAppTests
         }
 
         [Fact]
-        public async Task TemplateFolderWithItemsIsMovedThenDeleted()
+        public async Task TemplateFolderWithItemsIsSearchedMovedThenDeleted()
         {
             using (var s = new Session())
             {
@@ -143,6 +145,8 @@ namespace DICOMAppTests
                 await s.Send(HttpMethod.Post, "TemplateItems/Create", Form("parent", (string)from["No"], "name", "Normal", "findings", "Clear lungs."));
                 await s.Send(HttpMethod.Post, "TemplateItems/Create", Form("parent", (string)from["No"], "name", "Pneumonia", "findings", "Consolidation."));
                 Assert.Equal(2, (int)(await s.Send(HttpMethod.Get, "TemplateFolders/Find?no=" + from["No"]))["ItemCount"]);
+                Assert.Equal("Chest", (string)(await s.Send(HttpMethod.Get, "TemplateFolders/Search?offset=0&limit=10&no=" + from["No"]))["Items"].Single()["Name"]);
+                Assert.Equal(2, (int)(await s.Send(HttpMethod.Get, "TemplateItems/Search?offset=0&limit=10&parent=" + from["No"]))["Count"]);
 
                 await s.Send(new HttpMethod("PATCH"), "TemplateFolders/Update", Form("no", (string)from["No"], "parent", (string)to["No"]));
                 var children = await s.Send(HttpMethod.Get, "TemplateFolders/FromParent?no=" + to["No"]);

@@ -1444,7 +1444,12 @@ namespace CALVATIA.DSP.Net
                                 }
                                 else
                                 {
-                                    queryBaseList.AddIfNotNull(GetQuery(sval, fieldName, 0));
+                                    var query = GetQuery(sval, fieldName, 0);
+                                    if (query != null && fieldName == "StudyDate" && level.ToString() == "WORKLIST")
+                                    {
+                                        isInStudyDate = true;
+                                    }
+                                    queryBaseList.AddIfNotNull(query);
                                 }
                             }
                         }
