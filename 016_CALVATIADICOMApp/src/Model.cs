@@ -1524,9 +1524,9 @@ namespace CALVATIA.DICOMApp
                     {
                         instance.PatientID = "";
                     }
+                    instance.UpdatedAt = DateTime.Now;
                     if (instanceModel.Exsits(instance.SOPInstanceUID))
                     {
-                        instance.UpdatedAt = DateTime.Now;
                         result = instanceModel.Update(instance, ignoreProperties);
                     }
                     else
@@ -1561,6 +1561,8 @@ namespace CALVATIA.DICOMApp
                     var instances = instanceModel.FindAll("StudyInstanceUID", study.StudyInstanceUID).ToArray();
                     study.NumberOfStudyRelatedInstances = instances.Length;
                     study.ModalitiesInStudy = instances.Select(m => m.Modality).Distinct().Aggregate((c, n) => c + " " + n);
+                    study.BodyPartsInStudy = string.Join(" ", instances.Select(m => m.BodyPartExamined).Where(m => !string.IsNullOrEmpty(m)).Distinct());
+                    study.FileSize = instances.Sum(m => m.FileSize);
                     if (studyModel.Exsits(study.StudyInstanceUID))
                     {
                         result = studyModel.Update(study);
@@ -3766,6 +3768,12 @@ namespace CALVATIA.DICOMApp
                             break;
                         case Tag.INSTITUTION_NAME:
                             instance.InstitutionName = DataReader.ReadString(element, sets);
+                            break;
+                        case Tag.REFERRING_PHYSICIAN_NAME:
+                            instance.ReferringPhysicianName = DataReader.ReadString(element, sets);
+                            break;
+                        case Tag.PERFORMING_PHYSICIAN_NAME:
+                            instance.PerformingPhysicianName = DataReader.ReadString(element, sets);
                             break;
                         case Tag.SERIES_NUMBER:
                             instance.SeriesNumber = DataReader.ReadInt32(element);

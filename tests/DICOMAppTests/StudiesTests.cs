@@ -61,7 +61,7 @@ namespace DICOMAppTests
 
         public HttpClient Client { get; }
 
-        static void Import(Model model, string folder, string name, byte[] pixels, string vr, string study, string sopClass, string modality, string date, string patient, string description, int width, int height, int bits, int number, params string[] more)
+        internal static void Import(Model model, string folder, string name, byte[] pixels, string vr, string study, string sopClass, string modality, string date, string patient, string description, int width, int height, int bits, int number, params string[] more)
         {
             string raw = Path.Combine(folder, name + ".raw"), dump = Path.Combine(folder, name + ".txt"), file = Path.Combine(folder, name + ".dcm");
             File.WriteAllBytes(raw, pixels);
@@ -74,7 +74,7 @@ namespace DICOMAppTests
                 "(0028,0002) US 1", "(0028,0004) CS [MONOCHROME2]", "(0028,0010) US " + height, "(0028,0011) US " + width,
                 "(0028,0100) US " + bits, "(0028,0101) US " + bits, "(0028,0102) US " + (bits - 1), "(0028,0103) US 0",
             };
-            lines.AddRange(more);
+            lines.InsertRange(0, more);
             lines.Add("(7fe0,0010) " + vr + " =" + raw);
             File.WriteAllLines(dump, lines);
             using (var p = Process.Start(new ProcessStartInfo("dump2dcm", "--write-file \"" + dump + "\" \"" + file + "\"") { UseShellExecute = false }))
@@ -160,6 +160,26 @@ namespace DICOMAppTests
             Assert.Equal(53, model.GetPatientAge("2024/05/09", "1970/05/10"));
             Assert.Equal(54, model.GetPatientAge("20240510", "19700510"));
             Assert.Equal(-1, model.GetPatientAge("2024/05/10", ""));
+        }
+
+        [Fact]
+        public async Task StoredStudyHoldsSizesBodyPartsAndPhysicianOfItsInstances()
+        {
+            const string uid = "1.2.826.0.1.3680043.9999.11.3";
+            string folder = Path.Combine(Path.GetTempPath(), "StudiesTests");
+            var parts = new[] { "HEAD", "NECK" };
+            for (int n = 0; n < 2; n++)
+            {
+                StudiesFixture.Import(new Model(), folder, "ot" + n, new byte[64], "OB", uid, "1.2.840.10008.5.1.4.1.1.7", "OT", "19990401", "STUDIESTEST^OT", "OT", 8, 8, 8, n,
+                    "(0020,000e) UI [" + uid + "." + (n + 1) + "]", "(0018,0015) CS [" + parts[n] + "]", "(0008,0090) PN [STUDIES^REFERRING]");
+            }
+            string study = await Get("Studies/Find?uid=" + uid);
+            Assert.Contains("\"FileSize\":" + (new FileInfo(Path.Combine(folder, "ot0.dcm")).Length + new FileInfo(Path.Combine(folder, "ot1.dcm")).Length) + ",", study);
+            Assert.Contains("\"BodyPartsInStudy\":\"HEAD NECK\"", study);
+            Assert.Contains("\"ReferringPhysicianName\":\"STUDIES^REFERRING\"", study);
+            Assert.DoesNotContain("\"UpdatedAt\":\"0001", study);
+            Assert.Contains("\"HEAD NECK\"", await Get("BodyParts/All?study=true"));
+            Assert.Contains("\"STUDIES^REFERRING\"", await Get("Studies/ReferringPhysicianNames"));
         }
 
         [Fact]
