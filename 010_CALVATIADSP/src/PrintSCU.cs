@@ -194,17 +194,12 @@ namespace CALVATIA.DSP
 
                         es = new ElementSet();
                         ec = new ElementCreator(0x20100010, "1.2.840.10008.1.2");
-                        es.Add(ec.Create(new CodeString(config.PrintFormat)));
+                        es.Add(ec.Create(new CodeString(config.PrintFormat, true)));
                         ec = new ElementCreator(0x20100030, "1.2.840.10008.1.2");
 
-                        // With no annotation text the annotation format is forced to NONE. That
-                        // keeps the printer from allocating annotation boxes that would stay
-                        // empty.
-                        if (string.IsNullOrEmpty(config.AnnotationText))
-                        {
-                            es.Add(ec.Create(new CodeString("NONE")));
-                        }
-                        else
+                        // The annotation format is sent only with annotation text, as a printer
+                        // without annotation boxes refuses the attribute.
+                        if (!string.IsNullOrEmpty(config.AnnotationText))
                         {
                             es.Add(ec.Create(new CodeString(config.AnnotationFormat)));
                         }
@@ -225,7 +220,7 @@ namespace CALVATIA.DSP
                         // The film box must reference its film session through a one-item sequence
                         // that holds the class UID and the instance UID.
                         ec = new ElementCreator(0x20100500, "1.2.840.10008.1.2");
-                        es.Add(ec.Create(true, Value1, Value2));
+                        es.Add(ec.Create(true, ec.Create(true, Value1, Value2)));
 
                         result = scu.SendNCreateRequest(new UID("1.2.840.10008.5.1.1.2"), 1, new UID(), es);
                         status = (int)DataReader.Read(result[0x0900]).ToDoubleArray()[0];
@@ -375,8 +370,7 @@ namespace CALVATIA.DSP
                             PrintFilter pf = new PrintFilter(image);
                             int finalX, finalY;
                             // The filter returns 12-bit MONOCHROME2 samples after windowing,
-                            // inversion and flips. finalX and finalY are the values later sent as
-                            // smallest and largest pixel value.
+                            // inversion and flips.
                             ushort[] bm12 = pf.Get12BitMonocrome2(pixelData, printImage.WindowLevel.Width, printImage.WindowLevel.Center, maxValue, minValue, printImage.InvertColor, printImage.FlipHorizontal,
                                 printImage.FlipVertical, out finalX, out finalY);
 
@@ -390,12 +384,6 @@ namespace CALVATIA.DSP
 
                             ec = new ElementCreator(0x00280004, "1.2.840.10008.1.2");
                             imSaq.Add(ec.Create(new CodeString("MONOCHROME2")));
-
-                            ec = new ElementCreator(0x00280006, "1.2.840.10008.1.2");
-                            imSaq.Add(ec.Create(false, (ushort)0));
-
-                            ec = new ElementCreator(0x00280008, "1.2.840.10008.1.2");
-                            imSaq.Add(ec.Create(new IntegerString(1)));
 
                             ec = new ElementCreator(0x00280010, "1.2.840.10008.1.2");
                             // Rows and Columns come from the source image, not from the filter
@@ -413,13 +401,6 @@ namespace CALVATIA.DSP
                             imSaq.Add(ec.Create(false, (ushort)11));
                             ec = new ElementCreator(0x00280103, "1.2.840.10008.1.2");
                             imSaq.Add(ec.Create(false, (ushort)0));
-
-                            ec = new ElementCreator(0x00280106, "1.2.840.10008.1.2");
-                            // Smallest and largest pixel values are cast to ushort and therefore
-                            // must fit in 0..65535.
-                            imSaq.Add(ec.Create(false, (ushort)finalX));
-                            ec = new ElementCreator(0x00280107, "1.2.840.10008.1.2");
-                            imSaq.Add(ec.Create(false, (ushort)finalY));
 
                             ec = new ElementCreator(0x7FE00010, "1.2.840.10008.1.2");
                             imSaq.Add(ec.Create(true, bm12));

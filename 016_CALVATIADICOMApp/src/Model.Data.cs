@@ -1335,8 +1335,8 @@ namespace CALVATIA.DICOMApp
                         {
                             code = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                         }
+                        scu.SendReleaseRequest();
                     }
-                    scu.SendReleaseRequest();
                     return new EchoResult(true, code, response as AssociateAcknowledge, response as AssociateReject);
                 }
             }

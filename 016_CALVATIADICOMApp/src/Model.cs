@@ -3553,9 +3553,9 @@ namespace CALVATIA.DICOMApp
                                         ss = null;
                                     }
                                 }
+                                scu.SendReleaseRequest();
                             }
                         }
-                        scu.SendReleaseRequest();
 
                         if (ass.ResponseType == AssociateResponseType.Reject)
                         {

@@ -19,8 +19,8 @@ using Xunit;
 namespace DICOMAppTests
 {
     /// <summary>
-    /// Edit, delete/trash/restore, export, C-STORE send, echo and auto delete of DICOMApp, through
-    /// its web contracts where it has one. Test files are made with dcmtk's dump2dcm.
+    /// Edit, delete/trash/restore, export, C-STORE send, print, echo and auto delete of DICOMApp,
+    /// through its web contracts where it has one. Test files are made with dcmtk's dump2dcm.
     /// </summary>
     public class DataJobsTests
     {
@@ -220,10 +220,48 @@ namespace DICOMAppTests
         }
 
         [Fact]
-        public async Task EchoIsAnsweredByAStorescpAndAClosedPortReportsNoConnection()
+        public async Task PrintToADcmprscpEndsCompletedWithAFilm()
+        {
+            Instance instance = ImportNew("Print^Me", "20200107");
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(folder, "database"));
+            int port = FreePort();
+            File.WriteAllText(Path.Combine(folder, "print.cfg"), File.ReadAllText("/etc/dcmtk/dcmpstat.cfg").Replace("Port = 10005", "Port = " + port));
+            using (var dcmprscp = Process.Start(new ProcessStartInfo("dcmprscp", "-c print.cfg -p IHEFULL") { UseShellExecute = false, WorkingDirectory = folder }))
+            {
+                try
+                {
+                    Thread.Sleep(500);
+                    string url = "http://127.0.0.1:" + FreePort() + "/viewer/";
+                    using (WebApp.Start<DICOMApp.Startup>(url))
+                    using (var client = await StartAsync(url))
+                    {
+                        var request = await client.PostAsync(url + "api/DICOMPrint/Request", Form("viewId", "print", "instance", instance.SOPInstanceUID, "frameIndex", "0",
+                            "invertColor", "false", "flipHorizontal", "false", "flipVertical", "false", "realSize", "false", "windowCenter", "128", "windowWidth", "256",
+                            "calledAETitle", "IHEFULL", "callingAETitle", "DICOMAPP", "ipAddress", "127.0.0.1", "port", port.ToString(),
+                            "filmSize", "8INX10IN", "orientation", "PORTRAIT", "format", "STANDARD\\1,1"));
+                        string status = await WaitAsync(client, url + "api/DICOMPrint/Find?id=" + Field(await request.Content.ReadAsStringAsync(), "Id"));
+                        Assert.Equal("Completed", Field(status, "Description"));
+                    }
+                    // The print SCP keeps each printed film as a hardcopy grayscale image.
+                    Assert.Contains("(0028,0010) US 8", Run("dcmdump", Directory.GetFiles(Path.Combine(folder, "database"), "HG_*.dcm").Single()));
+                }
+                finally
+                {
+                    dcmprscp.Kill();
+                    dcmprscp.WaitForExit();
+                    Directory.Delete(folder, true);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task EchoIsAnsweredByAStorescpARefusingPeerReportsTheRejectionAndAClosedPortNoConnection()
         {
             int port = FreePort();
+            int refusing = FreePort();
             using (var storescp = Process.Start(new ProcessStartInfo("storescp", port.ToString()) { UseShellExecute = false }))
+            using (var refuser = Process.Start(new ProcessStartInfo("storescp", "--refuse " + refusing) { UseShellExecute = false }))
             {
                 try
                 {
@@ -236,6 +274,10 @@ namespace DICOMAppTests
                         Assert.Equal("true", Field(json, "TcpResult"));
                         Assert.Equal("0000", Field(json, "Status"));
 
+                        json = await (await client.PostAsync(url + "api/DICOMEcho/Request", Form("callingAETitle", "DICOMAPP", "calledAETitle", "STORESCP", "ipAddress", "127.0.0.1", "port", refusing.ToString()))).Content.ReadAsStringAsync();
+                        Assert.Equal("true", Field(json, "TcpResult"));
+                        Assert.Contains("\"AssociateReject\":{\"Result\":\"RejectedPermanent\"", json);
+
                         json = await (await client.PostAsync(url + "api/DICOMEcho/Request", Form("callingAETitle", "DICOMAPP", "calledAETitle", "NOBODY", "ipAddress", "127.0.0.1", "port", FreePort().ToString()))).Content.ReadAsStringAsync();
                         Assert.Equal("false", Field(json, "TcpResult"));
                         Assert.Equal("FFFFFFFF", Field(json, "Status"));
@@ -245,6 +287,8 @@ namespace DICOMAppTests
                 {
                     storescp.Kill();
                     storescp.WaitForExit();
+                    refuser.Kill();
+                    refuser.WaitForExit();
                 }
             }
         }

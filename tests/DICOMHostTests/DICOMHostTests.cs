@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using CALVATIA.DICOM3;
 using CALVATIA.DICOM3.IO;
@@ -55,6 +57,72 @@ namespace DICOMHostTests
                     Content = new FormUrlEncodedContent(new Dictionary<string, string> { { "id", "admin" }, { "password", "NewSecret1!" } })
                 };
                 Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(change)).StatusCode);
+            }
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public async Task DicomdirMadeByReadFolderServesTheMetaDataOfItsImages()
+        {
+            // IMAGES/IM0001 written by dcmtk's dump2dcm, its DICOMDIR by DIRReader.ReadFolder.
+            var folder = Path.Combine(Path.GetTempPath(), "DICOMHostTests", Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(folder, "IMAGES"));
+            var dump = Path.GetTempFileName();
+            File.WriteAllLines(dump, new[] { "(0002,0010) UI =LittleEndianExplicit", "(0008,0016) UI =SecondaryCaptureImageStorage",
+                "(0008,0018) UI 1.2.3.9.1.1", "(0020,000d) UI 1.2.3.9", "(0020,000e) UI 1.2.3.9.1", "(7fe0,0010) OB 00\\00" });
+            Process.Start(new ProcessStartInfo("dump2dcm", "--write-file " + dump + " " + Path.Combine(folder, "IMAGES", "IM0001")) { UseShellExecute = false }).WaitForExit();
+            File.Delete(dump);
+            var dir = await DIRReader.ReadFolder(folder, true, (total, index, error) => { });
+            using (var writer = new ElementWriter(File.Create(Path.Combine(folder, "DICOMDIR")), false))
+            {
+                writer.WriteMagicNumber();
+                writer.Write(dir.ToElementSet());
+            }
+
+            Startup.Model = new Model(folder) { DIR = DIRReader.Read(Path.Combine(folder, "DICOMDIR")) };
+            var url = "http://127.0.0.1:" + FreePort() + "/";
+            using (WebApp.Start<Startup>(url))
+            using (var client = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip }))
+            {
+                var metaData = await client.GetAsync(url + "api/instances/metadata?uid=1.2.3.9.1.1");
+                Assert.Equal(HttpStatusCode.OK, metaData.StatusCode);
+                Assert.Contains("\"Value\":\"1.2.3.9.1.1\"", await metaData.Content.ReadAsStringAsync());
+            }
+        }
+
+        [Fact]
+        public async Task EchoToARefusingPeerReportsTheRejection()
+        {
+            var port = FreePort();
+            using (var refuser = Process.Start(new ProcessStartInfo("storescp", "--refuse " + port) { UseShellExecute = false }))
+            {
+                try
+                {
+                    Thread.Sleep(500);
+                    Startup.Model = new Model(Path.GetTempPath());
+                    var url = "http://127.0.0.1:" + FreePort() + "/";
+                    using (WebApp.Start<Startup>(url))
+                    using (var client = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip }))
+                    {
+                        var echo = await client.PostAsync(url + "api/DICOMEcho/Request", new FormUrlEncodedContent(new Dictionary<string, string>
+                            { { "callingAETitle", "DICOMHOST" }, { "calledAETitle", "STORESCP" }, { "ipAddress", "127.0.0.1" }, { "port", port.ToString() } }));
+                        Assert.Equal(HttpStatusCode.OK, echo.StatusCode);
+                        Assert.Contains("\"AssociateReject\":{\"Result\":\"RejectedPermanent\"", await echo.Content.ReadAsStringAsync());
+                    }
+                }
+                finally
+                {
+                    refuser.Kill();
+                    refuser.WaitForExit();
+                }
             }
         }
     }

@@ -185,10 +185,10 @@ namespace CALVATIA.DICOM3.IO
                                 if (set.Contains(Tag.TRANSFER_SYNTAX_UID)) image.ReferencedTransferSyntaxUIDInFile = DataReader.ReadString(set[Tag.TRANSFER_SYNTAX_UID]);
                                 image.SOPInstanceUID = sopInstanceUID;
                                 image.StudyInstanceUID = studyInstanceUID;
-                                // Assumes folder has no trailing separator; the leading backslash
-                                // is trimmed so, e.g., "C:\data" and "C:\data\a\b.dcm" give
-                                // "a\b.dcm".
-                                image.ReferencedFileID = file.FullName.Substring(rootFolderPathLength).TrimStart('\\');
+                                // Assumes folder has no trailing separator; the path separators
+                                // become DICOM's backslash and the leading one is trimmed, so, e.g.,
+                                // "/data" and "/data/a/b.dcm" give "a\b.dcm".
+                                image.ReferencedFileID = file.FullName.Substring(rootFolderPathLength).Replace(Path.DirectorySeparatorChar, '\\').TrimStart('\\');
                                 image.FileSize = fs.Length;
                                 image.NumberOfFrames = 1;
                                 // Falls back to 1 frame when the field is present but cannot be

@@ -553,8 +553,9 @@ namespace CALVATIA.DSP.Net
 
             creator = new ElementCreator(Tag.AFFECTED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             // N-CREATE names the new instance with Affected SOP Instance UID rather than the
-            // Requested tag used by N-GET, N-SET, N-ACTION and N-DELETE.
-            eset.Add(creator.Create(sopInstanceUID));
+            // Requested tag used by N-GET, N-SET, N-ACTION and N-DELETE. An empty UID leaves it
+            // out, so the peer assigns the instance UID and returns it in the response.
+            if (sopInstanceUID.ToString() != "") eset.Add(creator.Create(sopInstanceUID));
 
             creator = new ElementCreator(Tag.GROUP_LENGTH, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(new uint[] { eset.GetGroupLength((ushort)0) }));
