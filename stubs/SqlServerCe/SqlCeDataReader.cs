@@ -75,7 +75,6 @@ namespace System.Data.SqlServerCe
             }
             if (type == typeof(Guid))
             {
-                if (value is byte[]) return new Guid((byte[])value);
                 return Guid.Parse(Convert.ToString(value, CultureInfo.InvariantCulture));
             }
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
