@@ -24,7 +24,7 @@ namespace CALVATIA.IO.Web
             // null count as empty.
             var types = ((Assemblies ?? new Assembly[0]).SelectMany(x => x.TryGetTypes()).Union(ClassTypes ?? new Type[0]))
                 .Where(x => x.IsClass && !x.IsAbstract)
-                .Where(x => ApiBaseType.IsAssignableFrom(x) || !OnlyApiBase || x.GetCustomAttribute<IgnoreRouteAttribute>(true) == null);
+                .Where(x => (ApiBaseType.IsAssignableFrom(x) || !OnlyApiBase) && x.GetCustomAttribute<IgnoreRouteAttribute>(true) == null);
 
             var root = new DirectoryNode(HttpVerbs.All);
             foreach (var type in types)
@@ -227,17 +227,17 @@ namespace CALVATIA.IO.Web
             var instanceExpression = Expression.New(classType);
             var paramArg = Expression.Parameter(typeof(object[]), "args");
             var argsExp = methodInfo.GetParameters().Select((p, i) => Expression.Convert(Expression.ArrayIndex(paramArg, Expression.Constant(i)), p.ParameterType)).ToArray();
-            // Expression.Lambda requires the body to match object; value-type returns are not
-            // boxed here.
-            return Expression.Lambda<Func<object[], object>>(Expression.Call(instanceExpression, methodInfo, argsExp), paramArg).Compile();
+            // Expression.Lambda requires the body to match object, so the result is converted to
+            // object.
+            return Expression.Lambda<Func<object[], object>>(Expression.Convert(Expression.Call(instanceExpression, methodInfo, argsExp), typeof(object)), paramArg).Compile();
         }
         private Func<object[], Task<object>> CreateAsyncFunc(Type classType, MethodInfo methodInfo)
         {
             var instanceExpression = Expression.New(classType);
             var paramArg = Expression.Parameter(typeof(object[]), "args");
             var argsExp = methodInfo.GetParameters().Select((p, i) => Expression.Convert(Expression.ArrayIndex(paramArg, Expression.Constant(i)), p.ParameterType)).ToArray();
-            // The body type must match Task<object> exactly.
-            return Expression.Lambda<Func<object[], Task<object>>>(Expression.Call(instanceExpression, methodInfo, argsExp), paramArg).Compile();
+            // The body type must match Task<object>, so other task results are rewrapped.
+            return Expression.Lambda<Func<object[], Task<object>>>(ToObjectTask(Expression.Call(instanceExpression, methodInfo, argsExp)), paramArg).Compile();
         }
         private Func<IDictionary<string, object>, object[], object> CreateApiBaseFunc(Type classType, MethodInfo methodInfo)
         {
@@ -246,7 +246,7 @@ namespace CALVATIA.IO.Web
             var instanceExpression = Expression.MemberInit(Expression.New(classType), hoge);
             var paramArg = Expression.Parameter(typeof(object[]), "args");
             var argsExp = methodInfo.GetParameters().Select((p, i) => Expression.Convert(Expression.ArrayIndex(paramArg, Expression.Constant(i)), p.ParameterType)).ToArray();
-            return Expression.Lambda<Func<IDictionary<string, object>, object[], object>>(Expression.Call(instanceExpression, methodInfo, argsExp), dictionaryExpression, paramArg).Compile();
+            return Expression.Lambda<Func<IDictionary<string, object>, object[], object>>(Expression.Convert(Expression.Call(instanceExpression, methodInfo, argsExp), typeof(object)), dictionaryExpression, paramArg).Compile();
         }
         private Func<IDictionary<string, object>, object[], Task<object>> CreateApiBaseAsyncFunc(Type classType, MethodInfo methodInfo)
         {
@@ -255,7 +255,17 @@ namespace CALVATIA.IO.Web
             var instanceExpression = Expression.MemberInit(Expression.New(classType), hoge);
             var paramArg = Expression.Parameter(typeof(object[]), "args");
             var argsExp = methodInfo.GetParameters().Select((p, i) => Expression.Convert(Expression.ArrayIndex(paramArg, Expression.Constant(i)), p.ParameterType)).ToArray();
-            return Expression.Lambda<Func<IDictionary<string, object>, object[], Task<object>>>(Expression.Call(instanceExpression, methodInfo, argsExp), dictionaryExpression, paramArg).Compile();
+            return Expression.Lambda<Func<IDictionary<string, object>, object[], Task<object>>>(ToObjectTask(Expression.Call(instanceExpression, methodInfo, argsExp)), dictionaryExpression, paramArg).Compile();
+        }
+        private static async Task<object> AwaitAsObject<T>(Task<T> task)
+        {
+            return await task;
+        }
+        private static Expression ToObjectTask(Expression call)
+        {
+            if (call.Type == typeof(Task<object>)) return call;
+            var method = typeof(RouteBuilder).GetMethod(nameof(AwaitAsObject), BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(call.Type.GetGenericArguments()[0]);
+            return Expression.Call(method, call);
         }
     }
 }
