@@ -56,7 +56,7 @@ namespace CALVATIA.DICOM3
 
             for (int i = 0; i < result.Length; i++)
             {
-                result[i] = InternalValue.GetValue(i).ToString();
+                result[i] = Convert.ToString(InternalValue.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
             }
 
             return result;
@@ -71,7 +71,7 @@ namespace CALVATIA.DICOM3
                 return "";
 
             if (ValueSyntax.IsNumeric)
-                return string.Join("\\", ToDoubleArray().Select(d => d.ToString()));
+                return string.Join("\\", ToDoubleArray().Select(d => d.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             else
             {
                 if (ToStringArray().Length == 0)
