@@ -1,5 +1,6 @@
 using CALVATIA.DICOM3.Util;
 using System;
+using System.Globalization;
 
 namespace CALVATIA.DICOM3
 {
@@ -80,9 +81,9 @@ namespace CALVATIA.DICOM3
         /// <param name="d">변환할 값</param>
         public static DecimalString Parse(decimal d)
         {
-            // Uses the current culture's formatting, and a decimal whose text exceeds 16
+            // Uses invariant culture formatting, and a decimal whose text exceeds 16
             // characters throws here.
-            return new DecimalString(d.ToString());
+            return new DecimalString(d.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
