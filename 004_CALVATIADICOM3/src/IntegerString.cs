@@ -122,18 +122,20 @@ namespace CALVATIA.DICOM3
                 return false;
             }
 
-            // The constructor already throws on an out-of-range value, so an overflowing input
-            // raises ArgumentOutOfRangeException here instead of returning false.
-            result = new IntegerString(ValuePattern.Integer.Match(s).Value);
+            // The constructor throws on an out-of-range value, so the range is checked
+            // before an instance is created.
+            string matched = ValuePattern.Integer.Match(s).Value;
 
             Int64 firstValue = 0;
 
-            if (!Int64.TryParse(result.Value, out firstValue) || firstValue > Int32.MaxValue || firstValue < Int32.MinValue)
+            if (!Int64.TryParse(matched, out firstValue) || firstValue > Int32.MaxValue || firstValue < Int32.MinValue)
             {
                 result = null;
 
                 return false;
             }
+
+            result = new IntegerString(matched);
 
             return true;
         }
