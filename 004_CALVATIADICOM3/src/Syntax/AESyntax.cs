@@ -14,9 +14,9 @@ namespace CALVATIA.DICOM3.Syntax
         }
 
         /// <summary>
-        /// Both bounds are 16, so an entity title has a fixed length of 16.
+        /// An entity title has a length from 1 to 16.
         /// </summary>
-        public AESyntax(ValueMultiplicity vm) : base(16, 16, vm)
+        public AESyntax(ValueMultiplicity vm) : base(1, 16, vm)
         {
 
         }
