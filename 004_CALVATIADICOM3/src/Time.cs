@@ -192,9 +192,8 @@ namespace CALVATIA.DICOM3
                 return false;
             }
 
-            // Checks ValuePattern.Time here while the constructor checks ValuePattern.IsTime, so a
-            // string passing this test can still make the constructor throw.
-            if (!ValuePattern.Time.IsMatch(replace))
+            // Checks ValuePattern.IsTime here, the same validity pattern the constructor checks.
+            if (!ValuePattern.IsTime.IsMatch(replace))
             {
                 return false;
             }
