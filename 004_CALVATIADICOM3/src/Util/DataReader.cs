@@ -2,6 +2,7 @@ using CALVATIA.DICOM3.Syntax;
 using CALVATIA.IO;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -277,8 +278,8 @@ namespace CALVATIA.DICOM3.Util
                     double value;
 
                     // Only the first value is used. The number is parsed as a double and then
-                    // cast, so "3.9" gives 3. The parse uses the current culture.
-                    if (double.TryParse(array[0], out value))
+                    // cast, so "3.9" gives 3. The parse uses the invariant culture.
+                    if (double.TryParse(array[0], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                         return (int) value;
                 }
             }
@@ -298,7 +299,7 @@ namespace CALVATIA.DICOM3.Util
                 {
                     double value;
 
-                    if (double.TryParse(array[0], out value))
+                    if (double.TryParse(array[0], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                         return value;
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace CALVATIA.DICOM3.Util
 {
@@ -25,8 +26,8 @@ namespace CALVATIA.DICOM3.Util
 			for (int j = 0; j < values.Length; j++)
 			{
 				double d = 0;
-				// Parsing uses the current culture, so a decimal comma locale can reject 1.5.
-				if (double.TryParse(values[j], out d))
+				// Parsing uses the invariant culture, so 1.5 parses whatever the current culture.
+				if (double.TryParse(values[j], NumberStyles.Float, CultureInfo.InvariantCulture, out d))
 				{
 					doubles[j] = d;
 				}
@@ -46,7 +47,7 @@ namespace CALVATIA.DICOM3.Util
 			}
 
 			double d = 0;
-			if (!double.TryParse(value, out d))
+			if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
 			{
 				return null;
 			}
