@@ -35,12 +35,12 @@ namespace CALVATIA.DICOM3.Util
         public static readonly Regex Code = new Regex(@"(?<=^[\ \u0000]*)[0-9A-Z_](([0-9A-Z_]|\ +[0-9A-Z_])*)(?=([\ \u0000]*$))");
 
         // DS
-        public static readonly Regex IsDecimal = new Regex(@"(?<=^[\ \u0000]*)[-+]?([0-9]+(\.[0-9]*)?|\.[0-9]+)([eE][-+]?[0-9]+)?|(?=([\ \u0000]+$))$");
+        public static readonly Regex IsDecimal = new Regex(@"(?<=^[\ \u0000]*)[-+]?([0-9]+(\.[0-9]*)?|\.[0-9]+)([eE][-+]?[0-9]+)?(?=[\ \u0000]*$)|(?=([\ \u0000]+$))$");
         /// <summary>
         /// The second alternative matches an all-padding value at its end, so a blank decimal also
         /// matches. A number like "-1.5e3" matches after any leading padding.
         /// </summary>
-        public static readonly Regex Decimal = new Regex(@"(?<=^[\ \u0000]*)[-+]?([0-9]+(\.[0-9]*)?|\.[0-9]+)([eE][-+]?[0-9]+)?|(?=([\ \u0000]+$))$");
+        public static readonly Regex Decimal = new Regex(@"(?<=^[\ \u0000]*)[-+]?([0-9]+(\.[0-9]*)?|\.[0-9]+)([eE][-+]?[0-9]+)?(?=[\ \u0000]*$)|(?=([\ \u0000]+$))$");
 
         // DA
         public static readonly Regex IsYear = new Regex(@"^[0-9]{4}$");
@@ -50,16 +50,16 @@ namespace CALVATIA.DICOM3.Util
         /// </summary>
         public static readonly Regex Year = new Regex(@"^[0-9]{4}");
 
-        public static readonly Regex IsMonth = new Regex(@"^0[1-9]|1[0-2]$");
-        public static readonly Regex Month = new Regex(@"^0[1-9]|1[0-2]$");
+        public static readonly Regex IsMonth = new Regex(@"^(0[1-9]|1[0-2])$");
+        public static readonly Regex Month = new Regex(@"^(0[1-9]|1[0-2])$");
         /// <summary>
         /// The month is read only when exactly four digits come before it, e.g. "03" from
         /// "20190305".
         /// </summary>
         public static readonly Regex MonthFromDate = new Regex(@"(?<=^[0-9]{4})(0[1-9]|1[0-2])");
 
-        public static readonly Regex IsDay = new Regex(@"^3[01]|[12][0-9]|0[1-9]$");
-        public static readonly Regex Day = new Regex(@"^3[01]|[12][0-9]|0[1-9]$");
+        public static readonly Regex IsDay = new Regex(@"^(3[01]|[12][0-9]|0[1-9])$");
+        public static readonly Regex Day = new Regex(@"^(3[01]|[12][0-9]|0[1-9])$");
         /// <summary>
         /// The day is read only after a four-digit year and a valid month, e.g. "05" from
         /// "20190305".
@@ -74,8 +74,8 @@ namespace CALVATIA.DICOM3.Util
         public static readonly Regex Date = new Regex(@"(?<Year>^[0-9]{4})(?<Month>(0[1-9]|1[0-2]))(?<Day>(3[01]|[12][0-9]|0[1-9]))");
 
         // TM
-        public static readonly Regex IsHour = new Regex(@"^[01][0-9]|2[0-3]$");
-        public static readonly Regex Hour = new Regex(@"^[01][0-9]|2[0-3]$");
+        public static readonly Regex IsHour = new Regex(@"^([01][0-9]|2[0-3])$");
+        public static readonly Regex Hour = new Regex(@"^([01][0-9]|2[0-3])$");
         public static readonly Regex HourFromTime = new Regex(@"^[01][0-9]|2[0-3]");
         /// <summary>
         /// The hour is taken only after a full eight-digit date, e.g. "14" from "2019030514".
@@ -110,12 +110,12 @@ namespace CALVATIA.DICOM3.Util
         public static readonly Regex MillisecondFromTime = new Regex(@"(?<=^([01][0-9]|2[0-3])([0-5][0-9][0-5][0-9]))(\.)?(?(1)[0-9]{0,6}|(?=([\ \u0000]*$)))(?=([\ \u0000]*$))");
         public static readonly Regex MillisecondFromDateTime = new Regex(@"(?<=^[0-9]{4}(0[1-9]|1[0-2])(3[01]|[12][0-9]|0[1-9])([01][0-9]|2[0-3])([0-5][0-9])([0-5][0-9]))(\.)?(?(1)[0-9]{0,6}|(?=([\ \u0000]*$)))(?=([\ \u0000]*$))");
 
-        public static readonly Regex IsTime = new Regex(@"^([01][0-9]|2[0-3])((?=([\ \u0000]*$))|([0-5][0-9])((?=([\ \u0000]*$))|([0-5][0-9])(\.)?(?(1)[0-9]{0,6}|(?=([\ \u0000]*$)))))(?=([\ \u0000]*$))");
+        public static readonly Regex IsTime = new Regex(@"^([01][0-9]|2[0-3])((?=([\ \u0000]*$))|([0-5][0-9])((?=([\ \u0000]*$))|([0-5][0-9])(\.)?(?(8)[0-9]{0,6}|(?=([\ \u0000]*$)))))(?=([\ \u0000]*$))");
         /// <summary>
         /// Minute, second and fraction are each optional, but only in that order, and each may end
         /// the value before padding: "14", "1430" and "143005.5" all match.
         /// </summary>
-        public static readonly Regex Time = new Regex(@"(?<Hour>^([01][0-9]|2[0-3]))((?=([\ \u0000]*$))|(?<Minute>[0-5][0-9])((?=([\ \u0000]*$))|(?<Second>[0-5][0-9])(?<Millisecond>(\.)?(?(1)[0-9]{0,6}|(?=([\ \u0000]*$))))))(?=([\ \u0000]*$))");
+        public static readonly Regex Time = new Regex(@"(?<Hour>^([01][0-9]|2[0-3]))((?=([\ \u0000]*$))|(?<Minute>[0-5][0-9])((?=([\ \u0000]*$))|(?<Second>[0-5][0-9])(?<Millisecond>(\.)?(?(6)[0-9]{0,6}|(?=([\ \u0000]*$))))))(?=([\ \u0000]*$))");
 
         // DT		
         public static readonly Regex IsOffsetFromUTC = new Regex(@"^([+](1400|([0][0-9]|[1][0-3])[0-5][0-9])|[-](?!0000)(1200|([0][0-9]|[1][0-1])[0-5][0-9]))$");
