@@ -24,8 +24,8 @@ namespace CALVATIA.Owin.FileSystems
     {
       IsDirectory = info.IsDirectory;
       LastModified = info.LastModified;
-      Name = info.Name;
-      SubPath = info.SubPath;
+      Name = (info.Name ?? "").ToLower();
+      SubPath = (info.SubPath ?? "").ToLower();
       if (!IsDirectory)
       {
         using (var fs = info.CreateReadStream())
