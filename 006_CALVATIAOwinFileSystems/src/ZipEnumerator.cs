@@ -87,14 +87,21 @@ namespace CALVATIA.Owin.FileSystems
             }
 
             // Don't return System Files
-            if (name != "thumbs.db")
+            if (name.Length > 0 && name != "thumbs.db")
             {
               // Return the File
               using (Stream ms = fileinfo.Open())
               {
                 // The buffer is sized from the uncompressed length given for the entry.
                 byte[] contents = new byte[fileinfo.Length];
-                ms.Read(contents, 0, contents.Length);
+                int total = 0;
+                while (total < contents.Length)
+                {
+                  int read = ms.Read(contents, total, contents.Length - total);
+                  if (read == 0)
+                    break;
+                  total += read;
+                }
 
                 yield return new MemoryFileInfo(subpath, name, fileinfo.LastWriteTime.UtcDateTime, contents);
               }
