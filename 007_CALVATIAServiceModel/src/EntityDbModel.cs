@@ -837,7 +837,7 @@ namespace CALVATIA.ServiceModel
                             // key. The referenced type must expose a property with the same name
                             // as this type's key, because KeyName is looked up on it.
                             Type entityInterface = propertyInfo.PropertyType.GetIUniqueEntityGenericArgument();
-                            if (entityInterface != null)
+                            if (entityInterface != null && value != null)
                             {
                                 names.Add(propertyInfo.Name);
                                 value = propertyInfo.PropertyType.GetProperty(KeyName).GetValue(value, null);
@@ -948,7 +948,7 @@ namespace CALVATIA.ServiceModel
                         else
                         {
                             Type entityInterface = propertyInfo.PropertyType.GetIUniqueEntityGenericArgument();
-                            if (entityInterface != null)
+                            if (entityInterface != null && value != null)
                             {
                                 names.Add(propertyInfo.Name);
                                 value = propertyInfo.PropertyType.GetProperty(KeyName).GetValue(value, null);
@@ -998,7 +998,7 @@ namespace CALVATIA.ServiceModel
                         else
                         {
                             Type entityInterface = propertyInfo.PropertyType.GetIUniqueEntityGenericArgument();
-                            if (entityInterface != null)
+                            if (entityInterface != null && value != null)
                             {
                                 names.Add(propertyInfo.Name);
                                 value = propertyInfo.PropertyType.GetProperty(KeyName).GetValue(value, null);
