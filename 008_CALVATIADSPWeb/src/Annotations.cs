@@ -292,6 +292,10 @@ namespace CALVATIA.DSP.Web
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.Conflict);
                 }
+                else if (annotation.Writer.ToLower() != SignedId.ToLower())
+                {
+                    throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
+                }
 
                 if (!ApiHandler.DeleteAnnotation(no.Value))
                 {
