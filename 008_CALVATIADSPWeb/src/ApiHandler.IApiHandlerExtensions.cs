@@ -111,7 +111,7 @@ namespace CALVATIA.DSP.Web
                                     // taken whole. Otherwise only values present in both lists are
                                     // kept, so a role can never widen what its institution
                                     // permits.
-                                    if (institution.Targets.All)
+                                    if (institution.Targets.All || institution.Targets.Modality.IsNullOrEmptyArray())
                                     {
                                         modalities.AddRange(role.Targets.Modality);
                                     }
@@ -133,7 +133,7 @@ namespace CALVATIA.DSP.Web
 
                                 if (!role.Targets.InstitutionName.IsNullOrEmptyArray())
                                 {
-                                    if (institution.Targets.All)
+                                    if (institution.Targets.All || institution.Targets.InstitutionName.IsNullOrEmptyArray())
                                     {
                                         institutionNames.AddRange(role.Targets.InstitutionName);
                                     }
@@ -155,7 +155,7 @@ namespace CALVATIA.DSP.Web
 
                                 if (!role.Targets.AETitle.IsNullOrEmptyArray())
                                 {
-                                    if (institution.Targets.All)
+                                    if (institution.Targets.All || institution.Targets.AETitle.IsNullOrEmptyArray())
                                     {
                                         aetitles.AddRange(role.Targets.AETitle);
                                     }
@@ -178,7 +178,7 @@ namespace CALVATIA.DSP.Web
 
                                 if (!role.Targets.BodyPartExamined.IsNullOrEmptyArray())
                                 {
-                                    if (institution.Targets.All)
+                                    if (institution.Targets.All || institution.Targets.BodyPartExamined.IsNullOrEmptyArray())
                                     {
                                         bodyParts.AddRange(role.Targets.BodyPartExamined);
                                     }
@@ -201,7 +201,7 @@ namespace CALVATIA.DSP.Web
 
                                 if (!role.Targets.Institution.IsNullOrEmptyArray())
                                 {
-                                    if (institution.Targets.All)
+                                    if (institution.Targets.All || institution.Targets.Institution.IsNullOrEmptyArray())
                                     {
                                         institutions.AddRange(role.Targets.Institution);
                                     }
@@ -467,7 +467,7 @@ namespace CALVATIA.DSP.Web
                         {
                             if(!role.Targets.Modality.IsNullOrEmptyArray())
                             {
-                                if (institution.Targets.All)
+                                if (institution.Targets.All || institution.Targets.Modality.IsNullOrEmptyArray())
                                 {
                                     modalities.AddRange(role.Targets.Modality);
                                 }
@@ -489,7 +489,7 @@ namespace CALVATIA.DSP.Web
 
                             if (!role.Targets.InstitutionName.IsNullOrEmptyArray())
                             {
-                                if (institution.Targets.All)
+                                if (institution.Targets.All || institution.Targets.InstitutionName.IsNullOrEmptyArray())
                                 {
                                     institutionNames.AddRange(role.Targets.InstitutionName);
                                 }
@@ -511,7 +511,7 @@ namespace CALVATIA.DSP.Web
 
                             if (!role.Targets.AETitle.IsNullOrEmptyArray())
                             {
-                                if (institution.Targets.All)
+                                if (institution.Targets.All || institution.Targets.AETitle.IsNullOrEmptyArray())
                                 {
                                     aetitles.AddRange(role.Targets.AETitle);
                                 }
@@ -534,7 +534,7 @@ namespace CALVATIA.DSP.Web
 
                             if (!role.Targets.BodyPartExamined.IsNullOrEmptyArray())
                             {
-                                if (institution.Targets.All)
+                                if (institution.Targets.All || institution.Targets.BodyPartExamined.IsNullOrEmptyArray())
                                 {
                                     bodyParts.AddRange(role.Targets.BodyPartExamined);
                                 }
@@ -557,7 +557,7 @@ namespace CALVATIA.DSP.Web
 
                             if (!role.Targets.Institution.IsNullOrEmptyArray())
                             {
-                                if (institution.Targets.All)
+                                if (institution.Targets.All || institution.Targets.Institution.IsNullOrEmptyArray())
                                 {
                                     institutions.AddRange(role.Targets.Institution);
                                 }
