@@ -42,8 +42,8 @@ namespace CALVATIA.DSP.Web
         }
 
         /// <summary>
-        /// Despite its name, this looks up by assignment number through FindAssignment, exactly
-        /// like Find but restricted to company callers.
+        /// Looks up the active assignment of the order with the given number. Restricted to
+        /// company callers.
         /// </summary>
         [GetAttribute]
         public Task<Assignment> FromOrder(int no)
@@ -60,7 +60,7 @@ namespace CALVATIA.DSP.Web
                 if (no < 1) throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
                 // 데이터 가져오기
-                Assignment assignment = ApiHandler.FindAssignment(no);
+                Assignment assignment = ApiHandler.FindAssignmentsFromOrder(no).FirstOrDefault(a => !a.UnassignedAt.HasValue);
                 if (assignment == null) throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
                 // 결과
