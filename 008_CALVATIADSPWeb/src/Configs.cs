@@ -30,6 +30,8 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
+                if (GetSignedAccount().Authority < 1)
+                    throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 List<QueryBase> queries = new List<QueryBase>();
                 queries.AddIfNotNull(QueryCreator.Create("Name", name));
                 queries.AddIfNotNull(QueryCreator.Create("Value", value));
