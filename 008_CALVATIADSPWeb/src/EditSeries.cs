@@ -45,6 +45,7 @@ namespace CALVATIA.DSP.Web
 				// needToEdit decides between a full series edit and completing at once after a
 				// dose-report change alone.
 				bool needToEdit = false;
+				var originalSeriesNumber = series.SeriesNumber;
 
 				if (seriesNumber != null)
 				{
@@ -74,10 +75,8 @@ namespace CALVATIA.DSP.Web
 				{
 					if (series.BodyPartExamined != bodyPartExamined)
 					{
-						// Changing a text field to another non-empty value sets the field but does
-						// not set needToEdit. Only clearing a non-null value sets it.
-						if (!needToEdit)
-							needToEdit = bodyPartExamined == "" && series.BodyPartExamined != null;
+						// Changing a text field sets the field and needToEdit.
+						needToEdit = true;
 						series.BodyPartExamined = bodyPartExamined;
 					}
 				}
@@ -85,8 +84,7 @@ namespace CALVATIA.DSP.Web
 				{
 					if (series.SeriesDescription != seriesDescription)
 					{
-						if (!needToEdit)
-							needToEdit = seriesDescription == "" && series.SeriesDescription != null;
+						needToEdit = true;
 						series.SeriesDescription = seriesDescription;
 					}
 				}
@@ -94,8 +92,7 @@ namespace CALVATIA.DSP.Web
 				{
 					if (series.Modality != modality)
 					{
-						if (!needToEdit)
-							needToEdit = modality == "" && series.Modality != null;
+						needToEdit = true;
 						series.Modality = modality;
 					}
 				}
@@ -111,7 +108,7 @@ namespace CALVATIA.DSP.Web
 						var doseReports = ApiHandler.FindDoseReportsFromStudy(series.StudyInstanceUID);
 						if (doseReports != null && doseReports.Length > 0)
 						{
-							doseReport = doseReports.Where(d => d.SeriesNumber == series.SeriesNumber).FirstOrDefault();
+							doseReport = doseReports.Where(d => d.SeriesNumber == originalSeriesNumber).FirstOrDefault();
 						}
 
 						if (doseReport == null)
