@@ -461,11 +461,11 @@ namespace CALVATIA.DSP.Web
 
                 int height = image.Height;
 
-                var test = new Matrix<bool>(height, (int)((point2.Y - point1.Y) * 2) + 1);
+                var test = new Matrix<bool>(height, (int)point2.X + 1);
 
                 for (int i = (int)point1.X, l = (int)point2.X; i <= l; i++)
-                    for (int j = (int)(point1.Y - 1), k = (int)point2.Y + 1; j < k; j++)
-                        test[height - j - 1][i - (int)point1.X] = ((Math.Pow(i - x, 2) / Math.Pow(radiusX, 2)) + (Math.Pow(j - y, 2) / Math.Pow(radiusY, 2))) <= 1;
+                    for (int j = Math.Max(0, (int)(point1.Y - 1)), k = (int)point2.Y + 1; j < k; j++)
+                        test[height - j - 1][i] = ((Math.Pow(i - x, 2) / Math.Pow(radiusX, 2)) + (Math.Pow(j - y, 2) / Math.Pow(radiusY, 2))) <= 1;
 
                 return image.FileMetadata.FrameBuffer.GetMinMax(index ?? 0, test);
             });
@@ -517,8 +517,15 @@ namespace CALVATIA.DSP.Web
 					int endX = points[j + 0];
 					int endY = points[j + 1];
 
-					if (startX == endX || startY == endY)
+					if (startY == endY)
 						continue;
+
+					if (startX == endX)
+					{
+						for (int y1 = Math.Min(startY, endY), y2 = Math.Max(startY, endY); y1 <= y2; y1++)
+							check[height - y1 - 1][startX - (int)bitmap.OffsetX] = true;
+						continue;
+					}
 
 					int deltaX = startX - endX;
 					int deltaY = startY - endY;
@@ -534,21 +541,30 @@ namespace CALVATIA.DSP.Web
                 for (int y = 0, height1 = bitmap.Height; y < height1; y++)
                 {
                     bool state = false;
+                    bool last = false;
                     
                     for (int x = 0, width = bitmap.Width; x < width; x++)
                     {
                         bool v2 = check[y][x];
 
                         if (v2 && !state)
-                            state = true;
+                        {
+                            if (!last)
+                                state = true;
+                        }
                         else if (v2)
                         {
+                            if (!last)
+                                state = false;
+
                             for (int x2 = x + 1; x2 < width; x2++)
                                 if (check[y][x2] != v2)
                                     check[y][x] = true;
                         }
                         else if (state)
                             check[y][x] = true;
+
+                        last = v2;
                     }
                 }
 
