@@ -311,6 +311,8 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
+                if (!HasPermission(PermissionNames.System)) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized); // 권한이 없으면 Unauthorized(401) 에러 리턴
+
                 if (!institution.HasValue || institution < 1)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);  // 기관 정보 없거나 1보다 작으면 BadRequest(400) 에러 리턴
 
