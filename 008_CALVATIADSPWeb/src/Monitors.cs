@@ -51,7 +51,7 @@ namespace CALVATIA.DSP.Web
                 Monitor newmon = ApiHandler.FindMonitor(id);
                 if (newmon == null)
                     newmon = new Monitor(id);
-                else if (newmon.Value == value)
+                else if (newmon.Value == value && (name == null || newmon.Name == name))
                     return;
 
                 if (value != null)
