@@ -133,7 +133,7 @@ namespace CALVATIA.DSP.Web
 					{
 						if (!role.Targets.Modality.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.Modality.IsNullOrEmptyArray())
 							{
 								modality.AddRange(role.Targets.Modality);
 							}
@@ -155,7 +155,7 @@ namespace CALVATIA.DSP.Web
 
 						if (!role.Targets.InstitutionName.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.InstitutionName.IsNullOrEmptyArray())
 							{
 								institutionNames.AddRange(role.Targets.InstitutionName);
 							}
@@ -177,7 +177,7 @@ namespace CALVATIA.DSP.Web
 
 						if (!role.Targets.AETitle.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.AETitle.IsNullOrEmptyArray())
 							{
 								aeTitles.AddRange(role.Targets.AETitle);
 							}
@@ -199,7 +199,7 @@ namespace CALVATIA.DSP.Web
 
 						if (!role.Targets.BodyPartExamined.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.BodyPartExamined.IsNullOrEmptyArray())
 							{
 								bodyParts.AddRange(role.Targets.BodyPartExamined);
 							}
@@ -221,7 +221,7 @@ namespace CALVATIA.DSP.Web
 
 						if (!role.Targets.Institution.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.Institution.IsNullOrEmptyArray())
 							{
 								institutionIds.AddRange(role.Targets.Institution);
 							}
@@ -341,7 +341,7 @@ namespace CALVATIA.DSP.Web
 					{
 						if (!role.Targets.Modality.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.Modality.IsNullOrEmptyArray())
 							{
 								modality.AddRange(role.Targets.Modality);
 							}
@@ -363,7 +363,7 @@ namespace CALVATIA.DSP.Web
 
 						if (!role.Targets.InstitutionName.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.InstitutionName.IsNullOrEmptyArray())
 							{
 								institutionNames.AddRange(role.Targets.InstitutionName);
 							}
@@ -385,7 +385,7 @@ namespace CALVATIA.DSP.Web
 
 						if (!role.Targets.AETitle.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.AETitle.IsNullOrEmptyArray())
 							{
 								aeTitles.AddRange(role.Targets.AETitle);
 							}
@@ -407,7 +407,7 @@ namespace CALVATIA.DSP.Web
 
 						if (!role.Targets.BodyPartExamined.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.BodyPartExamined.IsNullOrEmptyArray())
 							{
 								bodyParts.AddRange(role.Targets.BodyPartExamined);
 							}
@@ -429,7 +429,7 @@ namespace CALVATIA.DSP.Web
 
 						if (!role.Targets.Institution.IsNullOrEmptyArray())
 						{
-							if (institution.Targets.All)
+							if (institution.Targets.All || institution.Targets.Institution.IsNullOrEmptyArray())
 							{
 								institutionIds.AddRange(role.Targets.Institution);
 							}
