@@ -241,14 +241,6 @@ namespace CALVATIA.DSP.Web
                     }
 
                     role.Name = name;
-
-                    foreach (var item in ApiHandler.FindRolesByName(name))
-                    {
-                        if (item.No != role.No && item.Institution == role.Institution)
-                        {
-                            throw new ReturnStatusCodeException(HttpStatusCode.Conflict);
-                        }
-                    }
                 }
 
                 if (permissions != null)
@@ -270,6 +262,17 @@ namespace CALVATIA.DSP.Web
                     }
 
                     role.Institution = institution.Value;
+                }
+
+                if (name != null || institution != null)
+                {
+                    foreach (var item in ApiHandler.FindRolesByName(role.Name))
+                    {
+                        if (item.No != role.No && item.Institution == role.Institution)
+                        {
+                            throw new ReturnStatusCodeException(HttpStatusCode.Conflict);
+                        }
+                    }
                 }
 
                 if (targets != null)
