@@ -263,7 +263,7 @@ namespace CALVATIA.DSP.Web
                     if (string.IsNullOrEmpty(sp.Modalities))
                         sp.Modalities = null;
                 }
-                else
+                else if (string.IsNullOrEmpty(sp.Modalities))
                 {
                     sp.Modality = null;
                     sp.Modalities = null;
