@@ -120,9 +120,9 @@ namespace CALVATIA.DSP.Web
 
         if (a.Authority != 0)
         {
-          // The authority value doubles as the role id. If FindRole returns null, that null is
+          // The authority value doubles as the role id. If FindRole returns null, EmptyRole is
           // cached and returned.
-          _role = ((IDBHandler)ApiHandler).FindRole(a.Authority);
+          _role = ((IDBHandler)ApiHandler).FindRole(a.Authority) ?? EmptyRole;
         }
         return _role;
       }
