@@ -687,6 +687,11 @@ namespace CALVATIA.DSP.Web
                 var study = this.ApiHandler.FindStudy(uid);
                 if (study == null) throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
+                if (this.SignedId != "sonicdicom_media_guest" && !this.ApiHandler.CanSeeStudy(this.GetSignedAccount(), this.SignedRole, this.SignedInstitution, study, this.GuestAccessKey))
+                {
+                    throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
+                }
+
                 if (status != null) study.ReportStatus = status.Value;
                 if (note != null) study.Note = note;
 
