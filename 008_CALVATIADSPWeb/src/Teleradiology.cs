@@ -225,12 +225,13 @@ namespace CALVATIA.DSP.Web
             if (!String.IsNullOrEmpty(sharepatient) && Int32.TryParse(sharepatient, out sharepatientParseResult))
             {
                 var sharePatient = ApiHandler.FindSharePatient(sharepatientParseResult);
-                // Unlike sharestudy, an unknown share patient id is dropped silently and the
-                // search continues, which can widen the result rather than empty it.
-                if (sharePatient != null)
+                // As with sharestudy, an unknown share patient id ends the search with an empty
+                // page.
+                if (sharePatient == null)
                 {
-                    patientIDList.Add(sharePatient.PatientID);
+                    return null;
                 }
+                patientIDList.Add(sharePatient.PatientID);
             }
 
             #endregion
