@@ -121,6 +121,17 @@ namespace CALVATIA.DSP.Web
 							throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 						if (p.Account.ToLower() != SignedId.ToLower())
 							throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+						var seen = new HashSet<int>();
+						int cur = parent.Value;
+						while (cur > 0 && seen.Add(cur))
+						{
+							if (cur == no.Value)
+								throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
+							var a = ApiHandler.FindTemplateFolder(cur);
+							if (a == null)
+								break;
+							cur = a.Parent;
+						}
 					}
 					folder.Parent = parent.Value;
 				}
