@@ -64,6 +64,10 @@ namespace CALVATIA.DSP.Web
                             throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                         }
 
+                        if (IsTeleradiologyCompany || IsTeleradiologyRadiologist)
+                        {
+                            result.PatientName = "";
+                        }
                         return result;
                     }
 
@@ -138,14 +142,15 @@ namespace CALVATIA.DSP.Web
                         }
                     }
 
-                    // The series list is built from every trashed instance in the sample
-                    // instance's study. The series is not looked up directly.
+                    // The series list is built from the trashed instances in the sample
+                    // instance's study that share its series. The series is not looked up directly.
                     TrashInstance[] instances = ApiHandler.FindTrashInstancesFromStudy(sampleInstance.StudyInstanceUID);
                     if (instances == null || instances.Length == 0)
                     {
                         throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                     }
 
+                    instances = instances.Where(x => x.SeriesInstanceUID == sampleInstance.SeriesInstanceUID).ToArray();
                     TrashSeries[] series = ApiHandler.CreateTrashSeries(instances);
                     if (series == null || series.Length == 0)
                     {
