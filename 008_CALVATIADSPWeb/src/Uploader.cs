@@ -76,9 +76,12 @@ namespace CALVATIA.DSP.Web
                     if (connector.Id.ToLower() == id.ToLower() && connector.UploaderKey == uploaderKey)
                     {
                         // The provider is checked only after authentication succeeds, so a bad key
-                        // returns 401 even when the provider is missing. The provider is not
-                        // checked against this connector here, unlike in AddUser.
+                        // returns 401 even when the provider is missing. As in AddUser, a provider
+                        // owned by another connector is rejected with 400.
                         if (!provider.HasValue)
+                            throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
+                        var p = ApiHandler.FindProvider(provider.Value);
+                        if (p == null || p.Connector != connector.No)
                             throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                         return ApiHandler.FindUsersFromProvider(provider.Value);
                     }
