@@ -94,6 +94,11 @@ namespace CALVATIA.DSP.Web
         {
             return await Run(() =>
             {
+                if(!HasPermission(PermissionNames.ManageConnection) && !HasPermission(PermissionNames.View))
+                {
+                    throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                }
+
                 return ApiHandler.AllAETitlesInUser();
             });
         }
