@@ -82,6 +82,7 @@ namespace CALVATIA.DSP
 
 		protected override async Task ElapsedAction(CancellationToken cancelToken)
 		{
+			var failed = false;
 			if (Objects.Count > 0)
 			{
 				var model = CALVATIA.ServiceModel.Blob.BlobManager.Instance.GetBlobModel(BucketName);
@@ -96,6 +97,12 @@ namespace CALVATIA.DSP
 						{
 							continue;
 						}
+						// A leftover in-flight copy from an earlier run is superseded by this
+						// file and removed.
+						if (File.Exists(uploadFile))
+						{
+							File.Delete(uploadFile);
+						}
 						File.Move(file, uploadFile);
 						if (File.Exists(uploadFile))
 						{
@@ -109,20 +116,33 @@ namespace CALVATIA.DSP
 							// On failure the file gets its .blob name back so the next scan
 							// retries it.
 							File.Move(uploadFile, file);
+							failed = true;
 							Warning($"Uploader: Faild -> {uploadFile}");
 						}
 					}
 					catch (Exception e)
 					{
+						failed = true;
 						Error("Failed file upload.", e);
+						try
+						{
+							if (File.Exists(uploadFile) && !File.Exists(file))
+							{
+								File.Move(uploadFile, file);
+							}
+						}
+						catch (Exception ex)
+						{
+							Error("Failed file restore.", ex);
+						}
 					}
 				}
 			}
 			LoadBlobFiles();
-			if (Objects.Count > 0)
+			if (!failed && Objects.Count > 0)
 			{
-				// Runs again while new files keep arriving, so one timer tick drains the folder
-				// completely.
+				// Runs again while new files keep arriving and no upload failed in this pass;
+				// failed files wait for the next timer tick.
 				await ElapsedAction(cancelToken);
 			}
 		}
