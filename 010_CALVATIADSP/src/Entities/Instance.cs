@@ -312,8 +312,8 @@ namespace CALVATIA.DSP.Entities
     public static class PropertyCopier
     {
         /// <summary>
-        /// The cache key is the type's full name. The plain Dictionary has no locking, so
-        /// concurrent first calls for a new type can collide in Add.
+        /// The cache key is the type's full name. The plain Dictionary is only read and written
+        /// while locked on itself.
         /// </summary>
         private static readonly Dictionary<String, Dictionary<String, System.Reflection.PropertyInfo>> Properties = new Dictionary<string, Dictionary<string, System.Reflection.PropertyInfo>>();
 
@@ -327,15 +327,20 @@ namespace CALVATIA.DSP.Entities
             if(src == null || dest == null) { return; }
 
             Type srcType = src.GetType();
-            if (!Properties.ContainsKey(srcType.FullName))
-                Properties.Add(srcType.FullName, srcType.GetProperties().Where(p => p.CanRead && p.CanWrite).ToDictionary(p => p.Name));
-            var srcProperties = Properties[srcType.FullName];
-
             Type destType = dest.GetType();
-            if (!Properties.ContainsKey(destType.FullName))
-                Properties.Add(destType.FullName, destType.GetProperties().Where(p => p.CanRead && p.CanWrite).ToDictionary(p => p.Name));
+            Dictionary<String, System.Reflection.PropertyInfo> srcProperties, destProperties;
+            lock (Properties)
+            {
+                if (!Properties.ContainsKey(srcType.FullName))
+                    Properties.Add(srcType.FullName, srcType.GetProperties().Where(p => p.CanRead && p.CanWrite).ToDictionary(p => p.Name));
+                srcProperties = Properties[srcType.FullName];
 
-            foreach (var destProperty in Properties[destType.FullName])
+                if (!Properties.ContainsKey(destType.FullName))
+                    Properties.Add(destType.FullName, destType.GetProperties().Where(p => p.CanRead && p.CanWrite).ToDictionary(p => p.Name));
+                destProperties = Properties[destType.FullName];
+            }
+
+            foreach (var destProperty in destProperties)
             {
                 if (srcProperties.ContainsKey(destProperty.Key))
                 {
