@@ -436,7 +436,7 @@ namespace CALVATIA.DSP
                     exceptions.Add(ex);
                     // Error records go to MainFolder, not the failing backup folder, so they can
                     // still be written when a backup location is unreachable.
-                    SaveBackupErrorFileReport(DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "Z", GetReportFolder(path), sourceFile, studyInstanceUID, seriesInstanceUID, sopIntanceUID, imageNo, frameNo);
+                    SaveBackupErrorFileReport(DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "Z", Path.Combine(path, "Report"), sourceFile, studyInstanceUID, seriesInstanceUID, sopIntanceUID, imageNo, frameNo);
                 }
             }
 
