@@ -74,7 +74,7 @@ namespace CALVATIA.DSP
 			item.SpacingBetweenSlices = record.GetValueOrDefault<String>(_indexies["SpacingBetweenSlices"]);
 			if (!_indexies.ContainsKey("PatientOrientation"))
 				_indexies.Add("PatientOrientation", record.GetOrdinal("PatientOrientation"));
-			item.SpacingBetweenSlices = record.GetValueOrDefault<String>(_indexies["PatientOrientation"]);
+			item.PatientOrientation = record.GetValueOrDefault<String>(_indexies["PatientOrientation"]);
 			if (!_indexies.ContainsKey("ImagePositionPatient"))
 				_indexies.Add("ImagePositionPatient", record.GetOrdinal("ImagePositionPatient"));
 			item.ImagePositionPatient = record.GetValueOrDefault<String>(_indexies["ImagePositionPatient"]);
