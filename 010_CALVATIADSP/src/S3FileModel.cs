@@ -78,9 +78,13 @@ namespace CALVATIA.DSP {
 
             var meta = Path.Combine(upload, key.Replace('/', '_') + ".s3");
 
-            // The pending-upload path decrements retry without checking it. Recursion continues
-            // until the ".s3" file disappears, however low retry gets.
+            // The pending-upload path decrements retry on each wait and gives up once retry
+            // drops below 1 while the ".s3" file is still present.
             if (File.Exists(meta)) {
+                if (retry < 1) {
+                    return false;
+                }
+
                 Thread.Sleep(1000);
                 return Upload(study, series, instance, pacs, file, isKeyImage, imageNo, frameNo, retry - 1);
             }
