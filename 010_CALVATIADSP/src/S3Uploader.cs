@@ -128,6 +128,7 @@ namespace CALVATIA.DSP
 		}
 		protected override async Task ElapsedAction(CancellationToken cancelToken)
 		{
+			var uploaded = 0;
 			if (Objects.Count > 0)
 			{
 				using (var model = S3Manager.Instance.GetS3Model(BucketName))
@@ -141,11 +142,11 @@ namespace CALVATIA.DSP
 							{
 								continue;
 							}
-							// A leftover in-flight copy from an earlier run blocks this file; both
-							// stay on disk untouched.
+							// A leftover in-flight copy from an earlier run is superseded by this
+							// file and removed.
 							if (File.Exists(uploadFile))
 							{
-								continue;
+								File.Delete(uploadFile);
 							}
 							File.Move(file, uploadFile);
 							if (File.Exists(uploadFile))
@@ -154,6 +155,7 @@ namespace CALVATIA.DSP
 								if (result == HttpStatusCode.OK)
 								{
 									File.Delete(uploadFile);
+									uploaded++;
 									continue;
 								}
 
@@ -185,12 +187,23 @@ namespace CALVATIA.DSP
 						catch (Exception e)
 						{
 							Error("Failed file upload.", e);
+							try
+							{
+								if (File.Exists(uploadFile) && !File.Exists(file))
+								{
+									File.Move(uploadFile, file);
+								}
+							}
+							catch (Exception ex)
+							{
+								Error("Failed file restore.", ex);
+							}
 						}
 					}
 				}
 			}
 			LoadS3Files();
-			if (Objects.Count > 0)
+			if (uploaded > 0 && Objects.Count > 0 && !cancelToken.IsCancellationRequested)
 			{
 				await ElapsedAction(cancelToken);
 			}
