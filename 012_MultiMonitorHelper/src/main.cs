@@ -440,9 +440,8 @@ namespace MultiMonitorHelper
             {
                 System.Security.Cryptography.X509Certificates.X509Certificate2 clientCertificate = null;
 
-                // The browsed path is used only when no stored copy path exists yet, for example
-                // on a first save.
-                if (string.IsNullOrEmpty(txt_pfxPath.Text) == false && string.IsNullOrEmpty(ce.path) == true)
+                // A browsed path takes precedence over the stored copy path.
+                if (string.IsNullOrEmpty(txt_pfxPath.Text) == false)
                 {
                     ce.path = txt_pfxPath.Text;
                 }
@@ -696,7 +695,7 @@ namespace MultiMonitorHelper
 
             // If the host is neither DNS, IPv4 nor localhost, _url stays empty and an empty URL is
             // saved. Run later refuses to start with it.
-            if (u.HostNameType == System.UriHostNameType.IPv4 || u.Host.ToLower() == "localhost")
+            if (u.HostNameType == System.UriHostNameType.IPv4 || (u.Host.ToLower() == "localhost" && u.Scheme != System.Uri.UriSchemeHttps))
             {
                 _url = "http://" + u.Host + "/viewer/";
 
