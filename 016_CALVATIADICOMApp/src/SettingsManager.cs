@@ -206,9 +206,10 @@ namespace CALVATIA.DICOMApp
         public void SetSettings()
         {
             // FileMode.Create truncates an existing file before writing.
+            Settings settings = this.GetSettings();
             using (FileStream fileStream = new FileStream(Path.Combine(this.StartupPath, "settings.json"), FileMode.Create, FileAccess.Write))
             using (StreamWriter stream = new StreamWriter(fileStream))
-                Jil.JSON.Serialize(this.GetSettings(), stream);
+                Jil.JSON.Serialize(settings, stream);
         }
         public void SetSettings(Settings settings)
         {
