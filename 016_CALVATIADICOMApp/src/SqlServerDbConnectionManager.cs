@@ -35,10 +35,8 @@ namespace CALVATIA.DICOMApp
 
         protected override void CreateDb()
         {
-            // GetDbs lowercases every name, so this check matches only when Name is itself
-            // lowercase; otherwise CREATE DATABASE runs and can fail because the database already
-            // exists.
-            if (GetDbs().Contains(Name) == false)
+            // GetDbs lowercases every name, so Name is lowercased before the check.
+            if (GetDbs().Contains(Name.ToLower()) == false)
             {
                 using (IDbConnection connection = GetManagerDbConnection())
                 using (IDbCommand command = connection.CreateCommand())
@@ -54,7 +52,7 @@ namespace CALVATIA.DICOMApp
 
         protected override bool ExistsDb()
         {
-            return GetDbs().Contains(Name);
+            return GetDbs().Contains(Name.ToLower());
         }
 
         /// <summary>
