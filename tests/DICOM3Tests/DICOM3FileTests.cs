@@ -59,6 +59,17 @@ namespace DICOM3Tests
         }
 
         [Fact]
+        public void TryParseRefusesMalformedValuesWithoutThrowing()
+        {
+            Assert.False(IntegerString.TryParse("2147483648", out _));
+            Assert.False(DecimalString.TryParse("1.5abc", out _));
+            Assert.False(Time.TryParse("123045123", out _));
+            Assert.True(Time.TryParse("123045.123", out var time));
+            Assert.Equal("123045.123", time.ToString());
+            Assert.False(ValuePattern.IsMonth.IsMatch("012"));
+        }
+
+        [Fact]
         public void OtherDoubleIsCreated()
         {
             var element = new ElementCreator(0x7FE0, 0x0009, Explicit).Create(true, 1.5, 2.5);

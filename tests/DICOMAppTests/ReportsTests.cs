@@ -151,6 +151,7 @@ namespace DICOMAppTests
                 await s.Send(new HttpMethod("PATCH"), "TemplateFolders/Update", Form("no", (string)from["No"], "parent", (string)to["No"]));
                 var children = await s.Send(HttpMethod.Get, "TemplateFolders/FromParent?no=" + to["No"]);
                 Assert.Equal((int)from["No"], (int)children.Single()["No"]);
+                Assert.Equal(HttpStatusCode.BadRequest, await s.Status(new HttpMethod("PATCH"), "TemplateFolders/Update?no=" + to["No"] + "&parent=" + from["No"]));
 
                 await s.Send(HttpMethod.Delete, "TemplateFolders/Delete?no=" + from["No"]);
                 Assert.Equal(HttpStatusCode.NotFound, await s.Status(HttpMethod.Get, "TemplateFolders/Find?no=" + from["No"]));

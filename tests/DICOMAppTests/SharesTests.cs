@@ -111,6 +111,7 @@ namespace DICOMAppTests
                 using (var reader = await Login(api, "reader", "reader-pass"))
                 {
                     Assert.Equal(HttpStatusCode.NotFound, (await reader.GetAsync(api + "Studies/Find?uid=" + study)).StatusCode);
+                    Assert.Equal(HttpStatusCode.NotFound, (await reader.SendAsync(new HttpRequestMessage(new HttpMethod("PATCH"), api + "Studies/Update?uid=" + study + "&note=unseen"))).StatusCode);
 
                     var share = await admin.PostAsync(api + "ShareStudies/Create", Form("studyInstanceUID", study, "account", "reader"));
                     Assert.Equal(HttpStatusCode.OK, share.StatusCode);
@@ -120,6 +121,27 @@ namespace DICOMAppTests
                     Assert.Equal(HttpStatusCode.OK, opened.StatusCode);
                     Assert.Contains(study, await opened.Content.ReadAsStringAsync());
                     Assert.Equal(HttpStatusCode.OK, (await reader.GetAsync(api + "Studies/Find?uid=" + study)).StatusCode);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task ARoleRestrictionHoldsInAnInstitutionThatRestrictsAnotherField()
+        {
+            string study = AddStudy("PID-ELSEWHERE");
+            int institution = new Model().AddInstitution(new Institution { Name = "CR only", Targets = new Targets { Modality = new[] { "CR" } } });
+            IDisposable app;
+            string api = StartUrl(out app);
+            using (app)
+            using (var admin = await Login(api, "Admin", "password"))
+            {
+                await AddAccount(admin, api, "visitor", "{\"View\":true}", null, new Targets { InstitutionName = new[] { "Other Hospital" } }, institution);
+                using (var visitor = await Login(api, "visitor", "visitor-pass"))
+                {
+                    Assert.Equal(HttpStatusCode.NotFound, (await visitor.GetAsync(api + "Studies/Find?uid=" + study)).StatusCode);
+                    var found = await visitor.GetAsync(api + "Studies/Search?offset=0&limit=50");
+                    Assert.Equal(HttpStatusCode.OK, found.StatusCode);
+                    Assert.DoesNotContain(study, await found.Content.ReadAsStringAsync());
                 }
             }
         }
@@ -218,6 +240,7 @@ namespace DICOMAppTests
                     using (var company = await Login(api, "company", "company-pass"))
                     using (var radiologist = await Login(api, "radiologist", "radiologist-pass"))
                     {
+                        Assert.Equal(HttpStatusCode.OK, (await hospital.PostAsync(api + "Orders/Create", Form("study", AddStudy("PID-TELE-FIRST"), "priority", "Low"))).StatusCode);
                         var ordered = await hospital.PostAsync(api + "Orders/Create", Form("study", study, "priority", "High"));
                         Assert.Equal(HttpStatusCode.OK, ordered.StatusCode);
                         string order = Value(await ordered.Content.ReadAsStringAsync(), "No");
@@ -225,6 +248,7 @@ namespace DICOMAppTests
 
                         var assigned = await company.PostAsync(api + "Assignments/Create", Form("order", order, "assign", "radiologist", "expiresat", ""));
                         Assert.Equal(HttpStatusCode.OK, assigned.StatusCode);
+                        Assert.Equal(order, Value(await company.GetStringAsync(api + "Assignments/FromOrder?no=" + order), "Order"));
 
                         var jobs = await radiologist.GetAsync(api + "Teleradiology/Assigned?offset=0&limit=10");
                         Assert.Equal(HttpStatusCode.OK, jobs.StatusCode);

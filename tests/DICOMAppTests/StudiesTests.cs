@@ -143,6 +143,17 @@ namespace DICOMAppTests
         }
 
         [Fact]
+        public async Task CircleAndPolygonMeasureThePixelsTheyEnclose()
+        {
+            // The CR image's pixel value is five times its column.
+            var request = await _f.Client.PostAsync(_f.Url + "api/View/Request", new StringContent(""));
+            string image = "?id=" + (await request.Content.ReadAsStringAsync()).Split('"')[3] + "&uid=" + StudiesFixture.CR + ".1.1&";
+            Assert.Contains("\"Mean\":150.0,", await Get("Images/Circle" + image + "x=30&y=20&radiusX=3&radiusY=3"));
+            Assert.Contains("\"Mean\":150.0,", await Get("Images/Circle" + image + "x=30&y=1&radiusX=10&radiusY=2"));
+            Assert.Contains("\"Count\":121}", await Get("Images/Polygon" + image + "points=10&points=10&points=20&points=10&points=20&points=20&points=10&points=20"));
+        }
+
+        [Fact]
         public async Task MarkingAFavouriteSetsTheStudysFlag()
         {
             var update = await _f.Client.SendAsync(new HttpRequestMessage(new HttpMethod("PATCH"), _f.Url + "api/Studies/Update?uid=" + StudiesFixture.CR + "&isfavorite=true"));
