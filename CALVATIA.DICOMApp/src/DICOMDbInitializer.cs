@@ -535,7 +535,7 @@ CONSTRAINT [PK_AutoDeleteResults] PRIMARY KEY ([No]))";
 [Settings] [nvarchar](4000) NOT NULL,
 [CanceledAt] [datetime] NULL,
 CONSTRAINT [PK_TrashDeleteResults] PRIMARY KEY ([No]))";
-                // Tables of the 010 entity models that the DICOM network jobs read: InstitutionModel,
+                // Tables of the CALVATIA.DSP entity models that the DICOM network jobs read: InstitutionModel,
                 // ModalityWorkModel, and the Favorites/ShareStudies/SharePatients/DoseReports tables
                 // that the study and series selects join.
                 case "Favorites":
@@ -590,7 +590,7 @@ CONSTRAINT [PK_SharePatients] PRIMARY KEY ([No]))";
 [CTDIvol] [float] NOT NULL,
 CONSTRAINT [PK_DoseReports] PRIMARY KEY ([No]))";
                 // Roles, login failures, site status (auth and password policy) and licence
-                // holder, read by the 010 RoleModel, LoginErrorModel, StatusModel, LicenseModel.
+                // holder, read by the CALVATIA.DSP RoleModel, LoginErrorModel, StatusModel, LicenseModel.
                 case "Roles":
                     return
                         @"CREATE TABLE [Roles](
@@ -664,7 +664,7 @@ CONSTRAINT [PK_Licenses] PRIMARY KEY ([PACS]))";
 [SpecificCharacterSet] [nvarchar](256) NULL,
 CONSTRAINT [PK_PatientInformations] PRIMARY KEY ([No]))";
                 // Share passwords, teleradiology orders and assignments, the anonymization map and
-                // the billing records (the tables of the 010 SharePassword, Order, Assignment,
+                // the billing records (the tables of the CALVATIA.DSP SharePassword, Order, Assignment,
                 // AnonymizedStudy, Customer, Subscription and SurveyResponse models).
                 case "SharePasswords":
                     return

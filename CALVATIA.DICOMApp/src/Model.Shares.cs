@@ -1098,7 +1098,7 @@ namespace CALVATIA.DICOMApp
         }
 
         /// <summary>
-        /// The outside chest X-ray analysis program, where 008 Instances.CXRAI looks for it.
+        /// The outside chest X-ray analysis program, where CALVATIA.DSP.Web Instances.CXRAI looks for it.
         /// </summary>
         private const string CXRAIProgram = @"C:\konicaminolta\CXRAI\bin\CXRAI64.exe";
 

@@ -5,7 +5,7 @@ using Entities = CALVATIA.DSP.Entities;
 namespace DICOMHost
 {
     /// <summary>
-    /// Maps the DICOMDIR records (004) to the entities the web contracts answer with (010). Only
+    /// Maps the DICOMDIR records (CALVATIA.DICOM3) to the entities the web contracts answer with (CALVATIA.DSP). Only
     /// what the record holds is filled in; a missing record gives null.
     /// </summary>
     public static class DIRExtensions

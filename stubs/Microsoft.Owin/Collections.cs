@@ -1,6 +1,6 @@
 // Stand-in for Katana's header dictionary, ReadableStringCollection and FormCollection
 // (Microsoft.Owin), written from the callers: headers are case-insensitive and a missing header reads
-// as null (008 Product.cs checks headers["Content-Type"] == null); form["Id"] gives the value text.
+// as null (CALVATIA.DSP.Web Product.cs checks headers["Content-Type"] == null); form["Id"] gives the value text.
 using System;
 using System.Collections;
 using System.Collections.Generic;

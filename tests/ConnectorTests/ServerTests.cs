@@ -10,7 +10,7 @@ using Xunit;
 namespace ConnectorTests
 {
     /// <summary>
-    /// 011's DICOM Server/SCP against Debian's dcmtk tools on 127.0.0.1. The provider admits one
+    /// ConnectorNetwork's DICOM Server/SCP against Debian's dcmtk tools on 127.0.0.1. The provider admits one
     /// user (KNOWNSCU from 127.0.0.1) and does not allow anonymous users.
     /// </summary>
     public class ServerTests : IDisposable

@@ -73,7 +73,7 @@ namespace DICOMAppTests
         }
 
         [Fact]
-        public void SeededProviderAnswersTheEchoOfThe010Scu()
+        public void SeededProviderAnswersTheEchoOfTheProgramsScu()
         {
             var model = new Model();
             var provider = model.AllProviders().Single();
@@ -83,7 +83,7 @@ namespace DICOMAppTests
             ServerManager.Instance.ServerStart();
             try
             {
-                // The program's own echo job (010 SCU) against the provider it serves (010 Server
+                // The program's own echo job (CALVATIA.DSP SCU) against the provider it serves (CALVATIA.DSP Server
                 // with the handler from DICOMApiHandlerCreator); anonymous callers are allowed.
                 var echo = model.SendEcho(new Provider(0) { AETitle = "ECHOSCU" }, new User(0, provider.No) { AETitle = provider.AETitle, IPAddress = "127.0.0.1", Port = provider.Port });
                 Assert.True(echo.TcpResult);

@@ -10,8 +10,8 @@ using Xunit;
 namespace DataTests
 {
     /// <summary>
-    /// A fresh dicom.sdf made and laid out the way DICOMApp does it at start (016 DBManager:
-    /// connection manager Init, then DICOMDbInitializer), used through the 010 entity models.
+    /// A fresh dicom.sdf made and laid out the way DICOMApp does it at start (CALVATIA.DICOMApp DBManager:
+    /// connection manager Init, then DICOMDbInitializer), used through the CALVATIA.DSP entity models.
     /// </summary>
     public sealed class DicomDatabaseTests : IDisposable
     {

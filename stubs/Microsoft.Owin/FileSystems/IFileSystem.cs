@@ -1,5 +1,5 @@
 // Stand-in for Katana's IFileSystem and IFileInfo (Microsoft.Owin.FileSystems), with the members that
-// 006 CALVATIA.Owin.FileSystems implements and the file server reads.
+// CALVATIA.Owin.FileSystems implements and the file server reads.
 using System.Collections.Generic;
 using System.IO;
 

@@ -1,4 +1,4 @@
-// Stand-in for fo-dicom's DicomStatus (only Success is named by 010 DICOMFile.cs; a status compares
+// Stand-in for fo-dicom's DicomStatus (only Success is named by CALVATIA.DSP DICOMFile.cs; a status compares
 // by its code).
 namespace Dicom
 {

@@ -1,4 +1,4 @@
-// Stand-in for fo-dicom's DicomTransferSyntax: the syntaxes 010 DICOMFile.cs names, known by UID.
+// Stand-in for fo-dicom's DicomTransferSyntax: the syntaxes CALVATIA.DSP DICOMFile.cs names, known by UID.
 using System.Collections.Generic;
 
 namespace Dicom

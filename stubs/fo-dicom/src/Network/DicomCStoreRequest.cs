@@ -1,5 +1,5 @@
 // Stand-in for fo-dicom's DicomCStoreRequest and DicomCStoreResponse: a file to send and the
-// answer to it (only the members 010 DICOMFile.cs calls).
+// answer to it (only the members CALVATIA.DSP DICOMFile.cs calls).
 namespace Dicom.Network
 {
     public class DicomCStoreRequest
