@@ -1,64 +1,79 @@
-using System.Collections.Generic;
+using CALVATIA.ServiceModel;
+using System;
+using System.Runtime.Serialization;
+using System.ComponentModel.DataAnnotations.Schema;
 
 namespace CALVATIA.DSP.Entities
 {
     /// <summary>
-    /// Defaults describe an unlicensed state; IsEmpty stays true until a stored License converts
-    /// into one.
+    /// Per-PACS system settings and usage row, keyed by the PACS name.
     /// </summary>
-    public class LicenseStatus
+    public class Status : IUniqueEntity<string>
     {
-        public LicenseStatus()
+        public Status()
+        { }
+
+        [IgnoreDataMember, NotMapped]
+        public string KeyFeildName
         {
+            get
+            {
+                return "PACS";
+            }
         }
 
-        public string ProductName { get; set; } = "SonicDICOM PACS";
+        public string GetKey()
+        {
+            return this.PACS;
+        }
 
-        public string LicensedTo { get; set; }
-
-        public string LicenseType { get; set; } = "Trial";
-
-        public string LicensePeriod { get; set; }
-
-        public string SerialNumber { get; set; }
-
-        public string SupportPeriod { get; set; }
+        public string ToKey(string value)
+        {
+            return value;
+        }
 
         /// <summary>
-        /// Note these defaults differ from License, e.g. 5 web connections here versus 2 there.
+        /// Addable only: the key is set at insert and never rewritten by an update.
         /// </summary>
-        public long MaxNumberOfStudy { get; set; } = 10;
-
-        public long MaxNumberOfSharedStudy { get; set; }
-
-        public ushort MaxNumberOfWebConnection { get; set; } = 5;
-
-        public ushort MaxNumberOfDicomConnection { get; set; } = 5;
-
-        public long MaxCapacity { get; set; }
-
-        public int MaxNumberOfCXR { get; set; } = -1;
-
-        public Distributor Distributor { get; set; } = new Distributor();
-
-        public IList<LinkItem> Links { get; set; } = new List<LinkItem>();
-
-        public bool IsEmpty { get; set; } = true;
-    }
-
-    public class LinkItem
-    {
-        public string Label { get; set; }
-        public string Link { get; set; }
-    }
-
-    public class Distributor
-    {
-        public string Name { get; set; }
-        public string Address { get; set; }
-        public string Email { get; set; }
-        public string Phone { get; set; }
-        public string Fax { get; set; }
-        public string Website { get; set; }
+        [Addable]
+        public string PACS { get; set; }
+        /// <summary>
+        /// 사용중인 용량
+        /// </summary>
+        [Addable, Editable]
+        public long UsedCapacity { get; set; }
+        /// <summary>
+        /// 공유된 건 수
+        /// </summary>
+        [Addable, Editable]
+        public long SharedCount { get; set; }
+        /// <summary>
+        /// The settings columns below are kept as plain strings; their format is decided by whoever
+        /// reads them.
+        /// </summary>
+        [Addable, Editable]
+        public string AddSettings { get; set; }
+        /// <summary>
+        /// 업데이트 일시
+        /// </summary>
+        [Addable, Editable]
+        public DateTime UpdatedAt { get; set; }
+        [Addable, Editable]
+        public string DefaultSpecificCharacterSets { get; set; }
+        [Addable, Editable]
+        public string TimeZone { get; set; }
+        [Addable, Editable]
+        public string AutoDeleteSettings { get; set; }
+        [Addable, Editable]
+        public int TrashRetentionPeriod { get; set; }
+        [Addable, Editable]
+        public string PasswordConfig { get; set; }
+        [Addable, Editable]
+        public string AuthConfig { get; set; }
+        /// <summary>
+        /// Neither stored nor serialized; it exists only on the in-memory object.
+        /// </summary>
+        [IgnoreDataMember, NotMapped]
+        public bool Hold { get; set; }
     }
 }
