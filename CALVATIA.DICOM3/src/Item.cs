@@ -16,7 +16,7 @@ namespace CALVATIA.DICOM3
         /// Builds a marker with tag (FFFE,E0DD), zero length and empty data; used by
         /// SequenceDelimitationItem.
         /// </summary>
-        protected Item(Endian endian) : base(0xFFFEE0DD, endian, VREncoding.Implicit, 0, 0, new BinaryData(0))
+        protected Item(Endian endian) : base((uint)Tag.SEQUENCE_DELIMITATION_ITEM, endian, VREncoding.Implicit, 0, 0, new BinaryData(0))
         {
         }
 
@@ -24,7 +24,7 @@ namespace CALVATIA.DICOM3
         /// Item tag (FFFE,E000), always implicit VR with VR value 0.
         /// </summary>
         public Item(Endian endian, UInt32 length, IBinaryData data) :
-            base(0xFFFEE000, endian, VREncoding.Implicit, 0, length, data)
+            base((uint)Tag.ITEM, endian, VREncoding.Implicit, 0, length, data)
         {
         }
     }

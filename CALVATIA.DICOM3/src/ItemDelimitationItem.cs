@@ -15,7 +15,7 @@ namespace CALVATIA.DICOM3
         /// Tag (FFFE,E00D) with zero length and empty data.
         /// </summary>
         public ItemDelimitationItem(Endian endian) : 
-            base(0xFFFEE00D, endian, VREncoding.Implicit, 0, 0, new BinaryData(0))
+            base((uint)Tag.ITEM_DELIMITATION_ITEM, endian, VREncoding.Implicit, 0, 0, new BinaryData(0))
         {
         }
     }

@@ -46,91 +46,91 @@ namespace CALVATIA.DICOM3.Imaging
 
                         switch (element.TagNumberUInt32)
                         {
-                            case 0x00020010:
+                            case (uint)Tag.TRANSFER_SYNTAX_UID:
                                 image.TransferSyntaxUID = Text(element);
                                 break;
-                            case 0x00080008:
+                            case (uint)Tag.IMAGE_TYPE:
                                 image.ImageType = Text(element);
                                 break;
-                            case 0x00080018:
+                            case (uint)Tag.SOP_INSTANCE_UID:
                                 image.SOPInstanceUID = Text(element);
                                 break;
-                            case 0x00180050:
+                            case (uint)Tag.SLICE_THICKNESS:
                                 image.SliceThickness = Number(element);
                                 break;
-                            case 0x00180088:
+                            case (uint)Tag.SPACING_BETWEEN_SLICES:
                                 image.SpacingBetweenSlices = Number(element);
                                 break;
-                            case 0x00200013:
+                            case (uint)Tag.INSTANCE_NUMBER:
                                 image.InstanceNumber = (int?)Number(element);
                                 break;
-                            case 0x00200020:
+                            case (uint)Tag.PATIENT_ORIENTATION:
                                 image.PatientOrientation = Text(element);
                                 break;
-                            case 0x00200032:
+                            case (uint)Tag.IMAGE_POSITION_PATIENT:
                                 image.ImagePositionPatient = Text(element).ToImagePositionPatient();
                                 break;
-                            case 0x00200037:
+                            case (uint)Tag.IMAGE_ORIENTATION_PATIENT:
                                 image.ImageOrientationPatient = Text(element).ToImageOrientationPatient();
                                 break;
-                            case 0x00201041:
+                            case (uint)Tag.SLICE_LOCATION:
                                 image.SliceLocation = Number(element);
                                 break;
-                            case 0x00280002:
+                            case (uint)Tag.SAMPLES_PER_PIXEL:
                                 image.SamplesPerPixel = DataReader.ReadInt32(element) ?? 1;
                                 break;
-                            case 0x00280004:
+                            case (uint)Tag.PHOTOMETRIC_INTERPRETATION:
                                 image.PhotometricInterpretation = Text(element);
                                 break;
-                            case 0x00280006:
+                            case (uint)Tag.PLANAR_CONFIGURATION:
                                 image.PlanarConfiguration = DataReader.ReadInt32(element) ?? 0;
                                 break;
-                            case 0x00280008:
+                            case (uint)Tag.NUMBER_OF_FRAMES:
                                 image.NumberOfFrames = Math.Max(1, (int?)Number(element) ?? 1);
                                 break;
-                            case 0x00280010:
+                            case (uint)Tag.ROWS:
                                 image.Height = DataReader.ReadInt32(element) ?? 0;
                                 break;
-                            case 0x00280011:
+                            case (uint)Tag.COLUMNS:
                                 image.Width = DataReader.ReadInt32(element) ?? 0;
                                 break;
-                            case 0x00280030:
+                            case (uint)Tag.PIXEL_SPACING:
                                 image.PixelSpacing = Text(element).ToPixelSpacing();
                                 break;
-                            case 0x00280034:
+                            case (uint)Tag.PIXEL_ASPECT_RATIO:
                                 image.PixelAspectRatio = Text(element).ToPixelAspectRatio();
                                 break;
-                            case 0x00280100:
+                            case (uint)Tag.BITS_ALLOCATED:
                                 image.BitsAllocated = DataReader.ReadInt32(element) ?? 8;
                                 break;
-                            case 0x00280101:
+                            case (uint)Tag.BITS_STORED:
                                 image.BitsStored = DataReader.ReadInt32(element) ?? 8;
                                 break;
-                            case 0x00280102:
+                            case (uint)Tag.HIGH_BIT:
                                 image.HighBit = DataReader.ReadInt32(element) ?? 7;
                                 break;
-                            case 0x00280103:
+                            case (uint)Tag.PIXEL_REPRESENTATION:
                                 image.PixelRepresentation = DataReader.ReadInt32(element) ?? 0;
                                 break;
-                            case 0x00281050:
+                            case (uint)Tag.WINDOW_CENTER:
                                 windowCenter = Text(element);
                                 break;
-                            case 0x00281051:
+                            case (uint)Tag.WINDOW_WIDTH:
                                 windowWidth = Text(element);
                                 break;
-                            case 0x00281052:
+                            case (uint)Tag.RESCALE_INTERCEPT:
                                 image.RescaleIntercept = (int)Math.Round(Number(element) ?? 0);
                                 break;
-                            case 0x00281053:
+                            case (uint)Tag.RESCALE_SLOPE:
                                 image.RescaleSlope = Number(element) ?? 1.0;
                                 break;
-                            case 0x00281054:
+                            case (uint)Tag.RESCALE_TYPE:
                                 image.RescaleType = Text(element);
                                 break;
-                            case 0x00282110:
+                            case (uint)Tag.LOSSY_IMAGE_COMPRESSION:
                                 image.LossyImageCompression = Text(element) == "01";
                                 break;
-                            case 0x7FE00010:
+                            case (uint)Tag.PIXEL_DATA:
                                 image.PixelData = (int)((StreamData)element.Data).Posision;
                                 break;
                         }
