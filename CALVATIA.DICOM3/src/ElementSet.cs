@@ -194,13 +194,11 @@ namespace CALVATIA.DICOM3
 
         public bool Remove(UInt32 tagNumber)
         {
-            // The mask takes the low 16 bits here into groupNumber and the high 16 into
-            // elementNumber, and the call below passes them in swapped order.
-            UInt16 groupNumber = (UInt16)(tagNumber & 0xFFFF);
+            UInt16 groupNumber = (UInt16)((tagNumber >> 16) & 0xFFFF);
 
-            UInt16 elementNumber = (UInt16)((tagNumber >> 16) & 0xFFFF);
+            UInt16 elementNumber = (UInt16)(tagNumber & 0xFFFF);
 
-            return Remove(elementNumber, groupNumber);
+            return Remove(groupNumber, elementNumber);
         }
 
         public bool Remove(Element item)
