@@ -58,7 +58,7 @@ namespace CALVATIA.DICOM3.Net
             {
                 // The name fills the whole item body from Index for Length bytes; only NUL padding
                 // is trimmed, so trailing spaces are kept.
-                return Encoding.ASCII.GetString(Data, Index, (int)Length).Trim('\0');
+                return Encoding.ASCII.GetString(Data, Index, Length).Trim('\0');
             }
         }
     }

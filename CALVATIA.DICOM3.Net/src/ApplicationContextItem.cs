@@ -59,7 +59,7 @@ namespace CALVATIA.DICOM3.Net
             {
                 // The name fills the whole item body from Index for Length bytes; trailing NULs
                 // are trimmed, but spaces are not.
-                return Encoding.ASCII.GetString(Data, Index, (int)Length).Trim('\0');
+                return Encoding.ASCII.GetString(Data, Index, Length).Trim('\0');
             }
         }
     }

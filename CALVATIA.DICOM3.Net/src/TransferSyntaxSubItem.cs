@@ -10,6 +10,6 @@ namespace CALVATIA.DICOM3.Net
 
 		public override AssociateItemType AssociateItemType => AssociateItemType.TransferSyntax;
 
-		public string TransferSyntaxName => Encoding.ASCII.GetString(Data, Index, (int)Length).Trim('\0');
+		public string TransferSyntaxName => Encoding.ASCII.GetString(Data, Index, Length).Trim('\0');
 	}
 }

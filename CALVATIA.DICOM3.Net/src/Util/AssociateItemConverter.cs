@@ -31,7 +31,7 @@ namespace CALVATIA.DICOM3.Net.Util
 			// With null Data the payload stays zero-filled but the declared length is still
 			// written.
 			if (associateItem.Data != null)
-				Buffer.BlockCopy(associateItem.Data, associateItem.Index, buffer, 4, (int)associateItem.Length);
+				Buffer.BlockCopy(associateItem.Data, associateItem.Index, buffer, 4, associateItem.Length);
 			return buffer;
 		}
 		/// <summary>

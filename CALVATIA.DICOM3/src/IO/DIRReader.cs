@@ -209,7 +209,7 @@ namespace CALVATIA.DICOM3.IO
                 }
                 // A scan where no file had pixel data produces null rather than an empty index.
                 if (patients.Count == 0) return null;
-                var output = new DIR
+                return new DIR
                 {
                     Patients = patients.ToArray(),
                     Studies = studies.Values.ToArray(),
@@ -221,7 +221,6 @@ namespace CALVATIA.DICOM3.IO
                     SOPInstanceUID = (string)UIDCreator.Create(),
                     FilePath = Path.Combine(folder, "DICOMDIR")
                 };
-                return output;
             });
         }
 
@@ -291,8 +290,7 @@ namespace CALVATIA.DICOM3.IO
                 while (total > input.Position) //파일 끝까지 읽기
                 {
                     var e = reader.Read();
-                    var t = e.Tag;
-                    switch (t)
+                    switch (e.Tag)
                     {
                         case Tag.MEDIA_STORAGE_SOP_INSTANCE_UID:
                             output.SOPInstanceUID = DataReader.ReadString(e);

@@ -160,7 +160,7 @@ namespace CALVATIA.DICOM3.IO
                 return this.Read();
             }
 
-            if (creator.Tag.HasImplicitVR() || (ushort)creator.VREncoding == 0)
+            if (creator.Tag.HasImplicitVR() || creator.VREncoding == VREncoding.Implicit)
             {
                 creator.VR = creator.TagNumber.GetVR();
                 creator.Length = this.EndianReader.ReadUInt32();

@@ -145,7 +145,7 @@ namespace CALVATIA.DICOM3.IO
             this.EndianWriter.Write(element.TagNumber.GroupNumber);
             this.EndianWriter.Write(element.TagNumber.ElementNumber);
 
-            if (element.Tag.HasImplicitVR() || (ushort)element.VREncoding == 0)
+            if (element.Tag.HasImplicitVR() || element.VREncoding == VREncoding.Implicit)
             {
                 this.EndianWriter.Write(element.Length);
             }

@@ -235,7 +235,7 @@ namespace CALVATIA.DICOM3.Util {
 								break;
 							if (undefinedLength && elements[i].Tag != Tag.ITEM_DELIMITATION_ITEM) {
 								writer.Write(elements[i]);
-								writer.Write((Element)new ItemDelimitationItem(elements[i].Endian));
+								writer.Write(new ItemDelimitationItem(elements[i].Endian));
 								break;
 							}
 						}
@@ -266,12 +266,12 @@ namespace CALVATIA.DICOM3.Util {
 							if (!undefinedLength && items[i].Tag == Tag.SEQUENCE_DELIMITATION_ITEM)
 								break;
 							if (undefinedLength && items[i].Tag != Tag.SEQUENCE_DELIMITATION_ITEM) {
-								writer.Write((Element)items[i]);
-								writer.Write((Element)new SequenceDelimitationItem(items[i].Endian));
+								writer.Write(items[i]);
+								writer.Write(new SequenceDelimitationItem(items[i].Endian));
 								break;
 							}
 						}
-						writer.Write((Element)items[i]);
+						writer.Write(items[i]);
 					}
 					writer.Flush();
 					return new BinaryData(ms.ToArray());

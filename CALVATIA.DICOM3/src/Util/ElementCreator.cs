@@ -56,7 +56,7 @@ namespace CALVATIA.DICOM3.Util
 		/// Group in the high 16 bits, element in the low 16: group 0x0010, element 0x0020 gives
 		/// 0x00100020.
 		/// </summary>
-		public uint TagNumberUInt32 { get { return (uint)(((uint)GroupNumber << 16) + ElementNumber); } set { GroupNumber = (ushort)((value >> 16) & 0xFFFF); ElementNumber = (ushort)(value & 0xFFFF); } }
+		public uint TagNumberUInt32 { get { return ((uint)GroupNumber << 16) + ElementNumber; } set { GroupNumber = (ushort)((value >> 16) & 0xFFFF); ElementNumber = (ushort)(value & 0xFFFF); } }
 		public TagNumber TagNumber { get { return (TagNumber)TagNumberUInt32; } set { TagNumberUInt32 = (uint)value; } }
 
 		public Tag Tag
