@@ -232,8 +232,8 @@ namespace CALVATIA.DSP
             {
                 DeleteNoneItemFolder(folder);
 
-                string seriesFolder = Path.Combine(GetReportFolder(MainFolder), studyInstanceUID);
-                DeleteNoneItemFolder(seriesFolder);
+                string studyFolder = Path.Combine(GetReportFolder(MainFolder), studyInstanceUID);
+                DeleteNoneItemFolder(studyFolder);
             }
             return exists;
         }
@@ -324,8 +324,8 @@ namespace CALVATIA.DSP
                     {
                         DeleteNoneItemFolder(folder);
 
-                        string seriesFolder = Path.Combine(GetReportFolder(path), studyInstanceUID);
-                        DeleteNoneItemFolder(seriesFolder);
+                        string studyFolder = Path.Combine(GetReportFolder(path), studyInstanceUID);
+                        DeleteNoneItemFolder(studyFolder);
                     }
                 }
             }

@@ -52,9 +52,9 @@ namespace CALVATIA.DSP
 		public IEnumerable<LoginError> Find3Hours(string ip, int seconds)
 		{
 			// A negative seconds value moves the cutoff into the future.
-			DateTime now = DateTime.UtcNow.Add(new TimeSpan(0, 0, -seconds));
+			DateTime cutoff = DateTime.UtcNow.Add(new TimeSpan(0, 0, -seconds));
 			FieldQuery qIp = new FieldQuery("IPAddress", SqlOperator.Equal, ip, DbType.String);
-			FieldQuery qDateTime = new FieldQuery("CreatedAt", SqlOperator.GreaterThanOrEqual, now, DbType.DateTime);
+			FieldQuery qDateTime = new FieldQuery("CreatedAt", SqlOperator.GreaterThanOrEqual, cutoff, DbType.DateTime);
 			// Both conditions must hold. Results follow the default order, newest CreatedAt first.
 			return FindAll(new AndQuery(qIp, qDateTime));
 		}

@@ -125,7 +125,7 @@ namespace CALVATIA.DSP
 				String instanceTableName = EntityDbModel<Entities.Series, String>.GetPluralizedName("Instance", this.Prefix);
 				// The query is written against instance columns, so it runs in a subquery grouped
 				// by series, and a series matched by several instances appears only once.
-				String join = " WHERE a.SeriesInstanceUID IN (SELECT SeriesInstanceUID FROM " + instanceTableName + " WHERE " + sqlQuery + " GROUP BY SeriesInstanceUID)";
+				String where = " WHERE a.SeriesInstanceUID IN (SELECT SeriesInstanceUID FROM " + instanceTableName + " WHERE " + sqlQuery + " GROUP BY SeriesInstanceUID)";
 
 				String orders = "";
 				if (orderBys != null && orderBys.Length > 0)
@@ -133,7 +133,7 @@ namespace CALVATIA.DSP
 				else
 					orders = " ORDER BY " + String.Join(",", this.DefaultOrderBys.Select(o => o.ToString()));
 
-				String sql = this.GetSelectSQLColumns() + join + orders;
+				String sql = this.GetSelectSQLColumns() + where + orders;
 				// OFFSET is emitted whenever a limit is given, even at offset 0, because FETCH
 				// NEXT is only valid after OFFSET and both require the ORDER BY added above.
 				if (offset > 0 || limit > -1)

@@ -49,9 +49,9 @@ namespace CALVATIA.DSP
         /// <summary>
         /// Each result shape has its own ordinal cache because the joined column lists differ.
         /// </summary>
-        private Dictionary<string, int> _indexies2 = new Dictionary<string, int>(64);
-        private Dictionary<string, int> _indexies3 = new Dictionary<string, int>(64);
-        private Dictionary<string, int> _indexies4 = new Dictionary<string, int>(64);
+        private Dictionary<string, int> _teleradiologyStudyIndexies = new Dictionary<string, int>(64);
+        private Dictionary<string, int> _teleradiologyOrderIndexies = new Dictionary<string, int>(64);
+        private Dictionary<string, int> _teleradiologyJobIndexies = new Dictionary<string, int>(64);
 
         /// <summary>
         /// Create new instance
@@ -976,123 +976,123 @@ namespace CALVATIA.DSP
             var entity = new TeleradiologyStudy();
 
 
-            if (!_indexies2.ContainsKey("No")) { _indexies2.Add("No", record.GetOrdinal("No")); }
+            if (!_teleradiologyStudyIndexies.ContainsKey("No")) { _teleradiologyStudyIndexies.Add("No", record.GetOrdinal("No")); }
             // No becomes 0 when the study has no order.
-            entity.No = record.GetValueOrDefault<int>(_indexies2["No"]);
+            entity.No = record.GetValueOrDefault<int>(_teleradiologyStudyIndexies["No"]);
 
-            if (!_indexies2.ContainsKey("ReadingStatus")) { _indexies2.Add("ReadingStatus", record.GetOrdinal("ReadingStatus"));
+            if (!_teleradiologyStudyIndexies.ContainsKey("ReadingStatus")) { _teleradiologyStudyIndexies.Add("ReadingStatus", record.GetOrdinal("ReadingStatus"));
             }
-            entity.ReadingStatus = (TeleradiologyStatus)record.GetValueOrDefault<int>(_indexies2["ReadingStatus"]);
+            entity.ReadingStatus = (TeleradiologyStatus)record.GetValueOrDefault<int>(_teleradiologyStudyIndexies["ReadingStatus"]);
 
-            if (!_indexies2.ContainsKey("Priority")) { _indexies2.Add("Priority", record.GetOrdinal("Priority")); }
-            entity.Priority = (TeleradiologyPriority)record.GetValueOrDefault<int>(_indexies2["Priority"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("Priority")) { _teleradiologyStudyIndexies.Add("Priority", record.GetOrdinal("Priority")); }
+            entity.Priority = (TeleradiologyPriority)record.GetValueOrDefault<int>(_teleradiologyStudyIndexies["Priority"]);
 
-            if (!_indexies2.ContainsKey("PatientInformation")) { _indexies2.Add("PatientInformation", record.GetOrdinal("PatientInformation")); }
-            entity.PatientInformation = record.GetValueOrDefault<string>(_indexies2["PatientInformation"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("PatientInformation")) { _teleradiologyStudyIndexies.Add("PatientInformation", record.GetOrdinal("PatientInformation")); }
+            entity.PatientInformation = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["PatientInformation"]);
 
-            if (!_indexies2.ContainsKey("OrderedAt")) { _indexies2.Add("OrderedAt", record.GetOrdinal("OrderedAt")); }
+            if (!_teleradiologyStudyIndexies.ContainsKey("OrderedAt")) { _teleradiologyStudyIndexies.Add("OrderedAt", record.GetOrdinal("OrderedAt")); }
             // In institution mode, studies without an order are included, so OrderedAt may be
             // NULL.
-            entity.OrderedAt = record.GetValueOrDefault<DateTime?>(_indexies2["OrderedAt"])?.ToKindUtc();
+            entity.OrderedAt = record.GetValueOrDefault<DateTime?>(_teleradiologyStudyIndexies["OrderedAt"])?.ToKindUtc();
 
-            if (!_indexies2.ContainsKey("OrderedBy")) { _indexies2.Add("OrderedBy", record.GetOrdinal("OrderedBy")); }
-            entity.OrderedBy = record.GetValueOrDefault<string>(_indexies2["OrderedBy"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("OrderedBy")) { _teleradiologyStudyIndexies.Add("OrderedBy", record.GetOrdinal("OrderedBy")); }
+            entity.OrderedBy = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["OrderedBy"]);
 
-            if (!_indexies2.ContainsKey("StudyInformation")) { _indexies2.Add("StudyInformation", record.GetOrdinal("StudyInformation")); }
-            entity.StudyInformation = record.GetValueOrDefault<string>(_indexies2["StudyInformation"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("StudyInformation")) { _teleradiologyStudyIndexies.Add("StudyInformation", record.GetOrdinal("StudyInformation")); }
+            entity.StudyInformation = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["StudyInformation"]);
 
-            if (!_indexies2.ContainsKey("BodyParts")) { _indexies2.Add("BodyParts", record.GetOrdinal("BodyParts")); }
-            entity.BodyParts = record.GetValueOrDefault<string>(_indexies2["BodyParts"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("BodyParts")) { _teleradiologyStudyIndexies.Add("BodyParts", record.GetOrdinal("BodyParts")); }
+            entity.BodyParts = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["BodyParts"]);
 
 
-            if (!_indexies2.ContainsKey("StudyInstanceUID")) { _indexies2.Add("StudyInstanceUID", record.GetOrdinal("StudyInstanceUID")); }
-            entity.StudyInstanceUID = record.GetString(_indexies2["StudyInstanceUID"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("StudyInstanceUID")) { _teleradiologyStudyIndexies.Add("StudyInstanceUID", record.GetOrdinal("StudyInstanceUID")); }
+            entity.StudyInstanceUID = record.GetString(_teleradiologyStudyIndexies["StudyInstanceUID"]);
 
-            if (!_indexies2.ContainsKey("SpecificCharacterSet")) { _indexies2.Add("SpecificCharacterSet", record.GetOrdinal("SpecificCharacterSet")); }
-            entity.SpecificCharacterSet = record.GetValueOrDefault<string>(_indexies2["SpecificCharacterSet"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("SpecificCharacterSet")) { _teleradiologyStudyIndexies.Add("SpecificCharacterSet", record.GetOrdinal("SpecificCharacterSet")); }
+            entity.SpecificCharacterSet = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["SpecificCharacterSet"]);
 
-            if (!_indexies2.ContainsKey("PatientID")) { _indexies2.Add("PatientID", record.GetOrdinal("PatientID")); }
-            entity.PatientID = record.GetValueOrDefault<string>(_indexies2["PatientID"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("PatientID")) { _teleradiologyStudyIndexies.Add("PatientID", record.GetOrdinal("PatientID")); }
+            entity.PatientID = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["PatientID"]);
 
-            if (!_indexies2.ContainsKey("PatientName")) { _indexies2.Add("PatientName", record.GetOrdinal("PatientName")); }
-            entity.PatientName = record.GetValueOrDefault<string>(_indexies2["PatientName"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("PatientName")) { _teleradiologyStudyIndexies.Add("PatientName", record.GetOrdinal("PatientName")); }
+            entity.PatientName = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["PatientName"]);
 
-            if (!_indexies2.ContainsKey("ReferringPhysicianName")) { _indexies2.Add("ReferringPhysicianName", record.GetOrdinal("ReferringPhysicianName")); }
-            entity.ReferringPhysicianName = record.GetValueOrDefault<string>(_indexies2["ReferringPhysicianName"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("ReferringPhysicianName")) { _teleradiologyStudyIndexies.Add("ReferringPhysicianName", record.GetOrdinal("ReferringPhysicianName")); }
+            entity.ReferringPhysicianName = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["ReferringPhysicianName"]);
 
-            if (!_indexies2.ContainsKey("PerformingPhysicianName")) { _indexies2.Add("PerformingPhysicianName", record.GetOrdinal("PerformingPhysicianName")); }
-            entity.PerformingPhysicianName = record.GetValueOrDefault<string>(_indexies2["PerformingPhysicianName"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("PerformingPhysicianName")) { _teleradiologyStudyIndexies.Add("PerformingPhysicianName", record.GetOrdinal("PerformingPhysicianName")); }
+            entity.PerformingPhysicianName = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["PerformingPhysicianName"]);
 
-            if (!_indexies2.ContainsKey("PatientComments")) { _indexies2.Add("PatientComments", record.GetOrdinal("PatientComments")); }
-            entity.PatientComments = record.GetValueOrDefault<string>(_indexies2["PatientComments"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("PatientComments")) { _teleradiologyStudyIndexies.Add("PatientComments", record.GetOrdinal("PatientComments")); }
+            entity.PatientComments = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["PatientComments"]);
 
-            if (!_indexies2.ContainsKey("PatientBirthDate")) { _indexies2.Add("PatientBirthDate", record.GetOrdinal("PatientBirthDate")); }
-            entity.PatientBirthDate = record.GetValueOrDefault<string>(_indexies2["PatientBirthDate"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("PatientBirthDate")) { _teleradiologyStudyIndexies.Add("PatientBirthDate", record.GetOrdinal("PatientBirthDate")); }
+            entity.PatientBirthDate = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["PatientBirthDate"]);
 
-            if (!_indexies2.ContainsKey("PatientSex")) { _indexies2.Add("PatientSex", record.GetOrdinal("PatientSex")); }
-            entity.PatientSex = record.GetValueOrDefault<string>(_indexies2["PatientSex"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("PatientSex")) { _teleradiologyStudyIndexies.Add("PatientSex", record.GetOrdinal("PatientSex")); }
+            entity.PatientSex = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["PatientSex"]);
 
-            if (!_indexies2.ContainsKey("PatientAge")) { _indexies2.Add("PatientAge", record.GetOrdinal("PatientAge")); }
-            entity.PatientAge = record.GetValueOrDefault<string>(_indexies2["PatientAge"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("PatientAge")) { _teleradiologyStudyIndexies.Add("PatientAge", record.GetOrdinal("PatientAge")); }
+            entity.PatientAge = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["PatientAge"]);
 
-            if (!_indexies2.ContainsKey("StudyDescription")) { _indexies2.Add("StudyDescription", record.GetOrdinal("StudyDescription")); }
-            entity.StudyDescription = record.GetValueOrDefault<string>(_indexies2["StudyDescription"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("StudyDescription")) { _teleradiologyStudyIndexies.Add("StudyDescription", record.GetOrdinal("StudyDescription")); }
+            entity.StudyDescription = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["StudyDescription"]);
 
-            if (!_indexies2.ContainsKey("StudyID")) { _indexies2.Add("StudyID", record.GetOrdinal("StudyID")); }
-            entity.StudyID = record.GetValueOrDefault<string>(_indexies2["StudyID"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("StudyID")) { _teleradiologyStudyIndexies.Add("StudyID", record.GetOrdinal("StudyID")); }
+            entity.StudyID = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["StudyID"]);
 
-            if (!_indexies2.ContainsKey("StudyDate")) { _indexies2.Add("StudyDate", record.GetOrdinal("StudyDate")); }
-            entity.StudyDate = record.GetValueOrDefault<string>(_indexies2["StudyDate"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("StudyDate")) { _teleradiologyStudyIndexies.Add("StudyDate", record.GetOrdinal("StudyDate")); }
+            entity.StudyDate = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["StudyDate"]);
 
-            if (!_indexies2.ContainsKey("StudyTime")) { _indexies2.Add("StudyTime", record.GetOrdinal("StudyTime")); }
-            entity.StudyTime = record.GetValueOrDefault<string>(_indexies2["StudyTime"]).TrimMillisec();
+            if (!_teleradiologyStudyIndexies.ContainsKey("StudyTime")) { _teleradiologyStudyIndexies.Add("StudyTime", record.GetOrdinal("StudyTime")); }
+            entity.StudyTime = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["StudyTime"]).TrimMillisec();
 
-            if (!_indexies2.ContainsKey("AccessionNumber")) { _indexies2.Add("AccessionNumber", record.GetOrdinal("AccessionNumber")); }
-            entity.AccessionNumber = record.GetValueOrDefault<string>(_indexies2["AccessionNumber"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("AccessionNumber")) { _teleradiologyStudyIndexies.Add("AccessionNumber", record.GetOrdinal("AccessionNumber")); }
+            entity.AccessionNumber = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["AccessionNumber"]);
 
-            if (!_indexies2.ContainsKey("InstitutionName")) { _indexies2.Add("InstitutionName", record.GetOrdinal("InstitutionName")); }
-            entity.InstitutionName = record.GetValueOrDefault<string>(_indexies2["InstitutionName"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("InstitutionName")) { _teleradiologyStudyIndexies.Add("InstitutionName", record.GetOrdinal("InstitutionName")); }
+            entity.InstitutionName = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["InstitutionName"]);
 
-            if (!_indexies2.ContainsKey("ModalitiesInStudy")) { _indexies2.Add("ModalitiesInStudy", record.GetOrdinal("ModalitiesInStudy")); }
-            entity.ModalitiesInStudy = record.GetValueOrDefault<string>(_indexies2["ModalitiesInStudy"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("ModalitiesInStudy")) { _teleradiologyStudyIndexies.Add("ModalitiesInStudy", record.GetOrdinal("ModalitiesInStudy")); }
+            entity.ModalitiesInStudy = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["ModalitiesInStudy"]);
 
-            if (!_indexies2.ContainsKey("BodyPartsInStudy")) { _indexies2.Add("BodyPartsInStudy", record.GetOrdinal("BodyPartsInStudy")); }
-            entity.BodyPartsInStudy = record.GetValueOrDefault<string>(_indexies2["BodyPartsInStudy"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("BodyPartsInStudy")) { _teleradiologyStudyIndexies.Add("BodyPartsInStudy", record.GetOrdinal("BodyPartsInStudy")); }
+            entity.BodyPartsInStudy = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["BodyPartsInStudy"]);
 
-            if (!_indexies2.ContainsKey("NumberOfStudyRelatedSeries")) { _indexies2.Add("NumberOfStudyRelatedSeries", record.GetOrdinal("NumberOfStudyRelatedSeries")); }
-            entity.NumberOfStudyRelatedSeries = record.GetValueOrDefault<int>(_indexies2["NumberOfStudyRelatedSeries"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("NumberOfStudyRelatedSeries")) { _teleradiologyStudyIndexies.Add("NumberOfStudyRelatedSeries", record.GetOrdinal("NumberOfStudyRelatedSeries")); }
+            entity.NumberOfStudyRelatedSeries = record.GetValueOrDefault<int>(_teleradiologyStudyIndexies["NumberOfStudyRelatedSeries"]);
 
-            if (!_indexies2.ContainsKey("NumberOfStudyRelatedInstances")) { _indexies2.Add("NumberOfStudyRelatedInstances", record.GetOrdinal("NumberOfStudyRelatedInstances")); }
-            entity.NumberOfStudyRelatedInstances = record.GetValueOrDefault<int>(_indexies2["NumberOfStudyRelatedInstances"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("NumberOfStudyRelatedInstances")) { _teleradiologyStudyIndexies.Add("NumberOfStudyRelatedInstances", record.GetOrdinal("NumberOfStudyRelatedInstances")); }
+            entity.NumberOfStudyRelatedInstances = record.GetValueOrDefault<int>(_teleradiologyStudyIndexies["NumberOfStudyRelatedInstances"]);
 
-            if (!_indexies2.ContainsKey("UpdatedAt")) { _indexies2.Add("UpdatedAt", record.GetOrdinal("UpdatedAt")); }
-            entity.UpdatedAt = record.GetDateTime(_indexies2["UpdatedAt"]).ToKindUtc();
+            if (!_teleradiologyStudyIndexies.ContainsKey("UpdatedAt")) { _teleradiologyStudyIndexies.Add("UpdatedAt", record.GetOrdinal("UpdatedAt")); }
+            entity.UpdatedAt = record.GetDateTime(_teleradiologyStudyIndexies["UpdatedAt"]).ToKindUtc();
 
-            if (!_indexies2.ContainsKey("AETitle")) { _indexies2.Add("AETitle", record.GetOrdinal("AETitle")); }
-            entity.AETitle = record.GetValueOrDefault<string>(_indexies2["AETitle"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("AETitle")) { _teleradiologyStudyIndexies.Add("AETitle", record.GetOrdinal("AETitle")); }
+            entity.AETitle = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["AETitle"]);
 
-            if (!_indexies2.ContainsKey("FileSize")) { _indexies2.Add("FileSize", record.GetOrdinal("FileSize")); }
-            entity.FileSize = record.GetInt64(_indexies2["FileSize"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("FileSize")) { _teleradiologyStudyIndexies.Add("FileSize", record.GetOrdinal("FileSize")); }
+            entity.FileSize = record.GetInt64(_teleradiologyStudyIndexies["FileSize"]);
 
-            if (!_indexies2.ContainsKey("Uploader")) { _indexies2.Add("Uploader", record.GetOrdinal("Uploader")); }
+            if (!_teleradiologyStudyIndexies.ContainsKey("Uploader")) { _teleradiologyStudyIndexies.Add("Uploader", record.GetOrdinal("Uploader")); }
 
-            if (!_indexies2.ContainsKey("Note")) { _indexies2.Add("Note", record.GetOrdinal("Note")); }
-            entity.Note = record.GetValueOrDefault<string>(_indexies2["Note"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("Note")) { _teleradiologyStudyIndexies.Add("Note", record.GetOrdinal("Note")); }
+            entity.Note = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["Note"]);
 
-            if (!_indexies2.ContainsKey("IsShared")) { _indexies2.Add("IsShared", record.GetOrdinal("IsShared")); }
-            entity.IsShared = record.GetInt32(_indexies2["IsShared"]) > 0;
+            if (!_teleradiologyStudyIndexies.ContainsKey("IsShared")) { _teleradiologyStudyIndexies.Add("IsShared", record.GetOrdinal("IsShared")); }
+            entity.IsShared = record.GetInt32(_teleradiologyStudyIndexies["IsShared"]) > 0;
 
-            if (!_indexies2.ContainsKey("CTDIvols")) { _indexies2.Add("CTDIvols", record.GetOrdinal("CTDIvols")); }
-            entity.CTDIvols = record.GetValueOrDefault<string>(_indexies2["CTDIvols"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("CTDIvols")) { _teleradiologyStudyIndexies.Add("CTDIvols", record.GetOrdinal("CTDIvols")); }
+            entity.CTDIvols = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["CTDIvols"]);
 
-            if (!_indexies2.ContainsKey("TotalDLP")) { _indexies2.Add("TotalDLP", record.GetOrdinal("TotalDLP")); }
-            entity.TotalDLP = record.GetValueOrDefault<Double?>(_indexies2["TotalDLP"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("TotalDLP")) { _teleradiologyStudyIndexies.Add("TotalDLP", record.GetOrdinal("TotalDLP")); }
+            entity.TotalDLP = record.GetValueOrDefault<Double?>(_teleradiologyStudyIndexies["TotalDLP"]);
 
-            if (!_indexies2.ContainsKey("IsFavorite")) { _indexies2.Add("IsFavorite", record.GetOrdinal("IsFavorite")); }
-            entity.IsFavorite = record.GetInt32(_indexies2["IsFavorite"]) > 0;
+            if (!_teleradiologyStudyIndexies.ContainsKey("IsFavorite")) { _teleradiologyStudyIndexies.Add("IsFavorite", record.GetOrdinal("IsFavorite")); }
+            entity.IsFavorite = record.GetInt32(_teleradiologyStudyIndexies["IsFavorite"]) > 0;
 
-            if (!_indexies2.ContainsKey("Institution")) { _indexies2.Add("Institution", record.GetOrdinal("Institution")); }
-            entity.Institution = record.GetValueOrDefault<int?>(_indexies2["Institution"]);
+            if (!_teleradiologyStudyIndexies.ContainsKey("Institution")) { _teleradiologyStudyIndexies.Add("Institution", record.GetOrdinal("Institution")); }
+            entity.Institution = record.GetValueOrDefault<int?>(_teleradiologyStudyIndexies["Institution"]);
 
             return entity;
         }
@@ -1338,146 +1338,146 @@ namespace CALVATIA.DSP
             var entity = new TeleradiologyOrder();
 
 
-            if (!_indexies3.ContainsKey("No")) { _indexies3.Add("No", record.GetOrdinal("No")); }
-            entity.No = record.GetInt32(_indexies3["No"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("No")) { _teleradiologyOrderIndexies.Add("No", record.GetOrdinal("No")); }
+            entity.No = record.GetInt32(_teleradiologyOrderIndexies["No"]);
 
-            if (!_indexies3.ContainsKey("ReadingStatus")) { _indexies3.Add("ReadingStatus", record.GetOrdinal("ReadingStatus")); }
-            entity.ReadingStatus = (TeleradiologyStatus)record.GetValueOrDefault<int>(_indexies3["ReadingStatus"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("ReadingStatus")) { _teleradiologyOrderIndexies.Add("ReadingStatus", record.GetOrdinal("ReadingStatus")); }
+            entity.ReadingStatus = (TeleradiologyStatus)record.GetValueOrDefault<int>(_teleradiologyOrderIndexies["ReadingStatus"]);
 
-            if (!_indexies3.ContainsKey("Priority")) { _indexies3.Add("Priority", record.GetOrdinal("Priority")); }
-            entity.Priority = (TeleradiologyPriority)record.GetValueOrDefault<int>(_indexies3["Priority"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("Priority")) { _teleradiologyOrderIndexies.Add("Priority", record.GetOrdinal("Priority")); }
+            entity.Priority = (TeleradiologyPriority)record.GetValueOrDefault<int>(_teleradiologyOrderIndexies["Priority"]);
 
-            if (!_indexies3.ContainsKey("PatientInformation")) { _indexies3.Add("PatientInformation", record.GetOrdinal("PatientInformation")); }
-            entity.PatientInformation = record.GetValueOrDefault<string>(_indexies3["PatientInformation"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("PatientInformation")) { _teleradiologyOrderIndexies.Add("PatientInformation", record.GetOrdinal("PatientInformation")); }
+            entity.PatientInformation = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["PatientInformation"]);
 
-            if (!_indexies3.ContainsKey("OrderedAt")) { _indexies3.Add("OrderedAt", record.GetOrdinal("OrderedAt")); }
+            if (!_teleradiologyOrderIndexies.ContainsKey("OrderedAt")) { _teleradiologyOrderIndexies.Add("OrderedAt", record.GetOrdinal("OrderedAt")); }
             // OrderedAt is read as non-null. The Status filter guarantees a joined order on every
             // row these queries return.
-            entity.OrderedAt = record.GetDateTime(_indexies3["OrderedAt"]).ToKindUtc();
+            entity.OrderedAt = record.GetDateTime(_teleradiologyOrderIndexies["OrderedAt"]).ToKindUtc();
 
-            if (!_indexies3.ContainsKey("StudyInformation")) { _indexies3.Add("StudyInformation", record.GetOrdinal("StudyInformation")); }
-            entity.StudyInformation = record.GetValueOrDefault<string>(_indexies3["StudyInformation"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("StudyInformation")) { _teleradiologyOrderIndexies.Add("StudyInformation", record.GetOrdinal("StudyInformation")); }
+            entity.StudyInformation = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["StudyInformation"]);
 
-            if (!_indexies3.ContainsKey("OrderedBy")) { _indexies3.Add("OrderedBy", record.GetOrdinal("OrderedBy")); }
-            entity.OrderedBy = record.GetValueOrDefault<string>(_indexies3["OrderedBy"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("OrderedBy")) { _teleradiologyOrderIndexies.Add("OrderedBy", record.GetOrdinal("OrderedBy")); }
+            entity.OrderedBy = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["OrderedBy"]);
 
-            if (!_indexies3.ContainsKey("BodyParts")) { _indexies3.Add("BodyParts", record.GetOrdinal("BodyParts")); }
-            entity.BodyParts = record.GetValueOrDefault<string>(_indexies3["BodyParts"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("BodyParts")) { _teleradiologyOrderIndexies.Add("BodyParts", record.GetOrdinal("BodyParts")); }
+            entity.BodyParts = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["BodyParts"]);
 
-            if (!_indexies3.ContainsKey("AssignmentNo")) { _indexies3.Add("AssignmentNo", record.GetOrdinal("AssignmentNo")); }
+            if (!_teleradiologyOrderIndexies.ContainsKey("AssignmentNo")) { _teleradiologyOrderIndexies.Add("AssignmentNo", record.GetOrdinal("AssignmentNo")); }
             // AssignmentNo becomes 0 when the order has no current assignment.
-            entity.AssignmentNo = record.GetValueOrDefault<int>(_indexies3["AssignmentNo"]);
+            entity.AssignmentNo = record.GetValueOrDefault<int>(_teleradiologyOrderIndexies["AssignmentNo"]);
 
-            if (!_indexies3.ContainsKey("AssignedTo")) { _indexies3.Add("AssignedTo", record.GetOrdinal("AssignedTo")); }
-            entity.AssignedTo = record.GetValueOrDefault<string>(_indexies3["AssignedTo"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("AssignedTo")) { _teleradiologyOrderIndexies.Add("AssignedTo", record.GetOrdinal("AssignedTo")); }
+            entity.AssignedTo = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["AssignedTo"]);
 
-            if (!_indexies3.ContainsKey("AssignedBy")) { _indexies3.Add("AssignedBy", record.GetOrdinal("AssignedBy")); }
-            entity.AssignedBy = record.GetValueOrDefault<string>(_indexies3["AssignedBy"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("AssignedBy")) { _teleradiologyOrderIndexies.Add("AssignedBy", record.GetOrdinal("AssignedBy")); }
+            entity.AssignedBy = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["AssignedBy"]);
 
-            if (!_indexies3.ContainsKey("ExpiresAt")) { _indexies3.Add("ExpiresAt", record.GetOrdinal("ExpiresAt")); }
+            if (!_teleradiologyOrderIndexies.ContainsKey("ExpiresAt")) { _teleradiologyOrderIndexies.Add("ExpiresAt", record.GetOrdinal("ExpiresAt")); }
             // ExpiresAt, AssignedAt and ReadAt are NULL when unset, and UTC otherwise.
-            entity.ExpiresAt = record.GetValueOrDefault<DateTime?>(_indexies3["ExpiresAt"])?.ToKindUtc();
+            entity.ExpiresAt = record.GetValueOrDefault<DateTime?>(_teleradiologyOrderIndexies["ExpiresAt"])?.ToKindUtc();
 
-            if (!_indexies3.ContainsKey("AssignedAt")) { _indexies3.Add("AssignedAt", record.GetOrdinal("AssignedAt")); }
-            entity.AssignedAt = record.GetValueOrDefault<DateTime?>(_indexies3["AssignedAt"])?.ToKindUtc();
+            if (!_teleradiologyOrderIndexies.ContainsKey("AssignedAt")) { _teleradiologyOrderIndexies.Add("AssignedAt", record.GetOrdinal("AssignedAt")); }
+            entity.AssignedAt = record.GetValueOrDefault<DateTime?>(_teleradiologyOrderIndexies["AssignedAt"])?.ToKindUtc();
 
-            if (!_indexies3.ContainsKey("ReadAt")) { _indexies3.Add("ReadAt", record.GetOrdinal("ReadAt")); }
-            entity.ReadAt = record.GetValueOrDefault<DateTime?>(_indexies3["ReadAt"])?.ToKindUtc();
+            if (!_teleradiologyOrderIndexies.ContainsKey("ReadAt")) { _teleradiologyOrderIndexies.Add("ReadAt", record.GetOrdinal("ReadAt")); }
+            entity.ReadAt = record.GetValueOrDefault<DateTime?>(_teleradiologyOrderIndexies["ReadAt"])?.ToKindUtc();
 
-            if (!_indexies3.ContainsKey("AssignmentComments")) { _indexies3.Add("AssignmentComments", record.GetOrdinal("AssignmentComments")); }
-            entity.AssignmentComments = record.GetValueOrDefault<string>(_indexies3["AssignmentComments"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("AssignmentComments")) { _teleradiologyOrderIndexies.Add("AssignmentComments", record.GetOrdinal("AssignmentComments")); }
+            entity.AssignmentComments = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["AssignmentComments"]);
 
 
-            if (!_indexies3.ContainsKey("StudyInstanceUID")) { _indexies3.Add("StudyInstanceUID", record.GetOrdinal("StudyInstanceUID")); }
-            entity.StudyInstanceUID = record.GetString(_indexies3["StudyInstanceUID"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("StudyInstanceUID")) { _teleradiologyOrderIndexies.Add("StudyInstanceUID", record.GetOrdinal("StudyInstanceUID")); }
+            entity.StudyInstanceUID = record.GetString(_teleradiologyOrderIndexies["StudyInstanceUID"]);
 
-            if (!_indexies3.ContainsKey("SpecificCharacterSet")) { _indexies3.Add("SpecificCharacterSet", record.GetOrdinal("SpecificCharacterSet")); }
-            entity.SpecificCharacterSet = record.GetValueOrDefault<string>(_indexies3["SpecificCharacterSet"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("SpecificCharacterSet")) { _teleradiologyOrderIndexies.Add("SpecificCharacterSet", record.GetOrdinal("SpecificCharacterSet")); }
+            entity.SpecificCharacterSet = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["SpecificCharacterSet"]);
 
-            if (!_indexies3.ContainsKey("PatientID")) { _indexies3.Add("PatientID", record.GetOrdinal("PatientID")); }
-            entity.PatientID = record.GetValueOrDefault<string>(_indexies3["PatientID"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("PatientID")) { _teleradiologyOrderIndexies.Add("PatientID", record.GetOrdinal("PatientID")); }
+            entity.PatientID = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["PatientID"]);
 
             // Patient names are never returned in order listings. The column is not read, and the
             // name is set to empty.
             entity.PatientName = "";
 
-            if (!_indexies3.ContainsKey("ReferringPhysicianName")) { _indexies3.Add("ReferringPhysicianName", record.GetOrdinal("ReferringPhysicianName")); }
-            entity.ReferringPhysicianName = record.GetValueOrDefault<string>(_indexies3["ReferringPhysicianName"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("ReferringPhysicianName")) { _teleradiologyOrderIndexies.Add("ReferringPhysicianName", record.GetOrdinal("ReferringPhysicianName")); }
+            entity.ReferringPhysicianName = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["ReferringPhysicianName"]);
 
-            if (!_indexies3.ContainsKey("PerformingPhysicianName")) { _indexies3.Add("PerformingPhysicianName", record.GetOrdinal("PerformingPhysicianName")); }
-            entity.PerformingPhysicianName = record.GetValueOrDefault<string>(_indexies3["PerformingPhysicianName"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("PerformingPhysicianName")) { _teleradiologyOrderIndexies.Add("PerformingPhysicianName", record.GetOrdinal("PerformingPhysicianName")); }
+            entity.PerformingPhysicianName = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["PerformingPhysicianName"]);
 
-            if (!_indexies3.ContainsKey("PatientComments")) { _indexies3.Add("PatientComments", record.GetOrdinal("PatientComments")); }
-            entity.PatientComments = record.GetValueOrDefault<string>(_indexies3["PatientComments"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("PatientComments")) { _teleradiologyOrderIndexies.Add("PatientComments", record.GetOrdinal("PatientComments")); }
+            entity.PatientComments = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["PatientComments"]);
 
-            if (!_indexies3.ContainsKey("PatientBirthDate")) { _indexies3.Add("PatientBirthDate", record.GetOrdinal("PatientBirthDate")); }
-            entity.PatientBirthDate = record.GetValueOrDefault<string>(_indexies3["PatientBirthDate"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("PatientBirthDate")) { _teleradiologyOrderIndexies.Add("PatientBirthDate", record.GetOrdinal("PatientBirthDate")); }
+            entity.PatientBirthDate = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["PatientBirthDate"]);
 
-            if (!_indexies3.ContainsKey("PatientSex")) { _indexies3.Add("PatientSex", record.GetOrdinal("PatientSex")); }
-            entity.PatientSex = record.GetValueOrDefault<string>(_indexies3["PatientSex"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("PatientSex")) { _teleradiologyOrderIndexies.Add("PatientSex", record.GetOrdinal("PatientSex")); }
+            entity.PatientSex = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["PatientSex"]);
 
-            if (!_indexies3.ContainsKey("PatientAge")) { _indexies3.Add("PatientAge", record.GetOrdinal("PatientAge")); }
-            entity.PatientAge = record.GetValueOrDefault<string>(_indexies3["PatientAge"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("PatientAge")) { _teleradiologyOrderIndexies.Add("PatientAge", record.GetOrdinal("PatientAge")); }
+            entity.PatientAge = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["PatientAge"]);
 
-            if (!_indexies3.ContainsKey("StudyDescription")) { _indexies3.Add("StudyDescription", record.GetOrdinal("StudyDescription")); }
-            entity.StudyDescription = record.GetValueOrDefault<string>(_indexies3["StudyDescription"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("StudyDescription")) { _teleradiologyOrderIndexies.Add("StudyDescription", record.GetOrdinal("StudyDescription")); }
+            entity.StudyDescription = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["StudyDescription"]);
 
-            if (!_indexies3.ContainsKey("StudyID")) { _indexies3.Add("StudyID", record.GetOrdinal("StudyID")); }
-            entity.StudyID = record.GetValueOrDefault<string>(_indexies3["StudyID"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("StudyID")) { _teleradiologyOrderIndexies.Add("StudyID", record.GetOrdinal("StudyID")); }
+            entity.StudyID = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["StudyID"]);
 
-            if (!_indexies3.ContainsKey("StudyDate")) { _indexies3.Add("StudyDate", record.GetOrdinal("StudyDate")); }
-            entity.StudyDate = record.GetValueOrDefault<string>(_indexies3["StudyDate"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("StudyDate")) { _teleradiologyOrderIndexies.Add("StudyDate", record.GetOrdinal("StudyDate")); }
+            entity.StudyDate = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["StudyDate"]);
 
-            if (!_indexies3.ContainsKey("StudyTime")) { _indexies3.Add("StudyTime", record.GetOrdinal("StudyTime")); }
-            entity.StudyTime = record.GetValueOrDefault<string>(_indexies3["StudyTime"]).TrimMillisec();
+            if (!_teleradiologyOrderIndexies.ContainsKey("StudyTime")) { _teleradiologyOrderIndexies.Add("StudyTime", record.GetOrdinal("StudyTime")); }
+            entity.StudyTime = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["StudyTime"]).TrimMillisec();
 
-            if (!_indexies3.ContainsKey("AccessionNumber")) { _indexies3.Add("AccessionNumber", record.GetOrdinal("AccessionNumber")); }
-            entity.AccessionNumber = record.GetValueOrDefault<string>(_indexies3["AccessionNumber"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("AccessionNumber")) { _teleradiologyOrderIndexies.Add("AccessionNumber", record.GetOrdinal("AccessionNumber")); }
+            entity.AccessionNumber = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["AccessionNumber"]);
 
-            if (!_indexies3.ContainsKey("InstitutionName")) { _indexies3.Add("InstitutionName", record.GetOrdinal("InstitutionName")); }
-            entity.InstitutionName = record.GetValueOrDefault<string>(_indexies3["InstitutionName"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("InstitutionName")) { _teleradiologyOrderIndexies.Add("InstitutionName", record.GetOrdinal("InstitutionName")); }
+            entity.InstitutionName = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["InstitutionName"]);
 
-            if (!_indexies3.ContainsKey("ModalitiesInStudy")) { _indexies3.Add("ModalitiesInStudy", record.GetOrdinal("ModalitiesInStudy")); }
-            entity.ModalitiesInStudy = record.GetValueOrDefault<string>(_indexies3["ModalitiesInStudy"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("ModalitiesInStudy")) { _teleradiologyOrderIndexies.Add("ModalitiesInStudy", record.GetOrdinal("ModalitiesInStudy")); }
+            entity.ModalitiesInStudy = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["ModalitiesInStudy"]);
 
-            if (!_indexies3.ContainsKey("BodyPartsInStudy")) { _indexies3.Add("BodyPartsInStudy", record.GetOrdinal("BodyPartsInStudy")); }
-            entity.BodyPartsInStudy = record.GetValueOrDefault<string>(_indexies3["BodyPartsInStudy"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("BodyPartsInStudy")) { _teleradiologyOrderIndexies.Add("BodyPartsInStudy", record.GetOrdinal("BodyPartsInStudy")); }
+            entity.BodyPartsInStudy = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["BodyPartsInStudy"]);
 
-            if (!_indexies3.ContainsKey("NumberOfStudyRelatedSeries")) { _indexies3.Add("NumberOfStudyRelatedSeries", record.GetOrdinal("NumberOfStudyRelatedSeries")); }
-            entity.NumberOfStudyRelatedSeries = record.GetValueOrDefault<int>(_indexies3["NumberOfStudyRelatedSeries"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("NumberOfStudyRelatedSeries")) { _teleradiologyOrderIndexies.Add("NumberOfStudyRelatedSeries", record.GetOrdinal("NumberOfStudyRelatedSeries")); }
+            entity.NumberOfStudyRelatedSeries = record.GetValueOrDefault<int>(_teleradiologyOrderIndexies["NumberOfStudyRelatedSeries"]);
 
-            if (!_indexies3.ContainsKey("NumberOfStudyRelatedInstances")) { _indexies3.Add("NumberOfStudyRelatedInstances", record.GetOrdinal("NumberOfStudyRelatedInstances")); }
-            entity.NumberOfStudyRelatedInstances = record.GetValueOrDefault<int>(_indexies3["NumberOfStudyRelatedInstances"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("NumberOfStudyRelatedInstances")) { _teleradiologyOrderIndexies.Add("NumberOfStudyRelatedInstances", record.GetOrdinal("NumberOfStudyRelatedInstances")); }
+            entity.NumberOfStudyRelatedInstances = record.GetValueOrDefault<int>(_teleradiologyOrderIndexies["NumberOfStudyRelatedInstances"]);
 
-            if (!_indexies3.ContainsKey("UpdatedAt")) { _indexies3.Add("UpdatedAt", record.GetOrdinal("UpdatedAt")); }
-            entity.UpdatedAt = record.GetDateTime(_indexies3["UpdatedAt"]).ToKindUtc();
+            if (!_teleradiologyOrderIndexies.ContainsKey("UpdatedAt")) { _teleradiologyOrderIndexies.Add("UpdatedAt", record.GetOrdinal("UpdatedAt")); }
+            entity.UpdatedAt = record.GetDateTime(_teleradiologyOrderIndexies["UpdatedAt"]).ToKindUtc();
 
-            if (!_indexies3.ContainsKey("AETitle")) { _indexies3.Add("AETitle", record.GetOrdinal("AETitle")); }
-            entity.AETitle = record.GetValueOrDefault<string>(_indexies3["AETitle"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("AETitle")) { _teleradiologyOrderIndexies.Add("AETitle", record.GetOrdinal("AETitle")); }
+            entity.AETitle = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["AETitle"]);
 
-            if (!_indexies3.ContainsKey("FileSize")) { _indexies3.Add("FileSize", record.GetOrdinal("FileSize")); }
-            entity.FileSize = record.GetInt64(_indexies3["FileSize"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("FileSize")) { _teleradiologyOrderIndexies.Add("FileSize", record.GetOrdinal("FileSize")); }
+            entity.FileSize = record.GetInt64(_teleradiologyOrderIndexies["FileSize"]);
 
-            if (!_indexies3.ContainsKey("Uploader")) { _indexies3.Add("Uploader", record.GetOrdinal("Uploader")); }
-            entity.Uploader = record.GetValueOrDefault<string>(_indexies3["Uploader"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("Uploader")) { _teleradiologyOrderIndexies.Add("Uploader", record.GetOrdinal("Uploader")); }
+            entity.Uploader = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["Uploader"]);
 
-            if (!_indexies3.ContainsKey("Note")) { _indexies3.Add("Note", record.GetOrdinal("Note")); }
-            entity.Note = record.GetValueOrDefault<string>(_indexies3["Note"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("Note")) { _teleradiologyOrderIndexies.Add("Note", record.GetOrdinal("Note")); }
+            entity.Note = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["Note"]);
 
-            if (!_indexies3.ContainsKey("IsShared")) { _indexies3.Add("IsShared", record.GetOrdinal("IsShared")); }
-            entity.IsShared = record.GetInt32(_indexies3["IsShared"]) > 0;
+            if (!_teleradiologyOrderIndexies.ContainsKey("IsShared")) { _teleradiologyOrderIndexies.Add("IsShared", record.GetOrdinal("IsShared")); }
+            entity.IsShared = record.GetInt32(_teleradiologyOrderIndexies["IsShared"]) > 0;
 
-            if (!_indexies3.ContainsKey("CTDIvols")) { _indexies3.Add("CTDIvols", record.GetOrdinal("CTDIvols")); }
-            entity.CTDIvols = record.GetValueOrDefault<string>(_indexies3["CTDIvols"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("CTDIvols")) { _teleradiologyOrderIndexies.Add("CTDIvols", record.GetOrdinal("CTDIvols")); }
+            entity.CTDIvols = record.GetValueOrDefault<string>(_teleradiologyOrderIndexies["CTDIvols"]);
 
-            if (!_indexies3.ContainsKey("TotalDLP")) { _indexies3.Add("TotalDLP", record.GetOrdinal("TotalDLP")); }
-            entity.TotalDLP = record.GetValueOrDefault<Double?>(_indexies3["TotalDLP"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("TotalDLP")) { _teleradiologyOrderIndexies.Add("TotalDLP", record.GetOrdinal("TotalDLP")); }
+            entity.TotalDLP = record.GetValueOrDefault<Double?>(_teleradiologyOrderIndexies["TotalDLP"]);
 
-            if (!_indexies3.ContainsKey("IsFavorite")) { _indexies3.Add("IsFavorite", record.GetOrdinal("IsFavorite")); }
-            entity.IsFavorite = record.GetInt32(_indexies3["IsFavorite"]) > 0;
+            if (!_teleradiologyOrderIndexies.ContainsKey("IsFavorite")) { _teleradiologyOrderIndexies.Add("IsFavorite", record.GetOrdinal("IsFavorite")); }
+            entity.IsFavorite = record.GetInt32(_teleradiologyOrderIndexies["IsFavorite"]) > 0;
 
-            if (!_indexies3.ContainsKey("Institution")) { _indexies3.Add("Institution", record.GetOrdinal("Institution")); }
-            entity.Institution = record.GetValueOrDefault<int?>(_indexies3["Institution"]);
+            if (!_teleradiologyOrderIndexies.ContainsKey("Institution")) { _teleradiologyOrderIndexies.Add("Institution", record.GetOrdinal("Institution")); }
+            entity.Institution = record.GetValueOrDefault<int?>(_teleradiologyOrderIndexies["Institution"]);
 
             return entity;
         }
@@ -1733,138 +1733,138 @@ namespace CALVATIA.DSP
 
             var entity = new TeleradiologyJob();
 
-            if (!_indexies4.ContainsKey("No")) { _indexies4.Add("No", record.GetOrdinal("No")); }
-            entity.No = record.GetInt32(_indexies4["No"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("No")) { _teleradiologyJobIndexies.Add("No", record.GetOrdinal("No")); }
+            entity.No = record.GetInt32(_teleradiologyJobIndexies["No"]);
 
-            if (!_indexies4.ContainsKey("ReadingStatus")) { _indexies4.Add("ReadingStatus", record.GetOrdinal("ReadingStatus")); }
-            entity.ReadingStatus = (TeleradiologyStatus)record.GetValueOrDefault<int>(_indexies4["ReadingStatus"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("ReadingStatus")) { _teleradiologyJobIndexies.Add("ReadingStatus", record.GetOrdinal("ReadingStatus")); }
+            entity.ReadingStatus = (TeleradiologyStatus)record.GetValueOrDefault<int>(_teleradiologyJobIndexies["ReadingStatus"]);
 
-            if (!_indexies4.ContainsKey("Priority")) { _indexies4.Add("Priority", record.GetOrdinal("Priority")); }
+            if (!_teleradiologyJobIndexies.ContainsKey("Priority")) { _teleradiologyJobIndexies.Add("Priority", record.GetOrdinal("Priority")); }
             // Priority and ReadingStatus fall back to 0 when the column is NULL.
-            entity.Priority = (TeleradiologyPriority)record.GetValueOrDefault<int>(_indexies4["Priority"]);
+            entity.Priority = (TeleradiologyPriority)record.GetValueOrDefault<int>(_teleradiologyJobIndexies["Priority"]);
 
-            if (!_indexies4.ContainsKey("PatientInformation")) { _indexies4.Add("PatientInformation", record.GetOrdinal("PatientInformation")); }
-            entity.PatientInformation = record.GetValueOrDefault<string>(_indexies4["PatientInformation"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("PatientInformation")) { _teleradiologyJobIndexies.Add("PatientInformation", record.GetOrdinal("PatientInformation")); }
+            entity.PatientInformation = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["PatientInformation"]);
 
-            if (!_indexies4.ContainsKey("OrderedAt")) { _indexies4.Add("OrderedAt", record.GetOrdinal("OrderedAt")); }
-            entity.OrderedAt = record.GetDateTime(_indexies4["OrderedAt"]).ToKindUtc();
+            if (!_teleradiologyJobIndexies.ContainsKey("OrderedAt")) { _teleradiologyJobIndexies.Add("OrderedAt", record.GetOrdinal("OrderedAt")); }
+            entity.OrderedAt = record.GetDateTime(_teleradiologyJobIndexies["OrderedAt"]).ToKindUtc();
 
-            if (!_indexies4.ContainsKey("AssignmentNo")) { _indexies4.Add("AssignmentNo", record.GetOrdinal("AssignmentNo")); }
-            entity.AssignmentNo = record.GetValueOrDefault<int>(_indexies4["AssignmentNo"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("AssignmentNo")) { _teleradiologyJobIndexies.Add("AssignmentNo", record.GetOrdinal("AssignmentNo")); }
+            entity.AssignmentNo = record.GetValueOrDefault<int>(_teleradiologyJobIndexies["AssignmentNo"]);
 
-            if (!_indexies4.ContainsKey("StudyInformation")) { _indexies4.Add("StudyInformation", record.GetOrdinal("StudyInformation")); }
-            entity.StudyInformation = record.GetValueOrDefault<string>(_indexies4["StudyInformation"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("StudyInformation")) { _teleradiologyJobIndexies.Add("StudyInformation", record.GetOrdinal("StudyInformation")); }
+            entity.StudyInformation = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["StudyInformation"]);
 
-            if (!_indexies4.ContainsKey("AssignedTo")) { _indexies4.Add("AssignedTo", record.GetOrdinal("AssignedTo")); }
-            entity.AssignedTo = record.GetValueOrDefault<string>(_indexies4["AssignedTo"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("AssignedTo")) { _teleradiologyJobIndexies.Add("AssignedTo", record.GetOrdinal("AssignedTo")); }
+            entity.AssignedTo = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["AssignedTo"]);
 
-            if (!_indexies4.ContainsKey("AssignedBy")) { _indexies4.Add("AssignedBy", record.GetOrdinal("AssignedBy")); }
-            entity.AssignedBy = record.GetValueOrDefault<string>(_indexies4["AssignedBy"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("AssignedBy")) { _teleradiologyJobIndexies.Add("AssignedBy", record.GetOrdinal("AssignedBy")); }
+            entity.AssignedBy = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["AssignedBy"]);
 
-            if (!_indexies4.ContainsKey("BodyParts")) { _indexies4.Add("BodyParts", record.GetOrdinal("BodyParts")); }
-            entity.BodyParts = record.GetValueOrDefault<string>(_indexies4["BodyParts"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("BodyParts")) { _teleradiologyJobIndexies.Add("BodyParts", record.GetOrdinal("BodyParts")); }
+            entity.BodyParts = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["BodyParts"]);
             
 
-            if (!_indexies4.ContainsKey("ExpiresAt")) { _indexies4.Add("ExpiresAt", record.GetOrdinal("ExpiresAt")); }
-            entity.ExpiresAt = record.GetValueOrDefault<DateTime?>(_indexies4["ExpiresAt"])?.ToKindUtc();
+            if (!_teleradiologyJobIndexies.ContainsKey("ExpiresAt")) { _teleradiologyJobIndexies.Add("ExpiresAt", record.GetOrdinal("ExpiresAt")); }
+            entity.ExpiresAt = record.GetValueOrDefault<DateTime?>(_teleradiologyJobIndexies["ExpiresAt"])?.ToKindUtc();
 
-            if (!_indexies4.ContainsKey("AssignedAt")) { _indexies4.Add("AssignedAt", record.GetOrdinal("AssignedAt")); }
-            entity.AssignedAt = record.GetValueOrDefault<DateTime?>(_indexies4["AssignedAt"])?.ToKindUtc();
+            if (!_teleradiologyJobIndexies.ContainsKey("AssignedAt")) { _teleradiologyJobIndexies.Add("AssignedAt", record.GetOrdinal("AssignedAt")); }
+            entity.AssignedAt = record.GetValueOrDefault<DateTime?>(_teleradiologyJobIndexies["AssignedAt"])?.ToKindUtc();
 
-            if (!_indexies4.ContainsKey("ReadAt")) { _indexies4.Add("ReadAt", record.GetOrdinal("ReadAt")); }
-            entity.ReadAt = record.GetValueOrDefault<DateTime?>(_indexies4["ReadAt"])?.ToKindUtc();
+            if (!_teleradiologyJobIndexies.ContainsKey("ReadAt")) { _teleradiologyJobIndexies.Add("ReadAt", record.GetOrdinal("ReadAt")); }
+            entity.ReadAt = record.GetValueOrDefault<DateTime?>(_teleradiologyJobIndexies["ReadAt"])?.ToKindUtc();
 
-            if (!_indexies4.ContainsKey("AssignmentComments")) { _indexies4.Add("AssignmentComments", record.GetOrdinal("AssignmentComments")); }
-            entity.AssignmentComments = record.GetValueOrDefault<string>(_indexies4["AssignmentComments"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("AssignmentComments")) { _teleradiologyJobIndexies.Add("AssignmentComments", record.GetOrdinal("AssignmentComments")); }
+            entity.AssignmentComments = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["AssignmentComments"]);
 
 
-            if (!_indexies4.ContainsKey("StudyInstanceUID")) { _indexies4.Add("StudyInstanceUID", record.GetOrdinal("StudyInstanceUID")); }
-            entity.StudyInstanceUID = record.GetString(_indexies4["StudyInstanceUID"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("StudyInstanceUID")) { _teleradiologyJobIndexies.Add("StudyInstanceUID", record.GetOrdinal("StudyInstanceUID")); }
+            entity.StudyInstanceUID = record.GetString(_teleradiologyJobIndexies["StudyInstanceUID"]);
 
-            if (!_indexies4.ContainsKey("SpecificCharacterSet")) { _indexies4.Add("SpecificCharacterSet", record.GetOrdinal("SpecificCharacterSet")); }
-            entity.SpecificCharacterSet = record.GetValueOrDefault<string>(_indexies4["SpecificCharacterSet"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("SpecificCharacterSet")) { _teleradiologyJobIndexies.Add("SpecificCharacterSet", record.GetOrdinal("SpecificCharacterSet")); }
+            entity.SpecificCharacterSet = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["SpecificCharacterSet"]);
 
-            if (!_indexies4.ContainsKey("PatientID")) { _indexies4.Add("PatientID", record.GetOrdinal("PatientID")); }
-            entity.PatientID = record.GetValueOrDefault<string>(_indexies4["PatientID"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("PatientID")) { _teleradiologyJobIndexies.Add("PatientID", record.GetOrdinal("PatientID")); }
+            entity.PatientID = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["PatientID"]);
 
             // Patient names are never returned in job listings either.
             entity.PatientName = "";
 
-            if (!_indexies4.ContainsKey("ReferringPhysicianName")) { _indexies4.Add("ReferringPhysicianName", record.GetOrdinal("ReferringPhysicianName")); }
-            entity.ReferringPhysicianName = record.GetValueOrDefault<string>(_indexies4["ReferringPhysicianName"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("ReferringPhysicianName")) { _teleradiologyJobIndexies.Add("ReferringPhysicianName", record.GetOrdinal("ReferringPhysicianName")); }
+            entity.ReferringPhysicianName = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["ReferringPhysicianName"]);
 
-            if (!_indexies4.ContainsKey("PerformingPhysicianName")) { _indexies4.Add("PerformingPhysicianName", record.GetOrdinal("PerformingPhysicianName")); }
-            entity.PerformingPhysicianName = record.GetValueOrDefault<string>(_indexies4["PerformingPhysicianName"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("PerformingPhysicianName")) { _teleradiologyJobIndexies.Add("PerformingPhysicianName", record.GetOrdinal("PerformingPhysicianName")); }
+            entity.PerformingPhysicianName = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["PerformingPhysicianName"]);
 
-            if (!_indexies4.ContainsKey("PatientComments")) { _indexies4.Add("PatientComments", record.GetOrdinal("PatientComments")); }
-            entity.PatientComments = record.GetValueOrDefault<string>(_indexies4["PatientComments"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("PatientComments")) { _teleradiologyJobIndexies.Add("PatientComments", record.GetOrdinal("PatientComments")); }
+            entity.PatientComments = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["PatientComments"]);
 
-            if (!_indexies4.ContainsKey("PatientBirthDate")) { _indexies4.Add("PatientBirthDate", record.GetOrdinal("PatientBirthDate")); }
-            entity.PatientBirthDate = record.GetValueOrDefault<string>(_indexies4["PatientBirthDate"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("PatientBirthDate")) { _teleradiologyJobIndexies.Add("PatientBirthDate", record.GetOrdinal("PatientBirthDate")); }
+            entity.PatientBirthDate = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["PatientBirthDate"]);
 
-            if (!_indexies4.ContainsKey("PatientSex")) { _indexies4.Add("PatientSex", record.GetOrdinal("PatientSex")); }
-            entity.PatientSex = record.GetValueOrDefault<string>(_indexies4["PatientSex"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("PatientSex")) { _teleradiologyJobIndexies.Add("PatientSex", record.GetOrdinal("PatientSex")); }
+            entity.PatientSex = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["PatientSex"]);
 
-            if (!_indexies4.ContainsKey("PatientAge")) { _indexies4.Add("PatientAge", record.GetOrdinal("PatientAge")); }
-            entity.PatientAge = record.GetValueOrDefault<string>(_indexies4["PatientAge"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("PatientAge")) { _teleradiologyJobIndexies.Add("PatientAge", record.GetOrdinal("PatientAge")); }
+            entity.PatientAge = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["PatientAge"]);
 
-            if (!_indexies4.ContainsKey("StudyDescription")) { _indexies4.Add("StudyDescription", record.GetOrdinal("StudyDescription")); }
-            entity.StudyDescription = record.GetValueOrDefault<string>(_indexies4["StudyDescription"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("StudyDescription")) { _teleradiologyJobIndexies.Add("StudyDescription", record.GetOrdinal("StudyDescription")); }
+            entity.StudyDescription = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["StudyDescription"]);
 
-            if (!_indexies4.ContainsKey("StudyID")) { _indexies4.Add("StudyID", record.GetOrdinal("StudyID")); }
-            entity.StudyID = record.GetValueOrDefault<string>(_indexies4["StudyID"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("StudyID")) { _teleradiologyJobIndexies.Add("StudyID", record.GetOrdinal("StudyID")); }
+            entity.StudyID = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["StudyID"]);
 
-            if (!_indexies4.ContainsKey("StudyDate")) { _indexies4.Add("StudyDate", record.GetOrdinal("StudyDate")); }
-            entity.StudyDate = record.GetValueOrDefault<string>(_indexies4["StudyDate"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("StudyDate")) { _teleradiologyJobIndexies.Add("StudyDate", record.GetOrdinal("StudyDate")); }
+            entity.StudyDate = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["StudyDate"]);
 
-            if (!_indexies4.ContainsKey("StudyTime")) { _indexies4.Add("StudyTime", record.GetOrdinal("StudyTime")); }
-            entity.StudyTime = record.GetValueOrDefault<string>(_indexies4["StudyTime"]).TrimMillisec();
+            if (!_teleradiologyJobIndexies.ContainsKey("StudyTime")) { _teleradiologyJobIndexies.Add("StudyTime", record.GetOrdinal("StudyTime")); }
+            entity.StudyTime = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["StudyTime"]).TrimMillisec();
 
-            if (!_indexies4.ContainsKey("AccessionNumber")) { _indexies4.Add("AccessionNumber", record.GetOrdinal("AccessionNumber")); }
-            entity.AccessionNumber = record.GetValueOrDefault<string>(_indexies4["AccessionNumber"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("AccessionNumber")) { _teleradiologyJobIndexies.Add("AccessionNumber", record.GetOrdinal("AccessionNumber")); }
+            entity.AccessionNumber = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["AccessionNumber"]);
 
-            if (!_indexies4.ContainsKey("InstitutionName")) { _indexies4.Add("InstitutionName", record.GetOrdinal("InstitutionName")); }
-            entity.InstitutionName = record.GetValueOrDefault<string>(_indexies4["InstitutionName"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("InstitutionName")) { _teleradiologyJobIndexies.Add("InstitutionName", record.GetOrdinal("InstitutionName")); }
+            entity.InstitutionName = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["InstitutionName"]);
 
-            if (!_indexies4.ContainsKey("ModalitiesInStudy")) { _indexies4.Add("ModalitiesInStudy", record.GetOrdinal("ModalitiesInStudy")); }
-            entity.ModalitiesInStudy = record.GetValueOrDefault<string>(_indexies4["ModalitiesInStudy"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("ModalitiesInStudy")) { _teleradiologyJobIndexies.Add("ModalitiesInStudy", record.GetOrdinal("ModalitiesInStudy")); }
+            entity.ModalitiesInStudy = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["ModalitiesInStudy"]);
 
-            if (!_indexies4.ContainsKey("BodyPartsInStudy")) { _indexies4.Add("BodyPartsInStudy", record.GetOrdinal("BodyPartsInStudy")); }
-            entity.BodyPartsInStudy = record.GetValueOrDefault<string>(_indexies4["BodyPartsInStudy"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("BodyPartsInStudy")) { _teleradiologyJobIndexies.Add("BodyPartsInStudy", record.GetOrdinal("BodyPartsInStudy")); }
+            entity.BodyPartsInStudy = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["BodyPartsInStudy"]);
 
-            if (!_indexies4.ContainsKey("NumberOfStudyRelatedSeries")) { _indexies4.Add("NumberOfStudyRelatedSeries", record.GetOrdinal("NumberOfStudyRelatedSeries")); }
-            entity.NumberOfStudyRelatedSeries = record.GetValueOrDefault<int>(_indexies4["NumberOfStudyRelatedSeries"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("NumberOfStudyRelatedSeries")) { _teleradiologyJobIndexies.Add("NumberOfStudyRelatedSeries", record.GetOrdinal("NumberOfStudyRelatedSeries")); }
+            entity.NumberOfStudyRelatedSeries = record.GetValueOrDefault<int>(_teleradiologyJobIndexies["NumberOfStudyRelatedSeries"]);
 
-            if (!_indexies4.ContainsKey("NumberOfStudyRelatedInstances")) { _indexies4.Add("NumberOfStudyRelatedInstances", record.GetOrdinal("NumberOfStudyRelatedInstances")); }
-            entity.NumberOfStudyRelatedInstances = record.GetValueOrDefault<int>(_indexies4["NumberOfStudyRelatedInstances"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("NumberOfStudyRelatedInstances")) { _teleradiologyJobIndexies.Add("NumberOfStudyRelatedInstances", record.GetOrdinal("NumberOfStudyRelatedInstances")); }
+            entity.NumberOfStudyRelatedInstances = record.GetValueOrDefault<int>(_teleradiologyJobIndexies["NumberOfStudyRelatedInstances"]);
 
-            if (!_indexies4.ContainsKey("UpdatedAt")) { _indexies4.Add("UpdatedAt", record.GetOrdinal("UpdatedAt")); }
-            entity.UpdatedAt = record.GetDateTime(_indexies4["UpdatedAt"]).ToKindUtc();
+            if (!_teleradiologyJobIndexies.ContainsKey("UpdatedAt")) { _teleradiologyJobIndexies.Add("UpdatedAt", record.GetOrdinal("UpdatedAt")); }
+            entity.UpdatedAt = record.GetDateTime(_teleradiologyJobIndexies["UpdatedAt"]).ToKindUtc();
 
-            if (!_indexies4.ContainsKey("ReportStatus")) { _indexies4.Add("ReportStatus", record.GetOrdinal("ReportStatus")); }
+            if (!_teleradiologyJobIndexies.ContainsKey("ReportStatus")) { _teleradiologyJobIndexies.Add("ReportStatus", record.GetOrdinal("ReportStatus")); }
             // Only the job mapper reads ReportStatus among the teleradiology shapes.
-            entity.ReportStatus = (ReportStatus)(record.GetInt32(_indexies4["ReportStatus"]));
+            entity.ReportStatus = (ReportStatus)(record.GetInt32(_teleradiologyJobIndexies["ReportStatus"]));
 
-            if (!_indexies4.ContainsKey("AETitle")) { _indexies4.Add("AETitle", record.GetOrdinal("AETitle")); }
-            entity.AETitle = record.GetValueOrDefault<string>(_indexies4["AETitle"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("AETitle")) { _teleradiologyJobIndexies.Add("AETitle", record.GetOrdinal("AETitle")); }
+            entity.AETitle = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["AETitle"]);
 
-            if (!_indexies4.ContainsKey("FileSize")) { _indexies4.Add("FileSize", record.GetOrdinal("FileSize")); }
-            entity.FileSize = record.GetInt64(_indexies4["FileSize"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("FileSize")) { _teleradiologyJobIndexies.Add("FileSize", record.GetOrdinal("FileSize")); }
+            entity.FileSize = record.GetInt64(_teleradiologyJobIndexies["FileSize"]);
 
-            if (!_indexies4.ContainsKey("Note")) { _indexies4.Add("Note", record.GetOrdinal("Note")); }
-            entity.Note = record.GetValueOrDefault<string>(_indexies4["Note"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("Note")) { _teleradiologyJobIndexies.Add("Note", record.GetOrdinal("Note")); }
+            entity.Note = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["Note"]);
 
-            if (!_indexies4.ContainsKey("IsShared")) { _indexies4.Add("IsShared", record.GetOrdinal("IsShared")); }
-            entity.IsShared = record.GetInt32(_indexies4["IsShared"]) > 0;
+            if (!_teleradiologyJobIndexies.ContainsKey("IsShared")) { _teleradiologyJobIndexies.Add("IsShared", record.GetOrdinal("IsShared")); }
+            entity.IsShared = record.GetInt32(_teleradiologyJobIndexies["IsShared"]) > 0;
 
-            if (!_indexies4.ContainsKey("CTDIvols")) { _indexies4.Add("CTDIvols", record.GetOrdinal("CTDIvols")); }
-            entity.CTDIvols = record.GetValueOrDefault<string>(_indexies4["CTDIvols"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("CTDIvols")) { _teleradiologyJobIndexies.Add("CTDIvols", record.GetOrdinal("CTDIvols")); }
+            entity.CTDIvols = record.GetValueOrDefault<string>(_teleradiologyJobIndexies["CTDIvols"]);
 
-            if (!_indexies4.ContainsKey("TotalDLP")) { _indexies4.Add("TotalDLP", record.GetOrdinal("TotalDLP")); }
-            entity.TotalDLP = record.GetValueOrDefault<Double?>(_indexies4["TotalDLP"]);
+            if (!_teleradiologyJobIndexies.ContainsKey("TotalDLP")) { _teleradiologyJobIndexies.Add("TotalDLP", record.GetOrdinal("TotalDLP")); }
+            entity.TotalDLP = record.GetValueOrDefault<Double?>(_teleradiologyJobIndexies["TotalDLP"]);
 
-            if (!_indexies4.ContainsKey("IsFavorite")) { _indexies4.Add("IsFavorite", record.GetOrdinal("IsFavorite")); }
-            entity.IsFavorite = record.GetInt32(_indexies4["IsFavorite"]) > 0;
+            if (!_teleradiologyJobIndexies.ContainsKey("IsFavorite")) { _teleradiologyJobIndexies.Add("IsFavorite", record.GetOrdinal("IsFavorite")); }
+            entity.IsFavorite = record.GetInt32(_teleradiologyJobIndexies["IsFavorite"]) > 0;
 
             return entity;
         }

@@ -608,15 +608,15 @@ namespace CALVATIA.DSP.Net
 					{
 						// When the destination accepted a different syntax for the class, the file
 						// is transcoded into a temporary copy before sending.
-						UID transferSyntaxUID2 = s.SelectedTransferSyntaxUID(s.GetPresentationContextID(item.SOPClassUID));
-						this.Info("SCU Choice:" + item.TransferSyntaxUID + " -> " + transferSyntaxUID2);
-						if (item.TransferSyntaxUID != transferSyntaxUID2)
+						UID acceptedTransferSyntaxUID = s.SelectedTransferSyntaxUID(s.GetPresentationContextID(item.SOPClassUID));
+						this.Info("SCU Choice:" + item.TransferSyntaxUID + " -> " + acceptedTransferSyntaxUID);
+						if (item.TransferSyntaxUID != acceptedTransferSyntaxUID)
 						{
 							string tsFile = Path.GetRandomFileName();
 							string tempFile = Path.Combine(tempFolder, tsFile);
 							System.Threading.Tasks.Task.Run(async () =>
 							{
-								await DICOMFile.ChangeTransferSyntax(item.File, tempFile, transferSyntaxUID2.ToString());
+								await DICOMFile.ChangeTransferSyntax(item.File, tempFile, acceptedTransferSyntaxUID.ToString());
 							}).Wait();
 							// A failed conversion counts as a failed sub-operation. It is removed
 							// from the remaining count and reported at once, and the item is
@@ -642,24 +642,24 @@ namespace CALVATIA.DSP.Net
 						}
 						ElementSet ds = new ElementSet();
 						using (FileStream fs = new FileStream(item.File, FileMode.Open, FileAccess.Read, FileShare.Read))
-						using (ElementReader ew = new ElementReader(fs))
+						using (ElementReader reader = new ElementReader(fs))
 						{
 							long length = fs.Length;
 							// Reads elements until the stream ends, so the whole file, meta group
 							// included, is loaded into the set that gets sent.
 							while (length > fs.Position)
-								ds.Add(ew.Read());
+								ds.Add(reader.Read());
 
 							// The outgoing message ID cycles through 1 to 255. After 255 it
 							// returns to 1 and never reuses 0.
 							scuMessageId++;
 							if (scuMessageId > 255)
 								scuMessageId = 1;
-							string res3 = DataReader.Read(s.SendStorageRequest(scuMessageId, ds)[Tag.STATUS]).ToString();
-							this.Info("SCU receive storage response: " + res3.ToString());
+							string storeStatus = DataReader.Read(s.SendStorageRequest(scuMessageId, ds)[Tag.STATUS]).ToString();
+							this.Info("SCU receive storage response: " + storeStatus.ToString());
 							// Only status "0" counts as completed. Warning statuses are counted as
 							// failures, and warning stays zero.
-							if (res3 == "0")
+							if (storeStatus == "0")
 								completed++;
 							else
 								failed++;

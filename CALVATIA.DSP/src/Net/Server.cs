@@ -481,7 +481,7 @@ namespace CALVATIA.DSP.Net
                                     var msg1 = "[MWM-DB-QUERY]" + Environment.NewLine + query.ToStringWithExplicitValue();
                                     System.Diagnostics.Debug.WriteLine(msg1);
                                     mwm_folder = System.IO.Path.Combine(mwm_folder, "mwm-db-query-" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".log");
-                                    lock (_obj)
+                                    lock (_logFileLock)
                                     {
                                         System.IO.File.AppendAllText(mwm_folder, msg1);
                                     }
@@ -515,10 +515,10 @@ namespace CALVATIA.DSP.Net
 
                                 if (api.GetMWMNotProgress() == false && worklist.Count > 0)
                                 {
-                                    var na = DateTime.UtcNow;
+                                    var now = DateTime.UtcNow;
                                     foreach (var item in worklist)
                                     {
-                                        item.SendAt = na;
+                                        item.SendAt = now;
                                         item.AETitle = scp.CallingAETitle.ToString();
                                         api.UpdateModalityWork(item);
                                     }
@@ -1281,13 +1281,13 @@ namespace CALVATIA.DSP.Net
                 var scsData = DataReader.Read(elementSet[Tag.SPECIFIC_CHARACTER_SET]);
                 if (scsData != null)
                 {
-                    var scsArri = scsData.ToStringArray();
-                    specificCharacterSets = scsArri;
-                    if (scsArri != null && scsArri.Length > 0)
+                    var requestedCharacterSets = scsData.ToStringArray();
+                    specificCharacterSets = requestedCharacterSets;
+                    if (requestedCharacterSets != null && requestedCharacterSets.Length > 0)
                     {
-                        if (!(scsArri.Length == 1 && scsArri[0] == "ISO 2022 IR 6"))
+                        if (!(requestedCharacterSets.Length == 1 && requestedCharacterSets[0] == "ISO 2022 IR 6"))
                         {
-                            useDefaultSpecificCharacterSets = scsArri;
+                            useDefaultSpecificCharacterSets = requestedCharacterSets;
                         }
                     }
                 }
@@ -1472,7 +1472,7 @@ namespace CALVATIA.DSP.Net
                 var msg1 = "[RECEIVE-DICOM-QUERY]" + Environment.NewLine + "LEVEL-" + level.ToString() + Environment.NewLine + builder.ToString();
                 System.Diagnostics.Debug.WriteLine(msg1);
                 debugFolder = System.IO.Path.Combine(debugFolder, "receive-dicom-query-" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".log");
-                lock (_obj)
+                lock (_logFileLock)
                 {
                     System.IO.File.AppendAllText(debugFolder, msg1);
                 }
@@ -1722,7 +1722,7 @@ namespace CALVATIA.DSP.Net
             set;
         }
 
-        private static readonly object _obj = new object();
+        private static readonly object _logFileLock = new object();
 
         private bool _disposedValue = false;
 
