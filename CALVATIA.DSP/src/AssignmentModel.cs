@@ -34,18 +34,18 @@ namespace CALVATIA.DSP
             if (record == null) return null;
 
             if (!_indexies.ContainsKey("No")) _indexies.Add("No", record.GetOrdinal("No"));
-            var assignment = new Assignment((Int32)record.GetInt32(_indexies["No"]));
+            var assignment = new Assignment(record.GetInt32(_indexies["No"]));
 
             if (!_indexies.ContainsKey("Order")) _indexies.Add("Order", record.GetOrdinal("Order"));
             // Order holds the Order's numeric No, not an entity, and must not be null.
-            assignment.Order = (Int32)record.GetInt32(_indexies["Order"]);
+            assignment.Order = record.GetInt32(_indexies["Order"]);
 
             if (!_indexies.ContainsKey("Account")) _indexies.Add("Account", record.GetOrdinal("Account"));
-            assignment.Account = (String)record.GetString(_indexies["Account"]);
+            assignment.Account = record.GetString(_indexies["Account"]);
 
             if (!_indexies.ContainsKey("AssignedTo")) _indexies.Add("AssignedTo", record.GetOrdinal("AssignedTo"));
             // Account and AssignedTo are required strings; a null throws.
-            assignment.AssignedTo = (String)record.GetString(_indexies["AssignedTo"]);
+            assignment.AssignedTo = record.GetString(_indexies["AssignedTo"]);
 
             if (!_indexies.ContainsKey("Comments")) _indexies.Add("Comments", record.GetOrdinal("Comments"));
             assignment.Comments = ((IDataRecord)record).GetValueOrDefault<String>(_indexies["Comments"]);

@@ -110,7 +110,7 @@ namespace CALVATIA.DSP
             // The group length is added last in each group, so it counts only the elements already
             // added; any element added to this group after this line would not be counted.
             creator = new ElementCreator(0x0002, 0x0000, tsuid);
-            set.Add(creator.Create((uint)set.GetGroupLength(0x0002)));
+            set.Add(creator.Create(set.GetGroupLength(0x0002)));
 
             #endregion
 
@@ -174,7 +174,7 @@ namespace CALVATIA.DSP
 
             // It sums every group 0008 element added above, including those in the unnamed region.
             creator = new ElementCreator(0x0008, 0x0000, tsuid);
-            set.Add(creator.Create((uint)set.GetGroupLength(0x0008)));
+            set.Add(creator.Create(set.GetGroupLength(0x0008)));
 
             #endregion
 
@@ -205,7 +205,7 @@ namespace CALVATIA.DSP
             set.Add(creator.Create(defaultSpecificCharacterSet, TextVR.LT, instance.PatientComments));
 
             creator = new ElementCreator(0x0010, 0x0000, tsuid);
-            set.Add(creator.Create((uint)set.GetGroupLength(0x0010)));
+            set.Add(creator.Create(set.GetGroupLength(0x0010)));
 
             #endregion
 
@@ -215,7 +215,7 @@ namespace CALVATIA.DSP
             set.Add(creator.Create(new CodeString(instance.BodyPartExamined, true)));
 
             creator = new ElementCreator(0x0018, 0x0000, tsuid);
-            set.Add(creator.Create((uint)set.GetGroupLength(0x0018)));
+            set.Add(creator.Create(set.GetGroupLength(0x0018)));
 
 
             #endregion
@@ -238,7 +238,7 @@ namespace CALVATIA.DSP
             set.Add(creator.Create(new IntegerString(instance.InstanceNumber.ToString())));
 
             creator = new ElementCreator(0x0020, 0x0000, tsuid);
-            set.Add(creator.Create((uint)set.GetGroupLength(0x0020)));
+            set.Add(creator.Create(set.GetGroupLength(0x0020)));
 
             #endregion
 
@@ -284,7 +284,7 @@ namespace CALVATIA.DSP
             set.Add(creator.Create(false, (ushort)0));
 
             creator = new ElementCreator(0x0028, 0x0000, tsuid);
-            set.Add(creator.Create((uint)set.GetGroupLength(0x0028)));
+            set.Add(creator.Create(set.GetGroupLength(0x0028)));
 
             #endregion
 
@@ -326,7 +326,7 @@ namespace CALVATIA.DSP
             set.Add(e2);
 
             creator = new ElementCreator(0x7FE0, 0x0000, tsuid);
-            set.Add(creator.Create((uint)set.GetGroupLength(0x7FE0)));
+            set.Add(creator.Create(set.GetGroupLength(0x7FE0)));
 
             #endregion
 

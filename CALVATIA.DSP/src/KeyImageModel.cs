@@ -37,38 +37,38 @@ namespace CALVATIA.DSP
             if (record == null) return null;
 
             if (!_indexies.ContainsKey("No")) _indexies.Add("No", record.GetOrdinal("No"));
-            var keyImage = new Entities.KeyImage((Int32)record.GetInt32(_indexies["No"]));
+            var keyImage = new Entities.KeyImage(record.GetInt32(_indexies["No"]));
 
             if (!_indexies.ContainsKey("Document")) _indexies.Add("Document", record.GetOrdinal("Document"));
             // Document is read as a Guid and must not be null.
-            keyImage.Document = (Guid)record.GetGuid(_indexies["Document"]);
+            keyImage.Document = record.GetGuid(_indexies["Document"]);
 
             if (!_indexies.ContainsKey("StudyInstanceUID")) _indexies.Add("StudyInstanceUID", record.GetOrdinal("StudyInstanceUID"));
             // The three DICOM UIDs are required; a null in any one makes GetString throw.
-            keyImage.StudyInstanceUID = (String)record.GetString(_indexies["StudyInstanceUID"]);
+            keyImage.StudyInstanceUID = record.GetString(_indexies["StudyInstanceUID"]);
 
             if (!_indexies.ContainsKey("SeriesInstanceUID")) _indexies.Add("SeriesInstanceUID", record.GetOrdinal("SeriesInstanceUID"));
-            keyImage.SeriesInstanceUID = (String)record.GetString(_indexies["SeriesInstanceUID"]);
+            keyImage.SeriesInstanceUID = record.GetString(_indexies["SeriesInstanceUID"]);
 
             if (!_indexies.ContainsKey("SOPInstanceUID")) _indexies.Add("SOPInstanceUID", record.GetOrdinal("SOPInstanceUID"));
-            keyImage.SOPInstanceUID = (String)record.GetString(_indexies["SOPInstanceUID"]);
+            keyImage.SOPInstanceUID = record.GetString(_indexies["SOPInstanceUID"]);
 
             if (!_indexies.ContainsKey("OrderNo")) _indexies.Add("OrderNo", record.GetOrdinal("OrderNo"));
-            keyImage.OrderNo = (Int32)record.GetInt32(_indexies["OrderNo"]);
+            keyImage.OrderNo = record.GetInt32(_indexies["OrderNo"]);
 
             if (!_indexies.ContainsKey("Zoom")) _indexies.Add("Zoom", record.GetOrdinal("Zoom"));
             // Zoom, Top, Left and FrameNumber are required numeric columns; a null makes the
             // mapping throw.
-            keyImage.Zoom = (Double)record.GetDouble(_indexies["Zoom"]);
+            keyImage.Zoom = record.GetDouble(_indexies["Zoom"]);
 
             if (!_indexies.ContainsKey("Top")) _indexies.Add("Top", record.GetOrdinal("Top"));
-            keyImage.Top = (Int32)record.GetInt32(_indexies["Top"]);
+            keyImage.Top = record.GetInt32(_indexies["Top"]);
 
             if (!_indexies.ContainsKey("Left")) _indexies.Add("Left", record.GetOrdinal("Left"));
-            keyImage.Left = (Int32)record.GetInt32(_indexies["Left"]);
+            keyImage.Left = record.GetInt32(_indexies["Left"]);
 
             if (!_indexies.ContainsKey("FrameNumber")) _indexies.Add("FrameNumber", record.GetOrdinal("FrameNumber"));
-            keyImage.FrameNumber = (Int32)record.GetInt32(_indexies["FrameNumber"]);
+            keyImage.FrameNumber = record.GetInt32(_indexies["FrameNumber"]);
 
             if (!_indexies.ContainsKey("UpdatedAt")) _indexies.Add("UpdatedAt", record.GetOrdinal("UpdatedAt"));
             keyImage.UpdatedAt = (record.GetDateTime(_indexies["UpdatedAt"])).ToKindUtc();

@@ -33,10 +33,10 @@ namespace CALVATIA.DSP
             if (record == null) return null;
 
             if (!_indexies.ContainsKey("No")) _indexies.Add("No", record.GetOrdinal("No"));
-            var order = new Order((Int32)record.GetInt32(_indexies["No"]));
+            var order = new Order(record.GetInt32(_indexies["No"]));
 
             if (!_indexies.ContainsKey("Study")) _indexies.Add("Study", record.GetOrdinal("Study"));
-            order.Study = (String)record.GetString(_indexies["Study"]);
+            order.Study = record.GetString(_indexies["Study"]);
 
             if (!_indexies.ContainsKey("Status")) _indexies.Add("Status", record.GetOrdinal("Status"));
             // A null Status or Priority becomes the enum default, value zero, so a stored null
@@ -59,7 +59,7 @@ namespace CALVATIA.DSP
 
             if (!_indexies.ContainsKey("Account")) _indexies.Add("Account", record.GetOrdinal("Account"));
             // Account is required; a null throws.
-            order.Account = (String)record.GetString(_indexies["Account"]);
+            order.Account = record.GetString(_indexies["Account"]);
 
             if (!_indexies.ContainsKey("CreatedAt")) _indexies.Add("CreatedAt", record.GetOrdinal("CreatedAt"));
             order.CreatedAt = (record.GetDateTime(_indexies["CreatedAt"])).ToKindUtc();

@@ -82,7 +82,7 @@ namespace CALVATIA.DSP {
         /// </summary>
         public override SearchedItems<Patient> Search(int offset, int limit, QueryBase query, params OrderBy[] orderBys) {
             return DbExecute((cmd) => {
-                var q = ((object)query).ToString();
+                var q = query.ToString();
                 if (string.IsNullOrEmpty(q))
                     return new SearchedItems<Patient>(new Patient[] {}, 0, offset);
 

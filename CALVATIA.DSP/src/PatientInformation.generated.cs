@@ -94,7 +94,7 @@ namespace CALVATIA.DSP {
         /// </summary>
         public override SearchedItems<PatientInformation> Search(int offset, int limit, QueryBase query, params OrderBy[] orderBys) {
             return DbExecute((cmd) => {
-                var q = ((object)query).ToString();
+                var q = query.ToString();
                 var region = GetPluralizedName("PatientInformation", Prefix);
                 var where = @" WHERE " + q;
                 if (string.IsNullOrEmpty(q))

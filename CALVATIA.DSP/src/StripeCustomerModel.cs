@@ -33,10 +33,10 @@ namespace CALVATIA.DSP
             if (!_indexies.ContainsKey("Id")) _indexies.Add("Id", record.GetOrdinal("Id"));
             // Id and Email are read with GetString, so a null in either column makes the mapping
             // throw; only OldEmails may be null.
-            var stripeCustomer = new Entities.StripeCustomer((String)record.GetString(_indexies["Id"]));
+            var stripeCustomer = new Entities.StripeCustomer(record.GetString(_indexies["Id"]));
 
             if (!_indexies.ContainsKey("Email")) _indexies.Add("Email", record.GetOrdinal("Email"));
-            stripeCustomer.Email = (String)record.GetString(_indexies["Email"]);
+            stripeCustomer.Email = record.GetString(_indexies["Email"]);
 
             if (!_indexies.ContainsKey("OldEmails")) _indexies.Add("OldEmails", record.GetOrdinal("OldEmails"));
             stripeCustomer.OldEmails = ((IDataRecord)record).GetValueOrDefault<String>(_indexies["OldEmails"]);

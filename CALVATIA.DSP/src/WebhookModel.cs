@@ -34,7 +34,7 @@ namespace CALVATIA.DSP
             // GetOrdinal throws when the column is absent, so the result set must include every
             // column read below.
             if (!_indexies.ContainsKey("No")) _indexies.Add("No", record.GetOrdinal("No"));
-            var webhook = new Entities.Webhook((Int32)record.GetInt32(_indexies["No"]));
+            var webhook = new Entities.Webhook(record.GetInt32(_indexies["No"]));
 
             if (!_indexies.ContainsKey("Currency")) _indexies.Add("Currency", record.GetOrdinal("Currency"));
             // Every text column except the key goes through GetValueOrDefault, so a database null

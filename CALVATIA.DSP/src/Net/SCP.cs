@@ -656,7 +656,7 @@ namespace CALVATIA.DSP.Net
 							if (scuMessageId > 255)
 								scuMessageId = 1;
 							string storeStatus = DataReader.Read(s.SendStorageRequest(scuMessageId, ds)[Tag.STATUS]).ToString();
-							this.Info("SCU receive storage response: " + storeStatus.ToString());
+							this.Info("SCU receive storage response: " + storeStatus);
 							// Only status "0" counts as completed. Warning statuses are counted as
 							// failures, and warning stays zero.
 							if (storeStatus == "0")
