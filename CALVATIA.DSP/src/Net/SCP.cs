@@ -206,9 +206,8 @@ namespace CALVATIA.DSP.Net
 			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new UID(sopClassUID)));
 			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
-			// 0x8030 is the C-ECHO-RSP command field. 0x0101 in CommandDataSetType means no
-			// dataset follows, and status 0 is success.
-			res.Add(ec.Create(false, new ushort[] { 0x8030 }));
+			// 0x0101 in CommandDataSetType means no dataset follows, and status 0 is success.
+			res.Add(ec.Create(false, new ushort[] { (ushort)CommandField.C_ECHO_RSP }));
 			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { messageID }));
 			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
@@ -383,8 +382,7 @@ namespace CALVATIA.DSP.Net
 			// already mapped to a status.
 			res.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_CLASS_UID));
 			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
-			// 0x8001 is the C-STORE-RSP command field.
-			res.Add(ec.Create(false, new ushort[] { 0x8001 }));
+			res.Add(ec.Create(false, new ushort[] { (ushort)CommandField.C_STORE_RSP }));
 			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { messageID }));
 			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
@@ -459,8 +457,7 @@ namespace CALVATIA.DSP.Net
 			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new UID(sopClassUID)));
 			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
-			// 0x8020 is the C-FIND-RSP command field.
-			res.Add(ec.Create(false, new ushort[] { 0x8020 }));
+			res.Add(ec.Create(false, new ushort[] { (ushort)CommandField.C_FIND_RSP }));
 			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { messageID }));
 			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
@@ -701,9 +698,8 @@ namespace CALVATIA.DSP.Net
 			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
 			res.Add(ec.Create(new UID(sopClassUID)));
 			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
-			// 0x8021 is the C-MOVE-RSP command field. The status argument carries either pending
-			// (0xFF00) or success (0x0000).
-			res.Add(ec.Create(false, new ushort[] { 0x8021 }));
+			// The status argument carries either pending (0xFF00) or success (0x0000).
+			res.Add(ec.Create(false, new ushort[] { (ushort)CommandField.C_MOVE_RSP }));
 			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
 			res.Add(ec.Create(false, new ushort[] { messageID }));
 			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");

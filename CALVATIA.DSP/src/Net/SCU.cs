@@ -94,8 +94,7 @@ namespace CALVATIA.DSP.Net
             eset.Add(creator.Create(new UID("1.2.840.10008.1.1")));
 
             creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
-            // 0x0030 is the C-ECHO-RQ command field.
-            eset.Add(creator.Create(false, new ushort[] { 0x0030 }));
+            eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.C_ECHO_RQ }));
 
             creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
@@ -187,8 +186,7 @@ namespace CALVATIA.DSP.Net
             eset.Add(creator.Create(sopInstanceUID));
             
             creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
-            // 0x0001 is the C-STORE-RQ command field.
-            eset.Add(creator.Create(false, new ushort[] { 0x0001 }));
+            eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.C_STORE_RQ }));
 
             creator = new ElementCreator(Tag.MESSAGE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { messageID }));
