@@ -1,4 +1,4 @@
-#if NET || MESO
+#if NET || NETFRAMEWORK
 namespace CALVATIA.ServiceModel
 {
 

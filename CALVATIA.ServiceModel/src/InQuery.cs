@@ -1,4 +1,4 @@
-#if NET || MESO
+#if NET || NETFRAMEWORK
 
 using System;
 using System.Collections.Generic;
