@@ -613,7 +613,7 @@ namespace CALVATIA.DICOMApp
             using (IDbConnection connection = DBManager.Instance.GetDICOMDbConnection())
             using (EventModel model = new EventModel(connection, null))
             {
-                return new CXRAICount { Date = today, Count = model.FindRange("CXRAI", today, today.AddDays(1).AddMilliseconds(-1)).Count() };
+                return new CXRAICount { Date = today, Count = model.FindRange(CXRAIEventName, today, today.AddDays(1).AddMilliseconds(-1)).Count() };
             }
         }
 

@@ -342,15 +342,15 @@ namespace CALVATIA.DICOMApp
             using (StudyModel model = new StudyModel(connection, null))
             {
                 status.NumberOfStudies = model.Count();
-                using (AccountModel am = new AccountModel(connection, null))
+                using (AccountModel accountModel = new AccountModel(connection, null))
                 {
-                    status.NumberOfAccounts = am.Count();
+                    status.NumberOfAccounts = accountModel.Count();
                 }
                 if (status.NumberOfStudies > 0)
                 {
-                    using (PatientModel pm = new PatientModel(connection, null))
+                    using (PatientModel patientModel = new PatientModel(connection, null))
                     {
-                        status.NeedMaintenance = (pm.Count() == 0);
+                        status.NeedMaintenance = (patientModel.Count() == 0);
                     }
                 }
             }
@@ -987,8 +987,8 @@ namespace CALVATIA.DICOMApp
         {
             Instance[] instances = this.FindInstancesFromStudy(study.StudyInstanceUID);
             Dictionary<string, UID> uidMap = new Dictionary<string, UID>();
-            UID uid1 = new UID();
-            UID uid2 = new UID();
+            UID newStudyUID = new UID();
+            UID newSeriesUID = new UID();
             DBMethod method = DBMethod.None;
             foreach (var instance in instances)
             {
@@ -1000,12 +1000,12 @@ namespace CALVATIA.DICOMApp
                 {
                     uidMap.Add(instance.StudyInstanceUID, this.CreateNewUID(UIDName.Study));
                 }
-                uid1 = uidMap[instance.StudyInstanceUID];
+                newStudyUID = uidMap[instance.StudyInstanceUID];
                 if (!uidMap.ContainsKey(instance.SeriesInstanceUID))
                 {
                     uidMap.Add(instance.SeriesInstanceUID, this.CreateNewUID(UIDName.Series));
                 }
-                uid2 = uidMap[instance.SeriesInstanceUID];
+                newSeriesUID = uidMap[instance.SeriesInstanceUID];
 
                 instance.PatientID = study.PatientID;
                 instance.PatientName = study.PatientName;
@@ -1019,7 +1019,7 @@ namespace CALVATIA.DICOMApp
                 instance.InstitutionName = study.InstitutionName;
                 
                 instance.Method = instance.Method | (int)DBMethod.Edit;
-                string file = this.EditFile(account, uid1, uid2, instance);
+                string file = this.EditFile(account, newStudyUID, newSeriesUID, instance);
                 if (string.IsNullOrEmpty(file))
                 {
                     return null;
@@ -1044,7 +1044,7 @@ namespace CALVATIA.DICOMApp
                 System.IO.File.Delete(file);
             }
             this.DeleteStudy(account, study.StudyInstanceUID);
-            return this.FindStudy(uid1.ToString());
+            return this.FindStudy(newStudyUID.ToString());
         }
 
         public void DeleteStudy(string account, string uid)
@@ -1205,8 +1205,8 @@ namespace CALVATIA.DICOMApp
         {
             Instance[] instances = FindInstancesFromStudy(series.StudyInstanceUID);
             Dictionary<string, UID> uidMap = new Dictionary<string, UID>();
-            UID uid1 = new UID();
-            UID uid2 = new UID();
+            UID newStudyUID = new UID();
+            UID newSeriesUID = new UID();
             DBMethod method = DBMethod.None;
             foreach (var instance in instances)
             {
@@ -1218,12 +1218,12 @@ namespace CALVATIA.DICOMApp
                 {
                     uidMap.Add(instance.StudyInstanceUID, this.CreateNewUID(UIDName.Study));
                 }
-                uid1 = uidMap[instance.StudyInstanceUID];
+                newStudyUID = uidMap[instance.StudyInstanceUID];
                 if (!uidMap.ContainsKey(instance.SeriesInstanceUID))
                 {
                     uidMap.Add(instance.SeriesInstanceUID, this.CreateNewUID(UIDName.Series));
                 }
-                uid2 = uidMap[instance.SeriesInstanceUID];
+                newSeriesUID = uidMap[instance.SeriesInstanceUID];
                 
                 if (series.SeriesInstanceUID == instance.SeriesInstanceUID)
                 {
@@ -1232,7 +1232,7 @@ namespace CALVATIA.DICOMApp
                     instance.Modality = series.Modality;
                     instance.SeriesDescription = series.SeriesDescription;
                 }
-                string file = this.EditFile(account, uid1, uid2, instance);
+                string file = this.EditFile(account, newStudyUID, newSeriesUID, instance);
                 if (string.IsNullOrEmpty(file))
                 {
                     return null;
@@ -1257,7 +1257,7 @@ namespace CALVATIA.DICOMApp
                 System.IO.File.Delete(file);
             }
             this.DeleteStudy(account, series.StudyInstanceUID);
-            return this.FindStudy(uid1.ToString());
+            return this.FindStudy(newStudyUID.ToString());
         }
 
         public void DeleteSeries(string account, string uid)
@@ -1593,8 +1593,8 @@ namespace CALVATIA.DICOMApp
         public Study UpdateInstance(string account, Instance instance)
         {
             Dictionary<string, UID> uidMap = new Dictionary<string, UID>();
-            UID uid1 = new UID();
-            UID uid2 = new UID();
+            UID newStudyUID = new UID();
+            UID newSeriesUID = new UID();
             DBMethod method = (DBMethod)instance.Method | DBMethod.Edit;
             foreach (var item in this.FindInstancesFromStudy(instance.StudyInstanceUID))
             {
@@ -1602,21 +1602,21 @@ namespace CALVATIA.DICOMApp
                 {
                     uidMap.Add(item.StudyInstanceUID, this.CreateNewUID(UIDName.Study));
                 }
-                uid1 = uidMap[item.StudyInstanceUID];
+                newStudyUID = uidMap[item.StudyInstanceUID];
                 if (!uidMap.ContainsKey(item.SeriesInstanceUID))
                 {
                     uidMap.Add(item.SeriesInstanceUID, this.CreateNewUID(UIDName.Series));
                 }
-                uid2 = uidMap[item.SeriesInstanceUID];
+                newSeriesUID = uidMap[item.SeriesInstanceUID];
                 string file = string.Empty;
 
                 if (instance.SOPInstanceUID == item.SOPInstanceUID)
                 {
-                    file = this.EditFile(account, uid1, uid2, instance);
+                    file = this.EditFile(account, newStudyUID, newSeriesUID, instance);
                 }
                 else
                 {
-                    file = this.EditFile(account, uid1, uid2, item);
+                    file = this.EditFile(account, newStudyUID, newSeriesUID, item);
                 }
                 if (string.IsNullOrEmpty(file))
                 {
@@ -1642,7 +1642,7 @@ namespace CALVATIA.DICOMApp
                 System.IO.File.Delete(file);
             }
             this.DeleteStudy(account, instance.StudyInstanceUID);
-            return this.FindStudy(uid1.ToString());
+            return this.FindStudy(newStudyUID.ToString());
         }
 
         public UID CreateNewUID(UIDName name)
@@ -2522,17 +2522,17 @@ namespace CALVATIA.DICOMApp
                 int min = image.MinValues[0];
                 if (image.WindowLevels == null || image.WindowLevels.Length == 0)
                 {
-                    double right0 = max * image.RescaleSlope + image.RescaleIntercept;
-                    double right1 = min * image.RescaleSlope + image.RescaleIntercept;
-                    image.WindowLevels = new WindowLevel[] { new WindowLevel((int)(right0 - right1), (int)(right0 - (right0 - right1) / 2)) };
+                    double rescaleMax = max * image.RescaleSlope + image.RescaleIntercept;
+                    double rescaleMin = min * image.RescaleSlope + image.RescaleIntercept;
+                    image.WindowLevels = new WindowLevel[] { new WindowLevel((int)(rescaleMax - rescaleMin), (int)(rescaleMax - (rescaleMax - rescaleMin) / 2)) };
                 }
                 for (int i = 0; i < image.WindowLevels.Length; i++)
                 {
                     if (image.WindowLevels[i].Width < 1)
                     {
-                        double right0 = max * image.RescaleSlope + image.RescaleIntercept;
-                        double right1 = min * image.RescaleSlope + image.RescaleIntercept;
-                        image.WindowLevels[i] = new WindowLevel((int)(right0 - right1), (int)(right0 - (right0 - right1) / 2));
+                        double rescaleMax = max * image.RescaleSlope + image.RescaleIntercept;
+                        double rescaleMin = min * image.RescaleSlope + image.RescaleIntercept;
+                        image.WindowLevels[i] = new WindowLevel((int)(rescaleMax - rescaleMin), (int)(rescaleMax - (rescaleMax - rescaleMin) / 2));
                     }
                 }
             }
@@ -3531,13 +3531,13 @@ namespace CALVATIA.DICOMApp
                 {
                     throw new ElementNotFoundException(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID);
                 }
-                IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Parse(setting.IPAddress), setting.Port);
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(setting.IPAddress), setting.Port);
                 using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
                 {
                     client.SendBufferSize = 16384;
                     client.ReceiveBufferSize = 16384;
                     client.NoDelay = true;
-                    client.Connect(localEndPoint);
+                    client.Connect(endPoint);
                     using (CALVATIA.DSP.Net.SCU scu = new CALVATIA.DSP.Net.SCU(client))
                     {
                         AssociateRQPresentationContext presentationContext = new AssociateRQPresentationContext();
@@ -3551,31 +3551,31 @@ namespace CALVATIA.DICOMApp
                         request.CallingAETitle = new ApplicationEntity(setting.CallingAETitle);
                         request.ImplementationClassUID = new UID("1.2.392.200224.1.2000.100.5");
                         request.ImplementationVersionName = "1.0";
-                        var ass = scu.SendAssociateRequest(request);
-                        ElementSet ss = null;
+                        var response = scu.SendAssociateRequest(request);
+                        ElementSet storeResponse = null;
                         int code = 0;
                         {
-                            if (ass.ResponseType == AssociateResponseType.Acknowledge)
+                            if (response.ResponseType == AssociateResponseType.Acknowledge)
                             {
-                                ss = scu.SendStorageRequest(1, dataSet);
-                                if (ss != null)
+                                storeResponse = scu.SendStorageRequest(1, dataSet);
+                                if (storeResponse != null)
                                 {
-                                    code = (int)CALVATIA.DICOM3.Util.DataReader.Read(ss[Tag.STATUS]).ToDoubleArray()[0];
+                                    code = (int)CALVATIA.DICOM3.Util.DataReader.Read(storeResponse[Tag.STATUS]).ToDoubleArray()[0];
                                     if (code != 0)
                                     {
-                                        ss = null;
+                                        storeResponse = null;
                                     }
                                 }
                                 scu.SendReleaseRequest();
                             }
                         }
 
-                        if (ass.ResponseType == AssociateResponseType.Reject)
+                        if (response.ResponseType == AssociateResponseType.Reject)
                         {
-                            var reject = ass as AssociateReject;
+                            var reject = response as AssociateReject;
                             throw new AssociateRejectException(reject.Result, reject.Source, reject.Reason);
                         }
-                        if (ss == null)
+                        if (storeResponse == null)
                         {
                             throw new StorageException(code);
                         }
@@ -3642,10 +3642,10 @@ namespace CALVATIA.DICOMApp
                 {
                     input.Position = 0;
                 }
-                string[] va = GetDefaultSpecificCharacterSets();
-                if (va == null || va.Length == 0)
+                string[] characterSets = GetDefaultSpecificCharacterSets();
+                if (characterSets == null || characterSets.Length == 0)
                 {
-                    va = new string[] { "ISO 2022 IR 6" };
+                    characterSets = new string[] { "ISO 2022 IR 6" };
                 }
                 using (CALVATIA.DICOM3.IO.ElementReader reader = new CALVATIA.DICOM3.IO.ElementReader(input, true))
                 {
@@ -3668,12 +3668,12 @@ namespace CALVATIA.DICOMApp
                                 }
                                 else
                                 {
-                                    va = strings;
+                                    characterSets = strings;
                                 }
                             }
                         }
 
-                        metaDatas.Add(new ElementItem(element, reader, va));
+                        metaDatas.Add(new ElementItem(element, reader, characterSets));
                     }
                     return metaDatas.ToArray();
                 }

@@ -423,16 +423,16 @@ namespace CALVATIA.DSP.Web
                 if (image == null)
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
-                int idx1 = Math.Min(points[0], points[2]);
-                int idx2 = Math.Max(points[0], points[2]);
+                int minX = Math.Min(points[0], points[2]);
+                int maxX = Math.Max(points[0], points[2]);
 
-                int idy1 = Math.Min(points[1], points[3]);
-                int idy2 = Math.Max(points[1], points[3]);
+                int minY = Math.Min(points[1], points[3]);
+                int maxY = Math.Max(points[1], points[3]);
 
                 var filter = new BilinearFilter(image);
 
-                Point point1 = filter.Reset(idx1, idy1);
-                Point point2 = filter.Reset(idx2, idy2);
+                Point point1 = filter.Reset(minX, minY);
+                Point point2 = filter.Reset(maxX, maxY);
 
                 return image.FileMetadata.FrameBuffer.GetMinMax(index ?? 0, (int)point1.X, (int)point1.Y, (int)point2.X, (int)point2.Y, true);
             });
@@ -461,13 +461,13 @@ namespace CALVATIA.DSP.Web
 
                 int height = image.Height;
 
-                var test = new Matrix<bool>(height, (int)point2.X + 1);
+                var mask = new Matrix<bool>(height, (int)point2.X + 1);
 
                 for (int i = (int)point1.X, l = (int)point2.X; i <= l; i++)
                     for (int j = Math.Max(0, (int)(point1.Y - 1)), k = (int)point2.Y + 1; j < k; j++)
-                        test[height - j - 1][i] = ((Math.Pow(i - x, 2) / Math.Pow(radiusX, 2)) + (Math.Pow(j - y, 2) / Math.Pow(radiusY, 2))) <= 1;
+                        mask[height - j - 1][i] = ((Math.Pow(i - x, 2) / Math.Pow(radiusX, 2)) + (Math.Pow(j - y, 2) / Math.Pow(radiusY, 2))) <= 1;
 
-                return image.FileMetadata.FrameBuffer.GetMinMax(index ?? 0, test);
+                return image.FileMetadata.FrameBuffer.GetMinMax(index ?? 0, mask);
             });
         }
 
@@ -545,26 +545,26 @@ namespace CALVATIA.DSP.Web
                     
                     for (int x = 0, width = bitmap.Width; x < width; x++)
                     {
-                        bool v2 = check[y][x];
+                        bool marked = check[y][x];
 
-                        if (v2 && !state)
+                        if (marked && !state)
                         {
                             if (!last)
                                 state = true;
                         }
-                        else if (v2)
+                        else if (marked)
                         {
                             if (!last)
                                 state = false;
 
                             for (int x2 = x + 1; x2 < width; x2++)
-                                if (check[y][x2] != v2)
+                                if (check[y][x2] != marked)
                                     check[y][x] = true;
                         }
                         else if (state)
                             check[y][x] = true;
 
-                        last = v2;
+                        last = marked;
                     }
                 }
 

@@ -377,20 +377,20 @@ namespace CALVATIA.DSP.Web
                             key = column1.ToLower();
                             if (key == "StudyDateTime".ToLower())
                             {
-                                var a1 = PropertyNames["StudyDate".ToLower()].GetValue(item);
-                                var b1 = PropertyNames["StudyTime".ToLower()].GetValue(item);
+                                var studyDate = PropertyNames["StudyDate".ToLower()].GetValue(item);
+                                var studyTime = PropertyNames["StudyTime".ToLower()].GetValue(item);
 
-                                if (a1 == null && b1 != null)
+                                if (studyDate == null && studyTime != null)
                                 {
-                                    header2 = "\"" + b1.ToString().Replace("\"", "\"\"") + "\"";
+                                    header2 = "\"" + studyTime.ToString().Replace("\"", "\"\"") + "\"";
                                 }
-                                else if (a1 != null && b1 == null)
+                                else if (studyDate != null && studyTime == null)
                                 {
-                                    header2 = "\"" + a1.ToString().Replace("\"", "\"\"") + "\"";
+                                    header2 = "\"" + studyDate.ToString().Replace("\"", "\"\"") + "\"";
                                 }
-                                else if (a1 != null && a1 != null)
+                                else if (studyDate != null && studyTime != null)
                                 {
-                                    header2 = "\"" + a1.ToString().Replace("\"", "\"\"") + " " + b1.ToString().Replace("\"", "\"\"") + "\"";
+                                    header2 = "\"" + studyDate.ToString().Replace("\"", "\"\"") + " " + studyTime.ToString().Replace("\"", "\"\"") + "\"";
                                 }
                             }
                             else if (key == "UpdatedAt".ToLower())
@@ -441,14 +441,14 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                var sing = this.GetSignedAccount();
+                var signedAccount = this.GetSignedAccount();
                 var names = this.ApiHandler.AllReferringPhysicianNamesInStudy();
                 
-                if (sing.ReferringPhysicianName != null && sing.ReferringPhysicianName.Length > 0)
+                if (signedAccount.ReferringPhysicianName != null && signedAccount.ReferringPhysicianName.Length > 0)
                 {
-                    if (names.Contains(sing.ReferringPhysicianName))
+                    if (names.Contains(signedAccount.ReferringPhysicianName))
                     {
-                        return new string[] { sing.ReferringPhysicianName };
+                        return new string[] { signedAccount.ReferringPhysicianName };
                     }
                     return new string[] {  };
                 }

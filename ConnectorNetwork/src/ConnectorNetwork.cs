@@ -783,7 +783,7 @@ namespace ConnectorNetwork
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern IntPtr LocalFree(IntPtr hMem);
 
-        const int ERROR_NOT_ENOUGH_MEMORY = 122;
+        const int ERROR_INSUFFICIENT_BUFFER = 122;
 
         public enum SID_NAME_USE
         {
@@ -814,7 +814,7 @@ namespace ConnectorNetwork
             if (!LookupAccountName(null, computerName, null, ref sidLength, domainName, ref domainNameLength, out SID_NAME_USE sidUse))
             {
                 var error = Marshal.GetLastWin32Error();
-                if (error != ERROR_NOT_ENOUGH_MEMORY)
+                if (error != ERROR_INSUFFICIENT_BUFFER)
                     throw new Win32Exception(error);
             }
 

@@ -331,12 +331,12 @@ namespace ConnectorNetwork
                 // 로컬 폴더 저장 처리
                 if (!string.IsNullOrEmpty(SaveLocalFolder) && Directory.Exists(SaveLocalFolder))
                 {
-                    string patientInfo = "";
+                    string studySeriesFolder = "";
                     ElementSet elements = new ElementSet();
 
                     // 파일 읽기를 통해 메타 데이터 확인
                     FileInfo fInfo = new FileInfo(file);
-                    string seriesInstanceUID = "default";
+                    string sopInstanceUID = "default";
                     using (FileStream fs = fInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
                     using (ElementReader reader = new ElementReader(fs))
                     {
@@ -344,7 +344,7 @@ namespace ConnectorNetwork
 
                         if (size < 132)
                         {
-                            patientInfo = "FilleReadError";
+                            studySeriesFolder = "FilleReadError";
                         }
                         else
                         {
@@ -365,29 +365,29 @@ namespace ConnectorNetwork
                             }
 
                             // StudyInstanceUID, SeriesInstanceUID, SOPInstanceUID 읽기
-                            patientInfo = DataReader.Read(elements[0x0020000D]).ToString();
-                            patientInfo += @"\" + DataReader.Read(elements[0x0020000E]).ToString();
-                            seriesInstanceUID = DataReader.Read(elements[0x00080018]).ToString();
+                            studySeriesFolder = DataReader.Read(elements[Tag.STUDY_INSTANCE_UID]).ToString();
+                            studySeriesFolder += @"\" + DataReader.Read(elements[Tag.SERIES_INSTANCE_UID]).ToString();
+                            sopInstanceUID = DataReader.Read(elements[Tag.SOP_INSTANCE_UID]).ToString();
                         }
                     }
 
                     // 저장 경로가 로컬 폴더 밖을 가리키면 저장하지 않음
-                    if (!IsInsideFolder(SaveLocalFolder, SaveLocalFolder + @"\" + patientInfo) ||
-                        !IsInsideFolder(SaveLocalFolder, SaveLocalFolder + @"\" + patientInfo + @"\" + seriesInstanceUID + ".dcm"))
+                    if (!IsInsideFolder(SaveLocalFolder, SaveLocalFolder + @"\" + studySeriesFolder) ||
+                        !IsInsideFolder(SaveLocalFolder, SaveLocalFolder + @"\" + studySeriesFolder + @"\" + sopInstanceUID + ".dcm"))
                     {
                         WriteLog("File Name Change Error.", true, this.write);
-                        WriteLog("Invalid local path: " + patientInfo + @"\" + seriesInstanceUID, true, this.write);
+                        WriteLog("Invalid local path: " + studySeriesFolder + @"\" + sopInstanceUID, true, this.write);
                         return false;
                     }
 
                     // 저장 폴더가 없으면 생성
-                    if (!Directory.Exists(SaveLocalFolder + @"\" + patientInfo))
+                    if (!Directory.Exists(SaveLocalFolder + @"\" + studySeriesFolder))
                     {
-                        Directory.CreateDirectory(SaveLocalFolder + @"\" + patientInfo);
+                        Directory.CreateDirectory(SaveLocalFolder + @"\" + studySeriesFolder);
                     }
 
                     // 파일 복사 (.dcm 확장자를 붙여 저장)
-                    File.Copy(file, SaveLocalFolder + @"\" + patientInfo + @"\" + seriesInstanceUID + ".dcm", true);
+                    File.Copy(file, SaveLocalFolder + @"\" + studySeriesFolder + @"\" + sopInstanceUID + ".dcm", true);
                 }
 
                 return true;

@@ -16,9 +16,8 @@ using CALVATIA.DSP;
 using CALVATIA.DSP.Net;
 using CALVATIA.DSP.Web;
 using CALVATIA.ServiceModel;
-using JD = CALVATIA.DICOM3;
 using CALVATIA.DSP.Entities;
-using DBEntities = CALVATIA.DICOM3.Imaging;
+using Imaging = CALVATIA.DICOM3.Imaging;
 using Entities = CALVATIA.DSP.Entities;
 using System.Diagnostics;
 using System.Net.Sockets;
@@ -300,14 +299,14 @@ namespace DICOMHost
             return instances.ToArray();
         }
 
-        private async Task<DBEntities.Image[]> CreateCoronalImages(string account, string id, string uid)
+        private async Task<Imaging.Image[]> CreateCoronalImages(string account, string id, string uid)
         {
             var folder = Path.Combine(GetTempFolder(), id);
 
             // Every source instance must load. One missing image aborts the whole reconstruction
             // with null.
             var instances = FindInstancesFromSeries(uid);
-            var images = new DBEntities.Image[instances.Length];
+            var images = new Imaging.Image[instances.Length];
             for (int i = 0; i < images.Length; i++)
             {
                 images[i] = await GetImage(account, id, instances[i].SOPInstanceUID);
@@ -317,7 +316,7 @@ namespace DICOMHost
                 }
             }
 
-            var creator = new DBEntities.MPRCreator(images);
+            var creator = new Imaging.MPRCreator(images);
             if (!creator.ReadyCoronal())
             {
                 throw new Exception("MPRCreator.Ready");
@@ -458,12 +457,12 @@ namespace DICOMHost
             // returned.
             return creator.Results.Take(creator.Images[0].Height).ToArray();
         }
-        private async Task<DBEntities.Image[]> CreateSagittalImages(string account, string id, string uid)
+        private async Task<Imaging.Image[]> CreateSagittalImages(string account, string id, string uid)
         {
             var folder = Path.Combine(GetTempFolder(), id);
 
             var instances = FindInstancesFromSeries(uid);
-            var images = new DBEntities.Image[instances.Length];
+            var images = new Imaging.Image[instances.Length];
             for (int i = 0; i < images.Length; i++)
             {
                 images[i] = await GetImage(account, id, instances[i].SOPInstanceUID);
@@ -473,7 +472,7 @@ namespace DICOMHost
                 }
             }
 
-            var creator = new DBEntities.MPRCreator(images);
+            var creator = new Imaging.MPRCreator(images);
             if (!creator.ReadySagittal())
             {
                 throw new Exception("MPRCreator.Ready");
@@ -599,7 +598,7 @@ namespace DICOMHost
                 return null;
             }
 
-            var images = new DBEntities.Image[instances.Length];
+            var images = new Imaging.Image[instances.Length];
             for (int i = 0; i < images.Length; i++)
             {
                 images[i] = await GetImage(account, id, instances[i].SOPInstanceUID);
@@ -609,7 +608,7 @@ namespace DICOMHost
                 }
             }
 
-            var image = new DBEntities.MPRCreator(images).GetCoronalFirstImage();
+            var image = new Imaging.MPRCreator(images).GetCoronalFirstImage();
             if (image == null)
             {
                 return null;
@@ -707,7 +706,7 @@ namespace DICOMHost
                 return null;
             }
 
-            var images = new DBEntities.Image[instances.Length];
+            var images = new Imaging.Image[instances.Length];
             for (int i = 0; i < images.Length; i++)
             {
                 images[i] = await GetImage(account, id, instances[i].SOPInstanceUID);
@@ -717,7 +716,7 @@ namespace DICOMHost
                 }
             }
 
-            var image = new DBEntities.MPRCreator(images).GetSagittalFirstImage();
+            var image = new Imaging.MPRCreator(images).GetSagittalFirstImage();
             if (image == null)
             {
                 return null;
@@ -796,7 +795,7 @@ namespace DICOMHost
             return ret;
         }
 
-        public async Task<DBEntities.Image[]> GetCoronalImages(string account, string id, string uid)
+        public async Task<Imaging.Image[]> GetCoronalImages(string account, string id, string uid)
         {
             ViewStatus status;
             ViewStatuses.TryGetValue(id.ToLower(), out status);
@@ -824,7 +823,7 @@ namespace DICOMHost
                 return new Image[0];
             }
         }
-        public async Task<DBEntities.Image[]> GetSagittalImages(string account, string id, string uid)
+        public async Task<Imaging.Image[]> GetSagittalImages(string account, string id, string uid)
         {
             ViewStatus status;
             ViewStatuses.TryGetValue(id.ToLower(), out status);
@@ -848,7 +847,7 @@ namespace DICOMHost
                 return new Image[0];
             }
         }
-        public async Task<DBEntities.Image> GetImage(string account, string id, string uid)
+        public async Task<Imaging.Image> GetImage(string account, string id, string uid)
         {
             ViewStatus status;
             ViewStatuses.TryGetValue(id.ToLower(), out status);
@@ -857,7 +856,7 @@ namespace DICOMHost
                 return null;
             }
 
-            DBEntities.Image image;
+            Imaging.Image image;
 
             // Results are cached per view status. A hit returns the stored image without touching
             // disk.
@@ -1044,7 +1043,7 @@ namespace DICOMHost
             }
         }
 
-        private async Task<DBEntities.Image> ToImage(DIRImage image)
+        private async Task<Imaging.Image> ToImage(DIRImage image)
         {
             var info = new FileInfo(await GetFile(image));
             if (!info.Exists)
@@ -1054,7 +1053,7 @@ namespace DICOMHost
 
             using (var input = info.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                var dicom = DBEntities.ImageReader.Read(input);
+                var dicom = Imaging.ImageReader.Read(input);
                 if (dicom == null)
                 {
                     return null;
@@ -1482,7 +1481,7 @@ namespace DICOMHost
                 return null;
             }
 
-            var images = new DBEntities.Image[instances.Length];
+            var images = new Imaging.Image[instances.Length];
             for (int i = 0; i < images.Length; i++)
             {
                 images[i] = await GetImage(account, id, instances[i].SOPInstanceUID);
@@ -1494,7 +1493,7 @@ namespace DICOMHost
 
             // GetCoronalFirstImage is not null-checked here, unlike
             // FindCoronalInstancesFromSeries. A zero height is treated as no reconstruction.
-            series.NumberOfSeriesRelatedInstances = new DBEntities.MPRCreator(images).GetCoronalFirstImage().Height;
+            series.NumberOfSeriesRelatedInstances = new Imaging.MPRCreator(images).GetCoronalFirstImage().Height;
             if (series.NumberOfSeriesRelatedInstances == 0)
             {
                 return null;
@@ -1523,7 +1522,7 @@ namespace DICOMHost
                 return null;
             }
 
-            var images = new DBEntities.Image[instances.Length];
+            var images = new Imaging.Image[instances.Length];
             for (int i = 0; i < images.Length; i++)
             {
                 images[i] = await GetImage(account, id, instances[i].SOPInstanceUID);
@@ -1533,7 +1532,7 @@ namespace DICOMHost
                 }
             }
 
-            series.NumberOfSeriesRelatedInstances = new DBEntities.MPRCreator(images).GetSagittalFirstImage().Width;
+            series.NumberOfSeriesRelatedInstances = new Imaging.MPRCreator(images).GetSagittalFirstImage().Width;
             if (series.NumberOfSeriesRelatedInstances == 0)
             {
                 return null;
@@ -1562,17 +1561,17 @@ namespace DICOMHost
 
         public Entities.PingResult SendPing(string ip, int count)
         {
-            using (var method = new Ping())
+            using (var ping = new Ping())
             {
-                var replys = new List<Entities.ReplyWrapper>();
+                var replies = new List<Entities.ReplyWrapper>();
                 for (int i = 0; i < count; i++)
                 {
                     // Ping.Send is called with its default timeout, once per count, so count zero
                     // returns an empty reply list.
-                    replys.Add(new Entities.ReplyWrapper(method.Send(ip)));
+                    replies.Add(new Entities.ReplyWrapper(ping.Send(ip)));
                 }
 
-                return new Entities.PingResult(ip, count, replys.ToArray());
+                return new Entities.PingResult(ip, count, replies.ToArray());
             }
         }
         public Entities.EchoResult SendEcho(Provider calling, User called)
@@ -1597,7 +1596,7 @@ namespace DICOMHost
                     return new Entities.EchoResult(false, -1, null, null);
                 }
 
-                using (var receiver = new SCU(socket))
+                using (var scu = new SCU(socket))
                 {
                     var presentation = new AssociateRQPresentationContext();
                     presentation.PresentationContextID = 0x01;
@@ -1614,36 +1613,36 @@ namespace DICOMHost
                     request.ImplementationClassUID = new UID("1.2.392.100224.1.2001.100.5");
                     request.ImplementationVersionName = "3.0";
 
-                    var neg = receiver.SendAssociateRequest(request);
+                    var response = scu.SendAssociateRequest(request);
 
                     AssociateAcknowledge ack = null;
                     AssociateReject rej = null;
                     // The status stays -1 unless an echo reply with a Status element arrives,
                     // which happens only after an acknowledged association.
-                    var i = -1;
+                    var code = -1;
 
-                    if (neg.ResponseType == AssociateResponseType.Acknowledge)
+                    if (response.ResponseType == AssociateResponseType.Acknowledge)
                     {
-                        ack = neg as AssociateAcknowledge;
+                        ack = response as AssociateAcknowledge;
 
-                        var ret = receiver.SendEchoRequest(0x01);
-                        if (ret != null)
+                        var echoResponse = scu.SendEchoRequest(0x01);
+                        if (echoResponse != null)
                         {
-                            i = (int)DataReader.Read(ret[Tag.STATUS]).ToDoubleArray()[0];
+                            code = (int)DataReader.Read(echoResponse[Tag.STATUS]).ToDoubleArray()[0];
                         }
 
                         // Only an accepted association is released; a rejecting peer has closed it.
-                        receiver.SendReleaseRequest();
+                        scu.SendReleaseRequest();
                     }
 
-                    if (neg.ResponseType == AssociateResponseType.Reject)
+                    if (response.ResponseType == AssociateResponseType.Reject)
                     {
-                        rej = neg as AssociateReject;
+                        rej = response as AssociateReject;
                     }
 
                     // True here means only that the TCP connect succeeded. Acceptance is shown by
                     // ack, rejection by rej.
-                    return new Entities.EchoResult(true, i, ack, rej);
+                    return new Entities.EchoResult(true, code, ack, rej);
                 }
             }
         }

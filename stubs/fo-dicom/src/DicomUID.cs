@@ -1,5 +1,5 @@
 // Stand-in for fo-dicom's DicomUID, DicomUidType and DicomImplementation (only the members
-// 010 DICOMFile.cs calls).
+// CALVATIA.DSP DICOMFile.cs calls).
 namespace Dicom
 {
     public enum DicomUidType
