@@ -18,13 +18,13 @@ namespace CALVATIA.DSP.Web
                    list.AddIfNotNull(QueryCreator.Create("Name", name));
                    if (list.Count == 0) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
 
-                   return ((IDBHandler)ApiHandler).SearchAETitles(offset, limit, new AndQuery(list.ToArray()), QueryCreator.CreateOrderBy(orderby));
+                   return ApiHandler.SearchAETitles(offset, limit, new AndQuery(list.ToArray()), QueryCreator.CreateOrderBy(orderby));
                });
 
         [Get]
         public System.Threading.Tasks.Task<AETitle[]> All(string[] orderby) => Run(() =>
         {
-            return ((IDBHandler)ApiHandler).AllAETitles(QueryCreator.CreateOrderBy(orderby));
+            return ApiHandler.AllAETitles(QueryCreator.CreateOrderBy(orderby));
         });
 
         [Get]
@@ -32,7 +32,7 @@ namespace CALVATIA.DSP.Web
         {
             if (string.IsNullOrEmpty(title)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
 
-            var aetitle = ((IDBHandler)ApiHandler).FindAETitle(title);
+            var aetitle = ApiHandler.FindAETitle(title);
 
             if (aetitle == null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
 
@@ -48,14 +48,14 @@ namespace CALVATIA.DSP.Web
 
             if (!ApplicationEntity.TryParse(title, out ApplicationEntity ae)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
 
-            if (((IDBHandler)ApiHandler).FindAETitle(title) != null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Conflict);
+            if (ApiHandler.FindAETitle(title) != null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.Conflict);
 
             var newtitle = new AETitle(title);
             newtitle.Name = name;
 
-            if ( ! ((IDBHandler)ApiHandler).AddAETitle(newtitle)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.InternalServerError);
+            if ( ! ApiHandler.AddAETitle(newtitle)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.InternalServerError);
 
-            return ((IDBHandler)ApiHandler).FindAETitle(title);
+            return ApiHandler.FindAETitle(title);
         });
 
 
@@ -66,13 +66,13 @@ namespace CALVATIA.DSP.Web
 
             if (string.IsNullOrEmpty(title)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
 
-            var aetitle = ((IDBHandler)ApiHandler).FindAETitle(title);
+            var aetitle = ApiHandler.FindAETitle(title);
 
             if (aetitle == null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
 
             if (name != null) aetitle.Name = name;
             
-            if (!((IDBHandler)ApiHandler).UpdateAETitle(aetitle)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
+            if (!ApiHandler.UpdateAETitle(aetitle)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
         });
 
 
@@ -83,9 +83,9 @@ namespace CALVATIA.DSP.Web
 
             if (string.IsNullOrEmpty(title)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
 
-            if (((IDBHandler)ApiHandler).FindAETitle(title) == null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
+            if (ApiHandler.FindAETitle(title) == null) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.NotFound);
 
-            if (!((IDBHandler)ApiHandler).DeleteAETitle(title)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
+            if (!ApiHandler.DeleteAETitle(title)) throw new ReturnStatusCodeException(System.Net.HttpStatusCode.BadRequest);
         });
     }
 }

@@ -128,7 +128,7 @@ namespace CALVATIA.DSP.Web
 					Environment.Add("Status", 200);
 					sw.Stop();
 					Stop(false, sw.Elapsed.TotalMilliseconds, memberName);
-					return ((IImporter)ApiHandler).GetLastUpdate(page);
+					return ApiHandler.GetLastUpdate(page);
 				}
 				catch (ReturnStatusCodeException ex)
 				{
@@ -233,7 +233,7 @@ namespace CALVATIA.DSP.Web
 						throw new ReturnStatusCodeException(429);
 					}
 					if (!noneAceept)
-						((IDBHandler)ApiHandler).WebHandler = this;
+						ApiHandler.WebHandler = this;
 					action();
 					Environment.Add("Status", 200);
 					sw.Stop();
@@ -287,7 +287,7 @@ namespace CALVATIA.DSP.Web
 						throw new ReturnStatusCodeException(429);
 					}
 					if (!noneAceept)
-						((IDBHandler)ApiHandler).WebHandler = this;
+						ApiHandler.WebHandler = this;
 					await action().ConfigureAwait(false);
 					Environment.Add("Status", 200);
 					sw.Stop();
@@ -327,7 +327,7 @@ namespace CALVATIA.DSP.Web
 						throw new ReturnStatusCodeException(429);
 					}
 					if (!noneAceept)
-						((IDBHandler)ApiHandler).WebHandler = this;
+						ApiHandler.WebHandler = this;
 					// The Run<T> overloads do not add "Status" on success, unlike the void ones.
 					var ret = func();
 					sw.Stop();
@@ -368,7 +368,7 @@ namespace CALVATIA.DSP.Web
 						throw new ReturnStatusCodeException(429);
 					}
 					if (!noneAceept)
-						((IDBHandler)ApiHandler).WebHandler = this;
+						ApiHandler.WebHandler = this;
 					var ret= await func().ConfigureAwait(false);
 					sw.Stop();
 					Stop(false, sw.Elapsed.TotalMilliseconds, memberName);

@@ -158,7 +158,7 @@ namespace CALVATIA.DSP.Web
 
                 foreach (var t in studies)
                 {
-                    var temp = ((IDBHandler)ApiHandler).FindInstancesFromStudy(t);
+                    var temp = ApiHandler.FindInstancesFromStudy(t);
                     // A single unknown study, series or instance fails the whole request with
                     // NotFound; there is no partial export.
                     if (temp.Length == 0)
@@ -170,7 +170,7 @@ namespace CALVATIA.DSP.Web
 
                 foreach (var t in series)
                 {
-                    var temp = ((IDBHandler)ApiHandler).FindInstancesFromSeries(t);
+                    var temp = ApiHandler.FindInstancesFromSeries(t);
                     if (temp.Length == 0)
                     {
                         throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
@@ -180,7 +180,7 @@ namespace CALVATIA.DSP.Web
 
                 foreach (var t in instances)
                 {
-                    var temp = ((IDBHandler)ApiHandler).FindInstance(t);
+                    var temp = ApiHandler.FindInstance(t);
                     if (temp == null)
                     {
                         throw new ReturnStatusCodeException(HttpStatusCode.NotFound);

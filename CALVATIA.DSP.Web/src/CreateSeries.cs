@@ -154,7 +154,7 @@ namespace CALVATIA.DSP.Web
 
 				var files = new List<CALVATIA.DSP.Entities.UploadedFile>();
 				str = "";
-				foreach (var fileData in (provider as MultipartFileStreamProvider).FileData)
+				foreach (var fileData in provider.FileData)
 				{
 					files.Add(new CALVATIA.DSP.Entities.UploadedFile(fileData.LocalFileName, fileData.Headers.ContentDisposition.FileName));
 					str += @"File:" + fileData.Headers.ContentDisposition.FileName + System.Environment.NewLine;

@@ -105,21 +105,21 @@ namespace CALVATIA.DSP.Web
                 // with NotFound, so nothing is sent for the other identifiers either.
                 foreach (var item in studies)
                 {
-                    var instls = ((IDBHandler)ApiHandler).FindInstancesFromStudy(item);
+                    var instls = ApiHandler.FindInstancesFromStudy(item);
                     if (instls.Length == 0)
                         throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                     instanceList.AddRange(instls);
                 }
                 foreach (var item in series)
                 {
-                    var instls = ((IDBHandler)ApiHandler).FindInstancesFromSeries(item);
+                    var instls = ApiHandler.FindInstancesFromSeries(item);
                     if (instls.Length == 0)
                         throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                     instanceList.AddRange(instls);
                 }
                 foreach (var item in instances)
                 {
-                    var ins = ((IDBHandler)ApiHandler).FindInstance(item);
+                    var ins = ApiHandler.FindInstance(item);
                     if (ins == null)
                         throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                     instanceList.Add(ins);

@@ -71,7 +71,7 @@ namespace CALVATIA.DSP.Web
 
                 if (uid.StartsWith("m.."))
                 {
-                    var instance = ((IDBHandler)ApiHandler).FindInstance(uid.Substring(3));
+                    var instance = ApiHandler.FindInstance(uid.Substring(3));
 
                     if (instance == null)
                         throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
@@ -82,7 +82,7 @@ namespace CALVATIA.DSP.Web
 				}
 				else if (uid.StartsWith("c."))
 				{
-					series = ((IDBHandler)ApiHandler).FindSeries(uid.Substring(2));
+					series = ApiHandler.FindSeries(uid.Substring(2));
 
 					if (series == null)
 						throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
@@ -92,7 +92,7 @@ namespace CALVATIA.DSP.Web
                 }
 				else if (uid.StartsWith("s."))
 				{
-					series = ((IDBHandler)ApiHandler).FindSeries(uid.Substring(2));
+					series = ApiHandler.FindSeries(uid.Substring(2));
 
 					if (series == null)
 						throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
@@ -101,7 +101,7 @@ namespace CALVATIA.DSP.Web
 					series.UpdatedAt = System.DateTime.UtcNow;
 				}
 				else
-                    series = ((IDBHandler)ApiHandler).FindSeries(uid);
+                    series = ApiHandler.FindSeries(uid);
 
 				if (series == null)
 					throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
@@ -523,7 +523,7 @@ namespace CALVATIA.DSP.Web
 					if (startX == endX)
 					{
 						for (int y1 = Math.Min(startY, endY), y2 = Math.Max(startY, endY); y1 <= y2; y1++)
-							check[height - y1 - 1][startX - (int)bitmap.OffsetX] = true;
+							check[height - y1 - 1][startX - bitmap.OffsetX] = true;
 						continue;
 					}
 
@@ -534,7 +534,7 @@ namespace CALVATIA.DSP.Web
 
 					for (int start = left; start <= right; start++)
 					{
-						check[height - (int)(endY + (deltaY * ((start - endX) / (float)deltaX))) - 1][start - (int)bitmap.OffsetX] = true;
+						check[height - (int)(endY + (deltaY * ((start - endX) / (float)deltaX))) - 1][start - bitmap.OffsetX] = true;
 					}
 				}
 

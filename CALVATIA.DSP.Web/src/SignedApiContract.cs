@@ -24,7 +24,7 @@ namespace CALVATIA.DSP.Web
 
     protected Account GetSignedAccount()
     {
-      return ((IDBHandler)ApiHandler).FindAccount(SignedId);
+      return ApiHandler.FindAccount(SignedId);
     }
     protected bool IsGuest
     {
@@ -57,7 +57,7 @@ namespace CALVATIA.DSP.Web
 
         // Institution 0 means none; the lookup is skipped and EmptyInstitution is cached instead.
         if (SignedRole.Institution != 0)
-          _institution = ((IDBHandler)ApiHandler).FindInstitution(SignedRole.Institution);
+          _institution = ApiHandler.FindInstitution(SignedRole.Institution);
 
         if (this._institution == null)
           this._institution = EmptyInstitution;
@@ -122,7 +122,7 @@ namespace CALVATIA.DSP.Web
         {
           // The authority value doubles as the role id. If FindRole returns null, EmptyRole is
           // cached and returned.
-          _role = ((IDBHandler)ApiHandler).FindRole(a.Authority) ?? EmptyRole;
+          _role = ApiHandler.FindRole(a.Authority) ?? EmptyRole;
         }
         return _role;
       }
@@ -133,21 +133,21 @@ namespace CALVATIA.DSP.Web
 			get {
 				// Only reports true when the server runs in teleradiology mode. The role's
 				// Teleradiology text is compared case-insensitively, with null read as no match.
-				var res = ((IDBHandler)ApiHandler).IsTeleradiology && SignedRole != null;
+				var res = ApiHandler.IsTeleradiology && SignedRole != null;
 				return res ? (SignedRole.Teleradiology ?? "").ToLower () == "institution" : false;
 			}
 		}
 		public override bool IsTeleradiologyCompany
 		{
 			get {
-				var res = ((IDBHandler)ApiHandler).IsTeleradiology && SignedRole != null;
+				var res = ApiHandler.IsTeleradiology && SignedRole != null;
 				return res ? (SignedRole.Teleradiology ?? "").ToLower () == "company" : false;
 			}
 		}
 		public override bool IsTeleradiologyRadiologist
 		{
 			get {
-				var res = ((IDBHandler)ApiHandler).IsTeleradiology && SignedRole != null;
+				var res = ApiHandler.IsTeleradiology && SignedRole != null;
 				return res ? (SignedRole.Teleradiology ?? "").ToLower () == "radiologist" : false;
 			}
 		}

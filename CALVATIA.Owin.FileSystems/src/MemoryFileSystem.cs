@@ -35,7 +35,7 @@ namespace CALVATIA.Owin.FileSystems
     {
       // Add Directory
       if (!Directories.ContainsKey(info.SubPath))
-        Directories.Add(info.SubPath, new List<IFileInfo>() as ICollection<IFileInfo>);
+        Directories.Add(info.SubPath, new List<IFileInfo>());
       // Each entry, folder or file, is listed under its parent subpath.
       Directories[info.SubPath].Add(info);
 

@@ -399,8 +399,8 @@ namespace DICOMHost
                                 // The fallback window spans the full rescaled range and is centred
                                 // on its midpoint. For example, max 1000, min 0, slope 2 and
                                 // intercept -100 give width 2000 and center 900.
-                                var max = maxValue * (double)dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
-                                var min = minValue * (double)dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
+                                var max = maxValue * dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
+                                var min = minValue * dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
                                 wl = new WindowLevel((int)(max - min), (int)(max - ((max - min) / 2)));
                             }
 
@@ -408,8 +408,8 @@ namespace DICOMHost
                             // is replaced by the range-derived window.
                             if (wl.Width < 1)
                             {
-                                var max = maxValue * (double)dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
-                                var min = minValue * (double)dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
+                                var max = maxValue * dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
+                                var min = minValue * dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
                                 wl = new WindowLevel((int)(max - min), (int)(max - ((max - min) / 2)));
                             }
                         }
@@ -539,15 +539,15 @@ namespace DICOMHost
                             }
                             else
                             {
-                                var max = maxValue * (double)dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
-                                var min = minValue * (double)dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
+                                var max = maxValue * dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
+                                var min = minValue * dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
                                 wl = new WindowLevel((int)(max - min), (int)(max - ((max - min) / 2)));
                             }
 
                             if (wl.Width < 1)
                             {
-                                var max = maxValue * (double)dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
-                                var min = minValue * (double)dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
+                                var max = maxValue * dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
+                                var min = minValue * dstImage.RescaleSlope + (double)dstImage.RescaleIntercept;
                                 wl = new WindowLevel((int)(max - min), (int)(max - ((max - min) / 2)));
                             }
                         }
@@ -940,8 +940,8 @@ namespace DICOMHost
                 // 3071, so width 4095 and center 1024.
                 if (image.WindowLevels == null || image.WindowLevels.Length == 0)
                 {
-                    var rescaleMax = max * (double)image.RescaleSlope + (double)image.RescaleIntercept;
-                    var rescaleMin = min * (double)image.RescaleSlope + (double)image.RescaleIntercept;
+                    var rescaleMax = max * image.RescaleSlope + (double)image.RescaleIntercept;
+                    var rescaleMin = min * image.RescaleSlope + (double)image.RescaleIntercept;
                     image.WindowLevels = new[] { new WindowLevel((int)(rescaleMax - rescaleMin), (int)(rescaleMax - ((rescaleMax - rescaleMin) / 2))) };
                 }
 
@@ -951,8 +951,8 @@ namespace DICOMHost
                 {
                     if (image.WindowLevels[i].Width < 1)
                     {
-                        var rescaleMax = max * (double)image.RescaleSlope + (double)image.RescaleIntercept;
-                        var rescaleMin = min * (double)image.RescaleSlope + (double)image.RescaleIntercept;
+                        var rescaleMax = max * image.RescaleSlope + (double)image.RescaleIntercept;
+                        var rescaleMin = min * image.RescaleSlope + (double)image.RescaleIntercept;
                         image.WindowLevels[i] = new WindowLevel((int)(rescaleMax - rescaleMin), (int)(rescaleMax - ((rescaleMax - rescaleMin) / 2)));
                     }
                 }
@@ -1157,15 +1157,15 @@ namespace DICOMHost
                     }
                     else
                     {
-                        var max = maxValue * (double)dicom.RescaleSlope + (double)dicom.RescaleIntercept;
-                        var min = minValue * (double)dicom.RescaleSlope + (double)dicom.RescaleIntercept;
+                        var max = maxValue * dicom.RescaleSlope + (double)dicom.RescaleIntercept;
+                        var min = minValue * dicom.RescaleSlope + (double)dicom.RescaleIntercept;
                         wl = new WindowLevel((int)(max - min), (int)(max - ((max - min) / 2)));
                     }
 
                     if (wl.Width < 1)
                     {
-                        var max = maxValue * (double)dicom.RescaleSlope + (double)dicom.RescaleIntercept;
-                        var min = minValue * (double)dicom.RescaleSlope + (double)dicom.RescaleIntercept;
+                        var max = maxValue * dicom.RescaleSlope + (double)dicom.RescaleIntercept;
+                        var min = minValue * dicom.RescaleSlope + (double)dicom.RescaleIntercept;
                         wl = new WindowLevel((int)(max - min), (int)(max - ((max - min) / 2)));
                     }
                 }
@@ -1278,15 +1278,15 @@ namespace DICOMHost
                     }
                     else
                     {
-                        var max = maxValue * (double)dicom.RescaleSlope + (double)dicom.RescaleIntercept;
-                        var min = minValue * (double)dicom.RescaleSlope + (double)dicom.RescaleIntercept;
+                        var max = maxValue * dicom.RescaleSlope + (double)dicom.RescaleIntercept;
+                        var min = minValue * dicom.RescaleSlope + (double)dicom.RescaleIntercept;
                         wl = new WindowLevel((int)(max - min), (int)(max - ((max - min) / 2)));
                     }
 
                     if (wl.Width < 1)
                     {
-                        var max = maxValue * (double)dicom.RescaleSlope + (double)dicom.RescaleIntercept;
-                        var min = minValue * (double)dicom.RescaleSlope + (double)dicom.RescaleIntercept;
+                        var max = maxValue * dicom.RescaleSlope + (double)dicom.RescaleIntercept;
+                        var min = minValue * dicom.RescaleSlope + (double)dicom.RescaleIntercept;
                         wl = new WindowLevel((int)(max - min), (int)(max - ((max - min) / 2)));
                     }
                 }
