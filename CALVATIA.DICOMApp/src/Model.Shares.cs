@@ -612,8 +612,7 @@ namespace CALVATIA.DICOMApp
                     }
                     orderModel.DbCommand = model.DbCommand;
                     order.Status = TeleradiologyStatus.Reading;
-                    bool result = orderModel.Update(order);
-                    return result;
+                    return orderModel.Update(order);
                 }, memberName: "AddAssignment");
                 return no;
             }
@@ -651,8 +650,7 @@ namespace CALVATIA.DICOMApp
                     }
                     orderModel.DbCommand = model.DbCommand;
                     order.Status = TeleradiologyStatus.Ordered;
-                    bool result = orderModel.Update(order);
-                    return result;
+                    return orderModel.Update(order);
                 }, memberName: "DeleteAssignment");
             }
         }
@@ -675,8 +673,7 @@ namespace CALVATIA.DICOMApp
                         return false;
                     }
                     assignmentModel.DbCommand = model.DbCommand;
-                    bool result = assignmentModel.Update(assignment);
-                    return result;
+                    return assignmentModel.Update(assignment);
                 }, memberName: "UpdateFinalTeleradiology");
             }
         }

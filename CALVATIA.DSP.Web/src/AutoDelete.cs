@@ -29,9 +29,7 @@ namespace CALVATIA.DSP.Web
 
                     // Unlike the range branches, a null result is returned as is instead of giving
                     // 400.
-                    var r = ApiHandler.FindAutoDeleteResults(date);
-                    
-                    return r;
+                    return ApiHandler.FindAutoDeleteResults(date);
                 }
                 else if (!string.IsNullOrEmpty(startDate) && string.IsNullOrEmpty(endDate))
                 {

@@ -81,9 +81,7 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.PaymentRequired); // 실행 횟수 오버
                 }
 
-                var cxraires = await this.ApiHandler.CXRAI(path, SignedInstitution.No, f, SignedId);
-                
-                return cxraires;
+                return await this.ApiHandler.CXRAI(path, SignedInstitution.No, f, SignedId);
             });
         }
 

@@ -143,8 +143,7 @@ namespace ConnectorNetwork
             try
             {
                 var task = GetRequest(url + "api/uploader/allproviders?id=" + id + "&uploaderkey=" + key, cert);
-                var jsonStr = task.Result;
-                return jsonStr;
+                return task.Result;
             }
             catch {
                 return null;
