@@ -257,7 +257,7 @@ namespace CALVATIA.DICOM3.Net
                     LastCommandReceived = item.IsLast;
                     if (LastCommandReceived)
                     {
-                        CommandSet = ReadElementSet(CommandStream, "1.2.840.10008.1.2");
+                        CommandSet = ReadElementSet(CommandStream, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         Service.NextRead = 0x0101 != (ushort)DataReader.Read(CommandSet[Tag.DATA_SET_TYPE]).ToDoubleArray().First();
                         if (Service.NextRead)
                         {

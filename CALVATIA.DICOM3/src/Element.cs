@@ -71,17 +71,17 @@ namespace CALVATIA.DICOM3
             if (VREncoding == VREncoding.Implicit)
             {
                 // Implicit VR is reported as little endian regardless of the Endian property.
-                return "1.2.840.10008.1.2";
+                return TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN;
             }
             else
             {
                 if (Endian == Endian.Little)
                 {
-                    return "1.2.840.10008.1.2.1";
+                    return TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN;
                 }
                 else
                 {
-                    return "1.2.840.10008.1.2.2";
+                    return TransferSyntaxUID.EXPLICIT_VR_BIG_ENDIAN;
                 }
             }
         }

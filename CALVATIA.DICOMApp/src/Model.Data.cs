@@ -1318,8 +1318,8 @@ namespace CALVATIA.DICOMApp
                 {
                     AssociateRQPresentationContext presentationContext = new AssociateRQPresentationContext();
                     presentationContext.PresentationContextID = 1;
-                    presentationContext.AbstractSyntaxUID = new UID("1.2.840.10008.1.1");
-                    presentationContext.TransferSyntaxUIDs.Add(new UID("1.2.840.10008.1.2"));
+                    presentationContext.AbstractSyntaxUID = new UID(SOPClassUID.VERIFICATION_CLASS);
+                    presentationContext.TransferSyntaxUIDs.Add(new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN));
                     AssociateRequest request = new AssociateRequest();
                     request.AssociateRQPresentationContexts.Add(presentationContext);
                     request.CalledAETitle = new ApplicationEntity(user.AETitle);

@@ -1721,13 +1721,13 @@ namespace CALVATIA.DICOMApp
                 string transferSyntaxUID = reader.TransferSyntaxUID;
                 ElementCreator creator;
                 dataSet.Remove(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID);
-                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 UID newSOPInstanceUID = this.CreateNewUID(UIDName.Instance);
                 var e1 = creator.Create(newSOPInstanceUID);
                 dataSet.Add(e1);
                 if (dataSet.Remove(0x0002, 0))
                 {
-                    dataSet.Add(new ElementCreator(0x0002, 0, "1.2.840.10008.1.2.1").Create(dataSet.GetGroupLength(0x0002)));
+                    dataSet.Add(new ElementCreator(0x0002, 0, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN).Create(dataSet.GetGroupLength(0x0002)));
                 }
                 dataSet.Remove(Tag.SOP_INSTANCE_UID);
                 dataSet.Add(new ElementCreator(Tag.SOP_INSTANCE_UID, transferSyntaxUID).Create(newSOPInstanceUID));

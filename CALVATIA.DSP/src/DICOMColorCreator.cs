@@ -48,7 +48,7 @@ namespace CALVATIA.DSP
             var vrEncoding = VREncoding.Explicit;
             // Explicit VR Little Endian; the same UID is written as the Transfer Syntax in group
             // 0002, so the two must stay equal.
-            var tsuid = "1.2.840.10008.1.2.1";
+            var tsuid = TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN;
 
             // 이미지, 시리즈 전송법
             // 무조건 Little Endian으로

@@ -156,59 +156,59 @@ namespace CALVATIA.DSP
         {
             switch(transferSyntaxUID)
             {
-                case "1.2.840.10008.1.2.1.99":
+                case CALVATIA.DICOM3.TransferSyntaxUID.DEFLATED_EXPLICIT_VR_LITTLE_ENDIAN:
                     return DicomTransferSyntax.DeflatedExplicitVRLittleEndian;
-                case "1.2.840.10008.1.2.2":
+                case CALVATIA.DICOM3.TransferSyntaxUID.EXPLICIT_VR_BIG_ENDIAN:
                     return DicomTransferSyntax.ExplicitVRBigEndian;
-                case "1.2.840.10008.1.2.1":
+                case CALVATIA.DICOM3.TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN:
                     return DicomTransferSyntax.ExplicitVRLittleEndian;
-                case "1.2.840.10008.1.2":
+                case CALVATIA.DICOM3.TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN:
                     return DicomTransferSyntax.ImplicitVRLittleEndian;
-                case "1.2.840.10008.1.2.4.91":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG2000:
                     return DicomTransferSyntax.JPEG2000Lossy;
-                case "1.2.840.10008.1.2.4.90":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG2000_LOSSLESS_ONLY:
                     return DicomTransferSyntax.JPEG2000Lossless;
-                case "1.2.840.10008.1.2.4.50":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_BASELINE_1:
                     return DicomTransferSyntax.JPEGProcess1;
-                case "1.2.840.10008.1.2.4.51":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_EXTENDED_2_4:
                     return DicomTransferSyntax.JPEGProcess2_4;
-                case "1.2.840.10008.1.2.4.52":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_EXTENDED_3_5:
                     return DicomTransferSyntax.JPEGProcess3_5Retired;
-                case "1.2.840.10008.1.2.4.59":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_EXTENDED_HIER_16_18:
                     return DicomTransferSyntax.JPEGProcess16_18Retired;
-                case "1.2.840.10008.1.2.4.60":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_EXTENDED_HIER_17_19:
                     return DicomTransferSyntax.JPEGProcess17_19Retired;
-                case "1.2.840.10008.1.2.4.63":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_FULL_HIER_24_26:
                     return DicomTransferSyntax.JPEGProcess24_26Retired;
-                case "1.2.840.10008.1.2.4.64":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_FULL_HIER_25_27:
                     return DicomTransferSyntax.JPEGProcess25_27Retired;
-                case "1.2.840.10008.1.2.4.55":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_FULL_NONHIER_10_12:
                     return DicomTransferSyntax.JPEGProcess10_12Retired;
-                case "1.2.840.10008.1.2.4.56":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_FULL_NONHIER_11_13:
                     return DicomTransferSyntax.JPEGProcess11_13Retired;
-                case "1.2.840.10008.1.2.4.65":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_LOSSLESS_HIER_PROCESS_28:
                     return DicomTransferSyntax.JPEGProcess28Retired;
-                case "1.2.840.10008.1.2.4.66":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_LOSSLESS_HIER_PROCESS_29:
                     return DicomTransferSyntax.JPEGProcess29Retired;
-                case "1.2.840.10008.1.2.4.57":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_LOSSLESS_NONHIER_14:
                     return DicomTransferSyntax.JPEGProcess14;
-                case "1.2.840.10008.1.2.4.70":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_LOSSLESS_NONHIER_14B:
                     return DicomTransferSyntax.JPEGProcess14SV1;
-                case "1.2.840.10008.1.2.4.58":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_LOSSLESS_NONHIER_15:
                     return DicomTransferSyntax.JPEGProcess15Retired;
-                case "1.2.840.10008.1.2.4.80":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_LS_LOSSLESS:
                     return DicomTransferSyntax.JPEGLSLossless;
-                case "1.2.840.10008.1.2.4.81":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_LS_LOSSY:
                     return DicomTransferSyntax.JPEGLSNearLossless;
-                case "1.2.840.10008.1.2.4.61":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_SPECTRAL_HIER_20_22:
                     return DicomTransferSyntax.JPEGProcess20_22Retired;
-                case "1.2.840.10008.1.2.4.62":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_SPECTRAL_HIER_21_23:
                     return DicomTransferSyntax.JPEGProcess21_23Retired;
-                case "1.2.840.10008.1.2.4.53":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_SPECTRAL_NONHIER_6_8:
                     return DicomTransferSyntax.JPEGProcess6_8Retired;
-                case "1.2.840.10008.1.2.4.54":
+                case CALVATIA.DICOM3.TransferSyntaxUID.JPEG_SPECTRAL_NONHIER_7_9:
                     return DicomTransferSyntax.JPEGProcess7_9Retired;
-                case "1.2.840.10008.1.2.5":
+                case CALVATIA.DICOM3.TransferSyntaxUID.RLE_LOSSLESS:
                     return DicomTransferSyntax.RLELossless;
             }
             return null;

@@ -109,13 +109,13 @@ namespace CALVATIA.DSP
                     var prc = new AssociateRQPresentationContext();
                     prc.PresentationContextID = 0x01;
                     prc.AbstractSyntaxUID = new UID("1.2.840.10008.5.1.1.9");
-                    prc.TransferSyntaxUIDs.Add(new UID("1.2.840.10008.1.2"));
+                    prc.TransferSyntaxUIDs.Add(new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN));
                     association.AssociateRQPresentationContexts.Add(prc);
 
                     prc = new AssociateRQPresentationContext();
                     prc.PresentationContextID = 0x03;
                     prc.AbstractSyntaxUID = new UID("1.2.840.10008.5.1.1.15");
-                    prc.TransferSyntaxUIDs.Add(new UID("1.2.840.10008.1.2"));
+                    prc.TransferSyntaxUIDs.Add(new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN));
                     association.AssociateRQPresentationContexts.Add(prc);
 
                     association.CalledAETitle = new ApplicationEntity(PrintSetting.CalledAETitle);
@@ -149,7 +149,7 @@ namespace CALVATIA.DSP
 
                         ElementSet es = new ElementSet();
                         // (2000,0010) Number of Copies is fixed at 1.
-                        ElementCreator ec = new ElementCreator(0x20000010, "1.2.840.10008.1.2");
+                        ElementCreator ec = new ElementCreator(0x20000010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(new IntegerString(1)));
 
                         result = scu.SendNCreateRequest(new UID("1.2.840.10008.5.1.1.1"), 1, new UID(), es);
@@ -193,9 +193,9 @@ namespace CALVATIA.DSP
                         }
 
                         es = new ElementSet();
-                        ec = new ElementCreator(0x20100010, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x20100010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(new CodeString(config.PrintFormat, true)));
-                        ec = new ElementCreator(0x20100030, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x20100030, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 
                         // The annotation format is sent only with annotation text, as a printer
                         // without annotation boxes refuses the attribute.
@@ -204,22 +204,22 @@ namespace CALVATIA.DSP
                             es.Add(ec.Create(new CodeString(config.AnnotationFormat)));
                         }
 
-                        ec = new ElementCreator(0x20100040, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x20100040, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(new CodeString(config.Orientation)));
-                        ec = new ElementCreator(0x20100050, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x20100050, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(new CodeString(config.FilmSize)));
-                        ec = new ElementCreator(0x20100060, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x20100060, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         // (2010,0060) Magnification Type is fixed to CUBIC interpolation.
                         es.Add(ec.Create(new CodeString("CUBIC")));
 
-                        ec = new ElementCreator(0x00081150, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x00081150, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         Element Value1 = ec.Create(new UID("1.2.840.10008.5.1.1.1"));
-                        ec = new ElementCreator(0x00081155, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x00081155, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         Element Value2 = ec.Create(new UID(filmSessionInstanceUID));
 
                         // The film box must reference its film session through a one-item sequence
                         // that holds the class UID and the instance UID.
-                        ec = new ElementCreator(0x20100500, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x20100500, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(true, ec.Create(true, Value1, Value2)));
 
                         result = scu.SendNCreateRequest(new UID("1.2.840.10008.5.1.1.2"), 1, new UID(), es);
@@ -299,7 +299,7 @@ namespace CALVATIA.DSP
                             Image image = printImage.Image;
 
                             ElementSet boxSet = new ElementSet();
-                            ec = new ElementCreator(0x20200010, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x20200010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             // (2020,0010) Image Box Position is 1-based, so image index 0 goes to
                             // position 1.
                             boxSet.Add(ec.Create(false, (ushort)(index + 1)));
@@ -315,7 +315,7 @@ namespace CALVATIA.DSP
                                     if (image.PixelSpacing.X != 1)
                                     {
                                         double sizeX = image.Width * image.PixelSpacing.X;
-                                        ec = new ElementCreator(0x20200030, "1.2.840.10008.1.2");
+                                        ec = new ElementCreator(0x20200030, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                                         boxSet.Add(ec.Create(new DecimalString(sizeX.ToString("F"))));
                                     }
                                 }
@@ -379,37 +379,37 @@ namespace CALVATIA.DSP
                             // 12 bits used and high bit 11, so the values run from 0 to 4095.
                             List<Element> imSaq = new List<Element>();
 
-                            ec = new ElementCreator(0x00280002, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x00280002, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)1));
 
-                            ec = new ElementCreator(0x00280004, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x00280004, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(new CodeString("MONOCHROME2")));
 
-                            ec = new ElementCreator(0x00280010, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x00280010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             // Rows and Columns come from the source image, not from the filter
                             // output. The filter must therefore keep the pixel dimensions.
                             imSaq.Add(ec.Create(false, (ushort)image.Height));
 
-                            ec = new ElementCreator(0x00280011, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x00280011, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)image.Width));
 
-                            ec = new ElementCreator(0x00280100, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x00280100, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)16));
-                            ec = new ElementCreator(0x00280101, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x00280101, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)12));
-                            ec = new ElementCreator(0x00280102, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x00280102, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)11));
-                            ec = new ElementCreator(0x00280103, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x00280103, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)0));
 
-                            ec = new ElementCreator(0x7FE00010, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x7FE00010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(true, bm12));
 
                             // The pixel module is wrapped as one item of the Basic Grayscale Image
                             // Sequence, as the image box N-SET expects.
-                            ec = new ElementCreator(unchecked((int)0xFFFEE000), "1.2.840.10008.1.2");
+                            ec = new ElementCreator(unchecked((int)0xFFFEE000), TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             Item imageSequence = ec.Create(false, imSaq.ToArray());
-                            ec = new ElementCreator(0x20200110, "1.2.840.10008.1.2");
+                            ec = new ElementCreator(0x20200110, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             boxSet.Add(ec.Create(false, imageSequence));
 
                             result = scu.SendNSetRequest(new UID("1.2.840.10008.5.1.1.4"), 1, new UID(imageBoxUIDs[index]), boxSet);
@@ -427,11 +427,11 @@ namespace CALVATIA.DSP
                             for (int index = 0; index < annotationBoxUIDs.Count; index++)
                             {
                                 ElementSet boxSet = new ElementSet();
-                                ec = new ElementCreator(0x00080005, "1.2.840.10008.1.2");
+                                ec = new ElementCreator(0x00080005, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                                 boxSet.Add(ec.Create(specificCharacterSets.Select(s => new CodeString(s, true)).ToArray()));
-                                ec = new ElementCreator(0x20300010, "1.2.840.10008.1.2");
+                                ec = new ElementCreator(0x20300010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                                 boxSet.Add(ec.Create(false, (ushort)config.AnnotationPosition));
-                                ec = new ElementCreator(0x20300020, "1.2.840.10008.1.2");
+                                ec = new ElementCreator(0x20300020, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                                 // Falls back to the default repertoire when there is one empty
                                 // entry. Several entries are joined with a backslash, as a
                                 // multi-valued Specific Character Set is written. An empty array
@@ -461,19 +461,19 @@ namespace CALVATIA.DSP
                         // points at this film box.
                         List<Element> elementList = new List<Element>();
 
-                        ec = new ElementCreator(0x00081150, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x00081150, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         elementList.Add(ec.Create(new UID("1.2.840.10008.5.1.1.2")));
 
-                        ec = new ElementCreator(0x00081155, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x00081155, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         elementList.Add(ec.Create(new UID(filmBoxInstanceUID)));
-                        ec = new ElementCreator(0x21000010, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x21000010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         elementList.Add(ec.Create("ISO_IR 6", StringVR.SH, "1"));
 
-                        ec = new ElementCreator(unchecked((int)0xFFFEE000), "1.2.840.10008.1.2");
+                        ec = new ElementCreator(unchecked((int)0xFFFEE000), TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 
                         Item item = ec.Create(false, elementList.ToArray());
                         ElementSet printJob = new ElementSet();
-                        ec = new ElementCreator(0x21000500, "1.2.840.10008.1.2");
+                        ec = new ElementCreator(0x21000500, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         printJob.Add(ec.Create(false, item));
 
                         // Action type 1 on the film box is Print. Only this film box is printed,

@@ -111,7 +111,7 @@ namespace ConnectorNetwork
                     NotSupportedUids.Contains(request.AbstractSyntaxUID.ToString()))
                 {
                     acc.Result = PresentationContextResult.ProviderRejectionAbstractSyntaxNotSupported;
-                    acc.TransferSyntaxUID = new UID("1.2.840.10008.1.2");
+                    acc.TransferSyntaxUID = new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                     WriteLog("Presentation: Reject", true, this.write);
                 }
                 else
@@ -188,17 +188,17 @@ namespace ConnectorNetwork
             // echo 응답 생성
             ElementSet set = new ElementSet();
 
-            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
+            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(new UID[] { new UID(affectedClassUID) }));
-            creator = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(false, new ushort[] { 0x8030 }));
-            creator = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(false, new ushort[] { messageID }));
-            creator = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(false, new ushort[] { 0x0101 }));
-            creator = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.STATUS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(false, new ushort[] { 0 }));
-            creator = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
+            creator = new ElementCreator(0x0000, 0x0000, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(new uint[] { set.GetGroupLength(0x0000) }));
 
             WriteLog("Send echo response.", true, this.write);
@@ -285,28 +285,28 @@ namespace ConnectorNetwork
                 }
 
                 ElementSet metaInformation = e.MessageDataSet;
-                creator = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 metaInformation.Add(creator.Create(new UID[] { responseTransferSyntaxUID }));
 
-                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 metaInformation.Add(creator.Create(new UID[] { affectedClassUID }));
 
-                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 metaInformation.Add(creator.Create(new UID[] { requestInstanceUID }));
 
-                creator = new ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 metaInformation.Add(creator.Create(new UID[] { implementationClassUID }));
 
-                creator = new ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 metaInformation.Add(creator.Create("", StringVR.SH, new string[] { implementationVersionName }));
 
-                creator = new ElementCreator(Tag.FILE_META_INFORMATION_VERSION, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.FILE_META_INFORMATION_VERSION, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 metaInformation.Add(creator.Create(false, new FileMetaInformationVersion().ToBinary()));
 
-                creator = new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 metaInformation.Add(creator.Create(new ApplicationEntity[] { sourceAE }));
 
-                creator = new ElementCreator(0x0002, 0x0000, "1.2.840.10008.1.2.1");
+                creator = new ElementCreator(0x0002, 0x0000, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
                 metaInformation.Add(creator.Create(new uint[] { metaInformation.GetGroupLength(0x0002) }));
 
                 // 파일 저장 경로 설정
@@ -348,20 +348,20 @@ namespace ConnectorNetwork
             ElementSet set = new ElementSet();
             set.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_CLASS_UID));
 
-            creator = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(false, new ushort[] { 0x8001 }));
 
-            creator = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(false, new ushort[] { messageID }));
 
-            creator = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(false, new ushort[] { 0x0101 }));
 
-            creator = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
+            creator = new ElementCreator(Tag.STATUS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(false, new ushort[] { (ushort)status }));
 
             set.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_INSTANCE_UID));
-            creator = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
+            creator = new ElementCreator(0x0000, 0x0000, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             set.Add(creator.Create(new uint[] { set.GetGroupLength(0x0000) }));
 
             WriteLog("Send storage response. (Status : " + status.ToString() + " )", false, this.write);

@@ -1603,8 +1603,8 @@ namespace DICOMHost
                     // The abstract syntax 1.2.840.10008.1.1 is the Verification SOP Class and the
                     // transfer syntax 1.2.840.10008.1.2 is Implicit VR Little Endian, as C-ECHO
                     // needs.
-                    presentation.AbstractSyntaxUID = new UID("1.2.840.10008.1.1");
-                    presentation.TransferSyntaxUIDs.Add(new UID("1.2.840.10008.1.2"));
+                    presentation.AbstractSyntaxUID = new UID(SOPClassUID.VERIFICATION_CLASS);
+                    presentation.TransferSyntaxUIDs.Add(new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN));
 
                     var request = new AssociateRequest();
                     request.AssociateRQPresentationContexts.Add(presentation);

@@ -39,9 +39,9 @@ namespace CXRAI
 
                 string tsuid = DataReader.ReadString(set[Tag.TRANSFER_SYNTAX_UID]);
                 string sop = new UIDCreator().Create().ToString();
-                Replace(set, new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, "1.2.840.10008.1.2.1").Create(new UID(sop)));
+                Replace(set, new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN).Create(new UID(sop)));
                 set.Remove((UInt32)0x00020000);
-                set.Add(new ElementCreator(0x0002, 0x0000, "1.2.840.10008.1.2.1").Create(set.GetGroupLength(0x0002)));
+                set.Add(new ElementCreator(0x0002, 0x0000, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN).Create(set.GetGroupLength(0x0002)));
                 Replace(set, new ElementCreator(Tag.SOP_INSTANCE_UID, tsuid).Create(new UID(sop)));
                 Replace(set, new ElementCreator(Tag.SERIES_INSTANCE_UID, tsuid).Create(new UID(new UIDCreator().Create().ToString())));
                 Replace(set, new ElementCreator(Tag.SERIES_DESCRIPTION, tsuid).Create("ISO 2022 IR 6", StringVR.LO, "CXR AI"));

@@ -32,7 +32,7 @@ namespace CALVATIA.DICOM3.Net.Entities
 		/// <summary>
 		/// Application Context Item의 Application context name 필드
 		/// </summary>
-		public UID ApplicationContextName { get; set; } = new UID("1.2.840.10008.3.1.1.1");
+		public UID ApplicationContextName { get; set; } = new UID(ApplicationContext.APPLICATION_CONTEXT_NAME);
 		/// <summary>
 		/// DICOM UL의 Presentation Context ID와 Abstract syntax sub-item의 Abstract syntax name, 그리고 Transfer syntax sub-item의  Transfer syntax_name 필드 리스트
 		/// </summary>

@@ -103,7 +103,7 @@ namespace CALVATIA.DICOM3.IO
                 this.ReservedTransferSyntaxUID = null;
             }
 
-            var endian = this.TransferSyntaxUID == "1.2.840.10008.1.2.2" ? Endian.Big : Endian.Little;
+            var endian = this.TransferSyntaxUID == CALVATIA.DICOM3.TransferSyntaxUID.EXPLICIT_VR_BIG_ENDIAN ? Endian.Big : Endian.Little;
 
             if (this.EndianReader == null || this.EndianReader.Endian != endian)
             {
@@ -147,7 +147,7 @@ namespace CALVATIA.DICOM3.IO
             {
                 if (string.IsNullOrEmpty(this.TransferSyntaxUID))
                 {
-                    creator.TransferSyntaxUID = "1.2.840.10008.1.2.1";
+                    creator.TransferSyntaxUID = CALVATIA.DICOM3.TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN;
                 }
 
                 this.SetEndianReader();
@@ -195,7 +195,7 @@ namespace CALVATIA.DICOM3.IO
                 {
                     this.Stream.Position -= 2;
                     creator.Length = this.EndianReader.ReadUInt32();
-                    creator.TransferSyntaxUID = "1.2.840.10008.1.2";
+                    creator.TransferSyntaxUID = CALVATIA.DICOM3.TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN;
                 }
             }
 

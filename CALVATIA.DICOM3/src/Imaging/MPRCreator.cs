@@ -126,7 +126,7 @@ namespace CALVATIA.DICOM3.Imaging
             result.RescaleType = first.RescaleType;
             result.WindowLevels = first.WindowLevels;
             result.ImageType = first.ImageType;
-            result.TransferSyntaxUID = "1.2.840.10008.1.2.1";
+            result.TransferSyntaxUID = TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN;
 
             var between = SliceSpacing();
             if (spacing.HasValue && between > 0)

@@ -111,7 +111,7 @@ namespace CALVATIA.DICOM3.Imaging
             if (bytesPerSample != 1 && bytesPerSample != 2)
                 throw new NotSupportedException("Bits Allocated " + source.BitsAllocated);
 
-            var bigEndian = source.TransferSyntaxUID == "1.2.840.10008.1.2.2";
+            var bigEndian = source.TransferSyntaxUID == TransferSyntaxUID.EXPLICIT_VR_BIG_ENDIAN;
             var planar = samples > 1 && source.PlanarConfiguration == 1;
             var shift = Math.Max(0, source.HighBit + 1 - source.BitsStored);
             var bitsStored = Math.Min(source.BitsStored, source.BitsAllocated);
@@ -209,16 +209,16 @@ namespace CALVATIA.DICOM3.Imaging
             {
                 case null:
                 case "":
-                case "1.2.840.10008.1.2":
-                case "1.2.840.10008.1.2.1":
-                case "1.2.840.10008.1.2.2":
+                case TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN:
+                case TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN:
+                case TransferSyntaxUID.EXPLICIT_VR_BIG_ENDIAN:
                     return null;
-                case "1.2.840.10008.1.2.1.99":
+                case TransferSyntaxUID.DEFLATED_EXPLICIT_VR_LITTLE_ENDIAN:
                     return new[] { "dcmconv", "+te +g" };
-                case "1.2.840.10008.1.2.5":
+                case TransferSyntaxUID.RLE_LOSSLESS:
                     return new[] { "dcmdrle", "+te +g" };
-                case "1.2.840.10008.1.2.4.80":
-                case "1.2.840.10008.1.2.4.81":
+                case TransferSyntaxUID.JPEG_LS_LOSSLESS:
+                case TransferSyntaxUID.JPEG_LS_LOSSY:
                     return new[] { "dcmdjpls", "+te +g +px" };
             }
 

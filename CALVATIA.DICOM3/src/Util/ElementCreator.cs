@@ -98,7 +98,7 @@ namespace CALVATIA.DICOM3.Util
 			// is overwritten with it.
 			if (string.IsNullOrEmpty(TransferSyntaxUID))
 			{
-				TransferSyntaxUID = "1.2.840.10008.1.2";
+				TransferSyntaxUID = CALVATIA.DICOM3.TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN;
 			}
 
 			// Without a usable VR, the VR is looked up from the tag number.
@@ -141,7 +141,7 @@ namespace CALVATIA.DICOM3.Util
 		{
 			if (string.IsNullOrEmpty(TransferSyntaxUID))
 			{
-				TransferSyntaxUID = "1.2.840.10008.1.2";
+				TransferSyntaxUID = CALVATIA.DICOM3.TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN;
 			}
 
 			uint length = 0;

@@ -12,7 +12,7 @@ namespace CALVATIA.DICOM3.Util
 		{
 			switch (transferSyntaxUID)
 			{
-				case "1.2.840.10008.1.2.2":
+				case TransferSyntaxUID.EXPLICIT_VR_BIG_ENDIAN:
 					return Endian.Big;
 				default:
 					return Endian.Little;
@@ -27,7 +27,7 @@ namespace CALVATIA.DICOM3.Util
 		{
 			switch (transferSyntaxUID)
 			{
-				case "1.2.840.10008.1.2":
+				case TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN:
 					return VREncoding.Implicit;
 				default:
 					return VREncoding.Explicit;

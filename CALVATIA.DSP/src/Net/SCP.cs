@@ -105,7 +105,7 @@ namespace CALVATIA.DSP.Net
 				if (item.AbstractSyntaxUID.ToString().Length < 16 || item.AbstractSyntaxUID.ToString().Substring(0, 14) != "1.2.840.10008.")
 				{
 					res3.Result = PresentationContextResult.ProviderRejectionAbstractSyntaxNotSupported;
-					res3.TransferSyntaxUID = new UID("1.2.840.10008.1.2");
+					res3.TransferSyntaxUID = new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 					this.Info("Presentation: Reject");
 				}
 				else
@@ -114,7 +114,7 @@ namespace CALVATIA.DSP.Net
 					if (choice != null)
 						res3.TransferSyntaxUID = choice;
 					else
-						res3.TransferSyntaxUID = new UID("1.2.840.10008.1.2");
+						res3.TransferSyntaxUID = new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 					this.Info("Presentation: Acceptance");
 				}
 				res2.AssociateACPresentationContexts.Add(res3);
@@ -203,20 +203,20 @@ namespace CALVATIA.DSP.Net
 			ElementSet res = new ElementSet();
 			// Command sets are always encoded implicit VR little endian ("1.2.840.10008.1.2"),
 			// whatever the negotiated data syntax.
-			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
+			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(new UID(sopClassUID)));
-			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			// 0x0101 in CommandDataSetType means no dataset follows, and status 0 is success.
 			res.Add(ec.Create(false, new ushort[] { (ushort)CommandField.C_ECHO_RSP }));
-			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { messageID }));
-			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { 0x0101 }));
-			ec = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.STATUS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { 0 }));
 			// The group-length element (0000,0000) is added last so that GetGroupLength covers
 			// every other command element already in the set.
-			ec = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
+			ec = new ElementCreator(0x0000, 0x0000, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(new uint[] { res.GetGroupLength(0) }));
 
 			this.Info("Send echo response.");
@@ -309,23 +309,23 @@ namespace CALVATIA.DSP.Net
 				// negotiated transfer syntax is recorded so a reader knows how the body is
 				// encoded.
 				ElementSet ds2 = e.MessageDataSet;
-				ec = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 				ds2.Add(ec.Create(transferSyntaxUID));
-				ec = new ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 				ds2.Add(ec.Create(sopClassUID));
-				ec = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.MEDIA_STORAGE_SOP_INSTANCE_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 				ds2.Add(ec.Create(sopInstanceUID));
-				ec = new ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.IMPLEMENTATION_CLASS_UID, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 				ds2.Add(ec.Create(ciUid));
-				ec = new ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.IMPLEMENTATION_VERSION_NAME, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 				ds2.Add(ec.Create("", StringVR.SH, ciName));
-				ec = new ElementCreator(Tag.FILE_META_INFORMATION_VERSION, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.FILE_META_INFORMATION_VERSION, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 				ds2.Add(ec.Create(false, new FileMetaInformationVersion().ToBinary()));
-				ec = new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(Tag.SOURCE_APPLICATION_ENTITY_TITLE, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 				ds2.Add(ec.Create(aeTitle));
 				// The 0002 group length must be computed after all other meta elements are added,
 				// or it would undercount.
-				ec = new ElementCreator(0x0002, 0x0000, "1.2.840.10008.1.2.1");
+				ec = new ElementCreator(0x0002, 0x0000, TransferSyntaxUID.EXPLICIT_VR_LITTLE_ENDIAN);
 				ds2.Add(ec.Create(ds2.GetGroupLength(0x0002)));
 
 				string path = Path.Combine(this.Config.TempFolder, this.Config.Provider.Name, this.Id);
@@ -381,16 +381,16 @@ namespace CALVATIA.DSP.Net
 			// First throws if the request lacks either, even though the missing-UID case above was
 			// already mapped to a status.
 			res.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_CLASS_UID));
-			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { (ushort)CommandField.C_STORE_RSP }));
-			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { messageID }));
-			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { 0x0101 }));
-			ec = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.STATUS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { (ushort)result }));
 			res.Add(e.MessageCommandSet.First(el => el.Tag == Tag.AFFECTED_SOP_INSTANCE_UID));
-			ec = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
+			ec = new ElementCreator(0x0000, 0x0000, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(new uint[] { res.GetGroupLength(0) }));
 
 			this.Info("Send storage response.");
@@ -454,17 +454,17 @@ namespace CALVATIA.DSP.Net
 		private ElementSet CreateFindCommandSet(string sopClassUID, ushort messageID, CommandDataSetType commandDataSetType, ushort status)
 		{
 			ElementSet res = new ElementSet();
-			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
+			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(new UID(sopClassUID)));
-			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { (ushort)CommandField.C_FIND_RSP }));
-			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { messageID }));
-			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { (ushort)commandDataSetType }));
-			ec = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.STATUS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { status }));
-			ec = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
+			ec = new ElementCreator(0x0000, 0x0000, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(new uint[] { res.GetGroupLength(0) }));
 			return res;
 		}
@@ -571,7 +571,7 @@ namespace CALVATIA.DSP.Net
 					}
 					AssociateRequest ar = new AssociateRequest();
 					byte presentationContextID = 0x01;
-					UID implicitVr = new UID("1.2.840.10008.1.2");
+					UID implicitVr = new UID(TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 					foreach (KeyValuePair<UID, List<UID>> item in associateCases)
 					{
 						AssociateRQPresentationContext ctx = new AssociateRQPresentationContext();
@@ -695,26 +695,26 @@ namespace CALVATIA.DSP.Net
 		private ElementSet CreateMoveCommandSet(string sopClassUID, ushort messageID, CommandDataSetType commandDataSetType, ushort status, ushort remaining, ushort completed, ushort failed, ushort warning)
 		{
 			ElementSet res = new ElementSet();
-			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
+			ElementCreator ec = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(new UID(sopClassUID)));
-			ec = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			// The status argument carries either pending (0xFF00) or success (0x0000).
 			res.Add(ec.Create(false, new ushort[] { (ushort)CommandField.C_MOVE_RSP }));
-			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.MESSAGE_ID_BEING_RESPONDED_TO, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { messageID }));
-			ec = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.DATA_SET_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { (ushort)commandDataSetType }));
-			ec = new ElementCreator(Tag.STATUS, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.STATUS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { status }));
-			ec = new ElementCreator(Tag.NUMBER_OF_REMAINING_SUBOPERATIONS, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.NUMBER_OF_REMAINING_SUBOPERATIONS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { remaining }));
-			ec = new ElementCreator(Tag.NUMBER_OF_COMPLETED_SUBOPERATIONS, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.NUMBER_OF_COMPLETED_SUBOPERATIONS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { completed }));
-			ec = new ElementCreator(Tag.NUMBER_OF_FAILED_SUBOPERATIONS, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.NUMBER_OF_FAILED_SUBOPERATIONS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { failed }));
-			ec = new ElementCreator(Tag.NUMBER_OF_WARNING_SUBOPERATIONS, "1.2.840.10008.1.2");
+			ec = new ElementCreator(Tag.NUMBER_OF_WARNING_SUBOPERATIONS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(false, new ushort[] { warning }));
-			ec = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
+			ec = new ElementCreator(0x0000, 0x0000, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 			res.Add(ec.Create(new uint[] { res.GetGroupLength(0) }));
 			return res;
 		}

@@ -84,14 +84,14 @@ namespace CALVATIA.DSP.Net
 
             // The Verification SOP class must have been accepted at association time, or no C-ECHO
             // can be sent.
-            var pcID = GetPresentationContextID(new UID("1.2.840.10008.1.1"));
+            var pcID = GetPresentationContextID(new UID(SOPClassUID.VERIFICATION_CLASS));
             if (GetPresentationContextResult(pcID) != PresentationContextResult.Acceptance)
                 throw new Exception("PresentationContextResult");
 
             ElementSet eset = new ElementSet();
 
             ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
-            eset.Add(creator.Create(new UID("1.2.840.10008.1.1")));
+            eset.Add(creator.Create(new UID(SOPClassUID.VERIFICATION_CLASS)));
 
             creator = new ElementCreator(Tag.COMMAND_FIELD, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
             eset.Add(creator.Create(false, new ushort[] { (ushort)CommandField.C_ECHO_RQ }));
