@@ -322,7 +322,7 @@ namespace CALVATIA.DSP
             }
 
             // Pixel data is written as OB with an explicit length equal to the padded array size.
-            e2 = new Element(0x7FE00010, endian, vrEncoding, VR.OB, (uint)array.Length, new BinaryData(array));
+            e2 = new Element((uint)Tag.PIXEL_DATA, endian, vrEncoding, VR.OB, (uint)array.Length, new BinaryData(array));
             set.Add(e2);
 
             creator = new ElementCreator(0x7FE0, 0x0000, tsuid);

@@ -141,7 +141,7 @@ namespace CALVATIA.DSP
                         // usable before anything is created. The status is element (0000,0900) of
                         // the command set. It is read as a number and cast to int.
                         ElementSet result = scu.SendNGetRequest(new UID("1.2.840.10008.5.1.1.16"), 0x01, new UID("1.2.840.10008.5.1.1.17"));
-                        int status = (int)DataReader.Read(result[0x0900]).ToDoubleArray()[0];
+                        int status = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                         if (status != 0)
                         {
                             return PrintResult.FailedToNGet;
@@ -149,11 +149,11 @@ namespace CALVATIA.DSP
 
                         ElementSet es = new ElementSet();
                         // (2000,0010) Number of Copies is fixed at 1.
-                        ElementCreator ec = new ElementCreator(0x20000010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ElementCreator ec = new ElementCreator(Tag.NUMBER_OF_COPIES, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(new IntegerString(1)));
 
                         result = scu.SendNCreateRequest(new UID("1.2.840.10008.5.1.1.1"), 1, new UID(), es);
-                        status = (int)DataReader.Read(result[0x0900]).ToDoubleArray()[0];
+                        status = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                         if (status != 0)
                         {
                             return PrintResult.FailedToNCreate;
@@ -162,7 +162,7 @@ namespace CALVATIA.DSP
                         // Starts from Affected SOP Instance UID (0000,1000). If the data set
                         // carries a Referenced Film Session Sequence, the Referenced SOP Instance
                         // UID found in it takes priority, and the last one found wins.
-                        filmSessionInstanceUID = DataReader.Read(result[0x1000]).ToString();
+                        filmSessionInstanceUID = DataReader.Read(result[Tag.AFFECTED_SOP_INSTANCE_UID]).ToString();
                         if (scu.DataResponse != null && scu.DataResponse.Contains(0x20100500))
                         {
                             using (Stream ds = scu.DataResponse[0x20100500].Data.GetStream())
@@ -193,9 +193,9 @@ namespace CALVATIA.DSP
                         }
 
                         es = new ElementSet();
-                        ec = new ElementCreator(0x20100010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.IMAGE_DISPLAY_FORMAT, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(new CodeString(config.PrintFormat, true)));
-                        ec = new ElementCreator(0x20100030, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.ANNOTATION_DISPLAY_FORMAT_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 
                         // The annotation format is sent only with annotation text, as a printer
                         // without annotation boxes refuses the attribute.
@@ -204,33 +204,33 @@ namespace CALVATIA.DSP
                             es.Add(ec.Create(new CodeString(config.AnnotationFormat)));
                         }
 
-                        ec = new ElementCreator(0x20100040, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.FILM_ORIENTATION, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(new CodeString(config.Orientation)));
-                        ec = new ElementCreator(0x20100050, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.FILM_SIZE_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(new CodeString(config.FilmSize)));
-                        ec = new ElementCreator(0x20100060, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.MAGNIFICATION_TYPE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         // (2010,0060) Magnification Type is fixed to CUBIC interpolation.
                         es.Add(ec.Create(new CodeString("CUBIC")));
 
-                        ec = new ElementCreator(0x00081150, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.REFERENCED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         Element Value1 = ec.Create(new UID("1.2.840.10008.5.1.1.1"));
-                        ec = new ElementCreator(0x00081155, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.REFERENCED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         Element Value2 = ec.Create(new UID(filmSessionInstanceUID));
 
                         // The film box must reference its film session through a one-item sequence
                         // that holds the class UID and the instance UID.
-                        ec = new ElementCreator(0x20100500, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.REFERENCED_FILM_SESSION_SEQUENCE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         es.Add(ec.Create(true, ec.Create(true, Value1, Value2)));
 
                         result = scu.SendNCreateRequest(new UID("1.2.840.10008.5.1.1.2"), 1, new UID(), es);
-                        status = (int)DataReader.Read(result[0x0900]).ToDoubleArray()[0];
+                        status = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                         if (status != 0)
                         {
                             return PrintResult.FailedToNCreate;
                         }
 
                         // This UID is used for the print N-ACTION and for the N-DELETE at the end.
-                        filmBoxInstanceUID = DataReader.Read(result[0x1000]).ToString();
+                        filmBoxInstanceUID = DataReader.Read(result[Tag.AFFECTED_SOP_INSTANCE_UID]).ToString();
 
                         List<string> imageBoxUIDs = new List<string>();
                         List<string> annotationBoxUIDs = new List<string>();
@@ -299,7 +299,7 @@ namespace CALVATIA.DSP
                             Image image = printImage.Image;
 
                             ElementSet boxSet = new ElementSet();
-                            ec = new ElementCreator(0x20200010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.IMAGE_BOX_POSITION, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             // (2020,0010) Image Box Position is 1-based, so image index 0 goes to
                             // position 1.
                             boxSet.Add(ec.Create(false, (ushort)(index + 1)));
@@ -315,7 +315,7 @@ namespace CALVATIA.DSP
                                     if (image.PixelSpacing.X != 1)
                                     {
                                         double sizeX = image.Width * image.PixelSpacing.X;
-                                        ec = new ElementCreator(0x20200030, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                                        ec = new ElementCreator(Tag.REQUESTED_IMAGE_SIZE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                                         boxSet.Add(ec.Create(new DecimalString(sizeX.ToString("F"))));
                                     }
                                 }
@@ -379,41 +379,41 @@ namespace CALVATIA.DSP
                             // 12 bits used and high bit 11, so the values run from 0 to 4095.
                             List<Element> imSaq = new List<Element>();
 
-                            ec = new ElementCreator(0x00280002, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.SAMPLES_PER_PIXEL, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)1));
 
-                            ec = new ElementCreator(0x00280004, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.PHOTOMETRIC_INTERPRETATION, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(new CodeString("MONOCHROME2")));
 
-                            ec = new ElementCreator(0x00280010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.ROWS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             // Rows and Columns come from the source image, not from the filter
                             // output. The filter must therefore keep the pixel dimensions.
                             imSaq.Add(ec.Create(false, (ushort)image.Height));
 
-                            ec = new ElementCreator(0x00280011, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.COLUMNS, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)image.Width));
 
-                            ec = new ElementCreator(0x00280100, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.BITS_ALLOCATED, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)16));
-                            ec = new ElementCreator(0x00280101, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.BITS_STORED, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)12));
-                            ec = new ElementCreator(0x00280102, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.HIGH_BIT, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)11));
-                            ec = new ElementCreator(0x00280103, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.PIXEL_REPRESENTATION, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(false, (ushort)0));
 
-                            ec = new ElementCreator(0x7FE00010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.PIXEL_DATA, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             imSaq.Add(ec.Create(true, bm12));
 
                             // The pixel module is wrapped as one item of the Basic Grayscale Image
                             // Sequence, as the image box N-SET expects.
-                            ec = new ElementCreator(unchecked((int)0xFFFEE000), TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.ITEM, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             Item imageSequence = ec.Create(false, imSaq.ToArray());
-                            ec = new ElementCreator(0x20200110, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                            ec = new ElementCreator(Tag.BASIC_GRAYSCALE_IMAGE_SEQUENCE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                             boxSet.Add(ec.Create(false, imageSequence));
 
                             result = scu.SendNSetRequest(new UID("1.2.840.10008.5.1.1.4"), 1, new UID(imageBoxUIDs[index]), boxSet);
-                            status = (int)DataReader.Read(result[0x0900]).ToDoubleArray()[0];
+                            status = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                             if (status != 0)
                             {
                                 return PrintResult.FailedToNSet;
@@ -427,11 +427,11 @@ namespace CALVATIA.DSP
                             for (int index = 0; index < annotationBoxUIDs.Count; index++)
                             {
                                 ElementSet boxSet = new ElementSet();
-                                ec = new ElementCreator(0x00080005, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                                ec = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                                 boxSet.Add(ec.Create(specificCharacterSets.Select(s => new CodeString(s, true)).ToArray()));
-                                ec = new ElementCreator(0x20300010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                                ec = new ElementCreator(Tag.ANNOTATION_POSITION, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                                 boxSet.Add(ec.Create(false, (ushort)config.AnnotationPosition));
-                                ec = new ElementCreator(0x20300020, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                                ec = new ElementCreator(Tag.TEXT_STRING, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                                 // Falls back to the default repertoire when there is one empty
                                 // entry. Several entries are joined with a backslash, as a
                                 // multi-valued Specific Character Set is written. An empty array
@@ -449,7 +449,7 @@ namespace CALVATIA.DSP
                                 boxSet.Add(ec.Create(charSet, StringVR.LO, config.AnnotationText));
 
                                 result = scu.SendNSetRequest(new UID("1.2.840.10008.5.1.1.15"), 1, new UID(annotationBoxUIDs[index]), boxSet);
-                                status = (int)DataReader.Read(result[0x0900]).ToDoubleArray()[0];
+                                status = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                                 if (status != 0)
                                 {
                                     return PrintResult.FailedToNSet;
@@ -461,25 +461,25 @@ namespace CALVATIA.DSP
                         // points at this film box.
                         List<Element> elementList = new List<Element>();
 
-                        ec = new ElementCreator(0x00081150, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.REFERENCED_SOP_CLASS_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         elementList.Add(ec.Create(new UID("1.2.840.10008.5.1.1.2")));
 
-                        ec = new ElementCreator(0x00081155, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.REFERENCED_SOP_INSTANCE_UID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         elementList.Add(ec.Create(new UID(filmBoxInstanceUID)));
-                        ec = new ElementCreator(0x21000010, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.PRINT_JOB_ID, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         elementList.Add(ec.Create("ISO_IR 6", StringVR.SH, "1"));
 
-                        ec = new ElementCreator(unchecked((int)0xFFFEE000), TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.ITEM, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
 
                         Item item = ec.Create(false, elementList.ToArray());
                         ElementSet printJob = new ElementSet();
-                        ec = new ElementCreator(0x21000500, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
+                        ec = new ElementCreator(Tag.REFERENCED_PRINT_JOB_SEQUENCE_2100, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
                         printJob.Add(ec.Create(false, item));
 
                         // Action type 1 on the film box is Print. Only this film box is printed,
                         // not the whole session.
                         result = scu.SendNActionRequest(new UID("1.2.840.10008.5.1.1.2"), 1, new UID(filmBoxInstanceUID), 1, printJob);
-                        status = (int)DataReader.Read(result[0x0900]).ToDoubleArray()[0];
+                        status = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                         if (status != 0)
                         {
                             return PrintResult.FailedToNAction;
@@ -489,7 +489,7 @@ namespace CALVATIA.DSP
                         // printer. A failure here is reported even though the print request was
                         // already accepted.
                         result = scu.SendNDeleteRequest(new UID("1.2.840.10008.5.1.1.2"), 1, new UID(filmBoxInstanceUID));
-                        status = (int)DataReader.Read(result[0x0900]).ToDoubleArray()[0];
+                        status = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                         if (status != 0)
                         {
                             return PrintResult.FailedToNDelete;
