@@ -75,11 +75,11 @@ namespace CALVATIA.DICOM3.Net
             }
             return AssociateRequest.AssociateRQPresentationContexts.First(s => s.AbstractSyntaxUID == uid).PresentationContextID;
         }
-        private static readonly UID PRINTER_CLASS = new UID("1.2.840.10008.5.1.1.16");
-        private static readonly UID BASIC_FILM_SESSION_CLASS = new UID("1.2.840.10008.5.1.1.1");
-        private static readonly UID BASIC_FILM_BOX_CLASS = new UID("1.2.840.10008.5.1.1.2");
-        private static readonly UID BASIC_GRAYSCALE_IMAGE_BOX_CLASS = new UID("1.2.840.10008.5.1.1.4");
-        private static readonly UID BASIC_GRAYSCALE_PRINT_META_CLASS = new UID("1.2.840.10008.5.1.1.9");
+        private static readonly UID PRINTER_CLASS = new UID(SOPClassUID.PRINTER_CLASS);
+        private static readonly UID BASIC_FILM_SESSION_CLASS = new UID(SOPClassUID.BASIC_FILM_SESSION_CLASS);
+        private static readonly UID BASIC_FILM_BOX_CLASS = new UID(SOPClassUID.BASIC_FILM_BOX_CLASS);
+        private static readonly UID BASIC_GRAYSCALE_IMAGE_BOX_CLASS = new UID(SOPClassUID.BASIC_GRAYSCALE_IMAGE_BOX_CLASS);
+        private static readonly UID BASIC_GRAYSCALE_PRINT_META_CLASS = new UID(MetaSOPClassUID.BASIC_GRAYSCALE_PRINT_META_CLASS);
 
         public PresentationContextResult GetPresentationContextResult(byte presentaionContextID) => GetAssociateACPresentationContext(presentaionContextID).Result;
         public UID SelectedTransferSyntaxUID(byte presentaionContextID) => GetAssociateACPresentationContext(presentaionContextID).TransferSyntaxUID;
