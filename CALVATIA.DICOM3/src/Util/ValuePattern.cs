@@ -104,11 +104,11 @@ namespace CALVATIA.DICOM3.Util
         /// </summary>
         public static readonly Regex Millisecond = new Regex(@"^(\.)?(?(1)[0-9]{0,6}|$)$");
         /// <summary>
-        /// The conditional (?(1)...) depends on whether the dot was captured. With a dot, up to six
+        /// The conditional (?(3)...) depends on whether the dot was captured. With a dot, up to six
         /// digits follow; without one, only padding may remain. E.g. ".250" from "143005.250 ".
         /// </summary>
-        public static readonly Regex MillisecondFromTime = new Regex(@"(?<=^([01][0-9]|2[0-3])([0-5][0-9][0-5][0-9]))(\.)?(?(1)[0-9]{0,6}|(?=([\ \u0000]*$)))(?=([\ \u0000]*$))");
-        public static readonly Regex MillisecondFromDateTime = new Regex(@"(?<=^[0-9]{4}(0[1-9]|1[0-2])(3[01]|[12][0-9]|0[1-9])([01][0-9]|2[0-3])([0-5][0-9])([0-5][0-9]))(\.)?(?(1)[0-9]{0,6}|(?=([\ \u0000]*$)))(?=([\ \u0000]*$))");
+        public static readonly Regex MillisecondFromTime = new Regex(@"(?<=^([01][0-9]|2[0-3])([0-5][0-9][0-5][0-9]))(\.)?(?(3)[0-9]{0,6}|(?=([\ \u0000]*$)))(?=([\ \u0000]*$))");
+        public static readonly Regex MillisecondFromDateTime = new Regex(@"(?<=^[0-9]{4}(0[1-9]|1[0-2])(3[01]|[12][0-9]|0[1-9])([01][0-9]|2[0-3])([0-5][0-9])([0-5][0-9]))(\.)?(?(6)[0-9]{0,6}|(?=([\ \u0000]*$)))(?=([\ \u0000]*$))");
 
         public static readonly Regex IsTime = new Regex(@"^([01][0-9]|2[0-3])((?=([\ \u0000]*$))|([0-5][0-9])((?=([\ \u0000]*$))|([0-5][0-9])(\.)?(?(8)[0-9]{0,6}|(?=([\ \u0000]*$)))))(?=([\ \u0000]*$))");
         /// <summary>
