@@ -82,6 +82,7 @@ namespace CALVATIA.DSP.Web
                             List<string> aetitles = new List<string>();
                             List<string> bodyParts = new List<string>();
                             List<int> institutions = new List<int>();
+                            bool disjoint = false;
 
                             // When the role is unrestricted, the institution's lists are used as
                             // they are. Otherwise each role list is narrowed to the values that
@@ -123,6 +124,7 @@ namespace CALVATIA.DSP.Web
                                                 modalities.Add(target);
 
                                         }
+                                        disjoint |= modalities.Count == 0;
                                     }
                                 }
                                 else if (!institution.Targets.Modality.IsNullOrEmptyArray())
@@ -145,6 +147,7 @@ namespace CALVATIA.DSP.Web
                                                 institutionNames.Add(target);
 
                                         }
+                                        disjoint |= institutionNames.Count == 0;
                                     }
                                 }
                                 else if (!institution.Targets.InstitutionName.IsNullOrEmptyArray())
@@ -167,6 +170,7 @@ namespace CALVATIA.DSP.Web
                                                 aetitles.Add(target);
 
                                         }
+                                        disjoint |= aetitles.Count == 0;
                                     }
 
                                 }
@@ -190,6 +194,7 @@ namespace CALVATIA.DSP.Web
                                                 bodyParts.Add(target);
 
                                         }
+                                        disjoint |= bodyParts.Count == 0;
                                     }
                                 }
                                 else if (!institution.Targets.BodyPartExamined.IsNullOrEmptyArray())
@@ -212,6 +217,7 @@ namespace CALVATIA.DSP.Web
                                             if (institution.Targets.Institution.Contains(target))
                                                 institutions.Add(target);
                                         }
+                                        disjoint |= institutions.Count == 0;
                                     }
                                 }
                                 else if (!institution.Targets.Institution.IsNullOrEmptyArray())
@@ -220,10 +226,9 @@ namespace CALVATIA.DSP.Web
                                 }
                             }
 
-                            // If both targets restrict but every derived list ends up empty,
-                            // access is denied. An empty intersection never falls through to
-                            // allow.
-                            if (modalities.Count == 0 && institutionNames.Count == 0 && aetitles.Count == 0 && bodyParts.Count == 0 && institutions.Count == 0)
+                            // Access is denied when a field's role and institution lists share
+                            // no value, or when every derived list ends up empty.
+                            if (disjoint || modalities.Count == 0 && institutionNames.Count == 0 && aetitles.Count == 0 && bodyParts.Count == 0 && institutions.Count == 0)
                             {
                                 return false;
                             }
@@ -445,6 +450,7 @@ namespace CALVATIA.DSP.Web
                         List<string> aetitles = new List<string>();
                         List<string> bodyParts = new List<string>();
                         List<int> institutions = new List<int>();
+                        bool disjoint = false;
 
                         if (role.Targets.All)
                         {
@@ -479,6 +485,7 @@ namespace CALVATIA.DSP.Web
                                             modalities.Add(target);
 
                                     }
+                                    disjoint |= modalities.Count == 0;
                                 }
                             }
                             else if (!institution.Targets.Modality.IsNullOrEmptyArray())
@@ -501,6 +508,7 @@ namespace CALVATIA.DSP.Web
                                             institutionNames.Add(target);
 
                                     }
+                                    disjoint |= institutionNames.Count == 0;
                                 }
                             }
                             else if (!institution.Targets.InstitutionName.IsNullOrEmptyArray())
@@ -523,6 +531,7 @@ namespace CALVATIA.DSP.Web
                                             aetitles.Add(target);
 
                                     }
+                                    disjoint |= aetitles.Count == 0;
                                 }
 
                             }
@@ -546,6 +555,7 @@ namespace CALVATIA.DSP.Web
                                             bodyParts.Add(target);
 
                                     }
+                                    disjoint |= bodyParts.Count == 0;
                                 }
                             }
                             else if (!institution.Targets.BodyPartExamined.IsNullOrEmptyArray())
@@ -568,6 +578,7 @@ namespace CALVATIA.DSP.Web
                                         if (institution.Targets.Institution.Contains(target))
                                             institutions.Add(target);
                                     }
+                                    disjoint |= institutions.Count == 0;
                                 }
                             }
                             else if (!institution.Targets.Institution.IsNullOrEmptyArray())
@@ -576,7 +587,7 @@ namespace CALVATIA.DSP.Web
                             }
                         }
 
-                        if (modalities.Count == 0 && institutionNames.Count == 0 && aetitles.Count == 0 && bodyParts.Count == 0 && institutions.Count == 0)
+                        if (disjoint || modalities.Count == 0 && institutionNames.Count == 0 && aetitles.Count == 0 && bodyParts.Count == 0 && institutions.Count == 0)
                         {
                             return false;
                         }

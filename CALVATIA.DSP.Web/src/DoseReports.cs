@@ -16,6 +16,8 @@ namespace CALVATIA.DSP.Web
                 if (string.IsNullOrEmpty(uid))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
+                if (!CanViewAll() && !ApiHandler.CanSeeStudy(GetSignedAccount(), SignedRole, SignedInstitution, ApiHandler.FindStudy(uid), GuestAccessKey))
+                    throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                 #endregion
                 #region Find
                 return ApiHandler.FindDoseReportsFromStudy(uid, new ServiceModel.OrderBy[0]);

@@ -27,7 +27,7 @@ namespace CALVATIA.DSP.Web
 
                 var favorite = ApiHandler.FindFavorite(no);
 
-                if (favorite == null)
+                if (favorite == null || favorite.Account.ToLower() != SignedId.ToLower())
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                 }

@@ -34,6 +34,11 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                 }
 
+                if (!CanViewAll() && !ApiHandler.CanSeeStudy(GetSignedAccount(), SignedRole, SignedInstitution, String.IsNullOrEmpty(studyInstanceUID) ? null : ApiHandler.FindStudy(studyInstanceUID), GuestAccessKey))
+                {
+                    throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
+                }
+
                 return ApiHandler.SearchKeyImages
                 (
                     offset,

@@ -89,13 +89,13 @@ namespace CALVATIA.DSP.Web
                 // StudyDate is compared as a string in yyyy/MM/dd form, so the bounds must use
                 // that same format to order correctly.
                 if (sDate.HasValue && eDate.HasValue)
-                    query2 = new BetweenQuery("StudyDate", sDate.Value.ToString("yyyy/MM/dd"), eDate.Value.ToString("yyyy/MM/dd"), System.Data.DbType.String, false);
+                    query2 = new BetweenQuery("StudyDate", sDate.Value.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), eDate.Value.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), System.Data.DbType.String, false);
                 else if (sDate.HasValue)
-                    query2 = new FieldQuery("StudyDate", SqlOperator.GreaterThanOrEqual, sDate.Value.ToString("yyyy/MM/dd"), System.Data.DbType.String);
+                    query2 = new FieldQuery("StudyDate", SqlOperator.GreaterThanOrEqual, sDate.Value.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), System.Data.DbType.String);
                 else if (eDate.HasValue)
                 {
                     // With only an end date, studies that have no StudyDate are also included.
-                    query2 = new FieldQuery("StudyDate", SqlOperator.LessThanOrEqual, eDate.Value.ToString("yyyy/MM/dd"), System.Data.DbType.String);
+                    query2 = new FieldQuery("StudyDate", SqlOperator.LessThanOrEqual, eDate.Value.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), System.Data.DbType.String);
                     query2 = new OrQuery(query2, new IsNullQuery("StudyDate"));
                 }
 

@@ -7,6 +7,7 @@ namespace CALVATIA.DSP.Web
 	using System.Linq;
 	using System.Net;
 	using System.Data;
+	using System.Globalization;
 	using LightNode.Server;
 
 
@@ -100,6 +101,7 @@ namespace CALVATIA.DSP.Web
 					var aeTitles = new List<string>();
 					var bodyParts = new List<string>();
 					var institutionIds = new List<int>();
+					var disjoint = false;
 
 					// When the role allows everything, the institution's lists apply unchanged.
 					if (role.Targets.All)
@@ -146,6 +148,7 @@ namespace CALVATIA.DSP.Web
 										modality.Add(value);
 									}
 								}
+								disjoint |= modality.Count == 0;
 							}
 						}
 						else if (!institution.Targets.Modality.IsNullOrEmptyArray())
@@ -168,6 +171,7 @@ namespace CALVATIA.DSP.Web
 										institutionNames.Add(value);
 									}
 								}
+								disjoint |= institutionNames.Count == 0;
 							}
 						}
 						else if (!institution.Targets.InstitutionName.IsNullOrEmptyArray())
@@ -190,6 +194,7 @@ namespace CALVATIA.DSP.Web
 										aeTitles.Add(value);
 									}
 								}
+								disjoint |= aeTitles.Count == 0;
 							}
 						}
 						else if (!institution.Targets.AETitle.IsNullOrEmptyArray())
@@ -212,6 +217,7 @@ namespace CALVATIA.DSP.Web
 										bodyParts.Add(value);
 									}
 								}
+								disjoint |= bodyParts.Count == 0;
 							}
 						}
 						else if (!institution.Targets.BodyPartExamined.IsNullOrEmptyArray())
@@ -234,6 +240,7 @@ namespace CALVATIA.DSP.Web
 										institutionIds.Add(value);
 									}
 								}
+								disjoint |= institutionIds.Count == 0;
 							}
 						}
 						else if (!institution.Targets.Institution.IsNullOrEmptyArray())
@@ -242,8 +249,9 @@ namespace CALVATIA.DSP.Web
 						}
 					}
 
-					// Fields whose resulting list is empty add no condition, so an empty
-					// intersection leaves that field unrestricted.
+					// Fields whose resulting list is empty add no condition. When a field's
+					// role and institution lists share no value, the limit group is left out,
+					// so only the referring physician and the subqueries can match.
 					var authList = new List<QueryBase>();
 
 					// The index bases 100, 200, 300, 400 and 500 keep the numbering of each
@@ -274,7 +282,7 @@ namespace CALVATIA.DSP.Web
 						authList.Add(Create("Institution", institutionIds.ToArray(), 500));
 					}
 
-					if (authList.Count > 0)
+					if (authList.Count > 0 && !disjoint)
 					{
 						list.Add(new AndQuery(authList.ToArray()));
 					}
@@ -309,6 +317,7 @@ namespace CALVATIA.DSP.Web
 					var aeTitles = new List<string>();
 					var bodyParts = new List<string>();
 					var institutionIds = new List<int>();
+					var disjoint = false;
 
 					if (role.Targets.All)
 					{
@@ -354,6 +363,7 @@ namespace CALVATIA.DSP.Web
 										modality.Add(value);
 									}
 								}
+								disjoint |= modality.Count == 0;
 							}
 						}
 						else if (!institution.Targets.Modality.IsNullOrEmptyArray())
@@ -376,6 +386,7 @@ namespace CALVATIA.DSP.Web
 										institutionNames.Add(value);
 									}
 								}
+								disjoint |= institutionNames.Count == 0;
 							}
 						}
 						else if (!institution.Targets.InstitutionName.IsNullOrEmptyArray())
@@ -398,6 +409,7 @@ namespace CALVATIA.DSP.Web
 										aeTitles.Add(value);
 									}
 								}
+								disjoint |= aeTitles.Count == 0;
 							}
 						}
 						else if (!institution.Targets.AETitle.IsNullOrEmptyArray())
@@ -420,6 +432,7 @@ namespace CALVATIA.DSP.Web
 										bodyParts.Add(value);
 									}
 								}
+								disjoint |= bodyParts.Count == 0;
 							}
 						}
 						else if (!institution.Targets.BodyPartExamined.IsNullOrEmptyArray())
@@ -442,6 +455,7 @@ namespace CALVATIA.DSP.Web
 										institutionIds.Add(value);
 									}
 								}
+								disjoint |= institutionIds.Count == 0;
 							}
 						}
 						else if (!institution.Targets.Institution.IsNullOrEmptyArray())
@@ -494,7 +508,7 @@ namespace CALVATIA.DSP.Web
 						authList.Add(Create("Institution", institutionIds.ToArray(), 500));
 					}
 
-					if (authList.Count > 0)
+					if (authList.Count > 0 && !disjoint)
 					{
 						list.Add(new AndQuery(authList.ToArray()));
 					}
@@ -747,12 +761,12 @@ namespace CALVATIA.DSP.Web
 
 			switch (lower)
 			{
-				case "today": return new FieldQuery("StudyDate", SqlOperator.Equal, now.ToString("yyyy/MM/dd"), DbType.String, number);
-				case "yesterday": return new FieldQuery("StudyDate", SqlOperator.Equal, now.AddDays(-1).ToString("yyyy/MM/dd"), DbType.String, number);
+				case "today": return new FieldQuery("StudyDate", SqlOperator.Equal, now.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), DbType.String, number);
+				case "yesterday": return new FieldQuery("StudyDate", SqlOperator.Equal, now.AddDays(-1).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), DbType.String, number);
 				// -6 days through today covers seven calendar days. Likewise, -30 days in
 				// pastmonth covers thirty-one.
-				case "pastweek": return new BetweenQuery("StudyDate", now.AddDays(-6).ToString("yyyy/MM/dd"), now.ToString("yyyy/MM/dd"), DbType.String);
-				case "pastmonth": return new BetweenQuery("StudyDate", now.AddDays(-30).ToString("yyyy/MM/dd"), now.ToString("yyyy/MM/dd"), DbType.String);
+				case "pastweek": return new BetweenQuery("StudyDate", now.AddDays(-6).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), now.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), DbType.String);
+				case "pastmonth": return new BetweenQuery("StudyDate", now.AddDays(-30).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), now.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), DbType.String);
 			}
 
 			// A two-part "a~b" value becomes a range, and any operator given with it is ignored.

@@ -112,6 +112,11 @@ namespace DICOMAppTests
                 {
                     Assert.Equal(HttpStatusCode.NotFound, (await reader.GetAsync(api + "Studies/Find?uid=" + study)).StatusCode);
                     Assert.Equal(HttpStatusCode.NotFound, (await reader.SendAsync(new HttpRequestMessage(new HttpMethod("PATCH"), api + "Studies/Update?uid=" + study + "&note=unseen"))).StatusCode);
+                    Assert.Equal(HttpStatusCode.NotFound, (await reader.GetAsync(api + "KeyImages/Search?offset=0&limit=10&studyInstanceUID=" + study)).StatusCode);
+                    Assert.Equal(HttpStatusCode.NotFound, (await reader.GetAsync(api + "DoseReports/FindFromStudy?uid=" + study)).StatusCode);
+                    int favorite = new Model().AddFavorite(new Favorite { StudyInstanceUID = study, Account = "Admin", CreatedAt = DateTime.UtcNow });
+                    Assert.Equal(HttpStatusCode.NotFound, (await reader.GetAsync(api + "Favorites/Find?no=" + favorite)).StatusCode);
+                    Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync(api + "Favorites/Find?no=" + favorite)).StatusCode);
 
                     var share = await admin.PostAsync(api + "ShareStudies/Create", Form("studyInstanceUID", study, "account", "reader"));
                     Assert.Equal(HttpStatusCode.OK, share.StatusCode);
@@ -142,6 +147,13 @@ namespace DICOMAppTests
                     var found = await visitor.GetAsync(api + "Studies/Search?offset=0&limit=50");
                     Assert.Equal(HttpStatusCode.OK, found.StatusCode);
                     Assert.DoesNotContain(study, await found.Content.ReadAsStringAsync());
+                }
+                int disjoint = new Model().AddInstitution(new Institution { Name = "CR of another hospital", Targets = new Targets { Modality = new[] { "CR" }, InstitutionName = new[] { "Another Hospital" } } });
+                await AddAccount(admin, api, "outsider", "{\"View\":true}", null, new Targets { InstitutionName = new[] { "Other Hospital" } }, disjoint);
+                using (var outsider = await Login(api, "outsider", "outsider-pass"))
+                {
+                    Assert.Equal(HttpStatusCode.NotFound, (await outsider.GetAsync(api + "Studies/Find?uid=" + study)).StatusCode);
+                    Assert.DoesNotContain(study, await outsider.GetStringAsync(api + "Studies/Search?offset=0&limit=50"));
                 }
             }
         }
@@ -232,7 +244,7 @@ namespace DICOMAppTests
                 using (app)
                 using (var admin = await Login(api, "Admin", "password"))
                 {
-                    await AddAccount(admin, api, "hospital", "{\"AddAssignment\":true}", "institution");
+                    await AddAccount(admin, api, "hospital", "{\"AddAssignment\":true}", "institution", new Targets { All = true }, model.AddInstitution(new Institution { Name = "Hospital", Targets = new Targets { All = true } }));
                     await AddAccount(admin, api, "company", "{\"UpdateAssignment\":true}", "company");
                     int center = model.AddInstitution(new Institution { Name = "Reading center", Targets = new Targets { All = true } });
                     await AddAccount(admin, api, "radiologist", "{}", "radiologist", new Targets { All = true }, center);
@@ -249,6 +261,7 @@ namespace DICOMAppTests
                         var assigned = await company.PostAsync(api + "Assignments/Create", Form("order", order, "assign", "radiologist", "expiresat", ""));
                         Assert.Equal(HttpStatusCode.OK, assigned.StatusCode);
                         Assert.Equal(order, Value(await company.GetStringAsync(api + "Assignments/FromOrder?no=" + order), "Order"));
+                        Assert.Contains("\"Uploader\":\"Admin\"", await hospital.GetStringAsync(api + "Teleradiology/Search?offset=0&limit=100"));
 
                         var jobs = await radiologist.GetAsync(api + "Teleradiology/Assigned?offset=0&limit=10");
                         Assert.Equal(HttpStatusCode.OK, jobs.StatusCode);
