@@ -155,15 +155,15 @@ namespace CALVATIA.DICOMApp
 
 		/// <summary>
 		/// Order matters. Tables must exist before columns are added, and columns must exist before
-		/// indexes on them are created.
+		/// indexes on them are created. Indexes are dropped before the columns they cover.
 		/// </summary>
 		public void Init()
 		{
 			CreateTables();
 			CreateColumns();
+			DeleteIndexies();
 			DeleteColumns();
 			CreateIndexies();
-			DeleteIndexies();
 		}
 
 		protected abstract string[] TableNames { get; }

@@ -1556,6 +1556,7 @@ namespace CALVATIA.DICOMApp
 
                     Study study = new Study(instance);
                     study.Institution = instance.Institution;
+                    study.Uploader = instance.Uploader;
                     study.NumberOfStudyRelatedSeries = seriesModel.Count("StudyInstanceUID", study.StudyInstanceUID);
                     study.UpdatedAt = instanceModel.Max<string, DateTime>("StudyInstanceUID", study.StudyInstanceUID, "UpdatedAt");
                     var instances = instanceModel.FindAll("StudyInstanceUID", study.StudyInstanceUID).ToArray();

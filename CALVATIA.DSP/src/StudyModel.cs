@@ -1075,6 +1075,7 @@ namespace CALVATIA.DSP
             entity.FileSize = record.GetInt64(_teleradiologyStudyIndexies["FileSize"]);
 
             if (!_teleradiologyStudyIndexies.ContainsKey("Uploader")) { _teleradiologyStudyIndexies.Add("Uploader", record.GetOrdinal("Uploader")); }
+            entity.Uploader = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["Uploader"]);
 
             if (!_teleradiologyStudyIndexies.ContainsKey("Note")) { _teleradiologyStudyIndexies.Add("Note", record.GetOrdinal("Note")); }
             entity.Note = record.GetValueOrDefault<string>(_teleradiologyStudyIndexies["Note"]);

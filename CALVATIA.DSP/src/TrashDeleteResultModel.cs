@@ -112,6 +112,13 @@ namespace CALVATIA.DSP
 
             result.CanceledAt = record.GetValueOrDefault<DateTime?>(this._indexies["CanceledAt"]).ToKindUtc();
 
+            if (!this._indexies.ContainsKey("Error"))
+            {
+                this._indexies.Add("Error", record.GetOrdinal("Error"));
+            }
+
+            result.Error = record.GetValueOrDefault<string>(this._indexies["Error"]);
+
             return result;
         }
 

@@ -315,6 +315,13 @@ namespace DICOMAppTests
             Assert.NotNull(model.FindStudy(newer.StudyInstanceUID));
             Assert.Equal(Trash.AUTO, model.FindTrashInstancesFromStudy(oldest.StudyInstanceUID).Single().CreatedBy);
             Assert.Equal(1, model.GetTodayAutoDeleteResult("").RemovedStudies);
+
+            var result = model.GetTodayAutoDeleteResult("");
+            result.Error = "FailedToAutoDelete";
+            Assert.True(model.UpdateAutoDeleteResult(result));
+            Assert.Equal("FailedToAutoDelete", model.FindAutoDeleteResult(result.No).Error);
+            int trash = model.AddTrashDeleteResult(new TrashDeleteResult { CreatedAt = DateTime.UtcNow, TimeZone = "", Settings = "{}", Error = "FailedToDeleteTrash" });
+            Assert.Equal("FailedToDeleteTrash", model.FindTrashDeleteResult(trash).Error);
         }
     }
 }

@@ -1461,7 +1461,7 @@ namespace CALVATIA.DSP.Net
 
             if (isInStudyDate == false && level.ToString() == "WORKLIST")
             {
-                queryBaseList.Add(new FieldQuery("StudyDate", SqlOperator.Equal, DateTime.Now.ToString("yyyy/MM/dd"), DbType.String));
+                queryBaseList.Add(new FieldQuery("StudyDate", SqlOperator.Equal, DateTime.Now.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture), DbType.String));
             }
 
             var debugFolder = api.GetLogFolder();
