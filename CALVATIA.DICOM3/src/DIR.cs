@@ -224,17 +224,17 @@ namespace CALVATIA.DICOM3
             {
                 yield return patient;
 
-                // Each lookup here requires an entry; a patient with no studies, or a study or
-                // series with no children, makes the indexer throw.
-                foreach (var study in _studiesKeyPatient[patient])
+                // A patient with no studies, or a study or series with no children, yields no
+                // records below it.
+                foreach (var study in _studiesKeyPatient.ContainsKey(patient) ? _studiesKeyPatient[patient] : Enumerable.Empty<DIRStudy>())
                 {
                     yield return study;
 
-                    foreach (var series in _seriesFromStudy[study.StudyInstanceUID])
+                    foreach (var series in GetSeriesFromStudy(study.StudyInstanceUID))
                     {
                         yield return series;
 
-                        foreach (var image in _imagesFromSeries[series.SeriesInstanceUID])
+                        foreach (var image in GetImageFromSeries(series.SeriesInstanceUID))
                         {
                             yield return image;
                         }

@@ -105,5 +105,28 @@ namespace DICOM3Tests
                 }
             }
         }
+
+        [Fact]
+        public void DicomdirKeepsRecordsWithoutChildren()
+        {
+            var patients = new[] { "P1", "P2" }.Select(id => new DIRPatient { PatientID = id, PatientName = id }).ToArray();
+            var studies = new[] { "1.2.3", "1.2.4" }.Select(uid => new DIRStudy(patients[1]) { StudyInstanceUID = uid, StudyID = "S" }).ToArray();
+            var set = new DIR { Patients = patients, Studies = studies, Series = new[] { new DIRSeries("1.2.3") { SeriesInstanceUID = "1.2.3.1", Modality = "CT" } },
+                FileSetID = "", ImplementationClassUID = "1.2.3.4", ImplementationVersionName = "1", SOPInstanceUID = "1.2.3.5" }.ToElementSet();
+
+            using (var stream = new MemoryStream())
+            {
+                using (var writer = new ElementWriter(stream, true))
+                {
+                    writer.WriteMagicNumber();
+                    writer.Write(set);
+                }
+
+                var dir = DIRReader.Read(stream);
+                Assert.Equal(new[] { "P1", "P2" }, dir.Patients.Select(p => p.PatientID));
+                Assert.Equal(new[] { "1.2.3", "1.2.4" }, dir.Studies.Select(s => s.StudyInstanceUID));
+                Assert.Equal("1.2.3.1", Assert.Single(dir.Series).SeriesInstanceUID);
+            }
+        }
     }
 }
