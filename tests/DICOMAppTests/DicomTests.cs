@@ -120,6 +120,12 @@ namespace DICOMAppTests
 
             found = Run("findscu", "-S -aet TESTSCU -aec " + _provider.AETitle + " -k QueryRetrieveLevel=SERIES -k StudyInstanceUID=" + study1 + " -k SeriesInstanceUID 127.0.0.1 " + _provider.Port);
             Assert.Contains(model.FindInstancesFromStudy(study1).Single().SeriesInstanceUID, found);
+
+            // Open-ended date ranges include the boundary day, as closed ranges do.
+            found = Run("findscu", "-S -aet TESTSCU -aec " + _provider.AETitle + " -k QueryRetrieveLevel=STUDY -k PatientName -k StudyDate=20240105- -k StudyInstanceUID=" + study1 + " 127.0.0.1 " + _provider.Port);
+            Assert.Contains("Alpha^Anna", found);
+            found = Run("findscu", "-S -aet TESTSCU -aec " + _provider.AETitle + " -k QueryRetrieveLevel=STUDY -k PatientName -k StudyDate=-20240105 -k StudyInstanceUID=" + study1 + " 127.0.0.1 " + _provider.Port);
+            Assert.Contains("Alpha^Anna", found);
         }
 
         [Fact]

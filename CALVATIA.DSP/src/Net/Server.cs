@@ -1588,7 +1588,7 @@ namespace CALVATIA.DSP.Net
                             {
                                 return null;
                             }
-                            return new FieldQuery(name, SqlOperator.LessThan, first, DbType.String, number);
+                            return new FieldQuery(name, SqlOperator.LessThanOrEqual, first, DbType.String, number);
                         }
                         else if (value.IndexOf("-") == value.Length - 1)
                         {
@@ -1598,7 +1598,7 @@ namespace CALVATIA.DSP.Net
                             {
                                 return null;
                             }
-                            return new FieldQuery(name, SqlOperator.GreaterThan, last, DbType.String, number);
+                            return new FieldQuery(name, SqlOperator.GreaterThanOrEqual, last, DbType.String, number);
                         }
 
                         var splits = value.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
@@ -1635,7 +1635,7 @@ namespace CALVATIA.DSP.Net
                             {
                                 return null;
                             }
-                            return new FieldQuery(name, SqlOperator.LessThan, first, DbType.String, number);
+                            return new FieldQuery(name, SqlOperator.LessThanOrEqual, first, DbType.String, number);
                         }
                         else if (value.IndexOf("-") == value.Length - 1)
                         {
@@ -1645,7 +1645,7 @@ namespace CALVATIA.DSP.Net
                             {
                                 return null;
                             }
-                            return new FieldQuery(name, SqlOperator.GreaterThan, last, DbType.String, number);
+                            return new FieldQuery(name, SqlOperator.GreaterThanOrEqual, last, DbType.String, number);
                         }
 
                         var splits = value.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
