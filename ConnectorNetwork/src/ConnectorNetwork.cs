@@ -40,6 +40,11 @@ namespace ConnectorNetwork
                 Console.WriteLine("AccessKey file not found: " + accKeyPath);
                 return;
             }
+            if (b64str.Length < 32)
+            {
+                Console.WriteLine("AccessKey file is too short: " + accKeyPath);
+                return;
+            }
 
             // The first 32 characters of the access key are skipped. The rest is Base64 text
             // holding the connector JSON.
