@@ -1391,19 +1391,25 @@ namespace DICOMHost
                 // RefreshView returns while images are still being decoded.
                 Parallel.ForEach(uids, async (series) =>
                 {
-                    // Uids shorter than two characters make Substring throw here.
-                    if (series.Substring(0, 2) == "c." || series.Substring(0, 2) == "s.")
+                    try
                     {
-                        listMPR.Add(series);
-                        return;
-                    }
-
-                    foreach (var instance in FindInstancesFromSeries(series))
-                    {
-                        if (!status.Images.ContainsKey(instance.SOPInstanceUID))
+                        // Uids shorter than two characters make Substring throw here.
+                        if (series.Substring(0, 2) == "c." || series.Substring(0, 2) == "s.")
                         {
-                            await GetImage(account, id, instance.SOPInstanceUID);
+                            listMPR.Add(series);
+                            return;
                         }
+
+                        foreach (var instance in FindInstancesFromSeries(series))
+                        {
+                            if (!status.Images.ContainsKey(instance.SOPInstanceUID))
+                            {
+                                await GetImage(account, id, instance.SOPInstanceUID);
+                            }
+                        }
+                    }
+                    catch
+                    {
                     }
                 });
                 // The MPR list is read right after the first loop is started. Because that loop's
@@ -1412,13 +1418,19 @@ namespace DICOMHost
                 {
                     Parallel.ForEach(listMPR, async (series) =>
                     {
-                        if (series.Substring(0, 2) == "c.")
+                        try
                         {
-                            await GetCoronalImages(account, id, series);
+                            if (series.Substring(0, 2) == "c.")
+                            {
+                                await GetCoronalImages(account, id, series);
+                            }
+                            else if (series.Substring(0, 2) == "s.")
+                            {
+                                await GetSagittalImages(account, id, series);
+                            }
                         }
-                        else if (series.Substring(0, 2) == "s.")
+                        catch
                         {
-                            await GetSagittalImages(account, id, series);
                         }
                     });
                 }

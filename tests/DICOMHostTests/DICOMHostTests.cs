@@ -58,6 +58,29 @@ namespace DICOMHostTests
                 };
                 Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(change)).StatusCode);
             }
+
+            // A refresh whose loads fail, as the image file was never written and "1" is too short for a uid,
+            // leaves the DICOMHost process running.
+            var hostUrl = "http://localhost:" + FreePort() + "/";
+            using (var host = Process.Start(new ProcessStartInfo("mono", "DICOMHost.exe " + folder + " " + new System.Uri(hostUrl).Port)
+                { UseShellExecute = false, WorkingDirectory = System.AppDomain.CurrentDomain.BaseDirectory }))
+            using (var client = new HttpClient())
+            {
+                try
+                {
+                    for (var i = 0; i < 50 && !host.HasExited; i++)
+                        try { await client.GetStringAsync(hostUrl); break; } catch (HttpRequestException) { await Task.Delay(200); }
+                    var refresh = await client.PutAsync(hostUrl + "api/view/refresh", new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("id", "refresh1"),
+                        new KeyValuePair<string, string>("series", series.SeriesInstanceUID), new KeyValuePair<string, string>("series", "1") }));
+                    Assert.True(refresh.IsSuccessStatusCode);
+                    await Task.Delay(1000);
+                    Assert.False(host.HasExited);
+                }
+                finally
+                {
+                    if (!host.HasExited) host.Kill();
+                }
+            }
         }
 
         static int FreePort()
