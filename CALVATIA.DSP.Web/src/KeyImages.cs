@@ -312,10 +312,9 @@ namespace CALVATIA.DSP.Web
                             docid = doc.Id;
                         }
 
-                        if (doc.Status == DocumentStatus.UnVerified)
+                        if (prelim == null && doc.Status == DocumentStatus.UnVerified)
                         {
                             prelim = doc;
-                            break;
                         }
                     }
                 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -106,9 +107,10 @@ namespace CALVATIA.DSP
 						File.Move(file, uploadFile);
 						if (File.Exists(uploadFile))
 						{
-							// The name without ".blob" is the flattened key; underscores become
-							// slashes again to rebuild the remote key.
-							if (await model.Upload(Path.GetFileNameWithoutExtension(file).Replace('_', '/'), uploadFile))
+							// The name without ".blob" is the flattened key. The hash at its end
+							// holds no underscore, so the last underscore and one after a leading
+							// "keyimage" become slashes again; a pacs name keeps its own.
+							if (await model.Upload(Regex.Replace(Path.GetFileNameWithoutExtension(file), "(?<=^keyimage)_|_(?=[^_]*$)", "/"), uploadFile))
 							{
 								File.Delete(uploadFile);
 								continue;

@@ -7,6 +7,7 @@ using CALVATIA.DSP.Entities;
 using CALVATIA.DSP.Net;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -103,8 +104,8 @@ namespace CALVATIA.DSP
                     // Proposes two presentation contexts, both in Implicit VR Little Endian. ID 1
                     // is the Basic Grayscale Print Management Meta SOP Class, and ID 3 is the
                     // Basic Annotation Box. The IDs are odd because association negotiation
-                    // requires that. Every request below uses context ID 1, including the
-                    // annotation N-SET.
+                    // requires that. The annotation N-SET uses context ID 3, and every other
+                    // request below uses context ID 1.
                     var association = new AssociateRequest();
                     var prc = new AssociateRQPresentationContext();
                     prc.PresentationContextID = 0x01;
@@ -316,7 +317,7 @@ namespace CALVATIA.DSP
                                     {
                                         double sizeX = image.Width * image.PixelSpacing.X;
                                         ec = new ElementCreator(Tag.REQUESTED_IMAGE_SIZE, TransferSyntaxUID.IMPLICIT_VR_LITTLE_ENDIAN);
-                                        boxSet.Add(ec.Create(new DecimalString(sizeX.ToString("F"))));
+                                        boxSet.Add(ec.Create(new DecimalString(sizeX.ToString("F", CultureInfo.InvariantCulture))));
                                     }
                                 }
                             }
@@ -448,7 +449,7 @@ namespace CALVATIA.DSP
 
                                 boxSet.Add(ec.Create(charSet, StringVR.LO, config.AnnotationText));
 
-                                result = scu.SendNSetRequest(new UID("1.2.840.10008.5.1.1.15"), 1, new UID(annotationBoxUIDs[index]), boxSet);
+                                result = scu.SendNSetRequest(new UID("1.2.840.10008.5.1.1.15"), 3, new UID(annotationBoxUIDs[index]), boxSet);
                                 status = (int)DataReader.Read(result[Tag.STATUS]).ToDoubleArray()[0];
                                 if (status != 0)
                                 {

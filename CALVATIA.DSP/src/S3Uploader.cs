@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -151,7 +152,10 @@ namespace CALVATIA.DSP
 							File.Move(file, uploadFile);
 							if (File.Exists(uploadFile))
 							{
-								var result = await model.Upload(Path.GetFileNameWithoutExtension(file).Replace('_', '/'), uploadFile);
+								// The hash at the end of the flattened key holds no underscore, so the
+								// last underscore and one after a leading "keyimage" become slashes
+								// again; a pacs name keeps its own.
+								var result = await model.Upload(Regex.Replace(Path.GetFileNameWithoutExtension(file), "(?<=^keyimage)_|_(?=[^_]*$)", "/"), uploadFile);
 								if (result == HttpStatusCode.OK)
 								{
 									File.Delete(uploadFile);

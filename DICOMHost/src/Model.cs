@@ -894,9 +894,13 @@ namespace DICOMHost
 
             var folder = Path.Combine(GetTempFolder(), id, uid);
 
-            // DIR must be set here; this path has no null check on DIR. A missing file makes
-            // ToImage return null, and the next line then throws.
+            // DIR must be set here; this path has no null check on DIR. A missing or unreadable
+            // file makes ToImage return null, and so does this call.
             image = await ToImage(DIR.GetImage(uid));
+            if (image == null)
+            {
+                return null;
+            }
 
             image.TempFolder = folder;
 
@@ -1118,9 +1122,9 @@ namespace DICOMHost
                 }
 
                 var dicom = await ToImage(image);
-                // A PixelData value below zero is taken to mean the file has no pixel data, so no
-                // thumbnail is produced.
-                if (dicom.PixelData < 0)
+                // A missing or unreadable file, or a PixelData value below zero, which is taken to
+                // mean the file has no pixel data, produces no thumbnail.
+                if (dicom == null || dicom.PixelData < 0)
                 {
                     return false;
                 }
@@ -1241,7 +1245,7 @@ namespace DICOMHost
                 }
 
                 var dicom = await ToImage(image);
-                if (dicom.PixelData < 0)
+                if (dicom == null || dicom.PixelData < 0)
                 {
                     return false;
                 }
@@ -1503,9 +1507,9 @@ namespace DICOMHost
                 }
             }
 
-            // GetCoronalFirstImage is not null-checked here, unlike
-            // FindCoronalInstancesFromSeries. A zero height is treated as no reconstruction.
-            series.NumberOfSeriesRelatedInstances = new Imaging.MPRCreator(images).GetCoronalFirstImage().Height;
+            // A null first image, as when the series has one image, and a zero height are both
+            // treated as no reconstruction.
+            series.NumberOfSeriesRelatedInstances = new Imaging.MPRCreator(images).GetCoronalFirstImage()?.Height ?? 0;
             if (series.NumberOfSeriesRelatedInstances == 0)
             {
                 return null;
@@ -1544,7 +1548,7 @@ namespace DICOMHost
                 }
             }
 
-            series.NumberOfSeriesRelatedInstances = new Imaging.MPRCreator(images).GetSagittalFirstImage().Width;
+            series.NumberOfSeriesRelatedInstances = new Imaging.MPRCreator(images).GetSagittalFirstImage()?.Width ?? 0;
             if (series.NumberOfSeriesRelatedInstances == 0)
             {
                 return null;
@@ -1813,8 +1817,8 @@ namespace DICOMHost
                 return false;
             }
 
-            // File.Move throws if the destination already exists or its directory is missing;
-            // nothing here creates the directory.
+            // File.Move throws if the destination already exists; the directory is created first.
+            Directory.CreateDirectory(directory);
             File.Move(file, destination);
 
             return true;

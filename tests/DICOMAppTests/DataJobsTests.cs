@@ -5,6 +5,7 @@ using Microsoft.Owin.Hosting;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -104,7 +105,7 @@ namespace DICOMAppTests
                 "(0008,0020) DA " + studyDate, "(0008,0060) CS OT", "(0010,0010) PN " + patientName, "(0010,0020) LO " + patientName,
                 "(0020,000d) UI " + root, "(0020,000e) UI " + root + ".1", "(0020,0013) IS 1", "(0028,0002) US 1",
                 "(0028,0004) CS MONOCHROME2", "(0028,0010) US 8", "(0028,0011) US 8", "(0028,0100) US 8", "(0028,0101) US 8",
-                "(0028,0102) US 7", "(0028,0103) US 0", "(7fe0,0010) OB " + string.Join("\\", Enumerable.Range(0, 64).Select(i => (i * 4).ToString("x2"))),
+                "(0028,0102) US 7", "(0028,0103) US 0", "(0028,0030) DS 0.5\\0.5", "(7fe0,0010) OB " + string.Join("\\", Enumerable.Range(0, 64).Select(i => (i * 4).ToString("x2"))),
             });
             Run("dump2dcm", "--write-file " + dump + " " + file);
             ImportResult result = new Model().Import(file, DBMethod.Import, "Admin", null);
@@ -232,12 +233,14 @@ namespace DICOMAppTests
                 try
                 {
                     Thread.Sleep(500);
+                    // A decimal comma culture still sends the requested image size with a point.
+                    CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
                     string url = "http://127.0.0.1:" + FreePort() + "/viewer/";
                     using (WebApp.Start<DICOMApp.Startup>(url))
                     using (var client = await StartAsync(url))
                     {
                         var request = await client.PostAsync(url + "api/DICOMPrint/Request", Form("viewId", "print", "instance", instance.SOPInstanceUID, "frameIndex", "0",
-                            "invertColor", "false", "flipHorizontal", "false", "flipVertical", "false", "realSize", "false", "windowCenter", "128", "windowWidth", "256",
+                            "invertColor", "false", "flipHorizontal", "false", "flipVertical", "false", "realSize", "true", "windowCenter", "128", "windowWidth", "256",
                             "calledAETitle", "IHEFULL", "callingAETitle", "DICOMAPP", "ipAddress", "127.0.0.1", "port", port.ToString(),
                             "filmSize", "8INX10IN", "orientation", "PORTRAIT", "format", "STANDARD\\1,1"));
                         string status = await WaitAsync(client, url + "api/DICOMPrint/Find?id=" + Field(await request.Content.ReadAsStringAsync(), "Id"));
@@ -248,6 +251,7 @@ namespace DICOMAppTests
                 }
                 finally
                 {
+                    CultureInfo.DefaultThreadCurrentCulture = null;
                     dcmprscp.Kill();
                     dcmprscp.WaitForExit();
                     Directory.Delete(folder, true);

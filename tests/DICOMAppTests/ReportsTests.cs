@@ -118,6 +118,14 @@ namespace DICOMAppTests
                 var keyImage = await s.Send(HttpMethod.Post, "KeyImages/Create", upload);
                 Assert.Equal((int)ReportStatus.Draft, (int)new Model().FindStudy(study).ReportStatus);
 
+                // A newer preliminary document listed first does not hide that draft from the next key image.
+                await s.Send(HttpMethod.Post, "Documents/Create", Form("report", (string)report["No"], "title", "Prelim", "status", "UnVerified"));
+                var again = new MultipartFormDataContent();
+                again.Add(new StringContent(study), "StudyInstanceUID");
+                again.Add(new StringContent(sop), "SOPInstanceUID");
+                again.Add(new ByteArrayContent(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }), "file", "key.jpg");
+                Assert.Equal((string)keyImage["Document"], (string)(await s.Send(HttpMethod.Post, "KeyImages/Create", again))["Document"]);
+
                 var document = await s.Send(HttpMethod.Post, "Documents/Create", Form("report", (string)report["No"], "title", "CT chest",
                     "status", "Draft", "findings", "No nodule.", "images", (string)keyImage["No"]));
                 var copies = await s.Send(HttpMethod.Get, "KeyImages/FromDocument?id=" + document["Id"]);

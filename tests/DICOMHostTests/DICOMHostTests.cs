@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using CALVATIA.DICOM3;
@@ -51,6 +52,11 @@ namespace DICOMHostTests
 
                 var unknown = await client.GetAsync(url + "api/studies/find?uid=9.9.9");
                 Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+
+                // The image file was never written, so its view image is not found.
+                var view = await (await client.PostAsync(url + "api/view/request", new StringContent(""))).Content.ReadAsStringAsync();
+                var info = await client.GetAsync(url + "api/images/info?id=" + Regex.Match(view, "\"Id\":\"([^\"]*)\"").Groups[1].Value + "&uid=" + image.SOPInstanceUID);
+                Assert.Equal(HttpStatusCode.NotFound, info.StatusCode);
 
                 var change = new HttpRequestMessage(new HttpMethod("PATCH"), url + "api/accounts/update")
                 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using CALVATIA.DSP;
 using CALVATIA.ServiceModel.Blob;
 using Xunit;
 
@@ -38,6 +39,38 @@ namespace LibsTests
                 {
                     File.Delete(file);
                     File.Delete(back);
+                }
+            }
+        }
+
+        [AzuriteFact]
+        public async Task BlobUploaderStoresAFileUnderTheKeyOfAPacsNameWithAnUnderscore()
+        {
+            using (Azurite.Start())
+            {
+                BlobManager.Instance.AccessKey = "UseDevelopmentStorage=true";
+                var cache = Path.Combine(Path.GetTempPath(), "libstests-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(cache);
+                var file = Path.Combine(cache, "source.dcm");
+                File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+                BlobUploader.Instance.CacheFolder = cache;
+                BlobUploader.Instance.BucketName = "libstests" + Guid.NewGuid().ToString("N");
+                BlobUploader.Instance.Interval = 100;
+                try
+                {
+                    Assert.True(await BlobUploader.Instance.Ready());
+                    var files = new BlobFileModel();
+                    Assert.True(files.Upload("1.2.3", "1.2.3.1", "1.2.3.1.1", "main_pacs", file, false, 0, 0));
+                    BlobUploader.Instance.StartTimer();
+                    var model = BlobManager.Instance.GetBlobModel(BlobUploader.Instance.BucketName);
+                    for (var i = 0; i < 50 && model.Find().Length == 0; i++)
+                        await Task.Delay(200);
+                    Assert.Equal(new[] { files.GetKey("1.2.3", "1.2.3.1", "1.2.3.1.1", "main_pacs", false, 0, 0) }, model.Find());
+                }
+                finally
+                {
+                    await BlobUploader.Instance.StopTimer();
+                    Directory.Delete(cache, true);
                 }
             }
         }
